@@ -1,0 +1,9 @@
+using MyJdApi.Desktop.Structures;
+
+namespace MyJdApi.Desktop.Structures.EndPointParameters
+{
+    public class UseCouponParameters : UserParameters
+    {
+        public string Coupon;
+    }
+}

@@ -1,0 +1,7 @@
+namespace MyJdApi.Desktop.Structures.EndPointParameters
+{
+    public class UserParameters
+    {
+        public string Token;
+    }
+}

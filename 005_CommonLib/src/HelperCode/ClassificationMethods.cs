@@ -1,0 +1,13 @@
+namespace CommonLib.HelperCode {
+	/// <summary>
+	/// Explicit values, with None = 0 as the default.
+	/// </summary>
+	public enum ClassificationMethods : int {
+		None = 0,
+		StdDev = 1,
+		EqualInterval = 2,
+		SetBreaks = 3,
+		EqualArea = 4,
+		Custom = 5
+	}
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel;
+
+namespace CommonLib.HelperCode {
+	/// <summary>
+	/// A separate interface from System.ComponentModel's version, with its own delegate type.
+	/// </summary>
+	public interface INotifyPropertyChanging {
+		event PropertyChangingEventHandler PropertyChanging;
+	}
+
+	public interface INotifyPropertyChangingWithExtensionMethods : INotifyPropertyChanged, INotifyPropertyChanging {
+		bool IsPropertyChangesSuppressed { set; get; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace CommonLib.HelperCode
+{
+    public enum InterpolationMethods
+    {
+        None,
+        NearestNeighbor,
+        BilinearQuadrilateral,
+        ClosestTriangle
+    }
+}

@@ -1,0 +1,13 @@
+namespace CommonLib.HelperCode
+{
+    public enum OperationTypes
+    {
+        /// <summary>
+        /// Trenching = 0 is the default.
+        /// </summary>
+        Trenching,
+        Mulching,
+        GradingRoads,
+        GradingRoWs,
+    }
+}

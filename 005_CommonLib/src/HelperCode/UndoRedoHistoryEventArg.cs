@@ -1,0 +1,18 @@
+using CommonLib.Exceptions;
+using CommonLib.HelperCode;
+using System.Xml.Serialization;
+using Xceed.Wpf.Toolkit;
+
+namespace CommonLib.HelperCode
+{
+    public enum UndoRedoHistoryEventArg
+    {
+        Init,
+        /// <summary>
+        /// Views showing the list must refresh even though the current item is unchanged.
+        /// </summary>
+        ListChangedButCurrentIsSame,// list is different
+        CurrentChanged,
+        CurrentPropertyChanged// even though current did not change, you will need to update all views that use the Current object
+    }
+}

@@ -1,0 +1,21 @@
+using ControlLayerManagement;
+using ControlLayerManagement.Models;
+
+namespace ControlGradeDesign.Actions.Layers
+{
+    public class SelectAll : SelectAction
+    {
+        public SelectAll(LayerVariablesCollection layersCollection) : base(layersCollection)
+        {
+        }
+
+        public override bool Execute()
+        {
+            // An empty collection returns false before any state is captured, leaving Undo a
+            // no-op.
+            if (hv.Count == 0) { return false; }
+            _state = Utility.GetSelectionStates(hv);
+            return hv.SelectAll();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using ControlLayerManagement;
+using ControlLayerManagement.Models;
+
+namespace ControlGradeDesign.Actions.Layers
+{
+    public class SelectInvert : SelectAction
+    {
+        public SelectInvert(LayerVariablesCollection layersCollection) : base(layersCollection)
+        {
+        }
+
+        public override bool Execute()
+        {
+            // State is captured before inverting, so Undo restores the exact prior selection.
+            if (hv.Count == 0) { return false; }
+            _state = Utility.GetSelectionStates(hv);
+            return hv.InvertSelection();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ControlGradeDesign.HelperCode.ProgressiveMesh
+{
+    public class TriangleIndexes
+    {
+        /// <summary>
+        /// Always sized for exactly three vertex indices, one per triangle corner.
+        /// </summary>
+        public int[] VertexIndex = new int[3];
+    }
+}

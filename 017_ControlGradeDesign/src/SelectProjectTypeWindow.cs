@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace ControlGradeDesign
+{
+   public partial class SelectProjectTypeWindow : Window
+    {
+       public SelectProjectTypeWindow()
+       {
+          
+       }
+   }
+}

@@ -1,0 +1,24 @@
+namespace ControlLayerManagement.Models
+{
+    /// <summary>
+    /// Layer detail type
+    /// </summary>
+    public enum SurfaceType
+    {
+        /// <summary>
+        /// Unknown is 0, so it is the default for an unset value. The other values are explicit.
+        /// </summary>
+        Unknown = 0,
+        OriginalSurface = 1,
+        DesignSurface = 2,
+        DifferenceSurface = 3,
+        DepressionSurface = 4,
+        WettingFrontSurface = 5,
+        OverlaySurface = 6,
+        WatershedSurface = 7,
+        WetnessIndexSurface = 8,
+        AspectSurface = 9,
+        SlopeSurface = 10,
+        HaulMap = 11
+    }
+}

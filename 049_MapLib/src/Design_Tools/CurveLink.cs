@@ -1,0 +1,27 @@
+namespace MapLib.Design_Tools
+    {
+    using CommonLib.Functions;
+    using CommonLib.Unofficial;
+
+    using JsonSubTypes;
+
+    using Newtonsoft.Json;
+
+    using Shapes2DHelper;
+
+    /// <summary>
+    /// defines a curve type as be used by LinearWork curves.
+    /// </summary>
+    public enum CurveLink
+        {
+        /// <summary>
+        /// a smooth bezier curve.
+        /// </summary>
+        Smooth,
+
+        /// <summary>
+        /// a sharp corner.
+        /// </summary>
+        Corner,
+        }
+    }

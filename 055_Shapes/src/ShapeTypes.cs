@@ -1,0 +1,45 @@
+using System;
+using System.Windows;
+
+namespace Shapes
+{
+	//**
+	//** Enum PointTypes.cs
+	//**
+	//** Defines a set of names for the point drawings that supported
+	//** 
+	public enum PointTypes
+	{
+		/// <summary>
+		/// Marker styles for point drawings; None means no marker.
+		/// </summary>
+		None, Circle, Box, Triangle, Cross, Plus
+	}
+
+	//**
+	//** Enum ShapeTypes.cs
+	//**
+	//** Defines a set of names for the shapes supported
+	//** 
+	public enum ShapeTypes
+	{
+		/// <summary>
+		/// The enum order fixes each member's integer value, so reordering changes any stored
+		/// numbers.
+		/// </summary>
+		Box,
+			Point,
+			Circle,
+			CircleArc,
+			Square,
+			Rect,
+			Line,
+			Polyline,
+			Polygon,
+			PolygonFromPolyLine,
+			PolygonWithHolesFromPolyLine,
+			FilledPolygonFromPolyLine,
+		Text
+	}
+
+}
