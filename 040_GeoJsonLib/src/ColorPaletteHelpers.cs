@@ -80,6 +80,10 @@ namespace GeoJsonLib
         InclusiveMin,
         InclusiveMax,
         Exclusive,
+        Included,
+        Excluded,
+        IncludedExcluded,
+        ExcludedIncluded,
     }
 
     public enum BoundsType
