@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 
@@ -17,7 +18,7 @@ namespace Shapes
         /// Field initializers run before this body, so the parameterless constructor keeps the
         /// black, 1-wide, solid defaults.
         /// </summary>
-        public ShapeArrow(Point startPoint, Point endPoint, Color lineColor, double lineWidth, DashStyle dash, bool arrowAtStart, bool arrowAtEnd, string name, int id = 0) {
+        public ShapeArrow(Point startPoint, Point endPoint, Color lineColor, double lineWidth, DashStyle dash, bool arrowAtStart, bool arrowAtEnd = true, string name = null, int id = 0, bool showDistance = false) {
             StartPoint = startPoint;
             EndPoint = endPoint;
             LineColor = lineColor;
@@ -27,6 +28,7 @@ namespace Shapes
             ArrowAtStart = arrowAtStart; ;
             ArrowAtEnd = arrowAtEnd; ;
             Id = id;
+            ShowDistance = showDistance;
         }
 
         /// <summary>
@@ -38,6 +40,12 @@ namespace Shapes
         public bool ArrowAtStart = false;
         public double Offset;
         public double OffsetAngle;
+        /// <summary>
+        /// When set, the drawing carries the length from StartPoint to EndPoint as text.
+        /// </summary>
+        public bool ShowDistance;
+        private const double DISTANCE_FONT_SIZE = 12;
+        static readonly Typeface _distanceTypeface = new Typeface("Arial");
         public Point StartPoint { 
             get { return _startPoint; } 
             set {
@@ -68,6 +76,38 @@ namespace Shapes
                 }
                 return _boundingBox;
             }
+        }
+        /// <summary>
+        /// Draws between the given points, not between StartPoint and EndPoint; the heads are
+        /// ArrowHeadSize long in the units of the given points.
+        /// </summary>
+        public Geometry GetGeometry(Point start, Point end) {
+            double angle = System.Math.Atan2(end.Y - start.Y, end.X - start.X);
+            var figures = new List<PathFigure>() {
+                new PathFigure(start, new List<PathSegment>() { new LineSegment(end, true) }, false)
+            };
+            if (ArrowAtStart) {
+                figures.Add(getHead(start, angle + System.Math.PI));
+            }
+            if (ArrowAtEnd) {
+                figures.Add(getHead(end, angle));
+            }
+            var geometry = new GeometryGroup() { Children = { new PathGeometry(figures) } };
+            if (ShowDistance) {
+                var text = new FormattedText((EndPoint - StartPoint).Length.ToString("0.00"), System.Globalization.CultureInfo.CurrentCulture,
+                    FlowDirection.LeftToRight, _distanceTypeface, DISTANCE_FONT_SIZE, Brushes.Black);
+                // The text sits centred just above the middle of the line.
+                Point origin = new Point((start.X + end.X - text.Width) / 2, (start.Y + end.Y) / 2 - text.Height);
+                geometry.Children.Add(text.BuildGeometry(origin));
+            }
+            return geometry;
+        }
+        private PathFigure getHead(Point tip, double angle) {
+            Point p0 = new Point(tip.X - ArrowHeadSize * System.Math.Cos(angle + DEFAULT_ARROW_HEAD_ANGLE),
+                                 tip.Y - ArrowHeadSize * System.Math.Sin(angle + DEFAULT_ARROW_HEAD_ANGLE));
+            Point p1 = new Point(tip.X - ArrowHeadSize * System.Math.Cos(angle - DEFAULT_ARROW_HEAD_ANGLE),
+                                 tip.Y - ArrowHeadSize * System.Math.Sin(angle - DEFAULT_ARROW_HEAD_ANGLE));
+            return new PathFigure(p0, new List<PathSegment>() { new PolyLineSegment(new List<Point>() { tip, p1 }, true) }, false);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Shapes
       ShapeName = name;
     }
 
-    public ShapeCircle(Point center, float radius, SolidColorBrush fillBrush, SolidColorBrush boundaryBrush, float boundaryWidth, string name, int id)
+    public ShapeCircle(Point center, float radius, SolidColorBrush fillBrush, SolidColorBrush boundaryBrush, float boundaryWidth, string name = null, int id = 0)
     {
       Center = center;
       Radius = radius;

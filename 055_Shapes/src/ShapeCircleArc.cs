@@ -21,7 +21,7 @@ namespace Shapes
         /// FillBrush is not set here and Id stays 0.
         /// </summary>
         public ShapeCircleArc(Point center, double radius, double startAngle, double stopAngle, 
-                                SolidColorBrush boundaryBrush, double boundaryWidth, string name) {
+                                SolidColorBrush boundaryBrush, double boundaryWidth, string name = null) {
             Center = center;
             Radius = radius;
             StartAngle = startAngle;

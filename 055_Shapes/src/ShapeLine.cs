@@ -22,16 +22,16 @@ namespace Shapes
 		public ShapeLine()
 		{ }
 
-		public ShapeLine(Point startPoint, Point endPoint, Color lineColor, double lineWidth, DashStyle dash, PenLineCap endCap, string name, int id = 0)
+		public ShapeLine(Point startPoint, Point endPoint, Color lineColor, double lineWidth, DashStyle dash = null, PenLineCap endCap = PenLineCap.Flat, string name = null, int zIndex = 0)
 		{
 			StartPoint = startPoint;
 			EndPoint = endPoint;
 			LineColor = lineColor;
 			LineWidth = lineWidth;
 			ShapeName = name;
-			Dash = dash;
+			Dash = dash ?? DashStyles.Solid;
 			EndCap = endCap;
-      Id = id;
+      Id = zIndex;
 		}
 
 		public Point StartPoint

@@ -35,15 +35,15 @@ namespace Shapes
     }
 
     public ShapePolyLine(Point[] points, Color lineColor, double lineWidth,
-                        DashStyle dash, PenLineCap endCap, string name, int id)
+                        DashStyle dash = null, PenLineCap endCap = PenLineCap.Flat, string name = null, int zIndex = 0)
     {
       Points = points;
       LineColor = lineColor;
       LineWidth = lineWidth;
       ShapeName = name;
-      Dash = dash;
+      Dash = dash ?? DashStyles.Solid;
       EndCap = endCap;
-      Id = id;
+      Id = zIndex;
     }
     //**
     //** Points (property)

@@ -58,12 +58,12 @@ namespace Shapes
 		}
 
     public ShapePolyLineWithHoles(List<Point[]> polyParts, double[] polyPartsAreas, Color lineColor, Brush fill,
-                        double lineWidth, DashStyle dash, PenLineCap endCap, string name, int id)
+                        double lineThickness, DashStyle dash, PenLineCap endCap, string name, int id)
     {
       PolyParts = polyParts;
       PolyPartsAreas = polyPartsAreas;
       LineColor = lineColor;
-      LineWidth = lineWidth;
+      LineWidth = lineThickness;
       Fill = fill;
       ShapeName = name;
       Dash = dash;

@@ -35,8 +35,8 @@ namespace Shapes
       : this(location, text, textColor, name, 0, DEFAULT_FONT_SIZE, _defaultTypeface)
 		{ }
 
-		public ShapeText(Point location, string text, Color textColor, string name, double size) 
-      : this(location, text, textColor, name, 0, size, _defaultTypeface)
+		public ShapeText(Point location, string text, Color textColor, string name = null, double textSize = DEFAULT_FONT_SIZE) 
+      : this(location, text, textColor, name, 0, textSize, _defaultTypeface)
 		{ }
 
 		//** Constructor for a Text Shape

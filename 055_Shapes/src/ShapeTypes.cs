@@ -12,8 +12,12 @@ namespace Shapes
 	{
 		/// <summary>
 		/// Marker styles for point drawings; None means no marker.
+		/// Stored as numbers, so new members are appended after Plus.
 		/// </summary>
-		None, Circle, Box, Triangle, Cross, Plus
+		None, Circle, Box, Triangle, Cross, Plus,
+		Star, PlusCircle, PlusSquare, Octagon,
+		UpPointingTriangle, DownPointingTriangle, LeftPointingTriangle, RightPointingTriangle,
+		ArrowDown
 	}
 
 	//**
