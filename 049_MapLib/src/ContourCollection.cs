@@ -4,14 +4,11 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 
-using Core.LiDAR;
 
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 using CommonLib.HelperCode;
 using CommonLib;
 
-using ClipperLib1;
 
 using static CommonLib.HelperCode.IEnumerableExtensions;
 

@@ -1,4 +1,3 @@
-using ClipperLib1;
 
 using System;
 using System.Linq;

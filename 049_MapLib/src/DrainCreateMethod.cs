@@ -3,8 +3,6 @@ namespace MapLib
     using System.Collections.Concurrent;
     using System.ComponentModel;
 
-    using CommonLib.Interfaces;
-    using CommonLib.Unofficial;
 
     /// <summary>
     /// The different drawing producing methods for the drain creation.

@@ -2,13 +2,10 @@ namespace MapLib
 {
     using System.Collections.Generic;
 
-    using CommonLib.SpatialAnalysis;
-    using CommonLib.SpatialStructures.TriangulationMesh;
-    using CommonLib.Unofficial;
     using System.ComponentModel.DataAnnotations;
     using NGettext.Wpf;
+    using ControlOverlays.Models;
 
-    using MapLib.Properties;
     using Newtonsoft.Json.Linq;
 
 

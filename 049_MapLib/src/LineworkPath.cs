@@ -1,5 +1,4 @@
 using CommonLib;
-using CommonLib.AttributeManagement;
 using CommonLib.HelperCode;
 using System.Collections.Generic;
 using System.Windows.Media;

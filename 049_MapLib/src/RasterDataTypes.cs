@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using VelroRa.HelperCode.FileComponents;
-using CommonLib.Helpers;
 
 namespace MapLib
     {

@@ -1,7 +1,5 @@
 namespace MapLib.Design_Tools
     {
-    using CommonLib.Functions;
-    using CommonLib.Unofficial;
 
     using JsonSubTypes;
 

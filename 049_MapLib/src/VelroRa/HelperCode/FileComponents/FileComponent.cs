@@ -2,7 +2,6 @@ namespace VelroRa.HelperCode.FileComponents
     {
     using System;
     using System.Drawing.Imaging;
-    using CommonLib.Unofficial;
 
 
     /// <summary>
