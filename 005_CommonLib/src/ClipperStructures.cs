@@ -79,4 +79,33 @@ namespace CommonLib
         public TEdge edge;
         public int savedIdx;
     }
+
+    /// <summary>
+    /// One edge of an input polygon during the sweep: its bottom, current and top points, its
+    /// slope, winding counts and the links of the edge lists it is in.
+    /// </summary>
+    internal class TEdge
+    {
+        public long xbot;
+        public long ybot;
+        public long xcurr;
+        public long ycurr;
+        public long xtop;
+        public long ytop;
+        public double dx;
+        public long tmpX;
+        public Poly_Type polyType;
+        public EdgeSide side;
+        public int windDelta;
+        public int windCnt;
+        public int windCnt2;
+        public int outIdx;
+        public TEdge next;
+        public TEdge prev;
+        public TEdge nextInLML;
+        public TEdge nextInAEL;
+        public TEdge prevInAEL;
+        public TEdge nextInSEL;
+        public TEdge prevInSEL;
+    }
 }

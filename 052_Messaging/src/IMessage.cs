@@ -44,7 +44,14 @@ namespace Messaging
         UndoExecuted,
         UndoFailed,
         RedoExecuted,
-        RedoFailed
+        RedoFailed,
+        Updated,
+        Contextuated,
+        ObjectRenamed,
+        ObjectPropertyChanged,
+        LayerModified,
+        LayerListChanged,
+        DataChanged
     }
 
     public enum MessageType
@@ -56,6 +63,7 @@ namespace Messaging
         /// that ranking.
         /// </summary>
         System = 10,        // No specific order exists for a system message. 
+        InfoDiagnostics = 15,
         Info = 20,
         Warning = 50,
         Error = 100

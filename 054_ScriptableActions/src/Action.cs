@@ -1,5 +1,6 @@
 using System;
 using System.Xml.Serialization;
+using System.Linq;
 using System.Reflection;
 
 namespace ScriptableActions
@@ -78,8 +79,11 @@ namespace ScriptableActions
                 actionFullName = name;
 
             Type actionType;
+            // Without an assembly, the loaded assemblies are searched too, since the actions live
+            // in the assemblies that use this library.
             if (assembly == null)
-                actionType = Type.GetType(actionFullName);
+                actionType = Type.GetType(actionFullName) ?? AppDomain.CurrentDomain.GetAssemblies()
+                    .Select(a => a.GetType(actionFullName)).FirstOrDefault(t => t != null);
             else
                 actionType = assembly.GetType(actionFullName);
 

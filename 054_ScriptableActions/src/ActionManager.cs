@@ -230,7 +230,7 @@ namespace ScriptableActions
                 {
                     _actionsLog.Add(message);
                 }
-                Messaging.Notifier.System(Messaging.MessageSubtype.Undone, action);
+                Messaging.Notifier.System(Messaging.MessageSubtype.UndoExecuted, action);
 
                 _redoStack.Push(action);
             }
@@ -301,7 +301,7 @@ namespace ScriptableActions
                 {
                     _actionsLog.Add(message);
                 }
-                Messaging.Notifier.System(Messaging.MessageSubtype.Redone, action);
+                Messaging.Notifier.System(Messaging.MessageSubtype.RedoExecuted, action);
                 _undoStack.Push(action);
 
             }
@@ -365,7 +365,7 @@ namespace ScriptableActions
         public event ActionExecutedHandler ActionExecuted;
         protected void OnActionExecuted(Action action)
         {
-            Messaging.Notifier.System(Messaging.MessageSubtype.Executed, action);
+            Messaging.Notifier.System(Messaging.MessageSubtype.ActionExecuted, action);
 
             // The Executed system notification is sent before subscribers are called.
             if(ActionExecuted != null)
@@ -385,7 +385,7 @@ namespace ScriptableActions
 
             // The ExecuteFailed system notification comes last, after the error notification and
             // subscriber callbacks.
-            Messaging.Notifier.System(Messaging.MessageSubtype.ExecuteFailed, action);
+            Messaging.Notifier.System(Messaging.MessageSubtype.ActionFailed, action);
         }
 
         /// <summary>

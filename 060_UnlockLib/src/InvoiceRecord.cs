@@ -141,15 +141,15 @@ namespace UnlockLib
         {
             unlockCode = TrimUnlockCode(unlockCode);
             var product = UnlockCodeHelper.GetProduct(unlockCode);
-            // An eleven-character code is filed under Geometry11 whatever product the helper
+            // An eleven-character code is filed under SOLRORAVellezo1 whatever product the helper
             // reports.
-            if (unlockCode.Length == 11) product = SolroraSoftwareNames.Geometry11;
+            if (unlockCode.Length == 11) product = SolroraSoftwareNames.SOLRORAVellezo1;
 
-            // VellezoPlus records may sit in the Geometry11 folder; that folder is used only when a
+            // SOLRORAVellezo2 records may sit in the SOLRORAVellezo1 folder; that folder is used only when a
             // record for the code already exists there.
-            if (product == SolroraSoftwareNames.VellezoPlus)
+            if (product == SolroraSoftwareNames.SOLRORAVellezo2)
             {
-                var vellezoPlusPath = Path.Combine(UnlockDetails.GetBasePathOf(SolroraSoftwareNames.Geometry11), "InvoiceRecords");
+                var vellezoPlusPath = Path.Combine(UnlockDetails.GetBasePathOf(SolroraSoftwareNames.SOLRORAVellezo1), "InvoiceRecords");
                 if (InvoiceRecord.FindState(unlockCode, vellezoPlusPath) != UnlockState.NotFound) return vellezoPlusPath;
             }
 

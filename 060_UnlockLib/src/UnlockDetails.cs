@@ -80,24 +80,24 @@ namespace UnlockLib
         /// </summary>
         internal static string overrideBasePath = @"C:\SOLRORA";
         /// <summary>
-        /// Maps each product to its install folder name, e.g. VellezoPlus maps to "SOLRORA Vellezo 2"
-        /// and Geometry11 to "SOLRORA Vellezo" below the root.
+        /// Maps each product to its install folder name, e.g. SOLRORAVellezo2 maps to "SOLRORA Vellezo 2"
+        /// and SOLRORAVellezo1 to "SOLRORA Vellezo" below the root.
         /// </summary>
         internal static string GetBasePathOf(SolroraSoftwareNames? software)
         {
             switch (software)
             {
-                case SolroraSoftwareNames.Apply: return Path.Combine(overrideBasePath, "SOLRORA Apply");
-                case SolroraSoftwareNames.VellezoPlus: return Path.Combine(overrideBasePath, "SOLRORA Vellezo 2");
-                case SolroraSoftwareNames.Design: return Path.Combine(overrideBasePath, "SOLRORA Design");
-                case SolroraSoftwareNames.Design2: return Path.Combine(overrideBasePath, "SOLRORA Design 2");
-                case SolroraSoftwareNames.IDitch: return Path.Combine(overrideBasePath, "iDitch");
-                case SolroraSoftwareNames.GeometryClassic: return Path.Combine(overrideBasePath, "SOLRORA Classic");
-                case SolroraSoftwareNames.Plane: return Path.Combine(overrideBasePath, "SOLRORA Plane");
-                case SolroraSoftwareNames.Survey: return Path.Combine(overrideBasePath, "SOLRORA Survey");
-                case SolroraSoftwareNames.Ditch: return Path.Combine(overrideBasePath, "SOLRORA Ditch");
-                case SolroraSoftwareNames.Levee: return Path.Combine(overrideBasePath, "SOLRORA Levee");
-                case SolroraSoftwareNames.Geometry11: return Path.Combine(overrideBasePath, "SOLRORA Vellezo");
+                case SolroraSoftwareNames.SOLRORAApply2: return Path.Combine(overrideBasePath, "SOLRORA Apply");
+                case SolroraSoftwareNames.SOLRORAVellezo2: return Path.Combine(overrideBasePath, "SOLRORA Vellezo 2");
+                case SolroraSoftwareNames.SOLRORADesign1: return Path.Combine(overrideBasePath, "SOLRORA Design");
+                case SolroraSoftwareNames.SOLRORADesign2: return Path.Combine(overrideBasePath, "SOLRORA Design 2");
+                case SolroraSoftwareNames.iDitch: return Path.Combine(overrideBasePath, "iDitch");
+                case SolroraSoftwareNames.SOLRORAClassic2: return Path.Combine(overrideBasePath, "SOLRORA Classic");
+                case SolroraSoftwareNames.SOLRORAPlane2: return Path.Combine(overrideBasePath, "SOLRORA Plane");
+                case SolroraSoftwareNames.SOLRORASurvey2: return Path.Combine(overrideBasePath, "SOLRORA Survey");
+                case SolroraSoftwareNames.SOLRORADitch2: return Path.Combine(overrideBasePath, "SOLRORA Ditch");
+                case SolroraSoftwareNames.SOLRORALevee2: return Path.Combine(overrideBasePath, "SOLRORA Levee");
+                case SolroraSoftwareNames.SOLRORAVellezo1: return Path.Combine(overrideBasePath, "SOLRORA Vellezo");
                 default: throw new NotImplementedException("Unknown product id");
             }
         }

@@ -17,6 +17,11 @@ namespace UnlockLib
             return new HttpClient();
         };
 
+        /// <summary>
+        /// Licence server address: the "LicenceServerAddress" app setting, else the live server.
+        /// </summary>
+        public static string ServerAddress { get; set; } = System.Configuration.ConfigurationManager.AppSettings["LicenceServerAddress"] ?? "https://solrora.com";
+
         public class APIResponse
         {
             [JsonProperty("status")] internal string Status;
@@ -150,7 +155,7 @@ namespace UnlockLib
 
             try
             {
-                var domain = WebHelpers.UseLiveOrDebug("https://solrora.com", "http://localhost");
+                var domain = WebHelpers.UseLiveOrDebug(ServerAddress, "http://localhost");
 
                 // Returns a server error response before calling if the site is not reachable.
                 if (!WebHelpers.CanReachWebSite(domain))

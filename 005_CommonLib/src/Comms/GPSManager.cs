@@ -301,7 +301,7 @@ namespace CommonLib.Comms
             {
                 // Only iGrade2 sends attitude messages here, so one of them settles
                 // auto-detection.
-                if (Config.iGradeVersion == iGradeVersion.Automatic)
+                if (Config.iGradeVersion == iGradeVersion.Auto)
                 {
                     Config.iGradeVersion = iGradeVersion.iGrade2;
                 }
@@ -337,7 +337,7 @@ namespace CommonLib.Comms
                     Config.iGradeSoftwareVersion = swv;
                 }
 
-                if (Config.iGradeVersion == iGradeVersion.Automatic)
+                if (Config.iGradeVersion == iGradeVersion.Auto)
                 {
                     // Removing before adding keeps one subscription however many version messages
                     // arrive.
@@ -408,7 +408,7 @@ namespace CommonLib.Comms
         {
             // Only switches while still in Automatic, so a version that was set by hand or already
             // detected stays.
-            if (line.StartsWith("StarFire ") && (Config.iGradeVersion == iGradeVersion.Automatic))
+            if (line.StartsWith("StarFire ") && (Config.iGradeVersion == iGradeVersion.Auto))
             {
                 Config.iGradeVersion = iGradeVersion.ThirdParty;
             }
@@ -531,7 +531,7 @@ namespace CommonLib.Comms
         {
             // Any message tagged Implement1 means numbered sources exist, which is taken as
             // iGrade2.
-            if (Config.iGradeVersion == iGradeVersion.Automatic)
+            if (Config.iGradeVersion == iGradeVersion.Auto)
             {
                 if (read.ImplementIndex == Implement.Implement1)
                 {

@@ -8,6 +8,9 @@ namespace CommonLib.HelperCode {
 		EqualInterval = 2,
 		SetBreaks = 3,
 		EqualArea = 4,
-		Custom = 5
+		Custom = 5,
+		EqualCount = 6,
+		FromDefFile = 7,
+		Jenks = 8
 	}
 }

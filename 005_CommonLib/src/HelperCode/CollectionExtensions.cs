@@ -75,5 +75,13 @@ namespace CommonLib.HelperCode
 		/// </summary>
 		public static void AddAll<C, T>(this ICollection<C> list, params T[] items) where T : C
 			=> AddAll(list, items.AsEnumerable());
+
+		/// <summary>
+		/// Adds the value under the key, or replaces the value already there.
+		/// </summary>
+		public static void Upsert<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
+		{
+			dictionary[key] = value;
+		}
 	}
 }

@@ -1,4 +1,3 @@
-using Agri.Controller.Converters;
 using System.Windows.Media;
 using System.Xml.Serialization;
 

@@ -1,5 +1,3 @@
-using CommonLib.Exceptions;
-using CommonLib.GeometryStructures;
 using CommonLib.HelperCode;
 using System.Web;
 

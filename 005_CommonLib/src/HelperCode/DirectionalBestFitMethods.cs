@@ -6,5 +6,6 @@ namespace CommonLib.HelperCode {
 		AutoFit = 0,
 		ManualSlope = 1,
 		ManualSlopeRange = 2,
+		MaximumDepressionFill = 3,
 	}
 }

@@ -176,5 +176,25 @@ namespace CommonLib.HelperCode
             bool success = double.TryParse(toParse, NumberStyles.Any, CultureInfo.InvariantCulture, out result);
             return success && !double.IsNaN(result) && !double.IsInfinity(result);
         }
+
+        /// <summary>
+        /// Extension forms of the Units conversions to the chosen units.
+        /// </summary>
+        public static double Meters2ChosenLengthUnits(this double value) => Units.Meters2ChosenLengthUnits(value);
+
+        public static double CubicMeters2ChosenVolumeUnits(this double value) => Units.CubicMeters2ChosenVolumeUnits(value);
+
+        /// <summary>
+        /// Extension forms of the CoordsConvert helpers, called on the latitude or northing.
+        /// </summary>
+        public static int GetUtmZone(this double latitude, double longitude) => CoordsConvert.GetUtmZone(latitude, longitude);
+
+        public static string GetUtmNS(this double latitude, double longitude = 0) => CoordsConvert.GetUtmNS(latitude, longitude);
+
+        public static System.Windows.Point ConvertLlToUtm(this double latitude, double longitude, int utmZone, string utmNS = "")
+            => CoordsConvert.ConvertLlToUtm(latitude, longitude, utmZone, utmNS);
+
+        public static int IUTM2LatLon(this double utmNorthing, double utmEasting, string utmZoneNs, ref double latitude, ref double longitude)
+            => CoordsConvert.IUTM2LatLon(utmNorthing, utmEasting, utmZoneNs, ref latitude, ref longitude);
     }
 }

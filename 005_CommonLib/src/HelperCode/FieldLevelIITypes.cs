@@ -7,6 +7,9 @@ namespace CommonLib.HelperCode {
 		/// FMX = 0 is the default.
 		/// </summary>
 		FMX,
-		TMX
+		TMX,
+		CutFill,
+		Design,
+		FieldLevelIIPlusDesignMachineControl
 	}
 }

@@ -8,6 +8,13 @@ using System.Reflection;
 
 namespace CommonLib.HelperCode
 {
+	/// <summary>
+	/// Marks a class whose [Cache] properties CacheUtil saves and restores.
+	/// </summary>
+	public interface ICacheable
+	{
+	}
+
 	#region Related Code
 	/// <summary>
 	/// Stores [Cache]-marked property values in one JSON file keyed "FullTypeName:PropertyName".

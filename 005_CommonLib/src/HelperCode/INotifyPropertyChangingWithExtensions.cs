@@ -7,8 +7,4 @@ namespace CommonLib.HelperCode {
 	public interface INotifyPropertyChanging {
 		event PropertyChangingEventHandler PropertyChanging;
 	}
-
-	public interface INotifyPropertyChangingWithExtensionMethods : INotifyPropertyChanged, INotifyPropertyChanging {
-		bool IsPropertyChangesSuppressed { set; get; }
-	}
 }

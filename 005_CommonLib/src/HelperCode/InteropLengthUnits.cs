@@ -25,6 +25,20 @@ namespace CommonLib.HelperCode {
 		/// </summary>
 		[Description("US Survey Mile")]
 		UsSurveyMiles = 204,
+
+		[Description("US Survey Feet (decimal)")]
+		USSurveyFeetDecimal = 205,
+
+		[Description("US Survey Feet (fractional)")]
+		USSurveyFeetFractional = 206,
+
+		[Description("Decimal Degree")]
+		DecimalDegree = 210,
+
+		[Description("Arc Second")]
+		ArcSecond = 211,
+
+		Gon = 212,
 	}
 
 }

@@ -1,4 +1,3 @@
-using CommonLib.Exceptions;
 
 namespace CommonLib.HelperCode
 {

@@ -13,7 +13,7 @@ namespace CommonLib.HelperCode
     /// The purpose of this is so that you can implement the <see cref="PropertyChanging"/> and <see cref="INotifyPropertyChanged.PropertyChanged"/> 
     /// for your given type, and the methods included will be available through the extension methods.
     /// </summary>
-    public interface INotifyPropertyChangingWithExtensionMethods
+    public interface INotifyPropertyChangingWithExtensionMethods : INotifyPropertyChanged, INotifyPropertyChanging
     {
         /// <summary>
         /// If this is true, then all of the extension methods will refuse to raise events, regardless of the event being raised.
@@ -118,7 +118,7 @@ namespace CommonLib.HelperCode
             
             if (changingEvt != null)
             {
-                if (Application.Current?.Dispatcher is {} dispatcher)
+                if (uiDispatcher() is {} dispatcher)
                 {
                     // Off the UI thread the event is queued and this returns at once, so the
                     // handler may run after the field has been assigned and after PropertyChanged
@@ -134,6 +134,10 @@ namespace CommonLib.HelperCode
         }
 
         #endregion
+
+        // Kept apart so that the class loads where WPF's PresentationFramework does not (Mono).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static System.Windows.Threading.Dispatcher uiDispatcher() => Application.Current?.Dispatcher;
 
         #region PropertyChanged
         
@@ -154,7 +158,7 @@ namespace CommonLib.HelperCode
             var propertyNames = new[] { propName }.Concat(dependents);
             if (changedEvent != null)
             {
-                if (Application.Current?.Dispatcher is { } dispatcher)
+                if (uiDispatcher() is { } dispatcher)
                 {
                     if (System.Threading.Thread.CurrentThread != dispatcher.Thread)
                     {

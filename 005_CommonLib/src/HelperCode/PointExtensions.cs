@@ -38,6 +38,11 @@ namespace CommonLib.HelperCode
             return new Vector3D(point.X, point.Y, point.Z);
         }
 
+        public static Point ToPoint(this Vector vector)
+        {
+            return new Point(vector.X, vector.Y);
+        }
+
         public static Vector ToVector(this Point point)
         {
             return new Vector(point.X, point.Y);
@@ -146,6 +151,34 @@ namespace CommonLib.HelperCode
             }
 
             return new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
+        }
+
+        /// <summary>
+        /// UTM points to longitude (X) and latitude (Y); see CoordsConvert.ConvertUtmToLl.
+        /// </summary>
+        public static List<Point> ConvertUtmToLl(this IEnumerable<Point> utmPoints, int utmZone, string utmNs)
+            => CoordsConvert.ConvertUtmToLl(utmPoints, utmZone, utmNs);
+
+        public static List<Point> ConvertUtmToLl(this IEnumerable<Point> utmPoints, string utmZoneNs)
+            => CoordsConvert.ConvertUtmToLl(utmPoints, utmZoneNs);
+
+        public static Point ConvertUtmToLl(this Point utmPoint, int utmZone, string utmNs)
+            => CoordsConvert.ConvertUtmToLl(utmPoint, utmZone, utmNs);
+
+        public static Point ConvertUtmToLl(this Point utmPoint, string utmZoneNs)
+            => CoordsConvert.ConvertUtmToLl(utmPoint, utmZoneNs);
+
+        /// <summary>
+        /// Turns the vector by the angle in degrees, clockwise for a positive angle in y-up
+        /// coordinates (as UnitConversions.RotatePointAroundOrigin), so turning by
+        /// Vector.AngleBetween(b, a) takes a onto b's direction.
+        /// </summary>
+        public static Vector Rotate(this Vector vector, double degrees)
+        {
+            double radians = UnitConversions.Deg2Rad(degrees);
+            double cos = Math.Cos(radians);
+            double sin = Math.Sin(radians);
+            return new Vector(vector.X * cos + vector.Y * sin, -vector.X * sin + vector.Y * cos);
         }
     }
 }

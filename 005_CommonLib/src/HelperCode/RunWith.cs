@@ -140,5 +140,41 @@ namespace CommonLib.HelperCode
                 }
             }
         }
+
+        /// <summary>
+        /// Runs the action, running it again after a cool down when it throws TException, in the
+        /// same way as RetryOnAsync: up to maxAttempts + 1 runs, the last failure propagates.
+        /// </summary>
+        public static void RetryOn<TException>(Action lambda, int coolDownMillis = 0, uint maxAttempts = 0x3)
+            where TException : Exception
+        {
+            RetryOn<bool, TException>(() =>
+            {
+                lambda();
+                return true;
+            }, coolDownMillis, maxAttempts);
+        }
+
+        /// <summary>
+        /// Can be used to retry a failed task that returns some type of result, waiting a cool down between attempts.
+        /// </summary>
+        public static TResult RetryOn<TResult, TException>(Func<TResult> lambda, int coolDownMillis = 0, uint maxAttempts = 0x3)
+            where TException : Exception
+        {
+            for (uint attempt = 0x0; ; attempt++)
+            {
+                try
+                {
+                    return lambda();
+                }
+                catch (TException) when (attempt < maxAttempts)
+                {
+                    if (coolDownMillis > 0)
+                    {
+                        Thread.Sleep(coolDownMillis);
+                    }
+                }
+            }
+        }
     }
 }

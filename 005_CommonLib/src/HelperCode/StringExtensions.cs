@@ -128,7 +128,7 @@ namespace CommonLib.HelperCode
 
 
         // http://stackoverflow.com/questions/141584/regex-replace-to-remove-non-printable-ascii-characters-produces-unexpected-resul?answertab=oldest#tab-top
-        public static string RemoveNonPrintableCharacters(string objectData)
+        public static string RemoveNonPrintableCharacters(this string objectData)
         {
             // Also removes numeric XML character references such as "&#x1F;", whatever their
             // value.

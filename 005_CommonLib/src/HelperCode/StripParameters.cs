@@ -1,4 +1,3 @@
-using CommonLib.ActivityLogData;
 using System;
 using System.Collections;
 

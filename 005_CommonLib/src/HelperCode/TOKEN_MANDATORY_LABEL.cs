@@ -1,4 +1,3 @@
-using CommonLib.Exceptions;
 using CommonLib.HelperCode;
 
 namespace CommonLib.HelperCode

@@ -337,9 +337,9 @@ namespace CommonLib.HelperCode
                     }
                     // In a collection each item is tested by these same rules, recursing into
                     // nested collections and strings.
-                    if (value is IEnumerable enumerable)
+                    if (value is IEnumerable items)
                     {
-                        foreach (var item in enumerable)
+                        foreach (var item in items)
                         {
                             if (ConvertLogic(Mode.Contains, item, parameter))
                                 return true;

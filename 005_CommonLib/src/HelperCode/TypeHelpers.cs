@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace CommonLib.HelperCode
 {
-    public class TypeHelpers
+    public static class TypeHelpers
     {
         public static bool IsNumeric(object obj)
         {
@@ -49,7 +49,7 @@ namespace CommonLib.HelperCode
             return (numberCounter > 0 && decimalCounter < 2);
         }
 
-        public static bool IsValidDouble(object obj, bool invariantCulture)
+        public static bool IsValidDouble(this object obj, bool invariantCulture = false)
         {
             return IsValidDouble(obj, out var _, invariantCulture);
         }

@@ -1,7 +1,5 @@
-using CommonLib.Exceptions;
 using CommonLib.HelperCode;
 using System.Xml.Serialization;
-using Xceed.Wpf.Toolkit;
 
 namespace CommonLib.HelperCode
 {

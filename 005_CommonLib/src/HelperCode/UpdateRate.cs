@@ -1,5 +1,3 @@
-using CommonLib.Exceptions;
-using CommonLib.Attributes;
 using System.ComponentModel;
 
 namespace CommonLib.HelperCode

@@ -1,4 +1,5 @@
 using CommonLib;
+using CommonLib.HelperCode;
 using System.Windows;
 
 namespace CommonLib.SettingClasses

@@ -1,3 +1,4 @@
+using CommonLib.HelperCode;
 using System.Windows;
 
 namespace CommonLib.SettingClasses

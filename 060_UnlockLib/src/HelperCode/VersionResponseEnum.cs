@@ -1,5 +1,3 @@
-using UnlockLib.SeeDbLib;
-
 namespace UnlockLib.HelperCode
 {
 	/// <summary>
