@@ -257,7 +257,7 @@ namespace MapLib
           
         }
 
-        public static WriteableBitmap CreateBitmapUsingThematicColors<T>(T raster)
+        public static WriteableBitmap CreateBitmapUsingThematicColors<T>(this T raster)
             where T : RasterStore, new()
         {
             // A RasterStoreFast grid is used directly. Other stores materialise their grid with
@@ -321,21 +321,21 @@ namespace MapLib
                 ColorTablesLib.CreateContinuousColorTablesFromColorTableList(dataStatistics, colorTableList),
                 rasterDataType);
         }
-        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(T rasterStore)
+        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(this T rasterStore)
             where T : RasterStore, new()
         {
             return rasterStore == null ? null : CreateBitmapUsingContinuousColors((rasterStore as RasterStoreFast)?.Grid ?? rasterStore.GetGrid(), rasterStore.NullValue, rasterStore.ZStatistics,
                 rasterStore.ContinuousColorTable, rasterStore.RasterDataType);
         }
 
-        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(T rasterStore, double zMin, double zMax, ContinuousColorTables continuousColorTables)
+        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(this T rasterStore, double zMin, double zMax, ContinuousColorTables continuousColorTables)
             where T : RasterStore, new()
         {
             return rasterStore == null ? null : CreateBitmapUsingContinuousColors((rasterStore as RasterStoreFast)?.Grid ?? rasterStore.GetGrid(), rasterStore.NullValue, zMin, zMax, continuousColorTables,
                 rasterStore.RasterDataType);
         }
 
-        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(T rasterStore, DataStatistics dataStatistics)
+        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(this T rasterStore, DataStatistics dataStatistics)
             where T : RasterStore, new()
         {
             return CreateBitmapUsingContinuousColors(rasterStore.GetGrid(), rasterStore.NullValue, dataStatistics,
@@ -986,7 +986,7 @@ namespace MapLib
         /// <param name="west">Western longitude</param>
         /// <param name="east">Eastern longitude</param>
         /// <returns>PNG image of the converted bitmap.</returns>
-        public static MemoryStream GetLlBitmapFromRasterStore<T>(T rasterStore,
+        public static MemoryStream GetLlBitmapFromRasterStore<T>(this T rasterStore,
             out double north, out double south, out double west, out double east)
             where T : RasterStore, new()
         {

@@ -403,7 +403,7 @@ namespace MapLib
         }
 
         private LockEnum _multiFitStartLockType;
-        [Cache(LockEnum.LessThan)]
+        [Cache(LockEnum.LesserThan)]
         public LockEnum MultiFitStartLockType
         {
             get { return _multiFitStartLockType; }
@@ -554,7 +554,7 @@ namespace MapLib
         }
 
         private SmoothingIntensity _optimizedSlopeSmooth;
-        [Cache(SmoothingIntensity.Light)]
+        [Cache(SmoothingIntensity.Low)]
         public SmoothingIntensity OptimizedSlopeSmooth
         {
             get { return _optimizedSlopeSmooth; }
@@ -568,13 +568,13 @@ namespace MapLib
                             // Each intensity sets the slope change limit. None removes the limit.
                             OptimizedMaxSlopeChangeRate = null;
                             break;
-                        case SmoothingIntensity.Light:
+                        case SmoothingIntensity.Low:
                             OptimizedMaxSlopeChangeRate = 2;
                             break;
                         case SmoothingIntensity.Medium:
                             OptimizedMaxSlopeChangeRate = 0.5;
                             break;
-                        case SmoothingIntensity.Heavy:
+                        case SmoothingIntensity.High:
                             OptimizedMaxSlopeChangeRate = 0.1;
                             break;
                     }
@@ -956,7 +956,7 @@ namespace MapLib
         /// <param name="workingDesign">the design surface for which we are calculating profiles</param>
         /// <param name="previousDesign">the lower / prior surface, normally the original ground or prior FG layer</param>
         /// <param name="backupName"></param>
-        public void RecalculateDrainProfileFromSettings(RasterStoreFast workingDesign, RasterStoreFast previousDesign, LengthTypes multiFitLengthType = LengthTypes.metric, bool multiFitMessageAlarm = true, string backupName = null, CancellationToken cancellationToken = default)
+        public void RecalculateDrainProfileFromSettings(RasterStoreFast workingDesign, RasterStoreFast previousDesign, LengthTypes multiFitLengthType = LengthTypes.Meters, bool multiFitMessageAlarm = true, string backupName = null, CancellationToken cancellationToken = default)
         {
             if (RealPoints == null)
                 return;
@@ -1324,7 +1324,7 @@ namespace MapLib
                 // split the element into parts to fit to library
                 switch (startLockType)
                 {
-                    case LockEnum.LessThan:
+                    case LockEnum.LesserThan:
                         drainBalanceLimits.MinStartElevationM = null;
                         drainBalanceLimits.MaxStartElevationM = startLock;
                         break;
@@ -1332,7 +1332,7 @@ namespace MapLib
                         drainBalanceLimits.MinStartElevationM = startLock;
                         drainBalanceLimits.MaxStartElevationM = null;
                         break;
-                    case LockEnum.Equals:
+                    case LockEnum.EqualTo:
                         drainBalanceLimits.MinStartElevationM = startLock;
                         drainBalanceLimits.MaxStartElevationM = startLock;
                         break;
@@ -1344,7 +1344,7 @@ namespace MapLib
 
                 switch (endLockType)
                 {
-                    case LockEnum.LessThan:
+                    case LockEnum.LesserThan:
                         drainBalanceLimits.MinEndElevationM = null;
                         drainBalanceLimits.MaxEndElevationM = endLock;
                         break;
@@ -1352,7 +1352,7 @@ namespace MapLib
                         drainBalanceLimits.MinEndElevationM = endLock;
                         drainBalanceLimits.MaxEndElevationM = null;
                         break;
-                    case LockEnum.Equals:
+                    case LockEnum.EqualTo:
                         drainBalanceLimits.MinEndElevationM = endLock;
                         drainBalanceLimits.MaxEndElevationM = endLock;
                         break;

@@ -64,7 +64,7 @@ namespace MapLib
         /// </summary>
         public void Classify()
         {
-            // None, Manual and any method whose parameter is not positive all end with an empty
+            // None, Custom and any method whose parameter is not positive all end with an empty
             // break list, which gives a single class.
             List<double> maxValueForClass = new List<double>();
             if (ClassificationMethod != ClassificationMethods.None)
@@ -377,9 +377,9 @@ namespace MapLib
                 {
                     _classificationMethod = value;
 
-                    // Switching to Manual keeps the current breaks. Any other method recomputes
+                    // Switching to Custom keeps the current breaks. Any other method recomputes
                     // them right away.
-                    if (_classificationMethod != ClassificationMethods.Manual)
+                    if (_classificationMethod != ClassificationMethods.Custom)
                     {
                         Classify();
                     }

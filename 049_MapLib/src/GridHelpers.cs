@@ -24,7 +24,7 @@ namespace MapLib
 		/// Row-major: index = y·numColumns + x. Example: with 4 columns, index 9 gives x = 1 and y
 		/// = 2.
 		/// </summary>
-		public static Point<int> GetRowMajorOrderPoint(int numColumns, int numRows, uint pointIndex)
+		public static Point<int> GetRowMajorOrderPoint(this int numColumns, int numRows, uint pointIndex)
 		{
 			if (pointIndex >= numColumns * numRows) { throw new Exception("GetRowMajorOrderPoint Error: Your point index is out of bounds." + Environment.NewLine + Environment.NewLine + "numColumns: " + numColumns.ToString() + Environment.NewLine + "numRows: " + numRows.ToString() + Environment.NewLine + "pointIndex: " + pointIndex.ToString()); }
 			int y = (int)Math.Floor((double)(pointIndex / (double)numColumns));
@@ -62,7 +62,7 @@ namespace MapLib
 		/// Row 0 is at the envelope's top edge (Y + Height), so y is measured downward from there.
 		/// Values are rounded to the nearest cell index.
 		/// </summary>
-		public static Point<int> GetGridLocation<T>(Rect envelope, T[,] grid, Point utmLocation)
+		public static Point<int> GetGridLocation<T>(this Rect envelope, T[,] grid, Point utmLocation)
 		{
 			double cellWidth = envelope.Width / grid.GetLength(0);
 			double cellHeight = envelope.Height / grid.GetLength(1);
@@ -73,7 +73,7 @@ namespace MapLib
 			return new Point<int>(x, y);
 		}
 
-		public static Point<int> GetGridLocation(Rect envelope, double pixelSize, Point utmLocation)
+		public static Point<int> GetGridLocation(this Rect envelope, double pixelSize, Point utmLocation)
 		{
 			int columns = Convert.ToInt32(envelope.Width / pixelSize);
 			int rows = Convert.ToInt32(envelope.Height / pixelSize);
@@ -477,7 +477,7 @@ namespace MapLib
 			return kdTree;
 		}
 
-		public static List<Point> GetGridNonNullConvexHull(double[,] grid, Rect envelope, double nullValue)
+		public static List<Point> GetGridNonNullConvexHull(this double[,] grid, Rect envelope, double nullValue)
 		{
 			int columnCount = grid.GetLength(0);
 			int rowCount = grid.GetLength(1);
@@ -1205,7 +1205,7 @@ namespace MapLib
 		/// The border tests come first so that GridTouchesNullValueUnsafe is only reached for
 		/// interior cells, which it requires.
 		/// </summary>
-		public static bool IsOnGridBoundary(double[,] grid, int columnCount, int rowCount, int x, int y, double nullValue)
+		public static bool IsOnGridBoundary(this double[,] grid, int columnCount, int rowCount, int x, int y, double nullValue)
 		{
 			return x == columnCount - 1 || y == rowCount - 1 || x == 0 || y == 0 || GridTouchesNullValueUnsafe(grid, x, y, nullValue);
 		}
@@ -1228,7 +1228,7 @@ namespace MapLib
 			return touchesNull;
 		}
 
-		public static bool GridTouchesANullValueCell(double[,] grid, int columnCount, int rowCount, int x, int y, double nullValue)
+		public static bool GridTouchesANullValueCell(this double[,] grid, int columnCount, int rowCount, int x, int y, double nullValue)
 		{
 			for (int i = -1; i <= 1; i++)
 			{
@@ -1253,7 +1253,7 @@ namespace MapLib
 			return distinctZones;
 		}
 
-		public static bool IsInBoundsAndNonNull(double[,] grid, double nullValue, Point<int> point)
+		public static bool IsInBoundsAndNonNull(this double[,] grid, double nullValue, Point<int> point)
 		{
 			if (!IsInbounds(grid, point)) { return false; }
 			if (grid[point.X, point.Y] == nullValue) { return false; }
@@ -1264,7 +1264,7 @@ namespace MapLib
 		/// Walks the segment from end back toward source in half-cell steps and returns the first
 		/// in-bounds, non-null cell. This is the one closest to end.
 		/// </summary>
-		public static Point<int> FindNonNullPointOnLine(double[,] grid, double nullValue, Point<int> source, Point<int> end)
+		public static Point<int> FindNonNullPointOnLine(this double[,] grid, double nullValue, Point<int> source, Point<int> end)
 		{
 			if (grid == null) { throw new ArgumentNullException(nameof(grid)); }
 			foreach (Point<int> point in PolyLineUtils.LimitSegmentLength(new[] { source, end }, 0.5).Distinct().Reverse())
@@ -1282,7 +1282,7 @@ namespace MapLib
 			var lowestNeighbor = GetAllNeighbors(parent, gridSurface, nullValue, columnCount, rowCount).OrderBy(neighbour => gridSurface[neighbour.X, neighbour.Y]).FirstOrDefault();
 			return lowestNeighbor;
 		}
-		public static IEnumerable<Point<int>> GetAllNeighbors(Point<int> point, double[,] gridSurface, double nullValue,
+		public static IEnumerable<Point<int>> GetAllNeighbors(this Point<int> point, double[,] gridSurface, double nullValue,
 			int columnCount, int rowCount)
 		{ return GetAllNeighbors(point.X, point.Y, gridSurface, nullValue, columnCount, rowCount); }
 		public static IEnumerable<Point<int>> GetAllNeighbors(int x, int y, double[,] gridSurface, double nullValue,
@@ -1463,7 +1463,7 @@ namespace MapLib
 			return distinctZones;
 		}
 
-		public static List<KeyValuePair<uint, double>> GetNonNullValuesAndPositions(double[,] grid, double nullValue)
+		public static List<KeyValuePair<uint, double>> GetNonNullValuesAndPositions(this double[,] grid, double nullValue)
 		{
 			List<KeyValuePair<uint, double>> list = new List<KeyValuePair<uint, double>>();
 			int columnCount = grid.GetLength(0);
@@ -1573,7 +1573,7 @@ namespace MapLib
 			return newBitArray;
 		}
 
-		public static BitArray GetNonNullBitmaskFromGrid(double[,] grid, double nullValue)
+		public static BitArray GetNonNullBitmaskFromGrid(this double[,] grid, double nullValue)
 		{
 			int columnCount = grid.GetLength(0);
 			int rowCount = grid.GetLength(1);
@@ -1717,7 +1717,7 @@ namespace MapLib
 		/// Uses a half-open range [zoneMin, zoneMax), unlike CreateSingleZone, which includes both
 		/// ends.
 		/// </summary>
-		public static int CountCellsInRange(double[,] grid, double zoneMin, double zoneMax, double nullValue)
+		public static int CountCellsInRange(this double[,] grid, double zoneMin, double zoneMax, double nullValue)
 		{
 			int xLen = grid.GetLength(0);
 			int yLen = grid.GetLength(1);
@@ -1752,7 +1752,7 @@ namespace MapLib
 			return grid;
 		}
 
-		public static double[,] GetGridSubset<T>(T rasterStore, Rect subsetEnvelope) where T : RasterStore, new()
+		public static double[,] GetGridSubset<T>(this T rasterStore, Rect subsetEnvelope) where T : RasterStore, new()
 		{
 			return GetGridSubset((rasterStore as RasterStoreFast)?.Grid ?? rasterStore.GetGrid(), rasterStore.Envelope, subsetEnvelope);
 		}
@@ -1823,7 +1823,7 @@ namespace MapLib
 		/// The share of cells where both grids have data and the first is higher. It is NaN when no
 		/// such cells exist.
 		/// </summary>
-		public static double ProportionOfGridGreaterThanByArea(double[,] gridHigher, double[,] gridLower, double nullValue)
+		public static double ProportionOfGridGreaterThanByArea(this double[,] gridHigher, double[,] gridLower, double nullValue)
 		{
 			double proportion;
 			if (gridHigher.GetLength(0) == gridLower.GetLength(0) && gridHigher.GetLength(1) == gridLower.GetLength(1))
@@ -1855,7 +1855,7 @@ namespace MapLib
 		/// <summary>
 		/// Sums raw height differences per cell. The result is not scaled by cell area.
 		/// </summary>
-		public static double UnitVolumeOfGridGreaterThan(double[,] grid1, double[,] grid2, double nullValue)
+		public static double UnitVolumeOfGridGreaterThan(this double[,] grid1, double[,] grid2, double nullValue)
 		{
 			if (grid1.GetLength(0) != grid2.GetLength(0) || grid1.GetLength(1) != grid2.GetLength(1))
 			{
@@ -1881,7 +1881,7 @@ namespace MapLib
 			return sum;
 		}
 
-		public static double UnitVolumeOfGridLessThan(double[,] grid1, double[,] grid2, double nullValue)
+		public static double UnitVolumeOfGridLessThan(this double[,] grid1, double[,] grid2, double nullValue)
 		{
 			if (grid1.GetLength(0) != grid2.GetLength(0) || grid1.GetLength(1) != grid2.GetLength(1))
 			{
@@ -1974,7 +1974,7 @@ namespace MapLib
 		}
 
 
-		public static double[,] AddValueToGridInPlace(double[,] grid, double nullValue, double constant)
+		public static double[,] AddValueToGridInPlace(this double[,] grid, double nullValue, double constant)
 		{
 			int columnCount = grid.GetLength(0);
 			int rowCount = grid.GetLength(1);
@@ -2035,7 +2035,7 @@ namespace MapLib
 			return gridNew;
 		}
 
-		public static double[,] MultiplyGridByValue(double[,] grid, double nullValue, double constant)
+		public static double[,] MultiplyGridByValue(this double[,] grid, double nullValue, double constant)
 		{
 			int columnCount = grid.GetLength(0);
 			int rowCount = grid.GetLength(1);
@@ -2098,7 +2098,7 @@ namespace MapLib
 			return gridNew;
 		}
 
-		public static double[,] ReplaceValueInPlace(double[,] grid, double oldValue, double newValue)
+		public static double[,] ReplaceValueInPlace(this double[,] grid, double oldValue, double newValue)
 		{
 			int xLen = grid.GetLength(0);
 			int yLen = grid.GetLength(1);
@@ -2137,7 +2137,7 @@ namespace MapLib
 			return grid;
 		}
 
-		public static double[,] ReplaceIfValueLessOrEqualTo(double[,] grid, double thresholdValue, double newValue, double nullValue)
+		public static double[,] ReplaceIfValueLessOrEqualTo(this double[,] grid, double thresholdValue, double newValue, double nullValue)
 		{
 			int columnCount = grid.GetLength(0);
 			int rowCount = grid.GetLength(1);
@@ -2173,7 +2173,7 @@ namespace MapLib
 			return grid;
 		}
 
-		public static double[,] ReplaceIfValueGreaterOrEqualTo(double[,] grid, double thresholdValue, double newValue, double nullValue)
+		public static double[,] ReplaceIfValueGreaterOrEqualTo(this double[,] grid, double thresholdValue, double newValue, double nullValue)
 		{
 			int yLength = grid.GetLength(0);
 			int xLength = grid.GetLength(1);
@@ -2466,7 +2466,7 @@ namespace MapLib
 			return InitializeGridWithValue(columnCount, rowCount, initialValue);
 		}
 
-		public static Rect GetAcceptableEnvelopeBasedonEnvelope(Rect envelope, double cellSize)
+		public static Rect GetAcceptableEnvelopeBasedonEnvelope(this Rect envelope, double cellSize)
 		{
 			double xMin = Math.Floor(envelope.X / cellSize) * cellSize;
 			double yMin = Math.Floor(envelope.Y / cellSize) * cellSize;
@@ -2645,7 +2645,7 @@ namespace MapLib
 			return grid;
 		}
 
-		public static double[,] LimitGridSize(double[,] grid, int maxCellCount, double nullValue, bool creepBigger = false,
+		public static double[,] LimitGridSize(this double[,] grid, int maxCellCount, double nullValue, bool creepBigger = false,
 			System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
 			GetSize(grid, out int colMax, out int rowMax);

@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
+using ControlOverlays.Models;
 
 namespace MapLib
 {
@@ -348,7 +349,7 @@ namespace MapLib
                 if (setValue(ref _xOffset, value))
                 {
                     // Needs to be kept in sync with value used for display snail
-                    GPSManager.Instance.Config.XOffset = value;
+                    GPSManager.Config.XOffset = value;
                 }
             }
         }
@@ -365,7 +366,7 @@ namespace MapLib
                 if (setValue(ref _yOffset, value))
                 {
                     // Needs to be kept in sync with value used for display snail
-                    GPSManager.Instance.Config.YOffset = value;
+                    GPSManager.Config.YOffset = value;
                 }
             }
         }
@@ -429,7 +430,7 @@ namespace MapLib
         /// </summary>
         public void Save(string fileName, string createdUsing, 
             string growerName = null, string farmName = null, string fieldName = null, 
-            LorvaLioCutFillColorSchemesV2 cutFillColorSchemeV2 = LorvaLioCutFillColorSchemesV2.ClassicRedAndGreen)
+            LorvaLioCutFillColorSchemesV2 cutFillColorSchemeV2 = LorvaLioCutFillColorSchemesV2.Default)
         {
             var xml = XML;
 
@@ -668,9 +669,9 @@ namespace MapLib
                 List<PointLabel> labelsInList = new List<PointLabel>();
                 foreach(PointLabel pl in v.PointLabels)
                 {
-                    if (!labelsInSet.Contains(pl.Label + ">>" + pl.Position.ToString()))
+                    if (!labelsInSet.Contains(pl.Label + ">>" + pl.Location.ToString()))
                     {
-                        labelsInSet.Add(pl.Label + ">>" + pl.Position.ToString());
+                        labelsInSet.Add(pl.Label + ">>" + pl.Location.ToString());
                         labelsInList.Add(pl);
                     }
                 }

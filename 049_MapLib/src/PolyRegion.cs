@@ -217,7 +217,7 @@ namespace MapLib
                     // x 3 box (area 9) is left out, while a 4 x 3 box (area 12) is kept.
                     var simpleRasters =
                         RasterMorphs.GetRasterOutsideLinesSimplified(raster).Where(
-                            v => v.BoundingBox().Size.Height * v.BoundingBox().Size.Width > 10).ToList();
+                            v => v.GetExtent().Size.Height * v.GetExtent().Size.Width > 10).ToList();
 
                     var outsideLines = new List<(Point outsideCenter, List<Point> outsideLine)>();
 

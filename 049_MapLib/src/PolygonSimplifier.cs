@@ -14,7 +14,7 @@ namespace MapLib
         public event ProgressHandler ProgressEvent;
         private int _originalNumberOfPoints = 0;
         private int _currentNumberOfPoints = 0;
-        private CommonLib.HelperCode.SimplificationMethods _simplificationMethod = CommonLib.HelperCode.SimplificationMethods.NoReduction;
+        private CommonLib.HelperCode.SimplificationMethods _simplificationMethod = CommonLib.HelperCode.SimplificationMethods.None;
         private double _dpTolerance = 10;
 
         public PolygonSimplifier(List<Polygon> polygons, double dpTolerance = 10)
@@ -458,7 +458,7 @@ namespace MapLib
             // The field is set directly so the SimplificationMethod setter does not trigger a run.
             // The DPTolerance setter runs the simplification only when the value changes, so the
             // else branch ensures exactly one run happens either way.
-            _simplificationMethod = CommonLib.HelperCode.SimplificationMethods.DouglasPeuckerReduction;
+            _simplificationMethod = CommonLib.HelperCode.SimplificationMethods.DouglasPeucker;
             if (DPTolerance != tolerance)
             {
                 DPTolerance = tolerance;
@@ -474,7 +474,7 @@ namespace MapLib
         {
             // first reset all polygons and points
             // to do this, recreate Current from Original
-            if (DPTolerance == 0 && SimplificationMethod == CommonLib.HelperCode.SimplificationMethods.DouglasPeuckerReduction)
+            if (DPTolerance == 0 && SimplificationMethod == CommonLib.HelperCode.SimplificationMethods.DouglasPeucker)
             { return; }
             else
             {
@@ -502,15 +502,15 @@ namespace MapLib
                 }
                 switch (SimplificationMethod)
                 {
-                    case CommonLib.HelperCode.SimplificationMethods.NoReduction:
+                    case CommonLib.HelperCode.SimplificationMethods.None:
                         // With no reduction the component table is emptied, so RemakePolygons
                         // afterwards returns an empty list.
                         CurrentComponentPolygons = new Hashtable();
                         break;
-                    case CommonLib.HelperCode.SimplificationMethods.XYReduction:
+                    case CommonLib.HelperCode.SimplificationMethods.Colinear:
                         removeXYColinearPoints();
                         break;
-                    case CommonLib.HelperCode.SimplificationMethods.DouglasPeuckerReduction:
+                    case CommonLib.HelperCode.SimplificationMethods.DouglasPeucker:
                         // Collinear points are removed before Douglas-Peucker runs, so it works on
                         // fewer points.
                         removeXYColinearPoints();

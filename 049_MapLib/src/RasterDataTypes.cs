@@ -25,5 +25,9 @@ namespace MapLib
         Int64,
         UInt64,
         ARGBByte,
+        /// <summary>
+        /// Whole numbers that stand for classes rather than amounts.
+        /// </summary>
+        Categorical,
         }
     }

@@ -135,7 +135,7 @@ namespace MapLib
         /// call and needs both rasters set.
         /// </summary>
         public RasterStore DifferenceRaster(LorvaLioCutFillColorSchemes cutFillColorScheme =
-                                                LorvaLioCutFillColorSchemes.MagentaRedBlueGreen)
+                                                LorvaLioCutFillColorSchemes.Default)
         {
             return createDifferenceMap(OutputRaster, SourceRaster, cutFillColorScheme);
         }
@@ -341,7 +341,7 @@ namespace MapLib
 
         private static RasterStore createDifferenceMap(RasterStore rasterStore1, RasterStore rasterStore2,
             LorvaLioCutFillColorSchemes cutFillColorScheme =
-                LorvaLioCutFillColorSchemes.MagentaRedBlueGreen)
+                LorvaLioCutFillColorSchemes.Default)
         {
             // The result takes the first raster's envelope and cell size, with its grid replaced
             // below.
@@ -370,20 +370,20 @@ namespace MapLib
             max = Math.Max(max, Math.Abs(stats.Minimum));
             switch (cutFillColorScheme)
             {
-                case LorvaLioCutFillColorSchemes.MagentaRedBlueGreen:
+                case LorvaLioCutFillColorSchemes.Default:
                     t.ColorTableList = ColorTablesLib.CreateZeroBalancedColorTableListMagentaToGreen(
                         max,
                         10);
                     break;
-                case LorvaLioCutFillColorSchemes.TrimbleCutFill3StdDev:
+                case LorvaLioCutFillColorSchemes.RedGreenBlue3:
                     t.ColorTableList =
                         ColorTablesLib.CreateZeroBalancedColorTableListTrimbleCutFill3StdDev(stats);
                     break;
-                case LorvaLioCutFillColorSchemes.TrimbleCutFill2StdDev:
+                case LorvaLioCutFillColorSchemes.RedGreenBlue2:
                     t.ColorTableList =
                         ColorTablesLib.CreateZeroBalancedColorTableListTrimbleCutFill2StdDev(stats);
                     break;
-                case LorvaLioCutFillColorSchemes.TrimbleCutFill1StdDev:
+                case LorvaLioCutFillColorSchemes.RedGreenBlue1:
                     t.ColorTableList =
                         ColorTablesLib.CreateZeroBalancedColorTableListTrimbleCutFill1StdDev(stats);
                     break;

@@ -35,7 +35,7 @@ namespace MapLib
         /// Here "accurate" only affects the lat/lon cell size; sampling always uses the fill method
         /// below.
         /// </summary>
-        public void CreateGrid(double[,] utmGrid, double nullValue, double cellSize, Rect envelope, string utmZone, bool accurate, InterpolationMethods interpolationMethod = InterpolationMethods.Bilinear)
+        public void CreateGrid(double[,] utmGrid, double nullValue, double cellSize, Rect envelope, string utmZone, bool accurate, InterpolationMethods interpolationMethod = InterpolationMethods.BilinearQuadrilateral)
         {
 
             _extents = findLlExtents(envelope, utmZone);
@@ -143,7 +143,7 @@ namespace MapLib
             string utmZone,
             double[,] emptyGrid,
             Tuple<Point, Point> extents,
-            InterpolationMethods interpolation = InterpolationMethods.Bilinear)
+            InterpolationMethods interpolation = InterpolationMethods.BilinearQuadrilateral)
         {
             double lon, X = 0, Y = 0;
             _cCon.UTMZone = Convert.ToInt32(utmZone.Substring(0, utmZone.Length - 1));
@@ -165,9 +165,9 @@ namespace MapLib
                 for (int i = 0; i < llCols; i++)
                 {
                     lon = extents.Item1.X + (i * xdelta) + (xdelta / 2);
-                    CoordsConvert.ConvertLlToUtm(lat, lon, ref X, ref Y, -1);
+                    CoordsConvert.ConvertLlToUtm(lat, lon, out X, out Y, -1);
 
-                    if (interpolation == InterpolationMethods.Bilinear)
+                    if (interpolation == InterpolationMethods.BilinearQuadrilateral)
                     {
                         value = RasterMorphs.GetRasterValueClosestQuad(utmGrid, envelope, nullValue, X, Y, 
                             false);

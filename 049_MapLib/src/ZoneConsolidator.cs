@@ -349,10 +349,10 @@ namespace MapLib
 
             switch(ConsolidationCutoffMethod)
             {
-               case ZoneConsolidationCuttofMethods.SquareMetersInZone:
+               case ZoneConsolidationCuttofMethods.Absolute:
                   cutOffPixelCount = Convert.ToInt32(Math.Round(MinimumArea/OriginalRasterStore.CellArea, 0));
                   break;
-               case ZoneConsolidationCuttofMethods.PercentOfInZone:
+               case ZoneConsolidationCuttofMethods.Relative:
                   cutOffPixelCount = Convert.ToInt32(Math.Round((TotalArea * (MinimumPercent/100))/OriginalRasterStore.CellArea, 0));
                   break;
             }

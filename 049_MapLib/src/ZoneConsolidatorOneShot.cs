@@ -327,16 +327,16 @@ namespace MapLib
                 var cutoffVal = 0;
                 switch (ConsolidationCutoffMethod)
                 {
-                    case ZoneConsolidationCuttofMethods.CutoffArea:
+                    case ZoneConsolidationCuttofMethods.Absolute:
                         // Example: MinimumArea 10000 with CellArea 25 gives a cutoff of 400 cells.
                         cutoffVal = Convert.ToInt32(Math.Round(MinimumArea / OriginalRasterStore.CellArea));
                         break;
-                    case ZoneConsolidationCuttofMethods.CutoffPercent:
+                    case ZoneConsolidationCuttofMethods.Relative:
                         // Example: TotalArea 1,000,000, MinimumPercent 1 and CellArea 25 give
                         // 10000 / 25 = 400 cells.
                         cutoffVal = Convert.ToInt32(Math.Round((TotalArea * (MinimumPercent / 100)) / OriginalRasterStore.CellArea));
                         break;
-                    case ZoneConsolidationCuttofMethods.Disabled:
+                    case ZoneConsolidationCuttofMethods.None:
                         break;
                 }
 
@@ -383,7 +383,7 @@ namespace MapLib
         {
             var progress = 0;
 
-            if (ConsolidationCutoffMethod != ZoneConsolidationCuttofMethods.Disabled)
+            if (ConsolidationCutoffMethod != ZoneConsolidationCuttofMethods.None)
             {
                 var keysSortedByCountArray = getSortedArrayOfKeysAndCounts(); //in ascending order
                 uint thisClumpSmallestKey;
@@ -478,7 +478,7 @@ namespace MapLib
 
                 } //while (smallestZoneWasSmashed)
 
-            }//if(zoneConsolidationCutoffMethod != ZoneConsolidationCuttofMethods.Disabled)
+            }//if(zoneConsolidationCutoffMethod != ZoneConsolidationCuttofMethods.None)
             return ConsolidatedRasterStore;
         }//private void consolidateImmediateEx()
 

@@ -11,7 +11,7 @@ namespace Shapes2DHelper
     /// <summary>
     /// A class to simplify nodes in a polygon or polyline while maintaining the general shape
     /// </summary>
-    public class LineSimplifier
+    public static class LineSimplifier
     {
         /// <summary>
         /// Simplifies a polygon by calling the DouglasPeuckerReduction algorithm, checking the
@@ -60,7 +60,7 @@ namespace Shapes2DHelper
         /// <param name="points">Polyline or polygon points as a list of 2D points</param>
         /// <param name="tolerance">Distance within which nodes will be removed</param>
         /// <returns>A List of simplified polyline or polygon points</returns>
-        public static List<Point> DouglasPeuckerReduction(IList<Point> points, double tolerance)
+        public static List<Point> DouglasPeuckerReduction(this IList<Point> points, double tolerance)
         {
             // Null stays null, and short inputs come back as a new list, so callers can change the
             // result without touching the input.
@@ -109,7 +109,7 @@ namespace Shapes2DHelper
         /// <param name="points">Polyline or polygon points as a list of points</param>
         /// <param name="tolerance">Distance within which nodes will be removed</param>
         /// <returns>A List of simplified polyline or polygon points</returns>
-        public static List<XYZPoint> DouglasPeuckerReduction2D(IList<XYZPoint> points, double tolerance)
+        public static List<XYZPoint> DouglasPeuckerReduction2D(this IList<XYZPoint> points, double tolerance)
         {
             if (points == null || points.Count < 3)
                 return points?.ToList();
@@ -156,7 +156,7 @@ namespace Shapes2DHelper
         /// <param name="points">Polyline or polygon points as a list of 3D points</param>
         /// <param name="tolerance">Distance within which nodes will be removed</param>
         /// <returns>A List of simplified polyline or polygon points</returns>
-        public static List<Point3D> DouglasPeuckerReduction3D(IList<Point3D> points, double tolerance)
+        public static List<Point3D> DouglasPeuckerReduction3D(this IList<Point3D> points, double tolerance)
         {
             if (points == null || points.Count < 3)
                 return points?.ToList();
@@ -201,7 +201,7 @@ namespace Shapes2DHelper
         /// <param name="points">Polyline or polygon points as a list of 3D points</param>
         /// <param name="tolerance">Distance within which nodes will be removed</param>
         /// <returns>A List of simplified polyline or polygon points</returns>
-        public static List<XYZPoint> DouglasPeuckerReduction3D(IList<XYZPoint> points, double tolerance)
+        public static List<XYZPoint> DouglasPeuckerReduction3D(this IList<XYZPoint> points, double tolerance)
         {
             if (points == null || points.Count < 3)
                 return points?.ToList();

@@ -12,7 +12,7 @@ namespace Shapes2DHelper
     /// add a closing vertex, remove trailing copies of the first vertex, or rotate the order. Pass
     /// a copy when the caller's list must stay as it is.
     /// </summary>
-    public class PolygonMath
+    public static class PolygonMath
     {
         /// <summary>
         /// https://www.geeksforgeeks.org/how-to-check-if-a-given-point-lies-inside-a-polygon/amp/
@@ -30,7 +30,7 @@ namespace Shapes2DHelper
         /// at or below testPoint.Y flips the result. It works with or without a closing vertex,
         /// since a zero-length closing edge never spans any X. Empty input gives false.
         /// </summary>
-        public static bool PointInPolygon(System.Collections.Generic.IEnumerable<Point> polygon, Point testPoint)
+        public static bool PointInPolygon(this System.Collections.Generic.IEnumerable<Point> polygon, Point testPoint)
         {
             if (polygon == null)
                 throw new System.ArgumentNullException("polygon");
@@ -660,7 +660,7 @@ namespace Shapes2DHelper
             return sum / 2d;
         }
 
-        public static bool WindingIsClockwise(List<Point> points)
+        public static bool WindingIsClockwise(this List<Point> points)
         {
             var signedArea = SignedPolygonArea(points);
 

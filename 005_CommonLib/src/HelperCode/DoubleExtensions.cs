@@ -13,7 +13,7 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// Rounds a double to the nearest roundto value
         /// </summary>
-        public static double RoundToNearest(this double passednumber, double roundto)
+        public static double RoundToNearest(this double passednumber, double roundto = 0.0001)
         {
             // roundto must be finite and positive; zero would divide by zero below. passednumber
             // is not checked here, so NaN or infinity passes straight through as the result.

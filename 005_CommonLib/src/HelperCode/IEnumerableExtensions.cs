@@ -11,6 +11,15 @@ namespace CommonLib.HelperCode
         [ThreadStatic]
         private static Random _random;
 
+        /// <summary>
+        /// The items from index start up to, not including, index end (or to the end of the list).
+        /// </summary>
+        public static IEnumerable<T> Slice<T>(this IList<T> source, int start, int end = int.MaxValue)
+        {
+            for (int i = start; i < Math.Min(end, source.Count); i++)
+                yield return source[i];
+        }
+
         public static ObservableCollection<T> ToObservable<T>(this IEnumerable<T> source)
         {
             return new ObservableCollection<T>(source);

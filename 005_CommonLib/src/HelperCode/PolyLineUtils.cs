@@ -163,6 +163,42 @@ namespace CommonLib.HelperCode
             return inside ? new Point(a1.X + t * rX, a1.Y + t * rY) : (Point?)null;
         }
 
+        /// <summary>
+        /// The unit vector at right angles to the step from at to ahead, on its right-hand side.
+        /// </summary>
+        public static Vector GetUnitSideStep(Point at, Point ahead)
+        {
+            var side = new Vector(ahead.Y - at.Y, at.X - ahead.X);
+            side.Normalize();
+            return side;
+        }
+
+        /// <summary>
+        /// Adds point to the end of line. Where the new last segment crosses an earlier segment, the
+        /// loop between them is cut out at the crossing first. A point equal to the last one is not
+        /// added and gives false.
+        /// </summary>
+        public static bool AddPointWithoutLoops(List<Point> line, Point point)
+        {
+            if (line.Count > 0 && line[line.Count - 1] == point)
+                return false;
+            if (line.Count > 2)
+            {
+                var last = line[line.Count - 1];
+                for (int i = 0; i < line.Count - 2; i++)
+                {
+                    if (FindIntersectionOfLineSegmentWithLineSegment(line[i], line[i + 1], last, point, false) is Point crossing)
+                    {
+                        line.RemoveRange(i + 1, line.Count - i - 1);
+                        line.Add(crossing);
+                        break;
+                    }
+                }
+            }
+            line.Add(point);
+            return true;
+        }
+
         #endregion
 
         #region Lengths and positions along a line

@@ -108,7 +108,7 @@ namespace CommonLib.HelperCode
         }
 
 
-        public static int CountStringOccurrences(string text, string pattern)
+        public static int CountStringOccurrences(this string text, string pattern)
         {
             // pattern is a regular expression, so characters like "." must be escaped to count
             // them literally.

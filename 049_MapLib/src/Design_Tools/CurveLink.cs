@@ -21,5 +21,10 @@ namespace MapLib.Design_Tools
         /// a sharp corner.
         /// </summary>
         Corner,
+
+        /// <summary>
+        /// a smooth bezier curve whose handles either side are kept mirrored.
+        /// </summary>
+        Symmetric,
         }
     }

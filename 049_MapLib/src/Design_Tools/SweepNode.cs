@@ -93,8 +93,8 @@ namespace MapLib.Design_Tools
 				if(e.PropertyName == nameof(CurveLeft) || e.PropertyName == nameof(CurveRight))
 				{
 					var curve = e.PropertyName == nameof(CurveLeft) ? CurveLeft : CurveRight;
-					curvePropertyChanged(curve, new PropertyChangedEventArgs(nameof(HandleLeftSlope)));
-					curvePropertyChanged(curve, new PropertyChangedEventArgs(nameof(HandleRightSlope)));
+					curvePropertyChanged(curve, new PropertyChangedEventArgs(nameof(BezierCurveConstrained.HandleLeftSlope)));
+					curvePropertyChanged(curve, new PropertyChangedEventArgs(nameof(BezierCurveConstrained.HandleRightSlope)));
 				}
 					
 				
@@ -106,8 +106,8 @@ namespace MapLib.Design_Tools
 			// forward event calls to sweepnode property changes because of symmetric Bezier curves
 			if (CurveLink == CurveLink.Symmetric)
 			{
-				if(e.PropertyName == nameof(HandleLeftSlope) ||
-					e.PropertyName == nameof(HandleRightSlope))
+				if(e.PropertyName == nameof(BezierCurveConstrained.HandleLeftSlope) ||
+					e.PropertyName == nameof(BezierCurveConstrained.HandleRightSlope))
 				{
 					var srcCurve = sender as BezierCurveConstrained;
 					if(srcCurve != null)

@@ -4,7 +4,6 @@ using MapLib.Design_Tools.SweepModels;
 using Microsoft.ApplicationInsights.DataContracts;
 using Newtonsoft.Json;
 using NGettext.Wpf;
-using OrHelpers;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -326,14 +325,14 @@ namespace MapLib.Design_Tools
         {
             switch (dir)
             {
-                case Direction.Up:
-                    return Direction.Down;
-                case Direction.Right:
-                    return Direction.Left;
-                case Direction.Down:
-                    return Direction.Up;
-                case Direction.Left:
-                    return Direction.Right;
+                case Direction.North:
+                    return Direction.South;
+                case Direction.East:
+                    return Direction.West;
+                case Direction.South:
+                    return Direction.North;
+                case Direction.West:
+                    return Direction.East;
                 default:
                     return dir;
             }
@@ -352,14 +351,14 @@ namespace MapLib.Design_Tools
                 direction = reverseDirection(direction);
             }
 
-            if (direction == Direction.Left
-                || direction == Direction.Down)
+            if (direction == Direction.West
+                || direction == Direction.South)
             {
                 distance = -1 * distance;
             }
 
             var newNodes = new List<SweepNode>();
-            bool isHorizontal = (direction == Direction.Up || direction == Direction.Down);
+            bool isHorizontal = (direction == Direction.North || direction == Direction.South);
 
             // the idea here is to space nodes away from each other first, so we don't "overwrite" nodes as they move.
             bool needReverse = distance > 0 && isHorizontal;
