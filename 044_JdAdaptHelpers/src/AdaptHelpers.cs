@@ -4,7 +4,6 @@ using AgGateway.ADAPT.PluginManager;
 using AgGateway.ADAPT.PluginManager.Plugins;
 using AgGateway.ADAPT.ApplicationDataModel.Common;
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
-using AgGateway.ADAPT.ApplicationDataModel.Representations;
 using AgGateway.ADAPT.ApplicationDataModel.Logistics;
 using AgGateway.ADAPT.ApplicationDataModel.Shapes;
 using System;

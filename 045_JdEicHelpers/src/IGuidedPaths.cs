@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using RallaRia.EIC.Models.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

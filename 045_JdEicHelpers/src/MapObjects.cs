@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommonLib.HelperCode;
-using RallaRia.EIC.Models.Interfaces;
 
 namespace JdEicHelpers
 {
@@ -106,8 +105,8 @@ namespace JdEicHelpers
                 Name = "[" + swmTrackType + "]",
                 FileName = String.Empty,
                 RefPoint = paths[0].Item2[0],
-                GeometryType = RallaRia.EIC.Models.RCD.Enums.GeometryType.Line.ToString(),
-                SignalType = RallaRia.EIC.Models.RCD.Enums.DtiSignalType.dtiSignalTypeUnknown.ToString(),
+                GeometryType = JohnDeere.EIC.Models.RCD.Enums.GeometryType.Line.ToString(),
+                SignalType = JohnDeere.EIC.Models.RCD.Enums.DtiSignalType.dtiSignalTypeUnknown.ToString(),
                 ShapeCount = paths.Count
             };
 
@@ -165,8 +164,8 @@ namespace JdEicHelpers
                 Field = string.IsNullOrWhiteSpace(field) ? "Unnamed field" : field,
                 Name = string.IsNullOrWhiteSpace(pathname) ? "Unnamed path" : pathname,
                 FileName = string.Empty,
-                GeometryType = RallaRia.EIC.Models.RCD.Enums.GeometryType.Line.ToString(),
-                SignalType = RallaRia.EIC.Models.RCD.Enums.DtiSignalType.dtiSignalTypeUnknown.ToString(),
+                GeometryType = JohnDeere.EIC.Models.RCD.Enums.GeometryType.Line.ToString(),
+                SignalType = JohnDeere.EIC.Models.RCD.Enums.DtiSignalType.dtiSignalTypeUnknown.ToString(),
                 RefPoint = new XYZPoint(path[0].X, path[0].Y),
                 EastShiftComponent = 0,
                 NorthShiftComponent = 0,
@@ -201,8 +200,8 @@ namespace JdEicHelpers
                 Field = string.IsNullOrWhiteSpace(field) ? "Unnamed field" : field,
                 Name = string.IsNullOrWhiteSpace(pathname) ? "Unnamed path" : pathname,
                 FileName = string.Empty,
-                GeometryType = RallaRia.EIC.Models.RCD.Enums.GeometryType.Line.ToString(),
-                SignalType = RallaRia.EIC.Models.RCD.Enums.DtiSignalType.dtiSignalTypeUnknown.ToString(),
+                GeometryType = JohnDeere.EIC.Models.RCD.Enums.GeometryType.Line.ToString(),
+                SignalType = JohnDeere.EIC.Models.RCD.Enums.DtiSignalType.dtiSignalTypeUnknown.ToString(),
                 EastShiftComponent = 0,
                 NorthShiftComponent = 0,
                 LastModified = DateTime.Now,

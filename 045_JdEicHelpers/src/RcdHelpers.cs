@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using CommonLib.HelperCode;
-using CommonLib.Spatial.EIC;
+using ControlOverlays.Models;
 
 using JohnDeere.EIC.Models;
 using JohnDeere.EIC.Models.RCD;
@@ -64,7 +64,7 @@ namespace JdEicHelpers
             // is returned without trying GS3.
             if (string.IsNullOrEmpty(profile))
             {
-                HelperCode.MessageBoxHelper.Show(Translation._("1. Please check your source data.") + "\n" + Translation._("2. If this is GS3 or SWM. We recommend moving RCD folder to the right place.") + " ex) root/profile/RCD", Translation._("Import failed."));
+                showRcdPlacementMessage();
                 return model;
             }
 
@@ -78,6 +78,13 @@ namespace JdEicHelpers
             }
 
             return model;
+        }
+
+        // Kept out of GetModelForPath so the message box types load only when the message is shown.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void showRcdPlacementMessage()
+        {
+            MessageBoxHelper.Show(Translation._("1. Please check your source data.") + "\n" + Translation._("2. If this is GS3 or SWM. We recommend moving RCD folder to the right place.") + " ex) root/profile/RCD", Translation._("Import failed."));
         }
 
         public static GS2ModelFactory CreatGS2ModelFactory(string cardPath, Guid hostID)
@@ -300,7 +307,7 @@ namespace JdEicHelpers
                         // the shortened text.
                         m.Label = m.Label.Length > 20 ? m.Label.Substring(0, 20) : m.Label; //20 characters max for RCD markers
 
-                        rcdMarkers.Add(new Tuple<IFlag, Point>(factory.CreateFlag(m.Label), m.Position.ToPoint()));
+                        rcdMarkers.Add(new Tuple<IFlag, Point>(factory.CreateFlag(m.Label), m.Location));
                     }
 
                     // Create FieldFlagStream

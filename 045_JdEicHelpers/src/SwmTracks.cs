@@ -1,7 +1,6 @@
 using CommonLib.HelperCode;
 using JohnDeere.EIC.Models;
 using JohnDeere.EIC.Models.RCD;
-using JohnDeere.EIC.Models.RCD.Addin;
 using JohnDeere.EIC.Models.RCD.Displays.Common;
 using JohnDeere.EIC.Models.RCD.Enums;
 using JohnDeere.EIC.Models.RCD.Setup;
@@ -277,7 +276,7 @@ namespace JdEicHelpers
             {
                 // A stream must be both importable and of the surface-water type. Contains relies
                 // on the two card lists returning the same stream instances.
-                if (importStreams.Contains(ta) && ta.Type == TargetStreamType.SurfaceWaterManagement)
+                if (importStreams.Contains(ta) && ta.Type == TargetStreamType.SurfaceWaterManagementStream)
                 {
                     System.Console.WriteLine("\r\r ::::::::::::::::::: SurfaceWaterManagement");
                     foreach (var pa in openSwmTrackStream(ta as ISurfaceWaterManagementStream))
@@ -312,7 +311,7 @@ namespace JdEicHelpers
             var drains = new List<DrainWithProfile>();
             foreach (var ta in allStreams)
             {
-                if (importStreams.Contains(ta) && ta.Type == TargetStreamType.SurfaceWaterManagement)
+                if (importStreams.Contains(ta) && ta.Type == TargetStreamType.SurfaceWaterManagementStream)
                 {
                     System.Console.WriteLine("\r\r ::::::::::::::::::: SurfaceWaterManagement");
                     var dps = openDitchTrackWithProfileStream(ta as ISurfaceWaterManagementStream);
@@ -613,7 +612,7 @@ namespace JdEicHelpers
                     {
                         CutVolume = design.CutVolume.SourceValue,
                         EquipmentWidth = design.EquipmentWidth.SourceValue,
-                        DrainType = design.DrainType.EnumerationMember.Name == "Linear Drain" ? DrainDesignType.Linear : DrainDesignType.BestFit
+                        DrainType = design.DrainType.EnumerationMember.Name == "Linear Drain" ? DrainDesignType.LinearFit : DrainDesignType.BestFit
                     },
                     ID = design.ID,
                     DitchDataID = design.DitchDataID,
@@ -622,7 +621,7 @@ namespace JdEicHelpers
                 };
                 // Only the parameters belonging to the drain type are filled, and the others keep
                 // their default values.
-                if (dp.Params.DrainType == DrainDesignType.Linear)
+                if (dp.Params.DrainType == DrainDesignType.LinearFit)
                 {
                     dp.Params.LinearFitDrainOffset = design.LinearFitDrainOffset.SourceValue;
                     dp.Params.LinearFitDrainSlope = -1.0 * design.LinearFitDrainSlope.SourceValue; //sign is different to cab display, so change it here

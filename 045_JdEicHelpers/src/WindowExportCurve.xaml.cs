@@ -741,7 +741,7 @@ namespace JdEicHelpers
                 // set our ditch or levee track to a adaptive or ab curve
                 var convertedPath = new List<Tuple<string, List<XYZPoint>>>();
                 foreach (var path in paths)
-                    foreach (var track in (path as SwmCurveSet).Tracks)
+                    foreach (Track track in (path as SwmCurveSet).Tracks)
                         convertedPath.Add(Tuple.Create(track.Name, track.Path));
 
                 List<IGuidancePath> guidancePaths = new List<IGuidancePath>();

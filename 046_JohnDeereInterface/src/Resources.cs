@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Imaging;
-using CSVUtils;
 using Ionic.Zip;
 using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json;
@@ -16,10 +15,12 @@ namespace JohnDeereInterface
 {
     public class Resources
     {
-        public readonly string API_URL = "https://sandboxapi.deere.com/platform";
+        // The appSettings "JdApiUrl" and "JdWellKnownUrl" point these elsewhere (e.g. to a test
+        // stand-in); the addresses here are the defaults.
+        public readonly string API_URL = CallingAppsSettings.Setting("JdApiUrl", "https://sandboxapi.deere.com/platform");
 
-        public static readonly string WellKnown =
-            "https://signin.johndeere.com/oauth2/aus78tnlaysMraFhC1t7/.well-known/oauth-authorization-server";
+        public static readonly string WellKnown = CallingAppsSettings.Setting("JdWellKnownUrl",
+            "https://signin.johndeere.com/oauth2/aus78tnlaysMraFhC1t7/.well-known/oauth-authorization-server");
 
         public readonly string DonePageUrl = "https://jdapi.example/Desktop/done.html";
         public readonly string Scopes = "openid profile offline_access org2 ag3 eq1 files";
@@ -63,12 +64,12 @@ namespace JohnDeereInterface
         {
             _jdClient.SetAccessToken2(token, refreshToken);
 
-            var dirName = Path.GetDirectoryName(localStorage);
-            if (!Directory.Exists(dirName))
-                Directory.CreateDirectory(dirName);
-
             if (!string.IsNullOrEmpty(localStorage))
             {
+                var dirName = Path.GetDirectoryName(localStorage);
+                if (!Directory.Exists(dirName))
+                    Directory.CreateDirectory(dirName);
+
                 var items = new Dictionary<string, object>();
                 items["token2"] = token;
                 items["refreshToken2"] = refreshToken;
@@ -718,9 +719,9 @@ namespace JohnDeereInterface
                         {
                             // Every .shp after the first repeats the CSV header line, so
                             // everything up to and including its first newline is dropped. For
-                            // "a,b\n1,2" this keeps "1,2".
+                            // "a,b\n1,2" this keeps "1,2"; a header-only file adds nothing.
                             int skipFirstLine = item.Value.IndexOf('\n') + 1;
-                            if (skipFirstLine < 0)
+                            if (skipFirstLine <= 0)
                                 continue;
                             var values = item.Value.Substring(skipFirstLine);
                             csvLines.Add(values);

@@ -168,8 +168,6 @@ namespace JohnDeereInterface
                 // write only rows where at least one selected column was found in the file
                 if( rowHasContent)
                 {
-                    // When rows are not merged by time, nothing enters the output and the CSV
-                    // holds just the header.
                     if ( useTimeStampToMergeRows)
                     {
                         if ( processingFirstRow )
@@ -201,6 +199,11 @@ namespace JohnDeereInterface
                         // Updated for every row with content, so grouping compares against the
                         // immediately preceding row only.
                         lastRecordTime = fieldValues[timeColumnIndex];
+                    }
+                    else
+                    {
+                        sb.Append(currentRow);
+                        sb.Append("\n");
                     }
                 }
 

@@ -114,9 +114,9 @@ namespace JdAdaptHelpers.JdCalls
 				// MeasurementSettings switches along with this flag.
 				setValue(ref _isMetric, value);
 				if(_isMetric)
-					MeasurementSettings.Instance.AreaType = AreaTypes.Metric;
+					MeasurementSettings.Instance.AreaType = AreaTypes.Hectares;
 				else
-					MeasurementSettings.Instance.AreaType = AreaTypes.English;
+					MeasurementSettings.Instance.AreaType = AreaTypes.Acres;
 			}
 		}
 

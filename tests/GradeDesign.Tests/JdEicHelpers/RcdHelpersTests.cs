@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CommonLib.HelperCode;
+using JdEicHelpers;
+using Xunit;
+
+namespace GradeDesign.Tests.JdEicHelpers
+{
+    public class RcdHelpersTests
+    {
+        [Fact]
+        public void DitchTrackWrittenToCardReadsBack()
+        {
+            var card = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(card);
+            try
+            {
+                var line = new List<XYZPoint> { new XYZPoint(151.9, -27.5, 400), new XYZPoint(151.9005, -27.5004, 399.6), new XYZPoint(151.901, -27.5008, 399.1) };
+                var paths = RcdHelpers.GetGuidancePaths("Client", "Farm", "Field 1", line, "Drain 1", new List<string> { RcdHelpers.CURVE_DITCHTRACKS });
+
+                RcdHelpers.ExportCurves(card, SwmTracks._hostID, SystemType.GS2_2600, "Client", "Farm", "Field 1", "", paths, null, RcdHelpers.CURVE_DITCHTRACKS);
+                var read = (SwmCurveSet)SwmTracks.LoadDitchTracks(card).Single();
+
+                var track = (Track)read.Tracks.Single();
+                Assert.Equal("Field 1", read.Field);
+                Assert.Equal("Drain 1", track.Name);
+                // The export puts a copy of the first point in front as the display's helper point.
+                Assert.Equal(new[] { line[0] }.Concat(line).Select(p => (p.X, p.Y)), track.Path.Select(p => (System.Math.Round(p.X, 7), System.Math.Round(p.Y, 7))));
+            }
+            finally
+            {
+                Directory.Delete(card, true);
+            }
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using System.IO;
+using System.Linq;
+using JohnDeereInterface;
+using NetTopologySuite.Features;
+using NetTopologySuite.Geometries;
+using NetTopologySuite.IO.Esri;
+using Xunit;
+
+namespace GradeDesign.Tests.JohnDeereInterface
+{
+    public class ShapefileHelpersTests
+    {
+        [Fact]
+        public void PointShapefileWithoutTimeColumnGivesOneRowPerPoint()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, "points.shp");
+            try
+            {
+                var factory = new GeometryFactory();
+                var features = new[] { (151.5, -27.25, 401.5), (151.75, -27.5, 402.25) }.Select(p =>
+                    new Feature(factory.CreatePoint(new Coordinate(p.Item1, p.Item2)), new AttributesTable { { "Elevation", p.Item3 } }));
+                Shapefile.WriteAllFeatures(features, path);
+
+                var csv = ShapefileHelpers.LoadShapefilePointsAsCsv(path, null);
+
+                Assert.Equal("Longitude,Latitude,Elevation,time\n151.5,-27.25,401.5,\n151.75,-27.5,402.25,", csv);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
