@@ -200,7 +200,7 @@ namespace RasterToVector
 				{
 					worker.ReportProgress(60, "Clumping zones....");
 					ZoneConsolidatorOneShot zoneConsolidator =
-						new ZoneConsolidatorOneShot(classRaster, ZoneConsolidationCuttofMethods.Area, minimumZoneSize);
+						new ZoneConsolidatorOneShot(classRaster, ZoneConsolidationCuttofMethods.Absolute, minimumZoneSize);
 					zoneConsolidator.StatusEvent += delegate (object senderZCO,  KeyValuePair<int, string> status)
 					{
 						worker.ReportProgress(status.Key, status.Value);
@@ -432,7 +432,7 @@ namespace RasterToVector
 			// edges.
 			PolygonSimplifier polygonSimplifier = new PolygonSimplifier(zonePolygons, 10);
 			polygonSimplifier.EstablishTopology();
-			polygonSimplifier.SimplificationMethod = SimplificationMethods.PreserveTopology;
+			polygonSimplifier.SimplificationMethod = SimplificationMethods.Colinear;
 			zonePolygons = polygonSimplifier.RemakePolygons();
 			return zonePolygons;
 		}
@@ -526,7 +526,7 @@ namespace RasterToVector
 			polyFeatures.DataTable.Columns.Add(new DataColumn("Value", typeof(string)));
 			polyFeatures.DataTable.Columns.Add(new DataColumn("Area", typeof(string)));
 			polyFeatures.DataTable.Columns.Add(new DataColumn("Color", typeof(string)));
-			polyFeatures.CoordinateType = CoordinateType.Regular;
+			polyFeatures.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
 
 			polyFeatures.Projection = KnownCoordinateSystems.Projected.UtmWgs1984.GetProjection($"WGS1984UTMZone" + utmZoneNS);
 

@@ -97,7 +97,7 @@ namespace RasterToVector
 
 		protected LinearAxis XAxis
 		{
-			get { return ChartYAxis; }
+			get { return ChartXAxis; }
 		}
 
 		public WindowClassify(RasterStore currentRasterStore, ClassificationSettings classificationSettings)
@@ -217,7 +217,7 @@ namespace RasterToVector
 		{
 			if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
 			{
-				CurrentClassificationSettings.ClassificationMethod = ClassificationMethods.Manual;
+				CurrentClassificationSettings.ClassificationMethod = ClassificationMethods.Custom;
 
 				var lineContainer = ChartRoot.FindName("Classline") as Grid;
 				//  calculate the value where the click got
@@ -388,9 +388,9 @@ namespace RasterToVector
 
 		private void evaluateClasslinePositions(HistogramClassLine histogramClassLine, double value)
 		{
-			// Any hand edit of the lines switches the method to Manual. This makes classify() keep
+			// Any hand edit of the lines switches the method to Custom. This makes classify() keep
 			// the breaks instead of recomputing them.
-			CurrentClassificationSettings.ClassificationMethod = ClassificationMethods.Manual;
+			CurrentClassificationSettings.ClassificationMethod = ClassificationMethods.Custom;
 
 			Grid classline = ChartRoot.FindName("Classline") as Grid;
 			var breaks = new List<double>();
@@ -587,8 +587,8 @@ namespace RasterToVector
 							breaks = getEqualAreaMaxValues(CurrentClassificationSettings.NumClassesForEqualArea);
 						}
 						break;
-					case ClassificationMethods.Manual:
-						// In Manual mode the current breaks are left as they are, and only the
+					case ClassificationMethods.Custom:
+						// In Custom mode the current breaks are left as they are, and only the
 						// class table is recomputed. The lines are not redrawn.
 						applyClassBreaks();
 						return;

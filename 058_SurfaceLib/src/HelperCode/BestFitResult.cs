@@ -19,7 +19,7 @@ namespace SurfaceLib.HelperCode
         /// <summary>
         /// The stopwatch argument is accepted but never stored or read.
         /// </summary>
-        public BestFitResult(double[,] grid, double nullValue, Rect envelope, double[,] directionalStripsOfBestFitGrid, Dictionary<double, List<StripSegmentParams>> planeStripParametersByStrip, Stopwatch stopwatch)
+        public BestFitResult(double[,] grid, double nullValue, Rect envelope, double[,] directionalStripsOfBestFitGrid, Dictionary<double, List<StripSegmentParams>> planeStripParametersByStrip, Stopwatch stopwatch = null)
         {
             this.Grid = grid;
             this.nullValue = nullValue;

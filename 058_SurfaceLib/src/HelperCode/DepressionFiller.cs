@@ -1,6 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.SpatialTypes;
-using CommonLib.WPFHelpers;
 using MapLib;
 using NGettext.Wpf;
 using TopoLib;
@@ -19,7 +17,7 @@ namespace SurfaceLib.HelperCode
         /// <summary>
         /// Runs the current fill and returns only the filled raster, dropping the volume.
         /// </summary>
-        public static RasterStoreFast FillDepressions(RasterStoreFast raster,
+        public static RasterStoreFast FillDepressions(this RasterStoreFast raster,
            ProgressChangedEventHandler progressEvent = null, CancellationToken cancellationToken = default)
         {
             return FillDepressionsReturnFill(raster, progressEvent, cancellationToken).Item1;
@@ -697,7 +695,7 @@ namespace SurfaceLib.HelperCode
             if (actualCount > 0)
             {
                 binaryMapOfDepressionsRasterStore = new RasterStoreFast {
-                    RasterDataType = RasterDataTypes.DBYTE,
+                    RasterDataType = RasterDataTypes.Byte,
                     RasterName = "Depressions Layer",
                     UTMNS = elevationRasterStore.UTMNS,
                     UTMZone = elevationRasterStore.UTMZone,
@@ -719,11 +717,11 @@ namespace SurfaceLib.HelperCode
         /// <param name="binaryMapOfDepressionsRasterStore"></param>
         /// <returns></returns>
         public static (string, ClumpList) GetDepressionsClumps(
-            RasterStoreFast elevationRasterStore,
+            this RasterStoreFast elevationRasterStore,
             RasterStoreFast filledRasterStore,
-            ProgressChangedEventHandler progressEvent)
+            ProgressChangedEventHandler reportProgress = null)
         {
-            var z = GetBinaryMapOfDepressions(elevationRasterStore, filledRasterStore, false, 0, progressEvent);
+            var z = GetBinaryMapOfDepressions(elevationRasterStore, filledRasterStore, false, 0, reportProgress);
             var errMessage = z.Item1;
             var binaryMapOfDepressionsRasterStore = z.Item2;
             if (String.IsNullOrEmpty(errMessage))
@@ -767,7 +765,7 @@ namespace SurfaceLib.HelperCode
         /// </summary>
         /// <param name="elevationRasterStore"></param>
         /// <returns></returns>
-        public static void RoughenFlats(RasterStoreFast elevationRasterStore)
+        public static void RoughenFlats(this RasterStoreFast elevationRasterStore)
         {
             int columns = elevationRasterStore.ColumnCount;
             int rows = elevationRasterStore.RowCount;
@@ -813,7 +811,7 @@ namespace SurfaceLib.HelperCode
         /// neighbour is raised by a random amount in [0, 0.001), and passes repeat until every such
         /// cell has a lower neighbour. Returns true if any cell was changed.
         /// </summary>
-        public static bool EliminateFlatRunClumps(RasterStoreFast elevationRasterStore, CancellationToken cancellationToken = default)
+        public static bool EliminateFlatRunClumps(this RasterStoreFast elevationRasterStore, CancellationToken cancellationToken = default)
         {
             int columns = elevationRasterStore.ColumnCount;
             int rows = elevationRasterStore.RowCount;
@@ -945,7 +943,7 @@ namespace SurfaceLib.HelperCode
         /// For each clump, finds the lowest filled-surface cell just outside the clump and returns
         /// its UTM location keyed by clump number. All three inputs must be non-null.
         /// </summary>
-        public static Dictionary<int, System.Windows.Point> GetDepressionOutlets(RasterStoreFast elevationRasterStore,
+        public static Dictionary<int, System.Windows.Point> GetDepressionOutlets(this RasterStoreFast elevationRasterStore,
             RasterStoreFast filledRasterStore, ClumpList clumpList, CancellationToken cancellationToken = default,
             ProgressChangedEventHandler reportProgress = null)
         {

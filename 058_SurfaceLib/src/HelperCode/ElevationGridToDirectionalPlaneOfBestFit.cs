@@ -283,7 +283,7 @@ namespace SurfaceLib.HelperCode
                         // Primary profile: the distance along the main direction against height.
                         var listOfPoints = kvp.Value.Select(t => new System.Windows.Point(t.Item1.X, t.Item2)).ToList();
                         List<System.Windows.Point> listOfPointsA;
-                        if (primaryBestFitMethod == DirectionalBestFitMethods.OptimizedPercentVariance)
+                        if (primaryBestFitMethod == DirectionalBestFitMethods.AutoFit)
                         {
                             // first find slope for line A
                             var optimalSlopeA = planeParamsByStrip[kvp.Key].Item2/pixelSize;
@@ -308,7 +308,7 @@ namespace SurfaceLib.HelperCode
                         // height. Only the fixed-slope branch below uses it. The optimized branch
                         // fits against listOfPoints.
                         listOfPointsA = kvp.Value.Select(t => new System.Windows.Point(t.Item1.Y, t.Item2)).ToList(); // now focus on the other slope direction
-                        if (secondaryBestFitMethod == DirectionalBestFitMethods.OptimizedPercentVariance)
+                        if (secondaryBestFitMethod == DirectionalBestFitMethods.AutoFit)
                         {
                             var secondarySlopeMin = secondaryPercentSlopeMin;
                             var secondarySlopeMax = secondaryPercentSlopeMax;
@@ -690,7 +690,7 @@ namespace SurfaceLib.HelperCode
                             LinearBestFitParams paramsB = null;
                             var listOfPoints = kvpStripSegment.Value.Select(t => new System.Windows.Point(t.Item1.X, t.Item2)).ToList();
                             List<System.Windows.Point> listOfPointsA;
-                            if (primaryBestFitMethod == DirectionalBestFitMethods.OptimizedPercentVariance)
+                            if (primaryBestFitMethod == DirectionalBestFitMethods.AutoFit)
                             {
                                 // first find slope for line A
                                 var optimalSlopeA = planeParamsByStripAndSegment[distanceToOrigin][distanceToFirstMin].Item2/pixelSize;
@@ -712,7 +712,7 @@ namespace SurfaceLib.HelperCode
                             }
 
                             listOfPointsA = kvpStripSegment.Value.Select(t => new System.Windows.Point(t.Item1.Y, t.Item2)).ToList();// now focus on the other slope direction
-                            if (secondaryBestFitMethod == DirectionalBestFitMethods.OptimizedPercentVariance) 
+                            if (secondaryBestFitMethod == DirectionalBestFitMethods.AutoFit) 
                             {
                                 var secondarySlopeMin = secondaryPercentSlopeMin;
                                 var secondarySlopeMax = secondaryPercentSlopeMax;

@@ -24,7 +24,7 @@ namespace SurfaceLib.HelperCode
             _rng = new Random(seed);
         }
 
-        public static BestFitResult CreateDirectionalStripsOfBestFit(double[,] grid, Rect envelope, System.Double nullValue, System.Double pixelSize, double direction, double planeOfBestFitWidth, DirectionalBestFitMethods directionalBestFitMethod, out bool incomplete, out double fractionComplete, double forcedPercentSlope = 0, double slopeMinimum = 0.05, double slopeMaximum = 0.2, double sectionLength = 20, bool calculateOnlyCutsForMinMaxSlope = false, bool calculateStripCrossSlopeFits = false, double targetCutFillRatio=1.0, LockableEnum startElevationLock= LockableEnum.Free, LockableEnum endElevationLock= LockableEnum.Free, ProgressChangedEventHandler progressChanged = null, CancellationToken cancellationToken = default)
+        public static BestFitResult CreateDirectionalStripsOfBestFit(double[,] grid, Rect envelope, System.Double nullValue, System.Double pixelSize, double direction, double planeOfBestFitWidth, DirectionalBestFitMethods directionalBestFitMethod, out bool incomplete, out double fractionComplete, double forcedPercentSlope = 0, double slopeMinimum = 0.05, double slopeMaximum = 0.2, double sectionLength = 20, bool calculateOnlyCutsForMinMaxSlope = false, bool calculateStripCrossSlopeFits = false, double targetCutFillRatio=1.0, LockableEnum startElevationLock= LockableEnum.Unlocked, LockableEnum endElevationLock= LockableEnum.Unlocked, ProgressChangedEventHandler progressChanged = null, CancellationToken cancellationToken = default)
         {
             if (grid == null)
             {
@@ -37,11 +37,11 @@ namespace SurfaceLib.HelperCode
             int columnCount = grid.GetLength(0);
             switch (directionalBestFitMethod)
             {
-                case DirectionalBestFitMethods.BestFit:
+                case DirectionalBestFitMethods.AutoFit:
                     return CreateDirectionalStripsOfBestFit(grid, envelope, nullValue, pixelSize, direction, planeOfBestFitWidth, false, 0, progressChanged, cancellationToken);
-                case DirectionalBestFitMethods.ConstantPercentageSlope:
+                case DirectionalBestFitMethods.ManualSlope:
                     return CreateDirectionalStripsOfBestFit(grid, envelope, nullValue, pixelSize, direction, planeOfBestFitWidth, true, forcedPercentSlope, progressChanged, cancellationToken);
-                case DirectionalBestFitMethods.PerStripVariableSlopes:
+                case DirectionalBestFitMethods.ManualSlopeRange:
                     return CreateDirectionalVariableSlopeOfBestFit(grid, envelope, nullValue, pixelSize, direction, planeOfBestFitWidth, slopeMinimum, slopeMaximum, sectionLength, out incomplete, out fractionComplete, calculateOnlyCutsForMinMaxSlope, calculateStripCrossSlopeFits, targetCutFillRatio, startElevationLock, endElevationLock, progressChanged, cancellationToken);
                 default:
                     throw new InvalidEnumArgumentException(nameof(directionalBestFitMethod), (int)directionalBestFitMethod, typeof(DirectionalBestFitMethods));
@@ -195,7 +195,7 @@ namespace SurfaceLib.HelperCode
             return new BestFitResult(grid, nullValue, envelope, planeSlopeParams, bestFitParametersByStrip);
         }
 
-        public static BestFitResult CreateDirectionalVariableSlopeOfBestFit(double[,] grid, Rect envelope, System.Double nullValue, System.Double pixelSize, double direction, double stripWidth, double minSlope, double maxSlope, double sectionLength, out bool incomplete, out double fractionComplete, bool calculateOnlyCuts, bool calculateStripCrossSlopeFits = true, double targetCutFillRatio = 1.0, LockableEnum startElevationLock = LockableEnum.Free, LockableEnum endElevationLock = LockableEnum.Free, ProgressChangedEventHandler progressChanged = null, CancellationToken cancellationToken = default)
+        public static BestFitResult CreateDirectionalVariableSlopeOfBestFit(double[,] grid, Rect envelope, System.Double nullValue, System.Double pixelSize, double direction, double stripWidth, double minSlope, double maxSlope, double sectionLength, out bool incomplete, out double fractionComplete, bool calculateOnlyCuts, bool calculateStripCrossSlopeFits = true, double targetCutFillRatio = 1.0, LockableEnum startElevationLock = LockableEnum.Unlocked, LockableEnum endElevationLock = LockableEnum.Unlocked, ProgressChangedEventHandler progressChanged = null, CancellationToken cancellationToken = default)
         {
             var columnCount = grid.GetLength(0);
             var rowCount = grid.GetLength(1);
@@ -632,8 +632,8 @@ namespace SurfaceLib.HelperCode
             , bool calculateStripCrossSlopeFits
             , out bool incomplete
             , double targetCutFillRatio = 1.0
-            , LockableEnum startElevationLock = LockableEnum.Free
-            , LockableEnum endElevationLock = LockableEnum.Free)
+            , LockableEnum startElevationLock = LockableEnum.Unlocked
+            , LockableEnum endElevationLock = LockableEnum.Unlocked)
         {
             // Points are sorted by descending X, so index 0 holds the largest distance and the
             // last index the smallest. The contiguity split and both elevation-lock averages
@@ -695,7 +695,7 @@ namespace SurfaceLib.HelperCode
             return listOfPlaneSlopeParams;
         }
 
-        private static List<StripSegmentParams> getVariableSlopeSurfaceOfBestFitContinuous(List<Point3D> points, double sectionLength, double startEdgeDistance, double stripWidth, double minSlope, double maxSlope, bool calculateOnlyCuts, out bool incomplete, bool calculateStripCrossSlopeFits = true, double targetCutFillRatio = 1.0, LockableEnum startElevationLock = LockableEnum.Free, LockableEnum endElevationLock = LockableEnum.Free, double pixelSize=2.0)
+        private static List<StripSegmentParams> getVariableSlopeSurfaceOfBestFitContinuous(List<Point3D> points, double sectionLength, double startEdgeDistance, double stripWidth, double minSlope, double maxSlope, bool calculateOnlyCuts, out bool incomplete, bool calculateStripCrossSlopeFits = true, double targetCutFillRatio = 1.0, LockableEnum startElevationLock = LockableEnum.Unlocked, LockableEnum endElevationLock = LockableEnum.Unlocked, double pixelSize=2.0)
         {
             var minDist = points.Min(p => p.X);
 
@@ -816,7 +816,7 @@ namespace SurfaceLib.HelperCode
             // With both ends free, the sequential clamp-and-back-adjust fit is used. If either end
             // is locked, the linear-programming balance is used instead, since it accepts
             // elevation bounds.
-            if (startElevationLock == LockableEnum.Free && endElevationLock == LockableEnum.Free)
+            if (startElevationLock == LockableEnum.Unlocked && endElevationLock == LockableEnum.Unlocked)
             {
                 return traditionalMultifit(minSlope, maxSlope, calculateOnlyCuts, targetCutFillRatio, minDist, listOfPlaneParameters);
             }
@@ -833,7 +833,7 @@ namespace SurfaceLib.HelperCode
                 // The lock window is two pixels wide along the strip. For example, with pixelSize
                 // 2 it takes points within 4 units of the strip end.
                 double threshold = 2.0 * pixelSize;
-                if (startElevationLock != LockableEnum.Free)
+                if (startElevationLock != LockableEnum.Unlocked)
                 {
                     // This is the last point in descending order, so endX is the smallest
                     // distance, which is the start of the strip. Points within 2 pixels of it are
@@ -863,7 +863,7 @@ namespace SurfaceLib.HelperCode
                     }
                 }
 
-                if (endElevationLock != LockableEnum.Free)
+                if (endElevationLock != LockableEnum.Unlocked)
                 {
                     // This is the first point in descending order, so startX is the largest
                     // distance, which is the end of the strip. Its nearby points are averaged into
@@ -987,13 +987,13 @@ namespace SurfaceLib.HelperCode
                 
                 switch (startElevationLock)
                 {
-                    case LockableEnum.ElevationLockMax:
+                    case LockableEnum.LesserThan:
                         balanceLimits.MaxStartElevationM = startElevation;
                         break;
-                    case LockableEnum.ElevationLockMin:
+                    case LockableEnum.GreaterThan:
                         balanceLimits.MinStartElevationM = startElevation;
                         break;
-                    case LockableEnum.ElevationLockExact:
+                    case LockableEnum.EqualTo:
                         balanceLimits.MinStartElevationM = startElevation;
                         balanceLimits.MaxStartElevationM = startElevation;
                         break;
@@ -1004,13 +1004,13 @@ namespace SurfaceLib.HelperCode
 
                 switch (endElevationLock)
                 {
-                    case LockableEnum.ElevationLockMax:
+                    case LockableEnum.LesserThan:
                         balanceLimits.MaxEndElevationM = endElevation;
                         break;
-                    case LockableEnum.ElevationLockMin:
+                    case LockableEnum.GreaterThan:
                         balanceLimits.MinEndElevationM = endElevation;
                         break;
-                    case LockableEnum.ElevationLockExact:
+                    case LockableEnum.EqualTo:
                         balanceLimits.MinEndElevationM = endElevation;
                         balanceLimits.MaxEndElevationM = endElevation;
                         break;
@@ -1068,12 +1068,12 @@ namespace SurfaceLib.HelperCode
 
             // When an end is locked, that end's cross fit is replaced with the fit taken from the
             // points in the lock window.
-            if (startElevationLock != LockableEnum.Free && newListOfPlanes.Count > 0)
+            if (startElevationLock != LockableEnum.Unlocked && newListOfPlanes.Count > 0)
             {
                 newListOfPlanes[0].SecondaryFitParams = startCrossFit;
             }
 
-            if (endElevationLock != LockableEnum.Free && newListOfPlanes.Count > 0)
+            if (endElevationLock != LockableEnum.Unlocked && newListOfPlanes.Count > 0)
             {
                 // newListOfPlanes.Count is greater than 0 only when newSurfaceLength is greater
                 // than 0, so this index is in range.

@@ -376,7 +376,7 @@ namespace SurfaceLib.Models
                             {
                                 var currentHeight = raster[currentCell];
                                 Point<int> nextCell = null;
-                                foreach (var neighbor in raster.Grid.GetAllNeighbors(currentCell, raster.NullValue, raster.ColumnCount, raster.RowCount))
+                                foreach (var neighbor in GridHelpers.GetAllNeighbors(currentCell, raster.Grid, raster.NullValue, raster.ColumnCount, raster.RowCount))
                                 {
                                     var neighborHeight = raster[neighbor];
                                     if (neighborHeight <= currentHeight && clumpGridLocations.Contains(neighbor))
@@ -418,7 +418,7 @@ namespace SurfaceLib.Models
                                 {
                                     var currentHeight = raster[currentCell];
                                     Point<int> nextCell = null;
-                                    foreach (var neighbor in raster.Grid.GetAllNeighbors(currentCell, raster.NullValue, raster.ColumnCount, raster.RowCount))
+                                    foreach (var neighbor in GridHelpers.GetAllNeighbors(currentCell, raster.Grid, raster.NullValue, raster.ColumnCount, raster.RowCount))
                                     {
                                         var neighborHeight = raster[neighbor];
                                         if (neighborHeight <= currentHeight && !clumpGridLocations.Contains(neighbor))
@@ -629,7 +629,7 @@ namespace SurfaceLib.Models
                 {
                     break;
                 }
-                var next = raster.Grid.GetLowestNeighbor(currentPoint, raster.NullValue, raster.ColumnCount, raster.RowCount);
+                var next = GridHelpers.GetLowestNeighbor(currentPoint, raster.Grid, raster.NullValue, raster.ColumnCount, raster.RowCount);
                 // Coming back to a cell already on the path means the walk is looping. The result
                 // is then null.
                 if (path.Contains(next))
@@ -666,7 +666,7 @@ namespace SurfaceLib.Models
                 {
                     break;
                 }
-                var next = raster.Grid.GetLowestNeighbor(currentPoint, raster.NullValue, raster.ColumnCount, raster.RowCount);
+                var next = GridHelpers.GetLowestNeighbor(currentPoint, raster.Grid, raster.NullValue, raster.ColumnCount, raster.RowCount);
                 if (path.Contains(next))
                 {
                     crossesExistingDrain = true;
@@ -863,7 +863,7 @@ namespace SurfaceLib.Models
             {
                 var points = drain.UTMPoints.Select(n => n.ToPoint()).ToList();
 
-                var (nearestStartOfSegment1, nearestEndOfSegment) = points.GetNearestSegmentOfLine(utmPoint, ref segmentIndex);
+                var (nearestStartOfSegment1, nearestEndOfSegment) = points.GetNearestSegmentOfLine(utmPoint, out segmentIndex);
                 var nearestPointOnLine = points.GetNearestPointOnLine(utmPoint);
                 var possibleDistance = (nearestPointOnLine - utmPoint).Length;
                 if (possibleDistance < maxDistance
