@@ -19,12 +19,13 @@ namespace CommonWindows
         private void buttonUtm_Click(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
-            GeographicCoordinateType = CoordinateType.Utm;
+            GeographicCoordinateType = CoordinateType.UTM;
             Close();
         }
 
         private void buttonGeographic_Click(object sender, RoutedEventArgs e)
         {
+            DialogResult = true;
             GeographicCoordinateType = CoordinateType.Geographic;
             Close();
         }

@@ -97,7 +97,7 @@ namespace CommonWindows
                 Body.AppendLine("");
                 Body.AppendLine("OS");
                 Body.AppendLine("========");
-                Body.AppendLine(SystemHelpers.OsProfile.OSName());
+                Body.AppendLine(CommonLib.HelperCode.SystemHelpers.OsProfile.OSName());
                 Body.AppendLine("Platform: " + os.Platform.ToString());
                 Body.AppendLine("ServicePack: " + os.ServicePack);
                 Body.AppendLine("OS Version: " + os.Version);

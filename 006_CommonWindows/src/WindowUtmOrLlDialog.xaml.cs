@@ -38,7 +38,7 @@ namespace CommonWindows
             // The result is set before the property, but both are read only after ShowDialog
             // returns, so the order does not matter to callers.
             DialogResult = true;
-            GeographicCoordinateType = CoordinateType.Utm;
+            GeographicCoordinateType = CoordinateType.UTM;
             Close();
         }
 
@@ -54,7 +54,7 @@ namespace CommonWindows
             // This path does not call Close. Setting DialogResult closes the window only when it
             // is shown as a modal dialog.
             DialogResult = true;
-            GeographicCoordinateType = CoordinateType.NonGeographic;
+            GeographicCoordinateType = CoordinateType.None;
         }
 
         public CoordinateType? GeographicCoordinateType { get; set; }

@@ -24,12 +24,14 @@ namespace CommonWindows
             DependencyProperty.Register("UtmNSOptions", typeof(List<string>), typeof(WindowUtmZoneDialog),
             new UIPropertyMetadata(new List<string>() { "N", "S" }));
         /// <summary>
-        /// Grid zone and hemisphere picker. IsCancelled keeps its default of false unless it is set
-        /// elsewhere.
+        /// Grid zone and hemisphere picker. IsCancelled stays true unless OK is pressed.
         /// </summary>
         public WindowUtmZoneDialog()
         {
             InitializeComponent();
+
+            // Starts as cancelled so that only the OK button clears it.
+            IsCancelled = true;
 
             // Zones 1 to 60, matching the default UtmZone of 1.
             UtmZones = Enumerable.Range(1, 60).ToList();
@@ -39,8 +41,6 @@ namespace CommonWindows
 
         private void buttonOk_Click(object sender, RoutedEventArgs e)
         {
-            // IsCancelled defaults to false, so cancel and OK both leave it false unless a caller
-            // sets it true before showing the dialog.
             IsCancelled = false;
             Close();
         }

@@ -671,6 +671,8 @@ namespace CommonLib.HelperCode
 				case InteropLengthUnits.InternationalFeet:
 					return 0.304800;
 				case InteropLengthUnits.UsSurveyFeet:
+				case InteropLengthUnits.USSurveyFeetDecimal:
+				case InteropLengthUnits.USSurveyFeetFractional:
 					return 0.304800609601219;
 				case InteropLengthUnits.Centimeters:
 					return 0.01;
@@ -702,6 +704,8 @@ namespace CommonLib.HelperCode
 				case InteropLengthUnits.InternationalFeet:
 					return "ft";
 				case InteropLengthUnits.UsSurveyFeet:
+				case InteropLengthUnits.USSurveyFeetDecimal:
+				case InteropLengthUnits.USSurveyFeetFractional:
 					return "us-ft";
 				case InteropLengthUnits.Centimeters:
 					return "cm";

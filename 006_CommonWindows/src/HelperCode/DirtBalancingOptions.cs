@@ -35,7 +35,7 @@ public class DirtBalancingOptions : NotifyPropertyChanged
     /// <summary>
     /// Create an instance that starts with the compaction ratio selected and shows all modes.
     /// </summary>
-    public DirtBalancingOptions() : this(DirtBalancing.CompactionRatio, true, true)
+    public DirtBalancingOptions() : this(DirtBalancing.Volumetric, true, true)
     {
     }
 
@@ -52,10 +52,10 @@ public class DirtBalancingOptions : NotifyPropertyChanged
             case DirtBalancing.DepthOffset:
                 IsDepthOffset = true;
                 break;
-            case DirtBalancing.VerticallyShifted:
+            case DirtBalancing.VerticalShift:
                 IsVerticallyShifted = true;
                 break;
-            case DirtBalancing.CompactionRatio:
+            case DirtBalancing.Volumetric:
                 IsCompactionRatioSelected = true;
                 break;
             case DirtBalancing.CutsOnly:

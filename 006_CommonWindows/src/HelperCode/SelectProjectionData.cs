@@ -58,9 +58,9 @@ namespace CommonWindows.HelperCode
 
         private List<InteropLengthUnits> _planarUnitsOptions = new List<InteropLengthUnits>()
         {
-            InteropLengthUnits.Meter,
-            InteropLengthUnits.USExpressFoot,
-            InteropLengthUnits.USSurveyFoot,
+            InteropLengthUnits.Meters,
+            InteropLengthUnits.InternationalFeet,
+            InteropLengthUnits.UsSurveyFeet,
             InteropLengthUnits.DecimalDegree,
             InteropLengthUnits.ArcSecond,
             InteropLengthUnits.USSurveyFeetDecimal,
@@ -79,8 +79,8 @@ namespace CommonWindows.HelperCode
             }
         }
 
-        private InteropLengthUnits _planarUnits = InteropLengthUnits.Meter;
-        [Cache(InteropLengthUnits.Meter)]
+        private InteropLengthUnits _planarUnits = InteropLengthUnits.Meters;
+        [Cache(InteropLengthUnits.Meters)]
         public InteropLengthUnits PlanarUnits
         {
             get { return _planarUnits; }
@@ -92,8 +92,8 @@ namespace CommonWindows.HelperCode
 
         private List<InteropLengthUnits> _elevationUnitsOptions = new List<InteropLengthUnits>()
         {
-            InteropLengthUnits.Meter,
-            InteropLengthUnits.Foot,
+            InteropLengthUnits.Meters,
+            InteropLengthUnits.Feet,
             InteropLengthUnits.DecimalDegree,
             InteropLengthUnits.ArcSecond,
             InteropLengthUnits.USSurveyFeetDecimal,
@@ -111,8 +111,8 @@ namespace CommonWindows.HelperCode
             }
         }
 
-        private InteropLengthUnits _elevationUnits = InteropLengthUnits.Meter;
-        [Cache(InteropLengthUnits.Meter)]
+        private InteropLengthUnits _elevationUnits = InteropLengthUnits.Meters;
+        [Cache(InteropLengthUnits.Meters)]
         public InteropLengthUnits ElevationUnits
         {
             get { return _elevationUnits; }
@@ -558,17 +558,17 @@ namespace CommonWindows.HelperCode
 
                         double scaleFactor;
                         string proj4Abbr;
-                        if (ElevationUnits == InteropLengthUnits.Meter)
+                        if (ElevationUnits == InteropLengthUnits.Meters)
                         {
                             scaleFactor = 1;
                             proj4Abbr = "m";
                         }
-                        else if (ElevationUnits == InteropLengthUnits.Foot || ElevationUnits == InteropLengthUnits.USExpressFoot)
+                        else if (ElevationUnits == InteropLengthUnits.Feet || ElevationUnits == InteropLengthUnits.InternationalFeet)
                         {
                             scaleFactor = 0.3048;
                             proj4Abbr = "ft";
                         }
-                        else if (ElevationUnits == InteropLengthUnits.USSurveyFoot)
+                        else if (ElevationUnits == InteropLengthUnits.UsSurveyFeet)
                         {
                             // Metres per US survey foot (1200/3937), about 0.3048006.
                             scaleFactor = 0.304800609601219;

@@ -182,7 +182,7 @@ public static class ManualHelper
                         catch (Exception exception)
                         {
                             Telemetry.TrackException(exception, false);
-                            MessageBoxHelper.Show("There was an error opening the {0}. Deleting in case it was a bad file. Press the button to re-download.", fileType);
+                            MessageBoxHelper.Show(string.Format("There was an error opening the {0}. Deleting in case it was a bad file. Press the button to re-download.", fileType));
                             FileIoHelpers.DeleteUsingRecycleBin(filename);
                             return;
                         }
