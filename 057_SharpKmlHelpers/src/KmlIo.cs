@@ -177,7 +177,7 @@ namespace SharpKmlHelpers
             return pmList;
         }
 
-        public static Placemark CreatePointPlacemark(Point location, string name, string styleUrl, List<Tuple<string, string>> extendedData)
+        public static Placemark CreatePointPlacemark(Point location, string name, string styleUrl, List<Tuple<string, string>> extendedData = null)
         {
             // styleUrl must be the bare style id, because '#' is prefixed to make it a reference
             // within the same document.
