@@ -210,7 +210,7 @@ namespace ElevationCsvLib
                                         {
                                             // A row with an unparsable elevation is skipped before
                                             // any coordinate conversion, and is counted as bad.
-                                            if (!TypeHelpers.IsValidDouble(values[fileOpenDefinitions.ZIndex], ref elevation, false))
+                                            if (!TypeHelpers.IsValidDouble(values[fileOpenDefinitions.ZIndex], out elevation, false))
                                             {
                                                 badPointsSkipped++;
                                                 continue;
@@ -264,10 +264,10 @@ namespace ElevationCsvLib
 
                                                     switch (fileOpenDefinitions.DegreesFormat)
                                                     {
-                                                        case ImportDegreesFormat.DecimalDegrees: break;
-                                                        case ImportDegreesFormat.DecimalDegreesAndMinutes: break;
-                                                        case ImportDegreesFormat.DegreesMinutesSeconds: break;
-                                                        case ImportDegreesFormat.TopconDegreesMinutesSeconds: break;
+                                                        case ImportDegreesFormat.DD: break;
+                                                        case ImportDegreesFormat.DM: break;
+                                                        case ImportDegreesFormat.DMS: break;
+                                                        case ImportDegreesFormat.TopconDMS: break;
                                                     }
                                                     // Argument order is latitude (y) then longitude (x).
                                                     // The converted values overwrite x and y with
@@ -333,7 +333,7 @@ namespace ElevationCsvLib
                                             else
                                             {
                                                 if (normalizeToMeters &&
-                                                    fileOpenDefinitions.ZUnits != LengthTypes.Unknown)
+                                                    fileOpenDefinitions.ZUnits != default(LengthTypes))
                                                 {
                                                     // Unit values outside the LengthTypes enum drop the
                                                     // row, so every row is skipped when ZUnits holds
@@ -435,7 +435,7 @@ namespace ElevationCsvLib
                         new System.Windows.Point(minX, maxY),
                         new System.Windows.Point(maxX, maxY),
                         new System.Windows.Point(maxX, minY)
-                    }, ref r, gridResolution, 0.5);
+                    }, out r, gridResolution, 0.5);
 
                     var length0 = q.GetLength(0);
                     uint[,] counts = new uint[length0, q.GetLength(1)];
@@ -692,18 +692,18 @@ namespace ElevationCsvLib
 
                         switch (degreesFormat)
                         {
-                            case ImportDegreesFormat.DecimalDegrees:
+                            case ImportDegreesFormat.DD:
                                 result = negativeMultiplier * Convert.ToDouble(value);
                                 break;
-                            case ImportDegreesFormat.DecimalDegreesAndMinutes:
+                            case ImportDegreesFormat.DM:
                                 // DM2DD is given the hemisphere to apply the sign, so
                                 // negativeMultiplier is not applied here.
                                 result = (double)UnitConversions.DM2DD(value.ToString(), hemisphere);
                                 break;
-                            case ImportDegreesFormat.DegreesMinutesSeconds:
+                            case ImportDegreesFormat.DMS:
                                 result = negativeMultiplier * (double)UnitConversions.DMS2DD(value);
                                 break;
-                            case ImportDegreesFormat.TopconDegreesMinutesSeconds:
+                            case ImportDegreesFormat.TopconDMS:
                                 result = negativeMultiplier * UnitConversions.TopconDMS2DD(value);
                                 break;
                         }

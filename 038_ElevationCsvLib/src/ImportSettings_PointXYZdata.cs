@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.Raster.AsciiRasterHelper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

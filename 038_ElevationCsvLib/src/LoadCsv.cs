@@ -1,7 +1,4 @@
-using CommonLib.AsynchronousFileOperationsHelper;
 using CommonLib.HelperCode;
-using CommonLib.Raster.AsciiRasterHelper;
-using CommonLib.StatusBarWork;
 using ElevationCsvLib;
 
 namespace ElevationCsvLib

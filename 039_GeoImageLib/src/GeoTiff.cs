@@ -210,8 +210,8 @@ namespace GeoImageLib
 					if (Bitmap != null)
 					{
 						var transformed = MapLib.BitmapHelpers.TransformLlBitmapToUtm(Bitmap, ll, requestedUtmZone, requestedUtmNs);
-						Extent = transformed.newExtent;
-						Bitmap = transformed.newBitmap;
+						Extent = transformed.extentUtm;
+						Bitmap = transformed.src;
 					}
 					else
 					{

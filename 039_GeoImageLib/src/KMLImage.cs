@@ -323,7 +323,7 @@ namespace GeoImageLib
 
                 lineStyleColor = new Pen(lineColor, (int)lineStyle.Width.Value);
 
-                source.AddFeature(points.PointListToSerialArray(), shapeType);
+                source.AddFeature(DataSourceHelpers.PointListToSerialArray(points), shapeType);
                 if (IsUnitTesting)
                 {
                     a1.AddRange(vectorArray.Select(s => new Point(s.Latitude, s.Longitude)));

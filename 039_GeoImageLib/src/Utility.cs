@@ -23,7 +23,7 @@ namespace GeoImageLib
     /// </summary>
     /// <param name="format"></param>
     /// <returns></returns>
-    public static ImageCodecInfo GetEncoder(ImageFormat format) {
+    public static ImageCodecInfo GetEncoder(System.Drawing.Imaging.ImageFormat format) {
       // Returns null when no installed codec matches the format's Guid.
       ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
       foreach (ImageCodecInfo codec in codecs) {

@@ -212,29 +212,29 @@ public class JsonGridRead
         switch (jsonType)
         {
             case JsonGridDataTypes.@bool:
-                return RasterDataTypes.Bit;
+                return RasterDataTypes.Boolean;
             case JsonGridDataTypes.@sbyte:
-                return RasterDataTypes.Byte_Signed;
+                return RasterDataTypes.SByte;
             case JsonGridDataTypes.@byte:
-                return RasterDataTypes.Byte_Unsigned;
+                return RasterDataTypes.Byte;
             case JsonGridDataTypes.int16:
-                return RasterDataTypes.Int_16_Signed;
+                return RasterDataTypes.Int16;
             case JsonGridDataTypes.uint16:
-                return RasterDataTypes.Int_16_Unsigned;
+                return RasterDataTypes.UInt16;
             case JsonGridDataTypes.int32:
-                return RasterDataTypes.Int_32_Signed;
+                return RasterDataTypes.Int32;
             case JsonGridDataTypes.uint32:
-                return RasterDataTypes.Int_32_Unsigned;
+                return RasterDataTypes.UInt32;
             case JsonGridDataTypes.int64:
-                return RasterDataTypes.Int_64_Signed;
+                return RasterDataTypes.Int64;
             case JsonGridDataTypes.uint64:
-                return RasterDataTypes.Int_64_Unsigned;
+                return RasterDataTypes.UInt64;
             case JsonGridDataTypes.@float:
-                return RasterDataTypes.Floating_Point_32;
+                return RasterDataTypes.Single;
             case JsonGridDataTypes.@double:
-                return RasterDataTypes.Floating_Point_64;
+                return RasterDataTypes.Double;
             case JsonGridDataTypes.ARGB:
-                return RasterDataTypes.ARGB;
+                return RasterDataTypes.ARGBByte;
             default:
                 throw new Exception("The json grid had a data type of '" + jsonGridDataType + "'. This is not supported.");
         }

@@ -67,7 +67,7 @@ public class JsonGridWrite
                 }
             },
             Name = gridStore.RasterName,
-            DataType = gridStore.RasterDataType == RasterDataTypes.ARGB ? JsonGridDataTypes.ARGB.ToString() : gridStore.RasterDataType.ToString(),
+            DataType = gridStore.RasterDataType == RasterDataTypes.ARGBByte ? JsonGridDataTypes.ARGB.ToString() : gridStore.RasterDataType.ToString(),
             NullValue = double.NaN,
             Units = "Meters",
             Type = JsonGridLayerTypes.Value.ToString()
@@ -78,7 +78,7 @@ public class JsonGridWrite
         layer.Values = Helpers.FlattenGrid(gridStore.GetGrid(), gridStore.NullValue, precision, !useMask, layer.NullValue);
         layer.Mask = useMask ? Helpers.GetNonNullBitmaskFromGrid(gridStore.GetGrid(), gridStore.NullValue) : null;
 
-        if (gridStore.RasterDataType != RasterDataTypes.ARGB)
+        if (gridStore.RasterDataType != RasterDataTypes.ARGBByte)
         {
             //No ARGB values, so lets do this the easy way
             if (gridStore.ColorTableList != null && gridStore.ColorTableList.Count > 0)

@@ -91,7 +91,7 @@ namespace KmzLib
             }
 
             var grid = new UtmGrid2LlGridNew();
-            grid.CreateGrid(gridValues, nullValue, cellSize, envelope, utmZone, true, InterpolationMethods.Bilinear);
+            grid.CreateGrid(gridValues, nullValue, cellSize, envelope, utmZone, true, InterpolationMethods.BilinearQuadrilateral);
             north = grid.MaxLat;
             south = grid.MinLat;
             west = grid.MinLon;

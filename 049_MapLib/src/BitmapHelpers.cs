@@ -348,6 +348,11 @@ namespace MapLib
             return CreateBitmapUsingContinuousColors(zValueArray, nullValue, dataStatistics.Minimum, dataStatistics.Maximum, continuousColorTables, rasterDataType);
         }
 
+        public static WriteableBitmap CreateBitmapUsingContinuousColors(double[,] zValueArray, double nullValue, double minimum, double maximum)
+        {
+            return CreateBitmapUsingContinuousColors(zValueArray, nullValue, minimum, maximum, ColorTablesLib.SelectedContinuousColorTable(), RasterDataTypes.Double);
+        }
+
         public static WriteableBitmap CreateBitmapUsingContinuousColors(double[,] zValueArray, double nullValue,
             double minimum, double maximum, ContinuousColorTables continuousColorTables, RasterDataTypes rasterDataType)
         {

@@ -67,6 +67,8 @@ namespace SharpKml.Base
 
         public void Parse(Stream input) => Root = KmlXml.Read(XDocument.Load(input).Root);
 
+        public void Parse(Stream input, bool namespaces) => Parse(input);
+
         public void Parse(TextReader input) => Root = KmlXml.Read(XDocument.Load(input).Root);
 
         /// <summary>Parses KML text; elements are matched by name whatever their namespace.</summary>

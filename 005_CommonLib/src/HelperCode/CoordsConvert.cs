@@ -1,5 +1,6 @@
 namespace CommonLib.HelperCode {
     using System;
+    using System.Runtime.CompilerServices;
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows;
@@ -305,11 +306,15 @@ namespace CommonLib.HelperCode {
             } catch (FormatException e) {
                 string err = "Failed to convert UTM data to Lat/Lon" + Environment.NewLine +
                              "current UTM zone : " + sUTMZoneNs;
-                MessageBox.Show(err, "Wrong UTM zone");
+                showWrongUtmZone(err);
                 Telemetry.TrackException(new FormatException(err + e.Message));
                 return 0;
             }
         }
+
+        // Kept apart so that the conversion loads where WPF's PresentationFramework does not (Mono).
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void showWrongUtmZone(string err) => MessageBox.Show(err, "Wrong UTM zone");
 
         private static void parseUtmZoneNS(string UTMZoneNS, out int utmZone, out char utmNS) {
             // The last character is taken as the hemisphere without checking it; anything other

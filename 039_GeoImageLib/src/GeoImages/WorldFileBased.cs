@@ -4,9 +4,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using CommonLib.HelperCode;
-using GeoAPI.CoordinateSystems;
 using ProjNet.CoordinateSystems;
-using ProjNet.Converters.WellKnownText;
+using ProjNet.IO.CoordinateSystems;
 using static NGettext.Wpf.Translation;
 
 namespace GeoImageLib.GeoImages

@@ -231,6 +231,14 @@ public enum JsonGridDataTypes
     ARGB
 }
 
+/// <summary>
+/// How a continuous palette spreads its colours over the values (the "projection" string).
+/// </summary>
+public enum ColorInterpolationScheme
+{
+    None
+}
+
 public enum JsonGridLayerTypes
 {
     Value,

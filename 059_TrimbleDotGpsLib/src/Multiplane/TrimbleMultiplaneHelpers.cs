@@ -210,7 +210,7 @@ namespace TrimbleDotGpsLib.Multiplane
                     // than being subtracted from every point. The bearing is Atan2(-x, -y), which
                     // points back from the offset towards the sheet origin.
                     double tranDistance = Math.Sqrt(mbOffsetX * mbOffsetX + mbOffsetY * mbOffsetY);
-                    double tranBearing = Math.Atan2(-mbOffsetX, -mbOffsetY).Rad2Deg();
+                    double tranBearing = UnitConversions.Rad2Deg(Math.Atan2(-mbOffsetX, -mbOffsetY));
                     mbLocationTranslated = SphericalCoordCalcs.VincentyDestination(mbLocation, tranBearing, tranDistance / conversionFactor);
                 }
 
@@ -231,7 +231,7 @@ namespace TrimbleDotGpsLib.Multiplane
                     if (rotation != 0)
                     {
                         // Assume that the rows are rotated relative to the sheets.  So, first rotate back to grid coordinates, then calculate the destination based off of the new MB.
-                        newBearing = Math.Atan2(newEasting, newSouthing).Rad2Deg() + rotation;
+                        newBearing = UnitConversions.Rad2Deg(Math.Atan2(newEasting, newSouthing)) + rotation;
                     }
                     else
                     {
@@ -240,7 +240,7 @@ namespace TrimbleDotGpsLib.Multiplane
                         // New Northing represents offset from MB in North direction
                         newSouthing -= mbOffsetY;
                         // Calutate bearing in degrees of new offset from new (0,0) Master Benchmark
-                        newBearing = Math.Atan2(newEasting, newSouthing).Rad2Deg();
+                        newBearing = UnitConversions.Rad2Deg(Math.Atan2(newEasting, newSouthing));
                     }
 
                     // Calculate cartesian distance of the point from the new Master Benchmark
@@ -335,7 +335,7 @@ namespace TrimbleDotGpsLib.Multiplane
                     var s = points[i].YOffset + mbOffsetY;//reset the origin to be relative to the MB
                     var h = points[i].ZOffset + mbOffsetZ;//reset the origin to be relative to the MB
                     var d = Math.Sqrt((e * e) + (s * s));//Cartesian distance of the point from the new Master Benchmark
-                    var b = (Math.Atan2(e, s)).Rad2Deg();//Calculate bearing in degrees of new offset from new (0,0) Master Benchmark
+                    var b = UnitConversions.Rad2Deg(Math.Atan2(e, s));//Calculate bearing in degrees of new offset from new (0,0) Master Benchmark
                     // The bearing is in degrees clockwise from north, because Atan2 takes (east,
                     // north). For example, e=10, s=0 gives 90°, due east.
                     Point p1 = SphericalCoordCalcs.VincentyDestination(mbLocation, b, d / conversionFactor);//Recalculate the latitude and longitude of the new offset point from the Master Benchmark location

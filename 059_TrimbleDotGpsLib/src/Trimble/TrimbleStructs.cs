@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Xml.Serialization;
 using CommonLib.HelperCode;
@@ -353,5 +354,41 @@ namespace TrimbleDotGpsLib.Trimble
         {
             return "z: " + z.ToString();
         }
+    }
+
+    public class Real_2D_Point
+    {
+        public Int16 x;
+        public Int16 y;
+
+        public override String ToString()
+        {
+            return "x: " + x.ToString() + " y: " + y.ToString();
+        }
+    }
+
+    public class Real_3D_Point
+    {
+        public Int16 x;
+        public Int16 y;
+        public Int16 z;
+
+        /// <summary>
+        /// Height offset in metres: metric files store 1/400 m, others 1/100 ft.
+        /// </summary>
+        public double AltitudeDeltaMeters(bool isMetric)
+        {
+            return isMetric ? z * 0.0025 : z * 0.01 * 0.3048;
+        }
+
+        public override String ToString()
+        {
+            return "x: " + x.ToString() + " y: " + y.ToString() + " z: " + z.ToString();
+        }
+    }
+
+    public class Section
+    {
+        public List<Real_3D_Point> points { get; set; }
     }
 }

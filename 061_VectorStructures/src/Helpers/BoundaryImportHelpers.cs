@@ -1,4 +1,6 @@
 using CommonLib;
+using DotSpatial.Projections;
+using DotSpatialHelpers;
 using SharpKml.Dom;
 using SharpKml.Engine;
 using SharpKmlHelpers;
@@ -7,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using Point = System.Windows.Point;
 using TrimbleDotGpsLib.Multiplane;
 using VectorStructures.Boundaries;
 
@@ -208,13 +211,34 @@ namespace VectorStructures.Helpers
             // Work is only needed when the zone or the hemisphere differs from the current one.
             if(UtmZone != newUtmZone || UtmNS != newUtmNs)
             {
+                var fromProjection = DotSpatialReprojectHelpers.GetUTMProjectionInfo(UtmZone, UtmNS);
+                var toProjection = DotSpatialReprojectHelpers.GetUTMProjectionInfo(newUtmZone, newUtmNs);
                 foreach (var multiBoundary in Boundaries)
                 {
                     foreach (var bnd in multiBoundary.Boundaries)
                     {
+                        bnd.Boundary = reprojectRing(bnd.Boundary, fromProjection, toProjection);
+                        if (bnd.InnerRings != null)
+                        {
+                            bnd.InnerRings = bnd.InnerRings.Select(ring => reprojectRing(ring, fromProjection, toProjection)).ToList();
+                        }
+                        bnd.UtmZone = newUtmZone;
+                        bnd.UtmNs = newUtmNs;
                     }
+                    multiBoundary.UtmZone = newUtmZone;
+                    multiBoundary.UtmNs = newUtmNs;
                 }
+                UtmZone = newUtmZone;
+                UtmNS = newUtmNs;
             }
+        }
+
+        private static List<Point> reprojectRing(List<Point> ring, ProjectionInfo fromProjection, ProjectionInfo toProjection)
+        {
+            var xy = ring.SelectMany(p => new[] { p.X, p.Y }).ToArray();
+            var zs = new double[ring.Count];
+            DotSpatialReprojectHelpers.Reproject(ref xy, ref zs, fromProjection, toProjection);
+            return Enumerable.Range(0, ring.Count).Select(i => new Point(xy[i * 2], xy[i * 2 + 1])).ToList();
         }
     }
 }
