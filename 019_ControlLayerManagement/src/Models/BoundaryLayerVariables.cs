@@ -298,7 +298,7 @@ namespace ControlLayerManagement.Models
 
                     var converter = new GeoImageLib.Converter();
                     var result = converter.Convert(rawData, width, height);
-                    if (result != null) { bitmap = result.CreateBitmapSource(); }
+                    if (result != null) { bitmap = result.ToBitmapSource(); }
                 }
             }
 
@@ -537,7 +537,7 @@ namespace ControlLayerManagement.Models
         public override GeometryValidityErrors IsGeometryValid()
         {
             // The getters rebuild on demand, so in practice they are not null here.
-            if (Vertices == null || Polygons == null) { return GeometryValidityErrors.Valid; }
+            if (Vertices == null || Polygons == null) { return GeometryValidityErrors.None; }
 
             // check if there are lines crossing inside polygons and cross polygon lines
             int polygonCount = Polygons.Count;
@@ -548,11 +548,11 @@ namespace ControlLayerManagement.Models
                 {
                     if (IsPolygonCrossingPolygon(currentPolygon, Polygons[polyCompare]))
                     {
-                        return GeometryValidityErrors.PolygonCrossesPolygons;
+                        return GeometryValidityErrors.Overlap;
                     }
                 }
 
-                if (IsPolygonCrossingItself(currentPolygon)) { return GeometryValidityErrors.PolygonCrossesLines; }
+                if (IsPolygonCrossingItself(currentPolygon)) { return GeometryValidityErrors.SelfIntersection; }
                 if (currentPolygon.Count == 0) { return GeometryValidityErrors.InvalidPoints; }
 
                 int firstVertex = currentPolygon[0];
@@ -565,11 +565,11 @@ namespace ControlLayerManagement.Models
                     // rings are checked only for crossings.
                     if (IsPolygonInPolygons(currentPolygon, Polygons))
                     {
-                        return GeometryValidityErrors.InsidePolygon;
+                        return GeometryValidityErrors.InternalRing;
                     }
                     if (!IsPolygonClockwise(currentPolygon))
                     {
-                        return GeometryValidityErrors.NotClockwise;
+                        return GeometryValidityErrors.Winding;
                     }
                     if (PolygonContainsInvalidPoints(currentPolygon))
                     {
@@ -578,7 +578,7 @@ namespace ControlLayerManagement.Models
                 }
             }
 
-            return GeometryValidityErrors.Valid;
+            return GeometryValidityErrors.None;
         }
 
         /// <summary>
@@ -842,7 +842,7 @@ namespace ControlLayerManagement.Models
         /// <param name="result">if !ignoreGeometryValidity, return the reason this merge would break boundary geometry</param>
         public List<SingleBoundary> Merge(BoundaryLayerVariables[] layers, bool ignoreGeometryValidity, out GeometryValidityErrors result)
         {
-            result = GeometryValidityErrors.Valid;
+            result = GeometryValidityErrors.None;
             var mergedBoundaries = MultiBoundary;
             var addedBoundaries = new List<SingleBoundary>();
 
@@ -866,7 +866,7 @@ namespace ControlLayerManagement.Models
             if (!ignoreGeometryValidity)
             {
                 result = IsGeometryValid();
-                if (result != GeometryValidityErrors.Valid)
+                if (result != GeometryValidityErrors.None)
                 {
                     // remove extraneous points and geometry
                     foreach (var addedBoundary in addedBoundaries)
@@ -892,7 +892,7 @@ namespace ControlLayerManagement.Models
         /// <returns></returns>
         public SingleBoundary AddBoundary(double[] coordinates, out GeometryValidityErrors result)
         {
-            result = GeometryValidityErrors.Valid;
+            result = GeometryValidityErrors.None;
             var plist = new List<Point>();
             int points = coordinates.Length / 2;
             for (int i = 0; i < points; i++)
@@ -910,7 +910,7 @@ namespace ControlLayerManagement.Models
             generateVerticesPolygons();
 
             result = IsGeometryValid();
-            if (result != GeometryValidityErrors.Valid)
+            if (result != GeometryValidityErrors.None)
             {
                 MessageBox.Show("Reason : " + result.Description() + "." + Environment.NewLine + Environment.NewLine+ "Please try again.", "Failed to draw a boundary.");
                 // An invalid boundary is removed again, so the layer is left as it was before the
@@ -1047,12 +1047,12 @@ namespace ControlLayerManagement.Models
                 {
                     featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
                 }
-                else if (csvExportMode == CsvExportMode.UTM)
+                else if (csvExportMode == CsvExportMode.Utm)
                 {
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 }
                 else { throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode); }
-                featureSet.CoordinateType = CoordinateType.Regular;
+                featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
             }
 
             var polyList = new List<DotSpatial.Topology.Polygon>();
@@ -1072,7 +1072,7 @@ namespace ControlLayerManagement.Models
                         point.Y.IUTM2LatLon(point.X, utmZone, ref latitude, ref longitude); // Convert the UTM to Lat and Lon here (swap coordinates since UTM is Y,X)
                         coordinates.Add(new Coordinate(longitude, latitude));
                     }
-                    else if (csvExportMode == CsvExportMode.UTM)
+                    else if (csvExportMode == CsvExportMode.Utm)
                     {
                         coordinates.Add(new Coordinate(point.X, point.Y));
                     }
@@ -1434,7 +1434,7 @@ namespace ControlLayerManagement.Models
                         p.X = longitude;
                         p.Y = latitude;
                     }
-                    else if (csvExportMode != CsvExportMode.UTM) { throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode); }
+                    else if (csvExportMode != CsvExportMode.Utm) { throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode); }
 
                     yield return p.X + delimiter.ToString() + p.Y;
                 }

@@ -329,7 +329,7 @@ namespace ControlLayerManagement.Models
         if (ColorTablesLib.DiscreteColorTablesAreValid(SourceColorTableList))
           _elevationBitmap = BitmapHelpers.CreateBitmapUsingThematicColors(GridLayer.Grid, GridLayer.NullValue, SourceColorTableList);
         else if (SourceContinuousColorTable != null)
-          _elevationBitmap = BitmapHelpers.CreateBitmapUsingContinuousColors(GridLayer.Grid, GridLayer.NullValue, GridLayer.Stats, SourceContinuousColorTable);
+          _elevationBitmap = BitmapHelpers.CreateBitmapUsingContinuousColors(GridLayer.Grid, GridLayer.NullValue, GridLayer.Stats, SourceContinuousColorTable, RasterDataTypes.Double);
       }
       else if (SurfaceType == SurfaceType.WettingFrontSurface)
         _elevationBitmap = CreateGrayscaleBitmap(this);
@@ -342,7 +342,7 @@ namespace ControlLayerManagement.Models
       else if (SurfaceType == SurfaceType.SlopeSurface)
         _elevationBitmap = CreateContinuousColorBitmap(this);
       else if (SurfaceType == SurfaceType.HaulMap)
-        _elevationBitmap = BitmapHelpers.CreateBitmapUsingContinuousColors(GridLayer.Grid, GridLayer.NullValue, GridLayer.Stats, SourceContinuousColorTable);
+        _elevationBitmap = BitmapHelpers.CreateBitmapUsingContinuousColors(GridLayer.Grid, GridLayer.NullValue, GridLayer.Stats, SourceContinuousColorTable, RasterDataTypes.Double);
       else
       {
         // The sentinels MaxValue and MinValue mean "no range chosen". The range is then taken from
@@ -357,7 +357,7 @@ namespace ControlLayerManagement.Models
         // create the bitmap
         _elevationBitmap = BitmapHelpers.CreateBitmapUsingContinuousColors(GridLayer.Grid, GridLayer.NullValue,
             new DataStatistics() { Minimum = BitmapAltitudeRangeMin, Maximum = BitmapAltitudeRangeMax },
-            ColorTablesLib.SelectedContinuousColorTable());
+            ColorTablesLib.SelectedContinuousColorTable(), RasterDataTypes.Double);
       }
 
       return _elevationBitmap;
@@ -1306,7 +1306,7 @@ namespace ControlLayerManagement.Models
       {
         try
         {
-          RasterStore currentRaster = gridLayer.ToRasterStore("Serialized Grid");
+          RasterStoreFast currentRaster = gridLayer.ToRasterStore("Serialized Grid");
 
           // estimadte the haul and append the average haul distance to estimate all material is being hauled
           var trips = SurfaceLib.Haul.EstimateJJHauls(currentRaster, null, estimatedBiasJJ, out var totalStockpile);
@@ -1898,7 +1898,7 @@ namespace ControlLayerManagement.Models
           // constant term is kept.
           plane = new double[] { planeCoefs[0] / cellSize * -1.0, planeCoefs[1] / cellSize, planeCoefs[2] };
         }
-        catch (MatrixMath.SingularMatrixException)
+        catch (TopoLib.MatrixMath.SingularMatrixException)
         {
           // A singular fit, such as a single cell or a line of cells, falls back to a flat plane
           // at the mean elevation.
@@ -2219,7 +2219,7 @@ namespace ControlLayerManagement.Models
       double minLon;
       double maxLon;
 
-      GetElevationBitmapLatLon(out minLat, out maxLat, out minLon, out maxLon).SaveAsPNG(bitmapPath);
+      GetElevationBitmapLatLon(out minLat, out maxLat, out minLon, out maxLon).SaveImage(bitmapPath, 0, 0, out _, out _, out _);
 
       SharpKml.Dom.GroundOverlay overlay = new SharpKml.Dom.GroundOverlay()
       {

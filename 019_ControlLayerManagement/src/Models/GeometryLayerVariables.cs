@@ -1,9 +1,5 @@
-using CommonLib.Attributes;
 using CommonLib.HelperCode;
-using ControlLayerManagement.Infrastructure;
-using ControlLayerManagement.Infrastructure.SharedData;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.ViewModel;
 using GongSolutions.Wpf.DragDrop;
 using Messaging;
 using Shapes2DHelper;
@@ -1477,8 +1473,8 @@ namespace ControlLayerManagement.Models
             // vertices count as overlapping even when their order differs.
             int[] p1 = new HashSet<int>(polygon).ToArray();
             int[] p2 = new HashSet<int>(polygon2).ToArray();
-            p1.Sort();
-            p2.Sort();
+            Array.Sort(p1);
+            Array.Sort(p2);
             if (p1.SequenceEqual(p2))
                 return true;
             return false;
@@ -1568,7 +1564,7 @@ namespace ControlLayerManagement.Models
         {
             // Missing collections are reported as valid, not as an error.
             if (Vertices == null || Polygons == null)
-                return GeometryValidityErrors.valid;
+                return GeometryValidityErrors.None;
             int iPolygonCount = Polygons.Count;
             RegionPolygon poly1;
             // The first problem found is returned; its order of checks ranks empty, intersecting,
@@ -1577,31 +1573,31 @@ namespace ControlLayerManagement.Models
             {
                 poly1 = Polygons[iPoly1];
                 if (poly1.Count == 0)
-                    return GeometryValidityErrors.emptyPolygon;
+                    return GeometryValidityErrors.EmptyPolygon;
                 for (int iPoly2 = iPoly1 + 1; iPoly2 < iPolygonCount; iPoly2++)
                 {
                     if (IsPolygonCrossingPolygon(poly1, Polygons[iPoly2]))
-                        return GeometryValidityErrors.intersectingPolygons;
+                        return GeometryValidityErrors.Overlap;
                 }
                 if (IsPolygonCrossingItself(poly1))
                 {
-                    return (GeometryValidityErrors.selfCrossingPolygon);
+                    return (GeometryValidityErrors.SelfIntersection);
                 }
                 else if (IsPolygonInPolygons(poly1, Polygons))
                 {
-                    return (GeometryValidityErrors.danglingPolygon);
+                    return (GeometryValidityErrors.InternalRing);
                 }
                 else if (!IsPolygonClockwise(poly1))
                 {
-                    return (GeometryValidityErrors.counterClockwise);
+                    return (GeometryValidityErrors.Winding);
                 }
                 else if (PolygonContainsInvalidPoints(poly1))
                 {
-                    return (GeometryValidityErrors.invalidPoint);
+                    return (GeometryValidityErrors.InvalidPoints);
                 }
                 
             }
-            return GeometryValidityErrors.valid;
+            return GeometryValidityErrors.None;
         }
 
         public static bool IsColinear(Point point, Point prevPoint, Point nextPoint, double threshold)

@@ -5,7 +5,6 @@ using DotSpatial.Data;
 using DotSpatial.Projections;
 using DotSpatial.Topology;
 using DotSpatialHelpers;
-using GeoImage;
 using Ionic.Zip;
 using Messaging;
 using SharpKml.Base;

@@ -1,9 +1,5 @@
-using CommonLib.Attributes;
-using CommonLib.Function;
-using CommonLib.SpatialData;
 using System;
 using System.Windows;
-using VectorStructures.Geometry;
 
 namespace ControlLayerManagement.Models
 {

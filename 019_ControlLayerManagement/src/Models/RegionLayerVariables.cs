@@ -20,6 +20,7 @@ using MapLib;
 using GeoImageLib;
 using GeoImageLib.DataSources;
 using Point = System.Windows.Point;
+using Geometry = System.Windows.Media.Geometry;
 
 
 namespace ControlLayerManagement.Models
@@ -260,7 +261,7 @@ namespace ControlLayerManagement.Models
                 return null;
             }
 
-            using (var rawData = new RawData(ShapeType.Polygon))
+            using (var rawData = new RawData(GeoImageLib.ShapeType.Polygon))
             {
                 var points = new double[vertices.Count * 2];
 
@@ -300,7 +301,7 @@ namespace ControlLayerManagement.Models
                         pts[i++] = pts[0];
                         pts[i++] = pts[1];
 
-                        rawData.AddFeature(pts, ShapeType.PolyLine, si);
+                        rawData.AddFeature(pts, GeoImageLib.ShapeType.Line, si);
                     }
                 }
 
@@ -310,7 +311,7 @@ namespace ControlLayerManagement.Models
 
                 if (image != null)
                 {
-                    bitmapSource = Utility.CreateBitmapSource(image);
+                    bitmapSource = image.ToBitmapSource();
                 }
             }
 
@@ -855,7 +856,7 @@ namespace ControlLayerManagement.Models
                 {
                     throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
                 }
-                featureSet.CoordinateType = CoordinateType.Regular;
+                featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
             }
 
             List<Coordinate> points;

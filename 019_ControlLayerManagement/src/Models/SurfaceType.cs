@@ -19,6 +19,22 @@ namespace ControlLayerManagement.Models
         WetnessIndexSurface = 8,
         AspectSurface = 9,
         SlopeSurface = 10,
-        HaulMap = 11
+        HaulMap = 11,
+        ElevationSet = 12,
+        MinSurface = 13,
+        MaxSurface = 14,
+        BuildToDesignResult = 15,
+        ElevationChangeResult = 16,
+        BuildToDesignMessagesKml = 17,
+        BuildToTargetElevationLayer = 18,
+        BuildToProfileLayer = 19,
+        AccumulatedFlow = 20,
+        NumberOfPasses = 21,
+        Warning = 22,
+        DepthToRefusal = 23,
+        Tomographic = 24,
+        WheelTrack = 25,
+        Zones = 26,
+        Multislices = 27
     }
 }
