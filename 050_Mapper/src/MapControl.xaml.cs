@@ -4550,7 +4550,7 @@ namespace Mapper
 						layerName = defaultLayerName;
 					}
 
-					if (winGoogleExportDlg.GoogleExportType == GoogleExportTypes.SaveToFile)
+					if (winGoogleExportDlg.GoogleExportType == GoogleExportTypes.Kmz)
 					{
 						try
 						{
@@ -4561,7 +4561,7 @@ namespace Mapper
 							MessageBoxHelper.Show(Translation._("Woah there, this is too large an area to export as a KML/KMZ."));
 						}
 					}
-					else if (winGoogleExportDlg.GoogleExportType == GoogleExportTypes.LaunchInGoogleEarth)
+					else if (winGoogleExportDlg.GoogleExportType == GoogleExportTypes.GoogleEarth)
 					{
 						openSnapshotInGoogleEarth(bmp, trimmedBounds, layerName);
 					}
@@ -4657,7 +4657,7 @@ namespace Mapper
 					return string.Empty;
 				}
 
-				if (winUtmDialog.GeographicCoordinateType == CoordinateType.LatLon)
+				if (winUtmDialog.GeographicCoordinateType == CoordinateType.Geographic)
 				{
 					// resample the screen image onto a regular latitude/longitude grid
 					var imageWidth = (bmp.Format.BitsPerPixel + 7) / 8; // bytes per pixel, either 3 (BGR) or 4 (BGRA)
@@ -4777,7 +4777,7 @@ namespace Mapper
 					sb.AppendLine((minLon + deltaLonT / 2).ToString());
 					sb.AppendLine((maxLat - deltaLatT / 2).ToString());
 				}
-				else if (winUtmDialog.GeographicCoordinateType == CoordinateType.Utm)
+				else if (winUtmDialog.GeographicCoordinateType == CoordinateType.UTM)
 				{
 					// true image
 					outputBitmap = bmp;

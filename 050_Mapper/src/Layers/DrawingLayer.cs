@@ -224,12 +224,12 @@ namespace Mapper.Layers
         {
             if (_htShapes.ContainsKey(polyLine.ShapeName))
             {
-                _htShapes[polyLine.ShapeName] = new ShapeHolder(ShapeTypes.PolyLine, polyLine);
+                _htShapes[polyLine.ShapeName] = new ShapeHolder(ShapeTypes.Polyline, polyLine);
                 return;
             }
             else
             {
-                _htShapes.Add(polyLine.ShapeName, new ShapeHolder(ShapeTypes.PolyLine, polyLine));
+                _htShapes.Add(polyLine.ShapeName, new ShapeHolder(ShapeTypes.Polyline, polyLine));
             }
 
             if (Envelope.IsEmpty)
@@ -276,11 +276,11 @@ namespace Mapper.Layers
         /// <param name="filled">If true creates polygon and if false closed polyline</param>
         public void SetPolygonFromPolyLine(ShapePolyLine polyLine, bool filled)
         {
-            var theType = ShapeTypes.ClosedPolyLine;
+            var theType = ShapeTypes.PolygonFromPolyLine;
 
             if (filled)
             {
-                theType = ShapeTypes.PolygonFromPolyline;
+                theType = ShapeTypes.FilledPolygonFromPolyLine;
             }
 
             if (_htShapes.ContainsKey(polyLine.ShapeName))
@@ -311,7 +311,7 @@ namespace Mapper.Layers
         /// </summary>
         public void SetPolygonsWithHolesFromPolyLines(ShapePolyLineWithHoles polyLine)
         {
-            var theType = ShapeTypes.PolygonWithHoles;
+            var theType = ShapeTypes.PolygonWithHolesFromPolyLine;
 
             if (_htShapes.ContainsKey(polyLine.ShapeName))
             {
@@ -592,7 +592,7 @@ namespace Mapper.Layers
 
                                 break;
                             }
-                        case ShapeTypes.PolyLine:
+                        case ShapeTypes.Polyline:
                             {
                                 var thePolyLine = (ShapePolyLine)theShape.Shape;
                                 szTmp = _coordConverter.RealToPixel_Size
@@ -633,7 +633,7 @@ namespace Mapper.Layers
 
                                 break;
                             }
-                        case ShapeTypes.ClosedPolyLine:
+                        case ShapeTypes.PolygonFromPolyLine:
                             {
                                 var thePolyLine = (ShapePolyLine)theShape.Shape;
                                 szTmp = _coordConverter.RealToPixel_Size
@@ -676,7 +676,7 @@ namespace Mapper.Layers
                                 break;
                             }
 
-                        case ShapeTypes.PolygonFromPolyline:
+                        case ShapeTypes.FilledPolygonFromPolyLine:
                             {
                                 var thePolyLine = (ShapePolyLine)theShape.Shape;
                                 // The computed pixel width is not used when filling; the line
@@ -710,7 +710,7 @@ namespace Mapper.Layers
 
                                 break;
                             }
-                        case ShapeTypes.PolygonWithHoles:
+                        case ShapeTypes.PolygonWithHolesFromPolyLine:
                             {
                                 var thePolyLine = (ShapePolyLineWithHoles)theShape.Shape;
                                 brush = new SolidBrush(DrawingConversions.MediaColor2DrawingColor(thePolyLine.LineColor));

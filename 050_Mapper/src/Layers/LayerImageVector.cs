@@ -1,5 +1,4 @@
 using CommonLib;
-using KML;
 using Mapper.HelperCode;
 using Microsoft.Win32.SafeHandles;
 using Shapes;
