@@ -2,7 +2,6 @@ using Mapper;
 using Mapper.HelperCode;
 using CommonLib.HelperCode;
 using ControlLayerManagement.Models;
-using ControlOverlays.Commands;
 using ControlOverlays.Models;
 using Shapes;
 using Shapes2DHelper;
@@ -52,12 +51,12 @@ namespace ControlOverlays
                     _nodes_ = new NodeList(Layer.MapperId);
                     // The add order fixes each node's index (A, B, LengthB, WidthLeft, LengthA,
                     // WidthRight). Update and the drag handlers rely on that order.
-                    _nodeA = _nodes_.Add(DraggablePointTypes.A, NODE_COLOR, 12d);
-                    _nodeB = _nodes_.Add(DraggablePointTypes.B, NODE_COLOR, 14.0);
-                    _nodeLength = _nodes_.Add(DraggablePointTypes.SquareWhite, NODE_COLOR, 12d);
-                    _nodeWidthLeft = _nodes_.Add(DraggablePointTypes.SquareWhite, NODE_COLOR, 12d);
-                    _nodeLength2 = _nodes_.Add(DraggablePointTypes.SquareWhite, NODE_COLOR, 12d);
-                    _nodeWidthRight = _nodes_.Add(DraggablePointTypes.SquareWhite, NODE_COLOR, 12d);
+                    _nodeA = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12d);
+                    _nodeB = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 14.0);
+                    _nodeLength = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12d);
+                    _nodeWidthLeft = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12d);
+                    _nodeLength2 = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12d);
+                    _nodeWidthRight = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12d);
                 }
                 return _nodes_;
             }
@@ -256,7 +255,7 @@ namespace ControlOverlays
                         // command triggers takes the full drawing path instead of returning early
                         // in the Create branch of Update.
                         EditMode = OverlayEditMode.None;    // Before executing command
-                        CreateABLines.Execute(Layer, MapControl);
+                        Commands.CreateABLines.Execute(Layer, MapControl);
                     }
                     else
                     {
@@ -564,7 +563,6 @@ namespace ControlOverlays
                 case nameof(Layer.LineColor):
                 case nameof(Layer.Heading):
                 case nameof(Layer.SwathWidth):
-                case nameof(Layer.AreaLength):
                 case nameof(Layer.AreaLengthA):
                 case nameof(Layer.AreaLengthB):
                 case nameof(Layer.AreaWidthLeft):
@@ -601,7 +599,7 @@ namespace ControlOverlays
             return new WindowABLinesControls() { Layer = Layer, Owner = ParentWindow };
         }
 
-        public override MappingCursorType CreateCursor => MappingCursorType.Wand;
+        public override MappingCursorType CreateCursor => MappingCursorType.InspectAreaMagicWand;
 
         public override MappingCursorType EditCursor => MappingCursorType.Default;
     }

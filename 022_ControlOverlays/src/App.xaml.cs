@@ -1,5 +1,4 @@
 using System.Windows;
-using ControlOverlays.Properties;
 
 namespace ControlOverlays
 {

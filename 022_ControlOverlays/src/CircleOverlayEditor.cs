@@ -7,7 +7,6 @@ using System.Windows.Media;
 using Mapper;
 using Mapper.HelperCode;
 using Shapes;
-using Utility = Mapper.Utility;
 
 namespace ControlOverlays
 {
@@ -33,7 +32,7 @@ namespace ControlOverlays
 		        if (_centerNode_ == null)
 		        {
 			        _centerNode_ = new DraggablePoint()
-				        { DisplayName = false, PointName = CENTER_NODE_NAME, PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.CrossWithCircle, FillColor = NODE_COLOR, PixelWidth = 12, PixelHeight = 12};
+				        { DisplayName = false, PointName = CENTER_NODE_NAME, PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.Cross, FillColor = NODE_COLOR, PixelWidth = 12, PixelHeight = 12};
 		        }
 
 		        return _centerNode_; 
@@ -132,7 +131,7 @@ namespace ControlOverlays
 
         #region ---------- Implementation of Abstract Members --------------------------------------------------------
 
-        public override MappingCursorType CreateCursor { get => MappingCursorType.CircleFixed; }
+        public override MappingCursorType CreateCursor { get => MappingCursorType.InspectCircle; }
         public override MappingCursorType EditCursor   { get => MappingCursorType.Default; }
 
         /// <summary>
@@ -269,7 +268,7 @@ namespace ControlOverlays
 
 			_measurementShape.StartPoint = _centerNode.CenterUtm;
 			_measurementShape.EndPoint = _radiusNode.CenterUtm;
-			_measurementText.Text = Mapper.Utility.FormatDistance(circle.Radius);
+			_measurementText.Text = Utility.FormatDistance(circle.Radius);
 			// The radius label sits at the midpoint of the arrow, e.g. centre (0,0) and radius
 			// point (100,40) puts it at (50,20).
 			_measurementText.Location = new Point((_centerNode.CenterUtm.X + _radiusNode.CenterUtm.X) / 2, (_centerNode.CenterUtm.Y + _radiusNode.CenterUtm.Y) / 2);
@@ -277,12 +276,12 @@ namespace ControlOverlays
 			_measurementText.OffsetAngle = _measurementText.TextAngle + 90f;
 
 			_areaText.Location = circle.Center;
-			_areaText.Text = circle.ShowArea ? Mapper.Utility.FormatArea(circle.Area, 1) : "";
+			_areaText.Text = circle.ShowArea ? Utility.FormatArea(circle.Area, 1) : "";
 			// Moves the area label to the side away from the radius arrow so the two labels do not
 			// overlap.
 			_areaText.Offset = _radiusNode.CenterUtm.Y > _centerNode.CenterUtm.Y ? -12 : 12;
 
-			MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint> { _centerNode, _radiusNode }); ;
+			MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint> { _centerNode, _radiusNode }, true, true, 1); ;
 			MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, new List<IShape>{ _measurementShape, _measurementText, _areaText, _circleShape});
 
 			// Nodes are published first and then hidden outside Edit mode, so during creation only

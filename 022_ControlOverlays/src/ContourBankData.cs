@@ -18,7 +18,6 @@ using System.Xml.Serialization;
 using SurfaceLib.HelperCode;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
-using CommonLib.Geometry;
 
 
 namespace ControlOverlays
@@ -183,7 +182,7 @@ namespace ControlOverlays
             ((ContourBankEditor)Editor).UpdateMapProfileIndicators();
             return;
           }
-          if (propertyNames == nameof(SweepLine<Contour>.SweepProfile) + "." + nameof(SweepProfile.Guidelines))
+          if (propertyNames == nameof(SweepProfile) + "." + nameof(SweepProfile.Guidelines))
           {
             DrawGuideLines();
           }

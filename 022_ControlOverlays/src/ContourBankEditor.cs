@@ -28,6 +28,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using static ControlOverlays.HelperCode.ContourCalculations;
+using ContourStopReason = ControlOverlays.HelperCode.ContourStopReason;
 
 namespace ControlOverlays
 {
@@ -602,7 +603,7 @@ namespace ControlOverlays
                         DisplayName = false,
                         PointName = POTENTIAL_NODE_NAME,
                         PointToolTip = "Click to insert vertex at this location",
-                        DraggablePointType = DraggablePointTypes.CrossX,
+                        DraggablePointType = DraggablePointTypes.Cross,
                         FillColor = Colors.Red,
                         PixelWidth = 10.5,
                         PixelHeight = 10.5
@@ -612,9 +613,9 @@ namespace ControlOverlays
             }
         }
 
-        public override MappingCursorType CreateCursor => MappingCursorType.crosshairs;
+        public override MappingCursorType CreateCursor => MappingCursorType.Cross;
 
-        public override MappingCursorType EditCursor => MappingCursorType.crosshairs;
+        public override MappingCursorType EditCursor => MappingCursorType.Cross;
 
         /// <summary>
         /// Handles presses on start and stop nodes. A left-click on the potential node inserts a
@@ -777,7 +778,7 @@ namespace ControlOverlays
                     break;
                 case nameof(ContourBankData.StopLines):
                     if(MapControl != null)
-                        Commands.ResetUndoRedo.Execute(null, MapControl);
+                        ControlLayerManagement.Commands.ResetUndoRedo.Execute(null, MapControl);
                     drawStopLines();
                     drawStopLinesNodes();
                     break;
@@ -1000,7 +1001,7 @@ namespace ControlOverlays
                             pt1Tmp = pt1Tmp.RotatePointAroundPoint(startOfLine, 90);
                             pt2Tmp = pt2Tmp.RotatePointAroundPoint(startOfLine, 90);
 
-                            var bearing = pt1Tmp.Points2Bearing(pt2Tmp);
+                            var bearing = GeoCalcs.Points2Bearing(pt1Tmp, pt2Tmp);
 
                             var pt1 = onLine.MovePoint(bearing, startX);
                             var pt2 = onLine.MovePoint(bearing, stopX);
@@ -1095,7 +1096,7 @@ namespace ControlOverlays
                     pt1Tmp = pt1Tmp.RotatePointAroundPoint(startOfLine, 90);
                     pt2Tmp = pt2Tmp.RotatePointAroundPoint(startOfLine, 90);
 
-                    var bearing = pt1Tmp.Points2Bearing(pt2Tmp);
+                    var bearing = GeoCalcs.Points2Bearing(pt1Tmp, pt2Tmp);
 
                     var pt1 = onLine.MovePoint(bearing, startX); 
                     var pt2 = onLine.MovePoint(bearing, stopX);
@@ -1294,7 +1295,7 @@ namespace ControlOverlays
                         PointName = ABCPointNames.IndexToName(i),
                         CenterUtm = startLine[i],
                         PointToolTip = "Click and drag to alter the position of this point. Right-click to remove it.",
-                        DraggablePointType = DraggablePointTypes.CrossX,
+                        DraggablePointType = DraggablePointTypes.Cross,
                         FillColor = Colors.White,
                     });
                 }
@@ -1356,7 +1357,7 @@ namespace ControlOverlays
                             PointName = "_" + index.ToString(),
                             CenterUtm = segment[i],
                             PointToolTip = "Click and drag to alter the position of this point. Right-click to remove it.",
-                            DraggablePointType = DraggablePointTypes.CrossX,
+                            DraggablePointType = DraggablePointTypes.Cross,
                             FillColor = Colors.White,
                             BorderColor = Colors.Red,
                         });
@@ -1421,7 +1422,7 @@ namespace ControlOverlays
                     foreach (var contour in contourSet.Contours)
                     {
                         token.ThrowIfCancellationRequested();
-                        if(contour.Direction == Handedness.Either || contour.Direction == Handedness.Right)
+                        if(contour.Direction == Handedness.Both || contour.Direction == Handedness.Right)
                             if(contour.RightStopReason != ContourStopReason.Breach)
                             {
                                 var rightMarker = stopReasonToMarker(contour.RightStopReason, id4++);
@@ -1436,7 +1437,7 @@ namespace ControlOverlays
                                     }
                                 }
                             }
-                        if(contour.Direction == Handedness.Left || contour.Direction == Handedness.Either)
+                        if(contour.Direction == Handedness.Left || contour.Direction == Handedness.Both)
                             if(contour.LeftStopReason != ContourStopReason.Breach)
                             {
                                 var leftMarker = stopReasonToMarker(contour.LeftStopReason, id4++);
@@ -1474,9 +1475,9 @@ namespace ControlOverlays
                 case ContourStopReason.ImpassibleNeighborhood:
                     return new ShapePoint(PointTypes.Cross, 15, Colors.Gray, id);
                 case ContourStopReason.StopPolyLine:
-                    return new ShapePoint(PointTypes.StarGeometry, 15, Colors.Purple, id);
+                    return new ShapePoint(PointTypes.Star, 15, Colors.Purple, id);
                 case ContourStopReason.WaterErosion:
-                    return new ShapePoint(PointTypes.StarGeometry, 15, Colors.Red, id);
+                    return new ShapePoint(PointTypes.Star, 15, Colors.Red, id);
                 default:
                     // probably only an error case
                     return new ShapePoint(PointTypes.Triangle, 15, Colors.Yellow, id);
@@ -1571,7 +1572,7 @@ namespace ControlOverlays
 
         private RasterStore createRasterStoreUsingBresenhamLines(List<Point<int>> points, RasterStore raster)
         {
-            var copy = raster.Clone(null);
+            var copy = raster.Clone();
             int columnCount = copy.ColumnCount;
             int rowCount = copy.RowCount;
             double nullValue = copy.NullValue;
@@ -1825,7 +1826,7 @@ namespace ControlOverlays
 
                 //create a layer with the output
                 var layer = _data.SelectedSurface.Clone();
-                layer.SurfaceType = SurfaceType.Design;
+                layer.SurfaceType = SurfaceType.DesignSurface;
                 layer.IsTemporaryLayer = isPreview;
                 layer.DisplayName = "Contour Balanced Dirt Design";
                 layer.GridLayer.Grid = result.Grid;
@@ -1833,7 +1834,7 @@ namespace ControlOverlays
 
                 _data.CreatedDesignSurfaces.Add(layer);
                 _data.CreatedDesignBalanceSurfaces.Add(layer);
-                Commands.LayerAddDesignElevation.Execute(new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, SerializableGridLayer?>(layer, layer, 0, true, null), MapControl);
+                ControlLayerManagement.Commands.LayerAddDesignElevation.Execute(new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, SerializableGridLayer?>(layer, layer, 0, true, null), MapControl);
                 _data.HasDesignBalanceLayer = true;
 
 
@@ -1961,7 +1962,7 @@ namespace ControlOverlays
                     if (OverlayEditor.IsInUnitTest)
                         _data.ElevationLayers.Remove(_data.ActiveDesignSurface);
                     else
-                        Commands.LayerDelete.Execute(new Tuple<LayerVariablesCollection, int>(elevationLayers, designLayerIndex), MapControl);
+                        ControlLayerManagement.Commands.LayerDelete.Execute(new Tuple<LayerVariablesCollection, int>(elevationLayers, designLayerIndex), MapControl);
                 }
 
                 _data.ActiveDesignSurface = null;
@@ -1972,7 +1973,7 @@ namespace ControlOverlays
                 //create a layer with the output
                 var layer = sourceLayer.Clone();
                 _data.ActiveDesignRaster = designRaster;
-                layer.SurfaceType = SurfaceType.Design;
+                layer.SurfaceType = SurfaceType.DesignSurface;
                 layer.IsTemporaryLayer = true;
                 layer.DisplayName = designName ?? formatOutputName(sourceLayer.DisplayName);
                 layer.GridLayer.Grid = designRaster.Grid;
@@ -1985,7 +1986,7 @@ namespace ControlOverlays
                 if (OverlayEditor.IsInUnitTest)
                     _data.ElevationLayers.Add(_data.ActiveDesignSurface);
                 else
-                    Commands.LayerAddDesignElevation.Execute(new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, SerializableGridLayer?>(_data.ActiveDesignSurface, _data.ActiveDesignSurface, 0, true, null), MapControl);
+                    ControlLayerManagement.Commands.LayerAddDesignElevation.Execute(new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, SerializableGridLayer?>(_data.ActiveDesignSurface, _data.ActiveDesignSurface, 0, true, null), MapControl);
             }
 
             if (_data.StatsWindowOpen)
@@ -2000,8 +2001,8 @@ namespace ControlOverlays
             if (!_data.ShowCutFillSurface || design == null)
                 return;
             // A null result is recorded with grid sizes in telemetry, and no overlay is shown.
-            var r = ElevationLayerVariables.CreateDifferenceLayer(new[] { design }, new[] { source }, out var layer);
-            if (r == null)
+            var layer = ElevationLayerVariables.CreateDifferenceLayer(new[] { design }, new[] { source }, out _);
+            if (layer == null)
             {
                 var designGrid = design?.GridLayer;
                 var sourceGrid = source?.GridLayer;
@@ -2054,7 +2055,7 @@ namespace ControlOverlays
             if (_data.CreatedDesignBalanceSurfaces != null)
             {
                 //Delete contour design balance layers on the map control
-                Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.ElevationLayers, _data.CreatedDesignBalanceSurfaces), MapControl);
+                ControlLayerManagement.Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.ElevationLayers, _data.CreatedDesignBalanceSurfaces), MapControl);
 
                 //Delete the balance layers from the created design surfaces list
                 _data.CreatedDesignSurfaces.RemoveAll(_data.CreatedDesignBalanceSurfaces);
@@ -2084,18 +2085,18 @@ namespace ControlOverlays
                     //Ok, we're set up with the persist changes method. We want to remove the current, temporary
                     //surface and display the already-added, non-temporary surface. 
                     //If there is a non-temporary, keep it. Otherwise, remove the temporary.
-                    Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.ElevationLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
-                    Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer && s is Models.PolylineOverlay).ToList()), MapControl);
+                    ControlLayerManagement.Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.ElevationLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
+                    ControlLayerManagement.Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer && s is Models.PolylineOverlay).ToList()), MapControl);
 
                     if (newestSurface != null)
                     {
-                        Commands.LayerAddDesignElevation.Execute(new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, MapLib.SerializableGridLayer?>(newestSurface, newestSurface, 0, true, null), MapControl);
+                        ControlLayerManagement.Commands.LayerAddDesignElevation.Execute(new Tuple<ElevationLayerVariables, ElevationLayerVariables, int, bool, MapLib.SerializableGridLayer?>(newestSurface, newestSurface, 0, true, null), MapControl);
                     }
                     _data.AutoUpdateChanges = false;
                 }
                 else
                 {
-                    // The tests don't like Commands.LayersDelete
+                    // The tests don't like ControlLayerManagement.Commands.LayersDelete
                     if (OverlayEditor.IsInUnitTest)
                     {
                         _data.ElevationLayers.RemoveAll(_data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList());
@@ -2105,8 +2106,8 @@ namespace ControlOverlays
                     {
 
 
-                        Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.ElevationLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
-                        Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
+                        ControlLayerManagement.Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.ElevationLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
+                        ControlLayerManagement.Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.CreatedDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
                     }
                     _data.CreatedDesignSurfaces.Clear();
                     _data.ActiveDesignSurface = null;
@@ -2164,8 +2165,8 @@ namespace ControlOverlays
                 _data.CreatedDesignSurfaces.Add(contourPolyline);
                 // Layer collections are changed on the UI dispatcher.
                 System.Windows.Application.Current.Dispatcher.Invoke(() => {
-                    Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.OverlayLayers.Where(l => l.Id == _data.PersistOverlaylayer.Id).ToList()), MapControl);
-                    Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.CreatedDesignSurfaces), MapControl);
+                    ControlLayerManagement.Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.OverlayLayers.Where(l => l.Id == _data.PersistOverlaylayer.Id).ToList()), MapControl);
+                    ControlLayerManagement.Commands.LayersDelete.Execute(new Tuple<LayerVariablesCollection, List<LayerVariables>>(_data.OverlayLayers, _data.CreatedDesignSurfaces), MapControl);
                     _data.OverlayLayers.Insert(0, contourPolyline);
                 });
             }

@@ -1,7 +1,6 @@
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
 using CommonLib.HelperCode;
-using CommonLib.PersistentCollections;
 using Mapper;
 using Shapes;
 using System.Collections.Generic;
@@ -27,9 +26,9 @@ namespace ControlOverlays
       : base(mapper, layer)
     {}
 
-    public override Mapper.HelperCode.MappingCursorType CreateCursor => Mapper.HelperCode.MappingCursorType.CircleRed;
+    public override Mapper.HelperCode.MappingCursorType CreateCursor => Mapper.HelperCode.MappingCursorType.InspectCircle;
 
-    public override Mapper.HelperCode.MappingCursorType EditCursor => Mapper.HelperCode.MappingCursorType.RegularCursor;
+    public override Mapper.HelperCode.MappingCursorType EditCursor => Mapper.HelperCode.MappingCursorType.Default;
 
     protected override void MapControl_MouseDownEvent(object sender, MapControl.OnMouseUpOrDownEventArgs e)
     {
@@ -274,7 +273,7 @@ namespace ControlOverlays
         return null;
 
       // don't add labels
-      if (layer.LabelsType == LabelsOption.None)
+      if (layer.LabelsType == ContourLabelType.None)
         return null;
       
       // get the labels

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using ControlOverlays.ContoursTool.ContourModels;
-using static CommonLib.HelperCode;
+using CommonLib.HelperCode;
 
 namespace ControlOverlays
 {
@@ -55,11 +55,11 @@ namespace ControlOverlays
             }
             // A contour whose Direction is neither of the two named values still takes the offset
             // in both directions.
-            if (!isUphill && contour.Direction != Handedness.CounterClockwise)
+            if (!isUphill && contour.Direction != Handedness.Left)
             {
                 distance += contour.PathRight2DLength;
             }
-            else if (isUphill && contour.Direction != Handedness.Clockwise)
+            else if (isUphill && contour.Direction != Handedness.Right)
             {
                 distance -= contour.PathLeft2DLength;
             }
@@ -72,11 +72,11 @@ namespace ControlOverlays
         /// </summary>
         public static double Convert(Contour contour, bool isUphill, double distance)
         {
-            if (!isUphill && contour.Direction != Handedness.CounterClockwise)
+            if (!isUphill && contour.Direction != Handedness.Left)
             {
                 distance -= contour.PathRight2DLength;
             }
-            else if (isUphill && contour.Direction != Handedness.Clockwise)
+            else if (isUphill && contour.Direction != Handedness.Right)
             {
                 distance += contour.PathLeft2DLength;
             }

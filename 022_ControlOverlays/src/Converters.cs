@@ -175,6 +175,8 @@ namespace ControlOverlays
 		private static readonly Typeface DEFAULTTYPEFACE = new Typeface("Arial");
 		private static readonly Brush BLACKBRUSH = new SolidColorBrush(Colors.Black);
 
+		public static readonly Color ColorWhite = Colors.White;
+
 		/// <summary>
 		/// Renders a standard DOM object in WPF to a bitmap that can then
 		/// be saved as a resource, shown temporarily or permanently on
@@ -230,7 +232,7 @@ namespace ControlOverlays
 		/// <param name="offset">distance to move the text up</param>
 		/// <returns></returns>
 		public static System.Windows.Shapes.Path CreateTextPath(System.Windows.Point textCenter, string text, double size,
-															Color textColor, Typeface typeface, double angle, double offset)
+															Color textColor, Typeface typeface = null, double angle = 0, double offset = 0)
 		{
 			if (typeface == null)
             {
@@ -304,7 +306,7 @@ namespace ControlOverlays
 		/// <param name="invertedY"></param>
 		/// <returns></returns>
 		public static System.Windows.Shapes.Path CreateLinePath(System.Windows.Point startPoint, System.Windows.Point endPoint,
-											 Color color, double thickness, DashStyle dashStyle, bool invertedY)
+											 Color color, double thickness, DashStyle dashStyle, bool invertedY = true)
 		{
 			return CreateLinePath(startPoint, endPoint, color, thickness, dashStyle, invertedY, 0, 0);
 		}
@@ -400,8 +402,8 @@ namespace ControlOverlays
 		/// <returns></returns>
 		public static System.Windows.Shapes.Path CreateArrowPath(System.Windows.Point startPoint, System.Windows.Point endPoint,
 											 bool arrowAtStart, bool arrowAtEnd, double arrowHeadSize,
-											 Color color, double thickness, DashStyle dashStyle, bool invertedY,
-											 double offset, double offsetAngle)
+											 Color color, double thickness, DashStyle dashStyle = null, bool invertedY = true,
+											 double offset = 0, double offsetAngle = 0)
 		{
 			Geometry shape = CreateArrowGeometry(
 										  startPoint, endPoint,

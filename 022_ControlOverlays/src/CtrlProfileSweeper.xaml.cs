@@ -348,7 +348,7 @@ namespace ControlOverlays
 				// handles and the area series.
 				foreach (var s in addedList) ProfileModel.Series.Insert(0, s);
 
-				ProfileModel.InvalidatePlot();
+				ProfileModel.InvalidatePlot(true);
 			}
 		}
 
@@ -1620,7 +1620,7 @@ namespace ControlOverlays
 			DeselectAllNodes();
 			ProfileModel.ResetAllAxes();
 			elevationPlot.UpdateLayout();
-			ProfileModel.InvalidatePlot();
+			ProfileModel.InvalidatePlot(true);
 			ProfileModel.ZoomAllAxes(ZOOMRATE);
 			setBatterArrows();
 		}
@@ -1791,7 +1791,7 @@ namespace ControlOverlays
 				if (leftBezierHandles == null) return;
 
 				//Sort out the left handle vs right handle (end node)
-				LeftBezierProfileLine.MarkerType = SelectedSweepProfile.Nodes[index].CurveLink == CurveLink.Free
+				LeftBezierProfileLine.MarkerType = SelectedSweepProfile.Nodes[index].CurveLink == CurveLink.Corner
 					? MarkerType.Square
 					: MarkerType.Diamond;
 				LeftBezierProfileLine.Points.Add(PointSeries.Points[index]);
@@ -1805,7 +1805,7 @@ namespace ControlOverlays
 			var centerBezierHandles = loadHandleValues(PointSeries.Points[index], Direction.Center);
 			if (centerBezierHandles == null) return;
 
-			CenterBezierProfileLine.MarkerType = SelectedSweepProfile.Nodes[index].CurveLink == CurveLink.Free
+			CenterBezierProfileLine.MarkerType = SelectedSweepProfile.Nodes[index].CurveLink == CurveLink.Corner
 				? MarkerType.Square
 				: MarkerType.Diamond;
 			//Check if we are on the first one (only want right handle)
@@ -1821,7 +1821,7 @@ namespace ControlOverlays
 				var rightBezierHandles = loadHandleValues(PointSeries.Points[index], Direction.Right);
 				if (rightBezierHandles == null) return;
 
-				RightBezierProfileLine.MarkerType = SelectedSweepProfile.Nodes[index].CurveLink == CurveLink.Free
+				RightBezierProfileLine.MarkerType = SelectedSweepProfile.Nodes[index].CurveLink == CurveLink.Corner
 					? MarkerType.Square
 					: MarkerType.Diamond;
 				RightBezierProfileLine.Points.Add(rightBezierHandles[0]);
@@ -1942,13 +1942,13 @@ namespace ControlOverlays
 				centerInfoTextbox.Text = string.Format("Warning: {0} design by {1:N2}m",
 					(elevationAt00 > 0 ? "Above" : "Below"), elevationAt00);
 				centerInfoTextbox.Foreground = Brushes.Red;
-				centerInfoTextbox.FontWeight = FontWeights.Bold;
+				centerInfoTextbox.FontWeight = System.Windows.FontWeights.Bold;
 				centerInfoTextbox.ToolTip = "The cross section design doesn't go through (0,0). This will cause your design height to deviate from that specified in the long section. Most of the time, cross sections should go through (0,0).";
 			}
 			else
 			{
 				centerInfoTextbox.ToolTip = "";
-				centerInfoTextbox.FontWeight = FontWeights.Normal;
+				centerInfoTextbox.FontWeight = System.Windows.FontWeights.Normal;
 				centerInfoTextbox.Text = "Path centerline is at (0,0)";
 				centerInfoTextbox.Foreground = Brushes.Black;
 			}
@@ -2100,12 +2100,12 @@ namespace ControlOverlays
 			if (SelectedSweepProfile.IsZoomUpdate && ProfileModel.PlotType == PlotType.XY)
 			{
 				ProfileModel.ResetAllAxes();
-				ProfileModel.InvalidatePlot();
+				ProfileModel.InvalidatePlot(true);
 				ProfileModel.ZoomAllAxes(ZOOMRATE);
 				SelectedSweepProfile.IsZoomUpdate = false;
 			}
 
-			ProfileModel.InvalidatePlot();
+			ProfileModel.InvalidatePlot(true);
 		}
 
 		public static List<CustomDataPoint> ConvertToCustomDataPoint(List<DataPoint> dPointList)
@@ -2332,8 +2332,8 @@ namespace ControlOverlays
 					}
 
 					//Unlink the handles if changing to a straight curve
-					if (c == CurveType.Straight && newNodeContext.CurveLink == CurveLink.Tangential)
-						newNodeContext.CurveLink = CurveLink.Free;
+					if (c == CurveType.Straight && newNodeContext.CurveLink == CurveLink.Smooth)
+						newNodeContext.CurveLink = CurveLink.Corner;
 				}
 			}
 		}
@@ -2351,7 +2351,7 @@ namespace ControlOverlays
 		private void defaultZoom_Click(object sender, RoutedEventArgs e)
 		{
 			ProfileModel.ResetAllAxes();
-			ProfileModel.InvalidatePlot();
+			ProfileModel.InvalidatePlot(true);
 			ProfileModel.ZoomAllAxes(ZOOMRATE);
 		}
 

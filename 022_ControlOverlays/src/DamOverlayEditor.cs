@@ -49,11 +49,11 @@ namespace ControlOverlays
         public DamOverlayEditor(MapControl mapper, ControlOverlays.Models.DamOverlay layer, DamOverlayEditor parentEditor)
             : base(mapper, layer, parentEditor)
         {
-            _draggableNodes.Add(DraggablePointTypes.RotatePoint,
+            _draggableNodes.Add(DraggablePointTypes.Triangle,
                 System.Windows.Media.Colors.Gray,
                 12,
                 "Click and drag to move whole polygon around");
-            _draggableNodes.Add(DraggablePointTypes.MoveAllShapes,
+            _draggableNodes.Add(DraggablePointTypes.Cross,
                 System.Windows.Media.Colors.Gray,
                 12,
                 "Click and drag to rotate");
@@ -262,7 +262,7 @@ namespace ControlOverlays
                         DisplayName = false,
                         PointName = POTENTIAL_NODE_NAME,
                         PointToolTip = "Click to insert vertex at this location",
-                        DraggablePointType = DraggablePointTypes.MoveAllShapes,
+                        DraggablePointType = DraggablePointTypes.Cross,
                         FillColor = System.Windows.Media.Colors.Red,
                         PixelWidth = 10.5,
                         PixelHeight = 10.5
@@ -274,8 +274,8 @@ namespace ControlOverlays
 
         #endregion Potential Node
 
-        public override MappingCursorType CreateCursor => MappingCursorType.CreateCurve;
-        public override MappingCursorType EditCursor => MappingCursorType.Arrow;
+        public override MappingCursorType CreateCursor => MappingCursorType.Pencil;
+        public override MappingCursorType EditCursor => MappingCursorType.Default;
 
         private double _rotation { get; set; }
 
@@ -498,8 +498,8 @@ namespace ControlOverlays
                 _angleShapes.AddArc(new System.Windows.Media.SolidColorBrush(MeasurementColor), MeasurementThickness, MeasurementDashStyle, layerIndex++);
                 _angleTexts.Add("", System.Windows.Media.Colors.Black, MeasurementTextSize, layerIndex++);
 
-                _nodes.Add(DraggablePointTypes.RotatePoint, NODE_COLOR, 12);
-                _nodes.Add(DraggablePointTypes.RotatePoint, NODE_COLOR, 12);
+                _nodes.Add(DraggablePointTypes.Triangle, NODE_COLOR, 12);
+                _nodes.Add(DraggablePointTypes.Triangle, NODE_COLOR, 12);
 
                 // Two vertices are added: one fixed, and one that follows the mouse on line 502.
                 _data.AddVertex(geoLocation);
@@ -508,7 +508,7 @@ namespace ControlOverlays
                 return;
             }
 
-            _nodes.Add(DraggablePointTypes.RotatePoint, NODE_COLOR, 12);
+            _nodes.Add(DraggablePointTypes.Triangle, NODE_COLOR, 12);
             _data.AddVertex(geoLocation);
         }
 
@@ -516,7 +516,7 @@ namespace ControlOverlays
         {
             Point realWorldPoint = e.location_Real;
 
-            MapControl.TypeOfCursor = MappingCursorType.InsertVertex;
+            MapControl.TypeOfCursor = MappingCursorType.CrossA;
             MapControl.SetLayerOpacity(POTENTIAL_NODE_LAYER_NAME, 0);
 
             if (EditMode == OverlayEditMode.Create)
@@ -540,7 +540,7 @@ namespace ControlOverlays
                 if (diffVector.Length <= 100) // mouse to line within 100 units
                 {
                     _potentialNode.CenterUtm = proximity;
-                    MapControl.UpdateDraggablePointsLayer(POTENTIAL_NODE_LAYER_NAME, new List<DraggablePoint>() { _potentialNode }, true, false);
+                    MapControl.UpdateDraggablePointsLayer(POTENTIAL_NODE_LAYER_NAME, new List<DraggablePoint>() { _potentialNode }, true, false, 1);
                     _potentialPoint = proximity;
                     _potentialPointIndex = linePoint1Index;
                     MapControl.SetLayerOpacity(POTENTIAL_NODE_LAYER_NAME, 1);
@@ -934,7 +934,7 @@ namespace ControlOverlays
                 for (int j = 0; j < count; ++j)
                 {
                     // Only the first node of each polygon is red.
-                    _nodes.Add(DraggablePointTypes.MoveAllShapes, nodeColor, 12);
+                    _nodes.Add(DraggablePointTypes.Cross, nodeColor, 12);
                     nodeColor = NODE_COLOR; // set it back to the default value after below node setting
 
                     //End Lines
@@ -983,7 +983,9 @@ namespace ControlOverlays
                         CellArea * CutPixelCount,
                         FillM3,
                         CellArea * FillPixelCount,
-                        CellArea * (CutPixelCount + FillPixelCount));
+                        CellArea * (CutPixelCount + FillPixelCount),
+                        null,
+                        null);
                 }
                 return null;
             }
@@ -1814,7 +1816,7 @@ namespace ControlOverlays
             // replace old render
             // create the dam Surface
             ActiveDesignSurface = sourceLayer.Clone();
-            ActiveDesignSurface.SurfaceType = SurfaceType.DAMS;
+            ActiveDesignSurface.SurfaceType = SurfaceType.DesignSurface;
             ActiveDesignSurface.IsTemporaryLayer = true;
             ActiveDesignSurface.DisplayName = formatOutputName(ActiveDesignSurface.Name);
             ActiveDesignSurface.GridLayer.Grid = designRaster.Grid;

@@ -89,7 +89,7 @@ namespace ControlOverlays
 
         public void AddPoint(int id)
         {
-            AddPoint(PointTypes.Rectangle, 2.0, Brushes.LightBlue, id);
+            AddPoint(PointTypes.Box, 2.0, Brushes.LightBlue, id);
         }
 
         public void AddPoint(PointTypes type, double size, SolidColorBrush fill, int id)

@@ -4,14 +4,12 @@ using Mapper.HelperCode;
 using CommonLib.HelperCode;
 
 using System.Windows;
-using Utility = ControlOverlays.Utility;
 using System.Collections.Generic;
 using System;
 using System.Windows.Input;
 using System.Linq;
 using System.Windows.Media;
 using System.ComponentModel;
-using Settings = ControlOverlays.Properties.Settings;
 using static ControlOverlays.Models.ElevationsGridOverlay;
 using Shapes;
 using ControlLayerManagement.Models;
@@ -54,12 +52,12 @@ namespace ControlOverlays
                 if (_nodes_ == null)
                 {
                     _nodes_ = new NodeList(this.Layer.MapperId);
-                    _nodeCenter = _nodes_.Add(DraggablePointTypes.CircleHollow, NODE_COLOR, 12);
-                    _nodeCellSize = _nodes_.Add(DraggablePointTypes.SquareFilled, NODE_COLOR, 12.0*0.7);
+                    _nodeCenter = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12);
+                    _nodeCellSize = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12.0*0.7);
                     _nodeLength = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12);
-                    _nodeWidth = _nodes_.Add(DraggablePointTypes.SquareFilled, NODE_COLOR, 12);
-                    _nodeLength2 = _nodes_.Add(DraggablePointTypes.SquareFilled, NODE_COLOR, 12);
-                    _nodeWidth2 = _nodes_.Add(DraggablePointTypes.SquareFilled, NODE_COLOR, 12);
+                    _nodeWidth = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12);
+                    _nodeLength2 = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12);
+                    _nodeWidth2 = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12);
                 }
                 return _nodes_;
             }
@@ -149,8 +147,8 @@ namespace ControlOverlays
         }
 
 
-        public override MappingCursorType CreateCursor { get { return MappingCursorType.PlacePoint; } }
-        public override MappingCursorType EditCursor { get { return MappingCursorType.Arrow; } }
+        public override MappingCursorType CreateCursor { get { return MappingCursorType.PickPoint; } }
+        public override MappingCursorType EditCursor { get { return MappingCursorType.Default; } }
 
 
         protected override void MapControl_DraggablePointMouseDown(object sender, KeyValuePair<string, Point> dragData)
@@ -573,9 +571,9 @@ namespace ControlOverlays
 
         protected override void OnEditModeChange(OverlayEditMode previousEditMode, OverlayEditMode currentEditMode)
         {
-            // Leaving edit mode for disabled removes the edit-only layers (extent and grid lines),
+            // Leaving edit mode removes the edit-only layers (extent and grid lines),
             // which Update does not clear itself.
-            if ((previousEditMode == OverlayEditMode.Edit) && (currentEditMode == OverlayEditMode.Disabled))
+            if ((previousEditMode == OverlayEditMode.Edit) && (currentEditMode == OverlayEditMode.None))
             {
                 MapControl.DeleteInteractiveVectorLayer(this.MapperLayerNameShapes);
                 MapControl.DeleteInteractiveVectorLayer(this.MapperLayerNameShapes2);

@@ -27,7 +27,6 @@ using SharpKml.Engine;
 using Shapes;
 using VectorStructures;
 using VectorStructures.Boundaries;
-using VectorStructures.Polygons;
 using LineString = SharpKml.Dom.LineString;
 using Point = SharpKml.Dom.Point;
 using Polygon = SharpKml.Dom.Polygon;
@@ -353,7 +352,7 @@ namespace ControlOverlays
         /// </summary>
         public static List<LayerVariables> ImportKmlAsBoundary(string path, int utmZone, string utmNs, bool separateLayers, bool ignoreGeometryValidity, out GeometryValidityErrors geometryValidityErrors)
         {
-            geometryValidityErrors = GeometryValidityErrors.NONE;
+            geometryValidityErrors = GeometryValidityErrors.None;
             var kml = LoadKml(path);
             if (kml.Root == null)
             {
@@ -389,7 +388,7 @@ namespace ControlOverlays
                             if (!ignoreGeometryValidity)
                             {
                                 geometryValidityErrors = boundary.IsGeometryValid();
-                                if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION)
+                                if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection)
                                 {
                                     // Autocorrect is offered only for self-intersection. Other
                                     // errors leave the error set and stop the loop.
@@ -403,7 +402,7 @@ namespace ControlOverlays
 
                             // The error persists after a break, so the caller sees it through the
                             // out parameter.
-                            if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors != GeometryValidityErrors.None)
                             {
                                 break;
                             }
@@ -429,7 +428,7 @@ namespace ControlOverlays
                     if (!ignoreGeometryValidity)
                     {
                         geometryValidityErrors = boundary.IsGeometryValid();
-                        if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION)
+                        if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want T3D to autocorrect your data?", "Boundary import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -439,7 +438,7 @@ namespace ControlOverlays
                         }
                     }
 
-                    if (geometryValidityErrors == GeometryValidityErrors.NONE)
+                    if (geometryValidityErrors == GeometryValidityErrors.None)
                     {
                         addLayer(list, boundary);
                     }
@@ -466,7 +465,7 @@ namespace ControlOverlays
         /// </summary>
         public static List<LayerVariables> ImportKmlAsRegion(string path, int utmZone, string utmNs, bool separateLayers, bool ignoreGeometryValidity,out GeometryValidityErrors geometryValidityErrors)
         {
-            geometryValidityErrors = GeometryValidityErrors.NONE;
+            geometryValidityErrors = GeometryValidityErrors.None;
             var kml = LoadKml(path);
             if (kml.Root == null)
             {
@@ -504,7 +503,7 @@ namespace ControlOverlays
                             }
 
                             // An invalid shape is not added to the list
-                            if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors != GeometryValidityErrors.None)
                             {
                                 break;
                             }
@@ -531,7 +530,7 @@ namespace ControlOverlays
                     }
 
                     // An invalid shape is not added to the list
-                    if (geometryValidityErrors == GeometryValidityErrors.NONE)
+                    if (geometryValidityErrors == GeometryValidityErrors.None)
                     {
                         addLayer(list, region);
                     }
@@ -587,7 +586,7 @@ namespace ControlOverlays
         /// </summary>
         public static List<LayerVariables> ImportMultiplaneBoundaryAsBoundary(string path,ref int utmZone, ref string utmNs, bool ignoreGeometryValidity, out GeometryValidityErrors geometryValidityErrors)
         {
-            geometryValidityErrors = GeometryValidityErrors.NONE;
+            geometryValidityErrors = GeometryValidityErrors.None;
          var points = LoadMultiplaneBounday(path, ref utmZone, ref utmNs);
             if (points == null)
             {
@@ -613,7 +612,7 @@ namespace ControlOverlays
                     {
                         // If the shape is self intersecting tell the user and don't add it to the list
                         geometryValidityErrors = region.IsGeometryValid();
-                        if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION && i == 0)
+                        if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection && i == 0)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want T3D to autocorrect your data?", "Boundary import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -627,7 +626,7 @@ namespace ControlOverlays
 
                         // An invalid shape the user accepts is added here, and the break below
                         // prevents it being added a second time.
-                        if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                        if (geometryValidityErrors != GeometryValidityErrors.None)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want to proceed without geometry validity checks? (Weirdness may ensue).", "Boundary import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -637,7 +636,7 @@ namespace ControlOverlays
                     }
 
                     // If the shape is self intersecting tell the user and don't add it to the list
-                  if(geometryValidityErrors != GeometryValidityErrors.NONE)
+                  if(geometryValidityErrors != GeometryValidityErrors.None)
                     {
                         break;
                     }
@@ -755,22 +754,22 @@ namespace ControlOverlays
             string errorMessage = "";
             switch (geometryValidityErrors)
             {
-                case GeometryValidityErrors.NONE:
+                case GeometryValidityErrors.None:
                     errorMessage = "The imported geometries are problematic because... we're not sure why because :-|";
                     break;
-                case GeometryValidityErrors.SELF_INTERSECTION:
+                case GeometryValidityErrors.SelfIntersection:
                     errorMessage = "The imported geometries are problematic because there is some self intersection activity going on.";
                     break;
-                case GeometryValidityErrors.OVERLAP:
+                case GeometryValidityErrors.Overlap:
                     errorMessage = "The imported geometries are problematic because there is some overlap activity going on.";
                     break;
-                case GeometryValidityErrors.INVALID_RING:
+                case GeometryValidityErrors.InternalRing:
                     errorMessage = "We can see there are some issues with internal rings.";
                     break;
-                case GeometryValidityErrors.INVALID_WINDING_DIRECTION:
+                case GeometryValidityErrors.Winding:
                     errorMessage = "We can see there are some issues with this data due to winding direction.";
                     break;
-                case GeometryValidityErrors.INVALID_POINT:
+                case GeometryValidityErrors.InvalidPoints:
                     errorMessage = "The imported geometries are problematic because there are some invalid points.";
                     break;
             }
@@ -784,7 +783,7 @@ namespace ControlOverlays
         /// </summary>
         public static List<LayerVariables> ImportMultiplaneBoundaryAsRegion(string path, ref int utmZone, ref string utmNs, bool ignoreGeometryValidity, out GeometryValidityErrors geometryValidityErrors)
         {
-            geometryValidityErrors = GeometryValidityErrors.NONE;
+            geometryValidityErrors = GeometryValidityErrors.None;
             var points = LoadMultiplaneBounday(path, ref utmZone, ref utmNs);
             if (points == null)
             {
@@ -810,7 +809,7 @@ namespace ControlOverlays
                     {
                         // If the shape is self intersecting tell the user and don't add it to the list
                         geometryValidityErrors = region.IsGeometryValid();
-                        if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION && i ==0)
+                        if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection && i ==0)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want T3D to autocorrect your data?", "Region import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -820,7 +819,7 @@ namespace ControlOverlays
                             }
                         }
 
-                        if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                        if (geometryValidityErrors != GeometryValidityErrors.None)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want to proceed without geometry validity checks? (Weirdness may ensue).", "Region import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -830,7 +829,7 @@ namespace ControlOverlays
                     }
 
                     // If the shape is self intersecting tell the user and don't add it to the list
-                    if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                    if (geometryValidityErrors != GeometryValidityErrors.None)
                     {
                         break;
                     }
@@ -874,7 +873,7 @@ namespace ControlOverlays
                     {
                         GeometryValidityErrors geometryValidityErrors = region.IsGeometryValid();
                         //If the shape is self intersecting tell the user and don't add it to the list
-                        if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION)
+                        if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want T3D to autocorrect your data?", "Region import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -885,7 +884,7 @@ namespace ControlOverlays
                         }
 
                         bool addRegion = false;
-                        if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                        if (geometryValidityErrors != GeometryValidityErrors.None)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want to proceed without geometry validity checks? (Weirdness may ensue).", "Region import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -916,7 +915,7 @@ namespace ControlOverlays
                 {
                     GeometryValidityErrors geometryValidityErrors = region.IsGeometryValid();
                     // If the shape is self intersecting tell the user and don't add it to the list
-                    if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION)
+                    if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection)
                     {
                         if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want T3D to autocorrect your data?", "Region import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                         {
@@ -926,7 +925,7 @@ namespace ControlOverlays
                     }
 
                     bool addRegion = false;
-                    if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                    if (geometryValidityErrors != GeometryValidityErrors.None)
                     {
                         if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want to proceed without geometry validity checks? (Weirdness may ensue).", "Region import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                         {
@@ -983,7 +982,7 @@ namespace ControlOverlays
                         GeometryValidityErrors geometryValidityErrors = boundary.IsGeometryValid();
                         // The header shows the position, for example "Boundary import(2/5)".
                         string messageHeader = string.Format("Boundary import({0}/{1})",index, featureSet.ShapeIndices.Count);
-                        if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION)
+                        if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want T3D to autocorrect your data?", messageHeader, MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -993,7 +992,7 @@ namespace ControlOverlays
                         }
 
                         bool addBoundary = false;
-                        if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                        if (geometryValidityErrors != GeometryValidityErrors.None)
                         {
                             if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want to proceed without geometry validity checks? (Weirdness may ensue).", messageHeader, MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             {
@@ -1027,7 +1026,7 @@ namespace ControlOverlays
                 if (boundary.ImportShapes(featureSet) > 0)
                 {
                     GeometryValidityErrors geometryValidityErrors = boundary.IsGeometryValid();
-                    if (geometryValidityErrors == GeometryValidityErrors.SELF_INTERSECTION)
+                    if (geometryValidityErrors == GeometryValidityErrors.SelfIntersection)
                     {
                         if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want T3D to autocorrect your data?", "Boundary import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                         {
@@ -1037,7 +1036,7 @@ namespace ControlOverlays
                     }
 
                     bool addBoundary = false;
-                    if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                    if (geometryValidityErrors != GeometryValidityErrors.None)
                     {
                         if (MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + Environment.NewLine + "Do you want to proceed without geometry validity checks? (Weirdness may ensue).", "Boundary import", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                         {
@@ -1383,7 +1382,7 @@ namespace ControlOverlays
 
         public static List<LayerVariables> ImportDxfAsBoundary(string path, ProjectionInfo piSource, int utmZone, string utmNs, bool separateLayers, bool attemptToImportPolyLinesAsPolygons, bool ignoreGeometryValidity, out GeometryValidityErrors geometryValidityErrors)
         {
-            geometryValidityErrors = GeometryValidityErrors.NONE;
+            geometryValidityErrors = GeometryValidityErrors.None;
             var doc = DxfDocument.Load(path);
             if (doc == null)
             {
@@ -1489,7 +1488,7 @@ namespace ControlOverlays
                                 geometryValidityErrors = boundary.IsGeometryValid();
                             }
 
-                            if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors != GeometryValidityErrors.None)
                             {
                                 break;
                             }
@@ -1520,7 +1519,7 @@ namespace ControlOverlays
                                 geometryValidityErrors = boundary.IsGeometryValid();
                             }
 
-                            if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors != GeometryValidityErrors.None)
                             {
                                 break;
                             }
@@ -1554,7 +1553,7 @@ namespace ControlOverlays
                             geometryValidityErrors = boundaryLW.IsGeometryValid();
                         }
 
-                        if (geometryValidityErrors == GeometryValidityErrors.NONE)
+                        if (geometryValidityErrors == GeometryValidityErrors.None)
                         {
                             if (boundaryLW.MultiBoundary != null && !string.IsNullOrEmpty(boundaryLW.MultiBoundary.BoundaryName))
                             {
@@ -1584,7 +1583,7 @@ namespace ControlOverlays
                                 geometryValidityErrors = boundaryPl.IsGeometryValid();
                             }
 
-                            if (geometryValidityErrors == GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors == GeometryValidityErrors.None)
                             {
                                 if (boundaryPl.MultiBoundary != null && !string.IsNullOrEmpty(boundaryPl.MultiBoundary.BoundaryName))
                                 {
@@ -1612,7 +1611,7 @@ namespace ControlOverlays
         /// </summary>
         public static List<LayerVariables> ImportDxfAsRegion(string path, ProjectionInfo piSource, int utmZone, string utmNs, bool separateLayers, bool attemptToImportPolyLinesAsPolygons, bool ignoreGeometryValidity, out GeometryValidityErrors geometryValidityErrors)
         {
-            geometryValidityErrors = GeometryValidityErrors.NONE;
+            geometryValidityErrors = GeometryValidityErrors.None;
             var doc = DxfDocument.Load(path);
             if (doc == null)
             {
@@ -1707,7 +1706,7 @@ namespace ControlOverlays
                                 geometryValidityErrors = region.IsGeometryValid();
                             }
 
-                            if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors != GeometryValidityErrors.None)
                             {
                                 break;
                             }
@@ -1736,7 +1735,7 @@ namespace ControlOverlays
                                 geometryValidityErrors = region.IsGeometryValid();
                             }
 
-                            if (geometryValidityErrors != GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors != GeometryValidityErrors.None)
                             {
                                 break;
                             }
@@ -1769,7 +1768,7 @@ namespace ControlOverlays
                             geometryValidityErrors = regionLW.IsGeometryValid();
                         }
 
-                        if (geometryValidityErrors == GeometryValidityErrors.NONE)
+                        if (geometryValidityErrors == GeometryValidityErrors.None)
                         {
                             if (regionLW.Polygons != null && regionLW.Polygons.Count > 0 && !string.IsNullOrEmpty(regionLW.Polygons[0].Name))
                             {
@@ -1797,7 +1796,7 @@ namespace ControlOverlays
                                 geometryValidityErrors = regionPl.IsGeometryValid();
                             }
 
-                            if (geometryValidityErrors == GeometryValidityErrors.NONE)
+                            if (geometryValidityErrors == GeometryValidityErrors.None)
                             {
                                 if (regionPl.Polygons != null && regionPl.Polygons.Count > 0 && !string.IsNullOrEmpty(regionPl.Polygons[0].Name))
                                 {
@@ -2218,7 +2217,7 @@ namespace ControlOverlays
                     }
                 }
             }
-            else if (csvType == CsvType.XYZ)
+            else if (csvType == CsvType.Point)
             {
                 var pointOverlay = new PointOverlay { DisplayName = filename };
                 (pointOverlay as IGeometryLayer).UtmZone = utmZone;
@@ -2282,7 +2281,7 @@ namespace ControlOverlays
                     layers.Add(polylineOverlay);
                 }
             }
-            else if (csvType == CsvType.XYZ)
+            else if (csvType == CsvType.Point)
             {
                 var pointOverlay = new PointOverlay { DisplayName = filename };
                 (pointOverlay as IGeometryLayer).UtmZone = utmZone;

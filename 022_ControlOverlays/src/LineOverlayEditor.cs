@@ -66,7 +66,7 @@ namespace ControlOverlays {
         /// </summary>
 
         public override MappingCursorType CreateCursor {
-            get { return MappingCursorType.MapCrosshair; }
+            get { return MappingCursorType.Cross; }
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace ControlOverlays {
         /// </summary>
 
         public override MappingCursorType EditCursor {
-            get { return MappingCursorType.MapCursor; }
+            get { return MappingCursorType.Cross; }
         }
 
         /// <summary>
@@ -229,15 +229,15 @@ namespace ControlOverlays {
 
                 // The distance and direction are computed once and reused for both the label angle
                 // and the measurement text.
-                double degrees, distance = item.StartPoint.GetDistanceAngle(item.EndPoint, out degrees);
+                double degrees, distance = Utility.GetDistanceAngle(item.StartPoint, item.EndPoint, out degrees);
 
                 //-----------------------------------------------
                 // the label
 
                 var textShape = _labelTexts[i];
                 textShape.Text = item.Label;
-                textShape.Location = item.StartPoint.GetCenter(item.EndPoint);
-                textShape.TextAngle = degrees.GetTextAngle();
+                textShape.Location = Utility.GetCenter(item.StartPoint, item.EndPoint);
+                textShape.TextAngle = Utility.GetTextAngle(degrees);
                 textShape.OffsetAngle = textShape.TextAngle + 90;
 
                 textShape.Size =  PointsToUnits(item.TextSize);
@@ -258,13 +258,13 @@ namespace ControlOverlays {
                 measureLine.Offset = -20;
                 measureLine.LineWidth = MeasurementThickness;
 
-                measureText.Location = item.StartPoint.GetCenter(item.EndPoint);
+                measureText.Location = Utility.GetCenter(item.StartPoint, item.EndPoint);
                 measureText.TextAngle = textShape.TextAngle;
                 measureText.Offset = -12;
                 measureText.OffsetAngle = textShape.OffsetAngle;
 
                 if (item.ShowDistance) {
-                    measureText.Text = distance.FormatDistance();
+                    measureText.Text = Utility.FormatDistance(distance);
                 } else {
                     measureText.Text = "";
                     // When ShowDistance is off, the measurement is hidden by giving it empty text
@@ -278,7 +278,7 @@ namespace ControlOverlays {
             // show it
 
             MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_nodes.GetList()),
-                forceRender: true, fixedSize: true);
+                true, true, 1);
 
             MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, new List<IShape>(_lineShapes.GetList()));
             MapControl.UpdateInteractiveShapes(MapperLayerNameShapes2, new List<IShape>(_labelTexts.GetList()));
@@ -349,20 +349,19 @@ namespace ControlOverlays {
             var layer = Layer as Models.LineOverlay;
 
             switch (args.PropertyName) {
-                case nameof(layer.StartPoint):
-                case nameof(layer.ArrowAtEnd):
-                case nameof(layer.EndPoint):
-                case nameof(layer.TextSize):
-                case nameof(layer.TextFont):
-                case nameof(layer.ArrowAtStart):
-                case nameof(layer.LineColor):
-                case nameof(layer.LineThickness):
-                case nameof(layer.Label):
+                case nameof(Models.LineLabel.StartPoint):
+                case nameof(Models.LineLabel.ArrowAtEnd):
+                case nameof(Models.LineLabel.EndPoint):
+                case nameof(Models.LineLabel.TextSize):
+                case nameof(Models.LineLabel.ArrowAtStart):
+                case nameof(Models.LineLabel.LineColor):
+                case nameof(Models.LineLabel.LineThickness):
+                case nameof(Models.LineLabel.Label):
                 case nameof(layer.Items):
                     Update();
                     break;
 
-                case nameof(layer.ShowDistance):
+                case nameof(Models.LineLabel.ShowDistance):
                     // Changing ShowDistance clears the layers before redrawing, so the map
                     // rebuilds them with the new widths and texts.
                     Clear();
@@ -370,7 +369,7 @@ namespace ControlOverlays {
                     break;
 
                 case nameof(layer.SelectedItem):
-                    if (iy != null) iy.DataContext = layer.SelectedItem;
+                    if (ControlWindow != null) ControlWindow.DataContext = layer.SelectedItem;
                     Update();
                     break;
 

@@ -1,4 +1,3 @@
-using CommonLib.DistMeasure;
 using Mapper.HelperCode;
 using System;
 using System.Collections.Generic;

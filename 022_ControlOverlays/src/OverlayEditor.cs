@@ -50,6 +50,15 @@ namespace ControlOverlays {
 		private SolidColorBrush _transparentBrush;
 		protected LayerVariables _overlayVariables;
 		protected System.Windows.Window _controlWindow;
+
+		/// <summary>
+		/// The editor's control window while it is open, otherwise null.
+		/// </summary>
+		public System.Windows.Window ControlWindow
+		{
+			get => _controlWindow;
+			set => _controlWindow = value;
+		}
 		private static readonly System.Reflection.PropertyInfo DPIPROPERTY = typeof(SystemParameters).GetProperty("Dpi", BindingFlags.NonPublic | BindingFlags.Static);
 
 		public static System.Collections.Generic.List<double> TextSizes { get; } = new List<double> { 6, 7, 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 36, 48 };
@@ -84,7 +93,7 @@ namespace ControlOverlays {
 			}
 			MapControl = mapper;
 			if (!IsInUnitTest) {
-				ParentWindow = MapControl.FindAncestor<Window>();
+				ParentWindow = UIHelper.FindAncestor<Window>(MapControl);
 			}
 			_overlayVariables = layerVariables;
 			// An editor already set on the layer marks this one as a print copy. Print and
@@ -364,7 +373,7 @@ namespace ControlOverlays {
 		/// <param name="vertexIndex"></param>
 		/// <param name="x"></param>
 		/// <param name="y"></param>
-		protected void MoveVertex(int vertexIndex, double x, double y, bool dragging) {
+		protected void MoveVertex(int vertexIndex, double x, double y, bool dragging = true) {
 			MoveVertex(vertexIndex, new Point(x, y), dragging);
 		}
 

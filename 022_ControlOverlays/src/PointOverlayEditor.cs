@@ -1,7 +1,6 @@
 using ControlOverlays.Models;
 using ControlLayerManagement.Models;
 using Mapper.HelperCode;
-using Utility = Mapper.HelperCode.Utility;
 
 using System.Windows;
 using System.Windows.Media;
@@ -95,8 +94,8 @@ namespace ControlOverlays
         }
 
 
-        public override Mapper.HelperCode.MappingCursorType CreateCursor { get { return MappingCursorType.PlacePoint; } }
-        public override Mapper.HelperCode.MappingCursorType EditCursor { get { return MappingCursorType.Arrow; } }
+        public override Mapper.HelperCode.MappingCursorType CreateCursor { get { return MappingCursorType.PickPoint; } }
+        public override Mapper.HelperCode.MappingCursorType EditCursor { get { return MappingCursorType.Default; } }
 
 
         private bool _ignoreNodeMouseUp;
@@ -343,7 +342,7 @@ namespace ControlOverlays
 
             while (_locationNodes.Count < count)
             {
-                _locationNodes.Add(DraggablePointTypes.CircleHollow, NODE_COLOR, 12, "Click and drag (right-click to delete)");
+                _locationNodes.Add(DraggablePointTypes.Circle, NODE_COLOR, 12, "Click and drag (right-click to delete)");
 
                 _labelTexts.Add("", Colors.Black, 12, _labelTexts.Count+1);
 
@@ -407,7 +406,6 @@ namespace ControlOverlays
                 {
                     case nameof(PointLabel.Location):
                     case nameof(PointLabel.TextSize):
-                    case nameof(PointLabel.TextFont):
                     case nameof(PointLabel.Label):
                     case nameof(PointLabel.Symbol):
                     case nameof(PointLabel.SymbolSize):

@@ -58,9 +58,9 @@ namespace ControlOverlays
         public PolygonOverlayEditor(MapControl mapper, Models.PolygonOverlay layer, PolygonOverlayEditor parentEditor) : base(mapper, layer, parentEditor)
         { }
 
-        public override MappingCursorType CreateCursor => MappingCursorType.Hand;
+        public override MappingCursorType CreateCursor => MappingCursorType.Pan;
 
-        public override MappingCursorType EditCursor => MappingCursorType.Target;
+        public override MappingCursorType EditCursor => MappingCursorType.Cross;
 
         protected override void MapControl_DraggablePointMouseDown(object sender, KeyValuePair<string, Point> dragData)
         {
@@ -291,14 +291,14 @@ namespace ControlOverlays
                 {
                     DisplayName = false,
                     PointToolTip = "Click to insert vertex at this location",
-                    DraggablePointType = DraggablePointTypes.Rectangle,
+                    DraggablePointType = DraggablePointTypes.Square,
                     FillColor = Colors.Red,
                     PixelWidth = 10.5,
                     PixelHeight = 10.5,
                     CenterUtm = point
                 };
 
-                MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes3, new List<DraggablePoint> { markerPoint }, replaceLayer: true, showToolTipsAlways: false, topMost: 1);
+                MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes3, new List<DraggablePoint> { markerPoint }, true, false, 1);
                 // Kept below the shapes so the real nodes stay on top.
                 MapControl.SetLayerZIndex(MapperLayerNameNodes3, ZIndex - 1);
             }
@@ -469,7 +469,7 @@ namespace ControlOverlays
             MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, shapes1);
             MapControl.UpdateInteractiveShapes(MapperLayerNameShapes2, shapes2);
 
-            MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_nodes.GetList()), replaceLayer: true, showToolTipsAlways: true, topMost: 1);
+            MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_nodes.GetList()), true, true, 1);
             // Nodes are only visible while editing.
             if (EditMode != OverlayEditMode.Edit)
             {

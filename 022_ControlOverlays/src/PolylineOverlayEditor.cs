@@ -10,12 +10,10 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using UnitsHelper;
-using Commands = ControlOverlays.CommandOverlays.Commands;
+using Commands = ControlOverlays.Commands;
 using Microsoft.ApplicationInsights.DataContracts;
 using CommonLib;
 using System.Windows.Forms;
-using ControlOverlays.Dialogs;
 
 namespace ControlOverlays
 {
@@ -103,7 +101,7 @@ namespace ControlOverlays
         {
             get
             {
-                return Mapper.HelperCode.MappingCursorType.CrossHair;
+                return Mapper.HelperCode.MappingCursorType.Cross;
             }
         }
 
@@ -111,7 +109,7 @@ namespace ControlOverlays
         {
             get
             {
-                return Mapper.HelperCode.MappingCursorType.Mag_Hand;
+                return Mapper.HelperCode.MappingCursorType.Pan;
             }
         } 
         #endregion
@@ -242,14 +240,14 @@ namespace ControlOverlays
             if (existingPointCount == 0)
             {
                 _polylineShapes.Add(new ShapePolyLine(new Point[0], layer.LineColor, layer.LineThickness, DashStyles.Solid, PenLineCap.Flat, null, 1));
-                _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Rectangle, NODE_COLOR, 12);
-                _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Rectangle, NODE_COLOR, 12);
+                _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Square, NODE_COLOR, 12);
+                _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Square, NODE_COLOR, 12);
                 layer.AddVertex(local);
                 layer.AddVertex(local);
             }
             else
             {
-                _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Rectangle, NODE_COLOR, 12);
+                _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Square, NODE_COLOR, 12);
                 _angleShapes.AddArc(new SolidColorBrush(MeasurementColor), MeasurementThickness, MeasurementDashStyle, nonPointCount++);
                 _angleTexts.Add("", Colors.Black, MeasurementTextSize, nonPointCount++);
                 // The last vertex is the one following the mouse, so a new click pins a point
@@ -271,7 +269,7 @@ namespace ControlOverlays
                 var layer = this.Layer as PolylineOverlay;
                 Point local = e.location_Real;
                 int nextIndex;
-                Point potentialPoint = HelperCode.PolyLineUtils.GetNearestPointAndSegmentOnLine(layer.Vertices, local, out nextIndex).Item1;
+                Point potentialPoint = PolyLineUtils.GetNearestPointAndSegmentOnLine(layer.Vertices, local, out nextIndex).Item1;
                 // The nearest segment index is turned into the insert position after its start
                 // vertex; -1 means no segment was found.
                 _potentialPointIndex = nextIndex == -1 ? -1 : nextIndex + 1;
@@ -287,7 +285,7 @@ namespace ControlOverlays
                 {
                     DisplayName = false,
                     PointToolTip = "Click to insert vertex at this location",
-                    DraggablePointType = Mapper.HelperCode.DraggablePointTypes.Ellipse,
+                    DraggablePointType = Mapper.HelperCode.DraggablePointTypes.Circle,
                     FillColor = Colors.Red,
                     PixelWidth = 10.5,
                     PixelHeight = 10.5,
@@ -516,10 +514,10 @@ namespace ControlOverlays
                 int firstNode = layer.PolylineIndices[polyline];
                 int lastNode = polyline < polylineCount - 1 ? layer.PolylineIndices[polyline + 1] - 1 : layer.Vertices.Count - 1;
                 int nodeCount = lastNode - firstNode + 1;
-                if(nodeCount > 0) _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Rectangle, NODE_COLOR, 12);
+                if(nodeCount > 0) _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Square, NODE_COLOR, 12);
                 for (int i = 1; i < nodeCount; i++)
                 {
-                    _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Rectangle, NODE_COLOR, 12);
+                    _nodes.Add(Mapper.HelperCode.DraggablePointTypes.Square, NODE_COLOR, 12);
 
                     _measurementShapes.Add(MeasurementColor, MeasurementThickness, MeasurementDashStyle, true, true, nonPointCounter++);
                     _measurementTexts.Add("", MeasurementTextColor, MeasurementTextSize * scale, nonPointCounter++);

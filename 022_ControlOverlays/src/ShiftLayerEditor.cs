@@ -8,12 +8,9 @@ using System.Windows.Media.Imaging;
 using System.Xml.Serialization;
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.ObservableCollections;
-using CommonLib.PersistentCollections;
 using Mapper;
 using MapLib;
 using ControlLayerManagement.Models;
-using ScriptableActions.Actions;
 
 
 namespace ControlOverlays
@@ -34,9 +31,9 @@ namespace ControlOverlays
 
     ShiftLayerData _data => this.Layer as ShiftLayerData;
 
-    public override Mapper.HelperCode.MappingCursorType CreateCursor => Mapper.HelperCode.MappingCursorType.RegularCursor;
+    public override Mapper.HelperCode.MappingCursorType CreateCursor => Mapper.HelperCode.MappingCursorType.Default;
 
-    public override Mapper.HelperCode.MappingCursorType EditCursor => Mapper.HelperCode.MappingCursorType.RegularCursor;
+    public override Mapper.HelperCode.MappingCursorType EditCursor => Mapper.HelperCode.MappingCursorType.Default;
 
     public override void Update()
     {

@@ -51,10 +51,10 @@ namespace ControlOverlays
 				if (_nodes_ == null)
 				{
 					_nodes_ = new NodeList(Layer.MapperId);
-					_baseNode = _nodes_.Add(DraggablePointTypes.Fixed, NODE_COLOR, 12);
-					_sizeNode = _nodes_.Add(DraggablePointTypes.Vertex, NODE_COLOR, 12);
-					_headingNode = _nodes_.Add(DraggablePointTypes.HorizontalOnly, NODE_COLOR, 14);
-					_indicatorNode = _nodes_.Add(DraggablePointTypes.Fixed, System.Windows.Media.Colors.White, 12);
+					_baseNode = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12);
+					_sizeNode = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12);
+					_headingNode = _nodes_.Add(DraggablePointTypes.Triangle, NODE_COLOR, 14);
+					_indicatorNode = _nodes_.Add(DraggablePointTypes.Circle, System.Windows.Media.Colors.White, 12);
 				}
 
 				return _nodes_;
@@ -200,7 +200,7 @@ namespace ControlOverlays
 		{
 			get
 			{
-				return Mapper.HelperCode.MappingCursorType.SlopeIndicator;
+				return Mapper.HelperCode.MappingCursorType.SlopeCross;
 			}
 		}
 
@@ -208,7 +208,7 @@ namespace ControlOverlays
 		{
 			get
 			{ 
-				return Mapper.HelperCode.MappingCursorType.Arrow;
+				return Mapper.HelperCode.MappingCursorType.Default;
 			}
 		}
 
@@ -291,7 +291,7 @@ namespace ControlOverlays
 			{
 				layer.BasePointUtm = geoLocation;
 				EditMode = OverlayEditMode.None;
-				ScriptableActions.Commands.CreateSlopeIndicator.Execute(layer, MapControl);
+				Commands.CreateSlopeIndicator.Execute(layer, MapControl);
 			}
 			CreateState = 0;
 		}
@@ -477,7 +477,7 @@ namespace ControlOverlays
 			// The indicator node is handed over only while the indicator is separated.
 			var nodeCount = (layer.SeparatedIndicator) ? 4 : 3;
 			MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes,
-				new List<DraggablePoint>(_nodes.GetList(nodeCount)), makeDraggable: true, updateMap: true, scaleFactor: 1);
+				new List<DraggablePoint>(_nodes.GetList(nodeCount)), true, true, 1);
 			// Shapes
 			// defining shapes
 
@@ -588,10 +588,10 @@ namespace ControlOverlays
 			switch (args.PropertyName)
 			{
 				// This Vector layer is reacting but if we want it to react differently, we can change it here.
-				case nameof(VectorLayer.BasePointUtm):
+				case nameof(SlopeIndicator.BasePointUtm):
 				case nameof(SlopeIndicator.Heading):
 				case nameof(SlopeIndicator.AreaSize):
-				case nameof(VectorLayer.Geometry):
+				case "Geometry":
 				case nameof(SlopeIndicator.LineColor):
 				case nameof(SlopeIndicator.LineThickness):
 				case nameof(SlopeIndicator.SlopeLineColor):

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using ControlOverlays.Models;
 using Mapper;
 using Mapper.HelperCode;
-using MapperWpf;
 using Shapes;
 
 namespace ControlOverlays
@@ -46,12 +45,12 @@ namespace ControlOverlays
                 if (_nodes_ == null)
                 {
                     _nodes_ = new NodeList(Layer.MapperId);
-                    _nodeCenter = _nodes_.Add(DraggablePointTypes.Main, NODE_COLOR, 12);
-                    _nodeCellSize = _nodes_.Add(DraggablePointTypes.Node, NODE_COLOR, 8.399999999999999);
-                    _nodeLength = _nodes_.Add(DraggablePointTypes.Rotation, NODE_COLOR, 12);
-                    _nodeWidth = _nodes_.Add(DraggablePointTypes.Node, NODE_COLOR, 12);
-                    _nodeLength2 = _nodes_.Add(DraggablePointTypes.Node, NODE_COLOR, 12);
-                    _nodeWidth2 = _nodes_.Add(DraggablePointTypes.Node, NODE_COLOR, 12);
+                    _nodeCenter = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12);
+                    _nodeCellSize = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 8.399999999999999);
+                    _nodeLength = _nodes_.Add(DraggablePointTypes.Triangle, NODE_COLOR, 12);
+                    _nodeWidth = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12);
+                    _nodeLength2 = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12);
+                    _nodeWidth2 = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 12);
                 }
 
                 return _nodes_;
@@ -68,7 +67,7 @@ namespace ControlOverlays
             new ShapeList { LineColor = Colors.Blue, LineThickness = 1f, LineDashStyle = DashStyles.Solid });
 
         public override MappingCursorType CreateCursor => MappingCursorType.Cross;
-        public override MappingCursorType EditCursor => MappingCursorType.Select;
+        public override MappingCursorType EditCursor => MappingCursorType.Default;
 
         protected override void MapControl_DraggablePointMouseDown(object sender, System.Collections.Generic.KeyValuePair<string, Point> dragData)
         {
@@ -269,7 +268,7 @@ namespace ControlOverlays
             _nodes[5].CenterUtm = layer.WidthNodePoint2;
 
             MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes,
-                new System.Collections.Generic.List<DraggablePoint>(_nodes.GetList()), true, true);
+                new System.Collections.Generic.List<DraggablePoint>(_nodes.GetList()), true, true, 1);
 
             // Grid outline and lines are only shown in Edit mode; arrows are shown in every mode
             // except Create.

@@ -73,7 +73,7 @@ namespace ControlOverlays {
                         DisplayName = false,
                         PointName = WIDTH_NODE_NAME,
                         PointToolTip = "Click and drag change width",
-                        DraggablePointType = DraggablePointTypes.Arrow,
+                        DraggablePointType = DraggablePointTypes.Triangle,
                         FillColor = NODE_COLOR,
                         PixelWidth = 12,
                         PixelHeight = 12
@@ -135,7 +135,7 @@ namespace ControlOverlays {
         /// </summary>
 
         public override MappingCursorType CreateCursor {
-            get { return MappingCursorType.MapCrosshair; }
+            get { return MappingCursorType.Cross; }
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace ControlOverlays {
         /// </summary>
 
         public override MappingCursorType EditCursor {
-            get { return MappingCursorType.MapCursor; }
+            get { return MappingCursorType.Cross; }
         }
 
         /// <summary>
@@ -281,7 +281,7 @@ namespace ControlOverlays {
                 case 1:
                     // The cursor defines half the length, with the strip centred on the origin. A
                     // cursor 150 units away gives a length of 300.
-                    distance = layer.Origin.GetDistanceAngle(loc, out degrees);
+                    distance = Utility.GetDistanceAngle(layer.Origin, loc, out degrees);
 
                     // 90 minus the angle converts the angle from GetDistanceAngle to the bearing
                     // the model stores.
@@ -323,13 +323,13 @@ namespace ControlOverlays {
             _widthShape.EndPoint = layer.Origin;
             // The width label sits midway between the width point and the origin. Its text angle
             // comes from that segment's direction, and it is offset at right angles to it.
-            _widthText.Location = widthPoint.GetCenter(layer.Origin);
-            _widthText.Text = layer.Width.FormatDistance();
-            _widthText.TextAngle = AngleCalcs.GetVectorDirectionsInDegree(widthPoint, layer.Origin).GetTextAngle();
+            _widthText.Location = Utility.GetCenter(widthPoint, layer.Origin);
+            _widthText.Text = Utility.FormatDistance(layer.Width);
+            _widthText.TextAngle = Utility.GetTextAngle(AngleCalcs.GetVectorDirectionsInDegree(widthPoint, layer.Origin));
             _widthText.OffsetAngle = _widthText.TextAngle + 90;
 
             MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>() { _originNode, _rotateNode, _widthNode },
-                forceRender: true, fixedSize: true);
+                true, true, 1);
 
             MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, new List<IShape>() { _widthShape, _widthText, _line1Shape, _line2Shape });
             // The handles are always rebuilt but stay hidden unless the editor is in Edit mode.

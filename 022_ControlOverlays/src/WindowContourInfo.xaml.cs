@@ -95,7 +95,7 @@ namespace ControlOverlays
 
                 case HelperCode.ContourStopReason.None:
                     return "-";
-                case HelperCode.ContourStopReason.Edge:
+                case HelperCode.ContourStopReason.Boundary:
                     return "Edge";
                 case HelperCode.ContourStopReason.Flat:
                     return "Flat";
@@ -125,7 +125,7 @@ namespace ControlOverlays
                 "UseTabs", $"{_data.Stats.UseTabDelimiter}");
             Clipboard.SetDataObject(combinedDataSet());
             // Audible confirmation, since copying gives no other visible feedback.
-            HelperCode.Beeper.Beep(800, 200);
+            CommonLib.HelperCode.Beeper.Beep(800, 200);
         }
 
         private void buttonSaveToDisk_Click(object sender, RoutedEventArgs e)
@@ -187,7 +187,7 @@ namespace ControlOverlays
             // nothing is logged.
             if (_data.Editor is ContourBankEditor ctrl)
             {
-                await ctrl.ApplyContourDesignAsync(render: true);
+                await ctrl.ApplyContourDesignAsync(showBusyIndicator: true);
                 Telemetry.TrackFeature(Telemetry.AreaContour,
                     Telemetry.ActionPreview,
                     Telemetry.FeatureDesign,

@@ -62,7 +62,7 @@ namespace ControlOverlays
 			try
             {
 				LayerVariables.ExportToCsv(dlg.FileName, new List<LayerVariables>() { surface },
-                                           CsvExportMode.CsvPolygon, null, ',', true, false);
+                                           CsvExportMode.Utm, null, ',', true, false);
 
 				System.Windows.MessageBox.Show("Export to CSV complete", "Export to CSV",
                 			MessageBoxButton.OK, MessageBoxImage.Asterisk);

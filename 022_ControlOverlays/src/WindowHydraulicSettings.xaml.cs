@@ -1,5 +1,4 @@
 using CommonLib;
-using CommonLib.Misc;
 using MapLib;
 using System;
 using System.Linq;

@@ -3,18 +3,13 @@ using CommonLib;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using ControlOverlays.ContoursTool.ContourModels;
-using ControlOverlays.SweepsMenu;
-using ControlOverlays.SweepsMenu.ContourCrossSection;
 using MapLib;
-using MapLib.Controls;
-using MapLib.Curves;
 using MapLib.Design_Tools;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using ControlOverlays.ContoursTool;
-using CurveFunctions = MapLib.Curves.CurveFunctions;
 using System.Collections.ObjectModel;
 
 namespace ControlOverlays {
@@ -196,7 +191,7 @@ namespace ControlOverlays {
 
             //The contours are 2 ways. But in the profile we want them to be 1 way, so we lose our 
             //extra line that will mess things up.
-            if (_contourSet.SelectedContour.Direction != Handedness.Undefined && _contourSet.IsUphill) {
+            if (_contourSet.SelectedContour.Direction != Handedness.Both && _contourSet.IsUphill) {
                 // With PathLeft2DLength 40 and a distance of 100, the converter receives 20.
                 originalDistance -= _contourSet.SelectedContour.PathLeft2DLength * 2;
             }

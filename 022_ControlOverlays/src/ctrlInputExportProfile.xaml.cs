@@ -3,7 +3,6 @@ using CommonWindows.HelperCode;
 using ControlOverlays.ContoursTool.ContourModels;
 using Mapper;
 using MapLib.Design_Tools;
-using MapLib.HelperCode;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;

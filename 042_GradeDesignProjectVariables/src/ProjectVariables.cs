@@ -18,13 +18,12 @@ using ControlLayerManagement.Models;
 using ControlOverlays.Models;
 using Ionic.Zip;
 using MapLib;
-using MapLib.SerializableGridLayer;
+using static MapLib.SerializableGridLayer;
 using Messaging;
 using ScriptableActions;
 using VectorStructures;
 using static CommonLib.HelperCode.StringExtensions;
 using static MapLib.RasterMorphs;
-using Microsoft.ApplicationInsights.DataContracts;
 
 namespace GradeDesignProjectVariables {
 	[Serializable]
@@ -62,11 +61,13 @@ namespace GradeDesignProjectVariables {
 			if (!_isModifiedForAutosave) 
 				return;
 
+			bool mutexHeld = false;
 			try
 			{
 				// The mutex serializes background saves with the AutoSavePeriod setter, which
 				// waits on it before disposing the timer.
 				_backgroundSaverMutex.WaitOne();
+				mutexHeld = true;
 				// The timer is stopped while the save runs so that ticks do not pile up behind a
 				// slow save. The finally block re-arms it with the full period.
 				_backgroundSaver.Change(-1, AutoSavePeriod * 1000);
@@ -97,13 +98,13 @@ namespace GradeDesignProjectVariables {
 					else
 						Notifier.Error("Project autosave failed.", ex);
 				}
-
-				// The mutex is released only on this path. If an exception escapes before this
-				// line, the mutex stays held by this timer thread.
-				_backgroundSaverMutex.ReleaseMutex();
 			}
 			finally
 			{
+				// Released on every path, so a failed save cannot leave the setter waiting.
+				if (mutexHeld)
+					_backgroundSaverMutex.ReleaseMutex();
+
 				// The timer is re-armed only while it still exists, autosave is on, and the
 				// project is not disposed. Dispose can race with this callback, which is why
 				// ObjectDisposedException is caught.

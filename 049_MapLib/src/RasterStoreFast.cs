@@ -109,22 +109,11 @@ namespace MapLib
         }
 
         /// <summary>
-        /// True for each non-null cell, in [column, row] order.
+        /// An all-clear mask of the grid's size, in [column, row] order, for callers to mark cells on.
         /// </summary>
         public BitArray2D MakeBitArray2D()
         {
-            var bits = new BitArray2D(ColumnCount, RowCount);
-            for (int x = 0; x < ColumnCount; x++)
-            {
-                for (int y = 0; y < RowCount; y++)
-                {
-                    if (Grid[x, y] != NullValue)
-                    {
-                        bits[x, y] = true;
-                    }
-                }
-            }
-            return bits;
+            return new BitArray2D(ColumnCount, RowCount);
         }
 
         public void ApplyGridSmoothByAverage()

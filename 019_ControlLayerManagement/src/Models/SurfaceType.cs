@@ -35,6 +35,8 @@ namespace ControlLayerManagement.Models
         Tomographic = 24,
         WheelTrack = 25,
         Zones = 26,
-        Multislices = 27
+        Multislices = 27,
+        Contours = 28,
+        RasterToBase = 29
     }
 }

@@ -12,8 +12,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using MapLib;
-using MapLib.HelperCode;
 using SurfaceLib.HelperCode;
+using SurfaceLib.Models;
 
 namespace ControlOverlays.AutodrainsTool
 {
@@ -38,9 +38,9 @@ namespace ControlOverlays.AutodrainsTool
         private AutodrainsData _data => Layer as AutodrainsData;
 
 
-        public override MappingCursorType CreateCursor => MappingCursorType.Arrow;  // does not interact with the map
+        public override MappingCursorType CreateCursor => MappingCursorType.Default;  // does not interact with the map
 
-        public override MappingCursorType EditCursor => MappingCursorType.Arrow;    // does not interact with the map
+        public override MappingCursorType EditCursor => MappingCursorType.Default;    // does not interact with the map
 
         public override Window CreateControlWindow()
         {

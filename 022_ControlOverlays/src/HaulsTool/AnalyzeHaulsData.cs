@@ -287,11 +287,11 @@ namespace ControlOverlays.HaulsTool
                 case HaulAggregation.VolumeMax:
                 default:
                     rasterStore.RasterName = "Haul volumes for " + DifferenceLayer.DisplayName;
-                    elevationLayer.SurfaceType = ControlLayerManagement.Models.SurfaceType.HeatMap; ;
+                    elevationLayer.SurfaceType = ControlLayerManagement.Models.SurfaceType.HaulMap; ;
                     break;
                 case HaulAggregation.PassCount:
                     rasterStore.RasterName = $"Haul passes for " + DifferenceLayer.DisplayName;
-                    elevationLayer.SurfaceType = ControlLayerManagement.Models.SurfaceType.HeatMap; ;
+                    elevationLayer.SurfaceType = ControlLayerManagement.Models.SurfaceType.HaulMap; ;
                     break;
             }
             elevationLayer.DisplayName = rasterStore.RasterName;

@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.Messages;
 using CommonWindows.HelperCode;
 using ControlLayerManagement.Models;
 using System.Windows;

@@ -489,14 +489,14 @@ namespace ControlOverlays.HelperCode
                         {
                             if (PolygonMath.LineSegmentIntersectsPath(contourPath.Path2D[contourPath.Count - 1], newPoint, pt, ref t))
                             {
-                                stopReason = ContourStopReason.ManualStop;
+                                stopReason = ContourStopReason.StopPolyLine;
                                 break;
                             }
                         }
                     }
                     // t is the fraction along the last segment where it crosses the stop line, so
                     // the final point sits on that line.
-                    if (stopReason == ContourStopReason.ManualStop)
+                    if (stopReason == ContourStopReason.StopPolyLine)
                     {
                         // We aren't quite sure if this will run into the stop line
                         // so we'll insert the point at the right place, then end the contour here

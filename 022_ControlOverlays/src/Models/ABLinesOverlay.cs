@@ -1,7 +1,6 @@
 using ControlLayerManagement.Models;
 using CommonLib.HelperCode;
 using MapLib;
-using MapLib.LocationManagement;
 using SharpKml.Dom;
 using System;
 using System.Collections.Generic;
@@ -18,7 +17,6 @@ using System.Windows.Controls;
 using SharpKml.Base;
 using CommonWindows;
 using System.Windows.Media.Imaging;
-using MapLib.ValidationHelperCode;
 using Point = System.Windows.Point;
 using Vector = System.Windows.Vector;
 using Geometry = System.Windows.Media.Geometry;
@@ -774,8 +772,8 @@ namespace ControlOverlays.Models
             p2l = _geoToPixelTransform.GetPixelCoordinate(p2l);
             p2r = _geoToPixelTransform.GetPixelCoordinate(p2r);
 
-            var m1 = Utility.CreateArrowPath(p1l, p1r, includeStartTick: false, includeEndTick: false, angle: 0, LineColor, LineThickness * 0.5, DashStyles.Dot, true);
-            var m2 = Utility.CreateArrowPath(p2l, p2r, includeStartTick: false, includeEndTick: false, angle: 0, LineColor, LineThickness * 0.5, DashStyles.Dot, true);
+            var m1 = Utility.CreateArrowPath(p1l, p1r, arrowAtStart: false, arrowAtEnd: false, arrowHeadSize: 0, LineColor, LineThickness * 0.5, DashStyles.Dot, true);
+            var m2 = Utility.CreateArrowPath(p2l, p2r, arrowAtStart: false, arrowAtEnd: false, arrowHeadSize: 0, LineColor, LineThickness * 0.5, DashStyles.Dot, true);
 
             _thumbviewCanvas.Children.Add(p1);
             _thumbviewCanvas.Children.Add(t1);
@@ -785,7 +783,7 @@ namespace ControlOverlays.Models
             _thumbviewCanvas.Children.Add(m2);
 
             // Center line
-            Path s = Utility.CreateArrowPath(_geoToPixelTransform.GetPixelCoordinate(centerLineStart), _geoToPixelTransform.GetPixelCoordinate(centerLineEnd), includeStartTick: false, includeEndTick: false, angle: 0, LineColor, LineThickness * 0.5, DashStyles.Solid, true);
+            Path s = Utility.CreateArrowPath(_geoToPixelTransform.GetPixelCoordinate(centerLineStart), _geoToPixelTransform.GetPixelCoordinate(centerLineEnd), arrowAtStart: false, arrowAtEnd: false, arrowHeadSize: 0, LineColor, LineThickness * 0.5, DashStyles.Solid, true);
             _thumbviewCanvas.Children.Add(s);
 
             // Only whole strips are drawn on each side. With AreaWidthRight 350 and swath 100,
@@ -799,7 +797,7 @@ namespace ControlOverlays.Models
                 p1l = _geoToPixelTransform.GetPixelCoordinate(p1l);
                 p1r = _geoToPixelTransform.GetPixelCoordinate(p1r);
 
-                Path a = Utility.CreateArrowPath(p1l, p1r, includeStartTick: false, includeEndTick: false, angle: 0, LineColor, LineThickness * 0.5, DashStyles.Solid, true);
+                Path a = Utility.CreateArrowPath(p1l, p1r, arrowAtStart: false, arrowAtEnd: false, arrowHeadSize: 0, LineColor, LineThickness * 0.5, DashStyles.Solid, true);
                 _thumbviewCanvas.Children.Add(a);
             }
 
@@ -810,7 +808,7 @@ namespace ControlOverlays.Models
                 p2l = _geoToPixelTransform.GetPixelCoordinate(p2l);
                 p2r = _geoToPixelTransform.GetPixelCoordinate(p2r);
 
-                Path a = Utility.CreateArrowPath(p2l, p2r, includeStartTick: false, includeEndTick: false, angle: 0, LineColor, LineThickness * 0.5, DashStyles.Solid, true);
+                Path a = Utility.CreateArrowPath(p2l, p2r, arrowAtStart: false, arrowAtEnd: false, arrowHeadSize: 0, LineColor, LineThickness * 0.5, DashStyles.Solid, true);
                 _thumbviewCanvas.Children.Add(a);
             }
 
@@ -909,7 +907,7 @@ namespace ControlOverlays.Models
 
         public GeometryValidityErrors IsGeometryValid()
         {
-            return GeometryValidityErrors.IsValid;
+            return GeometryValidityErrors.None;
         }
 
         public Point GetVertex(int vertex)
@@ -1188,7 +1186,7 @@ namespace ControlOverlays.Models
                 {
                     featureSet.Projection = DotSpatial.Projections.KnownCoordinateSystems.Geographic.World.WGS1984;
                 }
-                else if (csvExportMode == CsvExportMode.NE)
+                else if (csvExportMode == CsvExportMode.Utm)
                 {
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 }
@@ -1331,8 +1329,8 @@ namespace ControlOverlays.Models
 
         public IEnumerable<PointLabel> ExportMarkers()
         {
-            yield return new PointLabel() { Label = "A", Position = new XYZPoint(PointAUtm) };
-            yield return new PointLabel() { Label = "B", Position = new XYZPoint(PointBUtm) };
+            yield return new PointLabel() { Label = "A", Location = PointAUtm };
+            yield return new PointLabel() { Label = "B", Location = PointBUtm };
         }
 
         /// <summary>
@@ -1355,7 +1353,7 @@ namespace ControlOverlays.Models
 
                 switch (csvExportMode)
                 {
-                    case CsvExportMode.NE:
+                    case CsvExportMode.Utm:
                         break;
                     case CsvExportMode.LatLon:
                         // In LatLon mode each pair is projected from the overlay's UTM zone before
@@ -1387,7 +1385,7 @@ namespace ControlOverlays.Models
 
                     switch (csvExportMode)
                     {
-                        case CsvExportMode.NE:
+                        case CsvExportMode.Utm:
                             break;
                         case CsvExportMode.LatLon:
                             Utility.ProjectLine(p1, p2, _utmZoneNs, out p1, out p2);
@@ -1416,7 +1414,7 @@ namespace ControlOverlays.Models
 
                     switch (csvExportMode)
                     {
-                        case CsvExportMode.NE:
+                        case CsvExportMode.Utm:
                             break;
                         case CsvExportMode.LatLon:
                             Utility.ProjectLine(p1, p2, _utmZoneNs, out p1, out p2);
@@ -1442,7 +1440,7 @@ namespace ControlOverlays.Models
 
                     switch (csvExportMode)
                     {
-                        case CsvExportMode.NE:
+                        case CsvExportMode.Utm:
                             break;
                         case CsvExportMode.LatLon:
                             Utility.ProjectLine(p1, p2, _utmZoneNs, out p1, out p2);
@@ -1464,7 +1462,7 @@ namespace ControlOverlays.Models
 
                     switch (csvExportMode)
                     {
-                        case CsvExportMode.NE:
+                        case CsvExportMode.Utm:
                             break;
                         case CsvExportMode.LatLon:
                             Utility.ProjectLine(p1, p2, _utmZoneNs, out p1, out p2);
@@ -1549,7 +1547,7 @@ namespace ControlOverlays.Models
             Point p2r = Utility.RotatePointDeg(centerA, AreaLengthB, angle);
 
             Utility.OffsetLine(p1r, p2r, -SwathWidth / 2, angle + 90, out Point p1lhh, out Point p2lhh);
-            Geometry sictg1 = LineOverlay.CreateLineGeometry(p1lhh, p2lhh, zoomPixelRatio, adjustToCenter: false, includeSketchHandles: false, sketchHandleRadius: 10);
+            Geometry sictg1 = LineOverlay.CreateLineGeometry(p1lhh, p2lhh, zoomPixelRatio);
             GeometryDrawing sict1 = new GeometryDrawing() { Geometry = sictg1 };
             double sestThickness = LineThickness * zoomPixelRatio;
             // One frozen pen is shared by both dashed half-width lines.
@@ -1559,14 +1557,14 @@ namespace ControlOverlays.Models
             visual.Children.Add(sict1);
 
             Utility.OffsetLine(p1r, p2r, SwathWidth / 2, angle + 90, out Point p1rhh, out Point p2rhh);
-            Geometry sictg2 = LineOverlay.CreateLineGeometry(p1rhh, p2rhh, zoomPixelRatio, adjustToCenter: false, includeSketchHandles: false, sketchHandleRadius: 10);
+            Geometry sictg2 = LineOverlay.CreateLineGeometry(p1rhh, p2rhh, zoomPixelRatio);
             GeometryDrawing sict2 = new GeometryDrawing() { Geometry = sictg2 };
             sict2.Pen = pen1;
             sict2.Freeze();
             visual.Children.Add(sict2);
 
             // Line: Center line
-            Geometry g1 = LineOverlay.CreateLineGeometry(p1r, p2r, zoomPixelRatio, adjustToCenter: false, includeSketchHandles: false, sketchHandleRadius: 10);
+            Geometry g1 = LineOverlay.CreateLineGeometry(p1r, p2r, zoomPixelRatio);
             GeometryDrawing ls1 = new GeometryDrawing() { Geometry = g1 };
             Pen pen2 = new Pen(LineBrush, sestThickness);
             ls1.Pen = pen2;
@@ -1583,7 +1581,7 @@ namespace ControlOverlays.Models
                 double distance = i * SwathWidth;
                 Utility.OffsetLine(p1r, p2r, -distance, angle + 90, out Point p1l, out Point p2l);
 
-                Geometry g2 = LineOverlay.CreateLineGeometry(p1l, p2l, zoomPixelRatio, adjustToCenter: false, includeSketchHandles: false, sketchHandleRadius: 10);
+                Geometry g2 = LineOverlay.CreateLineGeometry(p1l, p2l, zoomPixelRatio);
                 GeometryDrawing ls2 = new GeometryDrawing() { Geometry = g2 };
                 ls2.Pen = pen2; 
 
@@ -1608,7 +1606,7 @@ namespace ControlOverlays.Models
                 double distance = i * SwathWidth;
                 Utility.OffsetLine(p1r, p2r, distance, angle + 90, out Point p1lh, out Point p2lh);
 
-                Geometry g2 = LineOverlay.CreateLineGeometry(p1lh, p2lh, zoomPixelRatio, adjustToCenter: false, includeSketchHandles: false, sketchHandleRadius: 10);
+                Geometry g2 = LineOverlay.CreateLineGeometry(p1lh, p2lh, zoomPixelRatio);
                 GeometryDrawing ls2 = new GeometryDrawing() { Geometry = g2 };
                 ls2.Pen = pen2;
   

@@ -401,11 +401,11 @@ namespace ControlOverlays.Models
                 // keeps its own projection, even if it differs from csvExportMode.
                 if (csvExportMode == CsvExportMode.LatLon)
                     featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
-                else if (csvExportMode == CsvExportMode.UTM)
+                else if (csvExportMode == CsvExportMode.Utm)
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 else
                     throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
-                featureSet.CoordinateType = CoordinateType.Regular;
+                featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
             }
 
             var points = GetCirclePoints(1).ToList();
@@ -447,7 +447,7 @@ namespace ControlOverlays.Models
                     CoordsConvert.IUTM2LatLon(p.Y, p.X, utmCode, ref latitude, ref longitude);
                     yield return longitude + delimiter.ToString() + latitude;
                 }
-                else if (csvExportMode == CsvExportMode.UTM)
+                else if (csvExportMode == CsvExportMode.Utm)
                 {
                     yield return p.X + delimiter.ToString() + p.Y;
                 }
@@ -460,7 +460,7 @@ namespace ControlOverlays.Models
         {
             var g = new EllipseGeometry(GetExtent());
             var drawing = new GeometryDrawing { Geometry = g };
-            var width = LineThickness;
+            double width = LineThickness;
             if (Editor is OverlayEditor e)
                 width *= e.GetPixelWidth();
             drawing.Pen = new Pen(LineBrush, width);

@@ -457,7 +457,7 @@ namespace ControlOverlays.Models
 
             //this gets an adjusted extent with the expected aspect ratio, and applies overlay scales
             //it has 10% margin around th data set
-            _geoToPixelTransform.GeoOrigin = Utility.GetAdjustedExtent(utmLowerLeft, utmUpperRight, pixelRatio, scaleMultiplier: 1.1, out var adjExtent);
+            _geoToPixelTransform.GeoOrigin = Utility.GetAdjustedExtent(utmLowerLeft, utmUpperRight, pixelRatio, scaleExtent: 1.1, out var adjExtent);
             _geoToPixelTransform.GeoSize = adjExtent;
 
             // Without simplified contours nothing is drawn and the canvas stays cleared, so no
@@ -514,7 +514,7 @@ namespace ControlOverlays.Models
             if (_selectedSurface == null) return null;
 
             // Step size comes from the elevation range of the surface found at the base point.
-            return CommonLib.HelperCode.StatsHelpers.CalculateStepSize(_selectedSurface.GridLayer.Stats.Range);
+            return CommonLib.HelperCode.StatsHelpers.CalculateStepSize(_selectedSurface.GridLayer.Stats.Range, 10);
         }
 
         public bool CreateContours()
@@ -992,7 +992,7 @@ namespace ControlOverlays.Models
 
             styles = new List<Style>
             {
-                contourStyle = new Style
+                (contourStyle = new Style
                 {
                     Id = "contourStyle" + startStyleId.ToString(),
                     Line = new LineStyle
@@ -1006,7 +1006,7 @@ namespace ControlOverlays.Models
                         Color = new KmlColor(255, 255, 255, 255),
                         Scale = 1
                     }
-                }
+                })
             };
 
             Folder folder;
@@ -1082,10 +1082,10 @@ namespace ControlOverlays.Models
                 featureSet.DataTable.Columns.Add(new DataColumn("Color", typeof(string)));
 
                 if (csvExportMode == CsvExportMode.LatLon) featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
-                else if (csvExportMode == CsvExportMode.UTM) featureSet.Projection = LayerVariables.GetUTMProjectionInfo(UtmZone, UtmNs);
+                else if (csvExportMode == CsvExportMode.Utm) featureSet.Projection = LayerVariables.GetUTMProjectionInfo(UtmZone, UtmNs);
                 else throw new NotSupportedException($"Whelp! We don't seem to support this here: {csvExportMode}");
 
-                featureSet.CoordinateType = CoordinateType.Regular;
+                featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
             }
 
             var features = new List<IFeature>();
@@ -1156,7 +1156,7 @@ namespace ControlOverlays.Models
                         contourLineName = $"{lon}{delimiter}{lat}{delimiter}{elevation}";
                         yield return contourLineName;
                     }
-                    else if (csvExportMode == CsvExportMode.UTM) //output utm
+                    else if (csvExportMode == CsvExportMode.Utm) //output utm
                     {
                         contourLineName = $"{p.X}{delimiter}{p.Y}{delimiter}{elevation}";
                         yield return contourLineName;
@@ -1293,7 +1293,7 @@ namespace ControlOverlays.Models
 
         public GeometryValidityErrors IsGeometryValid()
         {
-            return GeometryValidityErrors.NoError;
+            return GeometryValidityErrors.None;
         }
 
         public Point GetVertex(int vertex)

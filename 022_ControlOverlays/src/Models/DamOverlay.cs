@@ -1,11 +1,9 @@
-using ControlLayerManagement.Converters;
 using ControlLayerManagement.Models;
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using MapLib;
 using MapLib.Design_Tools;
-using MapLib.Dtm;
 using Newtonsoft.Json;
 using OxyPlot;
 using OxyPlot.Axes;
@@ -42,7 +40,7 @@ namespace ControlOverlays.Models
         bool _isBorrowPit;
         public double _DamBottomHeading = 0.0;
         public bool RequiresUpdate { get; set; } = true;
-        private DirtBalancingOptions _balance = new DirtBalancingOptions(DirtBalancing.NoBalancing)
+        private DirtBalancingOptions _balance = new DirtBalancingOptions(DirtBalancing.None)
         {
             ShowDepthOffset = true,
             ShowVerticalShift = false
@@ -115,7 +113,7 @@ namespace ControlOverlays.Models
                             break;
                         }
                         case nameof(Geometry):
-                        case nameof(Vertex):
+                        case "Vertex":
                             OnPropertyChanged(nameof(SelectedLineLength));
                             break;
                     }
@@ -127,7 +125,7 @@ namespace ControlOverlays.Models
                 {
                     if (e.PropertyName == nameof(Balance.CompactionRatio))
                     {
-                        OnPropertyChanged(nameof(CompactionRatio));
+                        OnPropertyChanged(nameof(Balance.CompactionRatio));
                     }
                     else
                     {
@@ -200,7 +198,7 @@ namespace ControlOverlays.Models
         public LayerVariablesCollection ElevationLayers
         {
             get => _elevationLayers;
-            set => setValue(ref _elevationLayers, value, new[] { nameof(SelectedSurface) });
+            set => setValue(ref _elevationLayers, value, dependents: new[] { nameof(SelectedSurface) });
         }
 
         [XmlIgnore]
@@ -210,7 +208,7 @@ namespace ControlOverlays.Models
             // the dam and stores the result, which raises SelectedSurfaceRasterStore. A null
             // result is searched again on the next read.
             get => _selectedSurface ?? (SelectedSurface = FindSurfaceUnderDamLines());
-            set => setValue(ref _selectedSurface, value, new[] {nameof(SelectedSurfaceRasterStore) });
+            set => setValue(ref _selectedSurface, value, dependents: new[] {nameof(SelectedSurfaceRasterStore) });
         }
 
         public RasterStoreFast? SelectedSurfaceRasterStore
@@ -227,7 +225,7 @@ namespace ControlOverlays.Models
         public SweepLine SweepLine
         {
             get => _sweepLine;
-            set => setValue(ref _sweepLine, value, new[] { nameof(SelectedSweepProfile), nameof(SelectedDamByNumbers) });
+            set => setValue(ref _sweepLine, value, dependents: new[] { nameof(SelectedSweepProfile), nameof(SelectedDamByNumbers) });
         }
 
         /// <summary>
@@ -314,7 +312,7 @@ namespace ControlOverlays.Models
                 {
                     // Setting null selects the first profile, or none if the line is empty, rather
                     // than clearing the selection.
-                    setValue(ref _selectedSweepProfile, SweepLine.Profiles.FirstOrDefault(), new[] { nameof(SelectedDamByNumbers) });
+                    setValue(ref _selectedSweepProfile, SweepLine.Profiles.FirstOrDefault(), dependents: new[] { nameof(SelectedDamByNumbers) });
                     return;
                 }
 
@@ -322,7 +320,7 @@ namespace ControlOverlays.Models
                 // throws.
                 if (SweepLine.Profiles.Contains(value))
                 {
-                    setValue(ref _selectedSweepProfile, value, new[] { nameof(SelectedDamByNumbers) });
+                    setValue(ref _selectedSweepProfile, value, dependents: new[] { nameof(SelectedDamByNumbers) });
                 }
                 else
                 {
@@ -384,7 +382,7 @@ namespace ControlOverlays.Models
         public PlotModel? WaterFillModel
         {
             get => _waterFillModel;
-            set => setValue(ref _waterFillModel, value, new[] { nameof(ShowWaterReason) });
+            set => setValue(ref _waterFillModel, value, dependents: new[] { nameof(ShowWaterReason) });
         }
 
         /// <summary>
@@ -394,7 +392,7 @@ namespace ControlOverlays.Models
         public bool IsUpdatingWater
         {
             get => _isUpdatingWater;
-            set => setValue(ref _isUpdatingWater, value, new[] { nameof(ShowWaterReason) });
+            set => setValue(ref _isUpdatingWater, value, dependents: new[] { nameof(ShowWaterReason) });
         }
 
         public bool ShowWaterReason => !IsUpdatingWater && WaterFillModel == null;
@@ -583,7 +581,7 @@ namespace ControlOverlays.Models
 
                                 if (simplifySourceLayer)
                                 {
-                                    points = LineSimplifier.DouglasPeuckerReduction3D(points);
+                                    points = LineSimplifier.DouglasPeuckerReduction3D(points, 2);
                                 }
 
                                 // Heights are taken from the surface when any point lacks Z or

@@ -619,7 +619,7 @@ namespace ControlOverlays.Models
 				// never contribute heights.
 				if (elevation.IsOverlay)
 				{
-					if (elevation.SurfaceType != SurfaceType.Difference)
+					if (elevation.SurfaceType != SurfaceType.DifferenceSurface)
 					{
 						continue;
 					}
@@ -636,12 +636,12 @@ namespace ControlOverlays.Models
 					// Difference surfaces already hold a height change, so in mean-offset mode
 					// they are not shifted by the mean. Once set, offsetFrom stays zero for every
 					// later layer in this loop as well.
-					if (elevation.SurfaceType == SurfaceType.Difference && ElevationsValueMode == ElevationsGridValueMode.OffsetFromMeanElevation)
+					if (elevation.SurfaceType == SurfaceType.DifferenceSurface && ElevationsValueMode == ElevationsGridValueMode.OffsetFromMeanElevation)
 						offsetFrom = 0;
 					list.Add((double) elev - offsetFrom);
-					// In TopoSurfaceOnly mode only the first active surface that returns a height
+					// In TopLayer mode only the first active surface that returns a height
 					// is used, so the list holds at most one value.
-					if (sourceMode == ElevationsGridSourceMode.TopoSurfaceOnly)
+					if (sourceMode == ElevationsGridSourceMode.TopLayer)
 						break;
 				}
 			}
@@ -894,10 +894,10 @@ namespace ControlOverlays.Models
 
 				switch (csvExportMode)
 				{
-					case CsvExportMode.LatitudesLongitudesDecimalDegrees:
+					case CsvExportMode.LatLon:
 						featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
 						break;
-					case CsvExportMode.ModelCoordinates:
+					case CsvExportMode.Utm:
 						featureSet.Projection = LayerVariables.GetUTMProjectionInfo(UtmZone, UtmNs);
 						break;
 					default:
@@ -907,7 +907,7 @@ namespace ControlOverlays.Models
 				}
 
 				// Points carry Z so the first surface height is stored as the geometry elevation.
-				featureSet.CoordinateType = CoordinateType.Z;
+				featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Z;
 			}
 
 			var shapes = new List<IFeature>();
@@ -937,11 +937,11 @@ namespace ControlOverlays.Models
 				DotSpatial.Topology.Point token;
 				switch (csvExportMode)
 				{
-					case CsvExportMode.LatitudesLongitudesDecimalDegrees:
+					case CsvExportMode.LatLon:
 						CoordsConvert.IUTM2LatLon(point.Y, point.X, utm, ref y, ref x);
 						token = new DotSpatial.Topology.Point(x, y, elevations[0]);
 						break;
-					case CsvExportMode.ModelCoordinates:
+					case CsvExportMode.Utm:
 						token = new DotSpatial.Topology.Point(point.X, point.Y, elevations[0]);
 						break;
 					default:
@@ -987,7 +987,8 @@ namespace ControlOverlays.Models
 					yield return new PointLabel
 					{
 						Label = Utility.FormatDistance(elevations[0], DisplayDecimalPlaces, DisplayUnits),
-						Position = new XYZPoint(point, elevations[0])
+						Location = point,
+						Value = elevations[0]
 					};
 				}
 			}
@@ -999,7 +1000,7 @@ namespace ControlOverlays.Models
 			ProjectionInfo destProj = null;
 			// Only the centimetre mode reprojects; the target projection is the overlay's UTM
 			// zone, and pi is the source.
-			if (csvExportMode == CsvExportMode.CentimeterModelCoordinates)
+			if (csvExportMode == CsvExportMode.NamedCoordinateSystem)
 				//export as centimeters
 				destProj = GetUTMProjectionInfo(UtmZone, UtmNs);
 
@@ -1013,17 +1014,17 @@ namespace ControlOverlays.Models
 
 				switch (csvExportMode)
 				{
-					case CsvExportMode.ModelCoordinates:
+					case CsvExportMode.Utm:
 						break;
-					case CsvExportMode.LatitudesLongitudesDecimalDegrees:
+					case CsvExportMode.LatLon:
 						CoordsConvert.IUTM2LatLon(point.Y, point.X, UtmZone, UtmNs, ref y, ref x);
 						break;
-					case CsvExportMode.CentimeterModelCoordinates:
+					case CsvExportMode.NamedCoordinateSystem:
 						// Every height at the point is reprojected along with the same X and Y, so
 						// the converted Z values take the same unit change as the coordinates. X
 						// and Y are then read from the first entry.
 						var list = elevations.Select(e => new XYZPoint(point.X, point.Y, e)).ToList();
-						list = list.Reproject(destProj, pi);
+						list = DotSpatialHelpers.DotSpatialReprojectHelpers.Reproject(list, destProj, pi);
 						x = list[0].X;
 						y = list[0].Y;
 						elevations = list.Select(pt => pt.Z);

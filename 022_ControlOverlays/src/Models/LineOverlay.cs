@@ -205,7 +205,7 @@ namespace ControlOverlays.Models
                 {
                     // The distance readout is a two-headed arrow drawn perpendicular to the label
                     // angle and offset from the line by the negative overshoot.
-                    var distArrowPath = Utility.CreateArrowPath(a, b, true, true, 6, options.MeasurementColor, options.MeasurementThickness, options.MeasurementDashStyle, overshoot: -20 * arrowMultiplier, angle: perpAngle);
+                    var distArrowPath = Utility.CreateArrowPath(a, b, true, true, 6, options.MeasurementColor, options.MeasurementThickness, options.MeasurementDashStyle, offset: -20 * arrowMultiplier, offsetAngle: perpAngle);
                     _thumbviewCanvas.Children.Add(distArrowPath);
                     var meastxtPath = Utility.CreateTextPath(mid, Utility.FormatDistance(dist), options.MeasurementTextSize * arrowMultiplier, Colors.Black, null, textAngle, -12 * arrowMultiplier);
                     _thumbviewCanvas.Children.Add(meastxtPath);
@@ -550,7 +550,7 @@ namespace ControlOverlays.Models
                 {
                     featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
                 }
-                else if(csvExportMode == CsvExportMode.UtmNorthing)
+                else if(csvExportMode == CsvExportMode.Utm)
                 {
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 }
@@ -558,7 +558,7 @@ namespace ControlOverlays.Models
                 {
                     throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode.ToString());
                 }
-                featureSet.CoordinateType = CoordinateType.Regular;
+                featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
             }
 
             var list = new List<IFeature>();
@@ -635,7 +635,7 @@ namespace ControlOverlays.Models
                 {
                     Utility.ProjectLine(pt1, pt2, utmZoneNs, out pt1, out pt2);
                 }
-                else if (csvExportMode != CsvExportMode.UtmNorthing)
+                else if (csvExportMode != CsvExportMode.Utm)
                 {
                     throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode.ToString());
                 }

@@ -1,4 +1,3 @@
-using CommonLib.Geometry;
 using CommonLib.HelperCode;
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
@@ -12,7 +11,6 @@ using Shapes;
 using Shapes2DHelper;
 using SharpKml.Dom;
 using SharpKml.Dom.GX;
-using SurfaceLibBase.SurfaceClasses.Models.GridModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -468,7 +466,7 @@ namespace ControlOverlays.Models {
             url = "http://maps.google.com/mapfiles/kml/pal2/icon26.png";
             iconSize *= 0.6;
             break;
-          case PointTypes.Rectangle:
+          case PointTypes.Box:
             url = "http://maps.google.com/mapfiles/kml/shapes/square.png";
             iconSize *= 0.6;
             break;
@@ -476,7 +474,7 @@ namespace ControlOverlays.Models {
             url = "http://maps.google.com/mapfiles/kml/shapes/triangle.png";
             iconSize *= 0.6;
             break;
-          case PointTypes.X:
+          case PointTypes.Cross:
             url = "http://maps.google.com/mapfiles/kml/shapes/open-diamond.png";
             iconSize *= 0.8;
             break;
@@ -530,7 +528,7 @@ namespace ControlOverlays.Models {
         } else {
           throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
         }
-        featureSet.CoordinateType = CoordinateType.Regular;
+        featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
       }
       var shapes = new List<IFeature>();
       string zone = $"{UtmZone}{UtmNs}";
@@ -689,13 +687,13 @@ namespace ControlOverlays.Models {
               pointLabel.Symbol = PointTypes.Circle;
               pointLabel.SymbolSize /= 0.6;
             } else if (iconHref == "http://maps.google.com/mapfiles/kml/shapes/square.png") {
-              pointLabel.Symbol = PointTypes.Rectangle;
+              pointLabel.Symbol = PointTypes.Box;
               pointLabel.SymbolSize /= 0.6;
             } else if (iconHref == "http://maps.google.com/mapfiles/kml/shapes/triangle.png") {
               pointLabel.Symbol = PointTypes.Triangle;
               pointLabel.SymbolSize /= 0.6;
             } else if (iconHref == "http://maps.google.com/mapfiles/kml/shapes/open-diamond.png") {
-              pointLabel.Symbol = PointTypes.X;
+              pointLabel.Symbol = PointTypes.Cross;
               pointLabel.SymbolSize /= 0.8;
             } else if (iconHref == "http://maps.google.com/mapfiles/kml/shapes/star.png") {
               pointLabel.Symbol = PointTypes.Plus;
@@ -853,7 +851,7 @@ namespace ControlOverlays.Models {
           Location = ConverterToUtm(pt.Latitude, pt.Longitude),
           Value = pt.Altitude,
           ValueIsLocked = true,
-          Label = pt.BenchmarkName
+          Label = pt.Name
         };
         AddItem(label);
         importCounter++;
@@ -877,10 +875,10 @@ namespace ControlOverlays.Models {
         if (geom != null) {
           d.Geometry = geom;
           // Calculate thickness of the symbol's outline
-          double thickness = (label.Symbol == PointTypes.X || label.Symbol == PointTypes.Plus)
+          double thickness = (label.Symbol == PointTypes.Cross || label.Symbol == PointTypes.Plus)
             ? label.SymbolSize / 5.0
             : label.SymbolSize <= 3 ? 0.0 : 0.5;
-          if (label.Symbol == PointTypes.X || label.Symbol == PointTypes.Plus) {
+          if (label.Symbol == PointTypes.Cross || label.Symbol == PointTypes.Plus) {
             d.Pen = new System.Windows.Media.Pen(new SolidColorBrush(label.SymbolColor), thickness * pixelWidth);
           } else {
             d.Pen = new System.Windows.Media.Pen(Brushes.Black, thickness * pixelWidth);
@@ -906,11 +904,11 @@ namespace ControlOverlays.Models {
       switch (symbolType) {
         case PointTypes.Circle:
           return CreateSymbolCircleGeometry(location, size, pixelSize);
-        case PointTypes.Rectangle:
+        case PointTypes.Box:
           return CreateSymbolRectGeometry(location, size, pixelSize);
         case PointTypes.Triangle:
           return CreateSymbolTriangleGeometry(location, size, pixelSize);
-        case PointTypes.X:
+        case PointTypes.Cross:
           return CreateSymbolCrossGeometry(location, size, pixelSize);
         case PointTypes.Plus:
           return CreateSymbolPlusGeometry(location, size, pixelSize);
@@ -1055,8 +1053,8 @@ namespace ControlOverlays.Models {
       for (int i = 0, n = layers.Count; i < n; i++) {
         var ok = layers[i] as ElevationLayerVariables;
         if (ok != null && ok.IsActive && !ok.IsOverlay && (mode != ElevationsGridSourceMode.SelectedLayers || ok.IsSelected)) {
-          answer = ok.GetElevation(location, suppressRoughnessCheck: true);
-          if (answer != null && mode == ElevationsGridSourceMode.TopmostActiveLayer) {
+          answer = ok.GetElevation(location, true);
+          if (answer != null && mode == ElevationsGridSourceMode.TopLayer) {
             return answer;
           }
         }
@@ -1066,13 +1064,14 @@ namespace ControlOverlays.Models {
     
     #region IExportAsMarkers implementaton
 
-    public IEnumerable<MapLib.PointLabel> ExportMarkers() {
-      var markers = new List<MapLib.PointLabel>();
+    public IEnumerable<PointLabel> ExportMarkers() {
+      var markers = new List<PointLabel>();
       foreach (var item in Items) {
-        markers.Add(new MapLib.PointLabel() {
+        markers.Add(new PointLabel() {
           Label = item.Label,
-          Position = new CommonLib.HelperCode.XYZPoint(item.Location, item.Value),
-          Tag = item.Symbol
+          Location = item.Location,
+          Value = item.Value,
+          Symbol = item.Symbol
         });
       }
       return markers;

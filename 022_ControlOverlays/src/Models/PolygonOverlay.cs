@@ -609,7 +609,7 @@ namespace ControlOverlays.Models
 				else
 					throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode.ToString());
 
-				featureSet.CoordinateType = CoordinateType.Regular;
+				featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
 			}
 
 			string utmZone = string.Format("{0}{1}", UtmZone, UtmNs);
@@ -677,7 +677,7 @@ namespace ControlOverlays.Models
 					DataRow dataRow = dataTable.Rows[recNumber];
 					// Each record's colour overwrites LineColor, so the last record read decides
 					// the layer colour.
-					LineColor = dataRow.ReadColor(cColor);
+					LineColor = Import.ReadColor(dataRow, cColor);
 				}
 
 				foreach (PartRange partRange in shapeRange.Parts)
@@ -748,6 +748,126 @@ namespace ControlOverlays.Models
 			importCount++;
 
 			return importCount;
+		}
+
+		/// <summary>
+		/// Reads polygons from a text file of "longitude,latitude" rows, one polygon per run of rows;
+		/// a blank line starts the next polygon (as GetCsvString writes them). Rows whose first two
+		/// columns are not numbers are skipped, as are runs of fewer than three points.
+		/// </summary>
+		public int ImportShapes(string filePath)
+		{
+			string[] lines = null;
+			try
+			{
+				lines = File.ReadAllLines(filePath);
+			}
+			catch { }
+			if (lines == null || lines.Length == 0)
+			{
+				throw new Exception("file is empty");
+			}
+			Vertices.Clear();
+			PolygonIndices.Clear();
+			var ring = new List<Point>();
+			foreach (var line in lines.Append(string.Empty))
+			{
+				if (string.IsNullOrEmpty(line))
+				{
+					addRing(ring);
+					ring = new List<Point>();
+					continue;
+				}
+				var columns = line.Split(',');
+				if (columns.Length >= 2 && double.TryParse(columns[0], out var longitude) && double.TryParse(columns[1], out var latitude))
+				{
+					if (UtmZone < 0)
+					{
+						UtmZone = CoordsConvert.GetUtmZone(latitude, longitude);
+						UtmNs = CoordsConvert.GetUtmNS(latitude, longitude);
+					}
+					ring.Add(CoordsConvert.ConvertLlToUtm(latitude, longitude, UtmZone, UtmNs));
+				}
+			}
+			OnPropertyChanged("Geometry");
+			return PolygonIndices.Count;
+		}
+
+		/// <summary>
+		/// One polygon from the points (map coordinates).
+		/// </summary>
+		public int ImportShapes(List<XYZPoint> pointList)
+		{
+			return ImportShapes(pointList.Select(p => p.ToPoint()).ToList());
+		}
+
+		/// <summary>
+		/// One polygon from a PctXyz file, moved into this layer's zone when the file names another.
+		/// </summary>
+		public int ImportPctxyzShapes(string filePath)
+		{
+			var list = XYZPointHelpers.LoadPctXyzList(filePath);
+			var needToConvert = list.UtmZone > 0 && (list.UtmZone != UtmZone || list.UtmNS != UtmNs);
+			var converter = needToConvert ? new CoordsConvert { UTMZone = UtmZone } : null;
+			string newZoneNs = null;
+			var points = new List<Point>();
+			foreach (var pointXYZ in list.XYZPoints)
+			{
+				double x = pointXYZ.X, y = pointXYZ.Y, lat = 0, lon = 0;
+				if (needToConvert)
+				{
+					CoordsConvert.IUTM2LatLon(y, x, list.UtmZone + list.UtmNS, ref lat, ref lon);
+					converter.ILatLon2UTM(lat, lon, ref y, ref x, ref newZoneNs);
+				}
+				points.Add(new Point(x, y));
+			}
+			if (UtmZone < 0)
+			{
+				UtmZone = list.UtmZone;
+				UtmNs = list.UtmNS;
+			}
+			return points.Count > 2 ? ImportShapes(points) : 0;
+		}
+
+		/// <summary>
+		/// Appends a ring of three or more points as a new polygon, clockwise, without repeated
+		/// points.
+		/// </summary>
+		private void addRing(List<Point> ring)
+		{
+			if (ring.Count < 3)
+				return;
+			if (!PolygonMath.WindingIsClockwise(ring))
+				ring.Reverse();
+			int vStart = Vertices.Count;
+			PolygonIndices.Add(vStart);
+			foreach (var point in ring)
+			{
+				if (!containsVertex(point, vStart))
+				{
+					Vertices.Add(point);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Adds a vertex at the end of polygon <paramref name="segment"/> (the last polygon when
+		/// out of range).
+		/// </summary>
+		public bool AddVertex(Point coordinates, int segment)
+		{
+			if (segment < 0 || segment >= PolygonIndices.Count - 1)
+			{
+				AddVertex(coordinates);
+				return true;
+			}
+			Vertices.Insert(PolygonIndices[segment + 1], coordinates);
+			for (int i = segment + 1; i < PolygonIndices.Count; i++)
+			{
+				PolygonIndices[i]++;
+			}
+			OnPropertyChanged("Geometry");
+			return true;
 		}
 
 		/// <summary>

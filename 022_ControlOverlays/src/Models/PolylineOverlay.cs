@@ -17,13 +17,11 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using CommonLib.HelperCode.DataTypes;
 using CommonLib.HelperCode.IO;
 using CommonLib.HelperCode;
 using MapLib;
 using Shapes2DHelper;
 using SurfaceLib;
-using Import = CommonWindows.Import;
 using SharpKml.Dom;
 using System.Windows;
 using System.Windows.Media;
@@ -648,7 +646,7 @@ namespace ControlOverlays.Models
 
         public GeometryValidityErrors IsGeometryValid()
         {
-            return GeometryValidityErrors.NoError;
+            return GeometryValidityErrors.None;
         }
 
         public virtual Point GetVertex(int vertex)
@@ -736,6 +734,34 @@ namespace ControlOverlays.Models
             return vertexIndex;
         }
 
+        /// <summary>
+        /// Inserts the point between two neighbouring vertices, at the index of the second.
+        /// </summary>
+        public virtual bool InsertVertex(int insertAfter, int insertBefore, Point point)
+        {
+            if (insertAfter == insertBefore)
+                return false;
+            InsertVertex(insertBefore, point);
+            return true;
+        }
+
+        /// <summary>
+        /// Adds the point at the end of polyline <paramref name="feature"/> (the last polyline when
+        /// out of range).
+        /// </summary>
+        public virtual bool AddVertex(Point coordinates, int feature)
+        {
+            if (feature >= 0 && feature < PolylineIndices.Count - 1)
+            {
+                InsertVertex(PolylineIndices[feature + 1], coordinates);
+            }
+            else
+            {
+                AddVertex(coordinates);
+            }
+            return true;
+        }
+
         public bool AddVertexUniqueButLast(Point coordinates)
         {
             var vertexAdded = false;
@@ -817,11 +843,11 @@ namespace ControlOverlays.Models
                 featureSet.DataTable.Columns.Add(new DataColumn("Layer", typeof(string)));
                 featureSet.DataTable.Columns.Add(new DataColumn("Color", typeof(string)));
                 featureSet.DataTable.Columns.Add(new DataColumn("Label", typeof(string)));
-                if (csvExportMode == CsvExportMode.Wgs84)
+                if (csvExportMode == CsvExportMode.LatLon)
                 {
                     featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
                 }
-                else if (csvExportMode == CsvExportMode.UTM)
+                else if (csvExportMode == CsvExportMode.Utm)
                 {
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 }
@@ -829,11 +855,11 @@ namespace ControlOverlays.Models
                 {
                     throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
                 }
-                featureSet.CoordinateType = CoordinateType.Z;
+                featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Z;
             }
 
             var utmZoneNS = $"{UtmZone}{UtmNs}";
-            var coordinates = csvExportMode == CsvExportMode.Wgs84
+            var coordinates = csvExportMode == CsvExportMode.LatLon
                 ? GetShapeCoordinatesLatLon(utmZoneNS, Vertices)
                 : GetShapeCoordinates(Vertices);
             for (var i = 0; i < Vertices.Count; i++)
@@ -1223,13 +1249,13 @@ namespace ControlOverlays.Models
                     // vertex.
                     var point = Vertices[i];
                     var value = GetVertexValue(i);
-                    if (csvExportMode == CsvExportMode.Wgs84)
+                    if (csvExportMode == CsvExportMode.LatLon)
                     {
                         CoordsConvert.IUTM2LatLon(point.Y, point.X, utmZone, ref lat, ref lon);
                         point.X = lon;
                         point.Y = lat;
                     }
-                    else if (csvExportMode != CsvExportMode.UTM)
+                    else if (csvExportMode != CsvExportMode.Utm)
                     {
                         throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
                     }

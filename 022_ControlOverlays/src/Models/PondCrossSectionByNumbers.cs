@@ -8,9 +8,7 @@ using CommonLib.HelperCode;
 using System.Windows.Controls;
 using MapLib.Design_Tools;
 using System.Xml.Serialization;
-using CommonLib.Enums;
 using System.Windows.Media;
-using MapLib.Enums;
 using Xceed.Wpf.Toolkit;
 using MapLib.Models;
 
@@ -156,7 +154,7 @@ namespace ControlOverlays.Models
                 guides.Color = OxyColors.Gray;
                 guides.Title = "Template";
                 guides.TrackerFormatString = "Guide\nX={xWithUnit}\nY={yWithUnit}";
-                guides.ItemsSource = guides.Points.ConvertToCustomDataPoint();
+                guides.ItemsSource = CtrlProfileSweeper.ConvertToCustomDataPoint(guides.Points);
                 return new LineSeries[] { guides };
             }
         }

@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using ControlLayerManagement.Handlers;
 using ControlLayerManagement.Models;
 using DotSpatial.Data;
 using DotSpatial.Projections;
@@ -985,7 +984,7 @@ namespace ControlOverlays.Models
 
         public GeometryValidityErrors IsGeometryValid()
         {
-            return GeometryValidityErrors.Valid;
+            return GeometryValidityErrors.None;
         }
 
         public System.Windows.Point GetVertex(int vertex)
@@ -1364,7 +1363,7 @@ namespace ControlOverlays.Models
                 {
                     featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
                 }
-                else if (csvExportMode == CsvExportMode.Utm30ft)
+                else if (csvExportMode == CsvExportMode.Utm)
                 {
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 }
@@ -1501,7 +1500,7 @@ namespace ControlOverlays.Models
                 CoordsConvert.IUTM2LatLon(slopeEndPt.Y, slopeEndPt.X, utmZoneNs, ref lat, ref lon);
                 slopeEndPt = new Point(lon, lat);
             }
-            else if(csvExportMode == CsvExportMode.Utm30ft)
+            else if(csvExportMode == CsvExportMode.Utm)
             {
                 // do nothing this is all utm
             }

@@ -994,11 +994,11 @@ namespace ControlOverlays.Models
                 featureSet.DataTable.Columns.Add(new DataColumn("Angle", typeof(double)));
                 featureSet.DataTable.Columns.Add(new DataColumn("Slope", typeof(double)));
 
-                if (csvExportMode == CsvExportMode.ProjectedCoordinates)
+                if (csvExportMode == CsvExportMode.Utm)
                 {
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 }
-                else if (csvExportMode == CsvExportMode.LatitudeLongitude)
+                else if (csvExportMode == CsvExportMode.LatLon)
                 {
                     featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
                 }
@@ -1006,7 +1006,7 @@ namespace ControlOverlays.Models
                 {
                     throw new NotSupportedException($"Whelp! We don't seem to support this here: {csvExportMode}");
                 }
-                featureSet.CoordinateType = CoordinateType.Regular;
+                featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
 
             }
 
@@ -1035,12 +1035,12 @@ namespace ControlOverlays.Models
 
                 slope *= -1;
 
-                if (csvExportMode == CsvExportMode.LatitudeLongitude)
+                if (csvExportMode == CsvExportMode.LatLon)
                 {
                     CoordsConvert.IUTM2LatLon(point.Y, point.X, utmZone, ref latitude, ref longitude);
                     CoordsConvert.IUTM2LatLon(endPoint.Y, endPoint.X, utmZone, ref latitude2, ref longitude2);
                 }
-                else if (csvExportMode == CsvExportMode.ProjectedCoordinates)
+                else if (csvExportMode == CsvExportMode.Utm)
                 {
                     longitude = point.X;
                     latitude = point.Y;
@@ -1096,14 +1096,14 @@ namespace ControlOverlays.Models
                 // The Point copy is changed in place, so in lat/long mode the first CSV column is
                 // longitude and the second latitude. In projected mode the values are easting and
                 // northing.
-                if (csvExportMode == CsvExportMode.LatitudeLongitude)
+                if (csvExportMode == CsvExportMode.LatLon)
                 {
                     CoordsConvert.IUTM2LatLon(point.Y, point.X, utmZone, ref latitude, ref longitude);
 
                     point.X = longitude;
                     point.Y = latitude;
                 }
-                else if (csvExportMode != CsvExportMode.ProjectedCoordinates)
+                else if (csvExportMode != CsvExportMode.Utm)
                 {
                     throw new NotSupportedException($"Whelp! We don't seem to support this here: {csvExportMode}");
                 }

@@ -1,4 +1,3 @@
-using ControlOverlays.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -21,6 +20,10 @@ using MapLib;
 using System.Data;
 using System.Xml.Serialization;
 using Shapes2DHelper;
+using Point = System.Windows.Point;
+using Style = SharpKml.Dom.Style;
+using LineString = DotSpatial.Topology.LineString;
+using Geometry = System.Windows.Media.Geometry;
 
 
 namespace ControlOverlays.Models
@@ -536,14 +539,14 @@ namespace ControlOverlays.Models
           // tagged WGS84.
           featureSet.Projection = KnownCoordinateSystems.Geographic.World.WGS1984;
         }
-        else if (csvExportMode == CsvExportMode.UTM) {
+        else if (csvExportMode == CsvExportMode.Utm) {
           featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
         }
         else {
           throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
         }
 
-        featureSet.CoordinateType = CoordinateType.Regular;
+        featureSet.CoordinateType = DotSpatial.Data.CoordinateType.Regular;
       }
 
       // Create the coordinates
@@ -647,7 +650,7 @@ namespace ControlOverlays.Models
         // point.
         points = new[] { ptbs, ptbe, ptls, ptle };
       }
-      else if (csvExportMode == CsvExportMode.UTM) {
+      else if (csvExportMode == CsvExportMode.Utm) {
         points = new[] { BaselineStart, BaselineEnd, ToplineStart, ToplineEnd };
       }
       else {

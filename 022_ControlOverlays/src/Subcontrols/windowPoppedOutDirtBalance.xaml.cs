@@ -5,7 +5,6 @@ using ControlOverlays.ContoursTool;
 using ControlOverlays.ContoursTool.ContourModels;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
-using CommonWindows.WindowHelpers;
 using CommonLib;
 using ControlOverlays.HelperCode;
 using System.Linq;
@@ -106,7 +105,7 @@ namespace ControlOverlays.Subcontrols
             {
                 // For an uphill set with a sided contour, twice the left path length is removed
                 // first, e.g. 50 with a left length of 10 becomes 30 before conversion.
-                if (contour.Direction != Handedness.Center && bank.IsUphill)
+                if (contour.Direction != Handedness.Both && bank.IsUphill)
                 {
                     value -= contour.PathLeft2DLength * 2d;
                 }

@@ -87,7 +87,7 @@ namespace ControlOverlays.SurfaceSweepTool
 
 
             // Default Value
-            LongitudinalDesign = new DrainLine { CreateMethod = DrainCreateMethod.ItemNumbersMap };
+            LongitudinalDesign = new DrainLine { CreateMethod = DrainCreateMethod.Manual };
         }
 
         private void longitudinalDesign_PropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -119,7 +119,7 @@ namespace ControlOverlays.SurfaceSweepTool
             // longer in Profiles, and it stores that fallback through the setter, which raises
             // change notifications.
             get => (_selectedSweepProfile is not null && Profiles.Contains(_selectedSweepProfile)) ? _selectedSweepProfile : SelectedSweepProfile = (SweepProfileWithDrainByNumbers?)Profiles.FirstOrDefault();
-            set => setValue(ref _selectedSweepProfile, value, new[] { nameof(IsSelectedProfileLast) });
+            set => setValue(ref _selectedSweepProfile, value, dependents: new[] { nameof(IsSelectedProfileLast) });
         }
 
         [JsonIgnore]
@@ -153,14 +153,14 @@ namespace ControlOverlays.SurfaceSweepTool
         internal string? StatsSansPoints
         {
             get => _statsSansPoints;
-            set => setValue(ref _statsSansPoints, value, new[] { nameof(Stats) });
+            set => setValue(ref _statsSansPoints, value, dependents: new[] { nameof(Stats) });
         }
 
         [JsonIgnore]
         public IEnumerable<DrainsPointStatsLine>? StatsForPoints
         {
             get => _statsForPoints;
-            set => setValue(ref _statsForPoints, value, new[] { nameof(Stats) });
+            set => setValue(ref _statsForPoints, value, dependents: new[] { nameof(Stats) });
         }
 
 
@@ -176,14 +176,14 @@ namespace ControlOverlays.SurfaceSweepTool
         public bool InterpolatePointsForStats
         {
             get => _interpolatePoints;
-            set => setValue(ref _interpolatePoints, value, new[] { nameof(Stats) });
+            set => setValue(ref _interpolatePoints, value, dependents: new[] { nameof(Stats) });
         }
 
         [JsonIgnore]
         public double InterpolationDistanceForStats
         {
             get => _interpolationDistance;
-            set => setValue(ref _interpolationDistance, value, new[] { nameof(Stats) });
+            set => setValue(ref _interpolationDistance, value, dependents: new[] { nameof(Stats) });
         }
 
 
@@ -191,7 +191,7 @@ namespace ControlOverlays.SurfaceSweepTool
         public SweepSurfaceStatsFormat StatsFormat
         {
             get => _statsFormat;
-            set => setValue(ref _statsFormat, value, new[] { nameof(Stats) });
+            set => setValue(ref _statsFormat, value, dependents: new[] { nameof(Stats) });
         }
 
         /// <remarks>This is not all the computed points (only ones transferred from <see cref="Points"/>, not the depth denoted points not reflected in the points. For that, see <see cref="SurfaceSweepToolExtended.CombinedSurfaceDepthPoints"/> </remarks>
@@ -200,10 +200,10 @@ namespace ControlOverlays.SurfaceSweepTool
         {
             get
             {
-                // Outside ItemNumbersMap mode, the Z of each design point is taken from the
+                // Outside Manual mode, the Z of each design point is taken from the
                 // profile Y at the same index, so DrainProfile must have at least as many entries
                 // as LongitudinalDesign.Points.
-                if (LongitudinalDesign.CreateMethod != DrainCreateMethod.ItemNumbersMap && LongitudinalDesign?.DrainProfile != null)
+                if (LongitudinalDesign.CreateMethod != DrainCreateMethod.Manual && LongitudinalDesign?.DrainProfile != null)
                 {
                     return LongitudinalDesign.Points.Select((point, i) => new Point3D(point.X, point.Y, LongitudinalDesign.DrainProfile![i].Y)).ToList().AsReadOnly();
                 }
@@ -222,9 +222,9 @@ namespace ControlOverlays.SurfaceSweepTool
             try
             {
                 // Elevations come from the recalculated profile only when the design is not
-                // ItemNumbersMap and both rasters are available; otherwise the sweep points keep
+                // Manual and both rasters are available; otherwise the sweep points keep
                 // their Z values.
-                if (LongitudinalDesign.CreateMethod != DrainCreateMethod.ItemNumbersMap && GetWorkingRaster?.Invoke() != null && GetSelectedSurfaceRaster?.Invoke() != null)
+                if (LongitudinalDesign.CreateMethod != DrainCreateMethod.Manual && GetWorkingRaster?.Invoke() != null && GetSelectedSurfaceRaster?.Invoke() != null)
                 {
                     // The design line must hold at least as many points as the sweep line,
                     // otherwise the sweep points cannot all be matched to a profile elevation.
@@ -232,9 +232,10 @@ namespace ControlOverlays.SurfaceSweepTool
                     {
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        // doNotClear keeps the existing design points, so the Tag markers set in
-                        // the Points handler are still there for the matching loop below.
-                        LongitudinalDesign.RecalculateDrainProfileFromSettings(GetWorkingRaster!(), GetSelectedSurfaceRaster!(), MeasurementSettings.Instance.LengthType, doNotClear: true, overallProjectName: Name, cancellationToken: cancellationToken);
+                        // Recalculation keeps the existing design points (only the added points
+                        // are tagged false), so the Tag markers set in the Points handler are
+                        // still there for the matching loop below.
+                        LongitudinalDesign.RecalculateDrainProfileFromSettings(GetWorkingRaster!(), GetSelectedSurfaceRaster!(), MeasurementSettings.Instance.LengthType, backupName: Name, cancellationToken: cancellationToken);
                         int i = 0;
                         var pointsDesignArray = Points.ToArray();
                         bool changed = false;

@@ -11,7 +11,6 @@ using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using System.Collections.ObjectModel;
 using Shapes;
-using MapLib.MapMarkers;
 using NGettext.Wpf;
 
 namespace ControlOverlays.SurfaceSweepTool

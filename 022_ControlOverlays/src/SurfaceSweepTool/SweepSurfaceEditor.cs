@@ -59,7 +59,7 @@ namespace ControlOverlays.SurfaceSweepTool
 		public ElevationLayerVariables ActiveDesignSurface;
 		public string activeDesignSurfaceNameOrId
 		{
-			get => (ActiveDesignSurface as IdHandler)?.NameOrId;
+			get => (ActiveDesignSurface as ScriptableActions.IdHandler)?.NameOrId;
 		}
 
 		[JsonIgnore]
@@ -81,8 +81,8 @@ namespace ControlOverlays.SurfaceSweepTool
 			new NotifyPropertyChangedRecursive<ObservableCollection<SweepLineExtended>>(_data.SweepLines).PropertyChangedRecursive += (s, propertyNames) =>
 			{
 				if (propertyNames.Contains($".{nameof(SweepNode)}.")
-				|| propertyNames.EndsWith($"{nameof(SweepLineExtended.Distance)}")
-				|| propertyNames.EndsWith($"{nameof(SweepLineExtended.Guidelines)}")
+				|| propertyNames.EndsWith($"{nameof(SweepProfile.Distance)}")
+				|| propertyNames.EndsWith($"{nameof(SweepProfile.Guidelines)}")
 				|| propertyNames.Contains($".{nameof(SweepBatter)}.")
 				)
 				{
@@ -129,7 +129,7 @@ namespace ControlOverlays.SurfaceSweepTool
 				// With a volumetric balance the compaction ratio changes the design itself, so a
 				// full reapply is throttled. Otherwise only the stats are rebuilt from the cached
 				// rasters, clones and results of the last apply.
-				case nameof(SweepSurfaceOverlay.CompactionRatio):
+				case nameof(SweepSurfaceOverlay.CutFillRatio):
 					if (_data.Balance.IsVolumetric)
 					{
 						_throttle.Kick();
@@ -379,7 +379,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			if (distance <= 100)
 			{
 				_potentialNode.CenterUtm = pointOnLine;
-				MapControl.UpdateDraggablePointsLayer(POTENTIAL_NODE_LAYER_NAME, new List<DraggablePoint> { _potentialNode }, true, false);
+				MapControl.UpdateDraggablePointsLayer(POTENTIAL_NODE_LAYER_NAME, new List<DraggablePoint> { _potentialNode }, true, false, 1);
 				_potentialPoint = pointOnLine;
 				_potentialPointIndex = potentialPointIndex;
 				MapControl.SetLayerOpacity(POTENTIAL_NODE_LAYER_NAME, 1);
@@ -503,14 +503,14 @@ namespace ControlOverlays.SurfaceSweepTool
 					var p1 = points.PointAtDistanceAlongLine(profile.Distance + length / 2);
 					// The infinite-line lookup extrapolates, so a profile near the start can still
 					// take a point before distance 0.
-					var p2 = points.PointAtDistanceAlongInfiniteLine(profile.Distance - length / 2);
+					var p2 = PolyLineUtils.PointAtDistanceAlongInfiniteLine(points, profile.Distance - length / 2);
 					var mid = ((p2.ToVector() + p1.ToVector()) / 2.0).ToPoint();
 					var linePoint = PolyLineUtils.PointAtDistanceAlongInfiniteLine(points, profile.Distance);
 					// Turning both points 90 degrees about their midpoint gives the bearing across
 					// the line. The tick is then rebuilt from the line point out to each width.
 					p1 = p1.RotatePointAroundPoint(mid, 90);
 					p2 = p2.RotatePointAroundPoint(mid, 90);
-					var bearing = p1.Points2Bearing(p2);
+					var bearing = GeoCalcs.Points2Bearing(p1, p2);
 					p1 = GeoCalcs.MovePoint(linePoint, bearing, plusWidth);
 					p2 = GeoCalcs.MovePoint(linePoint, bearing, minusWidth);
 
@@ -637,11 +637,11 @@ namespace ControlOverlays.SurfaceSweepTool
 
 			if (isDifferentOnlyInPoints)
 			{
-				MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_listOfDragPoints), true, true);
+				MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_listOfDragPoints), true, true, 1);
 			}
 			else
 			{
-				MapControl.SetDraggablePointsLayer(MapperLayerNameNodes, _listOfDragPoints, true, true);
+				MapControl.SetDraggablePointsLayer(MapperLayerNameNodes, _listOfDragPoints, true, true, 1);
 			}
 		}
 		private void drawDrainPaths()
@@ -676,7 +676,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			MapControl.SetLayerZIndex(MapperLayerNameNodes, zIndex + 2);
 		}
 
-		public async Task ApplyDesignAsync(bool showBusyIndicator)
+		public async Task ApplyDesignAsync(bool showBusyIndicator = true)
 		{
 			// Any earlier run is cancelled before a new one starts.
 			_data.BusyStatus.Cancel();
@@ -938,13 +938,13 @@ namespace ControlOverlays.SurfaceSweepTool
 				var index = elevationLayers.IndexOf(elevationLayers.Where(l => l.NameOrId == ActiveDesignSurface.NameOrId).FirstOrDefault());
 				if (index != -1)
 				{
-					Commands.LayerDelete.Execute(Tuple.Create(elevationLayers, index), MapControl);
+					ControlLayerManagement.Commands.LayerDelete.Execute(Tuple.Create(elevationLayers, index), MapControl);
 				}
 			}
 
 			ActiveDesignSurface = new ElevationLayerVariables(designRaster)
 			{
-				SurfaceType = SurfaceType.Design,
+				SurfaceType = SurfaceType.DesignSurface,
 				IsTemporaryLayer = true,
 			};
 			ActiveDesignSurface.DisplayName = formatOutputName(ActiveDesignSurface.Name);
@@ -954,7 +954,7 @@ namespace ControlOverlays.SurfaceSweepTool
 
 			if (!IsInUnitTest)
 			{
-				Commands.LayerAddDesignElevation.Execute(Tuple.Create(ActiveDesignSurface, ActiveDesignSurface, 0, true, default(SerializableGridLayer)), MapControl);
+				ControlLayerManagement.Commands.LayerAddDesignElevation.Execute(Tuple.Create(ActiveDesignSurface, ActiveDesignSurface, 0, true, default(SerializableGridLayer)), MapControl);
 				showCutFillSurfaceIfRequired(_data.SelectedSurface, ActiveDesignSurface);
 			}
 		}
@@ -1030,8 +1030,8 @@ namespace ControlOverlays.SurfaceSweepTool
 		{
 			Clear();
 			// Only temporary surfaces are removed from both the elevation and overlay collections.
-			Commands.LayersDelete.Execute(Tuple.Create(_data.ElevationLayers, _data.createdDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
-			Commands.LayersDelete.Execute(Tuple.Create(_data.OverlayLayers, _data.createdDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
+			ControlLayerManagement.Commands.LayersDelete.Execute(Tuple.Create(_data.ElevationLayers, _data.createdDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
+			ControlLayerManagement.Commands.LayersDelete.Execute(Tuple.Create(_data.OverlayLayers, _data.createdDesignSurfaces.Where(s => s.IsTemporaryLayer).ToList()), MapControl);
 			_data.createdDesignSurfaces.Clear();
 			ActiveDesignSurface = null;
 			MapControl.TypeOfCursor = MappingCursorType.Default;
@@ -1062,7 +1062,7 @@ namespace ControlOverlays.SurfaceSweepTool
 		private void updateCursor(object sender, KeyEventArgs e)
 		{
 			// The Shift cursor signals that a click will prepend a vertex.
-			var cursorType = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) ? MappingCursorType.RectZoomIn : MappingCursorType.Cross;
+			var cursorType = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift) ? MappingCursorType.Magnifier : MappingCursorType.Cross;
 			if (MapControl.TypeOfCursor != cursorType)
 			{
 				MapControl.TypeOfCursor = cursorType;

@@ -12,13 +12,11 @@ namespace ControlOverlays.SurfaceSweepTool
 	using Microsoft.ApplicationInsights.DataContracts;
 	using Newtonsoft.Json;
 	using ScriptableActions;
-	using ScriptableActions.IO;
 	using System;
 	using System.Collections.Generic;
 	using System.ComponentModel;
 	using System.Linq;
 	using System.Windows;
-	using MapLib.GpsLogDataManipulation.CoordinateConversion;
 	using Shapes2DHelper;
 	using System.Windows.Media.Media3D;
 	using System.Xml.Serialization;
@@ -136,7 +134,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			}
 		}
 
-		private DirtBalancingOptions _balance = new DirtBalancingOptions(DirtBalancing.SameXYPoint, checkNo: true, checkY: true) { ShowVerticalShift = false, ShowCutsOnly = true };
+		private DirtBalancingOptions _balance = new DirtBalancingOptions(DirtBalancing.None, true, true) { ShowVerticalShift = false, ShowCutsOnly = true };
 
 		public DirtBalancingOptions Balance
 		{
@@ -188,7 +186,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			internal set { setValue(ref _isApplyingUpdates, value); }
 		}
 
-		private bool _isEditing => !IsUnitTesting ? Editor is SweepSurfaceEditor sweepEditor && sweepEditor.EditMode != Editor.FeatureEditMode.Ignore : true;
+		private bool _isEditing => !IsUnitTesting ? Editor is SweepSurfaceEditor sweepEditor && sweepEditor.EditMode != OverlayEditMode.None : true;
 		[property: JsonIgnore, XmlIgnore]
 		private bool _noLayers
 		{
@@ -294,7 +292,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			SweepLineExtended nL = new SweepLineExtended();
 			if (SweepLines.Any())
 			{
-				nL = SweepLines.Last().Clone();
+				nL = (SweepLineExtended)SweepLines.Last().Clone();
 			}
 			if (!nL.Profiles.Any())
 			{
@@ -356,7 +354,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			ElevationLayerVariables leastNull = null;
 			foreach (ElevationLayerVariables layer in ElevationLayers)
 			{
-				if (layer.IsActive && layer.SurfaceType == SurfaceType.RealSurface)
+				if (layer.IsActive && layer.SurfaceType == SurfaceType.OriginalSurface)
 				{
 					var nulls = layer.CountNullLocations(points);
 					if (nulls < minNullLocations)
@@ -715,7 +713,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			if (sourceLayer != null)
 			{
 				var lines = sourceLayer.ExportAsLinework().ToList();
-				if (lines.Count < 32 || MessageBoxResult.OK == "Loading this many lines will take a long time to process, click OK to confirm. Cancel will load the tool without any data.".ShowResult("Warning", MessageBoxButton.OKCancel, MessageBoxImage.Warning))
+				if (lines.Count < 32 || MessageBoxResult.OK == MessageBoxHelper.ShowResult("Loading this many lines will take a long time to process, click OK to confirm. Cancel will load the tool without any data.", "Warning", MessageBoxButton.OKCancel, MessageBoxImage.Warning))
 				{
 					foreach (LineworkPath linework in lines)
 					{

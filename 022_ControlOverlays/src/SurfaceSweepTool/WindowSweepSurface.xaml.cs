@@ -1,8 +1,5 @@
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Overlays;
-using ControlOverlays.Commands;
-using ControlOverlays.SurfaceSweepTool.ViewModels;
 using CommonLib.HelperCode;
 using System;
 using System.Collections;
@@ -71,7 +68,7 @@ namespace ControlOverlays.SurfaceSweepTool
 		public WindowSweepSurface()
 		{
 			_plotRedrawThrottle = new DispatcherThrottle(50, tryRedrawElevationPlotData);
-			base.Title = ControlLayerManagement.Naming.SweepTool;
+			base.Title = Naming.SweepTool;
 			InitializeComponent();
 			sweepLineSelector.addPathButton.Click += buttonAddDrain_Click;
 			IsCancelled = true;
@@ -297,7 +294,7 @@ namespace ControlOverlays.SurfaceSweepTool
 					if (_data.SelectedSweepLine.LongitudinalDesign.CreateMethod == DrainCreateMethod.Manual)
 					{
 						newPoint = _data.SelectedSweepLine.Points2D.PointAtDistanceAlongLine(distance);
-						_ = _data.SelectedSweepLine.Points2D.GetNearestSegmentOfLine(newPoint, out newPointPointSegment);
+						_data.SelectedSweepLine.Points2D.GetNearestSegmentOfLine(newPoint, out newPointPointSegment);
 					}
 					else
 					{
@@ -318,7 +315,7 @@ namespace ControlOverlays.SurfaceSweepTool
 						// The vertex is inserted after segment newPointPointSegment, so it sits at
 						// index +1. Only manual designs take the clicked height; automatic ones
 						// recompute it.
-						_ = _data.MovePoint(newPointPointSegment + 1, newPoint, _data.SelectedSweepLine, height);
+						_data.MovePoint(newPointPointSegment + 1, newPoint, _data.SelectedSweepLine, height);
 					}
 					
 				};
@@ -455,7 +452,7 @@ namespace ControlOverlays.SurfaceSweepTool
 					var point1 = _data.SelectedSweepLine.Points.ElementAt(indexOfPointToMove);
 					// The height is committed only on mouse up. During the drag, only a copy of
 					// the points is redrawn.
-					_ = _data.MovePoint(indexOfPointToMove, point1.ToPoint(), null, Units.ChosenLengthUnits2Meters(point2.Y));
+					_data.MovePoint(indexOfPointToMove, point1.ToPoint(), null, Units.ChosenLengthUnits2Meters(point2.Y));
 				}
 
 				indexOfPointToMove = -1;
@@ -657,7 +654,7 @@ namespace ControlOverlays.SurfaceSweepTool
 
 							// Intersections whose two segment start points coincide are dropped,
 							// so shared vertices do not count as crossings.
-							var intersectionPoints = _designLineSeries.Points.FindIntersections(thisSet).Where(
+							var intersectionPoints = designPoints.FindIntersections(thisSet.Select(p => new System.Windows.Point(p.X, p.Y))).Where(
 								result => result.Item2.Item1.X != result.Item3.Item1.X || result.Item2.Item1.Y != result.Item3.Item1.Y).ToList();
 
 							bool shouldWarn =
@@ -679,7 +676,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			_minCutBestFitSeries.RenderInLegend = _maxCutBestFitSeries.RenderInLegend = _intersectionPoints.RenderInLegend = false;
 			// Best-fit bands are drawn only for the best-fit method on the elevation tab. They are
 			// the ground line lowered by the min and max cut.
-			if (_isEditingLongitudinal && longitudinalDesign.CreateMethod == DrainCreateMethod.BestFitCut)
+			if (_isEditingLongitudinal && longitudinalDesign.CreateMethod == DrainCreateMethod.BestFit)
 			{
 				double minCut = Units.Meters2ChosenLengthUnits(longitudinalDesign.BestFitMinCut).RoundToNearest(0.001), 
 					maxCut = Units.Meters2ChosenLengthUnits(longitudinalDesign.BestFitMaxCut).RoundToNearest(0.001);
@@ -1186,7 +1183,7 @@ namespace ControlOverlays.SurfaceSweepTool
 		{
 			foreach (var line in _data.SweepLines.Except(new[] { _data.SelectedSweepLine }))
 			{
-				line.LongitudinalDesign.CopySettingsFrom(_data.SelectedSweepLine.LongitudinalDesign);
+				line.LongitudinalDesign.CopySettingsFrom(_data.SelectedSweepLine.LongitudinalDesign, false, false);
 				// The selected line's profiles are cloned, so the lines do not share profile
 				// objects.
 				line.Profiles.Clear();
@@ -1203,10 +1200,10 @@ namespace ControlOverlays.SurfaceSweepTool
 			{
 				// After reversing, a fixed linear slope would point the wrong way, so it is reset
 				// to NaN. Multi-fit locks swap their ends.
-				case DrainCreateMethod.LinearSlope:
+				case DrainCreateMethod.Linear:
 					design.LinearSlopePercentage = double.NaN;
 					break;
-				case DrainCreateMethod.MultiFitSmoothing:
+				case DrainCreateMethod.MultiFit:
 					double multiFitStartLock = design.MultiFitStartLock;
 					LockEnum multFitStartLockType = design.MultiFitStartLockType;
 					design.MultiFitStartLock = design.MultiFitEndLock;
@@ -1444,7 +1441,7 @@ namespace ControlOverlays.SurfaceSweepTool
 
 		private void focusOnWhen_Enabled(object sender, DependencyPropertyChangedEventArgs e) 
 		{
-			if (sender is UIElement box && box.IsEnabled)
+			if (sender is System.Windows.UIElement box && box.IsEnabled)
 			{
 				box.Focus();
 			}

@@ -14,6 +14,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml.Serialization;
+using ContourStopReason = ControlOverlays.HelperCode.ContourStopReason;
 
 namespace ControlOverlays.ContoursTool.ContourModels
 {
@@ -50,7 +51,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
         [XmlIgnore]
         public AreaTypes LastUsedAreaType;
         public LengthTypes LastUsedLengthType = LengthTypes.Meters;
-        public LiquidVolumeTypes LastUsedIrrigationType = LiquidVolumeTypes.CubicMeters;
+        public LiquidVolumeTypes LastUsedIrrigationType = LiquidVolumeTypes.MegaLiters;
         public VelocityUnitTypes LastUsedVelocityType;
 
         private List<System.Windows.Point> _accumulatedAreaDataMetric;
@@ -480,19 +481,19 @@ namespace ControlOverlays.ContoursTool.ContourModels
         {
             switch (stopReason)
             {
-                case ContourStopReason.NONE:
+                case ContourStopReason.None:
                     return "None";
-                case ContourStopReason.EDGE:
+                case ContourStopReason.Boundary:
                     return "Edge";
-                case ContourStopReason.TOO_FLAT:
+                case ContourStopReason.Flat:
                     return "Surface too flat";
-                case ContourStopReason.SELF_INTERSECTION:
+                case ContourStopReason.SelfIntersection:
                     return "Self-intersection";
-                case ContourStopReason.STOP_LINE:
+                case ContourStopReason.StopPolyLine:
                     return "Stop line";
-                case ContourStopReason.ANOTHER_CONTOUR:
+                case ContourStopReason.NearbyPath:
                     return "Hits another contour";
-                case ContourStopReason.DISTANCE_OFF:
+                case ContourStopReason.LeftStartError:
                     return "Start distance was too large/small for the A-B line";
                 default:
                     return "Unknown";
@@ -666,10 +667,10 @@ namespace ControlOverlays.ContoursTool.ContourModels
 
             if (!hasBothSides)
             {
-                if (this.LeftStopReason != ContourStopReason.NONE)
+                if (this.LeftStopReason != ContourStopReason.None)
                     sbSummary.AppendLine("No left path: " + stopReasonToString(this.LeftStopReason));
 
-                if (this.RightStopReason != ContourStopReason.NONE)
+                if (this.RightStopReason != ContourStopReason.None)
                     sbSummary.AppendLine("No right path: " + stopReasonToString(this.RightStopReason));
             }
             else
@@ -1509,7 +1510,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
                 cs.staleWaterSolution = false;
 
                 if (!hydraulicsEnabled)
-                    cs.ClearHydraulicsAnnotations(isOutside: false, distanceToNearestPath: 0);
+                    cs.ClearHydraulicsAnnotations(false, 0);
                 else
                 { 
                     double distance = cs.UserEnteredContourDistance.GetValueOrDefault();
@@ -1562,7 +1563,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
                         distanceToNearest = Math.Abs(distance);
 
                     if (!isInsideInput || accumulatedArea < 0)
-                        cs.ClearHydraulicsAnnotations(isOutside: !isInsideInput, distanceToNearestPath: distanceToNearest);
+                        cs.ClearHydraulicsAnnotations(!isInsideInput, distanceToNearest);
                     else
                         cs.RecalculateHydraulicsAnnotations(rainfallMetersPerHour, manningsRoughness, maxFlowVelocityMetersPerSecond, accumulatedArea, MARGIN);
                 }
@@ -1862,7 +1863,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
 
                     sb.AppendLine().AppendLine("Shape:")
                         .Append("X").Append(delimiter).Append("Y").AppendLine();
-                    appendPoints(section.GetLinearRepresentation(intermediate: 0.5, showManual: true), false);
+                    appendPoints(section.GetLinearRepresentation(0.5, true), false);
 
                     if (includeWater)
                     {

@@ -366,9 +366,9 @@ namespace ControlOverlays.ContoursTool.ContourModels
 
             // Converts a grade to an angle in degrees. Example: 10% gives atan(0.1) ≈ 5.71°. Fill
             // is the same angle pointing the opposite way.
-            profile.BatterLeft.Cut = Math.Atan(.01 * ChannelBatterGradePercentage).Rad2Deg();
+            profile.BatterLeft.Cut = UnitConversions.Rad2Deg(Math.Atan(.01 * ChannelBatterGradePercentage));
             profile.BatterLeft.Fill = -profile.BatterLeft.Cut;
-            profile.BatterRight.Cut = Math.Atan(.01 * BankBatterGradePercentage).Rad2Deg();
+            profile.BatterRight.Cut = UnitConversions.Rad2Deg(Math.Atan(.01 * BankBatterGradePercentage));
             profile.BatterRight.Fill = -profile.BatterRight.Cut;
 
             return profile;

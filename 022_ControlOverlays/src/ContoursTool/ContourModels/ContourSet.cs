@@ -54,8 +54,8 @@ namespace ControlOverlays.ContoursTool.ContourModels
             // and Distance also arrive here, forwarded from sweepLine_PropertyChangedRecursive.
             switch (e.PropertyName)
             {
-                case nameof(SweepLine.Location):
-                case nameof(SweepLine.Distance):
+                case nameof(SweepNode.Location):
+                case nameof(SweepProfile.Distance):
                 case nameof(Contours):
                 case nameof(StartLine):
                 case nameof(HorizontalStartingSteps):
@@ -175,7 +175,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
 
         private bool _reverseRightGrade;
 
-        private Handedness _initialContourDirection = Handedness.Leftward;
+        private Handedness _initialContourDirection = Handedness.Left;
         public Handedness InitialContourDirection
         {
             get => _initialContourDirection;
@@ -193,7 +193,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
         /// <summary>
         /// This is reported true only for Handed contours, whatever value is stored.
         /// </summary>
-        public bool ReverseRightGrade { get => _reverseRightGrade && InitialContourDirection == Handedness.Handed; set => setValue(ref _reverseRightGrade, value); }
+        public bool ReverseRightGrade { get => _reverseRightGrade && InitialContourDirection == Handedness.Both; set => setValue(ref _reverseRightGrade, value); }
 
         private bool _isUphill = true;
         public bool IsUphill { get => _isUphill; set => setValue(ref _isUphill, value); }
@@ -347,17 +347,17 @@ namespace ControlOverlays.ContoursTool.ContourModels
         {
             // The names arrive as dotted paths and are matched on their last segment. Guides
             // changes are forwarded as Distance.
-            if (propertyNames.EndsWith("." + nameof(SweepLine.Location)))
+            if (propertyNames.EndsWith("." + nameof(SweepNode.Location)))
             {
-                contourSet_PropertyChanged(null, new PropertyChangedEventArgs(nameof(SweepLine.Location)));
+                contourSet_PropertyChanged(null, new PropertyChangedEventArgs(nameof(SweepNode.Location)));
             }
-            else if (propertyNames.EndsWith("." + nameof(SweepLine.Distance)))
+            else if (propertyNames.EndsWith("." + nameof(SweepProfile.Distance)))
             {
-                contourSet_PropertyChanged(null, new PropertyChangedEventArgs(nameof(SweepLine.Distance)));
+                contourSet_PropertyChanged(null, new PropertyChangedEventArgs(nameof(SweepProfile.Distance)));
             }
-            else if (propertyNames.EndsWith("." + nameof(SweepLine.Guides)))
+            else if (propertyNames.EndsWith("." + nameof(SweepProfile.Guidelines)))
             {
-                contourSet_PropertyChanged(null, new PropertyChangedEventArgs(nameof(SweepLine.Distance)));
+                contourSet_PropertyChanged(null, new PropertyChangedEventArgs(nameof(SweepProfile.Distance)));
             }
         }
 
@@ -432,7 +432,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
                 {
                     // A path is drawn only when the contour's direction includes that side. Shape
                     // numbers count only the shapes actually added.
-                    if ((contour.Direction == Handedness.Rightward || contour.Direction == Handedness.Handed))
+                    if ((contour.Direction == Handedness.Right || contour.Direction == Handedness.Both))
                     {
                         var id = contour.StartDistance.Meters2ChosenLengthUnits().ToString("F2") + Units.CurrentLengthUnitAbbreviation() + " " + contour.Direction.ToString();
 
@@ -442,7 +442,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
                 }
                 if (contour.PathLeft != null)
                 {
-                    if ((contour.Direction == Handedness.Leftward || contour.Direction == Handedness.Handed))
+                    if ((contour.Direction == Handedness.Left || contour.Direction == Handedness.Both))
                     {
                         var id = contour.StartDistance.Meters2ChosenLengthUnits().ToString("F2") + Units.CurrentLengthUnitAbbreviation() + " " + contour.Direction.ToString();
                         IShapes.Add(new ShapePolyLine(contour.PathLeft.Select(p => p.ToPoint()).ToArray(),

@@ -120,7 +120,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
 
                     var placeOnLine = PolyLineUtils.DistanceOfPointAlongLine(nearestLine, nearestPointOnNearbyLine);
                     // Matches by reference, so results and results2 must stay in the same order.
-                    var idx = results.IndexOf(r => r.line == nearestLine);
+                    var idx = results.FindIndex(r => r.line == nearestLine);
                     var pointAndCutFills = results2[idx];
                     var pointAndCutFill = pointAndCutFills[distanceToIndex(placeOnLine)];
                     if (change > 0)
