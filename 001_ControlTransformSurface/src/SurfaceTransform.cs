@@ -111,7 +111,7 @@ namespace ControlTransformSurface
 			}
 		}
 
-		public void SetTransform(double fixedVerticalOffset, double tipOffset)
+		public void SetTransform(double fixedVerticalOffset = 0, double tipOffset = 0)
 		{
 			_verticalOffset = fixedVerticalOffset;
 			_tipOffset = tipOffset;

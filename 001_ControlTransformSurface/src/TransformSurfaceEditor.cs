@@ -35,8 +35,8 @@ namespace ControlTransformSurface
 
         #region Public Overrides
 
-        public override MappingCursorType CreateCursor => MappingCursorType.User1;
-        public override MappingCursorType EditCursor => MappingCursorType.User1;
+        public override MappingCursorType CreateCursor => MappingCursorType.PickPoint;
+        public override MappingCursorType EditCursor => MappingCursorType.PickPoint;
 
         protected override void Activate()
         {
@@ -49,7 +49,7 @@ namespace ControlTransformSurface
         {
             if (!_active)
                 return;
-            MapControl.TypeOfCursor = MappingCursorType.Arrow;
+            MapControl.TypeOfCursor = MappingCursorType.Default;
             base.Deactivate();
         }
 
@@ -295,7 +295,7 @@ namespace ControlTransformSurface
             // surface found on the previous move.
             _cursorLocationSurface = ElevationLayerVariables.FindTopSurface(
                 location_Real,
-                layer.ProjVars.ElevationLayers.Cast<ElevationLayerVariables>().Where(ee => ee.SurfaceType == SurfaceType.Adjusted).ToList(),
+                layer.ProjVars.ElevationLayers.Cast<ElevationLayerVariables>().Where(ee => ee.SurfaceType == SurfaceType.DesignSurface).ToList(),
                 true);
 
             layer.SetPotentialSelection(area, polygon);
@@ -309,7 +309,7 @@ namespace ControlTransformSurface
 
         private void updateCursor(bool canFit)
         {
-            var cursor = canFit ? MappingCursorType.User1 : MappingCursorType.Cross;
+            var cursor = canFit ? MappingCursorType.PickPoint : MappingCursorType.Cross;
             if (MapControl.TypeOfCursor != cursor)
                 MapControl.TypeOfCursor = cursor;
         }
@@ -500,7 +500,7 @@ namespace ControlTransformSurface
 
             switch (args.PropertyName)
             {
-                case nameof(SurfaceTransform.SelectionPropertyGroup):
+                case SurfaceTransform.WORKING_SELECTION_NAME:
                     updateSelection();
                     break;
                 case nameof(SurfaceTransform.PotentialSelection):
@@ -641,7 +641,7 @@ namespace ControlTransformSurface
             else
             {
                 var cf = ElevationLayerVariables.CalculateCutFillStats(_partSurfaceDiffLayer.GridLayer,
-                    layer.CompactionRatio);
+                    layer.CompactionRatio, null);
                 var ss = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats(originalSurfaceGrid,
                     _clippedDesignSurface.GridLayer);
                 var si = string.Empty;
@@ -688,7 +688,7 @@ namespace ControlTransformSurface
             else
             {
                 var cf = ElevationLayerVariables.CalculateCutFillStats(_designSurfaceDiffLayer.GridLayer,
-                    layer.CompactionRatio);
+                    layer.CompactionRatio, null);
                 // originalSurfaceGrid here comes from whichever CreateDifferenceLayer call ran
                 // last, which is the part call when the envelopes match.
                 var ss = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats(originalSurfaceGrid,
@@ -843,8 +843,8 @@ namespace ControlTransformSurface
                 if (_nodes_ == null)
                 {
                     _nodes_ = new NodeList(Layer.MapperId);
-                    _baseNode = _nodes_.Add(DraggablePointTypes.XAxis, NODE_COLOR, 12);
-                    _rotateNode = _nodes_.Add(DraggablePointTypes.YAxis, NODE_COLOR, 14);
+                    _baseNode = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12);
+                    _rotateNode = _nodes_.Add(DraggablePointTypes.Triangle, NODE_COLOR, 14);
                 }
                 return _nodes_;
             }

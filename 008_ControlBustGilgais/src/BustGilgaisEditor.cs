@@ -52,12 +52,12 @@ namespace ControlBustGilgais
         /// <summary>
         /// Definition of the cursor used when creating an instance of this mapping object.
         /// </summary>
-        public override MappingCursorType CreateCursor { get { return MappingCursorType.Normal; } }
+        public override MappingCursorType CreateCursor { get { return MappingCursorType.Default; } }
 
         /// <summary>
         /// Definition of the cursor used when editing an instance of this mapping object.
         /// </summary>
-        public override MappingCursorType EditCursor { get { return MappingCursorType.Normal; } }
+        public override MappingCursorType EditCursor { get { return MappingCursorType.Default; } }
 
         //main function
         public override async void Update()
@@ -81,7 +81,7 @@ namespace ControlBustGilgais
 
                     // The iterative work runs off the UI thread. The preview layer is added back
                     // on the UI thread inside BustGilgaisOnce.
-                    data.ResultRasterStore = await Task.Run(() => BustGilgaisIterative(data, _ControlWindow, data.BusyStatus.CancellationToken));
+                    data.ResultRasterStore = await Task.Run(() => BustGilgaisIterative(data, ControlWindow, data.BusyStatus.CancellationToken));
                     
                     // Track that a user successfully interacted with the feature.
                     Telemetry.TrackFeature("Gilgais", "Previewed", "Design", "Window");
@@ -697,7 +697,7 @@ namespace ControlBustGilgais
 
                 achievedRatio = GridHelpers.GridToCutFillRatio(
                     GridHelpers.SubtractGrids(gridWetFront, userGrid, nullValue),
-                    nullValue, ref result_cutVolume, ref result_fillVolume, 0);
+                    nullValue, out result_cutVolume, out result_fillVolume, 0);
 
                 // GridToCutFillRatio fills these as per-cell depth sums, so multiplying by cell
                 // area gives cubic metres before they are passed to the seeker.

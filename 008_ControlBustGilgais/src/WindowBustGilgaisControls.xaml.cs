@@ -80,7 +80,7 @@ namespace ControlBustGilgais
                                     NullValue = grid.NullValue
                                 },
                     DisplayName = $"{sl.DisplayName.Replace(" (busted)", "")} (busted)",
-                    SurfaceType = SurfaceType.Bustout
+                    SurfaceType = SurfaceType.DesignSurface
                 };
 
                 var ae = new Tuple<ElevationLayerVariables, ElevationLayerVariables?, int, bool, SerializableGridLayer?>(dl, null, 0, true, null);

@@ -200,7 +200,7 @@ namespace ControlMultiSlice
 
         private void openMultiSliceControlsWindow()
         {
-            MapControl.TypeOfCursor = MappingCursorType.Normal;
+            MapControl.TypeOfCursor = MappingCursorType.Default;
 
             // A second click while the window is open closes it and clears the layers instead of
             // opening another window. Closing this way applies nothing, because IsCancelled is
@@ -339,7 +339,7 @@ namespace ControlMultiSlice
                         PointName = "Drag",
                         CenterUtm = sliceVariables.UtmCenter,
                         PointToolTip = "Click and drag to move slice lines",
-                        DraggablePointType = DraggablePointTypes.DragWithBoundary,
+                        DraggablePointType = DraggablePointTypes.Square,
                         FillColor = System.Windows.Media.Colors.Gray,
                     });
 
@@ -350,7 +350,7 @@ namespace ControlMultiSlice
                         PointName = "Width",
                         CenterUtm = controlWidthHandle,
                         PointToolTip = "Click and drag to alter the strip width",
-                        DraggablePointType = DraggablePointTypes.Size,
+                        DraggablePointType = DraggablePointTypes.Circle,
                         FillColor = System.Windows.Media.Colors.Yellow,
                     });
 
@@ -361,7 +361,7 @@ namespace ControlMultiSlice
                         PointName = "Length",
                         CenterUtm = controlLengthHandle,
                         PointToolTip = "Click and drag to alter the length of the slices",
-                        DraggablePointType = DraggablePointTypes.Size,
+                        DraggablePointType = DraggablePointTypes.Circle,
                         FillColor = System.Windows.Media.Colors.Yellow,
                     });
 
@@ -372,7 +372,7 @@ namespace ControlMultiSlice
                         PointName = "Rotate",
                         CenterUtm = controlDragHandle,
                         PointToolTip = "Click and drag to rotate the slices",
-                        DraggablePointType = DraggablePointTypes.Rotation,
+                        DraggablePointType = DraggablePointTypes.Triangle,
                         FillColor = System.Windows.Media.Colors.White,
                     });
 

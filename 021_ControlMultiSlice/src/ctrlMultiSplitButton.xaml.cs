@@ -86,16 +86,16 @@ namespace ControlMultiSlice
         /// or strip width.
         /// </summary>
         private DraggablePoint _centerNode =>
-            _centerNode_ ?? (_centerNode_ = new DraggablePoint { DisplayName = false, PointName = "CenterNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.Slide, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
+            _centerNode_ ?? (_centerNode_ = new DraggablePoint { DisplayName = false, PointName = "CenterNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.Square, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
 
         private DraggablePoint _rightNode =>
-            _rightNode_ ?? (_rightNode_ = new DraggablePoint { DisplayName = false, PointName = "RightNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.SportsCircle, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
+            _rightNode_ ?? (_rightNode_ = new DraggablePoint { DisplayName = false, PointName = "RightNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.Circle, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
 
         private DraggablePoint _topNode =>
-            _topNode_ ?? (_topNode_ = new DraggablePoint { DisplayName = false, PointName = "TopNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.NorthSouthCircle, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
+            _topNode_ ?? (_topNode_ = new DraggablePoint { DisplayName = false, PointName = "TopNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.Circle, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
 
         private DraggablePoint _bottomNode =>
-            _bottomNode_ ?? (_bottomNode_ = new DraggablePoint { DisplayName = false, PointName = "BottomNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.NorthSouthCircle, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
+            _bottomNode_ ?? (_bottomNode_ = new DraggablePoint { DisplayName = false, PointName = "BottomNode", PointToolTip = "Click and drag", DraggablePointType = DraggablePointTypes.Circle, FillColor = NODE_COLOR, PixelWidth = NODE_SIZE, PixelHeight = NODE_SIZE });
 
         private List<IShape> _edgeShapes_;
         private List<DraggablePoint> _nodePoints_;
@@ -115,16 +115,19 @@ namespace ControlMultiSlice
         }
 
         /// <summary>
-        /// The tool is set up before the Checked event reaches listeners.
+        /// The tool is set up before the Checked event reaches listeners, and IsChecked already
+        /// reads true for them (the binding from the button updates it only afterwards).
         /// </summary>
         private void onChecked(object sender, RoutedEventArgs e)
         {
+            IsChecked = true;
             activateTool();
             Checked?.Invoke(sender, e);
         }
 
         private void onUnchecked(object sender, RoutedEventArgs e)
         {
+            IsChecked = false;
             deactivateTool();
             Unchecked?.Invoke(sender, e);
         }
@@ -254,6 +257,34 @@ namespace ControlMultiSlice
         {
             if (e.Key == Key.Escape)
                 deactivateTool();
+        }
+
+        /// <summary>
+        /// Lays the extent over the middle of the current view, hooks the handle drags and opens
+        /// the tool window; deactivateTool undoes it.
+        /// </summary>
+        private void activateTool()
+        {
+            closeParentWindows();
+
+            if (!_mapperEventsHandled)
+            {
+                MapControl.DraggablePointDraggedEvent += mapControl_DraggablePointDraggedEvent;
+                MapControl.DraggablePointMouseUpEvent += mapControl_DraggablePointMouseUpEvent;
+                _mapperEventsHandled = true;
+            }
+
+            Rect view = MapControl.ViewCoordinatesReal;
+            SliceVariables = new StripsAndSegments(view.Height / 2d / DEFAULT_STRIP_COUNT, DEFAULT_STRIP_COUNT, view.Width / 2d,
+                new Point(view.X + view.Width / 2d, view.Y + view.Height / 2d));
+            SliceVariables.PropertyChanged += sliceVariables_PropertyChanged;
+
+            _toolWindow = new WindowMultSliceControls(SliceVariables, Settings) { Owner = ParentWindow };
+            _toolWindow.Closed += toolWindow_Closed;
+            _toolWindow.KeyUp += keyUp;
+            _toolWindow.Show();
+
+            updateShapes();
         }
 
         private void deactivateTool()

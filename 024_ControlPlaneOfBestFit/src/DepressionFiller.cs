@@ -232,7 +232,7 @@ namespace ControlPlaneOfBestFit
             if (depressionsFound > 0)
             {
                 RasterStore depressionsRaster = new RasterStore();
-                depressionsRaster.RasterDataType = RasterDataTypes.UI8;
+                depressionsRaster.RasterDataType = RasterDataTypes.Byte;
                 depressionsRaster.RasterName = "Depressions Layer";
                 depressionsRaster.UTMNS = elevationRasterStore.UTMNS;
                 depressionsRaster.UTMZone = elevationRasterStore.UTMZone;

@@ -30,6 +30,7 @@ using Shapes2DHelper;
 using SurfaceLib.HelperCode;
 using TopoLib;
 using static ControlOverlays.Utility;
+using Commands = ControlLayerManagement.Commands;
 using Point = System.Windows.Point;
 
 namespace ControlPlaneOfBestFit
@@ -96,7 +97,7 @@ namespace ControlPlaneOfBestFit
                 {
                     _nodes = new NodeList(Layer.MapperId);
                     _baseNode = _nodes.Add(DraggablePointTypes.Square, NODE_COLOR, 12);
-                    _angleNode = _nodes.Add(DraggablePointTypes.Diamond, NODE_COLOR, 14);
+                    _angleNode = _nodes.Add(DraggablePointTypes.Triangle, NODE_COLOR, 14);
                 }
                 return _nodes;
             }
@@ -130,9 +131,9 @@ namespace ControlPlaneOfBestFit
 
         #endregion
         #region Overriden Events:
-        public override MappingCursorType CreateCursor => MappingCursorType.Crosshair;
+        public override MappingCursorType CreateCursor => MappingCursorType.Cross;
 
-        public override MappingCursorType EditCursor => MappingCursorType.Crosshair;
+        public override MappingCursorType EditCursor => MappingCursorType.Cross;
 
         protected override void Activate()
         {
@@ -192,8 +193,10 @@ namespace ControlPlaneOfBestFit
             _data.PotentialSelection = null;
             bool currentIsShift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
             bool currentIsCtrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
-            _currentFitOperation = currentIsShift ? SurfaceOperation.Add
-              : currentIsCtrl ? SurfaceOperation.Merge : SurfaceOperation.Normal;
+            // Shift (add) and a plain click both replace the design's grid, the layer command's
+            // Add; Ctrl merges into it (Update).
+            _currentFitOperation = currentIsShift ? SurfaceOperation.Replace
+              : currentIsCtrl ? SurfaceOperation.Merge : SurfaceOperation.Replace;
             string message = string.Empty;
             bool isPrompt = false;
 
@@ -334,10 +337,10 @@ namespace ControlPlaneOfBestFit
         {
             bool currentIsShift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
             bool currentIsCtrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
-            MappingCursorType typeOfCursor = MappingCursorType.NoPass;
+            MappingCursorType typeOfCursor = MappingCursorType.NoCross;
             if (canFit)
-                typeOfCursor = currentIsShift ? MappingCursorType.CrosshairShift
-                    : currentIsCtrl ? MappingCursorType.CrosshairCtrl : MappingCursorType.Crosshair;
+                typeOfCursor = currentIsShift ? MappingCursorType.CrossA
+                    : currentIsCtrl ? MappingCursorType.CrossR : MappingCursorType.Cross;
             if (MapControl.TypeOfCursor != typeOfCursor)
                 MapControl.TypeOfCursor = typeOfCursor;
         }
@@ -579,7 +582,7 @@ namespace ControlPlaneOfBestFit
             base.OnLayerPropertyChanged(sender, args);
             switch (args.PropertyName)
             {
-                case nameof(PlaneOfBestFitData.Selection):
+                case "Selection":
                     updateSelection();
                     await CalculateBestFitAsync();
                     break;
@@ -587,7 +590,7 @@ namespace ControlPlaneOfBestFit
                     updatePotentialSelection();
                     break;
                 case nameof(PlaneOfBestFitData.BasePointUtm):
-                case nameof(PlaneOfBestFitData.AutoSlopeAngle):
+                case nameof(PlaneOfBestFitData.FitPlaneSlopeAngle):
                 case nameof(PlaneOfBestFitData.ManualSlope):
                     updateSlopeIndicator();
                     break;
@@ -625,10 +628,10 @@ namespace ControlPlaneOfBestFit
                     {
                         // If unchecked, Then set both fits to auto.
                         _setFitsToAutoFlag = true;
-                        if (_planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod != DirectionalBestFitMethods.AutomaticPBF)
-                            _planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod = DirectionalBestFitMethods.AutomaticPBF;
-                        if (_planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod != DirectionalBestFitMethods.AutomaticPBF)
-                            _planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod = DirectionalBestFitMethods.AutomaticPBF;
+                        if (_planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod != DirectionalBestFitMethods.AutoFit)
+                            _planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod = DirectionalBestFitMethods.AutoFit;
+                        if (_planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod != DirectionalBestFitMethods.AutoFit)
+                            _planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod = DirectionalBestFitMethods.AutoFit;
                         _setFitsToAutoFlag = false;
                         // Regardless, unset the Limit flags.  Assuming that the Advanced Settings Window is about to close, and we want the effect to be reset next time it opens.
                         if (_planeOfBestFitControls.DesignParameters.LimitPrimarySlope)
@@ -657,14 +660,14 @@ namespace ControlPlaneOfBestFit
             // slope limits for that axis.
             if (!_setFitsToAutoFlag) //If not already setting them to auto.
             {
-                if (_planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod == DirectionalBestFitMethods.ManualSetOfPBF
-                    || _planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod == DirectionalBestFitMethods.ManualSetOfPBF)
+                if (_planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod == DirectionalBestFitMethods.ManualSlope
+                    || _planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod == DirectionalBestFitMethods.ManualSlope)
                 {
                     //If either one is manual, set manually.
                     _planeOfBestFitControls.DesignParameters.ManuallySetPrimaryDirection = true;
-                    if (_planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod == DirectionalBestFitMethods.ManualSetOfPBF) //Only change this one if the primary is changed to manual.  Otherwise this breaks the data entry workflow in the advanced settings window.
+                    if (_planeOfBestFitControls.DesignParameters.PrimaryBestFitMethod == DirectionalBestFitMethods.ManualSlope) //Only change this one if the primary is changed to manual.  Otherwise this breaks the data entry workflow in the advanced settings window.
                         _planeOfBestFitControls.DesignParameters.LimitPrimarySlope = false; //Turn off limit slope, regardless.
-                    if (_planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod == DirectionalBestFitMethods.ManualSetOfPBF)
+                    if (_planeOfBestFitControls.DesignParameters.SecondaryBestFitMethod == DirectionalBestFitMethods.ManualSlope)
                         _planeOfBestFitControls.DesignParameters.LimitSecondarySlope = false; //Turn off limit slope, regardless.
                 }
             }
@@ -1043,7 +1046,7 @@ namespace ControlPlaneOfBestFit
                                         {
                                             if (isWithin) currentGrid[x, y] = value.Value;
                                             somethingFound = true;
-                                            if (elevlayer.SurfaceType == SurfaceType.Design)
+                                            if (elevlayer.SurfaceType == SurfaceType.DesignSurface)
                                                 designSurface = true;
                                             break;
                                         }
@@ -1080,7 +1083,7 @@ namespace ControlPlaneOfBestFit
                 {
                     newGridLayer = ElevationLayerVariables.ClipMargins(newGridLayer, minNotNullCol, maxNotNullCol, minNotNullRow, maxNotNullRow);
                     var source = new ElevationLayerVariables(false, 100, newGridLayer) { DataUnits = "METERS" };
-                    source.SurfaceType = designSurface ? SurfaceType.Design : SurfaceType.Surface;
+                    source.SurfaceType = designSurface ? SurfaceType.DesignSurface : SurfaceType.OriginalSurface;
                     double partArea = newGridLayer.PixelSize * newGridLayer.PixelSize * nonNullPixels;
                     RegionPolygon partLayer = null;
                     if (_data.SelectedRegion != null)
@@ -1243,7 +1246,7 @@ namespace ControlPlaneOfBestFit
                             SelectionBitArray = null,
                             SlopeDirection = DesignParameters.SlopeDirection,
                             StripWidth = DesignParameters.SegmentWidth,
-                            DirectionalBestFitMethod = DirectionalBestFitMethods.ConstrainedPBF,
+                            DirectionalBestFitMethod = DirectionalBestFitMethods.ManualSlopeRange,
                             SlopeMinimum = DesignParameters.SlopeRangeMinimum,
                             SlopeMaximum = DesignParameters.SlopeRangeMaximum,
                             SectionLength = DesignParameters.SegmentLength,
@@ -1475,7 +1478,7 @@ namespace ControlPlaneOfBestFit
                 double[,] modelGrid = null;
                 if (designLimits.AnyBusting)
                 {
-                    var source = new RasterStore(RasterDataTypes.HFA, "breaches") { Envelope = baseOptimizeEnv };
+                    var source = new RasterStore(RasterDataTypes.Double, "breaches") { Envelope = baseOptimizeEnv };
                     source.SetGrid(baseOptimizeGrid);
                     source.NullValue = nullValue;
                     var baseGridStore = GilgaiBustingHelpers.GetBreachedRasterStore(source, progressChanged);
@@ -2128,7 +2131,7 @@ namespace ControlPlaneOfBestFit
                 // The warning layer and its prompt are deferred until outputFitResult, so they
                 // appear after the design surface.
                 _warningLayerParameters = Tuple.Create(warningLayer, _existingWarningLayer, 0, true, (SerializableGridLayer)null);
-                _warningPrompt = new Action(() => MessageBox.Show(_controlWindow ?? _ControlWindow,
+                _warningPrompt = new Action(() => MessageBox.Show(_controlWindow ?? ControlWindow,
                     $"Some strips in the Multi-Fit were too constrained ({(100 - 100 * fractionStripsComplete):F1}%).\nTry allowing a wider range of slopes." +
                     "\n\nValid strips are shown.",
                     "Multi-Fit incomplete", MessageBoxButton.OK, MessageBoxImage.Warning));
@@ -2213,7 +2216,7 @@ namespace ControlPlaneOfBestFit
                         SelectionBitArray = null,
                         SlopeDirection = DesignParameters.SlopeDirection,
                         StripWidth = DesignParameters.PlaneStripWidth,
-                        DirectionalBestFitMethod = DirectionalBestFitMethods.ConstrainedPBF,
+                        DirectionalBestFitMethod = DirectionalBestFitMethods.ManualSlopeRange,
                         SlopeMinimum = DesignParameters.SlopeRangeMinimum,
                         SlopeMaximum = DesignParameters.SlopeRangeMaximum,
                         SectionLength = DesignParameters.PlaneStripLength,
@@ -2430,7 +2433,7 @@ namespace ControlPlaneOfBestFit
 
         private void outputFitResult(ElevationLayerVariables bestFitLayer, SurfaceOperation operation, bool showFinalStats)
         {
-            bestFitLayer.SurfaceType = SurfaceType.Design;
+            bestFitLayer.SurfaceType = SurfaceType.DesignSurface;
             bestFitLayer.IsTemporaryLayer = true;
             var boundaryLayer = _data.SelectedBoundary;
             if (boundaryLayer == null)
@@ -2456,9 +2459,9 @@ namespace ControlPlaneOfBestFit
             else
             {
                 _activeDesignSurface = existingDesignSurface;
-                // A Normal operation on an existing surface counts as a replacement, not an
+                // A Replace operation on an existing surface counts as a replacement, not an
                 // update, for the stats tab.
-                isUpdate = operation != SurfaceOperation.Normal;
+                isUpdate = operation != SurfaceOperation.Replace;
             }
 
             Commands.LayerAddDesignElevation.Execute(

@@ -30,12 +30,11 @@ namespace ControlPlaneOfBestFit {
         private double _secondaryForcedPercentSlopeMin;
         private double _secondaryForcedPercentSlopeMax;
         /// <summary>
-        /// The ordinary balancing options start as Balanced; the OmniFit set starts as
-        /// CutFillRatio. The two are kept as separate objects so switching mode does not overwrite
-        /// one with the other.
+        /// The ordinary and the OmniFit balancing options both start volumetric. The two are kept
+        /// as separate objects so switching mode does not overwrite one with the other.
         /// </summary>
-        private DirtBalancingOptions _balancing = new DirtBalancingOptions( DirtBalancing.Balanced, false, true );
-        private DirtBalancingOptions _balancingOmniFit = new DirtBalancingOptions( DirtBalancing.CutFillRatio, false, false );
+        private DirtBalancingOptions _balancing = new DirtBalancingOptions( DirtBalancing.Volumetric, false, true );
+        private DirtBalancingOptions _balancingOmniFit = new DirtBalancingOptions( DirtBalancing.Volumetric, false, false );
         private bool _secondarySlopeCannotExceedPrimarySlope = true;
         private bool _manuallySetPrimaryDirection = false;
         private bool _useStrips = false;
@@ -53,8 +52,8 @@ namespace ControlPlaneOfBestFit {
         private SequentialAdjustmentVariables _sequentialAdjustment;
         private bool _calculateOnlyCutsForMinMaxSlope = false;
         private bool _calculateStripCrossSlopeFits = false;
-        private LockableEnum _multiFitStartLock = LockableEnum.Automatic;
-        private LockableEnum _multiFitEndLock = LockableEnum.Automatic;
+        private LockableEnum _multiFitStartLock = LockableEnum.Unlocked;
+        private LockableEnum _multiFitEndLock = LockableEnum.Unlocked;
         private bool _lpSolveSelected = true;
         private double _importExportVolume = 0;
 

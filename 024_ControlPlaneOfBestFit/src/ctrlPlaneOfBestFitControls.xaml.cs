@@ -108,7 +108,7 @@ namespace ControlPlaneOfBestFit
 			// a cancel can restore it.
 			DesignParameters.LimitSlopeRate = true;
 
-			var newWindow = new CommonWindows.WindowHelpWithSlopeChange();
+			var newWindow = new WindowHelpWithSlopeChange();
 			newWindow.Owner = Window.GetWindow(this);
 			newWindow.DataContext = DesignParameters;
 

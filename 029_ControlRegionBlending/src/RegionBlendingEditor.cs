@@ -12,7 +12,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CommonLib.HelperCode;
-using CommonLib.Utilities;
 using System.Xml.Serialization;
 using System.IO;
 using System.Xml.XPath;
@@ -55,7 +54,7 @@ namespace ControlRegionBlending
                 nameof(_data.BlendAllRegionParts));
         }
 
-        public override MappingCursorType CreateCursor => MappingCursorType.PointConstraint;
+        public override MappingCursorType CreateCursor => MappingCursorType.PickPoint;
 
         public override MappingCursorType EditCursor => CreateCursor;
 
@@ -65,7 +64,7 @@ namespace ControlRegionBlending
             {
                 return;
             }
-            MapControl.TypeOfCursor = MappingCursorType.Arrow;
+            MapControl.TypeOfCursor = MappingCursorType.Default;
             base.Deactivate();
         }
 
@@ -137,9 +136,9 @@ namespace ControlRegionBlending
                         touchDistance, _data.BusyStatus.ProgressChangedEventHandler, cancelToken);
             }).ContinueWith((task) =>
             {
-                // These defaults stay in place when the task was cancelled, so the Unknown branch
+                // These defaults stay in place when the task was cancelled, so the MoreToGo branch
                 // reports the stop with NaN as the achieved slope.
-                BlendResult outcome = BlendResult.Unknown;
+                BlendResult outcome = BlendResult.MoreToGo;
                 double biggestSlope = double.NaN;
                 double[,]? updatedGrid = null;
                 try
@@ -158,20 +157,20 @@ namespace ControlRegionBlending
                     bool shouldShowPreview = true;
                     switch (outcome)
                     {
-                        case BlendResult.AlreadyDone:
+                        case BlendResult.MaxSlopeNotPresent:
                             MessageBoxHelper.Show($"Nothing to do, because slope wasn't bigger than {maxSlope:N2}%");
                             shouldShowPreview = false;
                             break;
-                        case BlendResult.ReachedBlendDistance:
+                        case BlendResult.Stalled:
                             MessageBoxHelper.Show($"Could only blend to {biggestSlope:N2}%. For more, increase the blend distance.");
                             break;
-                        case BlendResult.Success:
+                        case BlendResult.Completed:
                             MessageBoxHelper.Show($"Blend successful!");
                             break;
                         // Any unexpected outcome, including cancellation, is treated as a partial
                         // result and still previewed.
                         default:
-                        case BlendResult.Unknown:
+                        case BlendResult.MoreToGo:
                             MessageBoxHelper.Show($"We had to stop with slopes above {maxSlope:N2}%. " +
                                 $"We achieved {biggestSlope:N2}%." + Environment.NewLine +
                                 $"You can resume by clicking apply again.");
@@ -247,7 +246,7 @@ namespace ControlRegionBlending
             // discard.
             _createdDesignSurfaces.Clear();
             _activeDesignSurface = sourceLayer.Clone() as ElevationLayerVariables;
-            _activeDesignSurface!.SurfaceType = SurfaceType.DesignElevation;
+            _activeDesignSurface!.SurfaceType = SurfaceType.DesignSurface;
             _activeDesignSurface.IsTemporaryLayer = true;
             _activeDesignSurface.DisplayName = "Smoothed Region Surface";
             _activeDesignSurface.GridLayer.Grid = designGrid;

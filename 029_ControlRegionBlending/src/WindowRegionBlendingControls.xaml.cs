@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.Utilities;
 using MapLib;
 using Mapper.HelperCode;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using ControlLayerManagement.Models;
-using CommonLib.SpecialtyObjects;
 using CommonLib.HelperCode;
 using ControlOverlays;
 using SurfaceLib.HelperCode;

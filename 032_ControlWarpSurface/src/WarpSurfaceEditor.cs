@@ -82,11 +82,11 @@ namespace ControlWarpSurface
                 if (_nodes_ == null)
                 {
                     _nodes_ = new NodeList(Layer.MapperId);
-                    _centerNode = _nodes_.Add(DraggablePointTypes.CenterNode, NODE_COLOR, 12);
-                    _aNode = _nodes_.Add(DraggablePointTypes.BasicNode, NODE_COLOR, 14);
-                    _bNode = _nodes_.Add(DraggablePointTypes.BasicNode, NODE_COLOR, 14);
-                    _cNode = _nodes_.Add(DraggablePointTypes.BasicNode, NODE_COLOR, 14);
-                    _dNode = _nodes_.Add(DraggablePointTypes.BasicNode, NODE_COLOR, 14);
+                    _centerNode = _nodes_.Add(DraggablePointTypes.Square, NODE_COLOR, 12);
+                    _aNode = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 14);
+                    _bNode = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 14);
+                    _cNode = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 14);
+                    _dNode = _nodes_.Add(DraggablePointTypes.Circle, NODE_COLOR, 14);
                 }
                 return _nodes_;
             }
@@ -133,7 +133,7 @@ namespace ControlWarpSurface
         {
             get
             {
-                return MappingCursorType.Boundary;
+                return MappingCursorType.Cross;
             }
         }
 
@@ -141,7 +141,7 @@ namespace ControlWarpSurface
         {
             get
             {
-                return MappingCursorType.Boundary;
+                return MappingCursorType.Cross;
             }
         }
 
@@ -166,7 +166,7 @@ namespace ControlWarpSurface
 
             // The default cursor is put back because MouseMove may have left the boundary cursor
             // showing.
-            MapControl.TypeOfCursor = MappingCursorType.Plus;
+            MapControl.TypeOfCursor = MappingCursorType.Default;
 
             base.Deactivate();
         }
@@ -226,7 +226,7 @@ namespace ControlWarpSurface
         private void processMouseDown(System.Windows.Point geoLocation)
         {
             var layer = Layer as SurfaceWarp;
-            if (layer.SelectionMode == SelectionMode.Unspecified)
+            if (layer.SelectionMode == SelectionMode.None)
             {
                 return;
             }
@@ -261,7 +261,7 @@ namespace ControlWarpSurface
                     else if (boundary == null && !layer.ProjVars.BoundaryLayers.Any(b => b.IsActive))
                     {
                         msg = "You must active a boundary to apply design";
-                        ControlLayerManagement.Commands.ChangeLayerTabIndex.Execute(LayerTab.Boundary, MapControl);
+                        ControlLayerManagement.Commands.ChangeLayerTabIndex.Execute(LayerTab.Boundaries, MapControl);
                     }
                     break;
                 }
@@ -280,7 +280,7 @@ namespace ControlWarpSurface
                         else if (region == null && !layer.ProjVars.RegionLayers.Any(b => b.IsActive))
                         {
                             msg = "You must active a region to apply design";
-                            ControlLayerManagement.Commands.ChangeLayerTabIndex.Execute(LayerTab.Region, MapControl);
+                            ControlLayerManagement.Commands.ChangeLayerTabIndex.Execute(LayerTab.Regions, MapControl);
                         }
                         break;
                     }
@@ -301,7 +301,7 @@ namespace ControlWarpSurface
                         else if (region == null && !layer.ProjVars.RegionLayers.Any(b => b.IsActive))
                         {
                             msg = "You must active a region to apply design";
-                            ControlLayerManagement.Commands.ChangeLayerTabIndex.Execute(LayerTab.Region, MapControl);
+                            ControlLayerManagement.Commands.ChangeLayerTabIndex.Execute(LayerTab.Regions, MapControl);
                         }
                         break;
                     }
@@ -390,7 +390,7 @@ namespace ControlWarpSurface
         protected override void MapControl_MouseMoveEvent(object sender, MapControl.OnMouseMoveEventArgs e)
         {
             var layer = Layer as SurfaceWarp;
-            if (layer.SelectionMode == SelectionMode.Unspecified)
+            if (layer.SelectionMode == SelectionMode.None)
             {
                 return;
             }
@@ -407,7 +407,7 @@ namespace ControlWarpSurface
                     {
                         _cursorLocationBoundary = BoundaryLayerVariables.FindEnclosingBoundary(
                                 geoLocation,
-                                layer.ProjVars.BoundaryLayers.Cast<BoundaryLayerVariables>().ToList());
+                                layer.ProjVars.BoundaryLayers.Cast<BoundaryLayerVariables>().ToList(), true);
                         _cursorLocationRegion = null;
 
                         tempLayer = _cursorLocationBoundary;
@@ -420,7 +420,7 @@ namespace ControlWarpSurface
                         _cursorLocationRegion = RegionLayerVariables.FindEnclosingRegion(
                                 geoLocation,
                                 layer.ProjVars.RegionLayers.Cast<RegionLayerVariables>().ToList(),
-                                true, ref _cursorLocationRegionPart);
+                                true, out _cursorLocationRegionPart);
 
                         tempLayer = _cursorLocationRegion;
                         tempPart = null;
@@ -433,7 +433,7 @@ namespace ControlWarpSurface
                         _cursorLocationRegion = RegionLayerVariables.FindEnclosingRegion(
                                 geoLocation,
                                 layer.ProjVars.RegionLayers.Cast<RegionLayerVariables>().ToList(),
-                                true, ref _cursorLocationRegionPart);
+                                true, out _cursorLocationRegionPart);
 
                         tempLayer = _cursorLocationRegion;
                         tempPart = _cursorLocationRegionPart;
@@ -443,11 +443,11 @@ namespace ControlWarpSurface
             }
 
             // The surface under the cursor is found after the canWarp checks in the switch, so
-            // those checks use the surface from the previous mouse move. Only DEM surfaces are
+            // those checks use the surface from the previous mouse move. Only original surfaces are
             // considered.
             _cursorLocationSurface = ElevationLayerVariables.FindTopSurface(
                 geoLocation,
-                layer.ProjVars.ElevationLayers.Cast<ElevationLayerVariables>().Where(ee => ee.SurfaceType == SurfaceType.DEM).ToList(), true);
+                layer.ProjVars.ElevationLayers.Cast<ElevationLayerVariables>().Where(ee => ee.SurfaceType == SurfaceType.OriginalSurface).ToList(), true);
 
             layer.SetPotentialSelection(tempLayer, tempPart);
 
@@ -456,11 +456,11 @@ namespace ControlWarpSurface
 
         private void updateCursor(bool canFit)
         {
-            var cursorType = MappingCursorType.Normal;
+            var cursorType = MappingCursorType.Default;
 
             if (canFit)
             {
-                cursorType = MappingCursorType.Boundary;
+                cursorType = MappingCursorType.Cross;
             }
             if (MapControl.TypeOfCursor != cursorType)
             {
@@ -878,9 +878,8 @@ namespace ControlWarpSurface
         /// <summary>
         /// Returns points strictly between the two ends; the ends themselves are already control
         /// points. A span is split only when it is longer than 1.2 times the spacing. Example: a
-        /// span of 250 with a spacing of 100 gives n = 3 (2.5 rounds to the even number 2 under
-        /// Convert.ToInt32's banker's rounding... wait, it gives n = 2), so one point is added at
-        /// 100 from the start.
+        /// span of 250 with a spacing of 100 gives n = 2 (Convert.ToInt32 rounds 2.5 to the even
+        /// number), so one point is added at 100 from the start.
         /// </summary>
         private Tuple<List<Point>, List<double>> interpolatePoints(Point aPoint, Point bPoint, 
             double aOffset, double bOffset, double distance)
@@ -1016,7 +1015,7 @@ namespace ControlWarpSurface
             var surfaces = new List<ElevationLayerVariables>();
             foreach (ElevationLayerVariables s in layer.ProjVars.ElevationLayers)
             {
-                if (s.IsActive && s.SurfaceType == SurfaceType.Design)
+                if (s.IsActive && s.SurfaceType == SurfaceType.DesignSurface)
                 {
                     surfaces.Add(s);
                 }
@@ -1037,7 +1036,7 @@ namespace ControlWarpSurface
             }
             else
             {
-                var cfStats = ElevationLayerVariables.CalculateCutFillStats(_partSurfaceDiffLayer.GridLayer, layer.CompactionRatio);
+                var cfStats = ElevationLayerVariables.CalculateCutFillStats(_partSurfaceDiffLayer.GridLayer, layer.CompactionRatio, null);
                 var gridLayer_nsdStats = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats(gridLayer_new, _clippedDesignSurface.GridLayer);
 
                 var slopeStats = string.Empty;
@@ -1085,7 +1084,7 @@ namespace ControlWarpSurface
             }
             else
             {
-                var cfStats = ElevationLayerVariables.CalculateCutFillStats(_designSurfaceDiffLayer.GridLayer, layer.CompactionRatio);
+                var cfStats = ElevationLayerVariables.CalculateCutFillStats(_designSurfaceDiffLayer.GridLayer, layer.CompactionRatio, null);
                 var gridLayer_nsdStats = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats(gridLayer_new, surface.GridLayer);
                 
                 var slopeStats = string.Empty;
@@ -1198,7 +1197,7 @@ namespace ControlWarpSurface
 
             _partSurfaceDiffLayer.IsTemporaryLayer = true;
             _partSurfaceDiffLayer.IsActive = true;
-            _partSurfaceDiffLayer.SurfaceType = SurfaceType.CutOrFill;
+            _partSurfaceDiffLayer.SurfaceType = SurfaceType.DifferenceSurface;
             _partSurfaceDiffLayer.DisplayName = "Cut/Fill Surface";
 
             var layerPart2 = Tuple.Create(_partSurfaceDiffLayer, (ElevationLayerVariables)null, 0, false, (SerializableGridLayer)null);

@@ -29,6 +29,12 @@ namespace ControlLayerManagement.Models
     public const string MAPPER_ID_PREFIX = "elevation";
     public const double FEET_TO_METERS = 0.3048;
 
+    /// <summary>
+    /// What a design layer does to its target layer: replace the target grid (Add) or merge into
+    /// it (Update).
+    /// </summary>
+    public enum ElevationOperations { Add, Update }
+
     public ElevationLayerVariables()
     {
     }
@@ -2040,7 +2046,7 @@ namespace ControlLayerManagement.Models
             {
               double ptX = extent.X + col * cellSize + cellSizeHalf;
               double ptY = extent.Y + extent.Height - row * cellSize - cellSizeHalf;
-              warpedGrid[col, row] = tps.GetValue(new Point(ptX, ptY));
+              warpedGrid[col, row] = originalGrid[col, row] + tps.GetValue(new Point(ptX, ptY));
             }
           }
         }

@@ -223,7 +223,7 @@ namespace ControlWheelTracks
          {
             foreach (ElevationLayerVariables layer in this.ProjVars.ElevationLayers)
             {
-               if (layer.IsActive && layer.SurfaceType == SurfaceType.Real)
+               if (layer.IsActive && layer.SurfaceType == SurfaceType.OriginalSurface)
                {
                   elevation = layer.GetElevation(point, true);
                   if (elevation != null)

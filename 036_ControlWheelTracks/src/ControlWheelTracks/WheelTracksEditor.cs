@@ -42,7 +42,7 @@ namespace ControlWheelTracks
       {
          get
          {
-            return MappingCursorType.Normal;
+            return MappingCursorType.Default;
          }
       }
 
@@ -50,7 +50,7 @@ namespace ControlWheelTracks
       {
          get
          {
-            return MappingCursorType.Normal;
+            return MappingCursorType.Default;
          }
       }
       private BackgroundWorker _worker;
@@ -674,7 +674,7 @@ namespace ControlWheelTracks
          }
 
          // create a rasterStore from the new grid
-         var result = new RasterStore(RasterDataTypes.Elevation, WheelTracksEditor.WHEELTRACKS_LAYER_NAME)
+         var result = new RasterStore(RasterDataTypes.Double, WheelTracksEditor.WHEELTRACKS_LAYER_NAME)
          {
             UTMNS = gridLayer.UtmNS,
             UTMZone = gridLayer.UtmZone,
