@@ -988,7 +988,8 @@ namespace ControlOverlays.Models
 					{
 						Label = Utility.FormatDistance(elevations[0], DisplayDecimalPlaces, DisplayUnits),
 						Location = point,
-						Value = elevations[0]
+						Value = elevations[0],
+						ValueIsLocked = true
 					};
 				}
 			}

@@ -1071,6 +1071,7 @@ namespace ControlOverlays.Models {
           Label = item.Label,
           Location = item.Location,
           Value = item.Value,
+          ValueIsLocked = true,
           Symbol = item.Symbol
         });
       }
