@@ -71,7 +71,7 @@ namespace ControlDepressions
                         GridLayer = sglOutput,
                         DisplayName = "Depressions",
                         DataUnits = "METERS",
-                        SurfaceType = SurfaceType.Cut,
+                        SurfaceType = SurfaceType.DepressionSurface,
                         SourceColorTableList = rasterStoreOutput.ColorTableList,
                         SourceContinuousColorTable = rasterStoreOutput.ContinuousColorTable,
                         ElevationBitmap = _data.ResultBitmap,

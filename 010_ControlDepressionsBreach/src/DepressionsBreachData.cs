@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using Mapper.HelperCode;
 using CommonLib.HelperCode;
-using MapLib.Serialization;
 using Mapper;
 using GradeDesignProjectVariables;
 using System.Collections.Generic;

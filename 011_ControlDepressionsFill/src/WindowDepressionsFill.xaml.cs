@@ -57,7 +57,7 @@ namespace ControlDepressionsFill
                             NullValue = elevationLayer.NullValue
                         },
                         DisplayName = "Depressions",
-                        SurfaceType = SurfaceType.Final,
+                        SurfaceType = SurfaceType.DesignSurface,
                         SourceColorTableList = elevationLayer.ColorTableList,
                         SourceContinuousColorTable = elevationLayer.ContinuousColorTable,
                         ElevationBitmap = Data.ResultBitmap

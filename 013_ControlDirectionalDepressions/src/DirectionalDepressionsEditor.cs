@@ -143,15 +143,14 @@ namespace ControlDirectionalDepressions
           _sourceLayer.GridLayer.PixelSize,
           actualSlopeDirection,
           data.PlaneStripWidth,
-          DirectionalBestFitMethods.MaximumDepressionFill,
+          DirectionalBestFitMethods.ManualSlopeRange,
           out incomplete,
           out gridArea,
           double.NaN,
           -99.9,
           0.0,
           20.0,
-          incremental: true,
-          progress: null,
+          progressChanged: null,
           cancellationToken: cancellationToken);
       });
       data.BusyStatus.ShowBusyIndicator = false;
@@ -166,7 +165,7 @@ namespace ControlDirectionalDepressions
       if (gridData == null)
         return;
 
-      var rasterStore = new RasterStoreFast(RasterDataTypes.Float32, "FilledDirectionalDepressionsLayer")
+      var rasterStore = new RasterStoreFast(RasterDataTypes.Single, "FilledDirectionalDepressionsLayer")
       {
         Envelope = _sourceLayer.GridLayer.Envelope,
         UTMNS = _sourceLayer.GridLayer.UtmNS,

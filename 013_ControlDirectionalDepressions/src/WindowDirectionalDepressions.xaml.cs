@@ -55,7 +55,7 @@ namespace ControlDirectionalDepressions
             NullValue = r.NullValue
           };
           layerData.DisplayName = "Directional Depressions";
-          layerData.SurfaceType = SurfaceType.DESIGN;
+          layerData.SurfaceType = SurfaceType.DesignSurface;
           layerData.SourceColorTableList = r.ColorTableList;
           layerData.SourceContinuousColorTable = r.ContinuousColorTable;
           layerData.ElevationBitmap = _data.ResultBitmap;

@@ -11,7 +11,6 @@ using System.Windows.Media.Imaging;
 using System.Xml.Serialization;
 using CommonLib;
 using CommonLib.HelperCode;
-using Xceed.Wpf.Toolkit.PropertyGrid;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using DotSpatial.Topology;
@@ -23,11 +22,9 @@ using ControlOverlays;
 using MapLib;
 using SharpKml.Dom;
 using AltitudeMode = SharpKml.Dom.AltitudeMode;
-using ColorMap = ControlOverlays.ColorMap;
 using CoordinateType = DotSpatial.Data.CoordinateType;
 using LineString = DotSpatial.Topology.LineString;
 using Style = SharpKml.Dom.Style;
-using ImageFormat = CommonLib.HelperCode.ImageFormat;
 
 namespace ControlFlowPath
 {
@@ -315,7 +312,7 @@ namespace ControlFlowPath
                 // Widens the paths' extent to the canvas aspect ratio plus a 1.1 margin, so lines
                 // are not stretched or touching the edge. adjustedSize returns the widened geo
                 // size.
-                _geoToPixelTransform.GeoOrigin = Utility.GetAdjustedExtent(tl, br, ratio, 1.1, ref adjustedSize);
+                _geoToPixelTransform.GeoOrigin = Utility.GetAdjustedExtent(tl, br, ratio, 1.1, out adjustedSize);
                 _geoToPixelTransform.GeoSize = adjustedSize;
 
                 foreach (var path in FlowPaths)
@@ -486,7 +483,7 @@ namespace ControlFlowPath
                 featureSet.DataTable.Columns.Add(new System.Data.DataColumn("Color", typeof(string)));
                 if ( csvExportMode == CsvExportMode.LatLon)
                     featureSet.Projection = DotSpatial.Projections.KnownCoordinateSystems.Geographic.World.WGS1984;
-                else if (csvExportMode == CsvExportMode.UTM) 
+                else if (csvExportMode == CsvExportMode.Utm) 
                     featureSet.Projection = GetUTMProjectionInfo(UtmZone, UtmNs);
                 else
 					throw new NotSupportedException("Whelp! We don't seem to support this here: "+ csvExportMode.ToString());
@@ -554,7 +551,7 @@ namespace ControlFlowPath
 						point.X = lon;
 						point.Y = lat;
 					}
-					else if (csvExportMode != CsvExportMode.UTM)
+					else if (csvExportMode != CsvExportMode.Utm)
 						throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode.ToString());
                     
 					// Numbers are formatted with the current culture. Delimiter, header and
@@ -648,7 +645,7 @@ namespace ControlFlowPath
 
         public GeometryValidityErrors IsGeometryValid()
         {
-            return GeometryValidityErrors.NoErrors;
+            return GeometryValidityErrors.None;
         }
 
         public Point GetVertex(int vertex)

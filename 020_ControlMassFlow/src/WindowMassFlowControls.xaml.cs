@@ -5,7 +5,6 @@ using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.Axes;
 
-using CommonLib.Function;
 using CommonLib.HelperCode;
 
 namespace ControlMassFlow
@@ -39,7 +38,7 @@ namespace ControlMassFlow
         /// </summary>
         private void windowMassFlowControls_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            ParentControl.SurfaceFlowPlayState = PlayStates.Stopped;
+            ParentControl.SurfaceFlowPlayState = PlayStates.Stop;
             // Clearing both DataContexts drops the bindings to this window and its BusyStatus, so
             // later updates from the flow run reach no closed view.
             busyIndicator.DataContext = null;
@@ -174,17 +173,17 @@ namespace ControlMassFlow
         {
             // The dialog only sets the play state; the parent control runs the flow and fills the
             // figures.
-            ParentControl.SurfaceFlowPlayState = PlayStates.Playing;
+            ParentControl.SurfaceFlowPlayState = PlayStates.Start;
         }
 
         private void buttonPauseFlow_Click(object sender, RoutedEventArgs e)
         {
-            ParentControl.SurfaceFlowPlayState = PlayStates.Paused;
+            ParentControl.SurfaceFlowPlayState = PlayStates.Pause;
         }
 
         private void buttonStopFlow_Click(object sender, RoutedEventArgs e)
         {
-            ParentControl.SurfaceFlowPlayState = PlayStates.Stopped;
+            ParentControl.SurfaceFlowPlayState = PlayStates.Stop;
         }
 
     }

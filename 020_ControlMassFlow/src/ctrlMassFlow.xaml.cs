@@ -57,17 +57,17 @@ namespace ControlMassFlow
         #region WindowMassFlowControls events
         private void windowMassFlowControls_SurfaceFlowStop(object sender, EventArgs e)
         {
-            SurfaceFlowPlayState = PlayStates.Stopped;
+            SurfaceFlowPlayState = PlayStates.Stop;
         }
 
         private void windowMassFlowControls_SurfaceFlowPause(object sender, EventArgs e)
         {
-            SurfaceFlowPlayState = PlayStates.Paused;
+            SurfaceFlowPlayState = PlayStates.Pause;
         }
 
         private void windowMassFlowControls_SurfaceFlowStart(object sender, EventArgs e)
         {
-            SurfaceFlowPlayState = PlayStates.Playing;
+            SurfaceFlowPlayState = PlayStates.Start;
         }
         
         private void windowMassFlowControls_Closed(object sender, EventArgs e)
@@ -228,7 +228,7 @@ namespace ControlMassFlow
         }
         public static readonly DependencyProperty SurfaceFlowPlayStateProperty =
             DependencyProperty.Register("SurfaceFlowPlayState", typeof(PlayStates),
-                typeof(ctrlMassFlow), new FrameworkPropertyMetadata(PlayStates.Stopped,
+                typeof(ctrlMassFlow), new FrameworkPropertyMetadata(PlayStates.Stop,
                     new PropertyChangedCallback(OnSurfaceFlowPlayStateChanged)));
         public static void OnSurfaceFlowPlayStateChanged(DependencyObject d,
             DependencyPropertyChangedEventArgs e)
@@ -756,11 +756,11 @@ namespace ControlMassFlow
 
                 // The next step is started only after the previous one has completed, so two steps
                 // never run on the grid at once. Pause simply does not schedule another step.
-                if (SurfaceFlowPlayState == PlayStates.Playing)
+                if (SurfaceFlowPlayState == PlayStates.Start)
                 {
                     processNextIteration();
                 }
-                else if (SurfaceFlowPlayState == PlayStates.Stopped)
+                else if (SurfaceFlowPlayState == PlayStates.Stop)
                 {
                     initializeWaterGrid();
                 }
@@ -773,11 +773,11 @@ namespace ControlMassFlow
         {
             switch (SurfaceFlowPlayState)
             {
-                case PlayStates.Stopped:
+                case PlayStates.Stop:
                     initializeWaterGrid();
                     break;
 
-                case PlayStates.Playing:
+                case PlayStates.Start:
                     // WaterGrid is null after clearMassFlow, so the grid is rebuilt before
                     // playing.
                     if (WaterGrid == null)
@@ -789,7 +789,7 @@ namespace ControlMassFlow
                     
                     break;
 
-                case PlayStates.Paused:
+                case PlayStates.Pause:
                     break;
 
                 default:
@@ -801,7 +801,7 @@ namespace ControlMassFlow
         {
             // A new depth makes the current run invalid. Stopping reinitializes with the new
             // depth, and then the overlay is cleared.
-            SurfaceFlowPlayState = PlayStates.Stopped;
+            SurfaceFlowPlayState = PlayStates.Stop;
             clearMassFlow();
         }
         #endregion Private methods

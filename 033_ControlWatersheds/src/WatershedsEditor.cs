@@ -11,7 +11,6 @@ using Mapper;
 using Mapper.HelperCode;
 using MapLib;
 using System.Threading;
-using CommonLib.Logging;
 
 namespace ControlWatersheds
 {
@@ -170,7 +169,7 @@ namespace ControlWatersheds
                 if (watershedsGrid == null)
                     return;
 
-                RasterStore watershedsRasterStore = new RasterStore(RasterDataTypes.DATASET, "Watersheds (temp)");
+                RasterStore watershedsRasterStore = new RasterStore(RasterDataTypes.Int32, "Watersheds (temp)");
                 // The result copies the source's envelope and zone, so the overlay lines up with
                 // the elevations it was computed from.
                 watershedsRasterStore.UTMNS = _sourceRasterStore.UTMNS;
@@ -388,7 +387,7 @@ namespace ControlWatersheds
                         outGrid[c, r] = inGrid[c, r];
                 }
             }
-            RasterStore rasterStoreResult = new RasterStore(RasterDataTypes.DATASET, "FilledDepressions");
+            RasterStore rasterStoreResult = new RasterStore(RasterDataTypes.Int32, "FilledDepressions");
             rasterStoreResult.UTMNS = rasterStoreSurface.UTMNS;
             rasterStoreResult.UTMZone = rasterStoreSurface.UTMZone;
             rasterStoreResult.ContinuousColorTable = ColorTablesLib.SelectedContinuousColorTable();

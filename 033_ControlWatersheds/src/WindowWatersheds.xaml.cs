@@ -55,7 +55,7 @@ namespace ControlWatersheds
                     ControlLayerManagement.Models.ElevationLayerVariables layerVars = new ControlLayerManagement.Models.ElevationLayerVariables()
                     {
                         DisplayName = "Watersheds",
-                        SurfaceType = ControlLayerManagement.Models.SurfaceType.Watersheds,
+                        SurfaceType = ControlLayerManagement.Models.SurfaceType.WatershedSurface,
                         GridLayer = new SerializableGridLayer()
                         {
                             Grid = store.GetGrid(),

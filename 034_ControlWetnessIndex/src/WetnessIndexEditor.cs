@@ -1,5 +1,4 @@
 using ControlLayerManagement.Models;
-using ControlLayerManagement.ViewModels;
 using ControlOverlays;
 using MapLib;
 using Mapper;
@@ -141,7 +140,7 @@ namespace ControlWetnessIndex
                                         _sourceRasterStore.CellWidth,
                                         double.MinValue,
                                         double.MaxValue,
-                                        RangeClipMode.ClipLow);
+                                        RangeClipMode.ClipExternal);
                     break;
                 case WetnessOutputs.MaxSlopeDirection:
                     wetness = ElevationLayerVariables.GetMaxSlopeDirectionsGrid(
@@ -170,7 +169,7 @@ namespace ControlWetnessIndex
 
                 // Copies zone, envelope and null value from the source so the overlay lines up
                 // with it.
-                RasterStore store = new RasterStore(RasterDataTypes.Float, "Wetness index (temp)") {
+                RasterStore store = new RasterStore(RasterDataTypes.Single, "Wetness index (temp)") {
                     UTMNS = _sourceRasterStore.UTMNS,
                     UTMZone = _sourceRasterStore.UTMZone,
                     ContinuousColorTable = ColorTablesLib.DefaultGreyScaleContinuousColorTable(),

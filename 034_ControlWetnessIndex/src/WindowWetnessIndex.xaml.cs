@@ -73,7 +73,7 @@ namespace ControlWetnessIndex
                             NullValue = resultRasterStore.NullValue
                         },
                         DisplayName = "Hillslope Wetness Index",
-                        SurfaceType = SurfaceType.OverlayIndex,
+                        SurfaceType = SurfaceType.WetnessIndexSurface,
                         SourceColorTableList = resultRasterStore.ColorTableList,
                         SourceContinuousColorTable = resultRasterStore.ContinuousColorTable,
                         ElevationBitmap = _data.ResultBitmap

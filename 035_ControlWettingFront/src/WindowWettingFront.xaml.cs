@@ -72,7 +72,7 @@ namespace ControlWettingFront
 						},
 
 						DisplayName = string.Format("{0:N2}{1} {2} Front", _data.WettingFrontElevation, Units.CurrentLengthUnitAbbreviation(), _data.Reversed ? "Snow?" : "Wetting"),
-						SurfaceType = SurfaceType.WettingFront,
+						SurfaceType = SurfaceType.WettingFrontSurface,
 						SourceColorTableList = rasterStore.ColorTableList,
 						SourceContinuousColorTable = rasterStore.ContinuousColorTable,
 						ElevationBitmap = _data.ResultBitmap

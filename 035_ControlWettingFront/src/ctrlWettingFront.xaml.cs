@@ -285,7 +285,7 @@ namespace ControlWettingFront
                     }
                 });
 
-				surface.RasterDataType = RasterDataTypes.IntegerType;
+				surface.RasterDataType = RasterDataTypes.Int32;
 				surface.SetGrid(gridNew);
 				surface.ColorTableList = null;
 				surface.ContinuousColorTable = ColorTablesLib.DefaultGreyScaleContinuousColorTable();

@@ -37,6 +37,7 @@ namespace ControlLayerManagement.Models
         Zones = 26,
         Multislices = 27,
         Contours = 28,
-        RasterToBase = 29
+        RasterToBase = 29,
+        Extract = 30
     }
 }
