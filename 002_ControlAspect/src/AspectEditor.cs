@@ -121,7 +121,7 @@ namespace ControlAspect {
 
         // The result reuses the source grid's envelope, zone and null value, so each cell lines up
         // with the elevations it came from.
-        var aspectRaster = new RasterStore (RasterDataTypes.Continuous, "Aspect (temp)") {
+        var aspectRaster = new RasterStore (RasterDataTypes.Double, "Aspect (temp)") {
           UTMNS = _sourceLayer.GridLayer.UtmNS,
           UTMZone = _sourceLayer.GridLayer.UtmZone,
           Envelope = _sourceLayer.GridLayer.Envelope,

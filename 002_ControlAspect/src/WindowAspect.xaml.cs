@@ -62,7 +62,7 @@ namespace ControlAspect {
                 NullValue = raster.NullValue,
               },
               DisplayName = "Aspect",
-              SurfaceType = SurfaceType.Auxiliary,
+              SurfaceType = SurfaceType.AspectSurface,
               SourceColorTableList = raster.ColorTableList,
               SourceContinuousColorTable = raster.ContinuousColorTable,
               ElevationBitmap = _data.ResultBitmap

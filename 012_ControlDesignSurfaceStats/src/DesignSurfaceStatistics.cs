@@ -198,7 +198,7 @@ namespace ControlDesignSurfaceStats
 			// Only active existing surfaces form the bottom; inactive ones are skipped.
 			foreach (ElevationLayerVariables elayer in this.ProjVars.ElevationLayers)
 			{
-				if (elayer.IsActive && elayer.SurfaceType == SurfaceType.ExistingSurface)
+				if (elayer.IsActive && elayer.SurfaceType == SurfaceType.OriginalSurface)
 				{
 					botSurfaces.Add(elayer);
 				}

@@ -25,8 +25,8 @@ namespace ControlDesignSurfaceStats
 		public DesignSurfaceStatsEditor(MapControl mapper, DesignSurfaceStatistics layer) : base(mapper, layer)
 		{ }
 
-		public override MappingCursorType CreateCursor => MappingCursorType.CalculatorCursor;
-		public override MappingCursorType EditCursor => MappingCursorType.CalculatorCursor;
+		public override MappingCursorType CreateCursor => MappingCursorType.PickPoint;
+		public override MappingCursorType EditCursor => MappingCursorType.PickPoint;
 
 		protected override void MapControl_MouseMoveEvent(object sender, Mapper.MapControl.OnMouseMoveEventArgs e)
 		{
@@ -78,10 +78,10 @@ namespace ControlDesignSurfaceStats
 
 		private void updateCursor(bool canCalc)
 		{
-			MappingCursorType cursor = MappingCursorType.LineCursorWithPointerNone;
+			MappingCursorType cursor = MappingCursorType.NoCross;
 			if (canCalc)
 			{
-				cursor = MappingCursorType.CoordCursor;
+				cursor = MappingCursorType.PickPoint;
 			}
 			// Assigns only on change, since this runs on every mouse move.
 			if (MapControl.TypeOfCursor != cursor)

@@ -41,8 +41,8 @@ namespace ControlExpandLayers
 
         #region Generic methods
 
-        public override MappingCursorType CreateCursor => MappingCursorType.None;
-        public override MappingCursorType EditCursor => MappingCursorType.None;
+        public override MappingCursorType CreateCursor => MappingCursorType.Default;
+        public override MappingCursorType EditCursor => MappingCursorType.Default;
 
         /// <summary>
         /// Async void, so the caller does not wait and errors are handled inside expandContract.

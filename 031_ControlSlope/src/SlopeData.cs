@@ -213,9 +213,9 @@ namespace ControlSlope
 
         /// <summary>
         /// Chooses how slope values relative to the lower and higher thresholds are clipped. The
-        /// window resets it to ClipNone each time it loads.
+        /// window resets it to NoClip each time it loads.
         /// </summary>
-        private RangeClipMode _currentRangeClipMode = RangeClipMode.ClipNone;
+        private RangeClipMode _currentRangeClipMode = RangeClipMode.NoClip;
         public RangeClipMode CurrentRangeClipMode
         {
             get { return _currentRangeClipMode; }

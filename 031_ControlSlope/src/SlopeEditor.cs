@@ -131,7 +131,7 @@ namespace ControlSlope
                     return;
                 }
 
-                var oRasterStore = new RasterStore(RasterDataTypes.Grade, SLOPE_LAYER_NAME)
+                var oRasterStore = new RasterStore(RasterDataTypes.Double, SLOPE_LAYER_NAME)
                 {
                     UTMNS = _sourceLayer.GridLayer.UtmNS,
                     UTMZone = _sourceLayer.GridLayer.UtmZone,

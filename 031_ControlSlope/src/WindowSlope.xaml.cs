@@ -56,7 +56,7 @@ namespace ControlSlope
                             NullValue = rasterStore.NullValue,
                         },
                         DisplayName = "Slope",
-                        SurfaceType = SurfaceType.DViewer,
+                        SurfaceType = SurfaceType.SlopeSurface,
                         SourceColorTableList = rasterStore.ColorTableList,
                         SourceContinuousColorTable = rasterStore.ContinuousColorTable,
                         ElevationBitmap = _data.ResultBitmap,
@@ -72,7 +72,7 @@ namespace ControlSlope
         private void onLoaded(object sender, EventArgs args)
         {
             // Each opening starts unclipped, whatever clip mode was used in the previous session.
-            _data.CurrentRangeClipMode = RangeClipMode.ClipNone;
+            _data.CurrentRangeClipMode = RangeClipMode.NoClip;
             _editor.Update();
         }
 
@@ -87,19 +87,19 @@ namespace ControlSlope
 
         private void buttonClipInside_Click(object sender, RoutedEventArgs e)
         {
-            _data.CurrentRangeClipMode = RangeClipMode.ClipInside;
+            _data.CurrentRangeClipMode = RangeClipMode.ClipInternal;
             _editor.Update();
         }
 
         private void buttonClipOutside_Click(object sender, RoutedEventArgs e)
         {
-            _data.CurrentRangeClipMode = RangeClipMode.ClipOutside;
+            _data.CurrentRangeClipMode = RangeClipMode.ClipExternal;
             _editor.Update();
         }
 
         private void buttonClipNone_Click(object sender, RoutedEventArgs e)
         {
-            _data.CurrentRangeClipMode = RangeClipMode.ClipNone;
+            _data.CurrentRangeClipMode = RangeClipMode.NoClip;
             _editor.Update();
         }
 

@@ -81,7 +81,7 @@ namespace ControlDirectionalSlope
         /// </summary>
         public override MappingCursorType CreateCursor
         {
-            get { return MappingCursorType.Arrow; }
+            get { return MappingCursorType.Default; }
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace ControlDirectionalSlope
         /// </summary>
         public override MappingCursorType EditCursor
         {
-            get { return MappingCursorType.Arrow; }
+            get { return MappingCursorType.Default; }
         }
 
         #endregion
@@ -229,7 +229,7 @@ namespace ControlDirectionalSlope
 
                 // The slope raster takes its envelope, UTM zone and null value from the source
                 // grid, so it overlays the source exactly.
-                var slopeSurfaceArray = new RasterStore(RasterDataTypes.DATA_TYPE_FLT4, "DirectionalSlopeLayer")
+                var slopeSurfaceArray = new RasterStore(RasterDataTypes.Single, "DirectionalSlopeLayer")
                 { Envelope = _sourceLayer.GridLayer.Envelope,
                   UTMNS = _sourceLayer.GridLayer.UtmNS,
                   UTMZone = _sourceLayer.GridLayer.UtmZone,

@@ -57,7 +57,7 @@ namespace ControlLandscapeChange
 							NullValue = output.NullValue,
 						},
 						DisplayName = "Landscape change",
-						SurfaceType = SurfaceType.Computed,
+						SurfaceType = SurfaceType.OverlaySurface,
 						SourceColorTableList = output.ColorTableList,
 						SourceContinuousColorTable = output.ContinuousColorTable,
 						ElevationBitmap = _data.ResultBitmap
