@@ -16,6 +16,7 @@ using Shapes;
 using Shapes2DHelper;
 using static Shapes2DHelper.PolygonMath;
 using CommonLib.HelperCode;
+using ControlRegionSelection;
 using System.Windows.Shapes;
 
 namespace ControlPointsSelection
@@ -379,7 +380,7 @@ namespace ControlPointsSelection
 
                     (dobj as ctrlPointsSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.SelectTool;
+                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectBox;
                 }
                 else
                 {
@@ -387,7 +388,7 @@ namespace ControlPointsSelection
                     // after the new one is set. The check here covers either order.
                     if (!(dobj as ctrlPointsSelectButtons).IsSelectionToolActive)
                     {
-                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.MapPanning;
+                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Pan;
                         (dobj as ctrlPointsSelectButtons).MapControl.DeleteInspectionAreaLayer();
                     }
                 }
@@ -436,13 +437,13 @@ namespace ControlPointsSelection
 
                     (dobj as ctrlPointsSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.SelectToolCircle;
+                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectCircle;
                 }
                 else
                 {
                     if (!(dobj as ctrlPointsSelectButtons).IsSelectionToolActive)
                     {
-                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.MapPanning;
+                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Pan;
                         (dobj as ctrlPointsSelectButtons).MapControl.DeleteInspectionAreaLayer();
                     }
                 }
@@ -473,13 +474,13 @@ namespace ControlPointsSelection
 
                     (dobj as ctrlPointsSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.SelectToolPointToPoint;
+                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectArea;
                 }
                 else
                 {
                     if (!(dobj as ctrlPointsSelectButtons).IsSelectionToolActive)
                     {
-                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.MapPanning;
+                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Pan;
                         (dobj as ctrlPointsSelectButtons).MapControl.DeleteInspectionAreaLayer();
                     }
                 }
@@ -510,13 +511,13 @@ namespace ControlPointsSelection
 
                     (dobj as ctrlPointsSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.SelectToolFreehand;
+                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectAreaFreehand;
                 }
                 else
                 {
                     if (!(dobj as ctrlPointsSelectButtons).IsSelectionToolActive)
                     {
-                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.MapPanning;
+                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Pan;
                         (dobj as ctrlPointsSelectButtons).MapControl.DeleteInspectionAreaLayer();
                     }
                 }
@@ -549,13 +550,13 @@ namespace ControlPointsSelection
 
                     (dobj as ctrlPointsSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.SelectToolMagicWand;
+                    (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectAreaMagicWand;
                 }
                 else
                 {
                     if (!(dobj as ctrlPointsSelectButtons).IsSelectionToolActive)
                     {
-                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.MapPanning;
+                        (dobj as ctrlPointsSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Pan;
                         (dobj as ctrlPointsSelectButtons).MapControl.DeleteInspectionAreaLayer();
                     }
                 }

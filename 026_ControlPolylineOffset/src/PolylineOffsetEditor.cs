@@ -7,7 +7,6 @@ using Mapper;
 using Mapper.HelperCode;
 using GradeDesignProjectVariables;
 using CommonLib.HelperCode;
-using CommonLib.Windows;
 
 namespace ControlPolylineOffset
 {
@@ -46,12 +45,12 @@ namespace ControlPolylineOffset
 
 		public override MappingCursorType CreateCursor
 		{
-			get { return MappingCursorType.Arrow; }
+			get { return MappingCursorType.Default; }
 		}
 
 		public override MappingCursorType EditCursor
 		{
-			get { return MappingCursorType.Arrow; }
+			get { return MappingCursorType.Default; }
 		}
 
 		private PolylineOffsetData _data

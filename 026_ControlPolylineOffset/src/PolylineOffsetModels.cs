@@ -101,7 +101,7 @@ namespace ControlPolylineOffset
 			set { this.setValue(ref _offsetDistance, value, nameof(this.OffsetDistance)); }
 		}
 
-		[Cache(Handedness.right)]
+		[Cache(Handedness.Right)]
 		public Handedness OffsetDirection
 		{
 			get { return _offsetDirection; }

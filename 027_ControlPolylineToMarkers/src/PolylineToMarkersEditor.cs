@@ -45,9 +45,9 @@ namespace ControlPolylineToMarkers
 
         public PointOverlay ResultRasterStore => (Layer as PolylineToMarkersData).ResultPointOverlay;
 
-        public override MappingCursorType CreateCursor => MappingCursorType.Normal;
+        public override MappingCursorType CreateCursor => MappingCursorType.Default;
 
-        public override MappingCursorType EditCursor => MappingCursorType.Normal;
+        public override MappingCursorType EditCursor => MappingCursorType.Default;
 
         /// <summary>
         /// Runs again on every relevant property change, so several workers can overlap; each one
@@ -280,7 +280,7 @@ namespace ControlPolylineToMarkers
                     // the earlier surfaces take priority.
                     foreach (var layer in layers)
                     {
-                        var elevationAtPoint = layer.GetElevation(location, useCachedElevations: true);
+                        var elevationAtPoint = layer.GetElevation(location);
                         if (elevationAtPoint.HasValue && elevationAtPoint != layer.GridLayer.NullValue)
                         {
                             outList.Add(new XYZPoint(location.X, location.Y, (double)elevationAtPoint.Value));
@@ -315,7 +315,7 @@ namespace ControlPolylineToMarkers
             {
                 foreach (var layer in layers)
                 {
-                    var elevationAtPoint = layer.GetElevation(location, useCachedElevations: true);
+                    var elevationAtPoint = layer.GetElevation(location);
 
                     if (elevationAtPoint.HasValue && elevationAtPoint != layer.GridLayer.NullValue)
                     {

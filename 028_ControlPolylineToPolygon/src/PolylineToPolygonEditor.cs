@@ -41,12 +41,12 @@ namespace ControlPolylineToPolygon
         
         public override MappingCursorType CreateCursor
             {
-            get { return MappingCursorType.None; }
+            get { return MappingCursorType.Default; }
             }
         
         public override MappingCursorType EditCursor
             {
-            get { return MappingCursorType.None; }
+            get { return MappingCursorType.Default; }
             }
         
         public override void Update()

@@ -572,11 +572,11 @@ namespace ControlRegionSelection
                     (dobj as ctrlRegionSelectButtons).buttonSelectMagicWand.Visibility = System.Windows.Visibility.Collapsed;
                     (dobj as ctrlRegionSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.RectangleSelect;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectBox;
                 }
                 else if ((dobj as ctrlRegionSelectButtons) is ctrlRegionSelectButtons && !(dobj as ctrlRegionSelectButtons).IsSelectionToolActive)
                 {
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Standard;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Default;
                     (dobj as ctrlRegionSelectButtons).MapControl.DeleteInspectionAreaLayer();
                 }
             }
@@ -650,11 +650,11 @@ namespace ControlRegionSelection
                     (dobj as ctrlRegionSelectButtons).buttonSelectMagicWand.Visibility = System.Windows.Visibility.Collapsed;
                     (dobj as ctrlRegionSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.CircleSelect;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectCircle;
                 }
                 else if ((dobj as ctrlRegionSelectButtons) is ctrlRegionSelectButtons && !(dobj as ctrlRegionSelectButtons).IsSelectionToolActive)
                 {
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Standard;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Default;
                     (dobj as ctrlRegionSelectButtons).MapControl.DeleteInspectionAreaLayer();
                 }
             }
@@ -703,11 +703,11 @@ namespace ControlRegionSelection
                     (dobj as ctrlRegionSelectButtons).buttonSelectMagicWand.Visibility = System.Windows.Visibility.Collapsed;
                     (dobj as ctrlRegionSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.PointSelect;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectArea;
                 }
                 else if ((dobj as ctrlRegionSelectButtons) is ctrlRegionSelectButtons && !(dobj as ctrlRegionSelectButtons).IsSelectionToolActive)
                 {
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Standard;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Default;
 
                     (dobj as ctrlRegionSelectButtons).MapControl.DeleteInspectionAreaLayer();
                 }
@@ -743,11 +743,11 @@ namespace ControlRegionSelection
                     (dobj as ctrlRegionSelectButtons).buttonSelectMagicWand.Visibility = System.Windows.Visibility.Collapsed;
                     (dobj as ctrlRegionSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.FreehandSelect;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectAreaFreehand;
                 }
                 else if ((dobj as ctrlRegionSelectButtons) is ctrlRegionSelectButtons && !(dobj as ctrlRegionSelectButtons).IsSelectionToolActive)
                 {
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Standard;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Default;
                     (dobj as ctrlRegionSelectButtons).MapControl.DeleteInspectionAreaLayer();
                 }
             }
@@ -782,11 +782,11 @@ namespace ControlRegionSelection
                     (dobj as ctrlRegionSelectButtons).buttonSelectMagicWand.Visibility = System.Windows.Visibility.Visible;
                     (dobj as ctrlRegionSelectButtons).raiseToolSelectedEvent();
 
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.MagicWandSelect;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.InspectAreaMagicWand;
                 }
                 else if ((dobj as ctrlRegionSelectButtons) is ctrlRegionSelectButtons && !(dobj as ctrlRegionSelectButtons).IsSelectionToolActive)
                 {
-                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Standard;
+                    (dobj as ctrlRegionSelectButtons).MapControl.TypeOfCursor = MappingCursorType.Default;
                     (dobj as ctrlRegionSelectButtons).MapControl.DeleteInspectionAreaLayer();
                 }
             }

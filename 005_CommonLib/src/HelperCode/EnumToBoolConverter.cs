@@ -30,7 +30,10 @@ namespace CommonLib.HelperCode
         {
             if (!(parameter is string str))
                 return DependencyProperty.UnsetValue;
-            // The value itself is not looked at. The parameter name is parsed into targetType.
+            // Only a check selects its parameter; an uncheck (a radio button losing the group) leaves
+            // the value alone. The parameter name is parsed into targetType.
+            if (!(value is bool isChecked && isChecked))
+                return Binding.DoNothing;
             return Enum.Parse(targetType, str);
         }
     }
