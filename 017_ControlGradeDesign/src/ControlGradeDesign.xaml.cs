@@ -34,7 +34,6 @@ using NGettext.Wpf;
 using VelroRa.HelperCode;
 using ControlGradeDesign.HelperCode;
 using AgGateway.ADAPT.ApplicationDataModel.Logistics;
-using ControlGradeDesign.HelperCode.HTMLGenerators;
 using ControlMultiSlice;
 
 namespace ControlGradeDesign
@@ -350,6 +349,17 @@ namespace ControlGradeDesign
         }
 
         /// <summary>
+        /// Imports CSV files as surface points (through the points-surface window) or, for a guide,
+        /// as an overlay of the given CSV type added to layers; the column dialog, reading and
+        /// both outcomes are done by OverlayManager_ImportCsvAction.
+        /// </summary>
+        private async Task importElevationFromCsvAsync(List<string> filenames, CsvType csvType, bool performGridBasedThinning,
+            bool isGuide = false, double lineWidth = 0, LayerVariablesCollection layers = null)
+        {
+            await OverlayManager_ImportCsvAction(performGridBasedThinning, isGuide, csvType, lineWidth, layers, filenames);
+        }
+
+        /// <summary>
         /// Imports shapefile points by converting each file to a temporary CSV and passing those to
         /// the CSV importer. A non-null projectionInfo overrides the projection stored with each
         /// shapefile.
@@ -626,7 +636,7 @@ namespace ControlGradeDesign
                         filecount++;
                         // Adding the same file name twice throws, so duplicate selections in the
                         // dialog would end the worker with an error.
-                        fileExtents.Add(lasFilename, new LasDetails(minX, minY, minZ, maxX, maxY, maxZ));
+                        fileExtents.Add(lasFilename, new LasDetails { Extent = new Rect(new Point(minX, minY), new Point(maxX, maxY)) });
                     }
                 }
                 
@@ -662,7 +672,7 @@ namespace ControlGradeDesign
         
         /// <summary>
         /// Counts points per classification like readPointClassificationsFromLas, but shows no
-        /// summary and goes straight on to readElevationFromLas.
+        /// summary and goes straight on to importAndFilterLidar.
         /// </summary>
         private void readPointClassesFromLas(Dictionary<string, LasDetails> lasDetails)
         {
@@ -794,7 +804,7 @@ namespace ControlGradeDesign
                         }
 
                         // Elevation reading starts only when the class tallies were understood.
-                        readElevationFromLas(lasDetails);
+                        importAndFilterLidar(lasDetails);
                     }
                     else
                     {
@@ -1001,9 +1011,19 @@ namespace ControlGradeDesign
         }
 
         /// <summary>
+        /// Marks a class whose point count cannot make a surface on its own: at least three points
+        /// are needed for one triangle. Enough points get no marker.
+        /// </summary>
+        internal static string getLasPointQualityIndicator(long pointCount)
+        {
+            return pointCount < 3 ? " (too few points for a surface)" : string.Empty;
+        }
+
+        /// <summary>
         /// Third stage of the LAS import. It reads points from each file, keeps at most one point
         /// per grid cell key, and turns each file into its own point-store layer.
         /// </summary>
+#if false // no caller; needs PointsStoreRegionCollection, Mapper.Pointstore, a Message.Send bus and LayerType, which exist nowhere
         private void readElevationFromLas(Dictionary<string, LasDetails> fileExtents)
         {
             var projVarsUtmZone = ProjVars.UtmZone;
@@ -1028,10 +1048,10 @@ namespace ControlGradeDesign
                     foreach (var lasFile in fileExtents.Keys)
                     {
                         var filename = lasFile;
-                        var minX = fileExtents[lasFile].MinX;
-                        var minY = fileExtents[lasFile].MinY;
-                        var maxX = fileExtents[lasFile].MaxX;
-                        var maxY = fileExtents[lasFile].MaxY;
+                        var minX = fileExtents[lasFile].Extent.Left;
+                        var minY = fileExtents[lasFile].Extent.Top;
+                        var maxX = fileExtents[lasFile].Extent.Right;
+                        var maxY = fileExtents[lasFile].Extent.Bottom;
 
                         var isCompressed = Path.GetExtension(filename).ToLowerInvariant() == ".laz";
 
@@ -1178,6 +1198,7 @@ namespace ControlGradeDesign
 
             worker.RunWorkerAsync();
         }
+#endif
 
         /// <summary>
         /// Returns the bounding box and any GeoTIFF keys of one LAS/LAZ file. It prefers the header

@@ -9,7 +9,6 @@ using System.Windows;
 using DotSpatial.Projections;
 using ControlLayerManagement.Models;
 using MapLib;
-using ImportUtility = CommonLib.HelperCode.ImportUtility;
 
 namespace ControlGradeDesign
 {

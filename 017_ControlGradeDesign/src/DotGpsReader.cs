@@ -122,7 +122,7 @@ namespace ControlGradeDesign
                 elev.DisplayName = "Design surface";
                 elev.SourceFile = filename;
                 elev.DataUnits = "METERS";
-                elev.SurfaceType = SurfaceType.Design;
+                elev.SurfaceType = SurfaceType.DesignSurface;
                 designGrid = elev.GridLayer;
                 designEnvelope = designGrid.Envelope;
                 layers.Add(elev);
@@ -137,7 +137,7 @@ namespace ControlGradeDesign
                 // Sign of the original surface grid is flipped, skipping null cells, so the layer
                 // holds cut/fill values.
                 elev.GridLayer.Grid = GridHelpers.MultiplyGridByValue(elev.GridLayer.Grid, elev.GridLayer.NullValue, -1);
-                elev.SurfaceType = SurfaceType.CutFill;
+                elev.SurfaceType = SurfaceType.DifferenceSurface;
                 originalGrid = elev.GridLayer;
                 layers.Insert(0, elev);
             }
@@ -146,7 +146,7 @@ namespace ControlGradeDesign
             // original values.
             if (gpsFile.Design != null && gpsFile.Original != null && designGrid.Envelope == originalGrid.Envelope)
             {
-                var elevationLayer = new RasterStore(RasterDataTypes.DOUBLE, "Elevation Surface")
+                var elevationLayer = new RasterStore(RasterDataTypes.Double, "Elevation Surface")
                 {
                     Envelope = designGrid.Envelope,
                     UTMZone = designGrid.UtmZone,
@@ -158,7 +158,7 @@ namespace ControlGradeDesign
                 elev.DisplayName = "Elevation Surface";
                 elev.SourceFile = filename;
                 elev.DataUnits = "METERS";
-                elev.SurfaceType = SurfaceType.Surface;
+                elev.SurfaceType = SurfaceType.OriginalSurface;
                 layers.Insert(0,elev);
             }
 

@@ -10,7 +10,6 @@ using DotSpatialHelpers;
 using netDxf;
 using netDxf.Entities;
 using System.ComponentModel;
-using CommonLib.Exceptions;
 using CommonLib.HelperCode;
 using Shapes2DHelper;
 using Point = System.Windows.Point;

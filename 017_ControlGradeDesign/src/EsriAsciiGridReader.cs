@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Windows;
-using ControlLayerManagement.Helpers;
 using ControlLayerManagement.Models;
 using CommonLib.HelperCode;
 using MapLib;

@@ -5,7 +5,7 @@ using ControlOverlays.Models;
 using DotSpatial.Projections;
 using g3;
 using MapLib;
-using MapLib.TCI;
+using static MapLib.TCI;
 using Mapper;
 using System;
 using System.Collections.Generic;
@@ -71,9 +71,9 @@ namespace ControlGradeDesign
             // and for ADAPT or Dxf3dFaces only when the layer is linework or markers. Elevation
             // layers are allowed for every other format unless they are overlays other than
             // diff_raw.
-            return fileType is not (ExportFileType.FieldLevelXML or ExportFileType.Dxf3dFaces) && elevationLayer is not null && (!elevationLayer.IsOverlay || elevationLayer.SurfaceType == SurfaceType.diff_raw)
+            return fileType is not (ExportFileType.FieldLevelXML or ExportFileType.Dxf3dFaces) && elevationLayer is not null && (!elevationLayer.IsOverlay || elevationLayer.SurfaceType == SurfaceType.DifferenceSurface)
     || fileType is ExportFileType.FieldLevelXML && (layer is ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay || layer is PolylineOverlay { Values: { } values } && values.Any() || layer is IExportAsMarkers)
-    || fileType is ExportFileType.Dxf3dFaces && elevationLayer is { SurfaceType: SurfaceType.diff }
+    || fileType is ExportFileType.Dxf3dFaces && elevationLayer is { SurfaceType: SurfaceType.DesignSurface }
     || fileType is ExportFileType.DotGPS or ExportFileType.Ezigrade or ExportFileType.ADAPT or ExportFileType.Dxf3dFaces && layer is IExportAsLinework or IExportAsMarkers;
         }
 
@@ -92,7 +92,7 @@ namespace ControlGradeDesign
             {
                 var surfType = variables.SurfaceType;
                 // We do not do overlays of overlays
-                if (variables.IsOverlay && surfType != SurfaceType.diff_raw)
+                if (variables.IsOverlay && surfType != SurfaceType.DifferenceSurface)
                 {
                     return false;
                 }
@@ -113,7 +113,7 @@ namespace ControlGradeDesign
                 {
                     // A design (diff) surface goes first so it heads the list. Other surfaces are
                     // added at the end.
-                    if (surfType == SurfaceType.diff)
+                    if (surfType == SurfaceType.DesignSurface)
                     {
                         List.Insert(0, new Wrapper(variables));
                     }
@@ -285,13 +285,13 @@ namespace ControlGradeDesign
                 {
                     switch (element.SurfaceType)
                     {
-                        case SurfaceType.diff:
+                        case SurfaceType.DesignSurface:
                             designSurface = element;
                             break;
-                        case SurfaceType.orig:
+                        case SurfaceType.OriginalSurface:
                             originalSurface = element;
                             break;
-                        case SurfaceType.diff_raw:
+                        case SurfaceType.DifferenceSurface:
                             differenceSurface = element;
                             break;
                         default:
@@ -354,12 +354,12 @@ namespace ControlGradeDesign
 
             // Null markers are dropped, but if exportedMarkers is null this stays null, and then
             // PointLabels is saved as null.
-            var exportedMarkersFlattened = exportedMarkers?.SelectMany(e => e.ExportMarkers())?.Where(m => m != null);
+            var exportedMarkersFlattened = exportedMarkers?.SelectMany(e => e.ExportMarkers())?.Where(m => m != null).ToList();
 
-            var shiftedMarkers = exportedMarkersFlattened?.Where(m => !m.Position.HasZ) ?? Enumerable.Empty<MapLib.PointLabel>();
+            var shiftedMarkers = exportedMarkersFlattened?.Where(m => !m.ValueIsLocked) ?? Enumerable.Empty<PointLabel>();
             foreach (var item in shiftedMarkers)
             {
-                item.Position.Z = RasterMorphs.GetRasterValueClosestQuad(serialDesignGrid.Grid, serialDesignGrid.Envelope, serialDesignGrid.NullValue, item.Position.X, item.Position.Y);
+                item.Value = RasterMorphs.GetRasterValueClosestQuad(serialDesignGrid.Grid, serialDesignGrid.Envelope, serialDesignGrid.NullValue, item.Location.X, item.Location.Y);
             }
 
             LorvaLioProjectVariablesV2_JustWhatsSerialised proj = new()
@@ -374,7 +374,7 @@ namespace ControlGradeDesign
             {
                 { SurfaceLayerTypesV2.Elevation, serialElevGrid.ToRasterStore("Serialized Grid") },
                 { SurfaceLayerTypesV2.Design, serialDesignGrid.ToRasterStore("Serialized Grid") },
-                { SurfaceLayerTypesV2.CutFill, serialCutFillGrid.ToRasterStore("Serialized Grid") },
+                { SurfaceLayerTypesV2.CutAndFill, serialCutFillGrid.ToRasterStore("Serialized Grid") },
             });
             proj.Save(filename, "Created using SOLRORA Design");
         }

@@ -91,7 +91,7 @@ namespace ControlGradeDesign
         /// Cached result of the size estimate. It is cleared before each resample, which forces
         /// checkFileSize to recompute it.
         /// </summary>
-        public Tuple<Trimble.Grid, XYZPoint, short[]> FileSizeBlob { get; set; }
+        public Tuple<TrimbleDotGpsLib.Trimble.Grid, XYZPoint, short[]> FileSizeBlob { get; set; }
 
         #endregion
 

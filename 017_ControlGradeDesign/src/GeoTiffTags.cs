@@ -1,4 +1,5 @@
 using System.Reflection;
+using GeoImageLib;
 using MapLib;
 
 namespace ControlGradeDesign

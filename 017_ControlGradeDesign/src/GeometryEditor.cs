@@ -103,7 +103,7 @@ namespace ControlGradeDesign {
                         DisplayName = false,
                         PointName = POTENTIAL_NODE_NAME,
                         PointToolTip = "Click to insert vertex at this location",
-                        DraggablePointType = DraggablePointTypes.Regular,
+                        DraggablePointType = DraggablePointTypes.Circle,
                         FillColor = PotentialNodeColor,
                         PixelWidth = NodeSize,
                         PixelHeight = NodeSize
@@ -380,7 +380,7 @@ namespace ControlGradeDesign {
                     PointName = nn,
                     DisplayName = false,
                     PointToolTip = "Click and drag to move vertex",
-                    DraggablePointType = DraggablePointTypes.Regular,
+                    DraggablePointType = DraggablePointTypes.Circle,
                     FillColor = NodeColor,
                     PixelWidth = NodeSize,
                     PixelHeight = NodeSize

@@ -336,7 +336,7 @@ namespace ControlGradeDesign
                 switch( _editMode )
                 {
                     case EditState.None:
-                        MapControl.TypeOfCursor = MappingCursorType.Arrow;
+                        MapControl.TypeOfCursor = MappingCursorType.Default;
                         showNodes(false);
                         Deactivate();
                         break;
@@ -346,7 +346,7 @@ namespace ControlGradeDesign
                         Activate();
                         break;
                     case EditState.NewGeometry:
-                        MapControl.TypeOfCursor = MappingCursorType.PointSelected;
+                        MapControl.TypeOfCursor = MappingCursorType.DrawBoundary;
                         showNodes(false);
                         Activate();
                         break;
@@ -359,7 +359,7 @@ namespace ControlGradeDesign
             }
         }
 
-        public MappingCursorType EditCursor => MappingCursorType.Arrow;
+        public MappingCursorType EditCursor => MappingCursorType.Default;
 
         private EditState _editMode;
 
@@ -1001,7 +1001,7 @@ namespace ControlGradeDesign
                 }
                 
                 //Check if the nearest shape is a node
-                if( dependencyObject is Ellipse || dependencyObject is Rectangle || dependencyObject is Polygon ) //These are the known shapes that represent the DraggablePoint 'node'
+                if( dependencyObject is Ellipse || dependencyObject is Rectangle || dependencyObject is System.Windows.Shapes.Polygon ) //These are the known shapes that represent the DraggablePoint 'node'
                 {
                     var name = ( (System.Windows.Shapes.Shape)dependencyObject ).Tag as string;
                     if( name == null || name.Length == 0 ) continue;

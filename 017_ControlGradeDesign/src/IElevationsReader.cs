@@ -2,6 +2,8 @@ using ControlLayerManagement.Models;
 using DotSpatial.Projections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Threading;
+using MapLib;
 
 namespace ControlGradeDesign {
   /// <summary>
@@ -24,5 +26,11 @@ namespace ControlGradeDesign {
     /// Same as the overload above, but with an explicit projection supplied by the caller.
     /// </summary>
     List<LayerVariables> GetElevations(string path, ProjectionInfo projection, int utmZone = -1, string utmNs = null, ProgressChangedEventHandler progressCallback = null, double pixelSize = 2.0);
+
+    /// <summary>
+    /// The import: the elevations (and any other layers the file carries) in the given zone, or
+    /// in the file's own zone when none is given, with grids stored at the given precision.
+    /// </summary>
+    List<LayerVariables> ReadElevationsAndOtherStuffIntoLayers(string path, SerializableGridLayer.GridStringFormats floatingPointPrecision, int utmZone, string utmNs, ProjectionInfo projection, double pixelSize, ProgressChangedEventHandler progressCallback, CancellationToken cancellationToken);
   }
 }

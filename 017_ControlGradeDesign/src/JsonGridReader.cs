@@ -160,6 +160,8 @@ namespace ControlGradeDesign
             _utmZone = _rasterStore.UTMZone;
             _utmZoneNs = _rasterStore.UTMNS;
             _utmDetected = true;
+            utmZone = _utmZone;
+            utmNs = _utmZoneNs;
 
             return _utmZonesSpan;
         }

@@ -321,7 +321,7 @@ namespace ControlGradeDesign
                 // Statistics need both an active design surface and an active existing surface.
                 // This flag only reports that; the pages are still built.
                 bool hasDesignSurfaces = _parent.ProjVars.ElevationLayers.Cast<ElevationLayerVariables>().Any((l => l.IsActive && l.IsDesignSurface));
-                bool hasExistingSurfaces = _parent.ProjVars.ElevationLayers.Cast<ElevationLayerVariables>().Any(l => l.IsActive && l.SurfaceType == SurfaceType.ExistingSurface);
+                bool hasExistingSurfaces = _parent.ProjVars.ElevationLayers.Cast<ElevationLayerVariables>().Any(l => l.IsActive && l.SurfaceType == SurfaceType.OriginalSurface);
                 PrintSettings.IsEnableStatistics = hasDesignSurfaces && hasExistingSurfaces;
 
                 foreach (var p in parts)
@@ -423,7 +423,7 @@ namespace ControlGradeDesign
                 {
                     // Only design and existing surfaces widen the range; other active layers are
                     // ignored.
-                    if (elevationLayer.SurfaceType == SurfaceType.DesignSurface || elevationLayer.SurfaceType == SurfaceType.ExistingSurface)
+                    if (elevationLayer.SurfaceType == SurfaceType.DesignSurface || elevationLayer.SurfaceType == SurfaceType.OriginalSurface)
                     {
                     min = min > elevationLayer.BitmapAltitudeRangeMin ? elevationLayer.BitmapAltitudeRangeMin : min;
                     max = max < elevationLayer.BitmapAltitudeRangeMax ? elevationLayer.BitmapAltitudeRangeMax : max;

@@ -61,7 +61,7 @@ namespace ControlGradeDesign {
 
             progressCallback?.Report(this, 90, "Building display layer...");
             // Create a drawing layer
-            var rasterStore = new RasterStore(RasterDataTypes.Float, "SRTM30 UTM") {
+            var rasterStore = new RasterStore(RasterDataTypes.Single, "SRTM30 UTM") {
                 Envelope = utmEnvelope,
                 UTMZone = _utmZone,
                 UTMNS = _utmZoneNs,

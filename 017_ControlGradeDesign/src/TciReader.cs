@@ -9,11 +9,9 @@ using CommonLib.HelperCode.IO;
 using ControlOverlays.Models;
 using DotSpatial.Projections;
 using MapLib;
-using MapLib.Serialisation;
 using VelroRa.HelperCode;
 using VelroRa.HelperCode.FileComponents;
 using VectorStructures.Boundaries;
-using CommonLib.Extensions;
 
 namespace ControlGradeDesign {
    /// <summary>
@@ -145,9 +143,9 @@ namespace ControlGradeDesign {
                      continue;
                }
 
-               var rasterStore = TordaraRead.GetRasterStoreFromTordara(filename, info.LayerIndex, info.CompressionMethod, ref readDataError);
+               var rasterStore = TordaraRead.GetRasterStoreFromTordara(filename, info.LayerIndex, info.CompressionMethod, out readDataError);
 
-               // readDataError is passed by ref and shared across layers, so any error from one
+               // readDataError is set by each layer read, so any error from one
                // layer stops the load.
                if (!string.IsNullOrWhiteSpace(readDataError)) {
                   throw new Exception("Problem in reading TCI file: " + readDataError);
@@ -157,23 +155,23 @@ namespace ControlGradeDesign {
 
                switch (info.LayerName.ToUpperInvariant()) {
                   case "ELEVATION SURFACE":
-                     eLayer.SurfaceType = SurfaceType.MainSurface;
+                     eLayer.SurfaceType = SurfaceType.OriginalSurface;
                      // Only the plain elevation and design layers are kept as grids for region
                      // hulls and contour extents; the "as applied" variants are not.
                      mainElevationGrid = eLayer.GridLayer;
                      break;
                   case "ELEVATION AS APPLIED SURFACE":
-                     eLayer.SurfaceType = SurfaceType.MainSurface;
+                     eLayer.SurfaceType = SurfaceType.OriginalSurface;
                      break;
                   case "DESIGN SURFACE":
                      eLayer.SurfaceType = SurfaceType.DesignSurface;
                      designElevationGrid = eLayer.GridLayer;
                      break;
                   case "CUT/FILL SURFACE":
-                     eLayer.SurfaceType = SurfaceType.CutFillSurface;
+                     eLayer.SurfaceType = SurfaceType.DifferenceSurface;
                      break;
                   case "CUT/FILL AS APPLIED SURFACE":
-                     eLayer.SurfaceType = SurfaceType.CutFillSurface;
+                     eLayer.SurfaceType = SurfaceType.DifferenceSurface;
                      break;
                   case "NUMBER OF PASSES":
                      eLayer.SurfaceType = SurfaceType.NumberOfPasses;
@@ -287,7 +285,7 @@ namespace ControlGradeDesign {
                   UtmZone = utmZone,
                   UtmNs = utmNs,
                   BasePointUtm = new Point(extent.X + extent.Width / 2d, extent.Y + extent.Height / 2d),
-                  LabelsType = ContourLabelType.Custom,
+                  LabelsType = ContourLabelType.Altitude,
                   ContourElevations = contours.Select(c => c.Elevation).ToList(),
                   Contours = lines,
                   StartElevation = contours.Max(c => c.StartElevation),
@@ -313,7 +311,7 @@ namespace ControlGradeDesign {
                   UtmZone = utmZone,
                   UtmNs = utmNs,
                   BasePointUtm = new Point(extent.X + extent.Width / 2d, extent.Y + extent.Height / 2d),
-                  LabelsType = ContourLabelType.Custom,
+                  LabelsType = ContourLabelType.Altitude,
                   ContourElevations = contours.Elevations,
                   Contours = lines,
                   StartElevation = contours.StartElevation,
@@ -360,7 +358,7 @@ namespace ControlGradeDesign {
             }
          }
 
-         // All point labels go into one "Markers" layer. The Z value of each position is kept as
+         // All point labels go into one "Markers" layer. The value (height) of each label is kept as
          // its locked value.
          if (tcV2.PointLabels != null && tcV2.PointLabels.Count > 0) {
             PointOverlay layer = new PointOverlay() {
@@ -371,9 +369,9 @@ namespace ControlGradeDesign {
 
             foreach (var pointLabel in tcV2.PointLabels) {
                ControlOverlays.Models.PointLabel item = new ControlOverlays.Models.PointLabel() {
-                  Location = new Point(pointLabel.Position.X, pointLabel.Position.Y),
+                  Location = pointLabel.Location,
                   Label = pointLabel.Label,
-                  Value = pointLabel.Position.Z,
+                  Value = pointLabel.Value,
                   ValueIsLocked = true
                };
 

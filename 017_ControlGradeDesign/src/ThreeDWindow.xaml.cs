@@ -115,7 +115,7 @@ namespace ControlGradeDesign {
 					originX -= this._gridsOrigin.X;
 					originY -= this._gridsOrigin.Y;
 					// Grids are reduced to at most one million cells before meshing.
-					var gridData = Grid3dMulti.LimitGridSize(grid, MAX_CELLS_PER_GRID, nullValue);
+					var gridData = GridHelpers.LimitGridSize(grid, MAX_CELLS_PER_GRID, nullValue);
 					var combinedTexture = this.createCombinedTexture(gridLayer, this._overlays, TEXTURE_COVERING_THRESHOLD);
 					if (combinedTexture == null) {
 						combinedTexture = elevationLayer.ElevationBitmap;
@@ -485,7 +485,7 @@ namespace ControlGradeDesign {
 			var sizeY = serializableGridLayer.PixelSize * nCols;
 			originX -= this._gridsOrigin.X;
 			originY -= this._gridsOrigin.Y;
-			var gridData = Grid3dMulti.LimitGridSize(grid, MAX_CELLS_PER_GRID, nullValue);
+			var gridData = GridHelpers.LimitGridSize(grid, MAX_CELLS_PER_GRID, nullValue);
 			var combinedTexture = this.createCombinedTexture(serializableGridLayer, this._overlays, TEXTURE_COVERING_THRESHOLD);
 			if (combinedTexture == null) {
 				combinedTexture = elevationLayer.ElevationBitmap;
@@ -614,7 +614,7 @@ namespace ControlGradeDesign {
 					// we apply a 1 pixel BitMap with LightGray color.
 					List<TextureInfo> overlaysCopy;
 					var extent = layer.GridLayer.Envelope.ToExtent3d();
-					var bmp = layer.ElevationBitmap;
+					BitmapSource bmp = layer.ElevationBitmap;
 					// With the checkbox on, a 1x1 light gray bitmap stretched over the envelope
 					// replaces the elevation image, so overlays show against a flat color.
 					if (this.checkboxOpaqueOverlays.IsChecked ?? false) {

@@ -116,7 +116,7 @@ namespace ControlGradeDesign {
          }
 
          //If the type is not explicitly set, then treat it as main
-         SurfaceType type = SurfaceType.MainSurface;
+         SurfaceType type = SurfaceType.OriginalSurface;
          string units = (rasterStore.DataUnits ?? string.Empty).ToUpperInvariant();
 
          //In some early versions of the file export, data unit was named 'ft' instead of 'feet'

@@ -12,9 +12,6 @@ using System.Windows.Documents;
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.Extensions;
 using CommonLib.HelperCode.IO;
-using CommonLib.HelperCode.Properties;
-using CommonLib.Measures;
-using CommonLib.Properties;
 using CommonWindows;
 using CommonWindows.HelperCode;
 using ControlGradeDesign.HelperCode;
@@ -23,6 +20,7 @@ using ControlLayerManagement.Models;
 using ControlLayerManagement.Properties;
 using ControlOverlays.Models;
 using g3;
+using JetBrains.Annotations;
 using MapLib;
 using Microsoft.Win32;
 using Shapes2DHelper;
@@ -32,7 +30,6 @@ using PointTypes = Shapes.PointTypes;
 using static CommonLib.HelperCode.CacheUtil;
 using static CommonLib.HelperCode.Extensions.IDataObjectExtension;
 using static CommonLib.HelperCode.GlobalProperties;
-using static CommonLib.HelperCode.LengthConverter;
 using static CommonLib.HelperCode.MessageBoxHelper;
 using static CommonLib.Telemetry;
 
@@ -403,7 +400,7 @@ namespace ControlGradeDesign
                 foreach (var marker in markers)
                 {
                     var label = marker.Label;
-                    var point = marker.Position;
+                    var point = marker.Location;
                     if (label.Trim() != "MB")
                     {
                         continue;
@@ -411,8 +408,8 @@ namespace ControlGradeDesign
 
                     // The marker layer's own UTM zone and hemisphere are used, so an MB point can
                     // be converted even when layers differ in zone.
-                    var mbLL = CoordsConvert.ConvertUtmToLl(point, markerLayer.UtmZone, NorthSouth: markerLayer.UtmNs);
-                    mbPoint = new XYZPoint(mbLL.X, mbLL.Y, point.Z);
+                    var mbLL = CoordsConvert.ConvertUtmToLl(point, markerLayer.UtmZone, markerLayer.UtmNs);
+                    mbPoint = new XYZPoint(mbLL.X, mbLL.Y, marker.Value);
                     confirmedNoMasterBench = true;
                 }
             }
@@ -487,7 +484,7 @@ namespace ControlGradeDesign
                     var awayFromRange = Math.Max(mbPoint.Z - minElevation, maxElevation - mbPoint.Z);
 
                     warning = "A Trimble .gps file does oddball things if the MB height is far from your elevations. Yours is set to " +
-                                    MetersTo(mbPoint.Z) + " which is " + MetersTo(awayFromRange) +
+                                    Units.FormatAsChosenLengthUnits(mbPoint.Z) + " which is " + Units.FormatAsChosenLengthUnits(awayFromRange) +
                                     " from some elevation points.";
                 }
 
@@ -555,7 +552,7 @@ namespace ControlGradeDesign
                     foreach (var marker in markers)
                     {
                         var label = marker.Label;
-                        var position = marker.Position;
+                        var position = new XYZPoint(marker.Location, marker.Value);
 
                         // The master bench is compared to two decimal places of Z and skipped,
                         // because it goes to the writer separately as mbPoint. Any other point
@@ -569,7 +566,7 @@ namespace ControlGradeDesign
                         // reached and every remaining marker is written as a labelled benchmark.
                         if (foundMasterBench)
                         {
-                            if (marker.Tag is PointTypes pt)
+                            if (marker.Symbol is PointTypes pt)
                             {
                                 var ptPoint = position.ToPoint();
                                 List<Point> geometryPoint;
@@ -602,14 +599,14 @@ namespace ControlGradeDesign
                             }
                             else
                             {
-                                var benchmark = new XYZPoint(position);
+                                var benchmark = new XYZPoint(marker.Location, marker.Value);
                                 benchmark.Tag = marker.Label;
                                 benchmarks.Add(benchmark);
                             }
                         }
                         else
                         {
-                            var benchmark = new XYZPoint(position);
+                            var benchmark = new XYZPoint(marker.Location, marker.Value);
                             benchmark.Tag = marker.Label;
                             benchmarks.Add(benchmark);
                         }
@@ -827,7 +824,7 @@ namespace ControlGradeDesign
             {
                 foreach (var marker in layer.ExportMarkers())
                 {
-                    var position = marker.Position;
+                    var position = new XYZPoint(marker.Location, marker.Value);
                     minX = Math.Min(minX, position.X);
                     maxX = Math.Max(maxX, position.X);
                     minY = Math.Min(minY, position.Y);
@@ -933,7 +930,7 @@ namespace ControlGradeDesign
             var allMarkers = exportedPoints.SelectMany(p => p.ExportMarkers());
             foreach (var marker in allMarkers)
             {
-                var benchmark = newBenchmarkPt(new XYZPoint(marker.Position.X, marker.Position.Y, marker.Position.Z),
+                var benchmark = newBenchmarkPt(new XYZPoint(marker.Location, marker.Value),
                         masterLL, utmZone, utmNs);
                 var suffix = 0;
                 var suggestion = marker.Label;
@@ -1019,7 +1016,7 @@ namespace ControlGradeDesign
             // east (sine) and north (cosine) offsets. For example, 100 m at bearing 90 gives x 100
             // and y 0.
             var distance = SphericalCoordCalcs.VincentyDistance(mbLL, benchLL, out var bearingIniDeg);
-            var angle = bearingIniDeg.ToRadians();
+            var angle = GeoCalcs.Deg2Rad(bearingIniDeg);
             return new field_levelSurveyBenchmarkPT()
             {
                 x = Math.Sin(angle) * distance,
@@ -1032,7 +1029,7 @@ namespace ControlGradeDesign
         {
             var ptLL = CoordsConvert.ConvertUtmToLl(ptUTM.X, ptUTM.Y, utmZone, utmNs);
             var distance = SphericalCoordCalcs.VincentyDistance(mbLL, ptLL, out var bearingIniDeg);
-            var angle = bearingIniDeg.ToRadians();
+            var angle = GeoCalcs.Deg2Rad(bearingIniDeg);
             return new field_levelSurveySection_linePT()
             {
                 x = Math.Sin(angle) * distance,
@@ -1218,18 +1215,16 @@ namespace ControlGradeDesign
             var result = ExportControlFileModel.SaveTrimbleDotGps(filename, designGridLayer, differenceGridLayer,
                     mbPoint, canExceedMaxStorageSize, regionPolylines, benchmarks, rowDirectionDegrees,
                     null);
-            // Only FileTooBig tells the user anything; StorageSizeExceeded and other results are
-            // ignored, and the caller still closes the window. This runs on the worker thread, so
+            // Only a size failure tells the user anything; other results are ignored, and the
+            // caller still closes the window. This runs on the worker thread, so
             // the message box is shown from there.
             switch (result)
             {
                 case SaveDotGpsFileResults.Success:
                     break;
-                case SaveDotGpsFileResults.FileTooBig:
+                case SaveDotGpsFileResults.FailedDueToSizeConstraints:
                     MessageBox.Show(Owner,
                         "It seems that your file was too large. Try increasing the pixel size a bit more, or splitting the design into subsections.");
-                    break;
-                case SaveDotGpsFileResults.StorageSizeExceeded:
                     break;
                 default:
                     break;

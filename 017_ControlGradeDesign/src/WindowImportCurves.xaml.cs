@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
-using CommonLib.ExtensionMethods;
 using System.Linq;
 using System.Windows.Controls;
 using System.Text;
@@ -16,11 +15,8 @@ using JdEicHelpers;
 using CommonLib;
 using JohnDeere.EIC.Models;
 using JohnDeere.EIC.Models.RCD;
-using JohnDeere.EIC.Models.RCD.Commands.Setup;
 using JohnDeere.EIC.Models.RCD.Setup;
 using JohnDeere.EIC.Models.RCD.Spatial;
-using JohnDeere.EIC.Models.RCD.Timeline;
-using JohnDeere.EIC.Platform.ComponentModel;
 using JohnDeere.EIC.SpatialTools;
 using JohnDeere.EIC.SpatialTools.Interfaces;
 using System.Windows.Data;
@@ -1243,7 +1239,7 @@ namespace ControlGradeDesign
 				return;
 			}
 			// An empty path means the save dialog was dismissed, so nothing is written.
-			string filePath = FileIoHelpers.GetFilenameToSaveTo(string.Empty, ".kml", "KML files (*.kml)|*.kml");
+			string filePath = FileIoHelpers.GetFilenameToSaveTo(string.Empty, ".kml", "KML files (*.kml)|*.kml", string.Empty);
 			if (!string.IsNullOrEmpty(filePath))
 			{
 				try

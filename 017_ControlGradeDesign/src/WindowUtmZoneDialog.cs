@@ -22,6 +22,8 @@ namespace ControlGradeDesign
       public WindowUtmZoneDialog()
       {
          InitializeComponent();
+         // Stays true unless OK is pressed, so closing the window counts as cancel.
+         IsCancelled = true;
          UtmZones = Enumerable.Range(1, 60).ToList();
          DataContext = this;
       }

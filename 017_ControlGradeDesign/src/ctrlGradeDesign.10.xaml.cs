@@ -533,14 +533,7 @@ public partial class ctrlGradeDesign : NotifyableUserControl
                     var newElevations = await Task.Run(() =>
                     {
                         return (reader as TciReader).ReadElevationsAndOtherStuffIntoLayers(filename, FloatingPointPrecision, projectUtmZone, projectUtmNs, projInfo,
-                            false,
-                            false,
-                            false,
-                            false,
-                            false,
-                            false,
-                            true,
-                            false, // srtm (parms 11 and 12 are already setup for the last 2), 
+                            double.NaN, // the TCI file holds its grids; no pixel size is used
                             progressChanged,
                             BusyIndicationStatus.CancellationToken);
                     });

@@ -18,7 +18,6 @@ using OxyPlot.Series;
 using DotSpatial.Topology;
 using System.Collections.Concurrent;
 using ControlRegionSelection;
-using GlobalLib.Ctls;
 using ControlLayerManagement.Models;
 using ControlLayerManagement;
 using MapLib;
@@ -29,7 +28,6 @@ using System.Windows.Media.Media3D;
 using TrimbleDotGpsLib;
 using ControlOverlays;
 using ControlOverlays.Models;
-using ControlMultiSlice.Actions;
 using JdEicHelpers;
 using ScriptableActions;
 

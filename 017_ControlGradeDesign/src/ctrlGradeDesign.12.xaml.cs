@@ -22,7 +22,6 @@ using ControlOverlays.SurfaceSweepTool;
 using VelroRa.HelperCode;
 using ControlRegionSelection;
 using GradeDesignProjectVariables;
-using GeometryHelpers = ControlOverlays.GeometryHelpers;
 using MessageBox = System.Windows.MessageBox;
 
 using PointCollection = System.Windows.Media.PointCollection;
@@ -34,8 +33,7 @@ using CommonLib;
 using Messaging;
 using OxyPlot;
 using OxyPlot.Wpf;
-using MapLib.RectangleGrid;
-using MapLib.SerializableGridLayer;
+using static MapLib.SerializableGridLayer;
 using GlobalLib;
 using GeoImageLib;
 using Microsoft.Win32;
@@ -44,7 +42,6 @@ using Brushes = System.Windows.Media.Brushes;
 using MapLib;
 using Mapper;
 using ControlFlowPath;
-using Polyline = MapLib.Polyline;
 using Ookii.Dialogs.Wpf;
 
 namespace ControlGradeDesign
@@ -239,7 +236,7 @@ namespace ControlGradeDesign
 
 	    /// <remarks>The "mapper" updates the view only; the "layerCollection" holds the items to show</remarks>
 	    /// <returns>TRUE if the Layers List has been updated</returns>
-		private bool synchronizeMapperWithLayerList(LayerVariablesCollection layersCollection, bool reordered, bool setMapUtmZone = false)
+		private bool synchronizeMapperWithLayerList(LayerVariablesCollection layersCollection, bool reordered = false, bool setMapUtmZone = false)
 		{
             // Get our all active layers.
             List<ElevationLayerVariables> activeElevationLayers = ProjVars.ElevationLayers.GetActive().Cast<ElevationLayerVariables>().ToList();
@@ -415,7 +412,7 @@ namespace ControlGradeDesign
             var ret = new List<ElevationLayerVariables>();
             foreach(var l in layers)
             {
-                if (l.SurfaceType == SurfaceType.Real || l.SurfaceType == SurfaceType.Design)
+                if (l.SurfaceType == SurfaceType.OriginalSurface || l.SurfaceType == SurfaceType.DesignSurface)
                 {
                     ret.Add(l);
                 }
@@ -435,7 +432,7 @@ namespace ControlGradeDesign
                  * For design surfaces, we need to re-create because colors are relative, and all designs have to have the same scale/colors
                  * For all others, correct all is only updated first time
                  */
-                if (layerVariables.SurfaceType == SurfaceType.Real || layerVariables.SurfaceType == SurfaceType.Design || bitmap == null)
+                if (layerVariables.SurfaceType == SurfaceType.OriginalSurface || layerVariables.SurfaceType == SurfaceType.DesignSurface || bitmap == null)
                 {
                     bitmap = layerVariables.CreateElevationBitmap(altMin, altMax);
                 }
@@ -677,7 +674,7 @@ namespace ControlGradeDesign
 		            case MapLib.SerializableGridLayer.GridSerializerException exception:
                         ElevationLayerVariables layer = ProjVars.ElevationLayers
                                 .OfType<ElevationLayerVariables>()
-                                .FirstOrDefault(l => l.Location == exception.Location);
+                                .FirstOrDefault(l => l.GridLayer == exception.SerializableGridLayer);
                         MessageBox.Show(_parentWindow, $"One of the layers ({layer?.DisplayName}", "Saving file failed");
 			            break;
 		            case UnauthorizedAccessException unauthorized:

@@ -1,22 +1,15 @@
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.IO;
-using CommonLib.HelperCode.IO.RcdR2.Ttpp;
-using CommonLib.HelperCode.IO.RcdR2.Ttpp.V6001;
-using CommonLib.HelperCode.IO.RcdR2.Ttpp.V6002;
-using CommonLib.HelperCode.IO.RcdR2.Ttpp.V6003;
-using CommonLib.HelperCode.SelectForm;
-using CommonLib.TypeExtensions;
 using CommonWindows;
 using ControlGradeDesign.Actions.Layers;
-using ControlGradeDesign.HelperCode.IO.Warnings;
+using ControlGradeDesign.Actions.Overlays;
 using ControlGradeDesign.Windows;
 using ControlLayerManagement.Models;
 using ControlOverlays;
 using ControlOverlays.AutodrainsTool;
 using GlobalLib;
 using GradeDesignProjectVariables;
-using GradeDesignProjectVariables.Models;
 using JdEicHelpers;
 using Mapper.HelperCode;
 using NGettext.Wpf;
@@ -39,7 +32,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using static CommonLib.HelperCode.CoordsConvert;
-using static JdEicHelpers.RcdR2Handler;
 using static NGettext.Wpf.Translation;
 
 namespace ControlGradeDesign
@@ -100,7 +92,7 @@ namespace ControlGradeDesign
     void onAutodrainsCompleted(object sender)
     {
       buttonCreateAutodrains.IsChecked = false;
-      mapper.TypeOfCursor = MappingCursorType.ClassicArrow;
+      mapper.TypeOfCursor = MappingCursorType.Default;
 
       // Only a finished editor that holds autodrains data with a result layer goes on to add that
       // layer; anything else just resets the button and cursor.
@@ -125,14 +117,14 @@ namespace ControlGradeDesign
       // and tied to the overlay edit button, which unchecks itself when editing finishes.
       if (data.EditCreatedLayer && data.ResultLayer.Editor is OverlayEditor cr)
       {
-        cr.EditMode = OverlayEditMode.EditAdd;
+        cr.EditMode = OverlayEditMode.Edit;
         cr.EditCompletedEvent += (_) =>
         {
           this.buttonOverlayEdit.IsChecked = false;
         };
 
         this._activeOverlayEditor = cr;
-        this._activeOverlayEditor.EditMode = OverlayEditMode.EditAdd;
+        this._activeOverlayEditor.EditMode = OverlayEditMode.Edit;
         this._activeToolButton = this.buttonOverlayEdit;
       }
 
@@ -145,12 +137,12 @@ namespace ControlGradeDesign
     void onDesignSurfaceStatsCompleted(object sender)
     {
       buttonDesignSurfaceStats.IsChecked = false;
-      mapper.TypeOfCursor = MappingCursorType.ClassicArrow;
+      mapper.TypeOfCursor = MappingCursorType.Default;
     }
     void onAnalyzeHaulsCompleted(object sender)
     {
       buttonAnalyzeHauls.IsChecked = false;
-      mapper.TypeOfCursor = MappingCursorType.ClassicArrow;
+      mapper.TypeOfCursor = MappingCursorType.Default;
 
       focusMainWindow();
     }
@@ -317,7 +309,7 @@ namespace ControlGradeDesign
       Telemetry.TrackFunctionUsage("Help", "About");
       var window = new Windows.WindowAbout();
       window.Owner = _parentWindow;
-      openWindow(window);
+      openWindow(window, showDialog: true);
     }
 
     private void buttonImportElevationFromRcd_Click(object sender, RoutedEventArgs e)
@@ -384,8 +376,9 @@ namespace ControlGradeDesign
     {
       if (!WindowReport.IsOpen)
       {
-        WindowReport window = new WindowReport() { Owner = _parentWindow };
-        this.openWindow(window);
+        // Empty error text makes the report window a plain feedback form.
+        WindowReport window = new WindowReport(string.Empty, null, string.Empty) { Owner = _parentWindow };
+        this.openWindow(window, showDialog: false);
       }
     }
 
@@ -651,7 +644,7 @@ namespace ControlGradeDesign
     {
       // Only a tool button being checked again while an overlay edit is running brings its
       // minimised control window back.
-      if (sender is UncheckableRadioButton rb && rb.IsChecked == true && _activeOverlayEditor != null && _activeOverlayEditor.EditMode != OverlayEditMode.Idle)
+      if (sender is UncheckableRadioButton rb && rb.IsChecked == true && _activeOverlayEditor != null && _activeOverlayEditor.EditMode != OverlayEditMode.None)
       {
         _activeOverlayEditor.NormalizeControlWindow();
       }

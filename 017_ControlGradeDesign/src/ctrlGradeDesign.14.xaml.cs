@@ -1,25 +1,17 @@
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
-using ControlMapperToolbar.Interfaces;
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
 using ControlLayerManagement.HelperCode;
-using ControlLayerManagement.Interfaces;
 using ControlOverlays;
 using GlobalLib;
 using MapLib;
 using DotSpatial.Projections;
 using ControlGradeDesign.HelperCode;
-using ControlOverlays.Common;
-using ControlOverlays.DapperLidar;
-using ControlOverlays.Drawings.Models;
-using ControlOverlays.HelperCode.Path;
-using ControlOverlays.Interfaces;
+using GeoImageLib;
 using ControlOverlays.Models;
-using ControlOverlays.UtilityLib;
 
 using ControlTordaraLayerBrowser;
-using ControlTordaraLayerBrowser.HelperCode;
 using ControlLoadTciProject.HelperCode;
 
 using ControlFlowPath;
@@ -44,7 +36,6 @@ using ControlDepressionsFill;
 using ControlDepressionsBreach;
 using ControlBustGilgais;
 using ControlPlaneOfBestFit;
-using ControlParallelDitch;
 
 using ControlPolylineToPolygon;
 using ControlPolylineToMarkers;
@@ -52,7 +43,6 @@ using ControlPolylineOffset;
 using ControlRegionSelection;
 using DotSpatial.Data;
 using ElevationCsvLib;
-using ElevationSurfaces.HelperCode;
 
 using JdEicHelpers;
 using Mapper;
@@ -72,37 +62,20 @@ using System.Windows.Input;
 using System.Windows.Media.Media3D;
 
 using Xceed.Wpf.Toolkit;
-using SelectPositionDepthData = ControlOverlays.HelperCode.SelectPositionDepthData;
 
 using AgGateway.ADAPT.ApplicationDataModel.Common;
-using AgGateway.ADAPT.ApplicationDataModel.ApplicationGrid;
-using AgGateway.ADAPT.ApplicationDataModel.Equipment;
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
 using AgGateway.ADAPT.ApplicationDataModel.Logistics;
-using AgGateway.ADAPT.ApplicationDataModel.Representations;
 
 using OxyPlot;
 using CommonWindows;
 using System.Linq.Expressions;
 using System.Reflection;
-using ControlExpandLayers.Models;
-using ControlOverlays.Renderers;
-using MapLib.Filters;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using ControlOverlays.Factories;
-using ControlOverlays.SelectorModels;
-using ControlOverlays.Structs;
-using ControlOverlays.SelectorModels.Specialized;
-using CoreJSON;
-using ControlCrossSection;
-using ControlKinematicWave;
 using Shapes;
 using TrimbleDotGpsLib;
 using LASzip.Net;
-using GradeDesignProjectLib;
-using ControlBlenderRegionsEquationSolver;
-using CommonWindows.Interfaces;
 
 namespace ControlGradeDesign
 {
@@ -146,6 +119,25 @@ namespace ControlGradeDesign
             // This remembers which toggle started the tool, so it can be unchecked when editing
             // ends.
             _activeToolButton = toolButton;
+        }
+
+        /// <summary>
+        /// The tool state that ActivateOverlayEditor sets: geometry editor, overlay editor and its
+        /// edit mode.
+        /// </summary>
+        private struct cx
+        {
+            public GeometryEditor2 editor;
+            public ControlOverlays.OverlayEditor overlayEditor;
+            public ControlOverlays.OverlayEditMode overlayEditMode;
+        }
+
+        /// <summary>
+        /// The paths AddIfMissing found missing.
+        /// </summary>
+        private struct ce
+        {
+            public List<string> missing;
         }
 
         private void UncheckOverlayEdit(object s)
@@ -222,10 +214,10 @@ namespace ControlGradeDesign
             internal PointsStore LoadPoints()
             {
                 // Dispatcher.Invoke gets the progress handler on the UI thread even when loading
-                // runs on a worker. Filtering is always on, and zero results and duplicates are
+                // runs on a worker. Units are always normalised to metres, and duplicates are
                 // always kept.
-                return CsvHelpers.LoadPoints(definition, performFiltering: true, retainZeroResultsAndDuplicates: true,
-                performGridBasedThinning: context.performGridBasedThinning, progress: Application.Current.Dispatcher.Invoke(context.progressHandlerFactory ?? (context.progressHandlerFactory = new Func<System.ComponentModel.ProgressChangedEventHandler>(context.GetProgressHandler))));
+                return CsvHelpers.LoadPoints(definition, normalizeToMeters: true, removeConsecutiveLocationDuplicates: false,
+                performGridBasedThinning: context.performGridBasedThinning, progressChanged: Application.Current.Dispatcher.Invoke(context.progressHandlerFactory ?? (context.progressHandlerFactory = new Func<System.ComponentModel.ProgressChangedEventHandler>(context.GetProgressHandler))));
             }
         }
         /// <summary>
@@ -461,7 +453,7 @@ namespace ControlGradeDesign
                 System.Collections.Generic.Dictionary<string, LasDetails> dict = (System.Collections.Generic.Dictionary<string, LasDetails>)args.Result;
 
                 double utmZone = owner.ProjVars.UtmZone;
-                double utmNS = owner.ProjVars.UtmNs;
+                string utmNS = owner.ProjVars.UtmNs;
 
                 ProjectionInfo projInfoProject = null;
                 foreach (var filename in filenames)

@@ -1,10 +1,8 @@
-using ADAPT;
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonWindows;
 using CommonWindows.HelperCode;
-using ControlGradeDesign.GradeLimitEditor;
 using ControlGradeDesign.HelperCode;
 using ControlGradeDesign.Windows;
 using ControlLayerManagement;
@@ -16,11 +14,9 @@ using GradeDesignProjectVariables;
 using JdEicHelpers;
 using LASzip.Net;
 using MapLib;
-using MapperTmp.Resources;
 using Ookii.Dialogs.Wpf;
 using OxyPlot;
 using OxyPlot.Series;
-using RaysMathUtilityNM;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -39,8 +35,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Media3D;
 using VectorStructures;
-using WpfHelpers;
-using WpfMapperControl;
 
 namespace ControlGradeDesign
 {
@@ -108,7 +102,7 @@ namespace ControlGradeDesign
                     extent = new Rect(values.Min(p => p.X), values.Min(p => p.Y), values.Max(p => p.X) - values.Min(p => p.X), values.Max(p => p.Y) - values.Min(p => p.Y));
 
                     // create a new DEM for the measured point elevation values
-                    var demNewRasterStore = new RasterStore(RasterDataTypes.DEM, "LIDAR Grid");
+                    var demNewRasterStore = new RasterStore(RasterDataTypes.Double, "LIDAR Grid");
 
                     var demResolutionMin = double.MaxValue;
                     double[,] dem = null;
@@ -468,7 +462,7 @@ namespace ControlGradeDesign
 							lasDetail.Value.ApprovedClassifications = selectedClasses.Select(u => (uint)u).ToArray();
 						}
 
-						this.readElevationFromLas(lasDetails);
+						this.importAndFilterLidar(lasDetails);
 					}
 				}
 			};
@@ -505,7 +499,7 @@ namespace ControlGradeDesign
 					var projInfoSource = pointsWithProjection.Item4;
 
 					// create a new DEM for the measured point elevation values
-					var demNewRasterStore = new RasterStore(RasterDataTypes.DEM, "LIDAR Grid");
+					var demNewRasterStore = new RasterStore(RasterDataTypes.Double, "LIDAR Grid");
 
 					if (projVarsUtmZone <= 0)
 					{
@@ -564,7 +558,7 @@ namespace ControlGradeDesign
 									new Point(maxX, minY)
 								};
 
-								dem = GridHelpers.InitializeGridBasedOnBoundary(boundary, ref extent, demResolutionMin, multiplier_LidarImportResolution);
+								dem = GridHelpers.InitializeGridBasedOnBoundary(boundary, out extent, demResolutionMin, multiplier_LidarImportResolution);
 								keepIncreasing_AttempToMakeGrid = false;
 							}
 							catch (OutOfMemoryException)

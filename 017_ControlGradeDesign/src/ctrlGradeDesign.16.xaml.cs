@@ -1,30 +1,19 @@
 using CommonLib.HelperCode;
-using CommonLib.IO;
 using CommonWindows.HelperCode;
 using ControlLayerManagement;
 using ControlLayerManagement.Models;
 using ControlOverlays;
-using ControlPolylineToMarkers.Windows;
-using ControlPolylineToPolygon.Windows;
 using ControlRegionSelection;
 using ControlTransformSurface;
 using ControlWarpSurface;
-using ControlWheelTrackDesigner.Windows;
-using ControlWheelTrackDesigner.Windows.AdvancedWindows;
-using ControlWheelTrackDesigner.Windows.CreationTasks.WindowAsbuilt;
 using DotSpatial.Projections;
 using ElevationCsvLib;
-using GMap.NET;
-using GradeDesignProjectVariables.Windows;
 using JdEicHelpers;
 using MapLib;
 using Messaging;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
-using SurveySgiToGhtConverterLib.Windows;
 using ControlGradeDesign.Windows;
-using ControlGradeDesign.Windows.TordaraLayerBrowser;
-using ControlGradeDesign.Windows.TciDynamic;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -106,14 +95,14 @@ namespace ControlGradeDesign
             {
               if (item.ValueKind != System.Text.Json.JsonValueKind.String)
                 continue;
-              string s = item.GetString() ?? string.Empty;
-              if (!s.EndsWith(XYZTYPE, StringComparison.InvariantCultureIgnoreCase))
+              string surfacePath = item.GetString() ?? string.Empty;
+              if (!surfacePath.EndsWith(XYZTYPE, StringComparison.InvariantCultureIgnoreCase))
                 continue;
               // The ".gz.xyz" suffix is removed before the name is handed to LoadRcdFile. Entries
               // with no points are dropped.
-              var data = LoadRcdFile(directoryInfo.FullName, path, s.Substring(0, s.Length - XYZTYPE.Length));
+              var data = LoadRcdFile(directoryInfo.FullName, path, surfacePath.Substring(0, surfacePath.Length - XYZTYPE.Length));
               if (data != null && data.Count > 0)
-                csvDataList.Add(Tuple.Create(s, data));
+                csvDataList.Add(Tuple.Create(surfacePath, data));
             }
           }
           args.Result = csvDataList;
@@ -204,6 +193,38 @@ namespace ControlGradeDesign
       worker.RunWorkerAsync();
     }
 
+    /// <summary>
+    /// Reads the gzip-compressed XYZ surface file name + ".gz.xyz" in the RCD folder: one point a
+    /// line, x, y and z separated by commas, spaces or tabs; lines that do not parse are skipped.
+    /// Null when the file is missing. The settings file path names the job the folder was
+    /// remembered for and is not needed to find the file.
+    /// </summary>
+    private static List<double[]>? LoadRcdFile(string rcdFolder, string settingsPath, string name)
+    {
+      var filename = Path.Combine(rcdFolder, name + ".gz.xyz");
+      if (!File.Exists(filename))
+        return null;
+
+      var points = new List<double[]>();
+      using (var stream = new System.IO.Compression.GZipStream(File.OpenRead(filename), System.IO.Compression.CompressionMode.Decompress))
+      using (var reader = new StreamReader(stream))
+      {
+        string? line;
+        while ((line = reader.ReadLine()) != null)
+        {
+          var parts = line.Split(new[] { ',', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+          if (parts.Length >= 3
+              && double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x)
+              && double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var y)
+              && double.TryParse(parts[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var z))
+          {
+            points.Add(new[] { x, y, z });
+          }
+        }
+      }
+      return points;
+    }
+
     private async Task OverlayManager_ImportCsvAction(bool performGridBasedThinning, bool isGuide, ControlOverlays.CsvType csvType, double polylineWidth, LayerVariablesCollection layers, List<string> filenames)
     {
       if (filenames == null || filenames.Count == 0)
@@ -220,8 +241,8 @@ namespace ControlGradeDesign
         return;
       }
 
-      string actualFix = string.Empty;
-      var err = CommonLib.HelperCode.IO.FileIoHelpers.ReadEvenSpreadOfFirstLinesFromTextFiles(filenames, ref actualFix);
+      // The column dialog previews the first 100 lines, spread evenly over the files.
+      var err = CommonLib.HelperCode.IO.FileIoHelpers.ReadEvenSpreadOfFirstLinesFromTextFiles(filenames, 100, out string actualFix);
 
       if (err.Length > 0)
       {
@@ -261,12 +282,13 @@ namespace ControlGradeDesign
               BusyIndicationStatus.Start("Processing CSV");
               var definition = win.FileOpenDefinition;
               var cult = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.CurrentCulture.Clone();
-              cult.NumberFormat.NumberDecimalSeparator = (definition.DecimalSeparator == ImportDecimalSeparators.Dot) ? "." : ",";
+              cult.NumberFormat.NumberDecimalSeparator = (definition.DecimalSeparator == ImportDecimalSeparators.Period) ? "." : ",";
               // The group separator is set to the other symbol so it never equals the decimal
               // separator. For example, a "," decimal gets a "." group separator.
-              cult.NumberFormat.NumberGroupSeparator = (definition.DecimalSeparator == ImportDecimalSeparators.Dot) ? "," : ".";
+              cult.NumberFormat.NumberGroupSeparator = (definition.DecimalSeparator == ImportDecimalSeparators.Period) ? "," : ".";
               System.Globalization.CultureInfo.CurrentCulture = cult;
-              PointsStore? store = await System.Threading.Tasks.Task.Run(() => definition.ReadPointFromFileCached());
+              var loadTask = new PointLoadTask { definition = definition, context = new PointLoadContext { performGridBasedThinning = performGridBasedThinning, owner = this } };
+              PointsStore? store = await System.Threading.Tasks.Task.Run(() => loadTask.LoadPoints());
               BusyIndicationStatus.FinishAndResetCancelled();
               if (store != null)
               {
@@ -300,9 +322,9 @@ namespace ControlGradeDesign
             try
             {
               ControlGradeDesign.Actions.Overlays.LayerType layerType = ControlGradeDesign.Actions.Overlays.LayerType.Overlay;
-              // A file name is passed only for Pc4 imports, and it is always the first name given,
-              // even if that file failed to read.
-              string filenameForPc4 = (csvType == ControlOverlays.CsvType.Pc4 ? filenames.FirstOrDefault() : string.Empty) ?? string.Empty;
+              // A file name is passed only for polygon imports (the polygon importer reads the file
+              // itself), and it is always the first name given, even if that file failed to read.
+              string filenameForPc4 = (csvType == ControlOverlays.CsvType.Polygon ? filenames.FirstOrDefault() : string.Empty) ?? string.Empty;
               var action = new ControlGradeDesign.Actions.Overlays.ImportCsv(layers, (int)layerType,
                   filenameForPc4, newStores[0]!.Item2!.UTMZone, newStores[0]!.Item2!.UTMNS,
                   csvType, polylineWidth, points);
@@ -362,6 +384,7 @@ namespace ControlGradeDesign
     /// Throws if the exception is null, if no layer matches, or if no sublist exists for the type.
     /// Returns the Layer of every old entry, the replaced one included.
     /// </summary>
+#if false // never called; needs ElevationLayerVariablesCollection, IElevationLayer, LayerType and an ElevationLayers sublist API, which exist nowhere
     private List<IElevationLayer?>? ReplaceElevationWithGridLayerThrowIfFailed(LayerType layer, SerializableGridLayer.GridSerializerException? gridSerializerException, out ElevationLayerVariablesCollection newCollection)
     {
       if (gridSerializerException == null)
@@ -413,9 +436,27 @@ namespace ControlGradeDesign
       newCollection = newLayers;
       return itemsToAdd;
     }
+#endif
     #endregion Private Methods
 
     #region Redirect IWindowToolbar (hiding some details...)
+
+    /// <summary>
+    /// A container of an editor: the editor itself and the control that hosts it.
+    /// </summary>
+    private class Container2D
+    {
+      public object Editor;
+      public object ParentControl;
+    }
+
+    /// <summary>
+    /// A host control whose parent is an overlay editor.
+    /// </summary>
+    private class OverlayEditor2D
+    {
+      public OverlayEditor ParentControl;
+    }
 
     private (GeometryEditor2? editor, OverlayEditor? overlayEditor, OverlayEditMode? overlayEditMode) CurrentOverlayMode()
     {
@@ -442,7 +483,7 @@ namespace ControlGradeDesign
 
           if (overlayEditor != null)
           {
-            editor = overlayEditor.EditorControl;
+            editor = overlayEditor.Layer?.Editor as GeometryEditor2;
           }
           else
           {
@@ -455,7 +496,7 @@ namespace ControlGradeDesign
           editor = (this.Content as Container2D)!.Editor as GeometryEditor2;
         }
       }
-      return (editor, overlayEditor, overlayEditor?.ParentModel);
+      return (editor, overlayEditor, overlayEditor?.EditMode);
     }
 
     #endregion Redirect IWindowToolbar (hiding some details...)

@@ -1,23 +1,13 @@
-using ControlGradeDesign.Actions.Settings;
-using ControlGradeDesign.HelperCode.SeSettingsPropertyDescriptors;
 using ControlLayerManagement;
-using ControlLayerManagement.LayerActions;
 using ControlOverlays;
 using ControlOverlays.Models;
 using ControlRegionSelection;
-using ControlRegionSelection.Actions;
 using ControlTransformSurface;
 using ControlWheelTrackDesigner;
 using GradeDesignProjectVariables;
-using GradeDesignProjectVariables.Layers;
 using JdEicHelpers;
-using JdEicHelpers.Core;
-using JdEicHelpers.Core.Project;
-using JdEicHelpers.Data.Jd;
-using JdEicHelpers.Loggers;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
-using ControlGradeDesign.Extensions;
 using ScriptableActions;
 using System;
 using System.Collections.Generic;
@@ -30,7 +20,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Helpers=CommonLib.HelperCode.NetLibHelper;
 using System.Diagnostics.CodeAnalysis;
 using CommonLib;
 using CommonLib.HelperCode;
@@ -40,15 +29,11 @@ using ControlDesignSurfaceStats;
 using GlobalLib;
 using Mapper.Layers;
 using ControlExpandLayers;
-using ControlGradeDesign.Actions.Config;
 using ControlGradeDesign.Actions.Layers;
-using ControlGradeDesign.Actions.Miscellaneous;
 using ControlGradeDesign.Actions.Overlays;
 using ControlGradeDesign.Actions.Regions;
 using ControlGradeDesign.Actions.Surfaces;
 using ControlGradeDesign.HelperCode;
-using ControlGradeDesign.HelperCode.Messaging;
-using ControlGradeDesign.Overlays;
 using ControlGradeDesign.Windows;
 using ControlPolylineOffset;
 using Mapper;
@@ -266,8 +251,8 @@ namespace ControlGradeDesign
             if (unregistered.HasValue)
             {
               var shouldBlockSaving = unregistered.Value;
-              CommonLib.WinformsHelpers.Utilities.InvokeIfNeeded(
-                this, () => IsInPreviewMode = shouldBlockSaving);
+              CommonWindows.HelperCode.DispatcherHelper.RunOnUI(
+                () => IsInPreviewMode = shouldBlockSaving);
             }
           });
         }
@@ -766,7 +751,7 @@ namespace ControlGradeDesign
 
     private void surfaceSelectAll_Executed(object sender, ExecutedRoutedEventArgs e)
     {
-      var convertLayers = new SelectAll(ProjVars.ElevationLayers, false);
+      var convertLayers = new Actions.Surfaces.SelectAll(ProjVars.ElevationLayers, false);
       var actionOk = ActionManager.Execute(convertLayers);
       if (!actionOk)
       {
@@ -781,7 +766,7 @@ namespace ControlGradeDesign
 
     private void surfaceSelectAllInclBackground_Executed(object sender, ExecutedRoutedEventArgs e)
     {
-      var convertLayers = new SelectAll(ProjVars.ElevationLayers, true);
+      var convertLayers = new Actions.Surfaces.SelectAll(ProjVars.ElevationLayers, true);
       var actionOk = ActionManager.Execute(convertLayers);
       if (!actionOk)
       {
@@ -791,7 +776,7 @@ namespace ControlGradeDesign
 
     private void surfaceSelectNone_Executed(object sender, ExecutedRoutedEventArgs e)
     {
-      var selectNone = new SelectNone(ProjVars.ElevationLayers);
+      var selectNone = new Actions.Surfaces.SelectNone(ProjVars.ElevationLayers);
       var actionOk = ActionManager.Execute(selectNone);
       if (!actionOk)
       {
@@ -806,7 +791,7 @@ namespace ControlGradeDesign
 
     private void surfaceSelectInvert_Executed(object sender, ExecutedRoutedEventArgs e)
     {
-      var convertLayers = new SelectInvert(ProjVars.ElevationLayers);
+      var convertLayers = new Actions.Surfaces.SelectInvert(ProjVars.ElevationLayers);
       var actionOk = ActionManager.Execute(convertLayers);
       if (!actionOk)
       {

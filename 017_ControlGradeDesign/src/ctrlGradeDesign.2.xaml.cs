@@ -104,19 +104,19 @@ namespace ControlGradeDesign
             RootGrid.DataContext = this;
 
             // This drawing editor is created after the mapper exists because it is bound to it.
-            _drawingEditor = new GeometryEditor2(mapper);
+            _drawingEditor = new GeometryEditor2(mapper, null);
 
             // The default overlay Z index is a static, so it must be set before any OverlayEditor
             // is created, or earlier editors keep the old value.
             ControlOverlays.OverlayEditor.DEFAULT_Z_INDEX = GUIDES_Z_INDEX;
 
             //Layer tabs
-            layersTabControl.BoundariesTabItem.TabItemType = TabItemType.Boundary;
+            layersTabControl.BoundariesTabItem.TabItemType = TabItemType.Boundaries;
             // The TabItemType tags let shared tab logic tell the four layer lists apart without
             // relying on tab order.
-            layersTabControl.ElevationsTabItem.TabItemType = TabItemType.Elevation;
-            layersTabControl.RegionsTabItem.TabItemType = TabItemType.Region;
-            layersTabControl.OverlaysTabItem.TabItemType = TabItemType.Overlay;
+            layersTabControl.ElevationsTabItem.TabItemType = TabItemType.Elevations;
+            layersTabControl.RegionsTabItem.TabItemType = TabItemType.Regions;
+            layersTabControl.OverlaysTabItem.TabItemType = TabItemType.Overlays;
             // The selection handler is attached only after the tab types are set, so a selection
             // change never meets an untyped tab.
             layersTabControl.SelectionChanged += onLayerTabSelectionChanged;
@@ -253,7 +253,7 @@ namespace ControlGradeDesign
             switch (logEntry.Subtype)
             {
                 case MessageSubtype.Updated:
-                case MessageSubtype.Executed:
+                case MessageSubtype.ActionExecuted:
                 case MessageSubtype.Contextuated:
 
 
@@ -346,7 +346,7 @@ namespace ControlGradeDesign
 
                     // This also reads senderAction without a null check, so an Executed message is
                     // expected to come from an action.
-                    if (logEntry.Subtype == MessageSubtype.Executed && senderAction.InfoNotificationEnabled)
+                    if (logEntry.Subtype == MessageSubtype.ActionExecuted && senderAction.InfoNotificationEnabled)
                     {
                         Notifier.Info("Executed " + senderAction.Script);
                     }
@@ -450,13 +450,13 @@ namespace ControlGradeDesign
         public List<ElevationLayerVariables> GetActiveRealElevations()
         {
             return ProjVars.ElevationLayers.GetActive().Cast<ElevationLayerVariables>().
-                Where(e => e.SurfaceType == SurfaceType.Real || e.SurfaceType == SurfaceType.Base).ToList();
+                Where(e => e.SurfaceType == SurfaceType.OriginalSurface).ToList();
         }
 
         public List<ElevationLayerVariables> GetActiveBaseElevations()
         {
             return ProjVars.ElevationLayers.GetActive().Cast<ElevationLayerVariables>().
-                Where(e => e.SurfaceType == SurfaceType.Base).ToList();
+                Where(e => e.SurfaceType == SurfaceType.OriginalSurface).ToList();
         }
 
         /// <summary>
@@ -466,7 +466,7 @@ namespace ControlGradeDesign
         {
             return ProjVars.ElevationLayers.
                 OfType<ElevationLayerVariables>().
-                Where(e => e.IsActive && e.SurfaceType == SurfaceType.Difference).
+                Where(e => e.IsActive && e.SurfaceType == SurfaceType.DifferenceSurface).
                 CountIsGreaterOrEqualTo(1);
         }
         /// <summary>

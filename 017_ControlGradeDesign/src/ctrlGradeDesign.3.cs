@@ -1,25 +1,16 @@
 using AgGateway.ADAPT.ApplicationDataModel.Logistics;
 using AgGateway.ADAPT.ApplicationDataModel.Shapes;
 using CommonLib;
-using CommonLib.ContourLines;
 using CommonLib.HelperCode;
-using CommonLib.Terrain;
-using CommonLib.VectorStructures;
 using CommonWindows;
 using CommonWindows.HelperCode;
 using ControlAccumulatedFlow;
 using ControlAspect;
-using Controls;
-using ControlBulkBalingBackCalculate;
-using ControlBulkBalingForward;
 using ControlBustGilgais;
-using ControlContour;
-using ControlCutFillCalculatorV2;
 using ControlDepressions;
 using ControlDepressionsBreach;
 using ControlDepressionsFill;
 using ControlDesignSurfaceStats;
-using ControlDiagnostics;
 using ControlDirectionalDepressions;
 using ControlDirectionalSlope;
 using ControlExpandLayers;
@@ -29,43 +20,25 @@ using ControlLayerManagement;
 using ControlLayerManagement.Models;
 using ControlLoadTciProject;
 using ControlMultiSlice;
-using ControlPaddock;
-using ControlPaddockBorderCreator;
 using ControlTordaraLayerBrowser;
 using ControlPlaneOfBestFit;
-using ControlPlanetBase;
-using ControlPlanetBaseV2;
 using ControlPolylineOffset;
-using ControlPolylineRemoveKeepBoundary;
 using ControlPolylineToMarkers;
 using ControlPolylineToPolygon;
 using ControlRegionBlending;
 using ControlRegionSelection;
-using ControlRegionSplit;
-using ControlRollFront;
-using ControlScourChecking;
-using ControlSessions;
-using ControlSimpleSessionData;
 using ControlSlope;
-using ControlSurfaceAreaVolumeCurve;
 using ControlTransformSurface;
 using ControlWarpSurface;
 using ControlWatersheds;
-using ControlWetLineApp;
 using ControlWetnessIndex;
 using ControlWettingFront;
 using ControlWheelTrackDesigner;
-using ControlWorkOrder;
 using GradeDesignProjectVariables;
-using GradeDesignWater;
-using MapperToolbox;
 using GlobalLib;
-using GlobalLib.HelperCode;
 using Mapper.HelperCode;
 using Mapper;
-using MapperDraw;
 using MapLib;
-using MapLib.HelperCode;
 using Messaging;
 using Microsoft.ApplicationInsights.DataContracts;
 using NGettext.Wpf;
@@ -89,6 +62,7 @@ using System.Windows.Input;
 using Shapes;
 using Environment = System.Environment;
 using Point = System.Windows.Point;
+using ControlGradeDesign.HelperClasses;
 using ControlGradeDesign.HelperCode;
 using static NGettext.Wpf.Translation;
 
@@ -347,13 +321,13 @@ namespace ControlGradeDesign
               case SurfaceType.Multislices:
                 theValue = string.Format("{0:N3}", rasterValue);
                 break;
-              case SurfaceType.Aspect:
+              case SurfaceType.AspectSurface:
                 theValue = rasterValue.ToString("F0") + "°";
                 break;
-              case SurfaceType.Percent:
+              case SurfaceType.SlopeSurface:
                 theValue = string.Format("{0:N3}%", rasterValue);
                 break;
-              case SurfaceType.Generic:
+              case SurfaceType.Unknown:
                 // Generic layers with no units set are treated as metres and converted to the
                 // chosen length unit; for example 1.2345 m becomes 1.23 in metres, and midpoint
                 // rounding goes away from zero, so 0.125 becomes 0.13.
@@ -371,7 +345,7 @@ namespace ControlGradeDesign
                   theValue = Math.Round(rasterValue, 2, MidpointRounding.AwayFromZero) + " " + layer.DataUnits;
                 }
                 break;
-              case SurfaceType.Volumes:
+              case SurfaceType.HaulMap:
                 // Volumes are shown with N0, so they appear as whole numbers with group
                 // separators, for example 12,346 for 12345.6.
                 theValue = string.Format("{0:N0}{1}", Units.CubicMeters2ChosenVolumeUnits(rasterValue), Units.CurrentSolidVolumeUnitAbbreviation());
@@ -399,6 +373,178 @@ namespace ControlGradeDesign
       cb.Executed += onExecuted;
       cb.CanExecute += onCanExecute;
       this.CommandBindings.Add(cb);
+    }
+
+    /// <summary>
+    /// Joins every command the control handles to its handler pair. A null CanExecute leaves the
+    /// command always enabled (WPF enables a binding that has only an Executed handler).
+    /// </summary>
+    private void bindCommands()
+    {
+      // File / project
+      addCommand(ApplicationCommands.New, fileNew_Executed, null);
+      addCommand(ApplicationCommands.Open, fileOpen_Executed, null);
+      addCommand(ApplicationCommands.Save, fileSave_Executed, fileSave_CanExecute);
+      addCommand(ApplicationCommands.SaveAs, fileSaveAs_Executed, fileSaveAs_CanExecute);
+      addCommand(ApplicationCommands.Print, print_Executed, print_CanExecute);
+      addCommand(ApplicationCommands.Help, help_Executed, null);
+      addCommand(Commands.ImportPctgdpLayers, importPctgdpLayers_Executed, null);
+      addCommand(Commands.MakeProjectFileReadOnly, makeProjectFileReadOnly_Executed, makeProjectFileReadOnly_CanExecute);
+      addCommand(Commands.OnlineUpdate, onlineUpdate_Executed, null);
+      addCommand(Commands.ExportTo, exportTo_Executed, exportTo_CanExecute);
+      addCommand(Commands.ExportActiveToKml, exportActiveToKml_Executed, exportActiveToKml_CanExecute);
+
+      // Undo / redo
+      addCommand(ApplicationCommands.Undo, undo_Executed, undo_CanExecute);
+      addCommand(ApplicationCommands.Redo, redo_Executed, redo_CanExecute);
+      addCommand(Commands.UndoBeep, undoBeep_Executed, null);
+      addCommand(Commands.RedoBeep, redoBeep_Executed, null);
+      addCommand(ControlLayerManagement.Commands.ResetUndoRedo.Command, resetUndoRedo_Executed, null);
+
+      // View
+      addCommand(Commands.PanCommand, pan_Executed, null);
+      addCommand(Commands.ZoomCommand, zoom_Executed, null);
+      addCommand(Commands.ZoomAllCommand, zoomAll_Executed, null);
+      addCommand(Commands.Show3DViewer, show3DViewer_Executed, show3DViewer_CanExecute);
+      addCommand(Commands.ShowWaterFlowViewer, showWaterFlowViewer_Executed, showWaterFlowViewer_CanExecute);
+      addCommand(Commands.EditGuideCommand, editGuide_Executed, editGuide_CanExecute);
+
+      // Boundary and region geometry (GeometryEditor2) and overlay vertices (overlay editors)
+      addCommand(Commands.RegionMoveVertex, geometryMoveVertex_Executed, null);
+      addCommand(Commands.RegionInsertVertex, geometryInsertVertex_Executed, null);
+      addCommand(Commands.RegionAddVertex, geometryAddVertex_Executed, null);
+      addCommand(Commands.RegionDeleteVertex, geometryDeleteVertex_Executed, null);
+      addCommand(Commands.RegionDeleteEdge, regionDeleteEdge_Executed, null);
+      addCommand(Commands.RegionSplit, regionSplit_Executed, null);
+      addCommand(Commands.RegionMultiSplit, regionMultiSplit_Executed, null);
+      addCommand(Commands.RegionAddGeometry, regionAddGeometry_Executed, regionAddGeometry_CanExecute);
+      addCommand(ControlOverlays.Commands.MoveVertex, geometryMoveVertex_Executed, null);
+      addCommand(ControlOverlays.Commands.InsertVertex, geometryInsertVertex_Executed, null);
+      addCommand(ControlOverlays.Commands.AddVertex, geometryAddVertex_Executed, null);
+      addCommand(ControlOverlays.Commands.DeleteVertex, geometryDeleteVertex_Executed, null);
+      addCommand(ControlOverlays.Commands.UpdateGeometryParameters, updateGeometryParameters_Executed, null);
+
+      // Overlays
+      addCommand(ControlOverlays.Commands.CreatePoint, overlayCreatePoint_Executed, overlayCreatePoint_CanExecute);
+      addCommand(ControlOverlays.Commands.DeletePoint, overlayDeletePoint_Executed, null);
+      addCommand(ControlOverlays.Commands.CreateLine, overlayCreateLine_Executed, overlayCreateLine_CanExecute);
+      addCommand(ControlOverlays.Commands.DeleteLine, overlayDeleteLine_Executed, null);
+      addCommand(ControlOverlays.Commands.CreateCircle, overlayCreateCircle_Executed, overlayCreateCircle_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateStrip, overlayCreateStrip_Executed, overlayCreateStrip_CanExecute);
+      addCommand(ControlOverlays.Commands.CreatePolyline, overlayCreatePolyline_Executed, overlayCreatePolyline_CanExecute);
+      addCommand(ControlOverlays.Commands.CreatePolygon, overlayCreatePolygon_Executed, overlayCreatePolygon_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateDam, overlayCreateDam_Executed, overlayCreateDam_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateABLines, overlayCreateABLines_Executed, overlayCreateABLines_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateElevationsGrid, overlayCreateElevationsGrid_Executed, overlayCreateElevationsGrid_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateSlopesGrid, overlayCreateSlopesGrid_Executed, overlayCreateSlopesGrid_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateContourLines, overlayCreateContourLines_Executed, overlayCreateContourLines_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateSlopeIndicator, overlayCreateSlopeIndicator_Executed, overlayCreateSlopeIndicator_CanExecute);
+      addCommand(ControlOverlays.Commands.CreateFlowPaths, overlayFlowPaths_Executed, overlayFlowPaths_CanExecute);
+
+      // Surface selection
+      addCommand(ControlRegionSelection.Commands.SelectPolygonArea, surfaceSelectPolygonArea_Executed, null);
+      addCommand(ControlRegionSelection.Commands.SelectRectangleArea, surfaceSelectRectangleArea_Executed, null);
+      addCommand(ControlRegionSelection.Commands.SelectMagicWandArea, surfaceSelectMagicWandArea_Executed, null);
+      addCommand(CustomRoutedCommands.SurfaceSelectAll, surfaceSelectAll_Executed, surfaceSelectAll_CanExecute);
+      // Same precondition as SurfaceSelectAll: some surface must be active.
+      addCommand(CustomRoutedCommands.SurfaceSelectAllInclBackground, surfaceSelectAllInclBackground_Executed, surfaceSelectAll_CanExecute);
+      addCommand(CustomRoutedCommands.SurfaceSelectNone, surfaceSelectNone_Executed, surfaceSelectNone_CanExecute);
+      addCommand(CustomRoutedCommands.SurfaceSelectInvert, surfaceSelectInvert_Executed, surfaceSelectInvert_CanExecute);
+      addCommand(CustomRoutedCommands.SurfaceSelectFieldEdge, surfaceSelectFieldEdge_Executed, surfaceSelectFieldEdge_CanExecute);
+      addCommand(CustomRoutedCommands.SurfaceSelectionExpand, surfaceSelectionExpand_Executed, surfaceSelectionExpand_CanExecute);
+      addCommand(CustomRoutedCommands.SurfaceSelectionContract, surfaceSelectionContract_Executed, surfaceSelectionContract_CanExecute);
+      addCommand(CustomRoutedCommands.SurfaceSelectionCollapseToField, surfaceSelectionCollapseToField_Executed, surfaceSelectionCollapseToField_CanExecute);
+
+      // Layer lists: selection, activation, visibility, order, names
+      addCommand(ControlLayerManagement.Commands.SelectAll.Command, selectAll_Executed, selectAll_CanExecute);
+      addCommand(ControlLayerManagement.Commands.SelectNone.Command, selectNone_Executed, selectNone_CanExecute);
+      addCommand(ControlLayerManagement.Commands.SelectIndividual.Command, selectIndividual_Executed, selectIndividual_CanExecute);
+      addCommand(CustomRoutedCommands.SelectActive, selectActive_Executed, selectActive_CanExecute);
+      addCommand(CustomRoutedCommands.SelectInactive, selectInactive_Executed, selectInactive_CanExecute);
+      addCommand(CustomRoutedCommands.SelectInvert, selectInvert_Executed, selectInvert_CanExecute);
+      addCommand(ControlLayerManagement.Commands.ActivateIndividual.Command, activateIndividual_Executed, activateIndividual_CanExecute);
+      addCommand(CustomRoutedCommands.ActivateSelected, activateSelected_Executed, activateSelected_CanExecute);
+      addCommand(CustomRoutedCommands.DeactivateSelected, deactivateSelected_Executed, deactivateSelected_CanExecute);
+      addCommand(CustomRoutedCommands.ActiveAll, activeAll_Executed, activeAll_CanExecute);
+      addCommand(CustomRoutedCommands.ActiveNone, activeNone_Executed, activeNone_CanExecute);
+      addCommand(ControlLayerManagement.Commands.VisibilitySet.Command, visibilitySet_Executed, visibilitySet_CanExecute);
+      addCommand(CustomRoutedCommands.VisibilitySetAll, visibilitySetAll_Executed, visibilitySetAll_CanExecute);
+      addCommand(CustomRoutedCommands.VisibilityAll, visibilityAll_Executed, visibilityAll_CanExecute);
+      addCommand(CustomRoutedCommands.VisibilityNone, visibilityNone_Executed, visibilityNone_CanExecute);
+      addCommand(ControlLayerManagement.Commands.ChangeLayerTabIndex.Command, changeLayerTabIndex_Executed, changeLayerTabIndex_CanExecute);
+      addCommand(ControlLayerManagement.Commands.LayerMove.Command, layerMove_Executed, null);
+      addCommand(ControlLayerManagement.Commands.LayerSetDisplayName.Command, layerSetDisplayName_Executed, layerSetDisplayName_CanExecute);
+
+      // Layers: create, edit, delete, convert
+      addCommand(CustomRoutedCommands.LayerCreate, layerCreate_Executed, layerCreate_CanExecute);
+      addCommand(CustomRoutedCommands.LayerEdit, layerEdit_Executed, layerEdit_CanExecute);
+      addCommand(ControlLayerManagement.Commands.LayerDelete.Command, layerDelete_Executed, null);
+      addCommand(ControlLayerManagement.Commands.LayersDelete.Command, layersDelete_Executed, null);
+      addCommand(CustomRoutedCommands.LayerDeleteSelected, layerDeleteSelected_Executed, layerDeleteSelected_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCopySelected, layerCopySelected_Executed, layerCopySelected_CanExecute);
+      addCommand(CustomRoutedCommands.LayerMergeSelected, layerMergeSelected_Executed, layerMergeSelected_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCleanSelected, layerCleanSelected_Executed, layerCleanSelected_CanExecute);
+      addCommand(ControlLayerManagement.Commands.LayerAddDesignElevation.Command, layerAddDesignElevation_Executed, null);
+      addCommand(CustomRoutedCommands.LayerChangeSelectedToDesign, layerChangeSelectedToDesign_Executed, layerChangeSelectedToDesign_CanExecute);
+      addCommand(CustomRoutedCommands.LayerChangeSelectedToOriginal, layerChangeSelectedToOriginal_Executed, layerChangeSelectedToOriginal_CanExecute);
+      addCommand(CustomRoutedCommands.LayerChangeSelectedToOverlay, layerChangeSelectedToOverlay_Executed, layerChangeSelectedToOverlay_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateFromBoundary, layerCreateFromBoundary_Executed, layerCreateFromBoundary_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateFromElevation, layerCreateFromElevation_Executed, layerCreateFromElevation_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateFromOverlay, layerCreateFromOverlay_Executed, layerCreateFromOverlay_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateFromRegion, layerCreateFromRegion_Executed, layerCreateFromRegion_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateFromSelectedBoundary, layerCreateFromSelectedBoundary_Executed, layerCreateFromSelectedBoundary_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateFromSelectedElevation, layerCreateFromSelectedElevation_Executed, layerCreateFromSelectedElevation_CanExecute);
+      addCommand(ControlLayerManagement.Commands.LayerCreateBoundaryFromSelected.Command, layerCreateBoundaryFromSelected_Executed, layerCreateBoundaryFromSelected_CanExecute);
+      addCommand(ControlLayerManagement.Commands.LayerCreateRegionFromSelected.Command, layerCreateRegionFromSelected_Executed, layerCreateRegionFromSelected_CanExecute);
+      addCommand(CustomRoutedCommands.LayerShowProfile, layerShowProfile_Executed, layerShowProfile_CanExecute);
+      addCommand(CustomRoutedCommands.LayerAnalyzeHauls, layerAnalyzeHauls_Executed, layerAnalyzeHauls_CanExecute);
+
+      // Guides
+      addCommand(CustomRoutedCommands.LayerCreatePolylinesFromGuidePaths, layerCreatePolylinesFromGuidePaths_Executed, layerCreatePolylinesFromGuidePaths_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateMergedPolylinesFromGuidePaths, layerCreateMergedPolylinesFromGuidePaths_Executed, layerCreateMergedPolylinesFromGuidePaths_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateSweepFromGuidePaths, layerCreateSweepFromGuidePaths_Executed, layerCreateSweepFromGuidePaths_CanExecute);
+      // Same selection rule as the simplifying variant.
+      addCommand(CustomRoutedCommands.LayerCreateSweepFromGuidePathsWithoutSimplifying, layerCreateSweepFromGuidePathsWithoutSimplifying_Executed, layerCreateSweepFromGuidePaths_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateWheelTracksFromGuidePaths, layerCreateWheelTracksFromGuidePaths_Executed, layerCreateWheelTracksFromGuidePaths_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateMarkersAlongPolylines, layerCreateMarkersAlongPolylines_Executed, layerCreateMarkersAlongPolylines_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreatePolygonsFromPolylines, layerCreatePolygonsFromPolylines_Executed, layerCreatePolygonsFromPolylines_CanExecute);
+      addCommand(CustomRoutedCommands.LayerCreateDamFromPolylines, layerCreateDamFromPolylines_Executed, layerCreateDamFromPolylines_CanExecute);
+      addCommand(CustomRoutedCommands.LayerOffsetPolyline, layerOffsetPolyline_Executed, layerOffsetPolyline_CanExecute);
+
+      // Import
+      addCommand(CustomRoutedCommands.LayerImportElevations, layerImportElevations_ExecutedAsync, layerImportElevations_CanExecute);
+      addCommand(CustomRoutedCommands.LayerOpen, layerOpen_Executed, layerOpen_CanExecute);
+      addCommand(CustomRoutedCommands.LayerOpenAsOverlay, layerOpenAsOverlay_Executed, layerOpenAsOverlay_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportCsv, layerImportCsv_Executed, layerImportCsv_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportKml, layerImportKml_Executed, layerImportKml_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportShapefile, layerImportShapefile_Executed, layerImportShapefile_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportDxfLinework, layerImportDxfLinework_Executed, layerImportDxfLinework_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportLandXml, layerImportLandXml_Executed, layerImportLandXml_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportPctxyz, layerImportPctxyz_Executed, layerImportPctxyz_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportRcdCurves, layerImportRcdCurves_Executed, layerImportRcdCurves_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportMultiplaneBoundary, layerImportMultiplaneBoundary_Executed, layerImportMultiplaneBoundary_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportMultiplaneBenchmarks, layerImportMultiplaneBenchmarks_Executed, layerImportMultiplaneBenchmarks_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportFieldLevelXmlSectionLines, layerImportFieldLevelXmlSectionLines_Executed, layerImportFieldLevelXmlSectionLines_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportEzigradeFields, layerImportEzigradeFields_Executed, layerImportEzigradeFields_CanExecute);
+      addCommand(CustomRoutedCommands.LayerImportEzigradeGuides, layerImportEzigradeGuides_Executed, layerImportEzigradeGuides_CanExecute);
+
+      // Export
+      addCommand(CustomRoutedCommands.LayerExportToCsv, layerExportToCsv_Executed, layerExportToCsv_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToCsvGrid, layerExportToCsvGrid_Executed, layerExportToCsvGrid_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToNormalizedTsvGrid, layerExportToNormalizedTsvGrid_Executed, layerExportToNormalizedTsvGrid_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToJsonGrid, layerExportToJsonGrid_Executed, layerExportToJsonGrid_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToDxf, layerExportToDxf_Executed, layerExportToDxf_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToDxfLines, layerExportToDxfLines_Executed, layerExportToDxfLines_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToLandXml, layerExportToLandXml_Executed, layerExportToLandXml_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToKml, layerExportToKml_Executed, layerExportToKml_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToShapefile, layerExportToShapefile_Executed, layerExportToShapefile_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToVectorShp, layerExportToVectorShp_Executed, layerExportToVectorShp_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToTordara, layerExportToTordara_Executed, layerExportToTordara_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToGuidanceLines, layerExportToGuidanceLines_Executed, layerExportToGuidanceLines_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToRcdAerialImage, layerExportToRcdAerialImage_Executed, layerExportToRcdAerialImage_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportToGs3Rcd, LayerExportToGs3Rcd_Executed, LayerExportToGs3Rcd_CanExecute);
+      addCommand(CustomRoutedCommands.LayerExportPolylineToShapefileForTrimble, layerExportPolylineToShapefileForTrimble_Executed, layerExportPolylineToShapefileTrimble_CanExecute);
+      addCommand(CustomRoutedCommands.LayerOpenInGoogleEarth, layerOpenInGoogleEarth_Executed, layerOpenInGoogleEarth_CanExecute);
     }
   }
 }

@@ -18,22 +18,22 @@ namespace ControlGradeDesign
             Telemetry.TrackFunctionUsage("Map Tools", e.Tool.ToString());
             switch (e.Tool)
             {
-                case MapperToolbar.ToolTypes.ZoomToFile:
+                case MapperToolbar.ToolTypes.Arrow:
                     mapper.TypeOfCursorOverride = null;
                     break;
-                case MapperToolbar.ToolTypes.Measurement:
-                    mapper.TypeOfCursorOverride = Mapper.HelperCode.MappingCursorType.Measure;
+                case MapperToolbar.ToolTypes.Ruler:
+                    mapper.TypeOfCursorOverride = Mapper.HelperCode.MappingCursorType.Ruler;
                     break;
-                case MapperToolbar.ToolTypes.Pan:
-                    mapper.TypeOfCursorOverride = Mapper.HelperCode.MappingCursorType.Hand;
+                case MapperToolbar.ToolTypes.Hand:
+                    mapper.TypeOfCursorOverride = Mapper.HelperCode.MappingCursorType.Pan;
                     break;
-                case MapperToolbar.ToolTypes.Zoom:
+                case MapperToolbar.ToolTypes.Magnifier:
                     mapper.TypeOfCursorOverride = Mapper.HelperCode.MappingCursorType.Magnifier;
                     break;
-                case MapperToolbar.ToolTypes.FullExtent:
+                case MapperToolbar.ToolTypes.Expand:
                     mapper.ZoomToFullExtent(false);
                     break;
-                case MapperToolbar.ToolTypes.Crosshair:
+                case MapperToolbar.ToolTypes.Crosshairs:
                     mapper.ShowCrosshairs = !mapper.ShowCrosshairs;
                     break;
                 case MapperToolbar.ToolTypes.Rotate:
@@ -41,13 +41,13 @@ namespace ControlGradeDesign
                     // within its angle range, so 270 plus 90 wraps around.
                     mapper.MapRotation = CommonLib.HelperCode.AngleCalcs.AngleAdd(mapper.MapRotation, 90);
                     break;
-                case MapperToolbar.ToolTypes.SnapShot:
+                case MapperToolbar.ToolTypes.FileCapture:
                     mapper.SaveGeoreferencedSnapShot("Snapshot");
                     break;
-                case MapperToolbar.ToolTypes.KmzExport:
+                case MapperToolbar.ToolTypes.GoogleEarth:
                     mapper.ExportKmz();
                     break;
-                case MapperToolbar.ToolTypes.LayerSelection:
+                case MapperToolbar.ToolTypes.ToggleLayers:
                     mapper.ToggleLayerWindow();
                     break;
                 default:
@@ -201,7 +201,7 @@ namespace ControlGradeDesign
                 _activeToolButton = null;
             }
 
-            mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.Nothing;
+            mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.Default;
         }
 
         /// <summary>

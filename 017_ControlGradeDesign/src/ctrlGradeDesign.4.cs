@@ -1,17 +1,10 @@
 using ControlGradeDesign.Actions.Boundaries;
 using ControlGradeDesign.Actions.Overlays;
 using ControlGradeDesign.Actions.Regions;
-using ControlGradeDesign.ChangeReport;
-using ControlGradeDesign.Commands;
-using ControlGradeDesign.Forms.Boundaries;
-using ControlGradeDesign.Forms.Overlays;
-using ControlGradeDesign.Forms.Regions;
-using ControlGradeDesign.Forms.SurfaceSimulationMenu;
+using static ControlGradeDesign.Commands;
 using ControlGradeDesign.HelperClasses;
-using ControlGradeDesign.KeypadNamespace;
-using ControlGradeDesign.ProgressIndicator;
-using ControlGradeDesign.Reporting.ReprojectAllChanges;
 using ControlGradeDesign.Windows;
+using ControlLayerManagement;
 using ControlLayerManagement.Models;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
@@ -38,11 +31,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using GradeDesignProjectVariables;
-using GradeDesignProjectVariables.SystemProtectionSetup;
-using GradeDesignProjectVariables.SystemSetup;
 using JdEicHelpers;
 using MapLib;
-using MapLib.SerializableGridLayer;
+using static MapLib.SerializableGridLayer;
 using MapperToolbar;
 using Messaging;
 using static ControlGradeDesign.HelperClasses.CustomRoutedCommands;
@@ -50,13 +41,11 @@ using static NGettext.Wpf.Translation;
 using Telemetry = CommonLib.Telemetry;
 using Mapper;
 using Mapper.HelperCode;
-using ApplicationState = ControlGradeDesign.HelperClasses.ApplicationState;
 using ControlOverlays;
 using ControlOverlays.Models;
 using WinForms = System.Windows.Forms;
 using ScriptableActions;
 using GlobalLib;
-using static ControlGradeDesign.GlobalSettings;
 
 namespace ControlGradeDesign
 {
@@ -116,11 +105,9 @@ namespace ControlGradeDesign
                 }
                 catch (Exception ex)
                 {
-                    if (ex is GridSerializerException)
+                    if (ex is GridSerializerException gex)
                     {
-                        // For this exception type the message carries the serialized grid
-                        // filename, which is used to find the layer that failed.
-                        var elevationLayerVariablese = ProjVars.ElevationLayers.OfType<ElevationLayerVariables>().FirstOrDefault(e => e.SerializedGridLayerFilename == ex.Message);
+                        var elevationLayerVariablese = ProjVars.ElevationLayers.OfType<ElevationLayerVariables>().FirstOrDefault(e => e.GridLayer == gex.SerializableGridLayer);
                         MessageBox.Show(_parentWindow, 
                             "One of the layers (" + elevationLayerVariablese?.DisplayName, 
                             "Saving file failed");
@@ -293,10 +280,10 @@ namespace ControlGradeDesign
                     // Don't do anything
                     break;
                 case nameof(ProjVars.BoundaryLayers):
-                    synchronizeGeometryEditors(ProjVars.BoundaryLayers, _boundaryEditors, false, zIndex: ACTIVE_EDITOR_Z_INDEX);
+                    synchronizeGeometryEditors(ProjVars.BoundaryLayers, _boundaryEditors, false, editorIndex: ACTIVE_EDITOR_Z_INDEX);
                     break;
                 case nameof(ProjVars.RegionLayers):
-                    synchronizeGeometryEditors(ProjVars.RegionLayers, _regionEditors, false, zIndex: ACTIVE_EDITOR_Z_INDEX);
+                    synchronizeGeometryEditors(ProjVars.RegionLayers, _regionEditors, false, editorIndex: ACTIVE_EDITOR_Z_INDEX);
                     break;
                 case nameof(ProjVars.OverlayLayers):
                     synchronizeOverlayEditors(ProjVars.OverlayLayers, false);
@@ -323,7 +310,7 @@ namespace ControlGradeDesign
         /// stopped and its backup file deleted, so no stale backup remains after a deliberate
         /// close.
         /// </summary>
-        public bool CheckSaveProject(bool stopAutoSaver)
+        public bool CheckSaveProject(bool stopAutoSaver = false)
         {
             // In preview mode nothing can be saved, so the only question is whether to leave
             // anyway; OK means proceed.
@@ -374,7 +361,7 @@ namespace ControlGradeDesign
             if (WindowReport.IsUploadingReport)
                 if (MessageBoxHelper.ShowResult(
                     _("Report has not been sent yet. Would you like to wait?"),
-                    _("Alert"), buttons: MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                    _("Alert"), button: MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 
                     return false;
 
@@ -397,7 +384,7 @@ namespace ControlGradeDesign
                             Telemetry.TrackTrace("tried to exit T3D during saving", SeverityLevel.Information);
                             return MessageBoxHelper.ShowResult(_("SOLRORA Design is still saving your project file. If you exit now, your work will be lost.") +Environment.NewLine +
                                                                 _("Do you really want to exit?"),
-                                _("Alert"), buttons: MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+                                _("Alert"), button: MessageBoxButton.YesNo) == MessageBoxResult.Yes;
                         }
 
                         count++;
@@ -448,23 +435,23 @@ namespace ControlGradeDesign
 
             switch (index)
             {
-                case (int)TabIndex.Boundaries:
+                case (int)TabItemType.Boundaries:
                     setZIndex(_regionEditors, REGIONS_Z_INDEX);
                     setZIndex(_boundaryEditors, ACTIVE_EDITOR_Z_INDEX);
                     break;
-                case (int)TabIndex.Regions:
+                case (int)TabItemType.Regions:
                     setZIndex(_boundaryEditors, BOUNDARIES_Z_INDEX);
                     setZIndex(_regionEditors, ACTIVE_EDITOR_Z_INDEX);
                     break;
-                case (int)TabIndex.Elevations:
+                case (int)TabItemType.Elevations:
                     break;
-                case (int)TabIndex.Overlays:
+                case (int)TabItemType.Overlays:
                     break;
             }
 
             // The cursor always returns to the arrow, since pan or zoom would otherwise persist on
             // the new tab.
-            mapper.TypeOfCursor = MappingCursorType.Arrow;
+            mapper.TypeOfCursor = MappingCursorType.Default;
             updateLayerSelectionProperties();
         }
 
@@ -607,19 +594,19 @@ namespace ControlGradeDesign
                 // is shown.
                 switch (merge)
                 {
-                    case CommonLib.HelperCode.GeometryValidityErrors.Invalid:
+                    case CommonLib.HelperCode.GeometryValidityErrors.None:
                         error = "The selected layers cannot be merged because... we're not sure why because :-|";
                         break;
-                    case CommonLib.HelperCode.GeometryValidityErrors.Intersected:
+                    case CommonLib.HelperCode.GeometryValidityErrors.SelfIntersection:
                         error = "The selected layers cannot be merged because there is some self intersection activity going on.";
                         break;
-                    case CommonLib.HelperCode.GeometryValidityErrors.OverlapDangling:
+                    case CommonLib.HelperCode.GeometryValidityErrors.Overlap:
                         error = "The selected layers cannot be merged because there is some overlap activity going on.";
                         break;
-                    case CommonLib.HelperCode.GeometryValidityErrors.RingIntersectsExterior:
+                    case CommonLib.HelperCode.GeometryValidityErrors.InternalRing:
                         error = "We can see there are some issues with internal rings.";
                         break;
-                    case CommonLib.HelperCode.GeometryValidityErrors.RingOrientationInvalid:
+                    case CommonLib.HelperCode.GeometryValidityErrors.Winding:
                         error = "We can see there are some issues with this boundary data due to winding direction.";
                         break;
                 }
@@ -782,7 +769,7 @@ namespace ControlGradeDesign
         private void zoom_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             onMapperToolSelected();
-            mapper.TypeOfCursor = MappingCursorType.Zoom;
+            mapper.TypeOfCursor = MappingCursorType.Magnifier;
         }
 
         private void zoomAll_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -841,7 +828,7 @@ namespace ControlGradeDesign
         {
             // Deactivate any left-click selection mode from the right-click selection tools
             if (_activeOverlayEditor is ControlOverlays.SurfaceSweepTool.SweepSurfaceEditor
-                && args.PropertyName == nameof(ControlOverlays.SurfaceSweepTool.SweepSurfaceData.EditMode)
+                && args.PropertyName == nameof(ControlOverlays.SurfaceSweepTool.SweepSurfaceEditor.EditMode)
                 && _activeOverlayEditor.EditMode != OverlayEditMode.None)
             {
                 RegionSelectButtons.DeactivateSelectionTool();

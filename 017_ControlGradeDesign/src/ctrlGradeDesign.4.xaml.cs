@@ -6,7 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Media3D;
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.Types;
 using CommonWindows;
 using CommonWindows.HelperCode;
 using ControlAccumulatedFlow;
@@ -40,7 +39,6 @@ using ControlPolylineToPolygon;
 using ControlProfile;
 using ControlRegionBlending;
 using ControlRegionSelection;
-using ControlRegionSelection.HelperCode;
 using ControlResampleLayers;
 using ControlSlope;
 using ControlTransformSurface;
@@ -50,15 +48,12 @@ using ControlWettingFront;
 using ControlWetnessIndex;
 using ControlWheelTracks;
 using ControlWheelTrackDesigner;
-using CoordinateSystems.SpatialReference;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using DotSpatial.Topology;
-using GeometryEditor2;
+using static ControlGradeDesign.GeometryEditor2;
 using GlobalLib;
-using GlobalLib.Calc;
 using GradeDesignProjectVariables;
-using JdEicHelpers.Models;
 using MapLib;
 using MapLib.Design_Tools;
 using Mapper.HelperCode;
@@ -96,10 +91,10 @@ namespace ControlGradeDesign
       // tool is left behind.
       mapper.TypeOfCursorOverride = mapper.TypeOfCursor = MappingCursorType.Default;
 
-      IGeometryEditor2 editor = null;
+      GeometryEditor2 editor = null;
       EditState editMode = EditState.None;
 
-      IOverlayEditor overlayEditor = null;
+      OverlayEditor overlayEditor = null;
       OverlayEditMode overlayEditMode = OverlayEditMode.None;
 
       // Called before the checks below, which then read IsChecked on every button to decide which
@@ -143,7 +138,7 @@ namespace ControlGradeDesign
         editor = _drawingEditor;
         // The shared drawing editor is reused for new regions and new boundaries, so the line
         // colour must be set on every activation.
-        _drawingEditor.LineColor = GeometryEditor2.GeometryEditor2.REGION_LINE_COLOR;
+        _drawingEditor.LineColor = GeometryEditor2.REGION_LINE_COLOR;
         _activeGeometryToolButton = buttonRegionGeometryNew;
       }
       else if (buttonBoundarySlice.IsChecked == true)
@@ -178,7 +173,7 @@ namespace ControlGradeDesign
       {
         editMode = EditState.NewGeometry;
         editor = _drawingEditor;
-        _drawingEditor.LineColor = GeometryEditor2.GeometryEditor2.BOUNDARY_LINE_COLOR;
+        _drawingEditor.LineColor = GeometryEditor2.BOUNDARY_LINE_COLOR;
         _activeGeometryToolButton = buttonBoundaryGeometryNew;
       }
       else if (buttonOverlayEdit.IsChecked == true)
@@ -238,61 +233,61 @@ namespace ControlGradeDesign
         // overlayEditMode through the ref arguments. Overlays that sample heights get the
         // elevation layers.
         initTool(buttonOverlayPointNew, new PointOverlayEditor(mapper, new PointOverlay { ElevationLayers = ProjVars.ElevationLayers }),
-                 true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+                 true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayLineNew.IsChecked == true)
       {
-        initTool(buttonOverlayLineNew, new LineOverlayEditor(mapper, new LineOverlay()), true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+        initTool(buttonOverlayLineNew, new LineOverlayEditor(mapper, new LineOverlay()), true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayCircleNew.IsChecked == true)
       {
-        initTool(buttonOverlayCircleNew, new CircleOverlayEditor(mapper, new CircleOverlay()), true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+        initTool(buttonOverlayCircleNew, new CircleOverlayEditor(mapper, new CircleOverlay()), true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayStripNew.IsChecked == true)
       {
-        initTool(buttonOverlayStripNew, new StripOverlayEditor(mapper, new StripOverlay()), true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+        initTool(buttonOverlayStripNew, new StripOverlayEditor(mapper, new StripOverlay()), true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayPolylineNew.IsChecked == true)
       {
         initTool(buttonOverlayPolylineNew, new PolylineOverlayEditor(mapper, new PolylineOverlay { ElevationLayers = ProjVars.ElevationLayers }),
-                 true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+                 true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayPolygonNew.IsChecked == true)
       {
-        initTool(buttonOverlayPolygonNew, new PolygonOverlayEditor(mapper, new PolygonOverlay()), true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+        initTool(buttonOverlayPolygonNew, new PolygonOverlayEditor(mapper, new PolygonOverlay()), true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayABLinesNew.IsChecked == true)
       {
-        initTool(buttonOverlayABLinesNew, new ABLinesOverlayEditor(mapper, new ABLinesOverlay()), true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+        initTool(buttonOverlayABLinesNew, new ABLinesOverlayEditor(mapper, new ABLinesOverlay()), true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayElevationsGridNew.IsChecked == true)
       {
         initTool(buttonOverlayElevationsGridNew, new ElevationsGridOverlayEditor(mapper, new ElevationsGridOverlay { ElevationLayers = ProjVars.ElevationLayers }),
-                 true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+                 true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlaySlopesGridNew.IsChecked == true)
       {
         initTool(buttonOverlaySlopesGridNew, new SlopesGridOverlayEditor(mapper, new SlopesGridOverlay { ElevationLayers = ProjVars.ElevationLayers }),
-                 true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+                 true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonOverlayContoursNew.IsChecked == true)
       {
         initTool(buttonOverlayContoursNew,
                  new ContourLinesOverlayEditor(mapper, new ContourLinesOverlay { ElevationLayers = ProjVars.ElevationLayers, BusyStatus = BusyOverlayStatus }),
-                 true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+                 true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonSlopeIndicatorNew.IsChecked == true)
       {
         // The editor is also assigned to overlayEditor inside the argument list. initTool then
         // receives that same variable by ref.
         initTool(buttonSlopeIndicatorNew, overlayEditor = new SlopeIndicatorEditor(mapper, new SlopeIndicator(ProjVars.UtmZone, ProjVars.UtmNs) { ElevationLayers = ProjVars.ElevationLayers }),
-                 true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+                 true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonFlowPathsNew.IsChecked == true)
       {
         initTool(buttonFlowPathsNew,
                  new FlowPathEditor(mapper, new FlowPathOverlay { ElevationLayers = ProjVars.ElevationLayers, UtmZone = ProjVars.UtmZone, UtmNs = ProjVars.UtmNs, BusyStatus = BusyOverlayStatus }),
-                 true, OverlayEditMode.New, ref editor, ref overlayEditor, ref overlayEditMode);
+                 true, OverlayEditMode.Create, ref editor, ref overlayEditor, ref overlayEditMode);
       }
       else if (buttonWheelTracksNew.IsChecked == true)
       {
@@ -496,7 +491,7 @@ namespace ControlGradeDesign
 
           // A dam seeded from an overlay already has sweep line points, so it opens in Edit mode.
           // Otherwise it starts in New mode so the user can draw.
-          overlayEditMode = data.SweepLine?.Points?.Any() == true ? OverlayEditMode.Edit : OverlayEditMode.New;
+          overlayEditMode = data.SweepLine?.Points?.Any() == true ? OverlayEditMode.Edit : OverlayEditMode.Create;
 
           overlayEditor.EditCompletedEvent += (s) =>
           {
@@ -914,6 +909,21 @@ namespace ControlGradeDesign
         _activeOverlayEditor.EditMode = overlayEditMode;
         _activeOverlayEditor.setKeyUpEvent(keyUpToUncheckTool);
       }
+    }
+
+    /// <summary>
+    /// Starts a drawing tool through ActivateOverlayEditor: newEditor becomes the overlay editor in
+    /// the given mode (lifted above the other tool layers when setZIndex is set), no geometry editor
+    /// stays active, and button becomes the active tool button so the next tool unchecks it.
+    /// </summary>
+    private void initTool(ToggleButton button, OverlayEditor newEditor, bool setZIndex, OverlayEditMode mode,
+                          ref GeometryEditor2 editor, ref OverlayEditor overlayEditor, ref OverlayEditMode overlayEditMode)
+    {
+      var state = new cx { editor = editor, overlayEditor = overlayEditor, overlayEditMode = overlayEditMode };
+      ActivateOverlayEditor(button, newEditor, setZIndex, mode, ref state);
+      editor = state.editor;
+      overlayEditor = state.overlayEditor;
+      overlayEditMode = state.overlayEditMode;
     }
   }
 }

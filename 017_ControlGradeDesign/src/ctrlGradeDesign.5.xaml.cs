@@ -21,7 +21,6 @@ using ControlExpandLayers;
 using ControlFlowPath;
 using ControlGradeDesign.Actions.Boundaries;
 using ControlGradeDesign.Actions.Layers;
-using ControlGradeDesign.Includes;
 using ControlGradeDesign.Windows;
 using ControlLandscapeChange;
 using ControlLayerManagement.Models;
@@ -43,11 +42,8 @@ using ControlWatersheds;
 using ControlWettingFront;
 using ControlWetnessIndex;
 using ControlWheelTrackDesigner;
-using ControlWindows;
 using GlobalLib;
 using GradeDesignProjectVariables;
-using GradeDesignProjectVariables.HelperCode;
-using GradeDesignProjectVariables.Settings;
 using MapLib;
 using Mapper;
 using Messaging;
@@ -351,7 +347,8 @@ namespace ControlGradeDesign
                 {
                     Telemetry.TrackFunctionUsage("File", "Print");
 
-                    openWindow(mpw);
+                    // Modal, so the logo check below sees the edits made while printing.
+                    openWindow(mpw, showDialog: true);
 
                     // If the logo was changed while printing, it becomes the default for later
                     // projects through GlobalSettings, and the project is marked as changed.
@@ -586,10 +583,10 @@ namespace ControlGradeDesign
                 // LayerTab value throws instead of leaving the tab unchanged.
                 layersTabControl.SelectedIndex = tab switch
                 {
-                    LayerTab.Boundary => 0,
-                    LayerTab.Elevation => 1,
-                    LayerTab.Region => 2,
-                    LayerTab.Overlay => 3,
+                    LayerTab.Elevation => LAYERS_TAB_ELEVATIONS,
+                    LayerTab.Boundaries => LAYERS_TAB_BOUNDARIES,
+                    LayerTab.Regions => LAYERS_TAB_REGIONS,
+                    LayerTab.Overlays => LAYERS_TAB_OVERLAYS,
                     _ => throw new System.InvalidOperationException("That layer tab doesn't exist." + tab.ToString())
                 };
             }

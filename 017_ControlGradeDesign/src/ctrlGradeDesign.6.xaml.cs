@@ -11,12 +11,12 @@ using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.IO;
-using CommonLib.HelperCode.Telemetry;
+using static CommonLib.Telemetry;
 using CommonWindows.HelperCode;
 using ControlGradeDesign.Actions.Boundaries;
 using ControlGradeDesign.Actions.Layers;
+using ControlGradeDesign.Actions.Overlays;
 using ControlGradeDesign.Actions.Regions;
-using ControlGradeDesign.Helpers;
 using ControlGradeDesign.Windows;
 using ControlLayerManagement.Models;
 using ControlTordaraLayerBrowser;
@@ -24,9 +24,7 @@ using GradeDesignProjectVariables;
 using JdEicHelpers;
 using JsonGridLib;
 using MapLib;
-using MapLib.Enums;
 using MapLib.Models;
-using Mapper.Models;
 using Microsoft.Win32;
 using NGettext.Wpf;
 using Ookii.Dialogs.Wpf;
@@ -227,9 +225,9 @@ namespace ControlGradeDesign
                 {
                     // Only layers in metres may become a design surface from overlay. The target
                     // rules differ per command: here undefined layers qualify in any units.
-                    if (elevation.SurfaceType == SurfaceType.ComputationSurface ||
+                    if (elevation.SurfaceType == SurfaceType.OriginalSurface ||
                         (elevation.SurfaceType == SurfaceType.OverlaySurface && elevation.DataUnits == "METERS") ||
-                        elevation.SurfaceType == SurfaceType.Undefined)
+                        elevation.SurfaceType == SurfaceType.Unknown)
                     {
                         count++;
                     }
@@ -264,9 +262,9 @@ namespace ControlGradeDesign
                 var layer = selectedLayer as ElevationLayerVariables;
                 if (layer != null)
                 {
-                    if (layer.SurfaceType == SurfaceType.ComputationSurface ||
+                    if (layer.SurfaceType == SurfaceType.OriginalSurface ||
                         layer.SurfaceType == SurfaceType.DesignSurface ||
-                        (layer.SurfaceType == SurfaceType.Undefined && layer.DataUnits == "METERS"))
+                        (layer.SurfaceType == SurfaceType.Unknown && layer.DataUnits == "METERS"))
                     {
                         count++;
                     }
@@ -279,7 +277,7 @@ namespace ControlGradeDesign
         {
             Telemetry.TrackFunctionUsage("Design", "ChangeSelectedToOriginal");
 
-            UndoableAction action = new ChangeSelectedSurfaceType(ProjVars.ElevationLayers, SurfaceType.ComputationSurface);
+            UndoableAction action = new ChangeSelectedSurfaceType(ProjVars.ElevationLayers, SurfaceType.OriginalSurface);
             if (!ActionManager.Execute(action))
                 Beeper.Beep(WARNING_BEEP_FREQUENCY, WARNING_BEEP_DURATION);
         }
@@ -464,7 +462,7 @@ namespace ControlGradeDesign
                     // Original and design surfaces are named "Elevation" in the suggested file
                     // name; other layers use their display name. Example: field "North", season
                     // "2020" gives "North - Elevation - 2020.tordara".
-                    var layerName = layer.SurfaceType == SurfaceType.ComputationSurface ||
+                    var layerName = layer.SurfaceType == SurfaceType.OriginalSurface ||
                                     layer.SurfaceType == SurfaceType.DesignSurface
                         ? "Elevation"
                         : layer.DisplayName;
@@ -533,9 +531,9 @@ namespace ControlGradeDesign
                             season,
                             null,
                             layer.DataUnits ?? string.Empty,
-                            DataDerivativeTypes.Original,
+                            DataDerivativeTypes.Raw,
                             rs,
-                            TordaraCompressionMethods.Gzip);
+                            TordaraCompressionMethods.GZipStream);
 
                         MessageBox.Show(_parentWindow, finalPath + " created.", "Export to TORDARA Succeeded",
                             MessageBoxButton.OK, MessageBoxImage.Asterisk);

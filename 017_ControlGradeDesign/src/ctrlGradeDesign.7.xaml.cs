@@ -12,7 +12,6 @@ using Microsoft.Win32;
 
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.HelperCode.GIS;
 using CommonLib.HelperCode.IO;
 using JdEicHelpers;
 using CommonWindows.HelperCode;
@@ -70,7 +69,7 @@ namespace ControlGradeDesign
             {
                 Telemetry.TrackFunctionUsage("Export", "CSVGrid", new string[] { "LayerType", getLayerTypeAsString(layerCollection) });
                 // Writes all selected layers into one comma-separated grid file.
-                LayerVariables.ExportToCsvGrid(dlg.FileName, checked_layers, CsvExportMode.Csv, ',');
+                LayerVariables.ExportToCsvGrid(dlg.FileName, checked_layers, CsvExportMode.Grid, ',');
             }
             catch (Exception ex)
             {
@@ -116,7 +115,7 @@ namespace ControlGradeDesign
             {
                 Telemetry.TrackFunctionUsage("Export", "TSV", new string[] { "LayerType", getLayerTypeAsString(layerCollection) });
                 // Same grid writer as CSV, with tab as the separator and the Tsv mode.
-                LayerVariables.ExportToCsvGrid(dlg.FileName, checked_layers, CsvExportMode.Tsv, '\t');
+                LayerVariables.ExportToCsvGrid(dlg.FileName, checked_layers, CsvExportMode.NormalizedGrid, '\t');
             }
             catch (Exception ex)
             {

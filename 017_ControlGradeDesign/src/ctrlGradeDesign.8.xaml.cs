@@ -1,6 +1,5 @@
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.IO;
-using CommonLib.Interfaces;
 using CommonWindows;
 using CommonWindows.HelperCode;
 using ControlLayerManagement.Models;
@@ -8,13 +7,8 @@ using ControlOverlays;
 using static ControlOverlays.Import;
 using ControlOverlays.Models;
 using ControlOverlays.SurfaceSweepTool;
-using ControlSelectSurfaceOverlap;
 using GradeDesignProjectVariables;
 using MapLib;
-using MapLib.Extensions;
-using MapLib.Interfaces;
-using MapLib.RenderControl;
-using Microsoft.WindowsAPICodePack.Shell;
 using OxyPlot;
 using System;
 using System.Collections.Generic;
@@ -31,28 +25,13 @@ using ScriptableActions;
 using NGettext.Wpf;
 using static NGettext.Wpf.Translation;
 using NGettext;
-using ControlGradeDesign.Controls.Overlays;
-using ControlGradeDesign.Windows.WindowsDesignSurfaces;
-using CommonLib.HelperCode.CoordinateMath;
 using Ookii.Dialogs.Wpf;
-using ControlGradeDesign.Actions.WheelTrackDesigner;
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
-using ControlGradeDesign.Controls.Reports;
-using ControlGradeDesign.Controls.Regions;
-using ControlGradeDesign.Actions.Infographics;
-using ControlInfographics;
 using static CommonLib.HelperCode.Units;
-using ControlGradeDesign.GradingPlanLib;
-using ControlGradeDesign.Actions.GradingPlanOptimizer;
-using ControlGradeDesign.Controls;
-using ControlGradeDesign.Controls.Overlays.OverlayWindows;
 using VectorStructures;
 using ControlTordaraLayerBrowser;
 using System.Drawing;
 using ControlLayerManagement;
-using CommonLib.HelperCode.Structs;
-using ControlItasswp;
-using ControlGradeDesign.Actions.DesignSurfaces;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime;
 using System.Security;
@@ -111,11 +90,11 @@ namespace ControlGradeDesign
                                         // always get a 1-based suffix, so several lines from one
                                         // layer still get distinct names within the 20 character
                                         // limit.
-                                        name = (polys as SweepSurfaceOverlay).GetPolylineName(i).RestrictNameLengthAndAddSuffixIfNeeded(i + 1, 20);
+                                        name = FileIoHelpers.RestrictNameLengthAndAddSuffixIfNeeded((polys as SweepSurfaceOverlay).GetPolylineName(i), i + 1, 20);
                                     }
                                     else
                                     {
-                                        name = (polys as LayerVariables).DisplayName.RestrictNameLengthAndAlwaysAddSuffix(i + 1, 20);
+                                        name = FileIoHelpers.RestrictNameLengthAndAlwaysAddSuffix((polys as LayerVariables).DisplayName, i + 1, 20);
                                     }
                                     allPolylinesAndContoursToExport.Add(Tuple.Create(name, polys.LineColor, points));
                                 }

@@ -11,48 +11,22 @@ using CommonLib.HelperCode;
 using CommonLib.Models;
 using CommonWindows;
 using CommonWindows.HelperCode;
-using ControlCustomTerrainModel.Actions.FlowPaths;
-using ControlCustomTerrainModel.Actions.Rain;
-using ControlCustomTerrainModel.Actions.Runoff;
-using ControlCustomTerrainModel.Actions.Soil;
 using ControlFlowPath;
-using ControlGradeDesign.Actions.Aerial;
-using ControlGradeDesign.Actions.Cellular;
 using ControlGradeDesign.Actions.Layers;
-using ControlGradeDesign.Actions.Leveling;
-using ControlGradeDesign.Actions.Modification;
-using ControlGradeDesign.Actions.Non_contact;
 using ControlGradeDesign.Actions.Overlays;
-using ControlGradeDesign.Actions.Sources;
-using ControlGradeDesign.Actions.Surface;
-using ControlGradeDesign.Actions.Terrain;
-using ControlGradeDesign.Actions.Terrain.Erosion;
-using ControlGradeDesign.Actions.Terrain.FlowConcentration;
-using ControlGradeDesign.Actions.Terrain.Profiles;
-using ControlGradeDesign.Actions.Terrain.Relief;
-using ControlGradeDesign.Actions.Visuals;
 using ControlGradeDesign.HelperCode;
-using ControlGradeDesign.Reporting.StationPrintout;
-using ControlGradeDesign.WindowOverlayEditors;
-using ControlGradeDesign.WindowSurfaceStats;
 using ControlGradeDesign.Windows;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Windows;
-using ControlMapper;
-using ControlMapper.Actions.Queries;
 using ControlMultiSlice;
 using ControlOverlays;
-using ControlOverlays.Import;
+using static ControlOverlays.Import;
 using ControlOverlays.Models;
 using ControlRegionSelection;
 using DotSpatial.Projections;
 using GradeDesignProjectVariables;
 using LASzip.Net;
 using MapperToolbar;
-using MapperToolbar.ToolBarButtons;
 using Messaging;
-using Microsoft.SqlServer.Server;
-using MiscUtilities;
 using netDxf;
 using netDxf.Entities;
 using Ookii.Dialogs.Wpf;
@@ -61,7 +35,6 @@ using ScriptableActions;
 using TrimbleDotGpsLib;
 using TwoDTree;
 using VectorStructures;
-using VectorStructures.Models;
 
 namespace ControlGradeDesign
 {
@@ -649,7 +622,7 @@ namespace ControlGradeDesign
 
                 CsvType csvType = importCsvWindow.CsvType;
                 double  lineWidth = 0;
-                if (csvType == CsvType.Linework && importCsvWindow.UseRealUnitWidth)
+                if (csvType == CsvType.Polyline && importCsvWindow.UseRealUnitWidth)
                 {
                     lineWidth = importCsvWindow.LineWidth;
                 }
@@ -734,7 +707,7 @@ namespace ControlGradeDesign
                 CsvType csvType = importCsvWindow.CsvType;
                 double  lineWidth = 0;
                 // As with CSV, a width of zero means no real-unit width was requested.
-                if (csvType == CsvType.Linework && importCsvWindow.UseRealUnitWidth)
+                if (csvType == CsvType.Polyline && importCsvWindow.UseRealUnitWidth)
                 {
                     lineWidth = importCsvWindow.LineWidth;
                 }

@@ -22,6 +22,8 @@ using ControlGradeDesign.Windows;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using DotSpatial.Topology;
+using DotSpatialHelpers;
+using JdEicHelpers;
 using MapLib;
 using NGettext.Wpf;
 using Ookii.Dialogs.Wpf;
@@ -39,6 +41,7 @@ namespace ControlGradeDesign
         /// reprojects all sources to the project's UTM zone on a background thread. Cancelling any
         /// one projection dialog abandons the whole import, and no points or bounds are changed.
         /// </summary>
+#if false // never called; needs ProjectVariables.UpdateProjectVarsToBounds, which exists nowhere (ProjectVariables keeps no bounds)
         private void reprojectElevationFromLas(List<Tuple<List<XYZPoint>, bool, string>> pointsList)
         {
             // The zone and hemisphere are copied here, so the background thread uses the values
@@ -104,18 +107,13 @@ namespace ControlGradeDesign
             BusyIndicationStatus.AllowCancel = true;
             worker.DoWork += (s, args) =>
             {
-                var geoz = new ProjectionChanger();
-
                 // If the proj4 string fails to parse, the target stays a default ProjectionInfo
                 // and the transform still runs against it.
                 var utmProjInfo = new ProjectionInfo();
-                var strUnits = ((int)AngularUnit.DecimalDegree).ToString();
-                var strToWgs84 = "0,0,0";
                 // The string is built from the captured zone; a southern project adds " +south".
                 // For zone 14 north the start is "+proj=utm +zone=14 +ellps=WGS84".
                 if (CrsUtilities.TryParseProj4String(
-                    "+proj=utm +zone=" + projVarsUtmZone + (projVarsUtmNs ? "" : " +south") + " +ellps=WGS84 +"
-                    + strToWgs84 + " +units=" + strUnits + " +no_defs",
+                    DotSpatialReprojectHelpers.FormatProj4String(projVarsUtmZone, projVarsUtmNs),
                     out ProjectionInfo projInfo))
                 {
                     utmProjInfo = projInfo;
@@ -139,7 +137,10 @@ namespace ControlGradeDesign
 
                     // The Z value goes in with each point, but the comment on this call records
                     // that no vertical scaling from elevation is intended.
-                    geoz.TransformInPlace(points, initialProjection, utmProjInfo); // no vertical scaling from elevation (z)
+                    foreach (var p in points) // no vertical scaling from elevation (z)
+                    {
+                        (p[0], p[1], p[2]) = DotSpatialReprojectHelpers.Reproject(p[0], p[1], p[2], initialProjection, utmProjInfo);
+                    }
 
                     var foundMinX = false;
                     var foundMinY = false;
@@ -239,6 +240,7 @@ namespace ControlGradeDesign
 
             worker.RunWorkerAsync();
         }
+#endif
 
         private void importElevationFromSwmRcd()
         {
@@ -313,6 +315,84 @@ namespace ControlGradeDesign
             worker.RunWorkerCompleted += (sender, e) => { importElevationFromSwmRcdBackgroundWorkerRunWorkerCompleted(e); };
 
             worker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// Reads the surface water management logs of the RCD folder. As in the RCD import, an
+        /// exception is handed on as the result, and a null result counts as cancelled only when
+        /// cancellation was asked for.
+        /// </summary>
+        private void importElevationFromSwmRcdBackgroundWorkerDoWork(DirectoryInfo directoryInfo, DoWorkEventArgs args, BackgroundWorker worker)
+        {
+            try
+            {
+                var helper = new LogHelpers();
+                var logs = helper.ImportElevationsFromSwmRcd(directoryInfo, _hostID);
+
+                if (logs == null && worker.CancellationPending)
+                {
+                    args.Cancel = true;
+                }
+                else
+                {
+                    args.Result = logs;
+                }
+            }
+            catch (Exception ex)
+            {
+                Telemetry.TrackException(ex);
+                args.Result = ex;
+            }
+        }
+
+        /// <summary>
+        /// Shows the logs read from the RCD folder in the RCD contents window, from which the chosen
+        /// ones are surfaced and imported.
+        /// </summary>
+        private void importElevationFromSwmRcdBackgroundWorkerRunWorkerCompleted(RunWorkerCompletedEventArgs args)
+        {
+            BusyIndicationStatus.ShowBusyIndicator = false;
+
+            if (args.Cancelled)
+            {
+                // do nothing
+            }
+            else if (args.Error != null)
+            {
+                MessageBox.Show(_parentWindow, args.Error.Message);
+            }
+            else if (args.Result is List<Tuple<LogMetadata, List<List<string>>>> logs)
+            {
+                if (logs.Count == 0)
+                {
+                    MessageBox.Show(_parentWindow, "No valid data could be found in this RCD folder.");
+                }
+                else
+                {
+                    var window = new Windows.WindowSurfaceAndImportRcdContents(logs);
+                    window.ImportSurfaceEvent += windowSurfaceFromPoints_ImportSurfaceEvent;
+                    window.Owner = Window.GetWindow(this);
+                    if (ProjVars.UtmZone > 0)
+                    {
+                        window.UTMZone = ProjVars.UtmZone;
+                        window.UTMNS = ProjVars.UtmNs;
+                    }
+                    window.ShowDialog();
+                    window.ImportSurfaceEvent -= windowSurfaceFromPoints_ImportSurfaceEvent;
+                }
+            }
+            else
+            {
+                var sb = new StringBuilder(_("The result from the RCD import was unexpected...."));
+                if (args.Result is Exception ex)
+                {
+                    sb.Append(Environment.NewLine + _("Reason: ") + Environment.NewLine + ex.Message);
+                }
+                MessageBox.Show(_parentWindow, sb.ToString());
+            }
+
+            BusyIndicationStatus.IsCancelled = false;
+            BusyIndicationStatus.AllowCancel = false;
         }
 
 

@@ -117,7 +117,7 @@ namespace ControlGradeDesign
 			// success message below run either way.
 			if (ActionManager.Execute(importAction))
 			{
-				synchronizeMapperWithLayerList(ProjVars.ElevationLayers, doZoomToLayer: false, updateColorRange: false);
+				synchronizeMapperWithLayerList(ProjVars.ElevationLayers, false);
 			}
 
 			mapper.ZoomToFullExtent(false);
@@ -287,7 +287,7 @@ namespace ControlGradeDesign
 
 				// A sweep overlay cannot itself be the guide path. In every other case CanExecute
 				// keeps its default of false.
-				if (selection is not null && selection.Count == 1 && selection[0] is IExportAsLinework && !(selection[0] is SurfaceSweepTool.SweepSurfaceOverlay))
+				if (selection is not null && selection.Count == 1 && selection[0] is IExportAsLinework && !(selection[0] is ControlOverlays.SurfaceSweepTool.SweepSurfaceOverlay))
 				{
 					e.CanExecute = true;
 				}
@@ -365,7 +365,7 @@ namespace ControlGradeDesign
 			{
 				if (layer.IsSelected)
 				{
-					if (layer.SurfaceType == SurfaceType.Difference)
+					if (layer.SurfaceType == SurfaceType.DifferenceSurface)
 					{
 						difference = layer;
 					}
@@ -374,7 +374,7 @@ namespace ControlGradeDesign
 					// Reaching a second selected layer, or any selected layer that is not a
 					// Difference, voids the result. Because of this, a selection can only succeed
 					// when it is a single Difference layer.
-					if (count > 1 || layer.SurfaceType != SurfaceType.Difference)
+					if (count > 1 || layer.SurfaceType != SurfaceType.DifferenceSurface)
 					{
 						difference = null;
 						break;
@@ -384,7 +384,7 @@ namespace ControlGradeDesign
 
 			if (!strict && difference is null)
 			{
-				difference = ProjVars.ElevationLayers.OfType<ElevationLayerVariables>().FirstOrDefault(L => L.SurfaceType == SurfaceType.Difference);
+				difference = ProjVars.ElevationLayers.OfType<ElevationLayerVariables>().FirstOrDefault(L => L.SurfaceType == SurfaceType.DifferenceSurface);
 			}
 
 			return difference;
@@ -396,17 +396,17 @@ namespace ControlGradeDesign
 			if (_activeOverlayEditor is null && ProjVars.ElevationLayers is not null)
 			{
 				bool hasSingleDifference = getSingleDifferenceLayer(strict: true) is not null;
-				// Any permission state other than Expired enables the command, but Executed goes
-				// on only when it is Allowed. In the remaining states the command is enabled and
-				// then shows the version message.
-				e.CanExecute = Permissions.Ultimate2022v1 != Permission.Expired && hasSingleDifference;
+				// Any permission state other than Hidden enables the command, but Executed goes
+				// on only when it is Enabled. In the remaining state (Disabled, preview) the command
+				// is enabled and then shows the version message.
+				e.CanExecute = Permissions.Ultimate2022v1 != Permission.Hidden && hasSingleDifference;
 			}
 		}
 
 		private void layerAnalyzeHauls_Executed(object sender, ExecutedRoutedEventArgs e)
 		{
 			//Not available in older versions
-			if (Permissions.Ultimate2022v1 != Permission.Allowed)
+			if (Permissions.Ultimate2022v1 != Permission.Enabled)
 			{
 				MessageBoxHelper.ShowResult("This feature is only available in versions released from 2022.", "Analyze Hauls", MessageBoxButton.OK, MessageBoxImage.Information);
 				return;

@@ -10,7 +10,6 @@ using ControlLayerManagement.Models;
 using ControlGradeDesign.HelperCode;
 using ControlGradeDesign.Actions.Overlays;
 using ControlGradeDesign.Actions.Project;
-using ControlGradeDesign.Actions.Region;
 using ControlGradeDesign.Actions.Layers;
 using ControlGradeDesign.Windows;
 using CommonWindows;
@@ -26,6 +25,7 @@ using System.Windows.Input;
 using Xceed.Wpf.Toolkit.Primitives;
 using System.Linq;
 using Mapper;
+using ElevationCsvLib;
 
 namespace ControlGradeDesign
 {
@@ -69,7 +69,7 @@ namespace ControlGradeDesign
                 // surface types keep whatever was copied, even if incomplete.
                 if (runoff.ColorTableList == null || runoff.ColorTableList.Count==0 || runoff.ContinuousColorTable==null)
                 {
-                    if (currentElevationLayer.SurfaceType == SurfaceType.Delta)
+                    if (currentElevationLayer.SurfaceType == SurfaceType.DifferenceSurface)
                     {
                         // The scale is balanced around zero, so its half-range is the larger of
                         // |max| and |min|. For Z from -0.3 to 1.2 the magnitude is 1.2 and the
@@ -144,7 +144,7 @@ namespace ControlGradeDesign
                 // continuous table.
                 if (currentElevationLayer.SourceContinuousColorTable == null && (currentElevationLayer.SourceColorTableList == null || currentElevationLayer.SourceColorTableList.Count==0))
                 {
-                    if (currentElevationLayer.SurfaceType == SurfaceType.Delta)
+                    if (currentElevationLayer.SurfaceType == SurfaceType.DifferenceSurface)
                     {
                         // Same zero-balanced scale as the vector export: half-range is the larger
                         // absolute extreme, so Z from -2 to 0.5 gives a -2 to 2 range.
@@ -270,7 +270,7 @@ namespace ControlGradeDesign
 
             // Cached settings are loaded first, then a file type passed as the command parameter
             // overrides them; an unparsable or missing parameter leaves the cached or TCI default.
-            dataModel.PopulateFromCache();
+            CacheUtil.PopulateFromCache(dataModel);
 
             if (Enum.TryParse(e.Parameter?.ToString(), out ExportFileType parsedFileType))  
                 dataModel.FileType = parsedFileType;
@@ -513,7 +513,7 @@ namespace ControlGradeDesign
             try
             {
                 CommonLib.Telemetry.TrackFunctionUsage("Export", "Shapefile", new[] { "LayerType", getLayerTypeAsString(layerCollection) });
-                LayerVariables.ExportToShapefile(saveFileDialog.FileName, selectedLayers.OfType<IExportToShapefile>());
+                LayerVariables.ExportToShapefile(saveFileDialog.FileName, selectedLayers.OfType<IExportToShapefile>(), CsvExportMode.Utm, false);
                 MessageBoxHelper.Show("Selected layers were successfully exported", "Export to Shapefile");
             }
             catch (UnauthorizedAccessException)
@@ -571,7 +571,7 @@ namespace ControlGradeDesign
                 try
                 {
                     CommonLib.Telemetry.TrackFunctionUsage("Export", "ShapefileForTrimble", new[] { "LayerType", getLayerTypeAsString(layerCollection) });
-                    LayerVariables.ExportToShapefile(win.FilePath, activeLayers.OfType<IExportToShapefile>(), forTrimble: true);
+                    LayerVariables.ExportToShapefile(win.FilePath, activeLayers.OfType<IExportToShapefile>(), CsvExportMode.Utm, isTrimble: true);
                     MessageBoxHelper.Show("Selected layers were successfully exported", "Export to Shapefile");
                 }
                 catch (UnauthorizedAccessException)
@@ -670,15 +670,15 @@ namespace ControlGradeDesign
                     switch (win.CoordinateSystemType)
                     {
                         case ScopedCoordinateSystemTypes.LatLon:
-                            LayerVariables.ExportToCsv(saveFileDialog.FileName, selectedLayers, CsvExportMode.ExportLatLon, delimiter: delimiter, includeColumnHeaders: win.IncludeColumnHeaders, forceCultureInvariantNumberFormat: win.ForceCultureInvariantNumberFormat);
+                            LayerVariables.ExportToCsv(saveFileDialog.FileName, selectedLayers, CsvExportMode.LatLon, null, delimiter: delimiter, includeHeaders: win.IncludeColumnHeaders, useCultureInvariantNumbers: win.ForceCultureInvariantNumberFormat);
                             break;
                         case ScopedCoordinateSystemTypes.Utm: 
-                            LayerVariables.ExportToCsv(saveFileDialog.FileName, selectedLayers, CsvExportMode.ExportUtm, delimiter: delimiter, includeColumnHeaders: win.IncludeColumnHeaders, forceCultureInvariantNumberFormat: win.ForceCultureInvariantNumberFormat);
+                            LayerVariables.ExportToCsv(saveFileDialog.FileName, selectedLayers, CsvExportMode.Utm, null, delimiter: delimiter, includeHeaders: win.IncludeColumnHeaders, useCultureInvariantNumbers: win.ForceCultureInvariantNumberFormat);
                             break;
                         case ScopedCoordinateSystemTypes.NamedSystem:
                             // Only the named-system mode passes a projection; the other modes use
                             // the layers' own lat/lon or UTM coordinates.
-                            LayerVariables.ExportToCsv(saveFileDialog.FileName, selectedLayers, CsvExportMode.ExportToProjection, win.GetSelectedProjectionInfo(), delimiter: delimiter, includeColumnHeaders: win.IncludeColumnHeaders, forceCultureInvariantNumberFormat: win.ForceCultureInvariantNumberFormat);
+                            LayerVariables.ExportToCsv(saveFileDialog.FileName, selectedLayers, CsvExportMode.NamedCoordinateSystem, win.GetSelectedProjectionInfo(), delimiter: delimiter, includeHeaders: win.IncludeColumnHeaders, useCultureInvariantNumbers: win.ForceCultureInvariantNumberFormat);
                             break;
                     }
                 }

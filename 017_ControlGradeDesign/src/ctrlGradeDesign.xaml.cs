@@ -1,24 +1,8 @@
 using CommonLib;
-using CommonLib.Drawing;
-using CommonLib.Geometry;
-using CommonLib.GoogleMaps;
 using CommonLib.HelperCode;
-using CommonLib.PointLists;
-using CommonLib.Tin;
-using CommonLib.Updater;
-using CommonLib.UtilityFunctions;
-using CommonWindows.Dialogs;
 using CommonWindows.HelperCode;
 using ControlDepressions;
-using ControlDepressions.Models;
-using ControlDepressions.Services;
-using ControlDepressions.ViewModels;
-using ControlDepressionsFill.Services;
-using ControlDepressionsFill.ViewModels;
 using ControlExpandLayers;
-using ControlExpandLayers.Models;
-using ControlExpandLayers.Services;
-using ControlExpandLayers.ViewModels;
 using ControlFlowPath;
 using ControlGradeDesign.Actions;
 using ControlGradeDesign.Actions.Boundaries;
@@ -29,79 +13,28 @@ using ControlGradeDesign.Actions.Regions;
 using ControlGradeDesign.Actions.Surfaces;
 using ControlGradeDesign.HelperCode;
 using ControlLandscapeChange;
-using ControlLandscapeChange.Models;
-using ControlLandscapeChange.Services;
-using ControlLandscapeChange.ViewModels;
 using ControlLayerManagement;
-using ControlLayerManagement.Interfaces;
 using ControlLayerManagement.Models;
-using ControlLayerManagement.Services;
-using ControlLayerManagement.Services.LayerList;
-using ControlLayerManagement.Services.Save;
-using ControlLayerManagement.ViewModels;
 using ControlMultiSlice;
-using ControlMultiSlice.Models;
-using ControlMultiSlice.Services;
-using ControlMultiSlice.ViewModels;
 using ControlOverlays;
 using ControlOverlays.Models;
-using ControlOverlays.ViewModels;
 using ControlTordaraLayerBrowser;
 using ControlPolylineOffset;
-using ControlPolylineOffset.Models;
-using ControlPolylineOffset.Services;
-using ControlPolylineOffset.ViewModels;
 using ControlPolylineToMarkers;
-using ControlPolylineToMarkers.Models;
-using ControlPolylineToMarkers.Services;
-using ControlPolylineToMarkers.ViewModels;
 using ControlPolylineToPolygon;
-using ControlPolylineToPolygon.Models;
-using ControlPolylineToPolygon.Services;
-using ControlPolylineToPolygon.ViewModels;
 using ControlRegionBlending;
-using ControlRegionBlending.Models;
-using ControlRegionBlending.Services;
-using ControlRegionBlending.ViewModels;
 using ControlRegionSelection;
-using ControlRegionSelection.Models;
-using ControlRegionSelection.Services;
-using ControlRegionSelection.ViewModels;
 using ControlSlope;
-using ControlSlope.Models;
-using ControlSlope.Services;
-using ControlSlope.ViewModels;
 using ControlWheelTrackDesigner;
-using ControlWheelTrackDesigner.Models;
-using ControlWheelTrackDesigner.Services;
-using ControlWheelTrackDesigner.ViewModels;
 using GlobalLib;
-using GlobalLib.Behaviors;
 using GradeDesignProjectVariables;
-using GradeDesignProjectVariables.Ef;
 using JdEicHelpers;
-using JdEicHelpers.Gis.PureGis;
 using Mapper;
-using Mapper.Dialogs;
 using MapperToolbar;
 using MapLib;
-using MapLib.Drawing;
-using MapLib.Layers;
-using MapLib.Models.GeoReferencing;
-using MapLib.Models.GridSquares;
-using MapLib.Models.Markers;
-using MapLib.Models.Scaleable;
-using MapLib.Models.Terrace;
-using MapLib.Rendering.Map;
-using MapLib.Services;
-using MapLib.ViewModels;
-using MapLib.Views;
-using MapLib.Views.ColorSchemes;
 using Messaging;
 using netDxf;
-using netDxf.Blocks;
 using netDxf.Entities;
-using netDxf.Objects;
 using OxyPlot;
 using Ookii.Dialogs.Wpf;
 using ScriptableActions;
@@ -220,9 +153,9 @@ namespace ControlGradeDesign
                                 {
                                     typeof(SelectActive),
                                     typeof(SelectInactive),
-                                    typeof(SelectAll),
-                                    typeof(SelectNone),
-                                    typeof(SelectInvert),
+                                    typeof(Actions.Layers.SelectAll),
+                                    typeof(Actions.Layers.SelectNone),
+                                    typeof(Actions.Layers.SelectInvert),
                                     typeof(SelectIndividual),
                                     typeof(SelectIndividualAt)
                                 },
@@ -305,6 +238,19 @@ namespace ControlGradeDesign
         private ThreeDWindow _3dViewerWindow;
         private bool _showPolylineProfile;
         private bool _createFromOverlay;
+        /// <summary>
+        /// How imported surfaces keep their grid cells in the project file: compact, as new
+        /// elevation layers do.
+        /// </summary>
+        private SerializableGridLayer.GridStringFormats FloatingPointPrecision => SerializableGridLayer.GridStringFormats.Compact;
+        /// <summary>
+        /// Hosts of the active editor that CurrentOverlayMode asks in turn: the open points-surface
+        /// window, a busy-indicator container and an overlay editor container. Null while none is
+        /// open.
+        /// </summary>
+        private Windows.WindowSurfaceElevationPoints windowSurfaceFromPoints;
+        private Container2D m_Window_BusyIndicator;
+        private object overlayEditorContainer;
         #endregion Window Controls
         #region Constructor
         /// <summary>
@@ -434,108 +380,5 @@ namespace ControlGradeDesign
         #endregion
         #endregion Dependency Properties
         #endregion Properties
-
-        #region Layout Elements
-        internal ctrlGradeDesign gradeDesignCtrl;
-        internal BusyIndicator busyIndicator;
-        internal System.Windows.Controls.Grid RootGrid;
-        internal Canvas canvasOverlay;
-        public Menu MainMenu;
-        public MenuItem menuItemFile;
-        public MenuItem menuItemOpen;
-        internal CheckBox checkboxOptIntoEarlyAccess;
-        internal MenuItem menuItemIsInPreview;
-        internal RecentFileList ctrlRecentFileList;
-        internal MenuItem menuItemEditUnits;
-        internal MenuItem menuItemEditColors;
-        internal MenuItem menuItemEditCredentials;
-        internal MenuItem menuItemShowActionLog;
-        public MenuItem menuLayers;
-        public MenuItem MenuItemGuides;
-        public MenuItem MenuItemGuidesLayer;
-        public MenuItem MenuItemGuidesLayerEdit;
-        internal CheckBox checkBoxSimplify;
-        public MenuItem MenuGuideImport;
-        public MenuItem MenuImportCsv;
-        public MenuItem MenuItemGuidesSelect;
-        public MenuItem MenuItemGuidesSelectAll;
-        internal Button buttonDiagnosticData;
-        internal MapperToolbar.controlToolBar mappertoolbar;
-        internal ctrlRegionSelectButtons RegionSelectButtons;
-        internal UncheckableRadioButton buttonExportControlFile;
-        internal UncheckableRadioButton buttonSurfaceProfile;
-        internal Button buttonImportElevationFromTci;
-        internal Button buttonImportElevationFromRcd;
-        internal UncheckableRadioButton buttonWettingFront;
-        internal ToolBar toolbarSurfaceDesignTools;
-        internal UncheckableRadioButton buttonCreatePlaneOfBestFit;
-        internal UncheckableRadioButton buttonTransformSurface;
-        internal UncheckableRadioButton buttonWarpSurface;
-        internal UncheckableRadioButton buttonCreateCombinationSurface;
-        internal UncheckableRadioButton buttonExpandSurface;
-        internal UncheckableRadioButton buttonShiftSurface;
-        internal UncheckableRadioButton buttonResampleSurface;
-        internal UncheckableRadioButton buttonRegionBlending;
-        internal UncheckableRadioButton buttonCreateDifferenceSurface;
-        internal UncheckableRadioButton buttonDesignSurfaceStats;
-        internal UncheckableRadioButton buttonAnalyzeHauls;
-        internal ToolBar toolbarDrainageTools;
-        public UncheckableRadioButton buttonDepressionsFill;
-        internal UncheckableRadioButton buttonDepressionsBreach;
-        internal UncheckableRadioButton buttonBustGilgais;
-        internal UncheckableRadioButton buttonOverlayDam;
-        public UncheckableRadioButton buttonCreateSweepSurface;
-        internal UncheckableRadioButton buttonCreateAutodrains;
-        internal UncheckableRadioButton buttonCreateContourBanks2;
-        internal UncheckableRadioButton buttonDepressions;
-        internal UncheckableRadioButton buttonDirectionalDepressions;
-        internal UncheckableRadioButton buttonWatersheds;
-        internal UncheckableRadioButton buttonAccumulateFlow;
-        internal UncheckableRadioButton buttonWetnessIndex;
-        internal UncheckableRadioButton buttonAspect;
-        internal UncheckableRadioButton buttonSlope;
-        internal UncheckableRadioButton buttonDirectionalSlope;
-        internal UncheckableRadioButton buttonLandscapeChange;
-        internal Button buttonChooseCreateTool;
-        internal StackPanel stackPanelCreateButtons;
-        internal UncheckableRadioButton buttonBoundaryGeometryNew;
-        internal ToggleButton buttonCreatePointToPoint;
-        internal ToggleButton buttonCreateRectangle;
-        internal ToggleButton buttonCreateCircle;
-        internal ToggleButton buttonCreateFreehand;
-        internal System.Windows.Controls.Grid gridChooseCreateTool;
-        internal UncheckableRadioButton buttonBoundaryGeometryEdit;
-        internal UncheckableRadioButton buttonBoundarySlice;
-        internal ctrlMultiSplitButton ctrlMultiSplitBoundaryButton;
-        internal Button buttonShowInGoogleEarth;
-        internal UncheckableRadioButton buttonRegionGeometryNew;
-        internal UncheckableRadioButton buttonRegionGeometryEdit;
-        internal UncheckableRadioButton buttonRegionSlice;
-        internal ctrlMultiSplitButton ctrlMultiSplitRegionButton;
-        internal UncheckableRadioButton buttonOverlayEdit;
-        internal UncheckableRadioButton buttonOverlayPointNew;
-        internal UncheckableRadioButton buttonOverlayLineNew;
-        internal UncheckableRadioButton buttonOverlayCircleNew;
-        internal UncheckableRadioButton buttonOverlayStripNew;
-        internal UncheckableRadioButton buttonOverlayPolylineNew;
-        internal UncheckableRadioButton buttonOverlayPolygonNew;
-        internal UncheckableRadioButton buttonOverlayABLinesNew;
-        internal UncheckableRadioButton buttonOverlayElevationsGridNew;
-        internal UncheckableRadioButton buttonOverlaySlopesGridNew;
-        internal UncheckableRadioButton buttonOverlayContoursNew;
-        internal UncheckableRadioButton buttonSlopeIndicatorNew;
-        internal UncheckableRadioButton buttonFlowPathsNew;
-        internal UncheckableRadioButton buttonWheelTracksNew;
-        internal LayersTabControl layersTabControl;
-        internal StackPanel stackPanelEmptyMapMessage;
-        internal TextBlock textBlockQuip;
-        internal Mapper.MapControl mapper;
-        internal System.Windows.Controls.Grid MapOverlayGrid;
-        internal StackPanel stackPanelMapperCursor;
-        internal ContextMenu stackPanelMapperContextMenu;
-        internal MenuItem menuItemShowUtm;
-        internal MenuItem menuItemShowLl;
-        internal ProgressBar progressbarStatusBar;
-        #endregion Layout Elements
     }
 }

@@ -73,7 +73,7 @@ namespace CommonWindows
             message.AppendLine("");
             message.AppendLine("OS");
             message.AppendLine("========");
-            message.AppendLine(SystemHelpers.OsProfile.OSName());
+            message.AppendLine(CommonLib.HelperCode.SystemHelpers.OsProfile.OSName());
             message.AppendLine("Platform: " + os.Platform.ToString());
             message.AppendLine("ServicePack: " + os.ServicePack);
             message.AppendLine("OS Version: " + os.Version.ToString());

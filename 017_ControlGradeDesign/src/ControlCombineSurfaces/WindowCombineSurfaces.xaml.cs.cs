@@ -157,7 +157,7 @@ namespace ControlCombineSurfaces
                     // Beep if not added
                     Beeper.Beep(470, 100);
 
-                    if (items.Any(L => L.IsOverlay && L.SurfaceType == SurfaceType.Difference))
+                    if (items.Any(L => L.IsOverlay && L.SurfaceType == SurfaceType.DifferenceSurface))
                     {
                         MessageBox.Show("Overlay surfaces cannot be combined with other surfaces.", "Combine Surfaces", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         return;
@@ -165,11 +165,11 @@ namespace ControlCombineSurfaces
                     else if (Data.List.Count > 0)
                     {
                         SurfaceType overallSrfType = ElevationLayerVariables.CombineSurfaceTypes(Data.List);
-                        bool alreadyHasDifferenceSurface = items.Any(L => L.SurfaceType == SurfaceType.Difference);
+                        bool alreadyHasDifferenceSurface = items.Any(L => L.SurfaceType == SurfaceType.DifferenceSurface);
                         // True when any dropped item is not a difference surface, including items
                         // that are not elevation layers at all.
-                        bool addingOverlay = droppedItems.Any(L => !(L is ElevationLayerVariables etmp && etmp.SurfaceType == SurfaceType.Difference));
-                        if ((alreadyHasDifferenceSurface && overallSrfType != SurfaceType.Difference) || (overallSrfType == SurfaceType.Difference && addingOverlay))
+                        bool addingOverlay = droppedItems.Any(L => !(L is ElevationLayerVariables etmp && etmp.SurfaceType == SurfaceType.DifferenceSurface));
+                        if ((alreadyHasDifferenceSurface && overallSrfType != SurfaceType.DifferenceSurface) || (overallSrfType == SurfaceType.DifferenceSurface && addingOverlay))
                         {
                             MessageBox.Show("Difference (cut/fill) surfaces can only be combined with other " +
                                 "difference surfaces.", "Combine Surfaces", MessageBoxButton.OK, MessageBoxImage.Asterisk);
@@ -318,19 +318,19 @@ namespace ControlCombineSurfaces
             // The checked button is reset on every list change, which discards any type the user
             // picked before.
             SurfaceType overallSrfType = ElevationLayerVariables.CombineSurfaceTypes(Data.List);
-            if (overallSrfType == SurfaceType.Original)
+            if (overallSrfType == SurfaceType.OriginalSurface)
             {
                 // Works with design or original
                 enableRadioButtons(true, true);
                 radiobuttonOriginal.IsChecked = true;
             }
-            else if (overallSrfType == SurfaceType.Design)
+            else if (overallSrfType == SurfaceType.DesignSurface)
             {
                 // Works with design or original
                 enableRadioButtons(true, true);
                 radiobuttonDesign.IsChecked = true;
             }
-            else if (overallSrfType == SurfaceType.Difference)
+            else if (overallSrfType == SurfaceType.DifferenceSurface)
             {
                 // Difference layers are always cut/fill
                 enableRadioButtons(false, false, true, true);

@@ -113,7 +113,7 @@ namespace ControlDifferenceSurface {
 
 		private bool _dialogResultOk;
 		private ElevationLayerVariables _existingDifferenceLayer;
-		private RangeClipMode _currentRangeClipMode = RangeClipMode.NoClipping;
+		private RangeClipMode _currentRangeClipMode = RangeClipMode.NoClip;
 
 		private readonly DirtBalancingOptions _balancing = new DirtBalancingOptions();
 
@@ -204,7 +204,7 @@ namespace ControlDifferenceSurface {
 		private bool onDropInList1(IEnumerable<ElevationLayerVariables> layers) {
 			bool retVal = false;
 			foreach (var layer in layers) {
-				var canAdd = layer.SurfaceType == SurfaceType.Design;
+				var canAdd = layer.SurfaceType == SurfaceType.DesignSurface;
 				if (Data.RestrictList1ToDesignSurfaces && canAdd) {
 					onDropInList2(new[] { layer });
 				}
@@ -228,7 +228,7 @@ namespace ControlDifferenceSurface {
 		private bool onDropInList2(IEnumerable<ElevationLayerVariables> layers) {
 			bool retVal = false;
 			foreach (var layer in layers) {
-				var canAdd = layer.SurfaceType == SurfaceType.Original;
+				var canAdd = layer.SurfaceType == SurfaceType.OriginalSurface;
 				if (Data.RestrictList2ToOriginalSurfaces && canAdd) {
 					onDropInList1(new[] { layer });
 				}
@@ -274,7 +274,7 @@ namespace ControlDifferenceSurface {
 			ElevationLayerVariables differenceSurface = null;
 
 			using (Data.BusyStatus.Start(message: "Calculating difference")) {
-				differenceSurface = await Task.Run(() => ElevationLayerVariables.CreateDifferenceLayer(designSurfaces, originalSurfaces, ref clippedSources));
+				differenceSurface = await Task.Run(() => ElevationLayerVariables.CreateDifferenceLayer(designSurfaces, originalSurfaces, out clippedSources));
 				cancellationToken.ThrowIfCancellationRequested();
 				// A run that finishes after the window began closing is thrown away, so no layer
 				// is added once the dialog has closed.
@@ -297,19 +297,19 @@ namespace ControlDifferenceSurface {
 				differenceSurface.SourceContinuousColorTable = MapLib.ColorTablesLib.CreateContinuousColorTablesFromColorTableList(Data.DiffMinimum, Data.DiffMaximum, differenceSurface.SourceColorTableList);
 				cancellationToken.ThrowIfCancellationRequested();
 
-				if (rangeClipMode != RangeClipMode.NoClipping) {
+				if (rangeClipMode != RangeClipMode.NoClip) {
 					// If the range still matches the full min/max, clipping would change nothing,
 					// so the grid is left as it is.
 					var diffLowerHigherHavenotChanged = (Data.DiffLowerValue == Data.DiffMinimum) && (Data.DiffHigherValue == differenceSurface.GridLayer.Stats.Maximum);
 					if (!diffLowerHigherHavenotChanged) {
 						var grid = differenceSurface.GridLayer.Grid;
 						var nullValue = differenceSurface.GridLayer.NullValue;
-						if (rangeClipMode == RangeClipMode.ClipOutside) {
+						if (rangeClipMode == RangeClipMode.ClipExternal) {
 							// Cells outside (ClipOutside) or inside (ClipInside) the lower/higher
 							// range become the grid's null value.
 							grid = ReplaceIfValueIsOutsideRange(grid, Data.DiffLowerValue, Data.DiffHigherValue, nullValue, nullValue);
 						}
-						if (rangeClipMode == RangeClipMode.ClipInside) {
+						if (rangeClipMode == RangeClipMode.ClipInternal) {
 							grid = ReplaceIfValueIsWithinRange(grid, Data.DiffLowerValue, Data.DiffHigherValue, nullValue, nullValue);
 						}
 						cancellationToken.ThrowIfCancellationRequested();
@@ -426,17 +426,17 @@ namespace ControlDifferenceSurface {
 		}
 
 		private async void buttonClipInside_Click(object sender, RoutedEventArgs e) {
-			_currentRangeClipMode = RangeClipMode.ClipInside;
+			_currentRangeClipMode = RangeClipMode.ClipInternal;
 			await calculateDifferencesAsync(Data.CompactionRatio);
 		}
 		
 		private async void buttonClipOutside_Click(object sender, RoutedEventArgs e) {
-			_currentRangeClipMode = RangeClipMode.ClipOutside;
+			_currentRangeClipMode = RangeClipMode.ClipExternal;
 			await calculateDifferencesAsync(Data.CompactionRatio);
 		}
 		
 		private async void buttonClipNone_Click(object sender, RoutedEventArgs e) {
-			_currentRangeClipMode = RangeClipMode.NoClipping;
+			_currentRangeClipMode = RangeClipMode.NoClip;
 			await calculateDifferencesAsync(Data.CompactionRatio);
 		}
 

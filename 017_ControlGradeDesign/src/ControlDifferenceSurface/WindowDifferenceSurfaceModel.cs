@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CommonLib.HelperCode;
 using System.Collections.ObjectModel;
 using System.Linq;
-using ControlLayerManagement.ViewModels;
 
 namespace ControlDifferenceSurface
 {
@@ -199,7 +198,7 @@ namespace ControlDifferenceSurface
             if (this.List1.Contains(layer)) { return false;}
 
             // If list1 is restricted to design surfaces and the layer isn't one, abandon
-            if (this._restrictList1ToDesignSurfaces && layer.SurfaceType != SurfaceType.Design)
+            if (this._restrictList1ToDesignSurfaces && layer.SurfaceType != SurfaceType.DesignSurface)
                 { return false; }
 
             // Add it to the list
@@ -222,7 +221,7 @@ namespace ControlDifferenceSurface
             if (this._list2.Contains(layer)) { return false; }
 
             // If list2 is restricted to original surfaces and the layer isn't one, abandon
-            if (this._restrictList2ToOriginalSurfaces && layer.SurfaceType != SurfaceType.Original)
+            if (this._restrictList2ToOriginalSurfaces && layer.SurfaceType != SurfaceType.OriginalSurface)
             { return false; }
 
             // Add it to the list

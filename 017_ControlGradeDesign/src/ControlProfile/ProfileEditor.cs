@@ -56,7 +56,7 @@ namespace ControlProfile
       DisplayName = false,
       PointName = POTENTIAL_NODE_NAME,
       PointToolTip = "Click to insert vertex at this location",
-      DraggablePointType = DraggablePointTypes.Round,
+      DraggablePointType = DraggablePointTypes.Circle,
       FillColor = Colors.Red,
       PixelWidth = 10.5,
       PixelHeight = 10.5
@@ -86,7 +86,7 @@ namespace ControlProfile
 
     public override MappingCursorType CreateCursor => MappingCursorType.Pencil;
 
-    public override MappingCursorType EditCursor => MappingCursorType.ArrowGap;
+    public override MappingCursorType EditCursor => MappingCursorType.Default;
 
     protected override void MapControl_DraggablePointMouseDown(object sender, KeyValuePair<string, Point> dragData)
     {
@@ -194,7 +194,7 @@ namespace ControlProfile
       _pointBText.Location = profile.PointB;
       _polylineShape.Points = profile.Points.ToArray();
 
-      MapControl?.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_nodes.GetList()));
+      MapControl?.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_nodes.GetList()), true, true, 1.0);
       MapControl?.UpdateInteractiveShapes(MapperLayerNameShapes, new List<IShape> { _polylineShape, _pointAText, _pointBText });
 
       // Nodes sit one z-level above the shapes so they stay clickable over the line.
@@ -217,9 +217,9 @@ namespace ControlProfile
         // The vertex at pointDIndex gets a distinct smaller grey barred node; all others are white
         // round nodes.
         if (i == pointDIndex)
-          _nodes.Add(DraggablePointTypes.RoundBarred, Colors.Gray, 12);
+          _nodes.Add(DraggablePointTypes.Circle, Colors.Gray, 12);
         else
-          _nodes.Add(DraggablePointTypes.Round, Colors.White, 14);
+          _nodes.Add(DraggablePointTypes.Circle, Colors.White, 14);
       }
     }
 
@@ -654,7 +654,7 @@ namespace ControlProfile
       {
         var loc = profile.PotentialPoints[index];
         _potentialNode.CenterUtm = loc;
-        MapControl.UpdateDraggablePointsLayer(POTENTIAL_NODE_LAYER_NAME, new List<DraggablePoint> { _potentialNode }, true, false);
+        MapControl.UpdateDraggablePointsLayer(POTENTIAL_NODE_LAYER_NAME, new List<DraggablePoint> { _potentialNode }, true, false, 1.0);
         _potentialPoint = loc;
         _potentialPointIndex = index;
         ShowPotentialNode(true);

@@ -30,7 +30,7 @@ namespace ControlProfile
                 // The DataContext is set on Loaded, not in the constructor, so a Data value
                 // assigned after construction still reaches the bindings.
                 this.grid.DataContext = this.Data;
-                this.buttonExportToCsv.IsEnabled = !HelperCode.GlobalProperties.DisallowSave;
+                this.buttonExportToCsv.IsEnabled = !CommonLib.HelperCode.GlobalProperties.DisallowSave;
             };
 
             // Closing the window always clears the editor, so any profile it holds does not
@@ -120,7 +120,7 @@ namespace ControlProfile
                 string filenameOxyPlotSaveBitmap = System.IO.Path.GetTempFileName();
                 plotView.SaveBitmap(filenameOxyPlotSaveBitmap);
                 WindowProfile.GetImageFromFile_ThenSetToClipboard_ThenDeleteFile(filenameOxyPlotSaveBitmap);
-                HelperCode.Sound.ButtonBeep();
+                CommonLib.HelperCode.Sound.ButtonBeep();
             }
 
             catch (Exception ex)

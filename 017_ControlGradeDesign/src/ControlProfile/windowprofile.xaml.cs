@@ -10,11 +10,7 @@ using System.Windows.Threading;
 using System.Data.Common;
 using Mapper;
 using CommonWindows.Extensions;
-using MapperControlModels.MapControls;
-using CommonApplication.HelperCode;
 
-using MapWinGeoProc;
-using static ControlLayerManagement.Models.OrderLayers;
 
 
 namespace ControlProfile

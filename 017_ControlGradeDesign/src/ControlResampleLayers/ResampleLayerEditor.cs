@@ -18,12 +18,12 @@ namespace ControlResampleLayers
     {
         public override MappingCursorType CreateCursor
         {
-            get { return MappingCursorType.Arrow; }
+            get { return MappingCursorType.Default; }
         }
 
         public override MappingCursorType EditCursor
         {
-            get { return MappingCursorType.Arrow; }
+            get { return MappingCursorType.Default; }
         }
 
         WindowResampleLayerControls _controlWindow;

@@ -21,6 +21,8 @@ namespace ControlGradeDesign.HelperCode
         [Description("DXF 3D faces (*.dxf)")]
         Dxf3dFaces = 5,
         [Description("Field level XML (*.xml)")]
-        FieldLevelXML = 6
+        FieldLevelXML = 6,
+        [Description("ADAPT")]
+        ADAPT = 7
     }
 }

@@ -325,7 +325,7 @@ namespace ControlGradeDesign.HelperCode
                             List<Point> field = readInFeature(reader, ref lineNumber, readLine, ref anomalies, true);
                             // Simplification with tolerance 0.005 in projected units removes
                             // near-collinear vertices before the winding test.
-                            field = DouglasPeuckerReduction(field, 0.005);
+                            field = Shapes2DHelper.LineSimplifier.DouglasPeuckerReduction(field, 0.005);
                             // Fields are stored clockwise regardless of their winding in the file.
                             if (!IsPolygonClockwise(field))
                             {
@@ -370,7 +370,7 @@ namespace ControlGradeDesign.HelperCode
                             // These lines appear to always have two entries; but they are actually open polylines,
                             // not straight lines (otherwise the closing / feathering process in design would be trivial)
                             List<Point> feature = readInFeature(reader, ref lineNumber, readLine, ref anomalies);
-                            feature = DouglasPeuckerReduction(feature, 0.005);
+                            feature = Shapes2DHelper.LineSimplifier.DouglasPeuckerReduction(feature, 0.005);
                             // A single remaining vertex is dropped without an anomaly; only a
                             // feature with no points is reported.
                             if (feature.Count > 1)
@@ -607,7 +607,7 @@ namespace ControlGradeDesign.HelperCode
                         foreach (Point designPoint in GetPointsWithinPolygonByScanLineOblique(points, pixelSize))
                         {
                             double z = ValueOn3PointPlaneByNormal(designPoint, da.Location, db.Location, dc.Location, da.Height, db.Height, dc.Height);
-                            CommonLib.HelperCode.Point<int> location = GetGridLocation(designEnvelope, designGrid, designPoint);
+                            CommonLib.HelperCode.Point<int> location = MapLib.GridHelpers.GetGridLocation(designEnvelope, designGrid, designPoint);
                             designGrid[location.X, location.Y] = z;
                         }
                     }
@@ -624,12 +624,12 @@ namespace ControlGradeDesign.HelperCode
                         foreach (Point elevationPoint in GetPointsWithinPolygonByScanLineOblique(points, pixelSize))
                         {
                             double z = ValueOn3PointPlaneByNormal(elevationPoint, ea.Location, eb.Location, ec.Location, ea.Height, eb.Height, ec.Height);
-                            CommonLib.HelperCode.Point<int> location = GetGridLocation(elevationEnvelope, elevGrid, elevationPoint);
+                            CommonLib.HelperCode.Point<int> location = MapLib.GridHelpers.GetGridLocation(elevationEnvelope, elevGrid, elevationPoint);
                             elevGrid[location.X, location.Y] = z;
                         }
                     }
                 }
-                MapLib.RasterStoreFast elevRaster = new MapLib.RasterStoreFast(MapLib.RasterDataTypes.Float, "Elevations " + info)
+                MapLib.RasterStoreFast elevRaster = new MapLib.RasterStoreFast(MapLib.RasterDataTypes.Single, "Elevations " + info)
                 {
                     Envelope = elevationEnvelope,
                     Grid = elevGrid,
@@ -637,7 +637,7 @@ namespace ControlGradeDesign.HelperCode
                     UTMZone = _utmZone,
                     UTMNS = _utmZoneNs,
                 };
-                MapLib.RasterStoreFast designRaster = new MapLib.RasterStoreFast(MapLib.RasterDataTypes.Float, "Design " + info)
+                MapLib.RasterStoreFast designRaster = new MapLib.RasterStoreFast(MapLib.RasterDataTypes.Single, "Design " + info)
                 {
                     Envelope = designEnvelope,
                     Grid = designGrid,
@@ -645,8 +645,8 @@ namespace ControlGradeDesign.HelperCode
                     UTMZone = _utmZone,
                     UTMNS = _utmZoneNs,
                 };
-                elevation = new ElevationLayerVariables(elevRaster){DisplayName = "Elevations " + info, SurfaceType = SurfaceType.Natural};
-                design = new ElevationLayerVariables(designRaster){DisplayName = "Design " + info, SurfaceType = SurfaceType.Design};
+                elevation = new ElevationLayerVariables(elevRaster){DisplayName = "Elevations " + info, SurfaceType = SurfaceType.OriginalSurface};
+                design = new ElevationLayerVariables(designRaster){DisplayName = "Design " + info, SurfaceType = SurfaceType.DesignSurface};
             }
             summariseAnomalies(firstLine, anomalies, anomalyCount, anomalyLines, anomalyReasons, badLines);
         }
@@ -901,7 +901,7 @@ namespace ControlGradeDesign.HelperCode
             double left = 0, top = 0, right = 0, bottom = 0;
             foreach (RegionPolygon poly in regionLayer.Polygons)
             {
-                poly.GetExtent(regionLayer.Vertices, ref left, ref top, ref right, ref bottom);
+                poly.GetExtent(regionLayer.Vertices, out left, out top, out right, out bottom);
                 double cx = (left + right) / 2;
                 double cy = (top + bottom) / 2;
                 double dx = center.X - cx;

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Xml;
-using ControlGradeDesign.DotSpatialHelpers;
+using DotSpatialHelpers;
 using ControlGradeDesign.HelperCode;
 using ControlGradeDesign.HelperCode.LandXML;
 using CommonLib.HelperCode;
@@ -83,7 +83,7 @@ namespace ControlGradeDesign.HelperCode
             {
                 const int LinesToRead = 200;
 
-                var first200 = FileIoHelpers.ReadFirstNLinesFromTextFile(filename, LinesToRead, out var bytes);
+                var first200 = FileIoHelpers.ReadFirstNLinesFromTextFile(filename, LinesToRead, out string bytes);
 
                 using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(bytes)))
                 {
@@ -445,6 +445,16 @@ namespace ControlGradeDesign.HelperCode
             }
 
             return retList;
+        }
+
+        /// <summary>
+        /// The surfaces, followed by the boundary layers of their additive boundaries.
+        /// </summary>
+        public override List<LayerVariables> ReadElevationsAndOtherStuffIntoLayers(string path, SerializableGridLayer.GridStringFormats floatingPointPrecision, int utmZone, string utmNs, ProjectionInfo projection, double pixelSize, System.ComponentModel.ProgressChangedEventHandler progressCallback, System.Threading.CancellationToken cancellationToken)
+        {
+            var layers = base.ReadElevationsAndOtherStuffIntoLayers(path, floatingPointPrecision, utmZone, utmNs, projection, pixelSize, progressCallback, cancellationToken);
+            layers?.AddRange(produceIndidentals(path, projection, pixelSize));
+            return layers;
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
 using CommonLib.HelperCode;
 using System;
+using System.Threading.Tasks;
+using UnlockLib;
 
 namespace ControlGradeDesign.HelperCode
 {
@@ -19,23 +21,23 @@ namespace ControlGradeDesign.HelperCode
 
         public void SetFor(DateTime licenseExpiry, bool previewMode)
         {
-            // A feature is On if the licence runs until or past its release date, Preview if it
-            // does not but preview mode is set, and Off otherwise.
+            // A feature is Enabled if the licence runs until or past its release date, Disabled
+            // (shown, not usable) if it does not but preview mode is set, and Hidden otherwise.
             Permission allowAfter(DateTime releaseDate)
             {
                 if (licenseExpiry >= releaseDate)
                 {
-                    return Permission.On;
+                    return Permission.Enabled;
                 }
                 else if (previewMode)
                 {
-                    return Permission.Preview;
+                    return Permission.Disabled;
                 }
-                return Permission.Off;
+                return Permission.Hidden;
             }
 
             // Since DateTime.MinValue is never later than any expiry, AdvancedFeatures is always
-            // On.
+            // Enabled.
             DateTime advReleaseDate = DateTime.MinValue;
             DateTime ultimateReleaseDate2022v1 = new DateTime(2022, 11, 1);
 
@@ -43,10 +45,26 @@ namespace ControlGradeDesign.HelperCode
             Ultimate2022v1 = allowAfter(ultimateReleaseDate2022v1);
         }
 
+        /// <summary>
+        /// Asks the licence server about the stored credentials: true when the licence is not
+        /// registered there, false when it is, null when nothing is known (no domain stored, or a
+        /// server error).
+        /// </summary>
+        public static async Task<bool?> QueryUnregistered()
+        {
+            var credentials = Windows.CredentialsWindow.loadCredentialsFromDisk();
+            if (string.IsNullOrEmpty(credentials.Domain))
+            {
+                return null;
+            }
+            var apiResponse = await WordpressLicenceAPI.StatusCheckAsync(credentials);
+            return apiResponse.IsServerError ? (bool?)null : !apiResponse.IsSuccess;
+        }
+
         Permission _advancedFeatures;
         public Permission AdvancedFeatures { get => _advancedFeatures; set => setValue(ref _advancedFeatures, value); }
 
-        Permission _ultimate2022v1 = Permission.On;
+        Permission _ultimate2022v1 = Permission.Enabled;
         public Permission Ultimate2022v1 { get => _ultimate2022v1; set => setValue(ref _ultimate2022v1, value); }
     }
 }

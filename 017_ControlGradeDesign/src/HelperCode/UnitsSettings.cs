@@ -11,14 +11,14 @@ namespace ControlGradeDesign.HelperCode
         /// Has no initializer, so it starts at the AreaTypes member whose value is zero.
         /// </summary>
         public AreaTypes AreaType { get; set; }
-        public SolidVolumeTypes VolumeType { get; set; } = SolidVolumeTypes.CubicYd;
-        public LengthTypes LengthType { get; set; } = LengthTypes.Inch;
+        public SolidVolumeTypes VolumeType { get; set; } = SolidVolumeTypes.CubicYards;
+        public LengthTypes LengthType { get; set; } = LengthTypes.Inches;
         /// <summary>
         /// Reuses LengthTypes but defaults to a different unit than LengthType. The two can be set
         /// independently.
         /// </summary>
-        public LengthTypes WaterDepthType { get; set; } = LengthTypes.Millimeter;
-        public LiquidVolumeTypes IrrigationVolumeType { get; set; } = LiquidVolumeTypes.Millimeter;
+        public LengthTypes WaterDepthType { get; set; } = LengthTypes.Millimeters;
+        public LiquidVolumeTypes IrrigationVolumeType { get; set; } = LiquidVolumeTypes.MegaLiters;
 
     }
 }

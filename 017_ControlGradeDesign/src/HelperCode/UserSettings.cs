@@ -1,4 +1,3 @@
-using ControlMultiSlice.HelperCode;
 using JdEicHelpers;
 using System;
 using System.Xml.Serialization;

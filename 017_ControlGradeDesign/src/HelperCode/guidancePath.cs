@@ -17,7 +17,7 @@ namespace ControlGradeDesign.HelperCode
         private string _farm = "Default Farm";
         private string _field = "Default Field";
         private string _curveType = "AB Curve";
-        private SystemType _displayType = SystemType.JD;
+        private SystemType _displayType = SystemType.GS3_2630;
         private string _profile = "Default Field";
 
         public string Client

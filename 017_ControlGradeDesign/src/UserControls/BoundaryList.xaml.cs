@@ -276,7 +276,7 @@ namespace ControlGradeDesign.UserControls
             {
                 foreach(var boundary in multiBoundary.Boundaries)
                 {
-                    result.AddRange(boundary.SingleBoundaryToRingList());
+                    result.AddRange(SingleBoundaryHelpers.SingleBoundaryToRingList(boundary));
                 }
             }
             return result;

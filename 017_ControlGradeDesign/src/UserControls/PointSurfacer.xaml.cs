@@ -111,21 +111,16 @@ namespace ControlGradeDesign.UserControls
         {
             switch (e.Tool)
             {
-                case ToolTypes.Backwards:
-                    mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.Standard;
+                case ToolTypes.Arrow:
+                    mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.Default;
                     break;
 
-                case ToolTypes.Query:
-                    onMapperToolSelected();
-                    mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.Query;
-                    break;
-
-                case ToolTypes.Pan:
+                case ToolTypes.Hand:
                     onMapperToolSelected();
                     mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.Pan;
                     break;
 
-                case ToolTypes.MapFull:
+                case ToolTypes.Expand:
                     mapper.ZoomToFullExtent(false);
                     break;
 
@@ -133,24 +128,24 @@ namespace ControlGradeDesign.UserControls
                     mapper.ShowCrosshairs = !mapper.ShowCrosshairs;
                     break;
 
-                case ToolTypes.Camera:
+                case ToolTypes.FileCapture:
                     mapper.SaveGeoreferencedSnapShot("Snapshot");
                     break;
 
-                case ToolTypes.KMZGoogle:
+                case ToolTypes.GoogleEarth:
                     mapper.ExportKmz();
                     break;
 
-                case ToolTypes.RotateLeft:
+                case ToolTypes.Rotate:
                     mapper.MapRotation = AngleCalcs.AngleAdd(mapper.MapRotation, 90);
                     break;
 
-                case ToolTypes.MapSnap:
+                case ToolTypes.SelectPoints:
                     onMapperToolSelected();
-                    mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.RegionSelectSnap;
+                    mapper.TypeOfCursor = Mapper.HelperCode.MappingCursorType.InspectBox;
                     break;
 
-                case ToolTypes.MapLayers:
+                case ToolTypes.ToggleLayers:
                     mapper.ToggleLayerWindow();
                     break;
             }
@@ -249,11 +244,11 @@ namespace ControlGradeDesign.UserControls
                 // selects path surfacing, and any other value falls back to TIN.
                 if (e.Parameter.ToString() == "Path")
                 {
-                    await surfaceAcrossBoundariesAsync(SurfaceMethod.PathWithCopy);
+                    await surfaceAcrossBoundariesAsync(SurfaceMethod.NearestNeighbour);
                 }
                 else
                 {
-                    await surfaceAcrossBoundariesAsync(SurfaceMethod.TINInterpolation);
+                    await surfaceAcrossBoundariesAsync(SurfaceMethod.NearestThree);
                 }
             }
             finally
@@ -698,7 +693,7 @@ namespace ControlGradeDesign.UserControls
             // When no boundary applies, TIN is clipped to a concave hull of the points, built with
             // a search distance of five times SearchRadius. For example, a radius of 50 gives 250.
             // At 500,000 points or more the hull is skipped and the TIN is left unclipped.
-            if (surfaceMethod == SurfaceMethod.TINInterpolation && rings.Count == 0 && Points.Points.Count < 500000)
+            if (surfaceMethod == SurfaceMethod.NearestThree && rings.Count == 0 && Points.Points.Count < 500000)
             {
                 var concaveHull = MapLib.ConcaveHull.ConcaveHull.GenerateHull(points2D, SearchRadius * 5, CancellationToken.None);
                 rings.Add(concaveHull);
@@ -712,9 +707,9 @@ namespace ControlGradeDesign.UserControls
             var surfaceGenerationSettings = new SurfaceCreation
             {
                 SurfaceMethod = surfaceMethod,
-                SearchRadius = surfaceMethod == SurfaceMethod.TINInterpolation ? SearchRadius : PathWidth / 2,
-                ExtrapolationDistance = surfaceMethod == SurfaceMethod.TINInterpolation ? 0 : PathWidth / 2,
-                Boundaries = surfaceMethod == SurfaceMethod.TINInterpolation ? rings : null,
+                SearchRadius = surfaceMethod == SurfaceMethod.NearestThree ? SearchRadius : PathWidth / 2,
+                ExtrapolationDistance = surfaceMethod == SurfaceMethod.NearestThree ? 0 : PathWidth / 2,
+                Boundaries = surfaceMethod == SurfaceMethod.NearestThree ? rings : null,
                 PixelSize = SurfacePixelSize,
                 LayerNamePrefix = SURFACELAYERNAME
             };
@@ -722,7 +717,7 @@ namespace ControlGradeDesign.UserControls
             IEnumerable<IEnumerable<XYZPoint>> groupedPolylines = null;
             var pointStore = Points;
 
-            if (surfaceMethod != SurfaceMethod.TINInterpolation)
+            if (surfaceMethod != SurfaceMethod.NearestThree)
             {
                 // Points closer than the separation are grouped into one line. Each segment is
                 // then capped at a quarter of the path width so the path band has no gaps. For

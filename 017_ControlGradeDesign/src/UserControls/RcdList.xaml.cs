@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using JdEicHelpers;
 using CommonLib.HelperCode;
-using MapperToolbar.Enums;
 using System.Windows.Threading;
 
 namespace ControlGradeDesign.UserControls

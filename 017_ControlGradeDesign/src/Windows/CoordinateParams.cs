@@ -26,7 +26,7 @@ namespace ControlGradeDesign.Windows
 			set => SetValue(GenericCoordinateSystemTypesProperty, value);
 		}
 
-		public static readonly DependencyProperty LocalProjectionTypeProperty = DependencyProperty.Register(nameof(LocalProjectionType), typeof(LocalProjectionTypes), typeof(CoordinateParams), new PropertyMetadata(LocalProjectionTypes.Area));
+		public static readonly DependencyProperty LocalProjectionTypeProperty = DependencyProperty.Register(nameof(LocalProjectionType), typeof(LocalProjectionTypes), typeof(CoordinateParams), new PropertyMetadata(LocalProjectionTypes.LambertAzimuthalEqualArea));
 
 		public LocalProjectionTypes LocalProjectionType
 		{
@@ -208,7 +208,7 @@ namespace ControlGradeDesign.Windows
 				// and the hemisphere. utmNs "S" picks southern and any other value picks northern.
 				// With no match the projection chosen by the cascade stays selected.
 				var selected = Projections.Where(p => p.Projection.Zone == utmZone
-					&& p.Projection.GeographicInfo.Datum.Spheroid.KnownEllipsoid == Proj4Ellipsoid.WGS84_1984
+					&& p.Projection.GeographicInfo.Datum.Spheroid.KnownEllipsoid == Proj4Ellipsoid.WGS_1984
 					&& p.Projection.Transform.Name == "Transverse_Mercator"
 					&& p.Projection.IsSouth.Equals(utmNs == "S")).FirstOrDefault();
 				if (selected != null)
@@ -220,7 +220,7 @@ namespace ControlGradeDesign.Windows
 			{
 				// A zone of zero or less falls back to zone 15 north on WGS 84.
 				var selected = Projections.Where(p => p.Projection.Zone == 15
-					&& p.Projection.GeographicInfo.Datum.Spheroid.KnownEllipsoid == Proj4Ellipsoid.WGS84_1984
+					&& p.Projection.GeographicInfo.Datum.Spheroid.KnownEllipsoid == Proj4Ellipsoid.WGS_1984
 					&& p.Projection.Transform.Name == "Transverse_Mercator"
 					&& p.Projection.IsSouth == false).FirstOrDefault();
 				if (selected != null)

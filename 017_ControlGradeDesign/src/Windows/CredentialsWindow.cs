@@ -123,7 +123,7 @@ namespace ControlGradeDesign.Windows
          }
 
          credentials.UnlockCode = credentials.UnlockCode.Trim();
-         string errormessage = UnlockCodeHelper.ValidateCode(credentials.UnlockCode, SolroraSoftwareNames.TCI);
+         string errormessage = UnlockCodeHelper.ValidateCode(credentials.UnlockCode, SolroraSoftwareNames.SOLRORADesign1);
          if (!string.IsNullOrWhiteSpace(errormessage))
          {
             return errormessage;
@@ -304,7 +304,7 @@ namespace ControlGradeDesign.Windows
          {
             var jsonCreds = CryptoHelpers.EncryptString(JsonConvert.SerializeObject(credentials), UnlockCodeHelper.CalculatedMachineId);
             File.WriteAllText(UNLOCKFILELOCATION, jsonCreds);
-            if (!credentials.IsActive(SolroraSoftwareNames.TCI))
+            if (!credentials.IsActive(SolroraSoftwareNames.SOLRORADesign1))
             {
                File.Delete(UNLOCKFILELOCATIONOLD);
             }
@@ -332,7 +332,7 @@ namespace ControlGradeDesign.Windows
          }
 
          var credentials = loadCredentialsFromDisk();
-         var resultOk = credentials.IsActive(SolroraSoftwareNames.TCI);
+         var resultOk = credentials.IsActive(SolroraSoftwareNames.SOLRORADesign1);
          if (!resultOk)
          {
             return false;

@@ -1,5 +1,5 @@
 using ControlLayerManagement.Models;
-using CommonLib.DotSpatialHelpers;
+using DotSpatialHelpers;
 using DotSpatial.Projections;
 using g3;
 using CommonLib;
@@ -15,7 +15,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using CommonWindows;
-using netDxf.Header;
 using Brushes=System.Windows.Media.Brushes;
 using Point=System.Windows.Point;
 using Shapes=System.Windows.Shapes;
@@ -550,7 +549,7 @@ namespace ControlGradeDesign.Windows
       {
         foreach (var marker in rangeOfmarkers.ExportMarkers())
         {
-          netDxf.Entities.Point pointPos = new netDxf.Entities.Point(marker.Position.X, marker.Position.Y, marker.Position.Z)
+          netDxf.Entities.Point pointPos = new netDxf.Entities.Point(marker.Location.X, marker.Location.Y, marker.Value)
           {
             Color = AciColor.Default
           };

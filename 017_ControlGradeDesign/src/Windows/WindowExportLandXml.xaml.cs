@@ -18,16 +18,12 @@ using DotSpatial.Projections;
 using Microsoft.Win32;
 
 using MapLib;
-using MapLib.Widgets.HillshadeMap;
 
-using MapperControls.MapUtilities;
 
 using g3;
 using ControlLayerManagement;
 using DotSpatialHelpers;
 
-using MapLib.Widgets;
-using MapperControls.MapUtilities.Models;
 using System.Xml;
 
 
@@ -246,7 +242,7 @@ namespace ControlGradeDesign.Windows
                 {
                     try
                     {
-                        List<IEnumerable<Point3D>> listOfPoints = elevationLayers.Select((lv) => lv?.GridPointsToPoints3D(CsvExportMode.FlatTerrainPointCloud)).ToList();
+                        List<IEnumerable<Point3D>> listOfPoints = elevationLayers.Select((lv) => lv?.GridPointsToPoints3D(CsvExportMode.Utm, null)).ToList();
 
                         if (listOfPoints.Any((points) => (points?.Any()).GetValueOrDefault()))
                         {
@@ -474,31 +470,11 @@ namespace ControlGradeDesign.Windows
 
                     switch (variable.SurfaceType)
                     {
-                        case SurfaceType.Existing:
+                        case SurfaceType.OriginalSurface:
                             writer.WriteAttributeString("state", "existing");
                             break;
-                        case SurfaceType.Design:
+                        case SurfaceType.DesignSurface:
                             writer.WriteAttributeString("state", "proposed");
-                            break;
-                        case SurfaceType.Brown:
-                            break;
-                        case SurfaceType.Blue:
-                            break;
-                        case SurfaceType.Orange:
-                            break;
-                        case SurfaceType.White:
-                            break;
-                        case SurfaceType.Magenta:
-                            break;
-                        case SurfaceType.Yellow:
-                            break;
-                        case SurfaceType.Cyan:
-                            break;
-                        case SurfaceType.Green:
-                            break;
-                        case SurfaceType.TFRedVertex:
-                            break;
-                        case SurfaceType.TFBrownReturnEdge:
                             break;
                         default:
                             break;

@@ -23,7 +23,6 @@ using System.Windows.Threading;
 using System.Diagnostics.CodeAnalysis;
 using Ionic.Zip;
 using System.ComponentModel;
-using ControlGradeDesign.Modals.Common;
 using GradeDesignProjectVariables;
 
 namespace ControlGradeDesign.Windows
@@ -528,7 +527,7 @@ namespace ControlGradeDesign.Windows
             sbBody.AppendLine("====");
             sbBody.AppendLine("OS");
             sbBody.AppendLine("====");
-            sbBody.AppendLine(SystemHelpers.OsProfile.OSName());
+            sbBody.AppendLine(CommonLib.HelperCode.SystemHelpers.OsProfile.OSName());
             sbBody.AppendLine($"Platform: {os.Platform.ToString()}");
             sbBody.AppendLine($"ServicePack: {os.ServicePack}");
             sbBody.AppendLine($"OS Version: {os.Version.ToString()}");

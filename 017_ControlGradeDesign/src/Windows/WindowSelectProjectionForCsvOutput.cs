@@ -10,6 +10,7 @@ using DotSpatial.Projections;
 using CommonLib.HelperCode;
 using CommonLib;
 using CommonWindows.HelperCode;
+using ElevationCsvLib;
 
 namespace ControlGradeDesign.Windows
 {
@@ -55,7 +56,7 @@ namespace ControlGradeDesign.Windows
 
         public static readonly DependencyProperty LocalProjectionTypeProperty =
           DependencyProperty.Register("LocalProjectionType", typeof(LocalProjectionTypes),
-          typeof(WindowSelectProjectionForCsvOutput), new PropertyMetadata(LocalProjectionTypes.Mine));
+          typeof(WindowSelectProjectionForCsvOutput), new PropertyMetadata(LocalProjectionTypes.TranverseMercator));
 
 
         /// <summary>
@@ -508,11 +509,11 @@ namespace ControlGradeDesign.Windows
                         // culture would produce a string Proj4 cannot parse.
                         projectionString = "+proj=ortho +datum=WGS84 +lat_0=" + benchmarkLatitude.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + benchmarkLongitude.ToString(CultureInfo.InvariantCulture) + " +x_0=" + projectionEasting.ToString(CultureInfo.InvariantCulture) + " +y_0=" + projectionNorthing.ToString(CultureInfo.InvariantCulture) + " +units=" + unitLabel + " +no_defs";
                         break;
-                    case LocalProjectionTypes.Lambert:
+                    case LocalProjectionTypes.LambertAzimuthalEqualArea:
                         projectionString = "+proj=laea +datum=WGS84 +lat_0=" + benchmarkLatitude.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + benchmarkLongitude.ToString(CultureInfo.InvariantCulture) + " +x_0=" + projectionEasting.ToString(CultureInfo.InvariantCulture) + " +y_0=" + projectionNorthing.ToString(CultureInfo.InvariantCulture) + " +units=" + unitLabel + " +no_defs";
                         break;
-                    // Mine and any unlisted type both use transverse Mercator.
-                    case LocalProjectionTypes.Mine:
+                    // Transverse Mercator is also the fallback for any unlisted type.
+                    case LocalProjectionTypes.TranverseMercator:
                     default:
                         projectionString = "+proj=tmerc +datum=WGS84 +lat_0=" + benchmarkLatitude.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + benchmarkLongitude.ToString(CultureInfo.InvariantCulture) + " +x_0=" + projectionEasting.ToString(CultureInfo.InvariantCulture) + " +y_0=" + projectionNorthing.ToString(CultureInfo.InvariantCulture) + " +units=" + unitLabel + " +no_defs";
                         break;

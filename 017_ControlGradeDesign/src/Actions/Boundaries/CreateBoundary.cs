@@ -1,6 +1,5 @@
 using System;
 using CommonLib.HelperCode;
-using CommonLib.IO;
 using ControlLayerManagement.Models;
 using ScriptableActions;
 using VectorStructures.Boundaries;
@@ -92,7 +91,7 @@ namespace ControlGradeDesign.Actions.Boundaries
 
             // AddBoundary returns null on failure and leaves the reason in CreateBoundaryError for
             // the caller.
-            _newSingleBoundary = layer.AddBoundary(_coordinates, ref CreateBoundaryError);
+            _newSingleBoundary = layer.AddBoundary(_coordinates, out CreateBoundaryError);
             if (_newSingleBoundary == null)
             {
                 return false;

@@ -62,7 +62,7 @@ namespace ControlGradeDesign.Actions.Boundaries
             MultiBoundary multiBoundary = _resultLayer.MultiBoundary;
             // Merge returns the boundaries it added to the first layer, or null on failure, with
             // the reason left in MergeErrors.
-            _addedBoundaries = _resultLayer.Merge(_layers, IgnoreGeometryValidity, ref MergeErrors);
+            _addedBoundaries = _resultLayer.Merge(_layers, IgnoreGeometryValidity, out MergeErrors);
             if (_addedBoundaries == null)
             {
                 return false;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using ControlLayerManagement.Models;
 using ScriptableActions;
-using VectorStructures.Segment.Interfaces;
 
 namespace ControlGradeDesign.Actions.Boundaries
 {

@@ -64,13 +64,13 @@ namespace ControlGradeDesign.Actions.Geometry {
 
       // Validity is checked before the move so a shape that was already invalid can still be
       // edited without being reverted.
-      bool geoValid = _geometryLayer.IsGeometryValid() == HelperCode.GeometryValidityErrors.GE_Valid;
+      bool geoValid = _geometryLayer.IsGeometryValid() == CommonLib.HelperCode.GeometryValidityErrors.None;
 
       _geometryLayer.MoveVertex(_vertexIndex, _featureIndex, _newCoordinates);
 
       // Only a change from valid to invalid is refused; the vertex is put back and false is
       // returned.
-      if (geoValid && _geometryLayer.IsGeometryValid() != HelperCode.GeometryValidityErrors.GE_Valid) {
+      if (geoValid && _geometryLayer.IsGeometryValid() != CommonLib.HelperCode.GeometryValidityErrors.None) {
         _geometryLayer.MoveVertex(_vertexIndex, _featureIndex, previousCoordinates); // undo
         return false;
       }

@@ -9,7 +9,6 @@ using CommonLib.HelperCode;
 using GeoImageLib;
 using MapLib;
 using VelroRa.HelperCode;
-using PCTvLib.HelperCode;
 using ScriptableActions;
 using VectorStructures.Boundaries;
 using VectorStructures.Helpers;
@@ -48,7 +47,7 @@ namespace ControlGradeDesign.Actions.Layers
         /// The last dataUnits that the user selected in the dialog.  Unlike the
         /// KnownDataUnits, this is persisted after the dialog is closed until the end of the program
         /// </summary>
-        private static Units _lastSelectedUnits = Units.Meters;
+        private static ControlGradeDesign.Actions.Surfaces.Units _lastSelectedUnits = ControlGradeDesign.Actions.Surfaces.Units.Meters;
         #endregion
 
         /// <summary>
@@ -258,7 +257,7 @@ namespace ControlGradeDesign.Actions.Layers
         {
             if (_openAs == 0)
             {
-                if (_overlay) { elevations.SurfaceType = SurfaceType.Overlay; }
+                if (_overlay) { elevations.SurfaceType = SurfaceType.OverlaySurface; }
 
                 _layersAdded.Add(elevations);
                 _layersCollection.Insert(0, elevations);
@@ -339,7 +338,7 @@ namespace ControlGradeDesign.Actions.Layers
                     // Meters or otherwise, is taken as the choice, and anything but Meters becomes
                     // FEET.
                     elevationUnitsWindow.ShowDialog();
-                    knownDataUnits = elevationUnitsWindow.DataUnits == Units.Meters ? "METERS" : "FEET";
+                    knownDataUnits = elevationUnitsWindow.DataUnits == ControlGradeDesign.Actions.Surfaces.Units.Meters ? "METERS" : "FEET";
                     _lastSelectedUnits = elevationUnitsWindow.DataUnits;
                 }
 

@@ -4,7 +4,6 @@ using System.Windows;
 using ControlLayerManagement.Models;
 using ControlOverlays.Models;
 using ScriptableActions;
-using VectorStructures.Mappers;
 
 namespace ControlGradeDesign.Actions.Overlays
 {

@@ -183,16 +183,16 @@ namespace ControlGradeDesign.Actions.Overlays
                 case GeometryValidityErrors.None:
                     issueDescription = "The imported geometries are problematic because... we're not sure why because :-|";
                     break;
-                case GeometryValidityErrors.SelfIntersections:
+                case GeometryValidityErrors.SelfIntersection:
                     issueDescription = "there is some self intersection activity going on.";
                     break;
-                case GeometryValidityErrors.Overlaps:
+                case GeometryValidityErrors.Overlap:
                     issueDescription = "there is some overlap activity going on.";
                     break;
-                case GeometryValidityErrors.InternalRings:
+                case GeometryValidityErrors.InternalRing:
                     issueDescription = "We can see there are some issues with internal rings.";
                     break;
-                case GeometryValidityErrors.Clockwise:
+                case GeometryValidityErrors.Winding:
                     issueDescription = "We can see there are some issues with this data due to winding direction.";
                     break;
             }

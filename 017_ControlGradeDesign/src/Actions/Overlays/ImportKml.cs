@@ -80,7 +80,7 @@ namespace ControlGradeDesign.Actions.Overlays
                         // On invalid geometry the user may press OK to import again without
                         // checks; Cancel falls through and keeps whatever layers the first attempt
                         // returned.
-                        if (geometryValidityErrors != GeometryValidityErrors.geom_still_valid &&
+                        if (geometryValidityErrors != GeometryValidityErrors.None &&
                             MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + " Do you want to proceed without geometry validity checks? (Weirdness may ensue).", "Merge Layers", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                             return importKmlAsBoundary(path, utmZone, utmNs, separateLayers, true);
                         break;
@@ -88,7 +88,7 @@ namespace ControlGradeDesign.Actions.Overlays
                 case LayerType.Region:
                 {
                     _newLayers = Import.ImportKmlAsRegion(path, utmZone, utmNs, separateLayers, ignoreGeometryValidity, out geometryValidityErrors);
-                    if (geometryValidityErrors != GeometryValidityErrors.geom_still_valid &&
+                    if (geometryValidityErrors != GeometryValidityErrors.None &&
                         MessageBox.Show(getValidationErrorMessage(geometryValidityErrors) + " Do you want to proceed without geometry validity checks? (Weirdness may ensue).", "Import Layers", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk) == MessageBoxResult.OK)
                         return importKmlAsBoundary(path, utmZone, utmNs, separateLayers, true);
                     break;
@@ -126,25 +126,25 @@ namespace ControlGradeDesign.Actions.Overlays
             string errorMsg = "";
             switch (geometryValidityErrors)
             {
-                case GeometryValidityErrors.geom_still_valid:
+                case GeometryValidityErrors.None:
                     errorMsg = "The imported geometries are problematic because... we're not sure why because :-|";
                     break;
-                case GeometryValidityErrors.self_intersection_1:
+                case GeometryValidityErrors.SelfIntersection:
                     errorMsg = "The imported geometries are problematic because there is some self intersection activity going on.";
                     break;
-                case GeometryValidityErrors.invalid_overlap:
+                case GeometryValidityErrors.Overlap:
                     errorMsg = "The imported geometries are problematic because there is some overlap activity going on.";
                     break;
-                case GeometryValidityErrors.invalid_internal_ring:
+                case GeometryValidityErrors.InternalRing:
                     errorMsg = "We can see there are some issues with internal rings.";
                     break;
-                case GeometryValidityErrors.invalid_winding:
+                case GeometryValidityErrors.Winding:
                     errorMsg = "We can see there are some issues with this data due to winding direction.";
                     break;
-                case GeometryValidityErrors.invalid_point:
+                case GeometryValidityErrors.InvalidPoints:
                     errorMsg = "The imported geometries are problematic because there are some invalid points.";
                     break;
-                case GeometryValidityErrors.has_empty_polygon:
+                case GeometryValidityErrors.EmptyPolygon:
 					errorMsg = "The imported geometries are problematic because there are some empty polygons.";
 					break;
             }

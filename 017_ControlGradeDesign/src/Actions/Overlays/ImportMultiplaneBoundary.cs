@@ -7,7 +7,6 @@ using ControlLayerManagement.Models;
 using ControlOverlays;
 using DotSpatial.Projections;
 using ScriptableActions;
-using VectorStructures.Mappers;
 
 namespace ControlGradeDesign.Actions.Overlays
 {

@@ -48,7 +48,7 @@ namespace ControlGradeDesign.Actions.Regions
 				if (layer.Clean(_threshold))
 				{
 					GeometryValidityErrors validityErrors = layer.IsGeometryValid();
-					if (validityErrors == GeometryValidityErrors.NoError)
+					if (validityErrors == GeometryValidityErrors.None)
 					{
 						// If a layer is listed twice and both cleans succeed, this Add throws on
 						// the duplicate key.

@@ -1,5 +1,4 @@
 using System;
-using CommonLib.IO;
 using ControlLayerManagement.Models;
 using ScriptableActions;
 

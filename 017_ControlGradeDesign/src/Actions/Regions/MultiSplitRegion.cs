@@ -33,7 +33,7 @@ namespace ControlGradeDesign.Actions.Regions
             _layersCollection = layersCollection;
             _coordinates = coordinates;
 
-            _Script = FormatScript(ARGUMENT_NAMES, new[] { layersCollection, coordinates });
+            _Script = FormatScript(ARGUMENT_NAMES, new object[] { layersCollection, coordinates });
 
             TargetCollection = _layersCollection;
             TargetItem = null;

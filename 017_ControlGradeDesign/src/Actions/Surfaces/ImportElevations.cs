@@ -38,7 +38,7 @@ namespace ControlGradeDesign.Actions.Surfaces
 			// Only DEM is read. Other formats pass the constructor but throw here.
 			switch (_format)
 			{
-				case SurfaceFileFormats.DEM: elevReader = new DemReader(); break;
+				case SurfaceFileFormats.Dem: elevReader = new DemReader(); break;
 				default:
 					throw new NotImplementedException("Format not yet supported");
 			}

@@ -18,10 +18,10 @@ namespace ControlGradeDesign.HelperCode.LandXML
 		/// </summary>
 		public bool Valid => Path?.CountIsGreaterOrEqualTo(3) ?? false;
 		/// <summary>
-		/// Only EdgeOfExtents and Island boundaries count as additive, and Void as subtractive.
+		/// Only Outer and Island boundaries count as additive, and Void as subtractive.
 		/// Each also needs a valid path.
 		/// </summary>
-		public bool ValidAdditive => (Type == SurfaceBoundaryType.EdgeOfExtents || Type == SurfaceBoundaryType.Island) && Valid;
+		public bool ValidAdditive => (Type == SurfaceBoundaryType.Outer || Type == SurfaceBoundaryType.Island) && Valid;
 		public bool ValidSubtractive => (Type == SurfaceBoundaryType.Void) && Valid;
 
 		public string DisplayName

@@ -23,6 +23,6 @@ namespace ControlGradeDesign.HelperCode.LandXML
 		/// <summary>
 		/// Every state except Proposed maps to Existing, and Proposed maps to Design.
 		/// </summary>
-		public SurfaceType StateToType => (State != StateType.Proposed) ? SurfaceType.Existing : SurfaceType.Design;
+		public SurfaceType StateToType => (State != StateType.Proposed) ? SurfaceType.OriginalSurface : SurfaceType.DesignSurface;
 	}
 }

@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using ControlGradeDesign;
+using JsonGridLib;
+using MapLib;
+using Xunit;
+
+namespace GradeDesign.Tests.ControlGradeDesign
+{
+    /// <summary>
+    /// The import command asks a reader for the UTM zone, then for its elevations; the elevations
+    /// come from the reader's read step, wrapped in an ElevationLayerVariables that Mono cannot
+    /// load (it holds WPF bitmaps). So each test writes a tiny file and goes through the read step.
+    /// Not here: LandXML (its zone check names MessageBox), Tordara, TCI and .gps (their layers
+    /// only), and LAS (read inside the main control).
+    /// </summary>
+    public class ElevationReaderTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "gd017-" + Guid.NewGuid().ToString("N"));
+
+        public ElevationReaderTests() => Directory.CreateDirectory(_folder);
+
+        public void Dispose() => Directory.Delete(_folder, true);
+
+        private string write(string name, string text)
+        {
+            var path = Path.Combine(_folder, name);
+            File.WriteAllText(path, text.Replace("\r", ""));
+            return path;
+        }
+
+        private static double[] values(RasterStore store) =>
+            store.GetGrid().Cast<double>().Where(v => v != store.NullValue).OrderBy(v => v).ToArray();
+
+        [Fact]
+        public void EsriAsciiGridGivesCornerExtentAndRowsFromTheTop()
+        {
+            var path = write("g.asc", "ncols 3\nnrows 2\nxllcorner 500000\nyllcorner 6000000\ncellsize 2\nNODATA_value -9999\n1 2 3\n4 -9999 6\n");
+            var store = new EsriAsciiGridReader().Read(path);
+
+            Assert.Equal(new Rect(500000, 6000000, 6, 4), store.Envelope);
+            var grid = store.GetGrid();
+            Assert.Equal(1, grid[0, 0]);
+            Assert.Equal(6, grid[2, 1]);
+            Assert.Equal(store.NullValue, grid[1, 1]);
+        }
+
+        [Fact]
+        public void XyzGridFindsCellSizeAndExtentFromThePoints()
+        {
+            var path = write("g.xyz", "x y z\n500000 6000000 10\n500002 6000000 11\n500004 6000000 12\n500000 6000002 13\n500002 6000002 14\n500004 6000002 15\n");
+            var reader = new XyzGridReader();
+            Assert.Equal(0, reader.GetUtmZone(path, out _, out _));
+            var samples = reader.Read(path);
+
+            Assert.Equal(6, samples.Count);
+            Assert.Equal(3, reader.Columns);
+            Assert.Equal(2, reader.Rows);
+            Assert.Equal(new Rect(499999, 5999999, 6, 4), reader.Extent);
+            Assert.Equal(15, samples.Last().Z);
+        }
+
+        [Fact]
+        public void SurferAsciiGridPutsTheFirstRowInTheSouth()
+        {
+            var path = write("g.grd", "DSAA\n3 2\n0 4\n0 2\n1 6\n1 2 3\n4 5 6\n");
+            var reader = new SurferGridReader();
+            var store = reader.Read(path);
+
+            Assert.Equal(2, reader.CellWidth);
+            var grid = store.GetGrid();
+            Assert.Equal(1, grid[0, 1]);
+            Assert.Equal(6, grid[2, 0]);
+        }
+
+        [Fact]
+        public void SurferAsciiGridWithAHeaderFieldMissingIsNotRead()
+        {
+            // the z range line holds one number instead of two
+            var path = write("bad.grd", "DSAA\n3 2\n0 4\n0 2\n1\n1 2 3\n4 5 6\n");
+            Assert.Null(new SurferGridReader().Read(path));
+        }
+
+        [Fact]
+        public void Srtm3TileIsPlacedByItsNameAndReprojectedToUtm()
+        {
+            // 1201 x 1201 big-endian samples of 100 m, one degree from 7E 45N
+            var bytes = new byte[1201 * 1201 * 2];
+            for (int i = 1; i < bytes.Length; i += 2) bytes[i] = 100;
+            var path = Path.Combine(_folder, "n45e007.hgt");
+            File.WriteAllBytes(path, bytes);
+
+            var store = new Srtm3DemReader().Read(path);
+
+            Assert.Equal(32, store.UTMZone);
+            Assert.Equal("N", store.UTMNS);
+            var centre = global::CommonLib.HelperCode.CoordsConvert.ConvertLlToUtm(new Point(7.5, 45.5), 32, "N");
+            Assert.True(store.Envelope.Contains(centre));
+            Assert.All(values(store), v => Assert.Equal(100, v));
+        }
+
+        [Fact]
+        public void Dxf3dFacesAreSampledOnTheirPlane()
+        {
+            // one square face rising 1 m per metre northwards
+            var path = write("f.dxf", "0\nSECTION\n2\nENTITIES\n0\n3DFACE\n8\n0\n10\n0\n20\n0\n30\n10\n11\n4\n21\n0\n31\n10\n12\n4\n22\n4\n32\n14\n13\n0\n23\n4\n33\n14\n0\nENDSEC\n0\nEOF\n");
+            var store = new Dxf3dFacesReader().Read(path, null, 1.0);
+
+            Assert.Equal(new Rect(0, 0, 4, 4), store.Envelope);
+            var v = values(store);
+            Assert.Equal(10.5, v.First(), 6);
+            Assert.Equal(13.5, v.Last(), 6);
+        }
+
+        [Fact]
+        public void JsonGridTakesItsZoneFromTheFile()
+        {
+            var written = new RasterStore(RasterDataTypes.Double, "levels") { Envelope = new Rect(500000, 6000000, 30, 20), SRID = 32756 };
+            written.SetGrid(new double[,] { { 1.5, 4 }, { 2, 5.25 }, { 3, 6 } });
+            var path = Path.Combine(_folder, "g.jsongrid");
+            JsonGridWrite.Write(written, path);
+
+            var reader = new JsonGridReader();
+            reader.GetUtmZone(path, out int zone, out string ns);
+            var store = reader.Read(path);
+
+            Assert.Equal(56, zone);
+            Assert.Equal("S", ns);
+            Assert.Equal(3, reader.Columns);
+            Assert.Equal(new Point(500000, 6000000), reader.XY0);
+            Assert.Equal(new[] { 1.5, 2, 3, 4, 5.25, 6 }, values(store));
+        }
+    }
+}
