@@ -587,8 +587,14 @@ namespace ControlGradeDesign
                 System.Windows.MessageBox.Show(_parentWindow, "Wait, there are no files present?");
                 return;
             }
-                        
-            readExtentsFromLas(filenames);
+
+            // Extents and geokeys, then a projection for each file; LasExtentJob goes on to the class reading.
+            var job = new LasExtentJob { worker = new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true }, filenames = filenames, owner = this };
+            job.worker.DoWork += job.DoWork;
+            job.worker.ProgressChanged += job.ProgressChanged;
+            job.worker.RunWorkerCompleted += job.RunWorkerCompleted;
+            BusyIndicationStatus.Start("Importing from LAS", true);
+            job.worker.RunWorkerAsync();
         }
 
         /// <summary>
@@ -672,7 +678,7 @@ namespace ControlGradeDesign
         
         /// <summary>
         /// Counts points per classification like readPointClassificationsFromLas, but shows no
-        /// summary and goes straight on to importAndFilterLidar.
+        /// summary and goes straight on to readLasClassifications (class approval, then importAndFilterLidar).
         /// </summary>
         private void readPointClassesFromLas(Dictionary<string, LasDetails> lasDetails)
         {
@@ -803,8 +809,8 @@ namespace ControlGradeDesign
                             }
                         }
 
-                        // Elevation reading starts only when the class tallies were understood.
-                        importAndFilterLidar(lasDetails);
+                        // Class approval and elevation reading start only when the class tallies were understood.
+                        readLasClassifications(lasDetails);
                     }
                     else
                     {
