@@ -180,11 +180,6 @@ namespace MapLib
             Grid = grid;
         }
 
-        public void SetGrid<T>(T[,] grid)
-        {
-            Grid = grid == null ? null : GridHelpers.ConvertGridType<T, double>(grid);
-        }
-
         public double GetGridCellValue(int x, int y)
         {
             return _grid[x, y];

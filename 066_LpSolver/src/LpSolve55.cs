@@ -15,7 +15,6 @@ namespace LpSolver
         public const int GE = 2;
         public const int EQ = 3;
 
-        public const int NOMEMORY = -2;
         public const int OPTIMAL = 0;
         public const int SUBOPTIMAL = 1;
         public const int INFEASIBLE = 2;

@@ -25,11 +25,8 @@ namespace DotSpatial.Data
         DataTable DataTable { get; }
         Extent Extent { get; }
         List<ShapeRange> ShapeIndices { get; }
-        ProjectionInfo Projection { get; set; }
         bool CanReproject { get; }
         void Reproject(ProjectionInfo targetProjection);
-        IFeature AddFeature(IBasicGeometry geometry);
-        void SaveAs(string fileName, bool overwrite);
         void Close();
     }
 
@@ -52,7 +49,6 @@ namespace DotSpatial.Data
         public DataTable DataTable { get; } = new DataTable();
         public ProjectionInfo Projection { get; set; }
         public CoordinateType CoordinateType { get; set; }
-        public string Filename { get; set; }
 
         public bool CanReproject => Projection != null && Projection.IsValid;
 
@@ -112,7 +108,6 @@ namespace DotSpatial.Data
             if (!overwrite && File.Exists(fileName))
                 throw new IOException("The file '" + fileName + "' already exists.");
             ShapefileIo.Write(this, fileName);
-            Filename = fileName;
         }
 
         public void Close()
@@ -136,7 +131,7 @@ namespace DotSpatial.Data
     {
         public static Shapefile OpenFile(string fileName)
         {
-            var shapefile = new Shapefile { Filename = fileName };
+            var shapefile = new Shapefile();
             ShapefileIo.Read(shapefile, fileName);
             return shapefile;
         }

@@ -76,10 +76,6 @@ namespace DotSpatial.Data
 
         public List<PartRange> Parts { get; }
 
-        public int NumParts => Parts.Count;
-
-        public int NumPoints => Parts.Sum(p => p.NumVertices);
-
         private static IEnumerable<IList<Coordinate>> PartsOf(IBasicGeometry geometry)
         {
             switch (geometry)
@@ -110,7 +106,6 @@ namespace DotSpatial.Data
         IList<Coordinate> Coordinates { get; }
         DataRow DataRow { get; set; }
         ShapeRange ShapeIndex { get; }
-        FeatureType FeatureType { get; }
     }
 
     public class Feature : IFeature
@@ -131,21 +126,6 @@ namespace DotSpatial.Data
         public DataRow DataRow { get; set; }
 
         public ShapeRange ShapeIndex => _shapeIndex ?? (_shapeIndex = new ShapeRange(BasicGeometry, RecordNumber));
-
-        public FeatureType FeatureType
-        {
-            get
-            {
-                switch (BasicGeometry)
-                {
-                    case Point _: return FeatureType.Point;
-                    case MultiPoint _: return FeatureType.MultiPoint;
-                    case Polygon _:
-                    case MultiPolygon _: return FeatureType.Polygon;
-                    default: return FeatureType.Line;
-                }
-            }
-        }
     }
 
     public interface IFeatureList : IList<IFeature>

@@ -68,8 +68,6 @@ namespace DotSpatial.Topology
 
         /// <summary>The first coordinate, or null for an empty geometry.</summary>
         public Coordinate Coordinate => Coordinates.FirstOrDefault();
-
-        public int NumPoints => Coordinates.Count;
     }
 
     public class Point : BasicGeometry

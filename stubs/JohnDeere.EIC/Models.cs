@@ -243,7 +243,6 @@ namespace JohnDeere.EIC.Models.RCD.Spatial
 
     public interface ILeveeTrackData
     {
-        Guid ID { get; }
         string Name { get; }
         int NumberOfSegments { get; set; }
         ISpatialPoint APoint { get; }
@@ -269,7 +268,6 @@ namespace JohnDeere.EIC.Models.RCD.Spatial
 
     public interface ILeveeTrack
     {
-        Guid ID { get; }
         DateTime LastModified { get; }
         string FileName { get; }
         ISpatialPoint RefPoint { get; }

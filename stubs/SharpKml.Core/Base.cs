@@ -12,10 +12,6 @@ namespace SharpKml.Base
     /// <summary>A KML coordinate.</summary>
     public class Vector
     {
-        public Vector()
-        {
-        }
-
         public Vector(double latitude, double longitude)
         {
             Latitude = latitude;

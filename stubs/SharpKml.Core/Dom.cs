@@ -408,11 +408,6 @@ namespace SharpKml.Dom
         {
         }
 
-        public CoordinateCollection(IEnumerable<Vector> points)
-        {
-            _points.AddRange(points);
-        }
-
         public int Count => _points.Count;
         public bool IsReadOnly => false;
         public void Add(Vector item) => _points.Add(item);

@@ -5,7 +5,6 @@ namespace System.Windows.Controls.DataVisualization
     public enum Unit
     {
         Pixels,
-        Degrees,
     }
 
     /// <summary>A length with its unit, as axes take positions.</summary>
@@ -14,11 +13,8 @@ namespace System.Windows.Controls.DataVisualization
         public UnitValue(double value, Unit unit)
         {
             this.Value = value;
-            this.Unit = unit;
         }
 
         public double Value { get; }
-
-        public Unit Unit { get; }
     }
 }

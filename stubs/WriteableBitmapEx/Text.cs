@@ -11,14 +11,12 @@ namespace System.Windows.Media.Imaging
             EmSize = emsize;
             IsBold = isbold;
             IsItalic = isitalic;
-            IsClearType = cleartype;
         }
 
         public string FontName { get; }
         public int EmSize { get; }
         public bool IsBold { get; }
         public bool IsItalic { get; }
-        public bool IsClearType { get; }
     }
 
     public class GlyphFont

@@ -16,15 +16,6 @@ namespace Xceed.Wpf.Toolkit
 
     public class SpinEventArgs : RoutedEventArgs
     {
-        public SpinEventArgs(SpinDirection direction, bool usingMouseWheel)
-        {
-            Direction = direction;
-            UsingMouseWheel = usingMouseWheel;
-        }
-
-        public SpinDirection Direction { get; }
-
-        public bool UsingMouseWheel { get; }
     }
 
     public class DoubleUpDown : TextBox
@@ -141,15 +132,15 @@ namespace Xceed.Wpf.Toolkit
             AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((s, e) =>
             {
                 if ((e.OriginalSource as RepeatButton)?.Tag is SpinDirection direction)
-                    spin(direction, false);
+                    spin(direction);
             }));
         }
 
-        private void spin(SpinDirection direction, bool usingMouseWheel)
+        private void spin(SpinDirection direction)
         {
             if (IsReadOnly || !IsEnabled)
                 return;
-            Spinned?.Invoke(this, new SpinEventArgs(direction, usingMouseWheel));
+            Spinned?.Invoke(this, new SpinEventArgs());
             double step = (Increment ?? 1.0) * (direction == SpinDirection.Increase ? 1 : -1);
             double next = (Value ?? 0.0) + step;
             if (Minimum.HasValue && next < Minimum.Value) next = Minimum.Value;
@@ -161,7 +152,7 @@ namespace Xceed.Wpf.Toolkit
         {
             if (e.Key == Key.Up || e.Key == Key.Down)
             {
-                spin(e.Key == Key.Up ? SpinDirection.Increase : SpinDirection.Decrease, false);
+                spin(e.Key == Key.Up ? SpinDirection.Increase : SpinDirection.Decrease);
                 e.Handled = true;
                 return;
             }
@@ -175,7 +166,7 @@ namespace Xceed.Wpf.Toolkit
             base.OnMouseWheel(e);
             if (!e.Handled && IsKeyboardFocusWithin)
             {
-                spin(e.Delta > 0 ? SpinDirection.Increase : SpinDirection.Decrease, true);
+                spin(e.Delta > 0 ? SpinDirection.Increase : SpinDirection.Decrease);
                 e.Handled = true;
             }
         }

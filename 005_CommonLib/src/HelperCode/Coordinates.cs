@@ -81,9 +81,6 @@ namespace CommonLib.HelperCode
     /// </summary>
     public enum SRIDCode : int
     {
-        Undefined = 0,
-        WGS84 = 4326,
-        WGS84_UTM_North = 32600,
-        WGS84_UTM_South = 32700
+        Undefined = 0
     }
 }

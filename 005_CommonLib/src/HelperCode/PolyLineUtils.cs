@@ -451,11 +451,6 @@ namespace CommonLib.HelperCode
             return (nearest, (points[indexOfStartOfSegment], points[end]));
         }
 
-        public static (Point pointOnLine, (XYZPoint start, XYZPoint end) segment) GetNearestPointAndSegmentOnLine(this IEnumerable<XYZPoint> line, Point p)
-        {
-            return line.GetNearestPointAndSegmentOnLine(p, out _);
-        }
-
         public static (Point start, Point end) GetNearestSegmentOfLine(this IEnumerable<Point> line, Point p, out int segmentIndex)
         {
             return line.GetNearestPointAndSegmentOnLine(p, out segmentIndex).segment;
