@@ -193,9 +193,8 @@ namespace ControlPlaneOfBestFit
             _data.PotentialSelection = null;
             bool currentIsShift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
             bool currentIsCtrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
-            // Shift (add) and a plain click both replace the design's grid, the layer command's
-            // Add; Ctrl merges into it (Update).
-            _currentFitOperation = currentIsShift ? SurfaceOperation.Replace
+            // Shift (add) and Ctrl (merge) both update the design layer; a plain click replaces it.
+            _currentFitOperation = currentIsShift ? SurfaceOperation.Merge
               : currentIsCtrl ? SurfaceOperation.Merge : SurfaceOperation.Replace;
             string message = string.Empty;
             bool isPrompt = false;
