@@ -32,9 +32,18 @@ namespace MapLib
             return createRamp(Colors.Blue, Colors.Cyan, Colors.Lime, Colors.Yellow, Colors.Red);
         }
 
+        /// <summary>
+        /// Black to white, worked out without WPF colours: the grid tools that only mark their
+        /// results with it (depressions, wetness) run where WPF does not.
+        /// </summary>
         public static ContinuousColorTables DefaultGreyScaleContinuousColorTable()
         {
-            return createRamp(Colors.Black, Colors.White);
+            var grey = new int[256];
+            for (int i = 1; i < 256; i++)
+            {
+                grey[i] = (int)Math.Round(255.0 * (i - 1) / 254);
+            }
+            return new ContinuousColorTables(grey, (int[])grey.Clone(), (int[])grey.Clone());
         }
 
         /// <summary>

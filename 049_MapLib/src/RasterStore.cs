@@ -16,10 +16,10 @@ namespace MapLib
     [Serializable]
     public class RasterStore : ISerializable
     {
-        public const double DEFAULT_NULL_VALUE = -9999d;
+        public const double DEFAULT_NULL_VALUE = double.MaxValue;
 
         private double[,] _grid;
-        private double _nullValue = DEFAULT_NULL_VALUE;
+        private double? _nullValue;
         private DataStatistics _zStatistics;
 
         public event ProgressChangedEventHandler ProgressChanged;
@@ -55,7 +55,7 @@ namespace MapLib
         public virtual void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue(nameof(Grid), _grid);
-            info.AddValue(nameof(NullValue), _nullValue);
+            info.AddValue(nameof(NullValue), NullValue);
             info.AddValue(nameof(Envelope), Envelope);
             info.AddValue(nameof(UTMZone), UTMZone);
             info.AddValue(nameof(UTMNS), UTMNS);
@@ -70,9 +70,12 @@ namespace MapLib
             info.AddValue(nameof(ZeroCutFillRange), ZeroCutFillRange);
         }
 
+        /// <summary>
+        /// Unless set, DEFAULT_NULL_VALUE, or 255 for a Byte raster.
+        /// </summary>
         public double NullValue
         {
-            get { return _nullValue; }
+            get { return _nullValue ?? (RasterDataType == RasterDataTypes.Byte ? 255 : DEFAULT_NULL_VALUE); }
             set
             {
                 _nullValue = value;
@@ -227,7 +230,7 @@ namespace MapLib
 
         public RasterStoreFast ToFastRaster()
         {
-            return this as RasterStoreFast ?? CopyTo(new RasterStoreFast(), GetGrid());
+            return CopyTo(new RasterStoreFast(), GetGrid());
         }
 
         public SerializableGridLayer ToSerializableGridLayer()

@@ -1925,8 +1925,8 @@ namespace ControlLayerManagement.Models
       {
         for (int col = 0; col < columnCount; col++)
         {
-          // Null cells get the offset too, so a null value that is not a sentinel outside the data
-          // range will shift.
+          // Null cells get the offset too: the default null value, double.MaxValue, stays as it is,
+          // while any other null value shifts.
           if (ignoreSelection || IsPointSelected(col, row))
             grid[col, row] = grid[col, row] + verticalOffset;
         }

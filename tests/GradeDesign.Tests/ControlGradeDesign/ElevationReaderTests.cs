@@ -1,8 +1,12 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows;
 using ControlGradeDesign;
+using ControlGradeDesign.HelperCode;
+using DotSpatial.Projections;
 using JsonGridLib;
 using MapLib;
 using Xunit;
@@ -13,7 +17,7 @@ namespace GradeDesign.Tests.ControlGradeDesign
     /// The import command asks a reader for the UTM zone, then for its elevations; the elevations
     /// come from the reader's read step, wrapped in an ElevationLayerVariables that Mono cannot
     /// load (it holds WPF bitmaps). So each test writes a tiny file and goes through the read step.
-    /// Not here: LandXML (its zone check names MessageBox), Tordara, TCI and .gps (their layers
+    /// LandXML's zone check names MessageBox: its grids are read without it. Not here: Tordara, TCI and .gps (their layers
     /// only), and LAS (read inside the main control).
     /// </summary>
     public class ElevationReaderTests : IDisposable
@@ -33,6 +37,22 @@ namespace GradeDesign.Tests.ControlGradeDesign
 
         private static double[] values(RasterStore store) =>
             store.GetGrid().Cast<double>().Where(v => v != store.NullValue).OrderBy(v => v).ToArray();
+
+        // The reader's grid wrapped as GetElevations wraps it, with the raster's own null value.
+        [Fact]
+        public void LandXmlTriangleLeavesTheCellsOutsideItNull()
+        {
+            var path = write("t.xml", "<LandXML><Surfaces><Surface name=\"T\"><Definition><Pnts><P id=\"1\">6000000 500000 10</P><P id=\"2\">6000000 500020 10</P>"
+                + "<P id=\"3\">6000020 500000 10</P></Pnts><Faces><F>1 2 3</F></Faces></Definition></Surface></Surfaces></LandXML>");
+            var reader = new LandXmlSurfacesReader();
+            var surface = ((IEnumerable)typeof(LandXmlSurfacesReader).GetMethod("produceGrids", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(reader, new object[] { path, KnownCoordinateSystems.Projected.UtmWgs1984.GetProjection("WGS1984UTMZone55S"), 2.0 })).Cast<object>().Single();
+            var raster = new RasterStoreFast { Envelope = reader.Extent };
+            raster.SetGrid((double[,])surface.GetType().GetField("OutGrid").GetValue(surface));
+
+            Assert.Equal(10, raster.GetRasterValue(500003, 6000003).Value, 6);
+            Assert.Null(raster.GetRasterValue(500017, 6000017));
+        }
 
         [Fact]
         public void EsriAsciiGridGivesCornerExtentAndRowsFromTheTop()
