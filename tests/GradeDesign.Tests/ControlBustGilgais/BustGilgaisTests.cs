@@ -21,7 +21,7 @@ namespace GradeDesign.Tests.ControlBustGilgais
             for (int x = 0; x < 14; x++)
                 for (int y = 0; y < 7; y++)
                     grid[x, y] = 20 - 0.1 * x - 0.01 * y - (y >= 2 && y <= 4 && (x >= 2 && x <= 4 || x >= 8 && x <= 10) ? 1 : 0);
-            var elevation = new SerializableGridLayer { Grid = grid, PixelSize = 1, Origin = new Point(0, 0) }.ToRasterStore().ToFastRaster();
+            var elevation = new SerializableGridLayer { Grid = (double[,])grid.Clone(), PixelSize = 1, Origin = new Point(0, 0) }.ToRasterStore().ToFastRaster();
             var progress = new List<string>();
 
             var drains = new AutoDrains(elevation.CellWidth)
@@ -36,6 +36,8 @@ namespace GradeDesign.Tests.ControlBustGilgais
 
             Assert.Contains("Breaching 2 depressions.", progress);
             Assert.Equal(2, drains.Count);
+            // The bust measures its cut and fill against the surface it started from.
+            Assert.Equal(grid, elevation.Grid);
         }
     }
 }
