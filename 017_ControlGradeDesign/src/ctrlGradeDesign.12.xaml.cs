@@ -151,7 +151,26 @@ namespace ControlGradeDesign
 
 		private void openBoundaryLayer(LayerVariablesCollection layerVariablesCollection)
 		{
-			
+			OpenFileDialog openFileDialog = new OpenFileDialog
+			{
+				AddExtension = true,
+				Filter = "Boundary files (*.pctv)|*.pctv|All files (*.*)|*.*",
+				FilterIndex = 1,
+				Multiselect = true,
+				RestoreDirectory = true,
+			};
+
+			if (!(openFileDialog.ShowDialog() ?? false))
+				return;
+
+			var action = new Actions.Layers.OpenLayers(layerVariablesCollection,
+				openFileDialog.FileNames,
+				new int[openFileDialog.FileNames.Length],
+				1,
+				true,
+				ProjVars.UtmZone,
+				ProjVars.UtmNs);
+			ActionManager.Execute(action);
 		}
 
 		private void createRegionLayerFromBoundary(LayerVariablesCollection layerVariablesCollection, BoundaryLayerVariables boundary = null)
