@@ -1403,6 +1403,37 @@ namespace ControlOverlays
             var circles = doc.Circles.ToList();
 
 
+            if (attemptToImportPolyLinesAsPolygons)
+            {
+                // Open shapes with more than two vertices are closed by appending a copy of the
+                // first vertex, before the reprojection below.
+                var openLWpolylines = doc.LwPolylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
+                if (openLWpolylines.Count > 0)
+                {
+                    for (var i = 0; i < openLWpolylines.Count; i++)
+                    {
+                        if (openLWpolylines[i].Vertexes.Count > 2)
+                        {
+                            openLWpolylines[i].Vertexes.Add((LwPolylineVertex) openLWpolylines[i].Vertexes[0].Clone());
+                            lwPolylines.Add(openLWpolylines[i]);
+                        }
+                    }
+                }
+
+                var openPolylines = doc.Polylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
+                if (openPolylines.Count > 0)
+                {
+                    for (var i = 0; i < openPolylines.Count; i++)
+                    {
+                        if (openPolylines[i].Vertexes.Count > 2)
+                        {
+                            openPolylines[i].Vertexes.Add((netDxf.Entities.PolylineVertex) openPolylines[i].Vertexes[0].Clone());
+                            polylines.Add(openPolylines[i]);
+                        }
+                    }
+                }
+            }
+
             ProjectionInfo piUtmTarget = null;
             if (piSource != null)
             {
@@ -1422,42 +1453,6 @@ namespace ControlOverlays
                     foreach (var vertex in line.Vertexes)
                     {
                         vertex.Position = ReprojectPoint(vertex.Position, piSource, piUtmTarget);
-                    }
-                }
-            }
-
-            if (attemptToImportPolyLinesAsPolygons)
-            {
-                // Open shapes with more than two vertices are closed by appending the first
-                // vertex. They are read from the document again and are not reprojected like the
-                // closed ones above.
-                var openLWpolylines = doc.LwPolylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
-                if (openLWpolylines.Count > 0)
-                {
-                    for (var i = 0; i < openLWpolylines.Count; i++)
-                    {
-                        if (openLWpolylines[i].Vertexes.Count > 2)
-                        {
-                            // The same vertex object is appended, so the first and last entries
-                            // share one instance.
-                            openLWpolylines[i].Vertexes.Add(openLWpolylines[i].Vertexes[0]);
-                            lwPolylines.Add(openLWpolylines[i]);
-                        }
-                    }
-                }
-
-                var openPolylines = doc.Polylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
-                if (openPolylines.Count > 0)
-                {
-                    for (var i = 0; i < openPolylines.Count; i++)
-                    {
-                        if (openPolylines[i].Vertexes.Count > 2)
-                        {
-                            // Polyline vertices are cloned before being appended, unlike the lw
-                            // vertices above.
-                            openPolylines[i].Vertexes.Add((netDxf.Entities.PolylineVertex) openPolylines[i].Vertexes[0].Clone());
-                            polylines.Add(openPolylines[i]);
-                        }
                     }
                 }
             }
@@ -1630,6 +1625,35 @@ namespace ControlOverlays
             var circles = doc.Circles.ToList();
 
 
+            if (attemptToImportPolyLinesAsPolygons)
+            {
+                var openLWpolylines = doc.LwPolylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
+                if (openLWpolylines.Count > 0)
+                {
+                    for (var i = 0; i < openLWpolylines.Count; i++)
+                    {
+                        if (openLWpolylines[i].Vertexes.Count > 2)
+                        {
+                            openLWpolylines[i].Vertexes.Add((LwPolylineVertex) openLWpolylines[i].Vertexes[0].Clone());
+                            lwPolylines.Add(openLWpolylines[i]);
+                        }
+                    }
+                }
+
+                var openPolylines = doc.Polylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
+                if (openPolylines.Count > 0)
+                {
+                    for (var i = 0; i < openPolylines.Count; i++)
+                    {
+                        if (openPolylines[i].Vertexes.Count > 2)
+                        {
+                            openPolylines[i].Vertexes.Add((netDxf.Entities.PolylineVertex) openPolylines[i].Vertexes[0].Clone());
+                            polylines.Add(openPolylines[i]);
+                        }
+                    }
+                }
+            }
+
             ProjectionInfo piUtmTarget = null;
             if (piSource != null)
             {
@@ -1649,35 +1673,6 @@ namespace ControlOverlays
                     foreach (var vertex in line.Vertexes)
                     {
                         vertex.Position = ReprojectPoint(vertex.Position, piSource, piUtmTarget);
-                    }
-                }
-            }
-
-            if (attemptToImportPolyLinesAsPolygons)
-            {
-                var openLWpolylines = doc.LwPolylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
-                if (openLWpolylines.Count > 0)
-                {
-                    for (var i = 0; i < openLWpolylines.Count; i++)
-                    {
-                        if (openLWpolylines[i].Vertexes.Count > 2)
-                        {
-                            openLWpolylines[i].Vertexes.Add(openLWpolylines[i].Vertexes[0]);
-                            lwPolylines.Add(openLWpolylines[i]);
-                        }
-                    }
-                }
-
-                var openPolylines = doc.Polylines.Where(p => p.Vertexes[0].Position != p.Vertexes[p.Vertexes.Count - 1].Position).ToList();
-                if (openPolylines.Count > 0)
-                {
-                    for (var i = 0; i < openPolylines.Count; i++)
-                    {
-                        if (openPolylines[i].Vertexes.Count > 2)
-                        {
-                            openPolylines[i].Vertexes.Add((netDxf.Entities.PolylineVertex) openPolylines[i].Vertexes[0].Clone());
-                            polylines.Add(openPolylines[i]);
-                        }
                     }
                 }
             }

@@ -64,7 +64,7 @@ namespace netDxf.Entities
         }
     }
 
-    public class LwPolylineVertex
+    public class LwPolylineVertex : ICloneable
     {
         public LwPolylineVertex(double x, double y)
         {
@@ -73,6 +73,8 @@ namespace netDxf.Entities
 
         public Vector2 Position { get; set; }
         public double Bulge { get; set; }
+
+        public object Clone() => new LwPolylineVertex(Position.X, Position.Y) { Bulge = Bulge };
     }
 
     public class LwPolyline : EntityObject
