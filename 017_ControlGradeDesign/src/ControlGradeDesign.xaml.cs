@@ -794,7 +794,7 @@ namespace ControlGradeDesign
                     if (pointTotals != null)
                     {
                         //the default laz is 1, but we are going to treat unclassified as 2 in our software
-                        if (pointTotals.First().Key < 10)
+                        if (pointTotals.First().Key < 10 && pointTotals.ContainsKey(1))
                         {
                             var newvalue = pointTotals[1];
                             pointTotals.Remove(1);
@@ -968,7 +968,7 @@ namespace ControlGradeDesign
                     if (pointTotals != null)
                     {
                         //the default laz is 1, but we are going to treat unclassified as 2 in our software
-                        if (pointTotals.First().Key < 10)
+                        if (pointTotals.First().Key < 10 && pointTotals.ContainsKey(1))
                         {
                             var newvalue = pointTotals[1];
                             pointTotals.Remove(1);
