@@ -226,6 +226,13 @@ namespace ControlGradeDesign
                 {
                     UndoableAction action =
                         new Actions.Layers.MoveLayerAt(layerVarsCollection, oldIndex, newIndex);
+                    // A move to the same index is the layer lists' refresh: it stays off the undo
+                    // stack and the script log.
+                    if (oldIndex == newIndex)
+                    {
+                        action.UndoEnabled = false;
+                        action.ScriptLogEnabled = false;
+                    }
                     ActionManager.Execute(action);
                 }
             }
