@@ -47,8 +47,8 @@ namespace ControlGradeDesign.HelperCode
 
         /// <summary>
         /// Asks the licence server about the stored credentials: true when the licence is not
-        /// registered there, false when it is, null when nothing is known (no domain stored, or a
-        /// server error).
+        /// registered there (the stored domain is then cleared and saved, as CheckUnlockCode does),
+        /// null when it is registered or nothing is known (no domain stored, or a server error).
         /// </summary>
         public static async Task<bool?> QueryUnregistered()
         {
@@ -58,7 +58,13 @@ namespace ControlGradeDesign.HelperCode
                 return null;
             }
             var apiResponse = await WordpressLicenceAPI.StatusCheckAsync(credentials);
-            return apiResponse.IsServerError ? (bool?)null : !apiResponse.IsSuccess;
+            if (apiResponse.IsServerError || apiResponse.IsSuccess)
+            {
+                return null;
+            }
+            credentials.Domain = null;
+            Windows.CredentialsWindow.saveCredentialsToDisk(credentials);
+            return true;
         }
 
         Permission _advancedFeatures;
