@@ -3,7 +3,7 @@
 // keeps what is posted or put and answers from it; it holds no data of its own. Sign-in is a plain
 // stand-in: the authorize address sends the browser straight back with a code, and the token address
 // hands out a new token for a code or refresh token it gave out. API requests need an Authorization header
-// (any). Not the platform: no accounts, no permissions, no making of files from field operations.
+// with a token (any). Not the platform: no accounts, no permissions, no making of files from field operations.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -105,7 +105,9 @@ namespace FarmPlatform
                     IssueToken(request, response);
                 else if (path == ApiRoot || path.StartsWith(ApiRoot + "/"))
                 {
-                    if (string.IsNullOrEmpty(request.Headers["Authorization"]))
+                    // The scheme alone ("Bearer", as the client sends it with no token) is no token.
+                    var token = request.Headers["Authorization"]?.Trim().Split(new[] { ' ' }, 2).ElementAtOrDefault(1);
+                    if (string.IsNullOrWhiteSpace(token))
                         Error(response, 401, "No access token.");
                     else
                         lock (_lock)

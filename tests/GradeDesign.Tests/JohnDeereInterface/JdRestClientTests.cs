@@ -92,6 +92,15 @@ namespace GradeDesign.Tests.JohnDeereInterface
         }
 
         [Fact]
+        public void ARequestWithoutATokenIsRefused()
+        {
+            var signedOut = new JdRestClient(CallingAppsSettings.OurAppIds.ADAPT, null, null) { ApiUrl = _server.ApiUrl };
+
+            var e = Assert.Throws<System.Net.Http.HttpRequestException>(() => signedOut.GetLinks());
+            Assert.StartsWith("401", e.Message);
+        }
+
+        [Fact]
         public void TokensWithoutStoragePathStayInMemory()
         {
             var resources = new Resources(_client);
