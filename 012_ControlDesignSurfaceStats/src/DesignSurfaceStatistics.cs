@@ -215,9 +215,7 @@ namespace ControlDesignSurfaceStats
 				return;
 			}
 
-            // Fixed at 10 percent; SLOPE_KERNEL_SIZE is not passed here.
-            double? slopePercent = 10;
-            string cutFillStatistics = ElevationLayerVariables.CalculateCutFillStats(diffLayerResult.GridLayer, this.CompactionRatio, slopePercent);
+            string cutFillStatistics = ElevationLayerVariables.CalculateCutFillStats(diffLayerResult.GridLayer, this.CompactionRatio, null);
             string diffStatistics = ElevationLayerVariables.CalculateNewSurfaceDifferencesStats(cutFillLayerResult, topSurfaceClipped.GridLayer);
 
 			// combine with newline separator

@@ -118,12 +118,14 @@ namespace ControlGradeDesign.HelperCode
             int targetUtmZone = -1, string targetUtmNs = null, ProgressChangedEventHandler progressCallback = null,  double pixelSize = 2)
         {
             // A valid caller-supplied target zone overrides detection, so convertPoint will not
-            // infer the zone from the first point read.
+            // infer the zone from the first point read, and rebuilds its working projection in
+            // that zone even when GetUtmZone already fixed one in the file's own zone.
             if (targetUtmZone > 0 && (targetUtmNs == "N" || targetUtmNs == "S"))
             {
                 _utmZone = targetUtmZone;
                 _utmZoneNs = targetUtmNs;
                 _utmDetected = true;
+                _workingProjection = null;
             }
             // Only the two surface rasters are returned here; linework, fields and labels are
             // discarded.

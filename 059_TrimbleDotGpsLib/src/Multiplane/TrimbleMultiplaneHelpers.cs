@@ -181,6 +181,7 @@ namespace TrimbleDotGpsLib.Multiplane
                 var mbOffsetX = mb.XOffset;
                 var mbOffsetY = mb.YOffset;
                 var mbOffsetZ = mb.ZOffset;
+                var mbAltitude = mb.Altitude;
 
                 var hasMbOffsets = false;
 
@@ -216,11 +217,14 @@ namespace TrimbleDotGpsLib.Multiplane
 
                 foreach (MultiplanePoint p in returnPoints)
                 {
-                    // Without rotation the MB is skipped and keeps its own coordinates. With
-                    // rotation it is processed like any other point, which moves it to its rotated
-                    // position.
+                    // Without rotation the MB keeps its own coordinates and only its height is
+                    // converted. With rotation it is processed like any other point, which moves it
+                    // to its rotated position.
                     if (p.PointType == MultiplanePointType.MasterBenchmark && rotation == 0)
-                        continue; // No code necessary for master bench, it's already at zero.
+                    {
+                        p.Altitude /= conversionFactor;
+                        continue; // Its position is already at zero.
+                    }
                     double newEasting = p.XOffset;
                     double newSouthing = p.YOffset;
                     // Heights are made relative to the MB offset, unless the user said that offset
@@ -253,7 +257,7 @@ namespace TrimbleDotGpsLib.Multiplane
                     p.Longitude = p1.X;
                     p.Latitude = p1.Y;
                     // Recalculate the elevation from the elevation of the Master Benchmark and the observed offset
-                    p.Altitude = (mb.Altitude + newHeight) / conversionFactor;
+                    p.Altitude = (mbAltitude + newHeight) / conversionFactor;
                 }
 
                 // Only restore [adjusted] height once we are completely done with it
@@ -261,7 +265,7 @@ namespace TrimbleDotGpsLib.Multiplane
                 {
                     // Runs after the loop so the per-point heights above use the unadjusted MB
                     // altitude.
-                    masterBenchMark.Altitude += mb.ZOffset;
+                    masterBenchMark.Altitude += mb.ZOffset / conversionFactor;
                 }
 
             }
@@ -330,7 +334,7 @@ namespace TrimbleDotGpsLib.Multiplane
                 for (int i = 1; i < points.Count; i++)
                 {
                     // This format adds the MB offsets, where the Trimble path subtracts them.
-                    // Index 0 is the MB, so it is left untouched.
+                    // Index 0 is the MB; only its height is converted, after the loop.
                     var e = points[i].XOffset + mbOffsetX;//reset the origin to be relative to the MB
                     var s = points[i].YOffset + mbOffsetY;//reset the origin to be relative to the MB
                     var h = points[i].ZOffset + mbOffsetZ;//reset the origin to be relative to the MB
@@ -343,6 +347,7 @@ namespace TrimbleDotGpsLib.Multiplane
                     points[i].Latitude = p1.Y;//Assign new Lat to data table
                     points[i].Altitude = (mb.Altitude + h) / conversionFactor;//Recalculate the elevation from the elevation of the Master Benchmark and the observed offset
                 }
+                mb.Altitude /= conversionFactor;
             }
             else
             {
