@@ -1,6 +1,6 @@
 // Stand-in for the in-cab display data SDK (JohnDeere.EIC.Models) written for this project: the enums
-// and the interfaces of setup, guidance and surface water objects, with only the members the project
-// uses. The factories in JohnDeere.EIC.ModelsImpl.Factories make plain-data implementations of them.
+// and the interfaces of setup, guidance, surface water and logged-data objects, with only the members the
+// project uses. The factories in JohnDeere.EIC.ModelsImpl.Factories make plain-data implementations of them.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -23,7 +23,8 @@ namespace JohnDeere.EIC.Models.RCD.Enums
         GuidancePatternExportStream,
         GuidancePatternActiveStream,
         ABCurvesActiveStream,
-        SurfaceWaterManagementStream
+        SurfaceWaterManagementStream,
+        LoggedDataStream
     }
 
     public enum GeometryType
@@ -66,8 +67,20 @@ namespace JohnDeere.EIC.Models.RCD.Enums
 
 namespace JohnDeere.EIC.Models.RCD.Log
 {
-    public interface ILogStream
+    /// <summary>Data logged in a field: the stream's alias and its channels of logged values.</summary>
+    public interface ILogStream : IRcdStream
     {
+        IField Field { get; }
+        string Alias { get; }
+        IList<ILogChannel> Channels { get; }
+    }
+
+    /// <summary>One logged quantity: its name, its unit and one value per logged record.</summary>
+    public interface ILogChannel
+    {
+        string Name { get; }
+        string Units { get; }
+        IList<double> Values { get; }
     }
 
     public class EquipmentDynamicsInfo

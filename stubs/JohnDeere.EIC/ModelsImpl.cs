@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using JohnDeere.EIC.Models.RCD.Displays.Common;
 using JohnDeere.EIC.Models.RCD.Enums;
+using JohnDeere.EIC.Models.RCD.Log;
 using JohnDeere.EIC.Models.RCD.Setup;
 using JohnDeere.EIC.Models.RCD.Spatial;
 using JohnDeere.EIC.SpatialTools.Interfaces;
@@ -152,6 +153,13 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels
     class LeveeTrack : SwmTrack, ILeveeTrack
     {
         public IList<ILeveeTrackData> TrackData { get; set; } = new List<ILeveeTrackData>();
+    }
+
+    class LogChannel : ILogChannel
+    {
+        public string Name { get; set; }
+        public string Units { get; set; }
+        public IList<double> Values { get; } = new List<double>();
     }
 
     class Flag : IFlag

@@ -14,6 +14,7 @@ using System.Runtime.Serialization;
 using JohnDeere.EIC.Models.RCD;
 using JohnDeere.EIC.Models.RCD.Displays.Common;
 using JohnDeere.EIC.Models.RCD.Enums;
+using JohnDeere.EIC.Models.RCD.Log;
 using JohnDeere.EIC.Models.RCD.Setup;
 using JohnDeere.EIC.Models.RCD.Spatial;
 using JohnDeere.EIC.ModelsImpl;
@@ -124,6 +125,14 @@ namespace JohnDeere.EIC.ModelsImpl
         public IList<IDrainDesign> DrainDesign { get; } = new List<IDrainDesign>();
         public object BenchmarkElevationData { get; set; }
         public ISurveyData SurveyData { get; set; }
+    }
+
+    class LogStream : RcdStream, ILogStream
+    {
+        public override TargetStreamType Type => TargetStreamType.LoggedDataStream;
+        public IField Field { get; set; }
+        public string Alias { get; set; }
+        public IList<ILogChannel> Channels { get; } = new List<ILogChannel>();
     }
 
     /// <summary>Writes and reads streams as JSON: all fields of the stand-in's own types, nothing else.</summary>
