@@ -87,7 +87,7 @@ namespace ControlGradeDesign.UserControls
         }
 
         /// <summary>
-        /// Columns used: 0 latitude, 1 longitude, 2 elevation in metres, 5 reported vertical
+        /// Columns used: 0 longitude, 1 latitude, 2 elevation in metres, 5 reported vertical
         /// accuracy in millimetres. Logs with fewer columns, or columns of unequal length, are
         /// skipped.
         /// </summary>
