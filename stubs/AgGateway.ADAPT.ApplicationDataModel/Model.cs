@@ -1,6 +1,7 @@
 // Stand-in for the AgGateway ADAPT framework (assembly AgGateway.ADAPT.ApplicationDataModel) written for
-// this project: the data model classes the project reads, as plain data. Nothing here reads data cards;
-// that is done by ADAPT plugins, which this build does not have (see AgGateway.ADAPT.PluginManager).
+// this project: the data model classes the project reads, as plain data, and the plugin interface. Nothing
+// here reads data cards; that is done by ADAPT plugins, which AgGateway.ADAPT.PluginManager loads (this
+// build has one, the JSON stand-in stubs/AdaptJsonPlugin).
 using System;
 using System.Collections.Generic;
 using AgGateway.ADAPT.ApplicationDataModel.Common;
@@ -27,9 +28,13 @@ namespace AgGateway.ADAPT.ApplicationDataModel.ADM
         public IEnumerable<LoggedData.LoggedData> LoggedData { get; set; } = new List<LoggedData.LoggedData>();
     }
 
-    /// <summary>An ADAPT plugin (the plugin assemblies themselves are not part of this build).</summary>
+    /// <summary>An ADAPT plugin: reads data cards of its format into data models and writes them back.</summary>
     public interface IPlugin
     {
+        string Name { get; }
+        bool IsDataCardSupported(string dataPath);
+        IList<ApplicationDataModel> Import(string dataPath);
+        void Export(ApplicationDataModel dataModel, string exportPath);
     }
 }
 
