@@ -90,9 +90,9 @@ namespace ControlWetnessIndex
 
                     } else if (area != nullValue && slope != nullValue) {
 
-                        // Converts the slope from degrees to radians before taking the tangent; a
-                        // slope of 45 gives tan = 1, so WI = ln(area).
-                        double tanSlope = Math.Tan(slope / 180 * Math.PI);
+                        // The slope comes in radians; a slope of 45 degrees gives tan = 1, so
+                        // WI = ln(area).
+                        double tanSlope = Math.Tan(slope);
                         // A flat cell has no finite ln(area/tan), so it gets -1 for now and is
                         // replaced further down.
                         double wi = (tanSlope != 0) ? Math.Log(area / tanSlope) : -1;
