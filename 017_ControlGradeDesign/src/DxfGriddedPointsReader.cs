@@ -118,6 +118,17 @@ namespace ControlGradeDesign
                     "It seems this data is in Lat/Lon? It must be in UTM. Tell your dealer you need it to be in LL and we will fix...");
             }
 
+            // A valid target zone is the zone to read into, so samples that GetUtmZone read in the
+            // file's own zone are read again in the target zone.
+            if (CoordsConvert.IsUtmZone(targetUtmZone) && (targetUtmZone != _utmZone || targetUtmNs != _utmZoneNs))
+            {
+                _utmZone = targetUtmZone;
+                _utmZoneNs = targetUtmNs;
+                _utmDetected = true;
+                _samples = null;
+                _extent = Rect.Empty;
+            }
+
             if (_samples == null)
             {
                 _samples = Read(path, projection);

@@ -181,7 +181,7 @@ namespace ImportHelpers
                                 }
                                 if (point.Z != null)
                                 {
-                                    System.Windows.Point currCoord = CoordsConvert.ConvertLlToUtm(new System.Windows.Point(point.X, point.Y));
+                                    System.Windows.Point currCoord = CoordsConvert.ConvertLlToUtm(new System.Windows.Point(point.X, point.Y), uTMZone, uTMNS);
                                     // The threshold is compared against a squared distance, so 4
                                     // means points closer than 2 m to the last kept point are
                                     // skipped. Example: a step of 1.5 m gives 2.25, which is

@@ -410,6 +410,20 @@ namespace ControlGradeDesign.HelperCode
             // Gridding is refused for geographic data because the pixel size is in metres.
             if (_isLonLat) { throw new Exception("This data seems to be Lat/Lon. It must be in UTM.\nTell your dealer you need it to be in LL and we will fix..."); }
 
+            // A given target zone is the zone to read into, so a file that GetUtmZone read in its
+            // own zone is read again in the target zone.
+            if (projection != null && CoordsConvert.IsUtmZone(targetUtmZone) && (targetUtmZone != _utmZone || targetUtmNs != _utmZoneNs))
+            {
+                _utmZone = targetUtmZone;
+                _utmZoneNs = targetUtmNs;
+                _utmDetected = true;
+                _hasRead = false;
+                _isFirstPoint = true;
+                _surfaces.Clear();
+                _xMin = _yMin = Double.MaxValue;
+                _xMax = _yMax = Double.MinValue;
+            }
+
             var retList = new List<LayerVariables>();
             var surfList = produceGrids(path, projection, pixelSize);
             CellWidth = pixelSize;
@@ -467,6 +481,8 @@ namespace ControlGradeDesign.HelperCode
             if (!_hasRead) { slurpInLandXmlAndUpdateExtents(filename, pixelSize, ElevationUnits, existingProjection); }
             getExtent(pixelSize);
             bool? useMultiBoundaries = null;
+            // Boundaries go into the projection that the surfaces' points were read into.
+            var reproject = _ourProjection != null && existingProjection != null && existingProjection != _ourProjection;
             foreach (var surface in _surfaces.Where(s => s.Valid))
             {
                 var hasBnds = surface.Boundaries.Any(b => b.ValidAdditive);
@@ -483,7 +499,8 @@ namespace ControlGradeDesign.HelperCode
                     {
                         UtmNs = _utmZoneNs,
                         UtmZone = _utmZone,
-                        Boundary = boundary.Path.Select(p => new System.Windows.Point(p.Y, p.X)).ToList(),
+                        Boundary = boundary.Path.Select(p => reproject ? DotSpatialReprojectHelpers.Reproject(p.Y, p.X, p.Z, existingProjection, _ourProjection) : (p.Y, p.X, p.Z))
+                                                .Select(p => new System.Windows.Point(p.Item1, p.Item2)).ToList(),
                         InnerRings = innerRings
                     };
                     shapes.Add(singleBoundary);

@@ -64,6 +64,21 @@ namespace GradeDesign.Tests.JdAdaptHelpers
             Assert.Equal(new[] { 101.5, 101.25, 101.0 }, store.Points.Select(p => p.Z));
         }
 
+        // The card's points lie at 151.9 E, in zone 56; a project in zone 55 S gets them at zone-55 coordinates.
+        [Fact]
+        public async Task LoggedPointsGoIntoTheProjectsZone()
+        {
+            installPlugin();
+            var (_, operations) = await AdaptImportHelper.importElevationFromADAPT(writeCard());
+
+            var (_, store) = Assert.Single(await AdaptImportHelper.importElevationFromADAPTOperationData(operations, 55, "S"));
+
+            Assert.Equal((55, "S"), (store.UTMZone, store.UTMNS));
+            var expected = global::CommonLib.HelperCode.CoordsConvert.ConvertLlToUtm(new System.Windows.Point(151.9, -27.5), 55);
+            Assert.Equal(expected.X, store.Points.First().X, 3);
+            Assert.Equal(expected.Y, store.Points.First().Y, 3);
+        }
+
         [Fact]
         public void ImportedCardExportsToACardThatReadsTheSame()
         {
