@@ -17,6 +17,17 @@ namespace GradeDesign.Tests.ControlBustGilgais
 {
     public class BustGilgaisTests
     {
+        // AutoDrains as BustGilgaisOnce sets it up for 1 m cells, with small minimum width and area.
+        private static AutoDrains asTheBustSetsItUp(double minimumVolume) => new AutoDrains(1)
+        {
+            SmoothStrength = 0,
+            MinDrainDistance = 0.1,
+            MinDrainArea = 0.1,
+            MinDrainVolumeM3 = minimumVolume,
+            MinDrainSlopePercent = 0.005,
+            KeepFirstDepressionFillRaster = true
+        };
+
         // The breaching that a gilgai bust's drains start from (AutoDrains as BustGilgaisOnce sets it up with
         // the layer's defaults; CalculateAutoDrains, which shows a message box when nothing is found, cannot
         // run under Mono), on a plane falling to the east with two separate 3 × 3 pits; the surface's null
@@ -31,15 +42,7 @@ namespace GradeDesign.Tests.ControlBustGilgais
             var elevation = new SerializableGridLayer { Grid = (double[,])grid.Clone(), PixelSize = 1, Origin = new Point(0, 0) }.ToRasterStore().ToFastRaster();
             var progress = new List<string>();
 
-            var drains = new AutoDrains(elevation.CellWidth)
-            {
-                SmoothStrength = 0,
-                MinDrainDistance = 0.1,
-                MinDrainArea = 0.1,
-                MinDrainVolumeM3 = 0,
-                MinDrainSlopePercent = 0.005,
-                KeepFirstDepressionFillRaster = true
-            }.BreachRaster(elevation, (_, e) => progress.Add(e.UserState as string), default);
+            var drains = asTheBustSetsItUp(0).BreachRaster(elevation, (_, e) => progress.Add(e.UserState as string), default);
 
             Assert.Contains("Breaching 2 depressions.", progress);
             Assert.Equal(2, drains.Count);
@@ -74,15 +77,7 @@ namespace GradeDesign.Tests.ControlBustGilgais
                 for (int y = 0; y < 12; y++)
                     grid[x, y] = 20 - 0.1 * x - 0.01 * y - (x >= 2 && x <= 4 ? (y >= 1 && y <= 3 ? 1 : y >= 8 && y <= 10 ? 0.2 : 0) : 0);
             var elevation = new SerializableGridLayer { Grid = grid, PixelSize = 1, Origin = new Point(0, 0) }.ToRasterStore().ToFastRaster();
-            var autoDrains = new AutoDrains(elevation.CellWidth)
-            {
-                SmoothStrength = 0,
-                MinDrainDistance = 0.1,
-                MinDrainArea = 0.1,
-                MinDrainVolumeM3 = 1,
-                MinDrainSlopePercent = 0.005,
-                KeepFirstDepressionFillRaster = true
-            };
+            var autoDrains = asTheBustSetsItUp(1);
 
             var breaches = autoDrains.BreachRaster(elevation, null, default);
             var tree = autoDrains.GetDrainPaths(autoDrains.BreachedRaster, breaches);
