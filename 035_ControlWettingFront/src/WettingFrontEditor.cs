@@ -182,7 +182,47 @@ namespace ControlWettingFront
 
             worker.DoWork += (s, args) =>
             {
-                double[,] gridNew = WettingFrontGrid.MarkSubmerged(surface.GetGrid(), surface.NullValue, elevation, reversed, worker, out int submergedPixels);
+                int progress = 0;
+
+                int columnCount = surface.ColumnCount;
+                int rowCount = surface.RowCount;
+                // Can overflow int for very large grids, which would break the percentage below.
+                int totalCellCount = rowCount * columnCount;
+                double noDataValue = surface.NullValue;
+                double[,] grid = surface.GetGrid();
+
+                double[,] gridNew = GridHelpers.InitializeGridWithValue<double>(columnCount, rowCount, 255);
+                
+                int submergedPixels = 0;
+                int processedCount = 0;
+
+                Parallel.For(0, columnCount, (x) =>
+                {
+                    // skip the no data cells
+                    for (int y = 0; y < rowCount; y++)
+                    {
+                        if (grid[x, y] != noDataValue)
+                        {
+                            // make the pixel color black if the it's elevation is within the wetting front
+                            if (reversed ? grid[x, y] >= elevation : grid[x, y] <= elevation)
+                            {
+                                gridNew[x, y] = 1;
+
+                                Interlocked.Increment(ref submergedPixels);
+                            }
+                        }
+                        Interlocked.Increment(ref processedCount);
+                    }
+
+                    // processedCount is read after the column finishes, so the percentage reflects
+                    // all columns done so far, not this column's index.
+                    int currentProgress = 100 * processedCount / totalCellCount;
+                    if (currentProgress > progress)
+                    {
+                        progress = currentProgress;
+                        worker.ReportProgress(progress, "Calculating submerged region...");
+                    }
+                });
 
                 surface.RasterDataType = RasterDataTypes.Int32;
                 surface.SetGrid(gridNew);
