@@ -33,13 +33,16 @@ namespace ControlTransformSurface
 					OnPropertyChanged("BasePoint");
 					OnPropertyChanged("TipPoint");
 					break;
-				// Moving the tip alone changes the axis angle and distance, but TipOffset and
-				// TipGrade are not recomputed here.
+				// Moving the tip alone changes the axis angle and distance, so TipOffset is kept
+				// and TipGrade is recomputed from it.
 				case VERTEX_TIP:
 					_tipPoint = coordinates;
+					double dist = BaseToTipDistance;
+					_tipGrade = dist != 0 ? _tipOffset / dist * 100 : 0.0;
 					_stateCounter += 1;
 					OnPropertyChanged("TipPoint");
                     OnPropertyChanged("RotationAxisAngle");
+                    OnPropertyChanged("TipGrade");
                     break;
 				default:
 					return false;
