@@ -25,6 +25,8 @@ namespace ControlAspect {
 
     private volatile bool _isClosing;
     private BackgroundWorker _worker;
+    private readonly object _smoothingLock = new object ();
+    private int _smoothedSteps;
 
     public AspectEditor (MapControl mapper, AspectData layer) : base (mapper, layer) { }
 
@@ -51,6 +53,7 @@ namespace ControlAspect {
       data.ResultBitmap = null;
 
       double[,] aspect = null;
+      var steps = data.PreprocessingSmoothingSteps;
 
       var worker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
       data.BusyStatus.ShowBusyIndicator = true;
@@ -82,29 +85,36 @@ namespace ControlAspect {
           _smoothedSourceGrid = null;
         }
 
-        if (_smoothedSourceGrid == null) {
-          var smoothedGrid = _sourceGrid;
+        double[,] smoothedSource;
+        lock (_smoothingLock) {
+          if (_smoothedSourceGrid == null || _smoothedSteps != steps) {
+            var smoothedGrid = _sourceGrid;
 
-          if (data.PreprocessingSmoothingSteps > 0) {
-            data.BusyStatus.BusyIndicatorText = "Smoothing elevations...";
+            if (steps > 0) {
+              data.BusyStatus.BusyIndicatorText = "Smoothing elevations...";
 
-            // Smoothing passes are applied in sequence, each on the output of the previous one.
-            // Five steps means five Smooth calls.
-            for (var i = 0; i < data.PreprocessingSmoothingSteps; i++) {
-              smoothedGrid = ElevationLayerVariables.Smooth (smoothedGrid, _sourceLayer.GridLayer.NullValue);
+              // Smoothing passes are applied in sequence, each on the output of the previous one.
+              // Five steps means five Smooth calls.
+              for (var i = 0; i < steps; i++) {
+                smoothedGrid = ElevationLayerVariables.Smooth (smoothedGrid, _sourceLayer.GridLayer.NullValue);
+              }
             }
-          }
 
-          _smoothedSourceGrid = smoothedGrid;
+            _smoothedSourceGrid = smoothedGrid;
+            _smoothedSteps = steps;
+          }
+          smoothedSource = _smoothedSourceGrid;
         }
 
         data.BusyStatus.BusyIndicatorText = "Calculating aspect...";
 
-        aspect = ElevationLayerVariables.GetMaxSlopeDirectionsGrid (_smoothedSourceGrid, _sourceLayer.GridLayer.NullValue);
+        aspect = ElevationLayerVariables.GetMaxSlopeDirectionsGrid (smoothedSource, _sourceLayer.GridLayer.NullValue);
       };//elevation processing  
       
       // RunWorkerCompleted is where we add the layer to the mapper.
       worker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e) {
+        if (_worker != worker)
+          return;
         data.BusyStatus.ShowBusyIndicator = false;
         // RunWorkerCompleted is raised on the thread that started the worker, so the map layer is
         // added from there.
