@@ -97,6 +97,13 @@ namespace ClpHub
                 Clp.ReloadLibrary();
                 throw new ProbablySmallHolesCausingAccessViolation("Primary solver warning raised - Try changing the constraints and/or removing small holes in the field, and run again, or if you think the constraints are good and there are no holes, please send Support your save file and a description of what you were doing.");
             }
+            catch
+            {
+                Clp.Clp_deleteModel(model);
+                throw;
+            }
+            if (result != Status.Optimal)
+                Clp.Clp_deleteModel(model);
             switch (result)
             {
                 case Status.Unknown:
