@@ -115,12 +115,12 @@ namespace CommonLib.Comms {
                 ComputerTime = DateTime.Now
             };
 
-            int intField;
-            if (int.TryParse(sfields[1],
+            double timeField;
+            if (double.TryParse(sfields[1],
                 System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture,
-                out intField)) {
-                pdlmString.MessageTime = intField;
+                out timeField)) {
+                pdlmString.MessageTime = (int)timeField;
 
                 double doubleField;
                 if (double.TryParse(sfields[2],
