@@ -35,11 +35,17 @@ public class Em38Mk2
 
         string[] splitData = cachedData.Split(',');
 
+        int tokenIndex = 0;
+        int tokensUsed = 0;
+
         foreach (string c in splitData)
         {
+            tokenIndex++;
+
             // Need: 1) '54' to signify the start, 2) The count to track, 3) The previous characters that are being caches to look backward to the preceding ','
             if (tokenCount == 0 && c != "54")
             {
+                tokensUsed = tokenIndex;
                 continue;
             }
 
@@ -59,18 +65,12 @@ public class Em38Mk2
             }
             foundString = "";
             tokenCount = 0;
+            tokensUsed = tokenIndex;
         }
 
-        // Each frame takes 16 two-character tokens plus 16 commas, which is 48 characters, but
-        // only 17 are stripped per frame. One frame strips 16. Unmatched leading bytes are never
-        // removed.
-        int charsToStrip = (stringsFound.Count * 17);
-
-        if (stringsFound.Count == 1)
-        {
-            charsToStrip--;
-        }
-        cachedData = cachedData.Remove(0, charsToStrip);
+        // Every token up to the end of the last complete 16-token run, and any leading bytes
+        // that are not a frame start, are removed; a partial frame in progress is kept.
+        cachedData = string.Join(",", splitData, tokensUsed, splitData.Length - tokensUsed);
 
         foreach (string s in stringsFound)
         {
