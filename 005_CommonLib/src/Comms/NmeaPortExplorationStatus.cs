@@ -86,10 +86,10 @@ public class NmeaPortExplorationStatus : NotifyPropertyChanged
 
     /// <summary>
     /// Maps the ASCII share onto a corruption estimate scaled by 0.6171875. For example, 100% ASCII
-    /// gives 0%, and 90% ASCII gives 100 - 10/0.6171875 ≈ 83.8%. Below about 38.3% ASCII the result
-    /// goes negative.
+    /// gives 0%, and 90% ASCII gives 10/0.6171875 ≈ 16.2%. Below about 38.3% ASCII the result
+    /// goes above 100.
     /// </summary>
-    public double CorruptionPercentage => 100 - ((100 - AsciiPercentage) / 0.6171875);
+    public double CorruptionPercentage => (100 - AsciiPercentage) / 0.6171875;
 
     public string PortSummary => Translation._("Port: {0}, baud rate: {1}", PortName, Baud);
 
