@@ -33,12 +33,12 @@ namespace CommonLib.HelperCode
                 if (value is Enum enumValue)
                 {
                     // For an enum, each entry is parsed as a member name. Other values are
-                    // converted to targetType with ChangeType before comparing.
+                    // converted to the value's type with ChangeType before comparing.
                     checkValue = Enum.Parse(value.GetType(), checkValueString);
                 }
                 else
                 {
-                    checkValue = System.Convert.ChangeType(checkValueString, targetType);
+                    checkValue = System.Convert.ChangeType(checkValueString, value != null ? value.GetType() : targetType);
                 }
                 // A null value never matches.
                 if (value != null && value.Equals(checkValue))
@@ -48,7 +48,8 @@ namespace CommonLib.HelperCode
                     return System.Windows.Application.Current.FindResource(invert ? ifFalseResource : ifTrueResource);
                 }
             }
-            return Application.Current.FindResource(invert ? ifTrueResource : ifFalseResource);
+            var resourceKey = invert ? ifTrueResource : ifFalseResource;
+            return resourceKey == null ? null : Application.Current.FindResource(resourceKey);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
