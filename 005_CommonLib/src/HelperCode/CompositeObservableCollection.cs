@@ -119,28 +119,43 @@ namespace CommonLib.HelperCode
             {
                 case NotifyCollectionChangedAction.Add:
 
-                    // Forwarded args keep the sub-collection's own indices, not offsets into the
-                    // combined view.
-                    CollectionChanged?.Invoke(this, args);
+                    // Forwarded args carry indices offset into the combined view.
+                    CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(
+                        NotifyCollectionChangedAction.Add, args.NewItems, args.NewStartingIndex + offsetOf(source)));
                     onPropertyChanged(nameof(Count));
                     break;
                 case NotifyCollectionChangedAction.Remove:
-                    CollectionChanged?.Invoke(this, args);
+                    CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(
+                        NotifyCollectionChangedAction.Remove, args.OldItems, args.OldStartingIndex + offsetOf(source)));
                     onPropertyChanged(nameof(Count));
                     break;
                 case NotifyCollectionChangedAction.Reset:
                     CollectionChanged?.Invoke(this, args);
                     onPropertyChanged(nameof(Count));
                     break;
-                // Replacing or moving an item in any sub-collection throws from inside that
+                // Moving an item in any sub-collection throws from inside that
                 // collection's notification.
                 case NotifyCollectionChangedAction.Replace:
-                    throw new NotImplementedException();
+                    CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(
+                        NotifyCollectionChangedAction.Replace, args.NewItems, args.OldItems, args.NewStartingIndex + offsetOf(source)));
+                    break;
                 case NotifyCollectionChangedAction.Move:
                     throw new NotImplementedException();
                 default:
                     throw new ArgumentOutOfRangeException();
             }
+        }
+
+        private int offsetOf(object source)
+        {
+            var offset = 0;
+            foreach (var c in collections)
+            {
+                if (ReferenceEquals(c, source)) return offset;
+                offset += c.Count;
+            }
+
+            return offset;
         }
 
         public int IndexOf(T item)
