@@ -64,7 +64,7 @@ namespace CommonLib.HelperCode {
             set {
                 _uTMZone = value;
                 // For example, zone 14 gives 6*14-183 = -99 degrees.
-                CentralMeridian = DSet_CentralMeridian_from_UtmZone(UTMZone);
+                CentralMeridian = value == -1 ? double.MinValue : DSet_CentralMeridian_from_UtmZone(UTMZone);
             }
         }
         /// <summary>
