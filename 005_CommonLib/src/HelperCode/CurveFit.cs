@@ -65,7 +65,7 @@ namespace CommonLib.HelperCode
 
 		public string ToMapMathString()
 		{
-			return Math.Abs(this.A).ToString() + " * e ^ " + this.B.ToString() + " * $exp(" + this.B.ToString() + " * [Layer1.Value])";
+			return this.A.ToString() + " * $exp(" + this.B.ToString() + " * [Layer1.Value])";
 		}
 	}
 
