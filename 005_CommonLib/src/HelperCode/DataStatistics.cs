@@ -79,11 +79,11 @@ namespace CommonLib.HelperCode {
         public void UpdateSingleValue(int colX, int colY, double nullValue, double oldValue, double newValue) {
             // Minimum and Maximum only grow outward; removing or lowering an old extreme value
             // does not shrink them.
-            if (newValue == nullValue && oldValue == nullValue) {
+            if (newValue.CompareTo(nullValue) == 0 && oldValue.CompareTo(nullValue) == 0) {
                 return;
             }
 
-            if (newValue == nullValue && oldValue != nullValue) {
+            if (newValue.CompareTo(nullValue) == 0 && oldValue.CompareTo(nullValue) != 0) {
                 NullCount += 1;
                 Count -= 1;
                 Sum -= oldValue;
@@ -91,14 +91,14 @@ namespace CommonLib.HelperCode {
                 return;
             }
 
-            if (newValue != nullValue) {
+            if (newValue.CompareTo(nullValue) != 0) {
                 if (newValue > Maximum) {
                     Maximum = newValue;
                 } else if (newValue < Minimum) {
                     Minimum = newValue;
                 }
 
-                if (oldValue == nullValue) {
+                if (oldValue.CompareTo(nullValue) == 0) {
                     NullCount -= 1;
                     Count += 1;
                     Sum += newValue;
