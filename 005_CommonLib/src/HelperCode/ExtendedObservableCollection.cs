@@ -46,8 +46,8 @@ namespace CommonLib.HelperCode
 			// Throws if a CollectionChanged handler tries to modify the collection while a
 			// notification is in progress.
 			this.CheckReentrancy();
-			// The list is materialised once, so the event reports exactly the items that were
-			// added even if the sources are lazy.
+			// The list is materialised once, so the sources are enumerated only once even if
+			// they are lazy.
 			var newItems = dataToAdd.SelectMany(x => x).ToList();
 			// Writing to Items bypasses the per-item events, so listeners get one notification for
 			// the whole batch.
@@ -57,7 +57,7 @@ namespace CommonLib.HelperCode
 			// bindings refresh as they would for a single add.
 			this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
 			this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
-			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, newItems));
+			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace CommonLib.HelperCode
 			// One set of notifications is sent for the whole removal rather than one per item.
 			this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
 			this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
-			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, dataToRemove.ToList()));
+			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
 		/// <summary>
@@ -107,6 +107,8 @@ namespace CommonLib.HelperCode
 		public void Sort()
 		{
 			(this.Items as List<T>).Sort();
+			this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
 		/// <summary>
@@ -116,6 +118,8 @@ namespace CommonLib.HelperCode
 		public void Sort(IComparer<T> comparer)
 		{
 			(this.Items as List<T>).Sort(comparer);
+			this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
 		/// <summary>
@@ -127,6 +131,8 @@ namespace CommonLib.HelperCode
 		public void Sort(int index, int count, IComparer<T> comparer)
 		{
 			(this.Items as List<T>).Sort(index, count, comparer);
+			this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 
 		/// <summary>
@@ -136,6 +142,8 @@ namespace CommonLib.HelperCode
 		public void Sort(Comparison<T> comparison)
 		{
 			(this.Items as List<T>).Sort(comparison);
+			this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+			this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 		}
 	}
 }
