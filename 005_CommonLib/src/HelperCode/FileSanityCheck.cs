@@ -16,7 +16,7 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// Validates the CSV header: exactly "longitude" then "latitude" in any case, then an
         /// elevation column. Returns false after showing a message; unit is Meters unless the third
-        /// name has "(ft)".
+        /// name has "(ft)" in any case.
         /// </summary>
         public static bool ColumnSanityCheck(string title, string fileName, string expectedColumns, out LengthTypes unit)
         {
@@ -63,7 +63,7 @@ namespace CommonLib.HelperCode
             }
 
             // the elevation is measured in feet
-            if (titles[2].Contains("(ft)"))
+            if (titles[2].ToLower().Contains("(ft)"))
             {
                 unit = LengthTypes.Feet;
             }
