@@ -102,8 +102,14 @@ namespace CommonLib.HelperCode
         private void watcher_Error(object sender, ErrorEventArgs e)
         {
             Telemetry.TrackException(e.GetException());
-            Items.Clear();
-            Items.AddAll(GetItems(WatchedPath));
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                lock (_onFilesystemChangeLockObject)
+                {
+                    Items.Clear();
+                    Items.AddAll(GetItems(WatchedPath));
+                }
+            });
         }
 
         private void onFilesystemChange(object source, FileSystemEventArgs e, ObservableCollection<FolderWatcherItem> items, string rootPath)
@@ -115,9 +121,9 @@ namespace CommonLib.HelperCode
                 Console.WriteLine("File: " + e.FullPath + " " + e.ChangeType);
                 lock (_onFilesystemChangeLockObject)
                 {
-                    // Prefix match removes the changed item and everything beneath it, and also
-                    // siblings whose names start the same ("a" removes "ab").
-                    items.RemoveAll(items.Where(i => i.Path.StartsWith(e.FullPath, StringComparison.OrdinalIgnoreCase)));
+                    // Removes the changed item and everything beneath it.
+                    items.RemoveAll(items.Where(i => i.Path.Equals(e.FullPath, StringComparison.OrdinalIgnoreCase)
+                        || i.Path.StartsWith(e.FullPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)));
                     bool refresh = true;
                     switch (e.ChangeType)
                     {
@@ -139,7 +145,7 @@ namespace CommonLib.HelperCode
                     {
                         // Looks for the nearest existing folder item at or above the changed path
                         // and reloads it; if none is found below the root, the path is added as a
-                        // new top-level item.
+                        // new top-level item (file or folder).
                         var allChildItems = (from i in items select i as DirectoryItem).Where(i => i != null);
                         allChildItems = allChildItems.Concat(allChildItems.SelectMany(i => i.ChildDirectories));
 
@@ -154,6 +160,8 @@ namespace CommonLib.HelperCode
 
                         if (currentFolderInner != null)
                             currentFolderInner.Refresh();
+                        else if (File.Exists(e.FullPath))
+                            items.Add(new FileItem(e.FullPath));
                         else
                             items.AddAll(GetItems(e.FullPath, true));
                     }
@@ -166,11 +174,12 @@ namespace CommonLib.HelperCode
         public void Dispose()
         {
             // Runs in the background, so Items may still be cleared after Dispose returns; the
-            // clear happens off the UI thread.
+            // clear is sent to the UI thread when an application is running.
             Task.Run(() =>
             {
-                Items?.Clear();
                 _watcher?.Dispose();
+                if (Application.Current != null) Application.Current.Dispatcher.Invoke(() => Items?.Clear());
+                else Items?.Clear();
             });
         }
 
