@@ -364,15 +364,16 @@ namespace CommonLib.HelperCode.IO
                 }
 
                 // Copy each subdirectory using recursion.
+                bool subfoldersCopied = true;
                 foreach (DirectoryInfo diSourceSubDir in source.GetDirectories())
                 {
                     DirectoryInfo nextTargetSubDir =
                         target.CreateSubdirectory(diSourceSubDir.Name);
                     // A failure in a subfolder is reported by that inner call, which returns
-                    // false; that false is ignored here, so the outer copy still reports true.
-                    CopyAll(diSourceSubDir, nextTargetSubDir);
+                    // false; the other subfolders are still copied, and the outer copy reports false.
+                    if (!CopyAll(diSourceSubDir, nextTargetSubDir)) subfoldersCopied = false;
                 }
-                result = true; // DONE
+                result = subfoldersCopied; // DONE
             }
             catch (Exception ex)
             {
@@ -753,7 +754,7 @@ namespace CommonLib.HelperCode.IO
             {
                 throw new ArgumentNullException(nameof(stream));
             }
-            // Disposing the wrappers also disposes the caller's stream.
+            // Disposing the wrappers leaves the caller's stream open; the caller owns it.
             using (var prgstream = new ReadProgressStream(stream))
             {
                 prgstream.ProgressChanged += callback;
