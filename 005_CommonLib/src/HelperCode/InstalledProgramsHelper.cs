@@ -180,6 +180,7 @@ namespace CommonLib.HelperCode
                 // Quotes are stripped from the whole string, including the arguments, before
                 // splitting.
                 uninstallString = uninstallString.Replace("\"", string.Empty);
+                indexOfExe = uninstallString.IndexOf(".exe");
                 //Get the file information from the filepath
                 var fullExeLength = indexOfExe + ".exe".Length;
                 var fileName = uninstallString.Substring(0, fullExeLength);
