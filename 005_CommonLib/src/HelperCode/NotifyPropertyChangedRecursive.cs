@@ -117,7 +117,7 @@ namespace CommonLib.HelperCode
         {
             // Suppression is checked here too, so a batch edit also silences the recursive event,
             // not just PropertyChanged.
-            if (!IsPropertyChangesSuppressed && PropertyChangedRecursive != null && !propertyNames.Contains("." + typeName + "."))
+            if (!IsPropertyChangesSuppressed && PropertyChangedRecursive != null && (propertyNames == null || !propertyNames.Contains("." + typeName + ".")))
             {
                 PropertyChangedRecursive?.Invoke(sender, typeName + "." + propertyNames);
             }
@@ -366,7 +366,7 @@ namespace CommonLib.HelperCode
         /// </summary>
         private void invokePropertyChangedRecursive(object sender, string typeName, string propertyNames)
         {
-            if (PropertyChangedRecursive != null && !propertyNames.Contains("." + typeName + "."))
+            if (PropertyChangedRecursive != null && (propertyNames == null || !propertyNames.Contains("." + typeName + ".")))
             {
                 PropertyChangedRecursive(sender, typeName + "." + propertyNames);
             }
