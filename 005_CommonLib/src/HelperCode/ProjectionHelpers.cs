@@ -20,8 +20,8 @@ namespace CommonLib.HelperCode
             // This handles a special case where 180 is a valid input.
             if (longitude == 180)
             {
-                // Without this, 180 would give zone 61; mapping it to 0 gives zone 31 instead.
-                longitude = 0;
+                // Without this, 180 would give zone 61; it is the eastern edge of zone 60.
+                return 60;
             }
 
             // Six-degree bands counted from -180, so -180 gives zone 1 and 3 gives zone 31.
@@ -71,9 +71,10 @@ namespace CommonLib.HelperCode
                 epsg += 100;
             }
 
-            // Unlike GetWgs84UtmZoneNumber, this has no range check and no special case for 180,
-            // so 180 gives zone 61.
+            // Unlike GetWgs84UtmZoneNumber, this has no range check; 180 is the eastern edge of
+            // zone 60.
             int zone = (int)Math.Floor(((longitude + 180) / 6.0)) + 1;
+            if (zone > 60) zone = 60;
 
             return epsg + zone;
         }
