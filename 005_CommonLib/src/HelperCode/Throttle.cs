@@ -13,6 +13,7 @@ namespace CommonLib.HelperCode
 		private readonly Func<CancellationToken, Task>? _elapsedActionAsync;
 		private readonly Action<CancellationToken>? _elapsedActionSynchronous;
 		private CancellationTokenSource? _canceller;
+		private CancellationToken _currentToken;
 		private bool _running = false;
 		private bool _active = false;
 
@@ -51,6 +52,7 @@ namespace CommonLib.HelperCode
 			this._canceller?.Dispose();
 			this._canceller = new CancellationTokenSource();
 			var token = this._canceller.Token;
+			this._currentToken = token;
 			// ContinueWith runs whether the delay finished or was cancelled. The handler checks
 			// the token, so a superseded Kick does nothing.
 			Task.Delay(TimeSpan.FromMilliseconds(this.Milliseconds), token).ContinueWith(o => this.elapsed_Handler(token));
@@ -62,6 +64,10 @@ namespace CommonLib.HelperCode
 		/// </summary>
 		private async void elapsed_Handler(CancellationToken token)
 		{
+			if (token.IsCancellationRequested)
+			{
+				return;
+			}
 			this.Running = true;
 			try
 			{
@@ -82,8 +88,11 @@ namespace CommonLib.HelperCode
 			}
 			finally
 			{
-				this.Active = false;
-				this.Running = false;
+				if (this._canceller == null || this._currentToken == token)
+				{
+					this.Active = false;
+					this.Running = false;
+				}
 			}
 		}
 
