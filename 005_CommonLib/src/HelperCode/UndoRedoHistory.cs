@@ -58,7 +58,7 @@ namespace CommonLib.HelperCode
         {
             get
             {
-                if (_items.Count <= 1)
+                if (_items.Count - 1 - _stepsUndone <= 0)
                 {
                     return default;
                 }
@@ -79,6 +79,7 @@ namespace CommonLib.HelperCode
             while (_items.Count - 1 - _stepsUndone >= 0 && _stepsUndone > 0)
             {
                 _items.RemoveAt(_items.Count - 1);
+                _stepsUndone--;
             }
 
             _stepsUndone = 0;
