@@ -385,7 +385,7 @@ namespace CommonLib.HelperCode
         public static DegreesMinutesSeconds DD2DMS(DecimalDegrees input)
         {
             // At exactly zero the sign is 0, which is harmless because the degrees are also 0.
-            // Only Degrees carries the sign; Minutes and Seconds stay positive.
+            // The sign goes on the first non-zero part; the parts after it stay positive.
             var sign = Math.Sign(input.Value);
             var ddAbs = Math.Abs((double)input);
             var degrees = (int)Math.Floor(ddAbs);
@@ -399,8 +399,8 @@ namespace CommonLib.HelperCode
             DegreesMinutesSeconds result = new DegreesMinutesSeconds
             {
                 Degrees = (degrees * sign),
-                Minutes = minutes,
-                Seconds = seconds2
+                Minutes = degrees == 0 ? minutes * sign : minutes,
+                Seconds = degrees == 0 && minutes == 0 ? seconds2 * sign : seconds2
             };
 
             return result;
@@ -423,7 +423,7 @@ namespace CommonLib.HelperCode
             DegreesMinutes result = new DegreesMinutes
             {
                 Degrees = (sign * (int)degrees),
-                Minutes = minutes
+                Minutes = degrees == 0 ? sign * minutes : minutes
             };
 
             return result;
@@ -461,7 +461,7 @@ namespace CommonLib.HelperCode
             return dd;
         }
         /// <summary>
-        /// Inverse of the packed conversion; the sign goes on Degrees only. Seconds are not rounded
+        /// Inverse of the packed conversion; the sign goes on the first non-zero part. Seconds are not rounded
         /// and can carry floating-point residue.
         /// </summary>
         public static TopconDegreesMinutesSeconds DD2TopconDMS(DecimalDegrees currentCoordinateValue)
@@ -480,8 +480,8 @@ namespace CommonLib.HelperCode
             TopconDegreesMinutesSeconds result = new TopconDegreesMinutesSeconds
             {
                 Degrees = (sign * degrees),
-                Minutes = minutes,
-                Seconds = seconds
+                Minutes = degrees == 0 ? sign * minutes : minutes,
+                Seconds = degrees == 0 && minutes == 0 ? sign * seconds : seconds
             };
 
             return result;
@@ -512,6 +512,12 @@ namespace CommonLib.HelperCode
             double degrees = dirKnown ? Convert.ToDouble(resultArray[0].Substring(1, resultArray[0].Length - 1)) : Convert.ToDouble(resultArray[0]);
             double minutes = Convert.ToDouble(resultArray[1]);
             double seconds = Convert.ToDouble(resultArray[2]);
+
+            if (!dirKnown && resultArray[0].TrimStart().StartsWith("-"))
+            {
+                direction = -1f;
+                degrees = -degrees;
+            }
 
             // 60f and 3600f are exact in float, so the result matches double division. Example:
             // "S40:26:46" gives -40.446111.
