@@ -68,14 +68,22 @@ namespace CommonLib.HelperCode
                 try
                 {
                     // A probe that throws just leaves the flag as it was.
-                    amOnline |= WebHelpers.CanReachWebSite(URL, true, 5000);
+                    if (WebHelpers.CanReachWebSite(URL, true, 5000))
+                    {
+                        amOnline = true;
+                    }
                 }
                 catch (Exception)
                 {
                 }
             }
 
-            Task.WaitAny(Task.Run(() => checkOnline("google.com")), Task.Run(() => checkOnline("bbc.co.uk")), Task.Run(() => checkOnline("cloudflare.com")), Task.Run(() => checkOnline("baidu.com")));
+            var probes = new System.Collections.Generic.List<Task> { Task.Run(() => checkOnline("google.com")), Task.Run(() => checkOnline("bbc.co.uk")), Task.Run(() => checkOnline("cloudflare.com")), Task.Run(() => checkOnline("baidu.com")) };
+            // Returns as soon as one probe succeeds, or once every probe has failed.
+            while (!amOnline && probes.Count > 0)
+            {
+                probes.RemoveAt(Task.WaitAny(probes.ToArray()));
+            }
             return amOnline;
         }
 
@@ -159,14 +167,17 @@ namespace CommonLib.HelperCode
                             var request = WebRequest.Create(originalUrl);
                             // The default of -1 means the request waits without a timeout.
                             request.Timeout = timeoutMillis;
-                            var resp = (HttpWebResponse)request.GetResponse();
-                            if (resp == null || resp.StatusCode != HttpStatusCode.OK)
+                            using (var resp = (HttpWebResponse)request.GetResponse())
                             {
-                                return false;
+                                if (resp == null || resp.StatusCode != HttpStatusCode.OK)
+                                {
+                                    return false;
+                                }
                             }
                         }
                         catch (Exception e)
                         {
+                            (e as WebException)?.Response?.Dispose();
                             // A 403 still shows that the server answered, so it counts as
                             // reachable. This relies on the status code appearing in the exception
                             // text.
