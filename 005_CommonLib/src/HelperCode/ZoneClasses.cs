@@ -408,10 +408,10 @@ namespace CommonLib.HelperCode
     public class ObservableKeyValuePair<K, V> : DependencyObject
     {
         /// <summary>
-        /// The registered default is null for both, whatever K and V are.
+        /// The registered defaults are the default values of K and V.
         /// </summary>
-        public static readonly DependencyProperty KeyProperty = DependencyProperty.Register("Key", typeof(K), typeof(ObservableKeyValuePair<K, V>), new UIPropertyMetadata(null));
-        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(V), typeof(ObservableKeyValuePair<K, V>), new UIPropertyMetadata(null));
+        public static readonly DependencyProperty KeyProperty = DependencyProperty.Register("Key", typeof(K), typeof(ObservableKeyValuePair<K, V>), new UIPropertyMetadata(default(K)));
+        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(V), typeof(ObservableKeyValuePair<K, V>), new UIPropertyMetadata(default(V)));
 
         public K Key
         {
