@@ -124,10 +124,10 @@ namespace System.Collections.ObjectModel
             }
             set
             {
-                // Assigning null removes the key without raising any notification.
+                // Assigning null removes the key and raises the same notifications as Remove.
                 if (value == null)
                 {
-                    Dictionary.Remove(key);
+                    Remove(key);
                     return;
                 }
                 upsert(key, value);
@@ -281,9 +281,9 @@ namespace System.Collections.ObjectModel
                 }
                 else
                 {
-                    // An empty target takes a copy of the incoming items, which uses the default
-                    // comparer rather than any comparer given at construction.
-                    Dictionary = new Dictionary<TKey, TValue>(items);
+                    // An empty target takes a copy of the incoming items, keeping the comparer
+                    // given at construction.
+                    Dictionary = new Dictionary<TKey, TValue>(items, ((Dictionary<TKey, TValue>)Dictionary).Comparer);
                 }
                 // Sent as one Add event listing every new pair; Count and Values property events
                 // are not raised here.
