@@ -138,7 +138,7 @@ public class DispatcherThrottle : NotifyPropertyChanged
     ///     Stops the timer and cancels any active code that's running.
     /// </summary>
     public void Cancel()
-    { cancelAnd(false); }
+    { cancelAnd(false); Running = false; }
 
     private void cancelAnd(bool restart)
     {
