@@ -18,11 +18,12 @@ public static class UiExtensions
         TaskCompletionSource<bool> task = new TaskCompletionSource<bool>();
 
         timer.Interval = duration;
-        MouseButtonEventHandler touchUpHandler = (b, c) =>
+        MouseButtonEventHandler touchUpHandler = null;
+        touchUpHandler = (b, c) =>
         {
+            element.PreviewMouseUp -= touchUpHandler;
             timer.Stop();
-            // The up handler stays attached after a release, so later mouse-ups reach here and
-            // must not set the result twice.
+            // The up handler is detached on the first release; the result must still be set only once.
             if (!task.Task.IsCompleted)
             {
                 task.SetResult(false);
