@@ -42,9 +42,9 @@ namespace CommonWindows.Extensions
 
         public static string GetFirstError(this DependencyObject obj)
         {
-            // Searches only the element itself and its direct children for the first invalid one,
-            // then takes its first error.
-            return Validation.GetErrors(!Validation.GetHasError(obj) ? obj : LogicalTreeHelper.GetChildren(obj).OfType<DependencyObject>().FirstOrDefault(e => !e.IsValid())).First().ErrorContent.ToString();
+            // Searches the element itself and then descends through the first invalid child at each level,
+            // then takes the first error of the element that holds it.
+            return Validation.GetHasError(obj) ? Validation.GetErrors(obj).First().ErrorContent.ToString() : LogicalTreeHelper.GetChildren(obj).OfType<DependencyObject>().FirstOrDefault(e => !e.IsValid()).GetFirstError();
         }
     }
 }
