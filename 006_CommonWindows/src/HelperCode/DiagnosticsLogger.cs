@@ -268,7 +268,9 @@ namespace CommonWindows.HelperCode
                     {
                         foreach (var file in logFiles.ToList())
                         {
-                            if (zip.Any(f => f.FileName == file.Name))
+                            if (zip.Any(f => f.FileName == file.Name)
+                                && File.GetLastWriteTimeUtc(file.FullName) == file.LastWriteTimeUtc
+                                && new FileInfo(file.FullName).Length == file.Length)
                             {
                                 File.Delete(file.FullName);
                             }
@@ -356,7 +358,10 @@ namespace CommonWindows.HelperCode
             {
                 LogProcessingThread = Task.Run(() =>
                 {
-                    Thread.CurrentThread.Name = "Diagnostics Logger Thread";
+                    if (Thread.CurrentThread.Name == null)
+                    {
+                        Thread.CurrentThread.Name = "Diagnostics Logger Thread";
+                    }
                     try
                     {
                         var oldFileName = CurrentLogFilename;
