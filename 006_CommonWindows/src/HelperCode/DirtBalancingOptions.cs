@@ -558,8 +558,8 @@ public class DirtBalancingOptions : NotifyPropertyChanged
         another.ImportExportCompacted = ImportExportCompacted;
         
         another.ShowNoneBalancing = ShowNoneBalancing;
-        // ShowVerticalShift true clears IsDepthOffset on the target, which was already copied
-        // above.
+        // ShowVerticalShift true clears IsDepthOffset on the target, so IsDepthOffset is copied
+        // again at the end.
         another.ShowVerticalShift = ShowVerticalShift;
         another.VerticalShiftEnabled = VerticalShiftEnabled;
         another.NoneBalancingEnabled = NoneBalancingEnabled;
@@ -571,9 +571,10 @@ public class DirtBalancingOptions : NotifyPropertyChanged
         another.ImportCubicMeters = ImportCubicMeters;
         another.ExportCubicMeters = ExportCubicMeters;
         another.DepthOffset = DepthOffset;
-        // This is set last; when true, it hides vertical shift and clears IsVerticallyShifted on
-        // the target.
+        // This is set after the values; when true, it hides vertical shift and clears
+        // IsVerticallyShifted on the target.
         another.ShowDepthOffset = ShowDepthOffset;
+        another.IsDepthOffset = IsDepthOffset;
 
     }
 
