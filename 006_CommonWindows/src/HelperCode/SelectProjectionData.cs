@@ -2,6 +2,7 @@ using CommonLib.HelperCode;
 using DotSpatial.Projections;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 
@@ -416,13 +417,13 @@ namespace CommonWindows.HelperCode
         /// <summary>
         /// Converts degrees, minutes and seconds to decimal degrees, taking the sign from the
         /// degrees part only. For example, -45° 30' 36" gives -(45 + 0.5 + 0.01) = -45.51. A
-        /// zero-degree southern or western value cannot carry a sign, because Math.Sign(0) is 0 and
-        /// the whole result becomes 0.
+        /// zero-degree southern or western value cannot carry a sign, so it is read as northern or
+        /// eastern.
         /// </summary>
         internal (double Longitude, double Latitude) CalculateBenchmarkLonLat()
         {
-            this.LocalBenchmarkLatitude = Math.Sign(this.LatitudeDegrees) * (Math.Abs(this.LatitudeDegrees) + this.LatitudeMinutes / 60 + this.LatitudeSeconds / 3600);//Degree decimal latitude
-            this.LocalBenchmarkLongitude = Math.Sign(this.LongitudeDegrees) * (Math.Abs(this.LongitudeDegrees) + this.LongitudeMinutes / 60 + this.LongitudeSeconds / 3600);//Degree decimal longitude;
+            this.LocalBenchmarkLatitude = (this.LatitudeDegrees < 0 ? -1 : 1) * (Math.Abs(this.LatitudeDegrees) + this.LatitudeMinutes / 60 + this.LatitudeSeconds / 3600);//Degree decimal latitude
+            this.LocalBenchmarkLongitude = (this.LongitudeDegrees < 0 ? -1 : 1) * (Math.Abs(this.LongitudeDegrees) + this.LongitudeMinutes / 60 + this.LongitudeSeconds / 3600);//Degree decimal longitude;
             return (this.LocalBenchmarkLongitude, this.LocalBenchmarkLatitude);
         }
 
@@ -513,16 +514,16 @@ namespace CommonWindows.HelperCode
                         switch (LocalProjectionType)
                         {
                             case LocalProjectionTypes.Orthographic:
-                                // double.ToString() follows the current culture. Under a culture
-                                // that uses a decimal comma, the proj4 text would carry commas.
-                                proj4String = "+proj=ortho +datum=WGS84 +lat_0=" + latDD.ToString() + " +lon_0=" + longDD.ToString() + " +x_0=" + furplane.ToString() + " +y_0=" + fnorplane.ToString() + " +units=" + Units.LengthUnitAbbreviation(PlanarUnits) + " +no_defs";
+                                // Numbers are written with the invariant culture, so the proj4
+                                // text always uses a decimal point.
+                                proj4String = "+proj=ortho +datum=WGS84 +lat_0=" + latDD.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + longDD.ToString(CultureInfo.InvariantCulture) + " +x_0=" + furplane.ToString(CultureInfo.InvariantCulture) + " +y_0=" + fnorplane.ToString(CultureInfo.InvariantCulture) + " +units=" + Units.LengthUnitAbbreviation(PlanarUnits) + " +no_defs";
                                 break;
                             case LocalProjectionTypes.LambertAzimuthalEqualArea:
-                                proj4String = "+proj=laea +datum=WGS84 +lat_0=" + latDD.ToString() + " +lon_0=" + longDD.ToString() + " +x_0=" + furplane.ToString() + " +y_0=" + fnorplane.ToString() + " +units=" + Units.LengthUnitAbbreviation(PlanarUnits) + " +no_defs";
+                                proj4String = "+proj=laea +datum=WGS84 +lat_0=" + latDD.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + longDD.ToString(CultureInfo.InvariantCulture) + " +x_0=" + furplane.ToString(CultureInfo.InvariantCulture) + " +y_0=" + fnorplane.ToString(CultureInfo.InvariantCulture) + " +units=" + Units.LengthUnitAbbreviation(PlanarUnits) + " +no_defs";
                                 break;
                             case LocalProjectionTypes.TranverseMercator:
                             default:
-                                proj4String = "+proj=tmerc +datum=WGS84 +lat_0=" + latDD.ToString() + " +lon_0=" + longDD.ToString() + " +x_0=" + furplane.ToString() + " +y_0=" + fnorplane.ToString() + " +units=" + Units.LengthUnitAbbreviation(PlanarUnits) + " +no_defs";
+                                proj4String = "+proj=tmerc +datum=WGS84 +lat_0=" + latDD.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + longDD.ToString(CultureInfo.InvariantCulture) + " +x_0=" + furplane.ToString(CultureInfo.InvariantCulture) + " +y_0=" + fnorplane.ToString(CultureInfo.InvariantCulture) + " +units=" + Units.LengthUnitAbbreviation(PlanarUnits) + " +no_defs";
                                 break;
                         }
 
@@ -586,14 +587,14 @@ namespace CommonWindows.HelperCode
                         switch (LocalProjectionType)
                         {
                             case LocalProjectionTypes.Orthographic:
-                                proj4String = "+proj=ortho +datum=WGS84 +lat_0=" + latDD.ToString() + " +lon_0=" + longDD.ToString() + " +x_0=" + eastingLocalBM.ToString() + " +y_0=" + noringLocalBM.ToString() + " +units=" + proj4Abbr + " +no_defs";
+                                proj4String = "+proj=ortho +datum=WGS84 +lat_0=" + latDD.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + longDD.ToString(CultureInfo.InvariantCulture) + " +x_0=" + eastingLocalBM.ToString(CultureInfo.InvariantCulture) + " +y_0=" + noringLocalBM.ToString(CultureInfo.InvariantCulture) + " +units=" + proj4Abbr + " +no_defs";
                                 break;
                             case LocalProjectionTypes.LambertAzimuthalEqualArea:
-                                proj4String = "+proj=laea +datum=WGS84 +lat_0=" + latDD.ToString() + " +lon_0=" + longDD.ToString() + " +x_0=" + eastingLocalBM.ToString() + " +y_0=" + noringLocalBM.ToString() + " +units=" + proj4Abbr + " +no_defs";
+                                proj4String = "+proj=laea +datum=WGS84 +lat_0=" + latDD.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + longDD.ToString(CultureInfo.InvariantCulture) + " +x_0=" + eastingLocalBM.ToString(CultureInfo.InvariantCulture) + " +y_0=" + noringLocalBM.ToString(CultureInfo.InvariantCulture) + " +units=" + proj4Abbr + " +no_defs";
                                 break;
                             case LocalProjectionTypes.TranverseMercator:
                             default:
-                                proj4String = "+proj=tmerc +datum=WGS84 +lat_0=" + latDD.ToString() + " +lon_0=" + longDD.ToString() + " +x_0=" + eastingLocalBM.ToString() + " +y_0=" + noringLocalBM.ToString() + " +units=" + proj4Abbr + " +no_defs";
+                                proj4String = "+proj=tmerc +datum=WGS84 +lat_0=" + latDD.ToString(CultureInfo.InvariantCulture) + " +lon_0=" + longDD.ToString(CultureInfo.InvariantCulture) + " +x_0=" + eastingLocalBM.ToString(CultureInfo.InvariantCulture) + " +y_0=" + noringLocalBM.ToString(CultureInfo.InvariantCulture) + " +units=" + proj4Abbr + " +no_defs";
                                 break;
                         }
 
