@@ -102,6 +102,7 @@ namespace CommonWindows
             if (parent is DataGridColumnHeader)
             {
                 DataGridColumnHeader columnHeader = parent as DataGridColumnHeader;
+                if (columnHeader.Content == null) return;
                 ColumnIndex = columnHeader.DisplayIndex;
                 ColumnHeaderName = columnHeader.Content.ToString();
             }
