@@ -86,7 +86,7 @@ namespace ControlAccumulatedFlow
         public void UpdateArea()
         {
 	        _isClosing = false;
-	        displayResultRasterStore(MapControl, _data, _data.ResultRasterStore);
+	        if (_data.ResultRasterStore != null) displayResultRasterStore(MapControl, _data, _data.ResultRasterStore);
         }
 
         public void Update(bool surfacesChanged)
@@ -138,7 +138,7 @@ namespace ControlAccumulatedFlow
 			BackgroundWorker worker = new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true };
 			worker.DoWork += (s, args) =>
 			{
-				Thread.CurrentThread.Name = "Accumulate flow calculator";
+				if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "Accumulate flow calculator";
 				try
 				{
 					args.Result = AccumulatedFlow.Accumulate(rasterStoreSurface,
@@ -152,12 +152,13 @@ namespace ControlAccumulatedFlow
 			worker.RunWorkerCompleted += (s, args) =>
 			{
 				// Cleared first so OnClosing never cancels a worker that has already finished.
-				_worker = null;
+				if (_worker == worker) _worker = null;
 				// A result that arrives after closing or cancelling is discarded so it never draws
 				// onto a closed tool.
 				if (_isClosing || worker.CancellationPending) return;
 
-				if (args.Result != null)
+				if (args.Error != null) Telemetry.TrackException(args.Error);
+				else if (args.Result != null)
 				{
 					_data.ResultRasterStore = (RasterStoreFast)args.Result;
 					displayResultRasterStore(MapControl, _data, _data.ResultRasterStore);
@@ -175,6 +176,7 @@ namespace ControlAccumulatedFlow
 			_data.BusyStatus.ShowBusyIndicator = true;
 			_data.BusyStatus.BusyIndicatorProgressValue = 0;
 
+			_worker?.CancelAsync();
 			_worker = worker;
 			worker.RunWorkerAsync();
 			
