@@ -92,6 +92,7 @@ namespace ControlBustGilgais
         /// </summary>
         public List<ElevationLayerVariables> ActiveSurfaces => GetActiveRealSurfaces();
 
+        [XmlIgnore]
         public ProjectVariables ProjVars { 
             get => _projVars;
             set { 
