@@ -115,7 +115,7 @@ namespace ControlBustGilgais
 
             //loads source elevation
             var elevation = data.SurfaceLayer.GridLayer.ToRasterStore("Serialized Grid").ToFastRaster();
-            RasterStoreFast inputRaster = elevation;
+            RasterStoreFast inputRaster = elevation.Clone();
 
             // The drain bottom cannot be narrower than one cell, otherwise a drain could fall
             // between cell centres. This writes back to the shared data.
@@ -690,8 +690,8 @@ namespace ControlBustGilgais
                     valueEst = 1.2;
                 }
 
-                // A weight of 0 returns the drained surface, and a weight of 1 returns the
-                // depression-filled surface. Values in between blend the two per cell, and null
+                // A weight of 0 returns the depression-filled surface, and a weight of 1 returns the
+                // drained surface. Values in between blend the two per cell, and null
                 // cells stay null.
                 gridWetFront = GridHelpers.InterpolateGrids(geomGrid, userGeomGrid, valueEst, nullValue);
 
