@@ -98,7 +98,7 @@ namespace ControlDepressions
         }
 
         /// <summary>
-        /// Returns the lowest key even when its bucket has been emptied by Dequeue().
+        /// Returns the lowest key whose bucket still holds items.
         /// </summary>
         public T PriorityPeek()
         {
@@ -107,7 +107,8 @@ namespace ControlDepressions
 
             foreach (var priority in storage.Keys)
             {
-                return priority;
+                if (storage[priority].Count > 0)
+                    return priority;
             }
             return default(T);
         }
