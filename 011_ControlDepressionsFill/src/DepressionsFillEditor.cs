@@ -277,6 +277,10 @@ namespace ControlDepressionsFill
 
             worker.RunWorkerCompleted += (s, args) =>
             {
+                if (_worker != worker)
+                {
+                    return;
+                }
                 _worker = null;
                 // After the dialog starts closing, the result is dropped so no overlay is added to
                 // the map afterwards.
@@ -309,6 +313,10 @@ namespace ControlDepressionsFill
             {
             };
 
+            if (_worker != null)
+            {
+                _worker.CancelAsync();
+            }
             _worker = worker;
             worker.RunWorkerAsync();
 
