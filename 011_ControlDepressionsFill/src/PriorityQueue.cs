@@ -103,7 +103,7 @@ namespace ControlDepressionsFill
         }
 
         /// <summary>
-        /// Returns the smallest key, which may belong to a queue already emptied by Dequeue().
+        /// Returns the smallest key whose queue still holds items, skipping queues already emptied by Dequeue().
         /// </summary>
         public T PriorityPeek()
         {
@@ -111,9 +111,12 @@ namespace ControlDepressionsFill
             {
                 throw new Exception("Please check that priorityQueue is not empty before dequeing");
             }
-            foreach (T key in storage.Keys)
+            foreach (KeyValuePair<T, Queue<U>> entry in storage)
             {
-                return key;
+                if (entry.Value.Count > 0)
+                {
+                    return entry.Key;
+                }
             }
             return default(T);
         }
