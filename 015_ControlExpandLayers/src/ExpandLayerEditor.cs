@@ -182,6 +182,7 @@ namespace ControlExpandLayers
                 case "SurfaceLayer":
                     // The old result belongs to the previous surface and must not be applied to
                     // the new one.
+                    _data.BusyStatus.Cancel();
                     _data.ResultRasterStore = null;
                     MapControl?.DeleteRasterLayer(EXPANDED_LAYER_NAME);
                     break;
