@@ -122,9 +122,13 @@ namespace ControlFlowPath
                 // need to smooth the grid if it has not been calculated
                 if (_smoothedSourceGrid == null)
                 {
+                    if (_sourceGrid == null && flowPathLayer.SurfaceRasterStore != null)
+                    {
+                        _sourceGrid = flowPathLayer.SurfaceRasterStore.GetGrid();
+                    }
                     var grid = _sourceGrid;
                     // Zero smoothing steps means the raw grid is used directly with no copy.
-                    if (flowPathLayer.PreprocessingSmoothingSteps > 0)
+                    if (flowPathLayer.PreprocessingSmoothingSteps > 0 && flowPathLayer.SurfaceRasterStore != null)
                     {
                         grid = ElevationLayerVariables.Smooth(grid, flowPathLayer.SurfaceRasterStore.NullValue, flowPathLayer.PreprocessingSmoothingSteps);
                     }
@@ -213,7 +217,10 @@ namespace ControlFlowPath
                 // Style changes redraw the existing paths without recalculating them.
                 case "LineColor":
                 case "LineThickness":
-                    Update();
+                    if (_worker == null)
+                    {
+                        Update();
+                    }
                     break;
             }
         }
@@ -445,7 +452,7 @@ namespace ControlFlowPath
                 _worker = null;
                 // After the window closes, results are dropped so nothing is drawn or assigned to
                 // the layer.
-                if (_isClosing)
+                if (_isClosing || args.Result == null)
                 {
                     return;
                 }
