@@ -554,9 +554,10 @@ namespace ControlFlowPath
 					else if (csvExportMode != CsvExportMode.Utm)
 						throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode.ToString());
                     
-					// Numbers are formatted with the current culture. Delimiter, header and
-					// invariant-number arguments other than delimiter have no effect here.
-					yield return $"{point.X}{delimiter}{point.Y}";
+					// Numbers are formatted with the invariant culture when requested, otherwise
+					// with the current culture. The header argument has no effect here.
+					var culture = useCultureInvariantNumbers ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture;
+					yield return string.Format(culture, "{0}{1}{2}", point.X, delimiter, point.Y);
                 }
             }
         }
