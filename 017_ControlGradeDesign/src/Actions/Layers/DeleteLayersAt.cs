@@ -75,12 +75,16 @@ namespace ControlGradeDesign.Actions.Layers
             }
 
             // Reinserting in reverse order restores each layer to its own list index. An index
-            // that was out of range has no state, and looking it up throws.
+            // that was out of range has no state, and is skipped.
             for(int i = _layersToDelete.Length - 1; i >= 0; i--)
             {
                 int id = _layersToDelete[i];
 
-                LayerVariables layer = _stateLayers[id];
+                LayerVariables layer;
+                if (!_stateLayers.TryGetValue(id, out layer))
+                {
+                    continue;
+                }
                 int index = _stateIndices[id];
 
                 _layersCollection.Insert(index, layer);
