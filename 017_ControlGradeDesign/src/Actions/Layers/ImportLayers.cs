@@ -16,6 +16,7 @@ namespace ControlGradeDesign.Actions.Layers
     {
         private static string[] ARGUMENT_NAMES = new string[] {  };
         protected List<LayerVariables> _layers;
+        protected List<LayerVariables> _insertedLayers = new List<LayerVariables>();
         protected ProjectVariables _projVars;
 
         public ImportLayers(ProjectVariables projVars, List<LayerVariables> layers)
@@ -37,6 +38,7 @@ namespace ControlGradeDesign.Actions.Layers
 
         public override bool Execute()
         {
+            _insertedLayers.Clear();
             foreach(var layer in _layers)
             {
                 // Layers are activated even when they are already in the project and are not
@@ -55,6 +57,7 @@ namespace ControlGradeDesign.Actions.Layers
 
                     // New layers go to the top, so the last layer in the list ends up first.
                     layerCollection.Insert(0, layer);
+                    _insertedLayers.Add(layer);
                 }
             }
 
@@ -104,13 +107,14 @@ namespace ControlGradeDesign.Actions.Layers
 
         public override bool Undo()
         {
-            foreach (var layer in _layers)
+            foreach (var layer in _insertedLayers)
             {
                 var layerCollection = GetCollectionForLayer(layer);
-                // Undo also removes layers that were already present before the import and were
-                // skipped by Execute.
+                // Undo removes only the layers that Execute inserted; layers that were already
+                // present before the import stay.
                 layerCollection.Remove(layer);
             }
+            _insertedLayers.Clear();
 
             return true;
         }
