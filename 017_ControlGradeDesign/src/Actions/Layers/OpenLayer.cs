@@ -9,7 +9,7 @@ namespace ControlGradeDesign.Actions.Layers
     public class OpenLayer : OpenLayers
     {
         //Constructor
-        private static readonly string[] ARGUMENT_NAMES = new string[] { "layers", "utmZone", "utmZoneNs", "filename", "index", "openAs", "overlay" };
+        private static readonly string[] ARGUMENT_NAMES = new string[] { "layers", "filename", "index", "openAs", "overlay", "utmZone", "utmZoneNs" };
         public OpenLayer(LayerVariablesCollection layersCollection, string filename, int index, int openAs, bool overlay, int utmZone, string utmZoneNs)
             : base( layersCollection, new string[] { filename }, new int[] { index }, 
                    openAs, overlay, utmZone, utmZoneNs)
