@@ -22,10 +22,10 @@ namespace ControlGradeDesign.Actions.Layers
     {
         #region variables
         /// <summary>
-        /// Names of the constructor arguments, in the order handed to FormatScript; only the first
-        /// six are passed there.
+        /// Names of the constructor arguments, in the order handed to FormatScript; all seven are
+        /// passed there.
         /// </summary>
-        private static readonly string[] ARGUMENT_NAMES = new[] { "layers", "utmZone", "utmZoneNs", "filenames", "indexes", "openAs", "overlay" };
+        private static readonly string[] ARGUMENT_NAMES = new[] { "layers", "filenames", "indexes", "openAs", "overlay", "utmZone", "utmZoneNs" };
         protected LayerVariablesCollection _layersCollection;
         protected int _openAs;
         protected bool _overlay;
@@ -93,7 +93,9 @@ namespace ControlGradeDesign.Actions.Layers
                              filenames,
                              indexes,
                              openAs,
-                             overlay);
+                             overlay,
+                             utmZone,
+                             utmZoneNs);
             TargetCollection = _layersCollection;
         }
 
@@ -160,8 +162,13 @@ namespace ControlGradeDesign.Actions.Layers
                 else if (Path.GetExtension(filename).ToUpperInvariant() == ".PCTV")
                 {
                     // loadBoundaryFromFile returns null when the import fails or finds no
-                    // boundary, and BoundaryName is then read on that null.
+                    // boundary; such a file is reported and skipped.
                     MultiBoundary multiBoundary = loadBoundaryFromFile(filename);
+                    if (multiBoundary is null)
+                    {
+                        MessageBox.Show("No boundary could be loaded from " + Path.GetFileName(filename));
+                        continue;
+                    }
 
                     BoundaryLayerVariables boundary = new BoundaryLayerVariables
                     {
