@@ -38,8 +38,8 @@ namespace ControlGradeDesign.Actions.Overlays
             _centerY = y;
             _value = value;
             _label = label;
-            // value is stored but is left out of the script arguments.
-            _Script = FormatScript(ARGUMENT_NAMES, layersCollection, layer, x, y, label);
+            // value is stored and is included in the script arguments.
+            _Script = FormatScript(ARGUMENT_NAMES, layersCollection, layer, x, y, value, label);
             TargetCollection = _layersCollection;
             // The target is the existing overlay, not the new point.
             TargetItem = _layer;
