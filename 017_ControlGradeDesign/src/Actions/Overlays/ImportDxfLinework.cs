@@ -56,18 +56,17 @@ namespace ControlGradeDesign.Actions.Overlays
             switch (_layerType)
             {
                 case LayerType.Boundary:
-                    // separateLayers and geometry-validity override are passed as false here
-                    // whatever the constructor received; validity errors are not acted on in this
-                    // path.
+                    // The geometry-validity override is passed as false here; validity errors are
+                    // not acted on in this path.
                     _newLayers = Import.ImportDxfAsBoundary(_filename, _pi, _utmZone, _utmZoneNs,
-                        false,
+                        _separateLayers,
                         _attemptToImportPolyLinesAsPolygons, false,
                         out geometryValidityErrors);
                     break;
 
                 case LayerType.Region:
                     _newLayers = Import.ImportDxfAsRegion(_filename, _pi, _utmZone, _utmZoneNs,
-                        false,
+                        _separateLayers,
                         _attemptToImportPolyLinesAsPolygons, false,
                         out geometryValidityErrors);
                     break;
