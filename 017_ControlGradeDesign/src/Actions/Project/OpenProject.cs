@@ -50,8 +50,8 @@ namespace ControlGradeDesign.Actions.Project
                 worker.ReportProgress(100, "Complete");
             }
 
-            // The return value is true only when loading produced no project.
-            return projectVariables == null;
+            // The return value is true only when loading produced a project.
+            return projectVariables != null;
         }
     }
 }
