@@ -38,6 +38,7 @@ namespace ControlCombineSurfaces
         private bool _dragPerformed;
         private Point _mouseDownPoint;
         private ElevationLayerVariables _draggedLayer;
+        private int _combineGeneration;
 
         #endregion
 
@@ -241,6 +242,8 @@ namespace ControlCombineSurfaces
                     if (Data.List.Count < 2)
                     {
                         // Fewer than two layers -- we're done combining
+                        ++_combineGeneration;
+                        Data.BusyStatus.ShowBusyIndicator = false;
                         deleteResultLayer();
                         adjustPossibleOutputTypes();
                     }
@@ -251,6 +254,7 @@ namespace ControlCombineSurfaces
                         Data.BusyStatus.ShowBusyIndicator = true;
 
                         BackgroundWorker worker = new BackgroundWorker();
+                        int generation = ++_combineGeneration;
 
                         // The worker gets a copy of the list, so edits on the UI thread during
                         // combining do not change the input being combined.
@@ -272,6 +276,9 @@ namespace ControlCombineSurfaces
 
                         worker.RunWorkerCompleted += (s, a) =>
                         {
+                            if (generation != _combineGeneration)
+                                return;
+
                             Data.BusyStatus.ShowBusyIndicator = false;
 
                             if (combinationLayer != null)
@@ -387,6 +394,7 @@ namespace ControlCombineSurfaces
         /// </summary>
         private void onClosed(object sender, EventArgs args)
         {
+            ++_combineGeneration;
             if (_dialogResultOk)
             {
                 if (_existingCombinationLayer != null)
