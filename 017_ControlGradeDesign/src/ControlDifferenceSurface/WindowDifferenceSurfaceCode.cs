@@ -393,6 +393,7 @@ namespace ControlDifferenceSurface {
 				}
 
 				if (!KeepAlteredDesignSurface) {
+					_existingDifferenceLayer = null;
 					AlterDesignSurfaceDistance = 0.0;
 				}
 			} else {
