@@ -63,6 +63,8 @@ namespace ControlProfile
                     value.Insert(1, mid);
                 }
                 _points = value;
+                _potentialPoints = null;
+                _stateCounter++;
                 // D is placed on the middle vertex, count / 2. For example, 3 points give index 1
                 // and 5 points give index 2.
                 PointDIndex = _points.Count / 2;
@@ -1158,8 +1160,10 @@ namespace ControlProfile
             // With nothing selected, a vertical section is centred in the view. Its half-length is
             // one sixth of the shorter view side, so the line spans a third of that side.
             double hw = Math.Min(mapper.ViewCoordinatesReal.Width, mapper.ViewCoordinatesReal.Height) / 6;
-            // D is set before A and B, which only overwrite the existing indexes. The list keeps
-            // whatever length it already had.
+            // The list is reset to three points, then D is set before A and B, which overwrite
+            // the first and last indexes.
+            _points = new List<Point> {new Point(double.NaN,double.NaN),new Point(double.NaN,double.NaN),new Point(double.NaN,double.NaN)};
+            PointDIndex = 1;
             PointD = new Point(xc, yc);
             PointA = new Point(xc, yc - hw);
             PointB = new Point(xc, yc + hw);
