@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -592,17 +593,17 @@ namespace ControlProfile
         // so row positions stay aligned with distance.
         if (valueEntry.Value != null)
         {
-          // Numbers use the current culture's ToString, so a culture with a decimal comma would
-          // split a value across columns.
-          elevation = Meters2ChosenLengthUnits((double)valueEntry.Value).ToString();
-          slope = slopeEntry.Value.ToString();
+          // Numbers use the invariant culture, so a culture with a decimal comma cannot split a
+          // value across columns.
+          elevation = Meters2ChosenLengthUnits((double)valueEntry.Value).ToString(CultureInfo.InvariantCulture);
+          slope = slopeEntry.Value?.ToString(CultureInfo.InvariantCulture);
         }
         
-        strb.Append(llpos.X);
+        strb.Append(llpos.X.ToString(CultureInfo.InvariantCulture));
         strb.Append(",");
-        strb.Append(llpos.Y);
+        strb.Append(llpos.Y.ToString(CultureInfo.InvariantCulture));
         strb.Append(",");
-        strb.Append(distanceFromStart);
+        strb.Append(distanceFromStart.ToString(CultureInfo.InvariantCulture));
         strb.Append(",");
         strb.Append(elevation);
         strb.Append(",");
@@ -615,8 +616,8 @@ namespace ControlProfile
 
           if (valueEntry.Value != null)
           {
-            value2 = Meters2ChosenLengthUnits((double)valueEntry.Value).ToString();
-            slope2 = slopeEntry.Value.ToString();
+            value2 = Meters2ChosenLengthUnits((double)valueEntry.Value).ToString(CultureInfo.InvariantCulture);
+            slope2 = slopeEntry.Value?.ToString(CultureInfo.InvariantCulture);
           }
 
           strb.Append(",");
