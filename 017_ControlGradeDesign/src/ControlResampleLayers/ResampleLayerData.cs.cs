@@ -11,7 +11,7 @@ namespace ControlResampleLayers
         public const string MAPPER_ID_PREFIX = "ResampleLayerOverlay";
         private ProjectVariables _projVars;
 
-        private double _resampleBy;
+        private double _resampleBy = 2.0;
         private double _temporaryOpacity = 100;
 
         public ProjectVariables ProjVars
