@@ -254,7 +254,7 @@ namespace ControlGradeDesign
                 int startIndex;
                 DemBRecord bRecord = null;
 
-                while (buffer.Length > 0)
+                while (buffer.Length > 0 || !reader.EndOfStream)
                 {
                     data = getNextRecordFromBuffer(ref buffer, reader);
                     readLength += data.Length;
@@ -326,6 +326,11 @@ namespace ControlGradeDesign
 
                     buffer = newBuffer;
                 }
+            }
+
+            while (buffer.Length > 0 && (buffer[0] == '\r' || buffer[0] == '\n'))
+            {
+                buffer = deleteLeadingCharsFromBuffer(buffer, 1);
             }
 
             for (int i = 0; i < BLOCK_SIZE && i < buffer.Length; i++)
