@@ -162,8 +162,9 @@ namespace ControlGradeDesign
                 layers.Insert(0,elev);
             }
 
-            // The overlays take their zone from designGrid, so a file without a design surface
-            // throws NullReferenceException here.
+            // The overlays take their zone from designGrid, which falls back to the original
+            // surface grid when the file has no design surface.
+            designGrid = designGrid ?? originalGrid;
             var ptOverlay = new PointOverlay {DisplayName = "Master Bench", UtmZone = designGrid.UtmZone, UtmNs = designGrid.UtmNS};
             var masterBenchLL = gpsFile.Field.MasterBench;
             var masterBench = CommonLib.HelperCode.CoordsConvert.ConvertLlToUtm(masterBenchLL);
