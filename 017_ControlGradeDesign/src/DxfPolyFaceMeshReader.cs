@@ -141,10 +141,10 @@ namespace ControlGradeDesign
                     {
                         foreach (short vertexIndex in meshFace.VertexIndexes)
                         {
-                            var indx = vertexIndex;
+                            var indx = Math.Abs(vertexIndex);
                             // DXF face vertex indexes are 1-based, hence the minus one. A negative
-                            // index, used by DXF for hidden edges, would fall outside the list
-                            // here.
+                            // index, used by DXF for hidden edges, refers to the same vertex by
+                            // its absolute value.
                             var ind = mesh.Vertexes[indx - 1];
                             var x = ind.Position.X;
                             var y = ind.Position.Y;
@@ -275,7 +275,7 @@ namespace ControlGradeDesign
                         var points = new List<XYZPoint>(3);
                         foreach (short vertexIndex in meshFace.VertexIndexes)
                         {
-                            var indx = vertexIndex;
+                            var indx = Math.Abs(vertexIndex);
                             var ind = mesh.Vertexes[indx - 1];
 
                             if (existingProjection != null)
