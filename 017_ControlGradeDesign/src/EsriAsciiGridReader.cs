@@ -8,6 +8,7 @@ using MapLib;
 using DotSpatial.Projections;
 using System.ComponentModel;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace ControlGradeDesign {
     /// <summary>
@@ -261,7 +262,7 @@ namespace ControlGradeDesign {
             var parts = buffer.Split(SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length > 0) name = parts[0];
             if (parts.Length < 2) return false;
-            return double.TryParse(parts[1], out value);
+            return double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
 
         public static double[] ParseDoubles(string buffer) {
@@ -274,7 +275,7 @@ namespace ControlGradeDesign {
             for (var i = 0; i < parts.Length; i++) {
                 double value;
                 // A token that cannot be parsed becomes 0.
-                if (double.TryParse(parts[i], out value)) values[i] = value;
+                if (double.TryParse(parts[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value)) values[i] = value;
             }
 
             return values;
