@@ -10,6 +10,7 @@ using Mapper;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -317,7 +318,10 @@ namespace ControlGradeDesign
         public static void SaveTCI(string filename, ElevationLayerVariables originalSurface, ElevationLayerVariables designSurface, ElevationLayerVariables differenceSurface, IEnumerable<IExportAsMarkers> exportedMarkers, IEnumerable<Wrapper> exportedLinework)
         {
 
-            (var serialElevGrid, var serialDesignGrid, var serialCutFillGrid) = NormalizeElevationGrids(originalSurface?.GridLayer, designSurface?.GridLayer, differenceSurface?.GridLayer);
+            (var serialElevGrid, var serialDesignGrid, var serialCutFillGrid) = NormalizeElevationGrids(
+                originalSurface == null ? null : SerializableGridLayerHelpers.Clone(originalSurface.GridLayer),
+                designSurface == null ? null : SerializableGridLayerHelpers.Clone(designSurface.GridLayer),
+                differenceSurface == null ? null : SerializableGridLayerHelpers.Clone(differenceSurface.GridLayer));
 
             // Prepare Linework & Drains
             var linework = new List<LineworkPath>();
@@ -424,7 +428,7 @@ namespace ControlGradeDesign
 
         public static void SaveSmartProfiler(string filename, int utmZone, string utmNs, SerializableGridLayer elevationGrid, SerializableGridLayer designGrid, SerializableGridLayer cutFillGrid)
         {
-            (elevationGrid, designGrid, cutFillGrid) = NormalizeElevationGrids(elevationGrid, designGrid, cutFillGrid);
+            (elevationGrid, designGrid, cutFillGrid) = NormalizeElevationGrids(elevationGrid?.Clone(), designGrid?.Clone(), cutFillGrid?.Clone());
             SaveSmartProfilerNormalized(filename, utmZone, utmNs, elevationGrid, designGrid, cutFillGrid);
         }
 
@@ -511,7 +515,7 @@ namespace ControlGradeDesign
 
         public static void SaveCsv(string filename, int utmZone, string utmNs, SerializableGridLayer elevationGrid, SerializableGridLayer designGrid, SerializableGridLayer cutFillGrid)
         {
-            (elevationGrid, designGrid, cutFillGrid) = NormalizeElevationGrids(elevationGrid, designGrid, cutFillGrid);
+            (elevationGrid, designGrid, cutFillGrid) = NormalizeElevationGrids(elevationGrid?.Clone(), designGrid?.Clone(), cutFillGrid?.Clone());
 
             // The CSV is written only when normalisation returned all three grids. Otherwise
             // nothing is written, and no error is raised.
@@ -546,15 +550,15 @@ namespace ControlGradeDesign
                         // Values are converted from metres to the user's chosen length unit. A
                         // null design or cut/fill cell becomes an empty field, not a converted
                         // null value.
-                        var internalTool = Units.Meters2ChosenLengthUnits(toolLayer[x, y]).ToString();
-                        var internalCutFill = Units.Meters2ChosenLengthUnits(cutFillLayer[x, y]).ToString();
+                        var internalTool = Units.Meters2ChosenLengthUnits(toolLayer[x, y]).ToString(CultureInfo.InvariantCulture);
+                        var internalCutFill = Units.Meters2ChosenLengthUnits(cutFillLayer[x, y]).ToString(CultureInfo.InvariantCulture);
 
                         var internalToolToWrite = toolLayer[x, y] == nullValue ? "" : internalTool;
                         var internalCutFiltToWrite = cutFillLayer[x, y] == nullValue ? "" : internalCutFill;
 
-                        // Numbers use the current culture's ToString. In a culture whose decimal
-                        // separator is a comma, that comma would clash with the CSV delimiter.
-                        sb.AppendLine(ptll.X + "," + ptll.Y + "," + ptImperial.X + "," + ptImperial.Y + "," + Units.Meters2ChosenLengthUnits(elevationLayer[x, y]) + "," + internalToolToWrite + ","
+                        // Numbers use the invariant culture, so the decimal separator never
+                        // clashes with the CSV delimiter.
+                        sb.AppendLine(ptll.X.ToString(CultureInfo.InvariantCulture) + "," + ptll.Y.ToString(CultureInfo.InvariantCulture) + "," + ptImperial.X.ToString(CultureInfo.InvariantCulture) + "," + ptImperial.Y.ToString(CultureInfo.InvariantCulture) + "," + Units.Meters2ChosenLengthUnits(elevationLayer[x, y]).ToString(CultureInfo.InvariantCulture) + "," + internalToolToWrite + ","
                             + internalCutFiltToWrite);
                     }
                 }
@@ -634,9 +638,9 @@ namespace ControlGradeDesign
 
             if (pixelSize != nearestAcceptableGridCellSize)
             {
-                // designGrid.NullValue is read without a null check. This branch needs a design
+                // The null value is taken from the first grid present, preferring the design
                 // grid.
-                GridHelpers.InitializeGridBasedonEnvelope(ref enveloped, designGrid.NullValue, nearestAcceptableGridCellSize);
+                GridHelpers.InitializeGridBasedonEnvelope(ref enveloped, (designGrid ?? elevationGrid ?? cutFillGrid).NullValue, nearestAcceptableGridCellSize);
                 resampleGridLayer(elevationGrid);
                 resampleGridLayer(designGrid);
                 resampleGridLayer(cutFillGrid);
