@@ -24,7 +24,7 @@ namespace ControlGradeDesign
         /// before closing.
         /// </summary>
         public DMesh3 SimplifiedMesh = null;
-        public bool IsCancelled = false;
+        public bool IsCancelled = true;
 
         /// <summary>
         /// This property holds the meshes offset values
@@ -41,8 +41,7 @@ namespace ControlGradeDesign
         }
 
         /// <summary>
-        /// The throttle is created on load. A quality change before then would call Kick on a null
-        /// throttle.
+        /// The throttle is created on load. A quality change before then starts no preview.
         /// </summary>
         void windowExportEzigradeOptions_Loaded(object sender, RoutedEventArgs e)
         {
@@ -123,7 +122,7 @@ namespace ControlGradeDesign
                 // Clears the stale preview at once, so OK never exports a mesh made for an older
                 // quality.
                 window.SimplifiedMesh = null;
-                window.SimplifyThrottle.Kick();
+                window.SimplifyThrottle?.Kick();
             }
         }
 
@@ -193,7 +192,6 @@ namespace ControlGradeDesign
         /// </summary>
         async void buttonOk_Click(object sender, RoutedEventArgs e)
         {
-            IsCancelled = false;
             SimplifyThrottle.Cancel();
             if (SimplifiedMesh == null)
             {
@@ -204,6 +202,7 @@ namespace ControlGradeDesign
                     (SimplifiedMesh, ErrorDirtPerAreaChosenUnits) = await simplifyTheMesh(_completeMesh, MeshOffset, SurfaceToSimplify, TriangulationQuality, false);
                 }
             }
+            IsCancelled = false;
             this.Close();
         }
 
