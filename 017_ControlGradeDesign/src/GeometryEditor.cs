@@ -218,7 +218,7 @@ namespace ControlGradeDesign {
 
             // Shown layers that are no longer active are removed, active layers already shown get
             // an opacity refresh, and new active ones are built.
-            var activeLayers = layers.GetActive();
+            var activeLayers = _layers.GetActive();
 
             var removeThese = new List<ControlLayerManagement.Models.GeometryLayerVariables>();
             foreach (var l in _editorLayers) {
@@ -629,7 +629,7 @@ namespace ControlGradeDesign {
                 var pni = _potentialNodeInfo;
                 // The map point is only rebuilt when the nearest edge changes, so sweeping the
                 // cursor along one edge does not resend the marker on every mouse move.
-                if (pni.VertexIndex != minInfo.VertexIndex || pni.VertexIndex2 != minInfo.VertexIndex2) {
+                if (pni.Layer != minInfo.Layer || pni.VertexIndex != minInfo.VertexIndex || pni.VertexIndex2 != minInfo.VertexIndex2) {
                     pni.Layer = minInfo.Layer;
                     pni.VertexIndex = minInfo.VertexIndex;
                     pni.VertexIndex2 = minInfo.VertexIndex2;
@@ -809,7 +809,8 @@ namespace ControlGradeDesign {
             Mapper.DeleteInteractiveVectorLayer(MapperLayerCutLine);
         }
         private void deletePotentialNode() {
-            Mapper.DeleteInteractiveVectorLayer(MapperLayerPotentialNode);
+            Mapper.DeleteDraggablePointsLayers(MapperLayerPotentialNode);
+            invalidatePotentialNode();
         }
 
         private void processMouseDown_NewGeometry(System.Windows.Point geoLocation) {
