@@ -1242,11 +1242,13 @@ namespace ControlGradeDesign
             MapControl.DeleteDraggablePointsLayers(MapperLayerNameNodes);
             MapControl.DeleteInteractiveVectorLayer(MapperLayerNamePolygons);
             MapControl.DeleteInteractiveVectorLayer(MapperLayerNameEdges);
-            MapControl.DeleteInteractiveVectorLayer(MapperLayerPotentialNode);
+            MapControl.DeleteDraggablePointsLayers(MapperLayerPotentialNode);
         }
 
         public virtual void OnDeleted()
         {
+            Deactivate();
+            if( !_isPrintEditor && Layer != null ) Layer.PropertyChanged -= OnLayerPropertyChanged;
             Clear();
         }
 
