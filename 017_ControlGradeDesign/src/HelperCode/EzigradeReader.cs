@@ -276,6 +276,7 @@ namespace ControlGradeDesign.HelperCode
             double pixelSize, ProgressChangedEventHandler progressCallback = null)
         {
             _existingProjection = fileProjection;
+            _workingProjection = null;
             List<LayerVariables> layers = new List<LayerVariables>();
             List<string> anomalies = new List<string>();
             using(FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
