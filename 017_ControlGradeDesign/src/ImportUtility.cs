@@ -124,6 +124,11 @@ namespace ControlGradeDesign
             double lonCellSize = lonLatExtent.Width / columns;
             double latCellSize = lonLatExtent.Height / rows;
 
+            if (utmZone <= 0)
+            {
+                GetLonLatUtmZone(lonLatExtent, out utmZone, out utmNs);
+            }
+
             utmExtent = GetLonLatUtmExtent(lonLatExtent, cellSize, utmZone, utmNs);
             double width = utmExtent.Width;
             double height = utmExtent.Height;
