@@ -48,7 +48,7 @@ namespace ControlGradeDesign
                 if (_extent.IsEmpty)
                 {
                     // Before Read runs, XY0 and the cell sizes are zero, so this caches a
-                    // zero-sized rectangle at the origin.
+                    // zero-sized rectangle at the origin until Read clears it.
                     _extent = new Rect(
                         XY0.X - CellWidth / 2.0,
                         XY0.Y - CellHeight / 2.0,
@@ -91,13 +91,6 @@ namespace ControlGradeDesign
                                                          , ProgressChangedEventHandler progressCallback = null
                                                          , double pixelSize = 2.0)
         {
-            // This check runs before Read, so on a fresh reader it tests the default zero extent,
-            // which lies inside latitude/longitude bounds.
-            if (IsLonLat)
-            {
-                throw new Exception("It seems this data is in Lat/Lon? It must be in UTM. Tell your dealer you need it to be in LL and we will fix...");
-            }
-
             if (_rasterStore == null)
             {
                 _rasterStore = Read(path);
@@ -107,6 +100,12 @@ namespace ControlGradeDesign
             if (_rasterStore == null)
             {
                 return null;
+            }
+
+            // This check runs after Read, so it tests the extent of the grid read from the file.
+            if (IsLonLat)
+            {
+                throw new Exception("It seems this data is in Lat/Lon? It must be in UTM. Tell your dealer you need it to be in LL and we will fix...");
             }
 
             // Rasters finer than 0.5 are resampled to 0.5. The raster is otherwise used as read.
@@ -182,6 +181,7 @@ namespace ControlGradeDesign
             CellHeight = raster.CellHeight;
             CellWidth = raster.CellWidth;
             XY0 = new Point(raster.Envelope.X, raster.Envelope.Y);
+            _extent = Rect.Empty;
             return raster;
 
         }
