@@ -5,6 +5,7 @@ using System.Windows;
 using CommonLib.HelperCode;
 using System.IO;
 using System.ComponentModel;
+using System.Globalization;
 using MapLib;
 
 namespace SRTM
@@ -226,19 +227,19 @@ namespace SRTM
                                     outHeader.BANDGAPBYTES = Convert.ToInt32(splitLine[1]);
                                     break;
                                 case "NODATA":
-                                    outHeader.NODATA = Convert.ToDouble(splitLine[1]);
+                                    outHeader.NODATA = Convert.ToDouble(splitLine[1], CultureInfo.InvariantCulture);
                                     break;
                                 case "ULXMAP":
-                                    outHeader.ULXMAP = Convert.ToDouble(splitLine[1]);
+                                    outHeader.ULXMAP = Convert.ToDouble(splitLine[1], CultureInfo.InvariantCulture);
                                     break;
                                 case "ULYMAP":
-                                    outHeader.ULYMAP = Convert.ToDouble(splitLine[1]);
+                                    outHeader.ULYMAP = Convert.ToDouble(splitLine[1], CultureInfo.InvariantCulture);
                                     break;
                                 case "XDIM":
-                                    outHeader.XDIM = Convert.ToDouble(splitLine[1]);
+                                    outHeader.XDIM = Convert.ToDouble(splitLine[1], CultureInfo.InvariantCulture);
                                     break;
                                 case "YDIM":
-                                    outHeader.YDIM = Convert.ToDouble(splitLine[1]);
+                                    outHeader.YDIM = Convert.ToDouble(splitLine[1], CultureInfo.InvariantCulture);
                                     break;
                                 default:
                                     break;
