@@ -10,6 +10,7 @@ using ControlLayerManagement.Models;
 using DotSpatial.Projections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace ControlGradeDesign {
     /// <summary>
@@ -256,7 +257,7 @@ namespace ControlGradeDesign {
                     z = BitConverter.ToSingle(buffer, byteOffsetShort + r*Columns*4 + c*4);
                     // The blank value is matched by its string form. Skipped cells keep the null
                     // value.
-                    if (z.ToString() == "1.70141E+38") {
+                    if (z.ToString(CultureInfo.InvariantCulture) == "1.70141E+38") {
                         continue;
                     }
                     _grid[c, Rows - r - 1] = z;
@@ -265,7 +266,7 @@ namespace ControlGradeDesign {
 
             // test if grid needs resampling (must have same cell dimensions in both directions)
             var nearestGridCellSize = GridHelpers.GetNearestAcceptableGridCellSize(((CellWidth + CellHeight) / 2), true);
-            if (CellWidth != nearestGridCellSize) { // do not resample if the resolution is already acceptable
+            if (CellWidth != nearestGridCellSize || CellHeight != nearestGridCellSize) { // do not resample if the resolution is already acceptable
                 (double[,] newGrid, Rect newEnvelope) resampled = (null, Rect.Empty);
                 GridHelpers.ResampleGrid(_grid, Extent, rs.NullValue, nearestGridCellSize, out resampled.newGrid, out resampled.newEnvelope);
 
@@ -275,6 +276,8 @@ namespace ControlGradeDesign {
                 Columns = Convert.ToInt32(resampled.newEnvelope.Width / CellWidth);
                 Rows = Convert.ToInt32(resampled.newEnvelope.Height / CellHeight);
                 XY0 = new Point(resampled.newEnvelope.X, resampled.newEnvelope.Y);
+                _extent = resampled.newEnvelope;
+                rs.Envelope = resampled.newEnvelope;
                 rs.SetGrid(resampled.newGrid);
             } else {
                 rs.SetGrid(_grid);
@@ -287,8 +290,7 @@ namespace ControlGradeDesign {
             if (string.IsNullOrEmpty(buffer)) return null;
 
             // coordinates are separated by a whitespace.
-            var parts = buffer.Split(new char[] { ' ' });
-            // Empty tokens are kept here and parse as 0.
+            var parts = buffer.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             var values = new int[parts.Length];
 
             for (int i = 0; i < parts.Length; i++) {
@@ -302,12 +304,12 @@ namespace ControlGradeDesign {
             if (string.IsNullOrEmpty(buffer)) return null;
 
             // coordinates are separated by a whitespace.
-            var parts = buffer.Trim().Split(new char[] { ' ' });
+            var parts = buffer.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             var values = new double[parts.Length];
 
             for (var i = 0; i < parts.Length; i++) {
                 double value;
-                if (double.TryParse(parts[i], out value)) values[i] = value;
+                if (double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out value)) values[i] = value;
             }
 
             return values;
