@@ -444,11 +444,11 @@ namespace ControlGradeDesign {
 				}
 			}
 			// When the set of grids changes, the existing grids rebuild their textures. Newly
-			// added ones already built theirs in Update.
+			// added ones rebuild theirs too when overlays are present.
 			if (hiddenElevationLayers.Count > 0 || addedElevationLayers.Count > 0) {
 				// some overlay vector images may need updating
 				foreach (ElevationLayerVariables e in selectedLayers) {
-					if (!addedElevationLayers.Contains(e)) {
+					if (!addedElevationLayers.Contains(e) || this._overlays.Count > 0) {
 						this.UpdateTexture(e, this._overlays);
 					}
 				}
