@@ -6,6 +6,7 @@ using MapLib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows;
@@ -89,6 +90,8 @@ namespace ControlGradeDesign
             // Passing false reads only the header and detects the zone. The elevation rows are not
             // loaded.
             Read(filename, false);
+            utmZone = _utmZone;
+            utmNs = _utmZoneNs;
             return _utmZonesSpan;
         }
 
@@ -158,6 +161,7 @@ namespace ControlGradeDesign
                 }
 
                 XY0 = new Point(x0, y0);
+                _extent = Rect.Empty;
 
                 string data = reader.ReadLine();
                 double noDataValue = NULL_VALUE;
@@ -187,7 +191,7 @@ namespace ControlGradeDesign
                 {
                     _grid = GridHelpers.InitializeGridWithValue(Columns, Rows, rasterStore.NullValue);
                     List<double> elevs = new(Columns);
-                    while (data != null)
+                    while (data != null && row < Rows)
                     {
                         double[] values = ParseDoubles(data);
                         if (values != null && values.Length > 0)
@@ -196,7 +200,7 @@ namespace ControlGradeDesign
                             // A grid row can be split over several text lines, or several rows can
                             // share one line. Values are buffered until a full row is present, and
                             // any extra values carry over to the next row.
-                            if (elevs.Count >= Columns)
+                            while (elevs.Count >= Columns)
                             {
                                 for (int col = 0, n = Columns; col < n; col++)
                                 {
@@ -298,7 +302,7 @@ namespace ControlGradeDesign
                     {
                         // No point is nearer than the distance just found, so the loop skips
                         // roughly that many output cells. The -1 offsets the loop's own col++.
-                        col += Convert.ToInt32(Math.Sqrt(thisDistance) / cellSize) - 1;
+                        col += Math.Max(Convert.ToInt32(Math.Sqrt(thisDistance) / cellSize), 1) - 1;
                         continue;
                     }
 
@@ -352,7 +356,7 @@ namespace ControlGradeDesign
             {
                 return false;
             }
-            return double.TryParse(split[1], out value);
+            return double.TryParse(split[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
         }
         public static double[] ParseDoubles(string buffer)
         {
@@ -366,7 +370,7 @@ namespace ControlGradeDesign
             {
                 // Tokens that fail to parse are left as 0 rather than being dropped, so the row
                 // length stays the same.
-                if (double.TryParse(split[k], out double v))
+                if (double.TryParse(split[k], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double v))
                 {
                     output[k] = v;
                 }
