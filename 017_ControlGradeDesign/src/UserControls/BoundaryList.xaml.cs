@@ -164,9 +164,8 @@ namespace ControlGradeDesign.UserControls
                 }
                 else
                 {
-                    // Without a UTM zone the file is listed with a null import result; selecting
-                    // such an entry later will fail in convertSelectedDataToBoundaries, which
-                    // reads its zone.
+                    // Without a UTM zone the file is listed with a null import result; such an
+                    // entry adds no boundaries when selected in convertSelectedDataToBoundaries.
                     if (UtmZone <= 0)
                     {
                         Data.Add(Tuple.Create<string, BoundaryImportResult>(filename, null));
@@ -243,6 +242,7 @@ namespace ControlGradeDesign.UserControls
                 foreach (var dataStore in SelectedData)
                 {
                     var boundaries = dataStore.Item2;
+                    if (boundaries == null) continue;
                     if (boundaries.UtmZone != UtmZone || boundaries.UtmNS != UtmNs)
                     {
                         // Overwrites the stored boundaries in place, so later selections of the
