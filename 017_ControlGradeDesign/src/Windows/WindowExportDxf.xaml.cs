@@ -44,8 +44,8 @@ namespace ControlGradeDesign.Windows
 
     private void windowExportDxf_Loaded(object sender, RoutedEventArgs e)
     {
-      // Created on Loaded, not in the constructor. A quality change before Loaded would reach a
-      // null SimplifyThrottle in the change handler.
+      // Created on Loaded, not in the constructor. A quality change before Loaded finds no
+      // throttle yet, and the change handler skips the kick.
       SimplifyThrottle=new DispatcherThrottle(250, previewQuality_Elapsed, true);
     }
 
@@ -155,7 +155,7 @@ namespace ControlGradeDesign.Windows
         obj.SimplifiedMesh = null;
         // Repeated slider changes are coalesced by the throttle, which later runs
         // previewQuality_Elapsed.
-        obj.SimplifyThrottle.Kick();
+        obj.SimplifyThrottle?.Kick();
       }
     }
 
@@ -558,7 +558,7 @@ namespace ControlGradeDesign.Windows
 
           // The label is anchored bottom-centre on the marker position, with a fixed height of 5
           // drawing units.
-          Text textPos = new Text(marker.Label, pointPos.Position, pointPos.Position.Z)
+          Text textPos = new Text(marker.Label, pointPos.Position, 5)
           {
             Alignment = netDxf.Entities.TextAlignment.BottomCenter,
             Color = AciColor.Default,
