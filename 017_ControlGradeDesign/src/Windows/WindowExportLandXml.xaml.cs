@@ -219,7 +219,8 @@ namespace ControlGradeDesign.Windows
                 // with the mesh list.
                 List<ElevationLayerVariables> elevationLayers = ExportLayers.Select(lv => lv as ElevationLayerVariables).ToList();
 
-                ProjectionInfo piUtm = LayerVariables.GetUTMProjectionInfo(elevationLayers[0].GridLayer.UtmZone, elevationLayers[0].GridLayer.UtmNS);
+                ElevationLayerVariables firstElevationLayer = elevationLayers.First((el) => el != null);
+                ProjectionInfo piUtm = LayerVariables.GetUTMProjectionInfo(firstElevationLayer.GridLayer.UtmZone, firstElevationLayer.GridLayer.UtmNS);
                 // The output projection defaults to the project's UTM zone and changes only for
                 // LatLon (EPSG 4326) or a named system.
                 ProjectionInfo piTo = piUtm;
@@ -255,13 +256,16 @@ namespace ControlGradeDesign.Windows
                                     NewLineOnAttributes = false,
                                 };
 
+                                string sourcePath = getSourceFileName();
                                 await Task.Run(() =>
                                 {
                                     using (XmlWriter writer = XmlWriter.Create(filename, xmlSettings))
                                     {
                                         SerializableGridLayer seed = elevationLayers.FirstOrDefault((el) => el != null).GridLayer;
 
-                                        writeLandXmlBeginning(getSourceFileName(), writer, seed?.UtmZone, seed?.UtmNS);
+                                        writeLandXmlBeginning(sourcePath, writer, seed?.UtmZone, seed?.UtmNS);
+
+                                        writer.WriteStartElement("CgPoints");
 
                                         int lastPercent = 0;
                                         int percent = 0;
@@ -286,17 +290,27 @@ namespace ControlGradeDesign.Windows
 
                                                     if (percent != lastPercent)
                                                     {
-                                                        BusyStatus.BusyIndicatorProgressValue = percent;
+                                                        progressUpdater(null, new ProgressChangedEventArgs(percent, null));
                                                         lastPercent = percent;
                                                     }
+
+                                                    writer.WriteStartElement("CgPoint");
+                                                    writer.WriteAttributeString("name", (pointCounter + 1).ToString(CultureInfo.InvariantCulture));
+                                                    writer.WriteString(point.Y.ToString("F4", CultureInfo.InvariantCulture));
+                                                    writer.WriteString(" ");
+                                                    writer.WriteString(point.X.ToString("F4", CultureInfo.InvariantCulture));
+                                                    writer.WriteString(" ");
+                                                    writer.WriteString(point.Z.ToString("F4", CultureInfo.InvariantCulture));
+                                                    writer.WriteEndElement();
 
                                                     pointCounter++;
                                                 }
 
-                                                BusyStatus.BusyIndicatorProgressValue = 90;
-                                                BusyStatus.BusyIndicatorText = "Saving to disk";
+                                                progressUpdater(null, new ProgressChangedEventArgs(90, "Saving to disk"));
                                             }
                                         }
+
+                                        writer.WriteEndElement();// CgPoints
 
                                         writer.WriteEndElement();// LandXML
 
@@ -347,8 +361,16 @@ namespace ControlGradeDesign.Windows
                             filename = Path.ChangeExtension(filename, ".stl");
                             StandardMeshWriter writer = new StandardMeshWriter();
                             List<WriteMesh> writeMeshes = meshes.Where((m) => m != null).Select((m) => new WriteMesh(m)).ToList();
-                            writer.Write(filename, writeMeshes, WriteOptions.Defaults);
-                            MessageBox.Show(this, $"{filename} created.", "Export to STL Succeeded", MessageBoxButton.OK, MessageBoxImage.Information);
+                            try
+                            {
+                                writer.Write(filename, writeMeshes, WriteOptions.Defaults);
+                                MessageBox.Show(this, $"{filename} created.", "Export to STL Succeeded", MessageBoxButton.OK, MessageBoxImage.Information);
+                            }
+                            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+                            {
+                                Telemetry.TrackException(error, true);
+                                MessageBox.Show(this, $"Could not create \"{filename}\".", "Export to STL", MessageBoxButton.OK, MessageBoxImage.Error);
+                            }
                         }
                         else
                         {
@@ -364,6 +386,11 @@ namespace ControlGradeDesign.Windows
                                 // The XmlWriter leaves a partly written file behind when writing
                                 // fails, so the file is removed before the error is reported.
                                 File.Delete(filename);
+                                MessageBox.Show(this, $"Could not create \"{filename}\".", "Export to LandXML", MessageBoxButton.OK, MessageBoxImage.Error);
+                            }
+                            catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
+                            {
+                                Telemetry.TrackException(error, true);
                                 MessageBox.Show(this, $"Could not create \"{filename}\".", "Export to LandXML", MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                         }
