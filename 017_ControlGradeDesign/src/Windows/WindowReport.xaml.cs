@@ -731,7 +731,8 @@ namespace ControlGradeDesign.Windows
                                 new Task(() => progressTracker(fileToUpload, ref uploadActive, canceller), canceller).Start();
 
                                 // アップロードします。
-                                await client.SendAsync(postRequest, canceller);
+                                var response = await client.SendAsync(postRequest, canceller);
+                                response.EnsureSuccessStatusCode();
                             }
                             finally
                             {
