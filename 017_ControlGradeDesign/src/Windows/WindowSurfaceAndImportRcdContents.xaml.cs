@@ -179,15 +179,15 @@ namespace ControlGradeDesign.Windows
                             data.AppendLine("Longitude,Latitude,Elevation");
                         }
 
-                        for (var i = 0; i < rcdList.Points.NumberOfPoints; i++)
+                        for (var i = 0; i < (rcdList.Points?.NumberOfPoints ?? 0); i++)
                         {
                             XYZPoint xyz = rcdList.Points.Points[i];
-                            if (convertFromUtmToLl)
+                            if (convertFromUtmToLl && UTMZoneIsSet)
                             {
                                 xyz = CoordsConvert.ConvertUtmToLl(xyz, $"{UTMZone}{UTMNS}");
                             }
 
-                            data.AppendLine(xyz.X + "," + xyz.Y + "," + xyz.Z);
+                            data.AppendLine(FormattableString.Invariant($"{xyz.X},{xyz.Y},{xyz.Z}"));
                         }
 
                         var saveFileDialog = new SaveFileDialog
