@@ -208,15 +208,15 @@ namespace ControlGradeDesign.Windows
                             data.AppendLine("Longitude,Latitude,Elevation");
                         }
 
-                        for (var i = 0; i < xyzDataList.Points.NumberOfPoints; i++)
+                        for (var i = 0; i < (xyzDataList.Points?.NumberOfPoints ?? 0); i++)
                         {
                             XYZPoint xyz = xyzDataList.Points.Points[i];
-                            if (convertFromUtmToLl)
+                            if (convertFromUtmToLl && UTMZoneIsSet)
                             {
                                 xyz = CoordsConvert.ConvertUtmToLl(xyz, $"{UTMZone}{UTMNS}");
                             }
 
-                            data.AppendLine(xyz.X + "," + xyz.Y + "," + xyz.Z);
+                            data.AppendLine(FormattableString.Invariant($"{xyz.X},{xyz.Y},{xyz.Z}"));
                         }
 
                         var saveFileDialog = new SaveFileDialog
