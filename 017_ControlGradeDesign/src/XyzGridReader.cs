@@ -2,6 +2,7 @@ namespace ControlGradeDesign
 {
     using System.Collections.Generic;
     using System.ComponentModel;
+    using System.Globalization;
     using System.IO;
     using ControlLayerManagement.Models;
     using MapLib;
@@ -106,13 +107,6 @@ namespace ControlGradeDesign
                                                          , ProgressChangedEventHandler progressCallback = null
                                                          , double pixelSize = 2.0)
         {
-            // This check tests the extent from any earlier Read. On a fresh reader that extent is
-            // zero-sized at the origin, which lies inside latitude/longitude bounds.
-            if (IsLonLat)
-            {
-                throw new System.IO.InvalidDataException("It seems this data is in Lat/Lon? It must be in UTM. Tell your dealer you need it to be in LL and we will fix...");
-            }
-
             if (_samples == null)
             {
                 _samples = Read(path);
@@ -122,6 +116,12 @@ namespace ControlGradeDesign
             if (_samples == null)
             {
                 return null;
+            }
+
+            // This check tests the extent of the data that has been read.
+            if (IsLonLat)
+            {
+                throw new System.IO.InvalidDataException("It seems this data is in Lat/Lon? It must be in UTM. Tell your dealer you need it to be in LL and we will fix...");
             }
 
             RasterStore rasterStore = new RasterStore();
@@ -313,18 +313,18 @@ namespace ControlGradeDesign
 
             // The spans must be whole multiples of the cell size. Example: a span of 10 with a
             // cell of 2 passes, but a span of 10 with a cell of 3 throws.
-            if ((maxX - minX) / CellWidth != (int) ((maxX - minX) / CellWidth))
+            if (Math.Abs((maxX - minX) / CellWidth - Math.Round((maxX - minX) / CellWidth)) > 1e-3)
             {
                 throw new InvalidDataException("The data in this file does not have even X spacing. You cannot export it as an xyz grid.");
             }
 
-            if ((maxY - minY) / CellHeight != (int) ((maxY - minY) / CellHeight))
+            if (Math.Abs((maxY - minY) / CellHeight - Math.Round((maxY - minY) / CellHeight)) > 1e-3)
             {
                 throw new InvalidDataException("The data in this file does not have even Y spacing. You cannot export it as an xyz grid.");
             }
 
-            Columns = (int) ((maxX - minX) / CellWidth) + 1;
-            Rows = (int) ((maxY - minY) / CellHeight) + 1;
+            Columns = (int) Math.Round((maxX - minX) / CellWidth) + 1;
+            Rows = (int) Math.Round((maxY - minY) / CellHeight) + 1;
 
             return samples;
         }
@@ -345,7 +345,7 @@ namespace ControlGradeDesign
 
             for (int n = 0; n < count; n++)
             {
-                if (double.TryParse(tokens[n], out double value))
+                if (double.TryParse(tokens[n], NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     values[n] = value;
                 }
