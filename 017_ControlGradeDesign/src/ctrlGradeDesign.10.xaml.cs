@@ -321,10 +321,9 @@ public partial class ctrlGradeDesign : NotifyableUserControl
                 else if (args.Result is List<Tuple<LogMetadata, List<List<string>>>>)
                 {
                     var wshcLogs = args.Result as List<Tuple<LogMetadata, List<List<string>>>>;
-                    // An empty result from any folder stops the chain here, so folders still
-                    // queued in directoryInfoList are not imported and earlier results are
-                    // dropped.
-                    if (wshcLogs.Count == 0)
+                    // Only when no folder in the chain yielded any data is the empty notice shown;
+                    // otherwise the chain carries on with the remaining folders.
+                    if (wshcLogs.Count == 0 && directoryInfoList.Count == 0 && (existingLogs == null || existingLogs.Count == 0))
                     {
                         MessageBox.Show(_parentWindow, "No valid data could be found in this RCD folder.");
                     }
