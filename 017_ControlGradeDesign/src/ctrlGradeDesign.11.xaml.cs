@@ -209,7 +209,7 @@ namespace ControlGradeDesign
 
         private void visibilitySetAll_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            var parameters = (e.Parameter as Tuple<LayerVariablesCollection, LayerVariables, double>);
+            var parameters = (e.Parameter as Tuple<LayerVariablesCollection, double>);
             e.CanExecute = (parameters != null && parameters.Item1 != null && parameters.Item1.Count > 0);
         }
 
