@@ -242,6 +242,11 @@ namespace ControlGradeDesign
                 {
                     owner.determineExtentOfLasData(filename, out double xmin, out double ymin, out double zmin, out double xmax, out double ymax, out double zmax, out LasGeoKeys lasGeoKeys,
                         ReportProgress);
+                    if (worker.CancellationPending)
+                    {
+                        args.Cancel = true;
+                        return;
+                    }
                     // Rect takes a width and height, so these come from max minus min. A file
                     // whose points all share one X gives a width of zero.
                     Rect extent = new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
@@ -580,6 +585,11 @@ namespace ControlGradeDesign
                 long numPoints = 0;
                 foreach (var tuple in lasDetails)
                 {
+                    if (worker.CancellationPending)
+                    {
+                        args.Cancel = true;
+                        break;
+                    }
                     lasZipReader = laszip.create();
                     filename = tuple.Key;
                     if (File.Exists(filename))
@@ -597,6 +607,11 @@ namespace ControlGradeDesign
                         int progress = 0;
                         for (int i = 0; i < numPoints; i++)
                         {
+                            if (worker.CancellationPending)
+                            {
+                                args.Cancel = true;
+                                break;
+                            }
                             lasZipReader.read_point();
                             // The histogram key is the point's classification code. Its count
                             // starts at 1 the first time the class is seen.
