@@ -179,7 +179,7 @@ namespace ControlGradeDesign
                             reader.read_point();
 
                             // This code is used when filtering by point classification
-                            if ((allowedGroundClassifications != null) && Array.IndexOf(allowedGroundClassifications, (uint)reader.point.classification) > -1)
+                            if ((allowedGroundClassifications == null) || Array.IndexOf(allowedGroundClassifications, (uint)reader.point.classification) > -1)
                             {
                                 // Raw LAS integers are scaled and offset into real coordinates,
                                 // e.g. offset 500000 plus scale 0.01 times 12345 gives 500123.45.
@@ -647,7 +647,7 @@ namespace ControlGradeDesign
 
 			worker.RunWorkerCompleted += delegate (object s, RunWorkerCompletedEventArgs args)
 			{
-				this.BusyIndicationStatus.ShowBusyIndicator = false;
+				this.BusyIndicationStatus.FinishAndResetCancelled();
 
 				if (!args.Cancelled)
 				{
