@@ -56,7 +56,7 @@ namespace ControlGradeDesign
     {
         /// <summary>
         /// Shows a Save As dialog and writes the project compressed. Returns false in preview mode,
-        /// when the dialog is cancelled, or when something outside the write itself fails; returns
+        /// when the dialog is cancelled, or when writing or anything around it fails; returns
         /// true otherwise, and the file is then added to the recent list.
         /// </summary>
         private bool saveProjectAs()
@@ -129,6 +129,7 @@ namespace ControlGradeDesign
                         MessageBox.Show(_parentWindow, ex.Message);
                         Telemetry.TrackException(ex, outermost: false);
                     }
+                    return false;
                 }
                 ProjVars.ResetModifiedFlag();
                 Notifier.Info("Project saved.");
