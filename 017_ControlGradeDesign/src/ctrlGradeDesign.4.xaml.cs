@@ -101,8 +101,8 @@ namespace ControlGradeDesign
       // tool to start.
       uncheckActiveToolButton();
 
-      // Cuts regions. The shared drawing editor is pointed at the region layers, so the boundary
-      // cut below uses whatever target collection was last assigned.
+      // Cuts regions. The shared drawing editor is pointed at the region layers, and the boundary
+      // cut below points it at the boundary layers.
       if (buttonRegionSlice.IsChecked == true)
       {
         editMode = EditState.Cut;
@@ -144,6 +144,7 @@ namespace ControlGradeDesign
       else if (buttonBoundarySlice.IsChecked == true)
       {
         editMode = EditState.Cut;
+        _drawingEditor.TargetLayersCollection = ProjVars.BoundaryLayers;
         editor = _drawingEditor;
         _activeGeometryToolButton = buttonBoundarySlice;
       }
