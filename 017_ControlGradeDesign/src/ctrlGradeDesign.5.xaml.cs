@@ -670,8 +670,8 @@ namespace ControlGradeDesign
         private void layerCreateFromRegion_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             var layersCollection = e.Parameter as LayerVariablesCollection;
-            // ProjVars is used here before its null check on the next line.
-            var numRegionsSelected = ProjVars.RegionLayers.GetSelected().Count();
+            // ProjVars may be null here, so the region count is read only when it is set.
+            var numRegionsSelected = ProjVars?.RegionLayers.GetSelected().Count();
             var enabled = ProjVars != null && layersCollection == ProjVars.BoundaryLayers && numRegionsSelected == 1;
             e.CanExecute = enabled;
         }
