@@ -337,7 +337,7 @@ namespace ControlGradeDesign
             importRcdCurvesWindow.ShowDialog();
 
             // Everything below works on the temporary KML written by the curves window; the file
-            // is deleted only after a successful run through this block.
+            // is deleted on every path through this block that does not throw.
             if (!importRcdCurvesWindow.IsCancelled)
             {
                 try
@@ -372,10 +372,12 @@ namespace ControlGradeDesign
                             string message = string.Format("A total of {0} valid polygons were found in your KML file. Would you like to create a separate layer for each one? (If you press 'No' all polygons will be combined in a single layer).", spatialFileInfo.PolygonCount);
                             var createLayerPerPolygon = MessageBox.Show(_parentWindow, message, "Import KML", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
 
-                            // Cancel, the zero-polygon return and the UTM zone return all skip the
-                            // delete of the temporary KML below.
+                            // Cancel, the zero-polygon return and the UTM zone return each delete
+                            // the temporary KML and reset the busy status before leaving.
                             if (createLayerPerPolygon == MessageBoxResult.Cancel)
                             {
+                                File.Delete(importRcdCurvesWindow.TempImportKmlFile);
+                                BusyIndicationStatus.FinishAndResetCancelled();
                                 return;
                             }
                             if (createLayerPerPolygon == MessageBoxResult.Yes)
@@ -393,6 +395,8 @@ namespace ControlGradeDesign
                         {
                             string message = string.Format("No valid polygons were found in your KML file. Please check it and try again.", spatialFileInfo.PolygonCount);
                             MessageBox.Show(_parentWindow, message, "Import KML", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            File.Delete(importRcdCurvesWindow.TempImportKmlFile);
+                            BusyIndicationStatus.FinishAndResetCancelled();
                             return;
                         }
                     }
@@ -401,6 +405,8 @@ namespace ControlGradeDesign
                     var utmZone = getImportUtmZone(spatialFileInfo.UtmZones, out string utmNS);
                     if (utmZone <= 0)
                     {
+                        File.Delete(importRcdCurvesWindow.TempImportKmlFile);
+                        BusyIndicationStatus.FinishAndResetCancelled();
                         return;
                     }
                     var command = new ImportKml(layers, (int)(layerType), importRcdCurvesWindow.TempImportKmlFile, utmZone, utmNS, createSeparateLayerForEachPolygon);
