@@ -134,7 +134,7 @@ namespace ControlGradeDesign
 
 		private void layerShowProfile_CanExecute(object sender, CanExecuteRoutedEventArgs e)
 		{
-			List<IExportAsLinework> exportLs = (e.Parameter as LayerVariablesCollection).GetSelected<IExportAsLinework>();
+			List<IExportAsLinework> exportLs = (e.Parameter as LayerVariablesCollection)?.GetSelected<IExportAsLinework>();
 			// Enabled only when the selection holds at least one layer that can export linework.
 			e.CanExecute = exportLs is not null && exportLs.Any();
 		}
