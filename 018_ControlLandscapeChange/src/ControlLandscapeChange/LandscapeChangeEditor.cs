@@ -25,6 +25,7 @@ namespace ControlLandscapeChange
 		private RasterStore _sourceRasterStore = null;
 		private volatile bool _isClosing = false;
 		private CancellationTokenSource _cancellationToken = new CancellationTokenSource();
+		private readonly object _cancellationLock = new object();
 
 		public LandscapeChangeEditor(MapControl mapper, LandscapeChangeData layer) : base(mapper, layer) { }
 		public RasterStore ResultRasterStore => ((LandscapeChangeData)Layer).ResultRasterStore;
@@ -118,8 +119,13 @@ namespace ControlLandscapeChange
 		{
 			if (rasterStoreSurface == null) { throw new ArgumentNullException(nameof(rasterStoreSurface)); }
 			// Cancels any run still in progress so only the newest settings produce a result.
-			_cancellationToken?.TryCancel();
-			_cancellationToken = new CancellationTokenSource();
+			CancellationTokenSource cts;
+			lock (_cancellationLock)
+			{
+				_cancellationToken?.TryCancel();
+				cts = new CancellationTokenSource();
+				_cancellationToken = cts;
+			}
 
 			var data = Layer as LandscapeChangeData;
 			var grid = rasterStoreSurface.GetGrid();
@@ -176,7 +182,7 @@ namespace ControlLandscapeChange
 
 			// Loop through every raster cell to compute the average of the circular area around the cell
 			// null cells stay null
-			var options = new ParallelOptions() { CancellationToken = _cancellationToken.Token };
+			var options = new ParallelOptions() { CancellationToken = cts.Token };
 			try
 			{
 				if (pointsToAverage == null)
@@ -306,11 +312,13 @@ namespace ControlLandscapeChange
 						NullValue = nullVal,
 						Grid = outputGrid,
 					};
-					data.ResultRasterStore = res;
-					data.ResultBitmap = res.CreateBitmapUsingContinuousColors();
+					var bitmap = res.CreateBitmapUsingContinuousColors();
 					// Map layers must be changed on the UI thread.
 					Application.Current.Dispatcher.Invoke(new Action(delegate
 					{
+						if (cts.IsCancellationRequested) return;
+						data.ResultRasterStore = res;
+						data.ResultBitmap = bitmap;
 						MapControl.AddRasterData(LANDSCAPECHANGE_LAYER_NAME,
 							data.ResultRasterStore.Envelope, data.ResultBitmap);
 						MapControl.SetLayerOpacity(LANDSCAPECHANGE_LAYER_NAME, data.Opacity / 100);
