@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows;
@@ -1056,6 +1057,8 @@ namespace ControlLayerManagement.Models
             }
 
             var polyList = new List<DotSpatial.Topology.Polygon>();
+            var shells = new List<DotSpatial.Topology.LinearRing>();
+            var holes = new List<List<DotSpatial.Topology.LinearRing>>();
 
             string utmZone = $"{MultiBoundary.UtmZone}{MultiBoundary.UtmNs}";
             double latitude = 0;
@@ -1081,7 +1084,21 @@ namespace ControlLayerManagement.Models
                 //close polygon
                 coordinates.Add(coordinates[0]);
 
-                polyList.Add(new DotSpatial.Topology.Polygon(coordinates));
+                GeometryLink ringLink;
+                if (_vertexBoundaryLinks.TryGetValue(polygon[0], out ringLink) && ringLink.IsInnerRing && shells.Count > 0)
+                {
+                    holes[holes.Count - 1].Add(new DotSpatial.Topology.LinearRing(coordinates));
+                }
+                else
+                {
+                    shells.Add(new DotSpatial.Topology.LinearRing(coordinates));
+                    holes.Add(new List<DotSpatial.Topology.LinearRing>());
+                }
+            }
+
+            for (int shellIndex = 0; shellIndex < shells.Count; shellIndex++)
+            {
+                polyList.Add(new DotSpatial.Topology.Polygon(shells[shellIndex], holes[shellIndex].ToArray()));
             }
 
             IFeature f;
@@ -1412,6 +1429,14 @@ namespace ControlLayerManagement.Models
 
             if (MultiBoundary == null || MultiBoundary.Boundaries.Count == 0) { yield break; }
 
+            var culture = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+            if (includeHeaders)
+            {
+                yield return csvExportMode == CsvExportMode.LatLon
+                    ? "Longitude" + delimiter.ToString() + "Latitude"
+                    : "Easting" + delimiter.ToString() + "Northing";
+            }
+
             var utmZone = $"{MultiBoundary.UtmZone}{MultiBoundary.UtmNs}";
             double latitude = 0;
             double longitude = 0;
@@ -1436,7 +1461,7 @@ namespace ControlLayerManagement.Models
                     }
                     else if (csvExportMode != CsvExportMode.Utm) { throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode); }
 
-                    yield return p.X + delimiter.ToString() + p.Y;
+                    yield return p.X.ToString(culture) + delimiter.ToString() + p.Y.ToString(culture);
                 }
             }
             yield break;
