@@ -692,10 +692,9 @@ namespace ControlLayerManagement.Models
         }
       });
 
-      // When the source fits inside the target, the target grid is written in place and null is
-      // returned. Callers treat null as "nothing replaced", so a merge into an existing grid
-      // returns false even though it changed the data.
-      return newGrid ? outputLayer : null;
+      // When the source fits inside the target, the target grid is written in place and the
+      // target layer itself is returned, so callers reassign it and refresh dependent caches.
+      return outputLayer;
     }
 
     public static bool ClearGrid(SerializableGridLayer mask, ElevationLayerVariables target)
@@ -2343,9 +2342,9 @@ namespace ControlLayerManagement.Models
       Array.Copy(temp, 0, dataBytes, byteIndex, temp.Length);
       byteIndex += temp.Length;
 
-      // If range is zero, as in a flat grid, conv becomes infinity, and the uint cast of the
-      // result is not defined.
-      double conv = infinity / range;
+      // If range is zero, as in a flat grid, conv is zero, so every non-null cell stores 1 and
+      // decodes to the minimum.
+      double conv = range == 0.0 ? 0.0 : infinity / range;
       for (var row = 0; row < rows; row++)
       {
         for (var col = 0; col < columns; col++)
