@@ -1062,7 +1062,7 @@ namespace ControlLayerManagement.Models
                         // Chains resolve to the first index of the cluster: if 2 matches 0 and
                         // then 5 matches 2, vertex 5 is remapped to 0 through the register, so no
                         // polygon is left pointing at a vertex that is about to be deleted.
-                        int indexToUse = iVertex1;
+                        int indexToUse = swapRegister.TryGetValue(iVertex1, out int rootIndex) ? rootIndex : iVertex1;
                         // A vertex already registered keeps its first target; later matches reuse
                         // that target rather than adding a second entry.
                         if (swapRegister.ContainsKey(iVertex2))
@@ -1088,6 +1088,7 @@ namespace ControlLayerManagement.Models
             }
             Dictionary<RegionPolygon, RegionPolygon> savePolygons = new Dictionary<RegionPolygon, RegionPolygon>();
             List<(RegionPolygon, RegionPolygon)> removedPolygons = new List<(RegionPolygon, RegionPolygon)>();
+            List<RegionPolygon> originalPolygons = new List<RegionPolygon>(Polygons);
             foreach (RegionPolygon polygon in Polygons)
             {
                 // The clone taken before Optimize lets the whole step be undone if the result
@@ -1111,9 +1112,9 @@ namespace ControlLayerManagement.Models
                 {
                     kvp.Key.ReplaceVertices(kvp.Value);
                 }
-                foreach ((RegionPolygon _, RegionPolygon savePoly) in removedPolygons)
+                foreach ((RegionPolygon removedPoly, RegionPolygon savePoly) in removedPolygons)
                 {
-                    Polygons.Add(savePoly);
+                    Polygons.Insert(originalPolygons.IndexOf(removedPoly), savePoly);
                 }
                 // Swaps are undone in reverse so each polygon slot gets back the index it held
                 // before the first replacement.
