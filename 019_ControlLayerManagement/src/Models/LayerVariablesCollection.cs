@@ -260,7 +260,7 @@ namespace ControlLayerManagement.Models
         public RegionLayerVariables FindRegion(Point location, out RegionPolygon part)
         {
             part = null;
-            foreach (RegionLayerVariables regionLayerVariables in this)
+            foreach (var regionLayerVariables in this.OfType<RegionLayerVariables>())
             {
                 if (!regionLayerVariables.IsActive)
                     continue;
