@@ -1269,9 +1269,11 @@ namespace ControlLayerManagement.Models
                         throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
                     }
                 
-                    // Numbers are formatted with the current culture, so a comma decimal separator
-                    // can clash with a comma delimiter.
-                    line = point.X.ToString() + delimiter + point.Y.ToString();
+                    // Numbers are formatted with the current culture unless invariant numbers are
+                    // requested, so a comma decimal separator can clash with a comma delimiter.
+                    line = useCultureInvariantNumbers
+                        ? point.X.ToString(System.Globalization.CultureInfo.InvariantCulture) + delimiter + point.Y.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                        : point.X.ToString() + delimiter + point.Y.ToString();
 
                     yield return line;
                 }
