@@ -37,6 +37,8 @@ namespace ControlMassFlow
         /// </summary>
         private OrderablePartitioner<Tuple<int, int>> _chunkPart;
         private int _stepCount = 0;
+        private readonly object _spillLock = new object();
+        private bool _stepRunning = false;
         /// <summary>
         /// Holds interior, non-null cells only, so any of these cells always has all eight
         /// neighbours inside the grid bounds.
@@ -435,8 +437,8 @@ namespace ControlMassFlow
                 waterGrid[maxX - 1, y] = 0;
             }
 
-            // Chunks run concurrently. A spill writes to the eight neighbours, so two chunks can
-            // update the same cell at the same time.
+            // Chunks run concurrently. A spill writes to the eight neighbours, so spills are taken
+            // one at a time under a lock.
             Parallel.ForEach(_chunkPart, (chunkRange) =>
             {
                 for (int index = chunkRange.Item1; index < chunkRange.Item2; index++)
@@ -444,12 +446,15 @@ namespace ControlMassFlow
                     int x = _listOfPixels[index].X;
                     int y = _listOfPixels[index].Y;
 
-                    if (waterGrid[x, y] == 0)
+                    lock (_spillLock)
                     {
-                        continue;
-                    }
+                        if (waterGrid[x, y] == 0)
+                        {
+                            continue;
+                        }
 
-                    spillWaterFromPixel(waterGrid, elevationGrid, x, y, nullValue);
+                        spillWaterFromPixel(waterGrid, elevationGrid, x, y, nullValue);
+                    }
                 }
             });
 
@@ -721,6 +726,7 @@ namespace ControlMassFlow
 
             bgw.RunWorkerCompleted += (sender, e) =>
             {
+                _stepRunning = false;
                 WaterGrid = (double[,])e.Result;
                 // The displayed grid is a copy in which zero depth becomes null, so dry cells are
                 // not drawn. The simulation grid itself keeps its zeros.
@@ -766,6 +772,7 @@ namespace ControlMassFlow
                 }
             };
 
+            _stepRunning = true;
             bgw.RunWorkerAsync();
         }
 
@@ -785,7 +792,10 @@ namespace ControlMassFlow
                         initializeWaterGrid();
                     }
 
-                    processNextIteration();
+                    if (!_stepRunning)
+                    {
+                        processNextIteration();
+                    }
                     
                     break;
 
