@@ -31,6 +31,7 @@ namespace ControlOverlays.AutodrainsTool
         private List<List<Point>> _paths;
         private string _mapperId;
         private bool _disposed;
+        private readonly List<LayerVariables> _subscribedSurfaces = new List<LayerVariables>();
 
         /// <summary>
         /// Subscribes to the elevation collection and to each surface in it, so these subscriptions
@@ -53,7 +54,10 @@ namespace ControlOverlays.AutodrainsTool
             if (surfaces != null)
                 foreach (var surface in surfaces)
                     if (surface is LayerVariables lv)
+                    {
                         lv.PropertyChanged -= surface_PropertyChanged;
+                        _subscribedSurfaces.Remove(lv);
+                    }
         }
 
         private void subscribeToSurfaceChanges(IList surfaces)
@@ -61,7 +65,10 @@ namespace ControlOverlays.AutodrainsTool
             if (surfaces != null)
                 foreach (var surface in surfaces)
                     if (surface is LayerVariables lv)
+                    {
                         lv.PropertyChanged += surface_PropertyChanged;
+                        _subscribedSurfaces.Add(lv);
+                    }
         }
 
         /// <summary>
@@ -86,6 +93,13 @@ namespace ControlOverlays.AutodrainsTool
         {
             IsDirty = true;
             SourceSurfaceDirty = true;
+
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                unsubscribeToSurfaceChanges(_subscribedSurfaces.ToList());
+                subscribeToSurfaceChanges(ElevationLayers);
+                return;
+            }
 
             unsubscribeToSurfaceChanges(e.OldItems as IList);
             subscribeToSurfaceChanges(e.NewItems as IList);
@@ -184,14 +198,14 @@ namespace ControlOverlays.AutodrainsTool
             if (this.ElevationLayers != null)
             {
                 this.ElevationLayers.CollectionChanged -= elevationLayers_CollectionChanged;
-                unsubscribeToSurfaceChanges(ElevationLayers);
+                unsubscribeToSurfaceChanges(_subscribedSurfaces.ToList());
             }
 
             if (this.Core != null)
                 this.Core.PropertyChanged -= core_PropertyChanged;
 
-            // Cleared after unsubscribing, since the handlers are detached through this
-            // collection.
+            // Cleared after unsubscribing, since the collection handler is detached through
+            // this collection.
             ElevationLayers = null;
             Paths = null;
             Core = null;
