@@ -148,15 +148,19 @@ namespace ControlOverlays
         if (_selectedContourSet != null)
         {
           _selectedContourSet.PropertyChanged += selectedContourSet_PropertyChanged;
+          // Watches the new set's selected contour in place of the one left behind.
+          selectedContourSet_PropertyChanged(_selectedContourSet, new PropertyChangedEventArgs(nameof(ContourSet.SelectedContour)));
         }
       }
     }
+
+    private Action _unsubscribeSweepLine;
 
     private void selectedContourSet_PropertyChanged(object sender, PropertyChangedEventArgs e)
     {
       if (e.PropertyName == nameof(ContourSet.SelectedContour))
       {
-        // A new handler is attached each time SelectedContour changes, and none is ever detached.
+        // Each time SelectedContour changes, the previous handler is detached and a new one attached.
         // The ".Count", ".UserEnteredContourDistance", ".Location" and ".Nodes" suffixes only
         // refresh the profile indicators. An exact guideline path redraws the guide lines.
         PropertyChangedRecursiveEventHandler handler = (s, propertyNames) =>
@@ -187,9 +191,15 @@ namespace ControlOverlays
             DrawGuideLines();
           }
         };
-        if (SelectedContourSet != null && SelectedContourSet.SelectedContour != null)
+        // Read before detaching: the getter may select the first contour, which re-enters here.
+        var selectedContour = SelectedContourSet?.SelectedContour;
+        _unsubscribeSweepLine?.Invoke();
+        _unsubscribeSweepLine = null;
+        if (selectedContour != null)
         {
-          SelectedContourSet.SelectedContour.SweepLine.PropertyChangedRecursive += handler;
+          var sweepLine = selectedContour.SweepLine;
+          sweepLine.PropertyChangedRecursive += handler;
+          _unsubscribeSweepLine = () => sweepLine.PropertyChangedRecursive -= handler;
         }
       }
     }
