@@ -182,8 +182,8 @@ namespace ControlOverlays
         }
 
         /// <summary>
-        /// Runs the debounced auto-apply off the UI thread. _autoApplyCanceller is assumed non-null
-        /// here, because the timer is only started right after it is replaced.
+        /// Runs the debounced auto-apply off the UI thread. A null _autoApplyCanceller means the
+        /// control window has closed, so nothing is applied.
         /// </summary>
         private async void debouncedApplyDesign_Elapsed(object? sender, EventArgs e)
         {
@@ -194,9 +194,12 @@ namespace ControlOverlays
                     ThrottledUpdateSectionStats();
                 // Clears any cancelled flag left from the previous run, so this run's result is
                 // not treated as cancelled.
+                var autoApplyToken = _autoApplyCanceller?.Token;
+                if (autoApplyToken is null)
+                    return;
                 _data.BusyStatus.IsCancelled = false;
                 await Task.Run(() =>
-                    applyContourDesign(_autoApplyCanceller!.Token)
+                    applyContourDesign(autoApplyToken.Value)
                 ).ConfigureAwait(false);
             }
             catch(OperationCanceledException)
@@ -1731,9 +1734,12 @@ namespace ControlOverlays
                 var searchValue = RasterMorphs.GetRasterValue(grid, gridEnvelope, nullValue, searchLocation.X, searchLocation.Y);
 
                 // If the sample lands on a null cell, the reach is shortened one unit at a time,
-                // down to zero. When the clamped point is still null, this loop does not end.
+                // down to zero. When the clamped point is still null, no height is set and false
+                // is returned.
                 while (searchValue == nullValue) // try again with a larger search distance to find a point intersecting the flow path
                 {
+                    if (leftSide == 0)
+                        return false;
                     leftSide--;
                     if (leftSide < 0)
                         leftSide = 0;
