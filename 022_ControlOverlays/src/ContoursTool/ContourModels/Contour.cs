@@ -1147,9 +1147,8 @@ namespace ControlOverlays.ContoursTool.ContourModels
                 datapointsChannelBottom.Add(toOxyLengthUnits(distanceUserUnits, s.ElevationMin));
                 datapointsChannelWaterLevel.Add(toOxyLengthUnits(distanceUserUnits, s.ElevationMid));
                 datapointsChannelTop.Add(toOxyLengthUnits(distanceUserUnits, s.ElevationMax));
-                // The slope is plotted in percent through the length converter, so it gets
-                // rescaled when the length unit changes.
-                datapointsWaterSlope.Add(toOxyLengthUnits(distanceUserUnits, 100 * s.EffectiveWaterSlopeFraction));
+                // The slope is plotted in percent, which does not depend on the length unit.
+                datapointsWaterSlope.Add(new DataPoint(distanceUserUnits, 100 * s.EffectiveWaterSlopeFraction));
             }
 
             double leftMeters = -PathLeft2DLength;
@@ -1196,6 +1195,8 @@ namespace ControlOverlays.ContoursTool.ContourModels
                         ?.Select(pt => new DataPoint(convert(pt.X), convert(pt.Y))).ToList();
                     ChannelTopDataUserUnits = ChannelTopDataUserUnits
                         ?.Select(pt => new DataPoint(convert(pt.X), convert(pt.Y))).ToList();
+                    WaterSlopeDataUserUnits = WaterSlopeDataUserUnits
+                        ?.Select(pt => new DataPoint(convert(pt.X), pt.Y)).ToList();
                 }
             }
 
@@ -1207,6 +1208,8 @@ namespace ControlOverlays.ContoursTool.ContourModels
                         .Select(pt => new DataPoint(convert(pt.X), Units.SquareMeters2ChosenAreaUnits(Units.AnyAreaUnits2SquareMeters(this.LastUsedAreaType, pt.Y)))).ToList();
                     AccumulatedAreaDataUserUnits = AccumulatedAreaDataUserUnits?
                         .Select(pt => new DataPoint(convert(pt.X), Units.SquareMeters2ChosenAreaUnits(Units.AnyAreaUnits2SquareMeters(this.LastUsedAreaType, pt.Y)))).ToList();
+                    AccumulatedAreaLocalUserUnits = AccumulatedAreaLocalUserUnits?
+                        .Select(pt => new DataPoint(convert(pt.X), Units.SquareMeters2ChosenAreaUnits(Units.AnyAreaUnits2SquareMeters(this.LastUsedAreaType, pt.Y)))).ToList();
                 }
             }
 
@@ -1217,6 +1220,8 @@ namespace ControlOverlays.ContoursTool.ContourModels
                     CapacityDataUserUnits = CapacityDataUserUnits?
                         .Select(pt => new DataPoint(convert(pt.X), Units.CubicMeters2ChosenIrrigationVolumeUnits(Units.AnyLiquidVolumeUnits2CubicMeters(this.LastUsedIrrigationType, pt.Y)))).ToList();
                     AccumulationDataUserUnits = AccumulationDataUserUnits?
+                        .Select(pt => new DataPoint(convert(pt.X), Units.CubicMeters2ChosenIrrigationVolumeUnits(Units.AnyLiquidVolumeUnits2CubicMeters(this.LastUsedIrrigationType, pt.Y)))).ToList();
+                    AccumulatedFlowLocalUserUnits = AccumulatedFlowLocalUserUnits?
                         .Select(pt => new DataPoint(convert(pt.X), Units.CubicMeters2ChosenIrrigationVolumeUnits(Units.AnyLiquidVolumeUnits2CubicMeters(this.LastUsedIrrigationType, pt.Y)))).ToList();
                 }
             }
@@ -1541,9 +1546,9 @@ namespace ControlOverlays.ContoursTool.ContourModels
 
                         // A 1 m tolerance keeps profiles placed exactly at the path end, such as
                         // the extension profiles, counted as inside even with rounding.
-                        isInsideInput = distance <= PathLeft2DLength + 1;
+                        isInsideInput = distance >= -1 && distance <= PathLeft2DLength + 1;
                         if (!isInsideInput)
-                            distanceToNearest = Math.Abs(distance - PathLeft2DLength);
+                            distanceToNearest = Math.Abs(distance < 0 ? distance : distance - PathLeft2DLength);
 
                         setAreaIfNotNull(LeftAccumulations);
                     }
@@ -1553,9 +1558,9 @@ namespace ControlOverlays.ContoursTool.ContourModels
                             ? PathRight2DLength - distance
                             : distance;
 
-                        isInsideInput = distance <= PathRight2DLength + 1;
+                        isInsideInput = distance >= -1 && distance <= PathRight2DLength + 1;
                         if (!isInsideInput)
-                            distanceToNearest = Math.Abs(distance - PathRight2DLength);
+                            distanceToNearest = Math.Abs(distance < 0 ? distance : distance - PathRight2DLength);
 
                         setAreaIfNotNull(RightAccumulations);
                     }
