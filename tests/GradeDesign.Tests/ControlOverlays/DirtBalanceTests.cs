@@ -9,7 +9,7 @@ namespace GradeDesign.Tests.ControlOverlays
     public class DirtBalanceTests
     {
         [Fact]
-        public void OnlyTheSideInExcessInABandAlongTheLineMovesByItsShareOfTheImbalance()
+        public void CellsAlongTheLineTakeTheDesignAndTheSideInExcessGivesBackItsShareOfTheImbalance()
         {
             // 1 m cells over 10 x 10 m, flat at 0; the line runs east along y = 5, so bands along
             // it are 2 m long.
@@ -23,11 +23,11 @@ namespace GradeDesign.Tests.ControlOverlays
 
             var result = LongitudinalBalance.Design(line, 2, elevation, design, 1.0);
 
-            // The band fills 2 and cuts 0.5, 1.5 too much fill: each fill cell keeps 1.5 / 2 of
-            // its change and the cut cell stays at the ground.
-            Assert.Equal(0.75, result[0, 4], 9);
-            Assert.Equal(0.75, result[1, 5], 9);
-            Assert.Equal(0, result[1, 4], 9);
+            // The band fills 2 and cuts 0.5, 1.5 too much fill: each fill cell gives back 1.5 / 2
+            // of its change and the cut cell takes the design, so the band fills what it cuts.
+            Assert.Equal(0.25, result[0, 4], 9);
+            Assert.Equal(0.25, result[1, 5], 9);
+            Assert.Equal(-0.5, result[1, 4], 9);
             Assert.Equal(0, result[5, 0], 9);
             // The inputs are left as they were.
             Assert.Equal(1, design[0, 4]);

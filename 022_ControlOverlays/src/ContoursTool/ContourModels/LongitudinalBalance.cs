@@ -56,8 +56,8 @@ namespace ControlOverlays.ContoursTool.ContourModels
             Design(new[] { (line, distanceFromLine) }, elevation, design, cutFillRatio, progressUpdater, cancellationToken);
 
         /// <summary>
-        /// Returns a clone of elevation in which only cells in bands with a non-zero imbalance
-        /// move, by a share of their design change. Cells outside every line's mask, or with no
+        /// Returns a clone of elevation in which cells in a line's mask take the design, with the
+        /// excess side of each unbalanced band held back by a share of its design change. Cells outside every line's mask, or with no
         /// change, keep their elevation.
         /// </summary>
         public static RasterStoreFast Design(IEnumerable<(IEnumerable<Point> line, int distanceFromLine)> lines,
@@ -117,6 +117,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
 
                     // The cell lies in no line's mask.
                     if (nearestLine == null) continue;
+                    outRaster[current] = design[current];
 
                     var placeOnLine = PolyLineUtils.DistanceOfPointAlongLine(nearestLine, nearestPointOnNearbyLine);
                     // Matches by reference, so results and results2 must stay in the same order.
@@ -154,7 +155,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
                     {
                         var ratioExport = toImportExport / p.Fill;
                         foreach (var point in p.FillPoints)
-                            outRaster[point] += (design[point] - elevation[point]) * ratioExport;
+                            outRaster[point] -= (design[point] - elevation[point]) * ratioExport;
                     }
                     else
                     {
@@ -162,7 +163,7 @@ namespace ControlOverlays.ContoursTool.ContourModels
                         // ratio), so this does not divide by zero.
                         var ratioImport = Math.Abs(toImportExport / p.Cut);
                         foreach (var point in p.CutPoints)
-                            outRaster[point] += (design[point] - elevation[point]) * ratioImport;
+                            outRaster[point] -= (design[point] - elevation[point]) * ratioImport;
                     }
 
                     setProgress(i2++ * 90 / total, "Processing");
