@@ -44,10 +44,9 @@ namespace ControlOverlays
 
 			for (int i = 0; i < enumValues.Length; i++)
             {
-				// Enum.GetName is given the loop counter as the underlying value, so a name
-				// matches only when the member's numeric value equals its position; for an enum
-				// declared as A = 0, B = 5 this finds A but returns -1 for B.
-				if (Enum.GetName(t, i) == enumTxt)
+				// The member at position i is compared directly, so the index is its position
+				// whatever its numeric value; for an enum declared as A = 0, B = 5 B gives 1.
+				if (value.Equals(enumValues.GetValue(i)))
 				{
 					idx = i;
 					break;
@@ -74,10 +73,8 @@ namespace ControlOverlays
 				if (idx >= enumValues.Length)
 					idx = enumValues.Length - 1;
 
-				// GetName looks up by numeric value equal to the index, so this round-trips only
-				// for enums whose values run 0, 1, 2 in order; otherwise GetName yields null and
-				// Parse throws.
-				return Enum.Parse(targetType, Enum.GetName(targetType, idx));
+				// The member is taken by position, matching the index produced by Convert.
+				return enumValues.GetValue(idx);
 			}
 
 			// Non-integer input yields PointTypes.Star whatever the target enum type is.
