@@ -1462,8 +1462,22 @@ namespace ControlOverlays
 
 										// The nodes are cleared first because PopulateObject adds
 										// to an existing collection instead of replacing it.
+										var previousNodes = SelectedSweepProfile.Nodes.ToList();
 										SelectedSweepProfile.Nodes.Clear();
-										JsonConvert.PopulateObject(text, SelectedSweepProfile);
+										try
+										{
+											JsonConvert.PopulateObject(text, SelectedSweepProfile);
+										}
+										catch
+										{
+											// A file that cannot be read leaves the current nodes and distances in place.
+											SelectedSweepProfile.Nodes.Clear();
+											foreach (var previousNode in previousNodes)
+												SelectedSweepProfile.Nodes.Add(previousNode);
+											SelectedSweepProfile.Distance = distance;
+											SelectedSweepProfile.UserEnteredContourDistance = UserEnteredContourDistance;
+											throw;
+										}
 										SelectedSweepProfile.Distance = distance;
 										SelectedSweepProfile.UserEnteredContourDistance = UserEnteredContourDistance;
 										DeselectAllNodes();
