@@ -178,7 +178,11 @@ namespace ControlOverlays.HaulsTool
             set
             {
                 if (setValue(ref _differenceLayer, value))
+                {
                     DifferenceRaster = _differenceLayer?.GridLayer?.ToRasterStore("Serialized Grid");
+                    Hauls = null;
+                    CalculateHaulStatistics();
+                }
             }
         }
 
@@ -244,7 +248,7 @@ namespace ControlOverlays.HaulsTool
 
         public ElevationLayerVariables ProduceHaulMap()
         {
-            if (DifferenceRaster == null)
+            if (DifferenceRaster == null || Hauls == null)
                 return null;
 
             double[,] grid;
