@@ -142,6 +142,7 @@ namespace ControlOverlays.HelperCode
             // The smoothing kernel spans at least 2 cells. Example: kernelWidth 5 with cell width
             // 2 gives ceil(2.5) = 3 cells.
             var kernelSampleWidth = (int)Math.Max(2, Math.Ceiling(kernelWidth / sampleStep));
+            var previousStartDistance = double.MinValue;
             foreach (Contour c in contours)
             {
                 var startDist = c.StartDistance;
@@ -168,7 +169,6 @@ namespace ControlOverlays.HelperCode
                     else
                     {
                         var startElevation = RasterMorphs.GetRasterValueClosestQuad(rasterStore, startLine[0]);
-                        var previousStartDistance = double.MinValue;
                         // Only contours already traced on the left are avoided. Contours earlier
                         // in the collection have paths when later ones run, so the collection
                         // order affects where paths stop.
@@ -339,10 +339,10 @@ namespace ControlOverlays.HelperCode
             // cross-slope heading. Example: slopePercent 5, terrain 0.2 above path Z, stepDistance
             // 2 gives 5 + 100*0.2/2 = 15.
             var changeNecessary = slopePercent + 100*(elev - lastPoint.Z)/stepDistance;
-            // The heading is only rotated off the start direction when the required grade is less
-            // than the local slope. Otherwise the given direction is kept and the search loop
+            // The heading is only rotated off the start direction when the size of the required grade
+            // is less than the local slope. Otherwise the given direction is kept and the search loop
             // below has to find the grade.
-            if (changeNecessary<slopeAspectSlope)
+            if (Math.Abs(changeNecessary)<slopeAspectSlope)
             {
                 var sinTheta = changeNecessary / slopeAspectSlope;
                 // The two headings lie either side of the contour (aspect ±90) and are tilted by

@@ -61,5 +61,17 @@ namespace GradeDesign.Tests.ControlOverlays
                 Assert.Equal(path.Path[i].Z, 30 - (path.Path2D[i] - peak).Length, 0.1);
             Assert.True(path.Path.Last().Z < 10);
         }
+
+        [Fact]
+        public void AReversedGradeSteeperThanTheGroundStopsAsTooSteepWithoutLosingItsStart()
+        {
+            var path = new ContourPath(new XYZPoint(peak.X + 10, peak.Y, 20));
+
+            // Climbing 150 % on a cone that rises only 100 %: no heading reaches the grade.
+            var reason = ContourCalculations.ExtendContour(path, 0, -150, 1, cone(), envelope, -9999, null, 1);
+
+            Assert.Equal(ContourStopReason.SlopeTooHigh, reason);
+            Assert.All(path.Path, p => Assert.False(double.IsNaN(p.X) || double.IsNaN(p.Y) || double.IsNaN(p.Z)));
+        }
     }
 }
