@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Globalization;
 using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Media;
@@ -1366,9 +1367,8 @@ namespace ControlOverlays.Models
 
                 foreach (Point p in new Point[] { p1, p2 })
                 {
-                    // Numbers use the current culture, so a comma decimal separator can clash with
-                    // the delimiter.
-                    yield return p.X.ToString() + delimiter.ToString() + p.Y.ToString();
+                    // Numbers use the current culture unless invariant numbers are requested.
+                    yield return formatCsvNumber(p.X, useCultureInvariantNumbers) + delimiter.ToString() + formatCsvNumber(p.Y, useCultureInvariantNumbers);
                 }
             }
 
@@ -1396,7 +1396,7 @@ namespace ControlOverlays.Models
 
                     foreach (Point p in new Point[] { p1, p2 })
                     {
-                        yield return p.X.ToString() + delimiter.ToString() + p.Y.ToString();
+                        yield return formatCsvNumber(p.X, useCultureInvariantNumbers) + delimiter.ToString() + formatCsvNumber(p.Y, useCultureInvariantNumbers);
                     }
                 }
             }
@@ -1425,7 +1425,7 @@ namespace ControlOverlays.Models
 
                     foreach (Point p in new Point[] { p1, p2 })
                     {
-                        yield return p.X.ToString() + delimiter.ToString() + p.Y.ToString();
+                        yield return formatCsvNumber(p.X, useCultureInvariantNumbers) + delimiter.ToString() + formatCsvNumber(p.Y, useCultureInvariantNumbers);
                     }
                 }
             }
@@ -1451,7 +1451,7 @@ namespace ControlOverlays.Models
 
                     foreach (Point p in new Point[] { p1, p2 })
                     {
-                        yield return p.X.ToString() + delimiter.ToString() + p.Y.ToString();
+                        yield return formatCsvNumber(p.X, useCultureInvariantNumbers) + delimiter.ToString() + formatCsvNumber(p.Y, useCultureInvariantNumbers);
                     }
                 }
 
@@ -1473,10 +1473,15 @@ namespace ControlOverlays.Models
 
                     foreach (Point p in new Point[] { p1, p2 })
                     {
-                        yield return p.X.ToString() + delimiter.ToString() + p.Y.ToString();
+                        yield return formatCsvNumber(p.X, useCultureInvariantNumbers) + delimiter.ToString() + formatCsvNumber(p.Y, useCultureInvariantNumbers);
                     }
                 }
             }
+        }
+
+        private static string formatCsvNumber(double value, bool useCultureInvariantNumbers)
+        {
+            return useCultureInvariantNumbers ? value.ToString(CultureInfo.InvariantCulture) : value.ToString();
         }
 
         /// <summary>
