@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -433,6 +434,7 @@ namespace ControlOverlays.Models
         {
             var utmCode = $"{UtmZone}{UtmNs}";
             double latitude = 0, longitude = 0;
+            var culture = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
 
             // Unlike the KML and shapefile exports, the CSV points are not closed by repeating the
             // first one.
@@ -445,11 +447,11 @@ namespace ControlOverlays.Models
                     // The conversion takes northing before easting. The row is written longitude
                     // first, then latitude.
                     CoordsConvert.IUTM2LatLon(p.Y, p.X, utmCode, ref latitude, ref longitude);
-                    yield return longitude + delimiter.ToString() + latitude;
+                    yield return longitude.ToString(culture) + delimiter.ToString() + latitude.ToString(culture);
                 }
                 else if (csvExportMode == CsvExportMode.Utm)
                 {
-                    yield return p.X + delimiter.ToString() + p.Y;
+                    yield return p.X.ToString(culture) + delimiter.ToString() + p.Y.ToString(culture);
                 }
                 else
                     throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
