@@ -971,7 +971,10 @@ namespace ControlOverlays.Models
             // gets index 1. It needs an exact double match, and otherwise falls through to the
             // interval formula.
             if (VellezoStyleLabelling && ContourElevations.Contains(elevation))
-                return ContourElevations.Count - ContourElevations.IndexOf(elevation);
+            {
+                var levels = ContourElevations.Distinct().ToList();
+                return levels.Count - levels.IndexOf(elevation);
+            }
 
             int contourIndex;
             // PositiveOnly counts from the lowest labelled elevation, not StartElevation. Labels
@@ -1153,12 +1156,16 @@ namespace ControlOverlays.Models
                         CoordsConvert.IUTM2LatLon(p.Y, p.X, utmNsZone, ref lat, ref lon);
 
                         //lat is 2nd column (Y), lon is 1st column (X)
-                        contourLineName = $"{lon}{delimiter}{lat}{delimiter}{elevation}";
+                        contourLineName = useCultureInvariantNumbers
+                            ? FormattableString.Invariant($"{lon}{delimiter}{lat}{delimiter}{elevation}")
+                            : $"{lon}{delimiter}{lat}{delimiter}{elevation}";
                         yield return contourLineName;
                     }
                     else if (csvExportMode == CsvExportMode.Utm) //output utm
                     {
-                        contourLineName = $"{p.X}{delimiter}{p.Y}{delimiter}{elevation}";
+                        contourLineName = useCultureInvariantNumbers
+                            ? FormattableString.Invariant($"{p.X}{delimiter}{p.Y}{delimiter}{elevation}")
+                            : $"{p.X}{delimiter}{p.Y}{delimiter}{elevation}";
                         yield return contourLineName;
                     }
                     else
