@@ -444,7 +444,7 @@ namespace ControlOverlays.Models
         /// </summary>
         public int VertexCount
         {
-            get { return 2; }
+            get { return Items.Count * 2; }
         }
 
         #region IExportToKml members
@@ -641,10 +641,11 @@ namespace ControlOverlays.Models
                 }
                 //Add start point.................
                 string line = string.Empty;
-                // Numbers are formatted with the current culture.
-                line += pt1.X.ToString();
+                // Numbers are formatted with the current culture unless invariant numbers are requested.
+                var culture = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+                line += pt1.X.ToString(culture);
                 line += delimiter.ToString();
-                line += pt1.Y.ToString();
+                line += pt1.Y.ToString(culture);
                 if (!string.IsNullOrEmpty(item.Label))
                 {
                     line += delimiter.ToString();
@@ -655,9 +656,9 @@ namespace ControlOverlays.Models
                 }
                 yield return line;
                 //..................Add End point
-                line = pt2.X.ToString();
+                line = pt2.X.ToString(culture);
                 line += delimiter.ToString();
-                line += pt2.Y.ToString();
+                line += pt2.Y.ToString(culture);
                 yield return line;
                 yield return string.Empty;
             }
