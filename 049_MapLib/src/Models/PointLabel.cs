@@ -1,6 +1,7 @@
 using CommonLib.HelperCode;
 using Shapes;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
@@ -128,19 +129,19 @@ namespace ControlOverlays.Models
             // Location holds grid coordinates, with Y passed as the northing and X as the easting.
             CoordsConvert.IUTM2LatLon(Location.Y, Location.X, zcmbd, ref lat, ref lon);
             var sb = new StringBuilder();
-            sb.Append(Location.X.ToString());
+            sb.Append(Location.X.ToString(CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(Location.Y.ToString());
+            sb.Append(Location.Y.ToString(CultureInfo.InvariantCulture));
             sb.Append(',');
             sb.Append(zcmbd);
             sb.Append(',');
-            sb.Append(lon);
+            sb.Append(lon.ToString(CultureInfo.InvariantCulture));
             sb.Append(',');
-            sb.Append(lat);
+            sb.Append(lat.ToString(CultureInfo.InvariantCulture));
             sb.Append(',');
             // The value is held in meters; for example 1.5 m in feet prints as 4.921 followed by
             // the unit abbreviation.
-            sb.Append(Units.Meters2ChosenLengthUnits(this.Value).ToString("F3") + Units.CurrentLengthUnitAbbreviation());
+            sb.Append(Units.Meters2ChosenLengthUnits(this.Value).ToString("F3", CultureInfo.InvariantCulture) + Units.CurrentLengthUnitAbbreviation());
             if(!string.IsNullOrEmpty(this.Label))
             {
 
