@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -401,7 +402,7 @@ namespace ControlOverlays.Models {
       OnPropertyChanged(nameof(SelectedItem));
     }
 
-    public int VertexCount => 1;
+    public int VertexCount => Items.Count;
 
     /// <summary>
     /// Returns the label of the first subregion-title point inside the polygon, searching all point
@@ -598,7 +599,7 @@ namespace ControlOverlays.Models {
             SymbolSize = Import.ReadSymbolSize(row, symbSizeCol),
             SymbolColor = Import.ReadColor(row, colorCol),
             IsSubregionTitle = Import.ReadBool(row, partTitleCol),
-            Value = Import.ReadDouble(row, valueCol),
+            Value = Import.ReadDouble(row, valueCol) / Units.Meters2ChosenLengthUnits(1.0),
             ValueIsLocked = true
           };
           AddItem(label);
@@ -712,6 +713,11 @@ namespace ControlOverlays.Models {
       bool includeHeaders = true, bool useCultureInvariantNumbers = false) {
       string zone = $"{UtmZone}{UtmNs}";
       double lat = 0, lon = 0;
+      var culture = useCultureInvariantNumbers || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == delimiter.ToString()
+        ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+      if (includeHeaders) {
+        yield return string.Join(delimiter.ToString(), "X", "Y", "Value", "Label");
+      }
       for (int i = 0; i < Items.Count; i++) {
         PointLabel label = Items[i];
         var loc = label.Location;
@@ -722,11 +728,11 @@ namespace ControlOverlays.Models {
         } else if (csvExportMode != CsvExportMode.Utm) {
           throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
         }
-        // Numbers are joined using the current culture; the invariant-number and header options
-        // are not applied here. Double quotes inside a label become single quotes so the quoted
+        // Numbers use the invariant culture when asked, or when the current decimal separator
+        // equals the delimiter. Double quotes inside a label become single quotes so the quoted
         // field stays well formed.
-        string exportedLine = loc.X + delimiter.ToString()
-          + loc.Y + delimiter.ToString() + Units.Meters2ChosenLengthUnits(label.Value);
+        string exportedLine = loc.X.ToString(culture) + delimiter.ToString()
+          + loc.Y.ToString(culture) + delimiter.ToString() + Units.Meters2ChosenLengthUnits(label.Value).ToString(culture);
         if (!string.IsNullOrEmpty(label.Label)) {
           exportedLine += delimiter.ToString();
           var quotedLabel = $"\"{label.Label.Replace('"', '\'')}\"";
@@ -757,7 +763,7 @@ namespace ControlOverlays.Models {
             };
             if (numbs.Length >= 3) {
               double.TryParse(numbs[2], out var v);
-              label.Value = v;
+              label.Value = v / Units.Meters2ChosenLengthUnits(1.0);
               label.ValueIsLocked = true;
             }
             if (numbs.Length >= 4) {
@@ -804,7 +810,12 @@ namespace ControlOverlays.Models {
       string zone = null;
       string destNs = null;
       // The points are reprojected only when the file names a zone that differs from the layer's.
-      // Latitude and longitude serve as the step between the two zones.
+      // Latitude and longitude serve as the step between the two zones. A layer without a zone
+      // takes over the file's zone first.
+      if (UtmZone <= 0) {
+        UtmZone = pctXyz.UtmZone;
+        UtmNs = pctXyz.UtmNS;
+      }
       bool doConvert = pctXyz.UtmZone > 0 && (pctXyz.UtmZone != UtmZone || pctXyz.UtmNS != UtmNs);
       if (doConvert) {
         zone = pctXyz.UtmZone.ToString() + pctXyz.UtmNS;
@@ -824,12 +835,6 @@ namespace ControlOverlays.Models {
         };
         AddItem(label);
         importCounter++;
-        // A layer without a zone takes over the file's zone after the first point, so the rest of
-        // the import stays in that zone.
-        if (UtmZone <= 0) {
-          UtmZone = pctXyz.UtmZone;
-          UtmNs = pctXyz.UtmNS;
-        }
       }
 
       return importCounter;
