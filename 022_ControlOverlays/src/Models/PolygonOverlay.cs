@@ -12,6 +12,7 @@ using SharpKml.Dom;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -49,6 +50,8 @@ namespace ControlOverlays.Models
 		public PolygonOverlay(List<Point> vertices) : this()
 		{
 			Vertices = vertices;
+			if (vertices != null && vertices.Count > 0)
+				PolygonIndices.Add(0);
 		}
 
 		/// <summary>
@@ -345,9 +348,13 @@ namespace ControlOverlays.Models
 			if (vertex1 == vertex2)
 				return false;
 
-			// Only the vertex list changes here. The PolygonIndices entries after the insert point
-			// are not moved.
+			// The new vertex joins the polygon of vertex1, so the PolygonIndices entries of the
+			// polygons after it move up by one.
+			int mPolygon = findPolygon(vertex1);
 			Vertices.Insert(vertex2, newPoint);
+			if (mPolygon >= 0)
+				for (int i = mPolygon + 1; i < PolygonIndices.Count; i++)
+					PolygonIndices[i]++;
 
 			OnPropertyChanged("Geometry");
 			return true;
@@ -367,8 +374,8 @@ namespace ControlOverlays.Models
 			int vCount = vEnd - vStart + 1;
 
 			int vRemoved;
-			// A ring keeps at least three vertices. Deleting from a triangle removes the whole
-			// polygon: its three vertices and its start index.
+			// A ring keeps at least three vertices. Deleting from a triangle or a smaller ring
+			// removes the whole polygon: its vertices and its start index.
 			if (vCount > 3)
 			{
 				Vertices.RemoveAt(index);
@@ -376,12 +383,9 @@ namespace ControlOverlays.Models
 			}
 			else
 			{
-				// Each RemoveAt shifts the next vertex down to vStart, so three calls at the same
-				// index remove the whole triangle.
-				Vertices.RemoveAt(vStart);
-				Vertices.RemoveAt(vStart);
-				Vertices.RemoveAt(vStart);
-				vRemoved = 3;
+				// Removes every vertex of the ring, starting at vStart.
+				Vertices.RemoveRange(vStart, vCount);
+				vRemoved = vCount;
 
 				PolygonIndices.RemoveAt(mPolygon);
 				// After the start index is removed, the polygon that followed now sits at
@@ -480,7 +484,8 @@ namespace ControlOverlays.Models
 		}
 
 		/// <summary>
-		/// Reverses the whole flat list. PolygonIndices is left as it is.
+		/// Reverses the vertex order within each ring. PolygonIndices is left as it is, since the
+		/// ring sizes do not change.
 		/// </summary>
 		public void InvertVertexOrder()
 		{
@@ -491,8 +496,15 @@ namespace ControlOverlays.Models
 
 			Point[] mVertices = new Point[vCount];
 
-			for (int i = 0; i < vCount; i++)
-				mVertices[vCount - 1 - i] = Vertices[i];
+			int pCount = PolygonIndices.Count;
+			for (int p = 0; p < Math.Max(pCount, 1); p++)
+			{
+				int vStart = (pCount == 0) ? 0 : PolygonIndices[p];
+				int vEnd = (p < pCount - 1) ? PolygonIndices[p + 1] - 1 : vCount - 1;
+
+				for (int i = vStart; i <= vEnd; i++)
+					mVertices[vStart + vEnd - i] = Vertices[i];
+			}
 
 			Vertices.Clear();
 			Vertices.AddRange(mVertices);
@@ -598,7 +610,7 @@ namespace ControlOverlays.Models
 		{
 			if (featureSet == null)
 			{
-				featureSet = new FeatureSet(FeatureType.Line);
+				featureSet = new FeatureSet(FeatureType.Polygon);
 				featureSet.DataTable.Columns.Add(new DataColumn("Layer", typeof(string)));
 				featureSet.DataTable.Columns.Add(new DataColumn("Color", typeof(string)));
 
@@ -807,6 +819,11 @@ namespace ControlOverlays.Models
 		public int ImportPctxyzShapes(string filePath)
 		{
 			var list = XYZPointHelpers.LoadPctXyzList(filePath);
+			if (UtmZone < 0)
+			{
+				UtmZone = list.UtmZone;
+				UtmNs = list.UtmNS;
+			}
 			var needToConvert = list.UtmZone > 0 && (list.UtmZone != UtmZone || list.UtmNS != UtmNs);
 			var converter = needToConvert ? new CoordsConvert { UTMZone = UtmZone } : null;
 			string newZoneNs = null;
@@ -820,11 +837,6 @@ namespace ControlOverlays.Models
 					converter.ILatLon2UTM(lat, lon, ref y, ref x, ref newZoneNs);
 				}
 				points.Add(new Point(x, y));
-			}
-			if (UtmZone < 0)
-			{
-				UtmZone = list.UtmZone;
-				UtmNs = list.UtmNS;
 			}
 			return points.Count > 2 ? ImportShapes(points) : 0;
 		}
@@ -1021,8 +1033,8 @@ namespace ControlOverlays.Models
 				if (polygon.OuterBoundary == null || polygon.OuterBoundary.LinearRing == null)
 					continue;
 
-				// Rings whose Coordinates are null still get through this check.
-				if (polygon.OuterBoundary.LinearRing.Coordinates?.Count == 0)
+				// Rings whose Coordinates are null or empty are skipped.
+				if (polygon.OuterBoundary.LinearRing.Coordinates == null || polygon.OuterBoundary.LinearRing.Coordinates.Count == 0)
 					continue;
 
 				// Styling is taken from the first polygon whose placemark has a usable style.
@@ -1158,8 +1170,8 @@ namespace ControlOverlays.Models
 					else if (csvExportMode != CsvExportMode.Utm)  // Any additional export coordinate system needs to be added to this
 						throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode.ToString());
 
-					yield return string.Concat(point.X.ToString(), delimiter.ToString(),
-						point.Y.ToString());
+					yield return string.Concat(point.X.ToString(useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture), delimiter.ToString(),
+						point.Y.ToString(useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture));
 				}
 			}
 		}
