@@ -12,6 +12,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -505,6 +506,11 @@ namespace ControlOverlays.Models
             {
                 return false;
             }
+            // An empty PolylineIndices stands for one polyline at 0, so that entry is made explicit.
+            if (PolylineIndices.Count == 0)
+            {
+                PolylineIndices.Add(0);
+            }
 
             // polylineIndex is the first vertex of the polyline that holds the vertex, and
             // polyLineIndex is that polyline's position in PolylineIndices.
@@ -578,14 +584,14 @@ namespace ControlOverlays.Models
 
         public bool AddPolylines(PolylineOverlay polylines)
         {
-            // Either side with no start entries is treated as one polyline at 0. Note that this
-            // also adds the entry to the polylines argument itself.
-            if (PolylineIndices.Count == 0)
+            // Either side with vertices but no start entries is treated as one polyline at 0. Note
+            // that this also adds the entry to the polylines argument itself.
+            if (PolylineIndices.Count == 0 && Vertices.Count > 0)
             {
                 PolylineIndices.Add(0);
             }
 
-            if (polylines.PolylineIndices.Count == 0)
+            if (polylines.PolylineIndices.Count == 0 && polylines.Vertices.Count > 0)
             {
                 polylines.PolylineIndices.Add(0);
             }
@@ -1229,9 +1235,14 @@ namespace ControlOverlays.Models
         {
             var utmZone = $"{UtmZone}{UtmNs}";
             double lat = 0, lon = 0;
-            var header = "Longitude,Latitude,Elevation (" + Units.CurrentLengthUnitAbbreviation()+")";
+            var culture = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+            var header = (csvExportMode == CsvExportMode.Utm ? "Easting" + delimiter + "Northing" : "Longitude" + delimiter + "Latitude")
+                         + delimiter + "Elevation (" + Units.CurrentLengthUnitAbbreviation()+")";
             // The header is yielded before any rows.
-            yield return header;
+            if (includeHeaders)
+            {
+                yield return header;
+            }
             var polylineCount = PolylineIndices.Count;
             for (var iPolyline = 0; iPolyline < polylineCount; iPolyline++)
             {
@@ -1259,14 +1270,14 @@ namespace ControlOverlays.Models
                     {
                         throw new NotSupportedException("Whelp! We don't seem to support this here: " + csvExportMode);
                     }
-                    var line = point.X + delimiter.ToString()
-                               + point.Y;
+                    var line = point.X.ToString(culture) + delimiter.ToString()
+                               + point.Y.ToString(culture);
                     if (value != null)
                     {
                         line += delimiter.ToString();
                         // Elevations are stored in meters and written out in the user's chosen
                         // length unit. A null elevation leaves the third column off entirely.
-                        line += Units.Meters2ChosenLengthUnits(value.Value).ToString();
+                        line += Units.Meters2ChosenLengthUnits(value.Value).ToString(culture);
                     }
                     yield return line;
                 }
@@ -1321,11 +1332,11 @@ namespace ControlOverlays.Models
                         UtmZone = CoordsConvert.GetUtmZone(northing, easting);
                         UtmNs = CoordsConvert.GetUtmNS(northing, easting);
                     }
-                    // A third column, if it parses as a number, is stored as the elevation.
-                    // Otherwise the vertex has a null value.
+                    // A third column, if it parses as a number, is the elevation in the chosen
+                    // length unit, as GetCsvString writes it. Otherwise the vertex has a null value.
                     if (columns.Length >= 3 && double.TryParse(columns[2], out var elevation))
                     {
-                        value = elevation;
+                        value = Units.ChosenLengthUnits2Meters(elevation);
                     }
 
                     if (isNew)
@@ -1407,7 +1418,7 @@ namespace ControlOverlays.Models
             foreach (var lwPolyLine in elements)
             {
                 // Lightweight polylines need at least 2 vertices, one of them with both
-                // coordinates non-zero. They are thinned at 0.01 and no Values are added for them.
+                // coordinates non-zero. They are thinned at 0.01 and each vertex gets a null value.
                 if (lwPolyLine.Vertexes.Any() && lwPolyLine.Vertexes.CountIsGreaterOrEqualTo(2) && lwPolyLine.Vertexes.Any(v => v.Position.X != 0 && v.Position.Y != 0))
                 {
                     var points =
@@ -1417,6 +1428,7 @@ namespace ControlOverlays.Models
                     foreach (var point in points)
                     {
                         Vertices.Add(new Point(point.X, point.Y));
+                        Values.Add(null);
                         vertexIndex++;
                     }
                     count++;
@@ -1479,6 +1491,11 @@ namespace ControlOverlays.Models
             // Points are reprojected only when the file names a zone (greater than 0) that differs
             // from this layer's zone or hemisphere. The conversion goes through latitude/longitude
             // into this layer's zone.
+            if (UtmZone < 0 && list.UtmZone > 0)
+            {
+                UtmZone = list.UtmZone;
+                UtmNs = list.UtmNS;
+            }
             var needToConvert = list.UtmZone > 0 && (list.UtmZone != UtmZone || list.UtmNS != UtmNs);
             
             if (needToConvert)
