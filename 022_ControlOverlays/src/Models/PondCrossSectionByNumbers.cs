@@ -244,7 +244,7 @@ namespace ControlOverlays.Models
 
         public DamCrossSectionByNumbers Clone()
         {
-            // IsBorrowPitDam has a private setter and is not copied here. It is set again on the
+            // IsBorrowPitDam has a private setter but is copied here as well. It is set again on the
             // next updateBasicProfile call.
             return new DamCrossSectionByNumbers() 
             { 
@@ -257,7 +257,8 @@ namespace ControlOverlays.Models
                 BankHeight = BankHeight,
                 BankWidth = BankWidth,
                 BankBatterGradePercentage = BankBatterGradePercentage,
-                BatterFrontGradePercentage = BatterFrontGradePercentage
+                BatterFrontGradePercentage = BatterFrontGradePercentage,
+                IsBorrowPitDam = IsBorrowPitDam
             };
         }
     }
