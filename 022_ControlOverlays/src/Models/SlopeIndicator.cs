@@ -13,6 +13,7 @@ using SurfaceLib;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows;
@@ -997,6 +998,8 @@ namespace ControlOverlays.Models
                     return SizePoint;
                 case VERTEX_HEADING:
                     return HeadingPoint;
+                case VERTEX_INDICATOR_BASE:
+                    return IndicatorBasePoint;
                 default:
                     return new System.Windows.Point(0, 0);
             }
@@ -1510,20 +1513,21 @@ namespace ControlOverlays.Models
             }
 
             // The first row is the base point only. The slope, main and side rows that follow add
-            // a heading and, when over a surface, a slope value. Numbers use the current culture;
-            // useCultureInvariantNumbers and pi are not read.
-            yield return basePt.X.ToString() + delimiter + basePt.Y.ToString();
-            yield return slopeEndPt.X.ToString() + delimiter + slopeEndPt.Y.ToString() + delimiter + SlopeLineHeading.ToString() + (IsOverSurface ? delimiter + (-Slope).ToString() : "");
+            // a heading and, when over a surface, a slope value. Numbers use the current culture
+            // unless useCultureInvariantNumbers is set; pi is not read.
+            IFormatProvider fp = useCultureInvariantNumbers ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
+            yield return basePt.X.ToString(fp) + delimiter + basePt.Y.ToString(fp);
+            yield return slopeEndPt.X.ToString(fp) + delimiter + slopeEndPt.Y.ToString(fp) + delimiter + SlopeLineHeading.ToString(fp) + (IsOverSurface ? delimiter + (-Slope).ToString(fp) : "");
             // Line directions are measured from the UTM points, even in LatLon mode where the row
             // coordinates have already been converted.
             double value = 90.0 - CommonLib.HelperCode.AngleCalcs.GetVectorDirectionsInDegree(BasePointUtm, MainLineEndPoint);
             if (value < 0)
                 value += 360;
-            yield return mainEndPt.X.ToString() + delimiter + mainEndPt.Y.ToString() + delimiter + value.ToString() + (IsOverSurface ? delimiter + (-MainLineSlope).ToString() : "");
+            yield return mainEndPt.X.ToString(fp) + delimiter + mainEndPt.Y.ToString(fp) + delimiter + value.ToString(fp) + (IsOverSurface ? delimiter + (-MainLineSlope).ToString(fp) : "");
             value = 90.0 - CommonLib.HelperCode.AngleCalcs.GetVectorDirectionsInDegree(BasePointUtm, SideLineEndPoint);
             if (value < 0)
                 value += 360;
-            yield return sideEndPt.X.ToString() + delimiter + sideEndPt.Y.ToString() + delimiter + value.ToString() + (IsOverSurface ? delimiter + (-SideLineSlope).ToString() : "");
+            yield return sideEndPt.X.ToString(fp) + delimiter + sideEndPt.Y.ToString(fp) + delimiter + value.ToString(fp) + (IsOverSurface ? delimiter + (-SideLineSlope).ToString(fp) : "");
         }
 
         public System.Windows.Media.Drawing GetDrawing()
