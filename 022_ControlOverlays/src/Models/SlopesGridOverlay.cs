@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
@@ -1079,6 +1080,14 @@ namespace ControlOverlays.Models
             var latitude = 0d;
             var longitude = 0d;
 
+            if (includeHeaders)
+            {
+                var d = delimiter.ToString();
+                yield return csvExportMode == CsvExportMode.LatLon
+                    ? string.Join(d, "Longitude", "Latitude", "Angle", "Slope")
+                    : string.Join(d, "Easting", "Northing", "Angle", "Slope");
+            }
+
             foreach (var gridPoint in GridPoints)
             {
                 var point = gridPoint;
@@ -1108,10 +1117,13 @@ namespace ControlOverlays.Models
                     throw new NotSupportedException($"Whelp! We don't seem to support this here: {csvExportMode}");
                 }
 
-                // Numbers are joined with the current culture's formatting.
-                // useCultureInvariantNumbers and includeHeaders have no effect here.
+                // Numbers use the invariant culture when requested, or when the current culture's
+                // decimal separator matches the delimiter; otherwise the current culture.
                 double[] values = { point.X, point.Y, angle, slope };
-                yield return string.Join(delimiter.ToString(), values);
+                var culture = useCultureInvariantNumbers || CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator == delimiter.ToString()
+                    ? CultureInfo.InvariantCulture
+                    : CultureInfo.CurrentCulture;
+                yield return string.Join(delimiter.ToString(), values.Select(v => v.ToString(culture)));
             }
         }
 
