@@ -660,7 +660,8 @@ namespace ControlOverlays.Models
       foreach (Point pt in points) {
 
         // Only X and Y are written.
-        string ret = pt.X.ToString() + delimiter + pt.Y.ToString();
+        IFormatProvider provider = useCultureInvariantNumbers ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture;
+        string ret = pt.X.ToString(provider) + delimiter + pt.Y.ToString(provider);
         yield return ret;
       }
     }
