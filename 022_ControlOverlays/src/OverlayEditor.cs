@@ -421,7 +421,15 @@ namespace ControlOverlays {
 
 		public static object GetLastEditedPropertyValue(OverlayEditor editor, string propertyName) {
 			if (editor == null) return null;
-			return GetLastEditedPropertyValue(editor.GetType(), propertyName);
+			object o = editor.Layer;
+			if (editor.GetType() == typeof(PointOverlayEditor)) {
+				o = ((Models.PointOverlay)o).SelectedItem;
+			}
+			if (editor.GetType() == typeof(LineOverlayEditor)) {
+				o = ((Models.LineOverlay)o).SelectedItem;
+			}
+			if (o == null) return null;
+			return GetLastEditedPropertyValue(o.GetType(), propertyName);
 		}
 
 		public static object GetLastEditedPropertyValue(Type type, string propertyName) {
