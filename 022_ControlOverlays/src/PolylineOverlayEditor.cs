@@ -132,7 +132,8 @@ namespace ControlOverlays
                 }
                 base.MapControl_DraggablePointMouseDown(sender, dragData);
                 // Remembers the position before the drag so the move can be undone.
-                DragUndoPoint = layer.Vertices[nodeIndex];
+                if (nodeIndex != -1)
+                    DragUndoPoint = layer.Vertices[nodeIndex];
             }
             else if (Mouse.RightButton == MouseButtonState.Pressed)
             {
