@@ -396,7 +396,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			if (vertex1 == vertex2) {
 				profilePointIndex--;
 			}
-			insertPoint(location, profilePointIndex);
+			insertPoint(location, profilePointIndex, line);
 			return true;//Did add
 		}
 
@@ -461,7 +461,7 @@ namespace ControlOverlays.SurfaceSweepTool
 			//Only query kdtree if necessary
 			if (elevationOfPoint == null)
 			{
-				elevationOfPoint = SelectedSurface.GetElevation(locationUtm, true);
+				elevationOfPoint = SelectedSurface?.GetElevation(locationUtm, true);
 			}
 			if (elevationOfPoint == null && SelectedSurfaceRaster != null)
 			{
