@@ -468,8 +468,8 @@ namespace ControlOverlays.SurfaceSweepTool
 				if (indexOfPointToMove >= 0)
 				{
 					// If the vertex count changes during a drag, for example through undo, the
-					// index goes out of range. The drag is then ended as if the mouse had been
-					// released.
+					// index goes out of range. The drag is then ended without committing a
+					// height.
 					try
 					{
 						var point2 = _designLineSeries.InverseTransform(e.Position + _deltaOfPointToMove);
@@ -480,9 +480,9 @@ namespace ControlOverlays.SurfaceSweepTool
 						drawSlopes(indexOfPointToMove);
 						_elevationPlotModel.InvalidatePlot(false);
 					}
-					catch (ArgumentOutOfRangeException) { textAnnotationMouseUp(null, new OxyMouseEventArgs());
+					catch (ArgumentOutOfRangeException) { indexOfPointToMove = -1; textAnnotationMouseUp(null, new OxyMouseEventArgs());
 					}
-					catch (IndexOutOfRangeException) { textAnnotationMouseUp(null, new OxyMouseEventArgs()); }
+					catch (IndexOutOfRangeException) { indexOfPointToMove = -1; textAnnotationMouseUp(null, new OxyMouseEventArgs()); }
 				}
 				e.Handled = true;
 			};
@@ -508,10 +508,10 @@ namespace ControlOverlays.SurfaceSweepTool
 				var prevPoint = _designPointsAnnotations[index - 1].TextPosition;
 
 				var length = point.X - prevPoint.X;
-				// The screen-space y of the annotation is flipped relative to the height, so the
-				// sign is inverted. For example, a rise of 2 over a run of 50 gives -(2/50)·-100,
+				// The annotation positions are in data units with up positive, so a rise gives a
+				// positive grade. For example, a rise of 2 over a run of 50 gives (2/50)·100,
 				// which is 4%.
-				var grade = (point.Y - prevPoint.Y) / length * -100; // - because up is positive (not negative) vertical axis numbering so points up on axis MUST be negative
+				var grade = (point.Y - prevPoint.Y) / length * 100; // up is positive on the vertical axis, so rising segments give positive grades
 
 				_slopesAnnotations.Add(new TextAnnotation
 				{
@@ -531,7 +531,7 @@ namespace ControlOverlays.SurfaceSweepTool
 				// The same grade rule as the previous segment, applied from this point to the next
 				// one.
 				var length = nextPoint.X - point.X;
-				var grade = (nextPoint.Y - point.Y) / length * -100; // - because up is positive (not negative) vertical axis numbering so points up on axis MUST be negative
+				var grade = (nextPoint.Y - point.Y) / length * 100; // up is positive on the vertical axis, so rising segments give positive grades
 
 				_slopesAnnotations.Add(new TextAnnotation
 				{
@@ -1033,8 +1033,8 @@ namespace ControlOverlays.SurfaceSweepTool
 					// Undo and redo are borrowed from the first main-window control that has a
 					// binding for each, so shortcuts work while this window has focus.
 					var boundWindowCommands = UIHelper.FindChildren<NotifyableUserControl>(Application.Current.MainWindow, a => a.CommandBindings.Count != 0).ToList();
-					var undoBindings = boundWindowCommands.Select(w => w.CommandBindings.Cast<CommandBinding>().FirstOrDefault(c => c.Command == ApplicationCommands.Undo)).FirstOrDefault();
-					var redoBindings = boundWindowCommands.Select(w => w.CommandBindings.Cast<CommandBinding>().FirstOrDefault(c => c.Command == ApplicationCommands.Redo)).FirstOrDefault();
+					var undoBindings = boundWindowCommands.Select(w => w.CommandBindings.Cast<CommandBinding>().FirstOrDefault(c => c.Command == ApplicationCommands.Undo)).FirstOrDefault(b => b != null);
+					var redoBindings = boundWindowCommands.Select(w => w.CommandBindings.Cast<CommandBinding>().FirstOrDefault(c => c.Command == ApplicationCommands.Redo)).FirstOrDefault(b => b != null);
 					
 					CommandBindings.Add(undoBindings);
 					CommandBindings.Add(redoBindings);
