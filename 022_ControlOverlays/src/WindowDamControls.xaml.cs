@@ -148,12 +148,22 @@ namespace ControlOverlays
 		}
 
 		/// <summary>
-		/// async void means a failure in PersistChangesAsync is not observed by onClickOk. The
-		/// window closes only after the persist completes.
+		/// A failure in PersistChangesAsync is reported here and clears the OK flag, so the window
+		/// stays open. The window closes only after the persist completes.
 		/// </summary>
 		private async void persistChange()
 		{
-			await _editor.PersistChangesAsync();
+			try
+			{
+				await _editor.PersistChangesAsync();
+			}
+			catch (Exception e1)
+			{
+				DialogResultOk = false;
+				MessageBox.Show("There was an issue saving the changes" + Environment.NewLine + Environment.NewLine + e1.Message, "Problem saving changes");
+				CommonLib.Telemetry.TrackException(e1);
+				return;
+			}
 			Close();
 		}
 
