@@ -70,9 +70,8 @@ namespace ControlOverlays
 			Contour selected = ChosenContour;
 			if (selected == null)
 			{
-				// An empty contour set leaves ChosenContour null; a null SelectedContourSet throws
-				// here.
-				selected = _data.SelectedContourSet.Contours.FirstOrDefault();
+				// An empty or missing contour set leaves ChosenContour null.
+				selected = _data?.SelectedContourSet?.Contours.FirstOrDefault();
 				if (selected != null)
 				{
 					ChosenContour = selected;
