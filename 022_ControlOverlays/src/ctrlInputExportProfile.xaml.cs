@@ -138,7 +138,7 @@ namespace ControlOverlays
         }
 
         public static readonly DependencyProperty DirtBalanceMarkerDistanceProperty =
-            DependencyProperty.Register("DirtBalanceMarkerDistance", typeof(double), typeof(ctrlInputExportProfile), new UIPropertyMetadata(null));
+            DependencyProperty.Register("DirtBalanceMarkerDistance", typeof(double), typeof(ctrlInputExportProfile), new UIPropertyMetadata(Double.NaN));
 
         public Contour InputContour
         {
@@ -290,9 +290,9 @@ namespace ControlOverlays
             foreach (SweepProfile profile in SweepLine.Profiles)
             {
                 double DataXValue = profile.Distance;
-                // Profile distances go to DistanceConverter when it is set and are otherwise used
-                // unchanged.
-                double convertedDist = DistanceConverter == null ? DataXValue : DistanceConverter(DataXValue, InputContour);
+                // Profile distances go to DistanceConverter when it is set and are otherwise converted
+                // to the chosen length units.
+                double convertedDist = DistanceConverter == null ? Units.Meters2ChosenLengthUnits(DataXValue) : DistanceConverter(DataXValue, InputContour);
                 ProfileModel.Annotations.Add(new LineAnnotation() { X = convertedDist, Type = LineAnnotationType.Vertical, Text = profile.Name, Color = OxyColors.Gold, Tag = "PROFILEANNOTATION" });
             }
 
