@@ -233,6 +233,10 @@ namespace ControlTordaraLayerBrowser
                         SelectedGrower = Growers[0];
                     }
                 }
+                else
+                {
+                    findAllFarms(SelectedGrower);
+                }
             }
         }
 
@@ -269,6 +273,10 @@ namespace ControlTordaraLayerBrowser
                         {
                             SelectedFarm = Farms[0];
                         }
+                    }
+                    else
+                    {
+                        setupFarm(SelectedFarm);
                     }
                 }
             }
@@ -378,7 +386,7 @@ namespace ControlTordaraLayerBrowser
                         mifFileList = _fileList.Dequeue();
                         _findAllLayersWorker.RunWorkerAsync(new List<object>() { mifFileList, SelectedGrower, SelectedFarm });
                     }
-                    else if (e.Result != null)
+                    else if (e.Error == null && e.Result != null)
                     {
                         AllLayers = (List<ILayerPreviewInfo>)e.Result;
                         findAllFields(AllLayers);
