@@ -447,8 +447,8 @@ namespace ControlPlaneOfBestFit
                             }
 
                         }
-                        // An edge cell, or a null cell, leaves foundNull false here.
-                        if (!foundNull)
+                        // A null cell also leaves foundNull false, so it is excluded here.
+                        if (elev != nullValue && !foundNull)
                         {
                             sinks[r * columnCount + c] = true;
                             sinkFound = true;
