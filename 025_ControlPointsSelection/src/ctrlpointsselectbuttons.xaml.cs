@@ -112,8 +112,8 @@ namespace ControlPointsSelection
                 case SelectionType.Replace: SelectedPoints = pointsWithinArea; break;
 
                 case SelectionType.Add:
-                    // Adding to a null selection starts from an empty set. Because this mutates
-                    // the set in place when one already exists, the stats callback does not run.
+                    // Adding to a null selection starts from an empty set. The set is changed in
+                    // place and then assigned again as a new instance, so the stats callback runs.
                     if (SelectedPoints == null)
                         SelectedPoints = new HashSet<CommonLib.HelperCode.XYZPoint>();
                     foreach (var p in pointsWithinArea)
@@ -129,6 +129,9 @@ namespace ControlPointsSelection
                         SelectedPoints.Remove(p);
                     break;
             }
+
+            if (selectionType != SelectionType.Replace && SelectedPoints != null)
+                SelectedPoints = new HashSet<CommonLib.HelperCode.XYZPoint>(SelectedPoints);
 
             displaySelectionsOnMap(SelectedPoints, SELECTEDPOINTSLAYERNAME);
         }
@@ -183,6 +186,9 @@ namespace ControlPointsSelection
                         SelectedPoints.Remove(p);
                     break;
             }
+
+            if (selectionType != SelectionType.Replace && SelectedPoints != null)
+                SelectedPoints = new HashSet<CommonLib.HelperCode.XYZPoint>(SelectedPoints);
 
             displaySelectionsOnMap(SelectedPoints, SELECTEDPOINTSLAYERNAME);
         }
@@ -273,8 +279,8 @@ namespace ControlPointsSelection
         /// <summary>
         /// Keeps SelectionStats and SelectedPointsExist in step with the set. Both are recomputed
         /// only when a different set instance is assigned. Adding to or removing from the existing
-        /// set in place does not raise this callback, so the stats can go stale after Add or
-        /// Subtract on a set that already exists.
+        /// set in place does not raise this callback, so Add and Subtract assign a new set
+        /// after changing the existing one.
         /// </summary>
         private static void listOfSelectedValues_PropertyChanged(DependencyObject dobj, DependencyPropertyChangedEventArgs e)
         {
@@ -694,6 +700,7 @@ namespace ControlPointsSelection
                 SelectedPoints = inverseSelection;
             }
 
+            displaySelectionsOnMap(SelectedPoints, SELECTEDPOINTSLAYERNAME);
             InvertSelectionEvent?.Invoke(this, new EventArgs());
         }
 
