@@ -59,8 +59,8 @@ namespace ControlPolylineOffset
 		}
 
 		/// <summary>
-		/// Each call starts a new worker; an earlier one is not cancelled, and its completion still
-		/// runs.
+		/// Each call starts a new worker; an earlier one is not cancelled, and its completion is
+		/// ignored.
 		/// </summary>
 		public override void Update()
 		{
@@ -100,6 +100,10 @@ namespace ControlPolylineOffset
 				// Done creation.
 				worker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
 				{
+					// A newer run has started, so this result is outdated.
+					if (_worker != worker)
+						return;
+
 					_data.BusyStatus.ShowBusyIndicator = false;
 
 					// Cleared before the closing check so OnClosing never cancels a worker that
