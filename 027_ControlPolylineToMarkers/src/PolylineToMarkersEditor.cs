@@ -50,9 +50,9 @@ namespace ControlPolylineToMarkers
         public override MappingCursorType EditCursor => MappingCursorType.Default;
 
         /// <summary>
-        /// Runs again on every relevant property change, so several workers can overlap; each one
-        /// replaces the layer left by the one before through _overlayId rather than adding a second
-        /// one.
+        /// Runs again on every relevant property change, so several workers can overlap; only the
+        /// latest one replaces the layer left by the one before through _overlayId rather than
+        /// adding a second one.
         /// </summary>
         public override void Update()
         {
@@ -104,6 +104,10 @@ namespace ControlPolylineToMarkers
             // thread, which makes it safe to change the layer list and bound properties from here.
             worker.RunWorkerCompleted += (sender, e) =>
             {
+                // A newer run has replaced this one; its result and bookkeeping belong to that run.
+                if (!ReferenceEquals(_worker, worker))
+                    return;
+
                 data.BusyStatus.ShowBusyIndicator = false;
 
                 _worker = null;
