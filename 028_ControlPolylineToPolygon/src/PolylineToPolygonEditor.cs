@@ -76,6 +76,8 @@ namespace ControlPolylineToPolygon
                 };
             worker.RunWorkerCompleted += (sender, e) =>
                 {
+                if (_worker != worker)
+                    return;
                 data.BusyStatus.ShowBusyIndicator = false;
 
                 _worker = null;
@@ -103,6 +105,7 @@ namespace ControlPolylineToPolygon
                     }
                 };
 
+            _worker?.CancelAsync();
             _worker = worker;
             worker.RunWorkerAsync();
             }
