@@ -66,6 +66,9 @@ namespace ControlSlope
             data.ResultBitmap = null;
 
             double[,] slope = null;
+            ElevationLayerVariables sourceLayer = _sourceLayer;
+            double[,] sourceGrid = _sourceGrid;
+            double[,] smoothedSourceGrid = _smoothedSourceGrid;
             BackgroundWorker worker = new BackgroundWorker()
             {
                 WorkerReportsProgress = true,
@@ -78,52 +81,57 @@ namespace ControlSlope
             {
                 // A null _sourceLayer forces the source surfaces to be picked again. When several
                 // are active they are combined into one.
-                if (_sourceLayer == null)
+                if (sourceLayer == null)
                 {
                     data.BusyStatus.BusyIndicatorText = "Preprocessing elevations...";
                     var layers = data.GetActiveRealSurfaces();
                     if (layers.Count > 1)
                     {
-                        _sourceLayer = ElevationLayerVariables.CombineSurfaces(layers);
+                        sourceLayer = ElevationLayerVariables.CombineSurfaces(layers);
                     }
                     else if (layers.Count == 1)
                     {
-                        _sourceLayer = layers[0];
+                        sourceLayer = layers[0];
                     }
-                    if (_sourceLayer == null)
+                    if (sourceLayer == null)
                     {
                         return; // No layers defined, so no slope is computed.
                     }
 
-                    _sourceGrid = _sourceLayer.GridLayer.Grid;
-                    _smoothedSourceGrid = null;
+                    sourceGrid = sourceLayer.GridLayer.Grid;
+                    smoothedSourceGrid = null;
                 }
-                if (_smoothedSourceGrid == null)
+                if (smoothedSourceGrid == null)
                 {
                     // A default token can never be cancelled, so CancelAsync from OnClosing does
                     // not stop the smoothing passes.
                     CancellationToken cancellationToken = new CancellationToken();
-                    double[,] tempGrid = _sourceGrid;
+                    double[,] tempGrid = sourceGrid;
                     if (data.PreprocessingSmoothingSteps > 0)
                     {
                         data.BusyStatus.BusyIndicatorText = "Smoothing elevations...";
                         for (int i = 0; i < data.PreprocessingSmoothingSteps; i++)
                         {
-                            tempGrid = ElevationLayerVariables.Smooth(tempGrid, _sourceLayer.GridLayer.NullValue, cancellationToken);
+                            tempGrid = ElevationLayerVariables.Smooth(tempGrid, sourceLayer.GridLayer.NullValue, cancellationToken);
                         }
                     }
 
-                    _smoothedSourceGrid = tempGrid;
+                    smoothedSourceGrid = tempGrid;
                 }
                 data.BusyStatus.BusyIndicatorText = "Calculating slope...";
-                slope = ElevationLayerVariables.GetSlopeGrid(_smoothedSourceGrid, _sourceLayer.GridLayer.NullValue, null, _sourceLayer.GridLayer.PixelSize, data.DiffLowerValue, data.DiffHigherValue, data.CurrentRangeClipMode, true, false, false);
+                slope = ElevationLayerVariables.GetSlopeGrid(smoothedSourceGrid, sourceLayer.GridLayer.NullValue, null, sourceLayer.GridLayer.PixelSize, data.DiffLowerValue, data.DiffHigherValue, data.CurrentRangeClipMode, true, false, false);
             };
             // Runs after DoWork finishes. Once the window is closing, the result is dropped
             // instead of being added to the map.
             worker.RunWorkerCompleted += (sender, e) =>
             {
+                if (_worker != worker)
+                    return;
                 data.BusyStatus.ShowBusyIndicator = false;
                 _worker = null;
+                _sourceLayer = sourceLayer;
+                _sourceGrid = sourceGrid;
+                _smoothedSourceGrid = smoothedSourceGrid;
                 if (_isClosing)
                     return;
                 if (slope == null)
