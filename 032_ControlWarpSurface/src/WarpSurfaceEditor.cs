@@ -323,6 +323,7 @@ namespace ControlWarpSurface
                             // ApplyWarpation must run before the fields are cleared, because it
                             // passes _surfaceUndoGrid on to the command.
                             ApplyWarpation();
+                            DeleteCutFillSurface();
                             _surfaceOriginalGrid = null;
                             _clippedDesignSurface = null;
                             layer.SetWarp(0, 0, 0, 0, 0);
