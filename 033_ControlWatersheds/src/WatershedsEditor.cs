@@ -28,6 +28,7 @@ namespace ControlWatersheds
         volatile bool _isClosing;
         BackgroundWorker _worker;
         IWatershedSegmentation _segmenter;
+        readonly object _cacheLock = new object();
 
         #region Constructors
 
@@ -67,8 +68,8 @@ namespace ControlWatersheds
         /// </summary>
         public override void Update()
         {
-            // Update is called again when an earlier worker may still be running; each run writes
-            // its own result through a separate closure.
+            // Update is called again when an earlier worker may still be running; only the latest
+            // run shows its result.
             _isClosing = false;
             var layer = Layer as WatershedsData;
             Clear();
@@ -76,39 +77,44 @@ namespace ControlWatersheds
             layer.ResultBitmap = null;
 
             double[,] watershedsGrid = null;
+            // The worker uses copies of the caches; only the latest run stores them back.
+            RasterStore sourceRasterStore = _sourceRasterStore;
+            RasterStore filteredSourceRasterStore = _filteredSourceRasterStore;
+            double[,] filteredSourceGrid = _filteredSourceGrid, smoothedSourceGrid = _smoothedSourceGrid;
+            IWatershedSegmentation segmenter = _segmenter;
             var worker = new BackgroundWorker();
             worker.WorkerReportsProgress = true;
             worker.WorkerSupportsCancellation = true;
             layer.BusyStatus.ShowBusyIndicator = true;
             layer.BusyStatus.BusyIndicatorProgressValue = 0;
-            worker.DoWork += (sender, e) =>
+            DoWorkEventHandler work = (sender, e) =>
             {
                 // Merges several active surfaces into a single grid. If there are no surfaces, the
                 // source stays null and no zones are produced.
-                if (_sourceRasterStore == null)
+                if (sourceRasterStore == null)
                 {
                     layer.BusyStatus.BusyIndicatorText = "Preprocessing elevations...";
-                    _filteredSourceRasterStore = null;
+                    filteredSourceRasterStore = null;
                     List<ElevationLayerVariables> activeSurfaces = layer.GetActiveRealSurfaces();
                     if (activeSurfaces.Count > 1)
                     {
                         var combinedSurfaceLayer = ElevationLayerVariables.CombineSurfaces(activeSurfaces);
-                        _sourceRasterStore = combinedSurfaceLayer.GridLayer.ToRasterStore("Serialized Grid");
+                        sourceRasterStore = combinedSurfaceLayer.GridLayer.ToRasterStore("Serialized Grid");
                     }
                     else if (activeSurfaces.Count == 1)
                     {
-                        _sourceRasterStore = activeSurfaces[0].GridLayer.ToRasterStore("Serialized Grid");
+                        sourceRasterStore = activeSurfaces[0].GridLayer.ToRasterStore("Serialized Grid");
                     }
-                    _smoothedSourceGrid = null;
+                    smoothedSourceGrid = null;
                 }
 
-                if (_sourceRasterStore != null)
+                if (sourceRasterStore != null)
                 {
-                    double nullValue = _sourceRasterStore.NullValue;
+                    double nullValue = sourceRasterStore.NullValue;
 
-                    if (_smoothedSourceGrid == null)
+                    if (smoothedSourceGrid == null)
                     {
-                        var inGrid = _sourceRasterStore.GetGrid();
+                        var inGrid = sourceRasterStore.GetGrid();
                         if (layer.PreprocessingSmoothingSteps > 0)
                         {
                             layer.BusyStatus.BusyIndicatorText = "Smoothing elevations...";
@@ -119,50 +125,60 @@ namespace ControlWatersheds
                                 inGrid = ElevationLayerVariables.Smooth(inGrid, nullValue, new CancellationToken());
                             }
                         }
-                        _smoothedSourceGrid = inGrid;
+                        smoothedSourceGrid = inGrid;
                         // A new smoothed grid makes the filtered grid stale, so the filtered grid
                         // is forced to be rebuilt.
-                        _filteredSourceRasterStore = null;
+                        filteredSourceRasterStore = null;
                     }
 
-                    if (_filteredSourceRasterStore == null)
+                    if (filteredSourceRasterStore == null)
                     {
                         layer.BusyStatus.BusyIndicatorText = "Filtering depressions...";
                         // Works on a clone, so the cached source raster keeps the unsmoothed
                         // elevations.
-                        _filteredSourceRasterStore = _sourceRasterStore.Clone<RasterStore>();
-                        _filteredSourceRasterStore.SetGrid(_smoothedSourceGrid);
-                        _filteredSourceRasterStore = FillDepressions(_filteredSourceRasterStore, layer.FilterDepressions, layer.MinDepressionsDepth);
-                        _filteredSourceGrid = _filteredSourceRasterStore.GetGrid();
+                        filteredSourceRasterStore = sourceRasterStore.Clone<RasterStore>();
+                        filteredSourceRasterStore.SetGrid(smoothedSourceGrid);
+                        filteredSourceRasterStore = FillDepressions(filteredSourceRasterStore, layer.FilterDepressions, layer.MinDepressionsDepth);
+                        filteredSourceGrid = filteredSourceRasterStore.GetGrid();
                     }
 
                     layer.BusyStatus.BusyIndicatorText = "Creating watershed zones...";
                     // The segmenter is kept between runs and is reset only when the method setting
                     // changes.
-                    if (_segmenter == null)
+                    if (segmenter == null)
                     {
                         switch (layer.SegmentationMethod)
                         {
                             case SegmentationMethods.Immersion:
-                                _segmenter = new WatershedsImmersion();
+                                segmenter = new WatershedsImmersion();
                                 break;
                             case SegmentationMethods.Rainfall:
-                                _segmenter = new WatershedsRainfall();
+                                segmenter = new WatershedsRainfall();
                                 break;
                             case SegmentationMethods.Solneto:
-                                _segmenter = new WatershedsSolneto();
+                                segmenter = new WatershedsSolneto();
                                 break;
                         }
                     }
 
-                    watershedsGrid = _segmenter.GetWatersheds(_filteredSourceGrid, _sourceRasterStore.NullValue);
+                    watershedsGrid = segmenter.GetWatersheds(filteredSourceGrid, sourceRasterStore.NullValue);
                 }
             };
+            // One worker at a time, since a cached segmenter is not safe to share between threads.
+            worker.DoWork += (s, a) => { lock (_cacheLock) work(s, a); };
 
             worker.RunWorkerCompleted += (sender, e) =>
             {
+                // A newer run has started, so this result and its caches are outdated.
+                if (_worker != worker)
+                    return;
                 layer.BusyStatus.ShowBusyIndicator = false;
                 _worker = null;
+                _sourceRasterStore = sourceRasterStore;
+                _filteredSourceRasterStore = filteredSourceRasterStore;
+                _filteredSourceGrid = filteredSourceGrid;
+                _smoothedSourceGrid = smoothedSourceGrid;
+                _segmenter = segmenter;
                 // Skips drawing if the window has closed since the worker started.
                 if (_isClosing)
                     return;
@@ -172,11 +188,11 @@ namespace ControlWatersheds
                 RasterStore watershedsRasterStore = new RasterStore(RasterDataTypes.Int32, "Watersheds (temp)");
                 // The result copies the source's envelope and zone, so the overlay lines up with
                 // the elevations it was computed from.
-                watershedsRasterStore.UTMNS = _sourceRasterStore.UTMNS;
-                watershedsRasterStore.UTMZone = _sourceRasterStore.UTMZone;
+                watershedsRasterStore.UTMNS = sourceRasterStore.UTMNS;
+                watershedsRasterStore.UTMZone = sourceRasterStore.UTMZone;
                 watershedsRasterStore.ContinuousColorTable = ColorTablesLib.SelectedContinuousColorTable();
-                watershedsRasterStore.Envelope = _sourceRasterStore.Envelope;
-                watershedsRasterStore.NullValue = _sourceRasterStore.NullValue;
+                watershedsRasterStore.Envelope = sourceRasterStore.Envelope;
+                watershedsRasterStore.NullValue = sourceRasterStore.NullValue;
                 watershedsRasterStore.SetGrid(watershedsGrid);
                 layer.ResultRasterStore = watershedsRasterStore;
                 layer.ResultBitmap = watershedsRasterStore.CreateBitmapUsingContinuousColors();
