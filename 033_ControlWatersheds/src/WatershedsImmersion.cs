@@ -89,9 +89,8 @@ namespace ControlWatersheds
 
             _grid = grid;
             _nullValue = nullValue;
-            // Resets the neighbourhood to 8 on every call, so a value set through
-            // NumberOfNeighbours does not carry into this method.
-            _numberOfNeighbours = 8;
+            // Uses the neighbourhood set through NumberOfNeighbours (8 unless changed).
+            _numberOfNeighbours = NumberOfNeighbours;
 
             _pictureWidth = grid.GetUpperBound(0) + 1;
             _pictureHeight = grid.GetUpperBound(1) + 1;
@@ -101,8 +100,8 @@ namespace ControlWatersheds
             _currentDistance = 0;
 
 
-            // The startZone argument is not passed on, so labelling always begins after zero.
-            CreatePixelMapAndHeightSortedArray(0);
+            // Labelling begins after startZone.
+            CreatePixelMapAndHeightSortedArray(startZone);
             Segment();
 
             int width = _pictureWidth;
@@ -258,12 +257,20 @@ namespace ControlWatersheds
                         {
                             if (NeighbourPixel.Label > WSHED)
                             {
-                                // The first labelled neighbour wins; the pixel keeps that label
-                                // even if a later neighbour belongs to a different basin.
+                                // The first labelled neighbour gives its label; a neighbour from a
+                                // different basin turns the pixel into a watershed.
                                 if (p.Label == MASK)
                                 {
                                     p.Label = NeighbourPixel.Label;
                                 }
+                                else if (p.Label != NeighbourPixel.Label)
+                                {
+                                    p.Label = WSHED;
+                                }
+                            }
+                            else if (p.Label == MASK)
+                            {
+                                p.Label = WSHED;
                             }
                         }
                         else if (NeighbourPixel.Label == MASK && NeighbourPixel.Distance == 0)
