@@ -146,8 +146,9 @@ namespace ControlWetnessIndex
             int dax1=0, day1=0, dax2=0, day2=0;
 
 			if (angle >= 0 && angle < 45) {
-                // Linear split across the sector; for example an angle of 30 gives ratio1 = 15/45
-                // = 1/3 and ratio2 = 2/3.
+                // Linear split across the sector. The value set here is the share of neighbour 2,
+                // at the sector's start angle, and is swapped below: an angle of 30 gives 1/3 to
+                // neighbour 2 (at 0 degrees) and ratio1 = 2/3 to neighbour 1 (at 45 degrees).
                 ratio1 = (45 - angle) / 45;
                 dax1 = 1;
                 day1 = 1;
@@ -199,11 +200,12 @@ namespace ControlWetnessIndex
             else if (angle >= 315 && angle <= 360) {
                 ratio1 = (360 - angle) / 45;
                 dax1 = 1;
-                day1 = -1;
+                day1 = 0;
                 dax2 = 1;
-                day2 = 0;
+                day2 = -1;
             }
-            ratio2 = 1 - ratio1;
+            ratio2 = ratio1;
+            ratio1 = 1 - ratio2;
 			int cx1 = col + dax1;
 			int cy1 = row + day1;
             int cx2 = col + dax2;
