@@ -67,7 +67,7 @@ namespace ControlWettingFront
                 {
                     // check that wetting front with current value is still valid
                     if (WettingFrontElevation < _elevationMinimum)
-                        WettingFrontElevation = _elevationMinimum;
+                        base.setValue(ref _wettingFrontElevation, _elevationMinimum, "WettingFrontElevation");
                 }
             }
         }
