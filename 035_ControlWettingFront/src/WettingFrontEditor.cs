@@ -238,11 +238,15 @@ namespace ControlWettingFront
 
             worker.RunWorkerCompleted += (s, args) =>
             {
+                // A run superseded by a newer calculation leaves the map and data untouched.
+                if (!ReferenceEquals(_worker, worker))
+                    return;
+
                 _worker = null;
 
                 // A run finishing after the window started closing leaves the map and data
                 // untouched.
-                if (_isClosing)
+                if (_isClosing || args.Error != null)
                     return;
 
                 Tuple<double, RasterStore> tuple = (Tuple<double, RasterStore>)args.Result;
