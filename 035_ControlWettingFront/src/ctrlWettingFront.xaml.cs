@@ -69,6 +69,11 @@ namespace ControlWettingFront
 		/// </summary>
 		private readonly string _wettingFrontLayerName = "Wetting Front Layer";
 
+		/// <summary>
+		/// The most recently started worker; results and progress from earlier workers are ignored.
+		/// </summary>
+		private BackgroundWorker _currentWorker;
+
 		#endregion
 
 		#region constructors
@@ -235,6 +240,7 @@ namespace ControlWettingFront
 			RasterStore surface = RasterMorphs.Clone<RasterStore>(sourceSurface);
 
             BackgroundWorker worker = new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true };
+			_currentWorker = worker;
 
 			worker.DoWork += (s, args) => 
 			{
@@ -299,6 +305,10 @@ namespace ControlWettingFront
 
 			worker.RunWorkerCompleted += (s, args) => 
 			{
+				// a newer request has superseded this worker
+				if (worker != _currentWorker)
+					return;
+
 				// get the result
 				Tuple<double, RasterStore> result = (Tuple<double, RasterStore>)args.Result;
 
@@ -327,6 +337,9 @@ namespace ControlWettingFront
 
 			worker.ProgressChanged += (s, args) => 
 			{
+				if (worker != _currentWorker)
+					return;
+
 				string busyText = args.UserState.ToString();
 
 				if (BusyIndicationStatus.BusyIndicatorText != busyText)
