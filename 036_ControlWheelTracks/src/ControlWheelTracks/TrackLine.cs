@@ -19,11 +19,12 @@ namespace ControlWheelTracks
       public List<Point> Points
       {
          get => _points;
-         // Setting the points discards the cached AllPoints; the cached Extent is not reset.
+         // Setting the points discards the cached AllPoints and the cached Extent.
          set
          {
             _points = value;
             this._allPoints = null;
+            this._extent = Rect.Empty;
          }
       }
 
