@@ -306,12 +306,16 @@ namespace ElevationCsvLib
                                                         var reprojectedPointWgs84 = DotSpatialReprojectHelpers.Reproject(new XYZPoint(x, y, 0),
                                                                                                                          fileOpenDefinitions.CustomCoordinateSystem,
                                                                                                                          input_projection);
-                                                        utmZone = IGetUtmZone(reprojectedPointWgs84.Y, reprojectedPointWgs84.X);
+                                                        if (utmZone == -1)
+                                                        {
+                                                            utmZone = IGetUtmZone(reprojectedPointWgs84.Y, reprojectedPointWgs84.X);
+                                                        }
+
                                                         utmHemisphere = reprojectedPointWgs84.Y < 0 ? "S" : "N";
                                                         // When the user picked a zone, utmZone is not -1 but
                                                         // the hemisphere is still empty. This branch still
-                                                        // runs, and it overwrites the picked zone with the
-                                                        // first point's own zone.
+                                                        // runs, keeps the picked zone, and takes the
+                                                        // hemisphere from the first point.
                                                         UTM_Projection = ProjectionInfo.FromEpsgCode(ProjectionHelpers.GetWgs84UtmEpgsNumberFromZoneAndHemisphere(utmZone, utmHemisphere));
                                                     }
 
