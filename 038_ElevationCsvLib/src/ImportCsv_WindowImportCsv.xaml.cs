@@ -358,9 +358,8 @@ namespace ElevationCsvLib
         private void loadPreview()
         {
             DataTable dataTableTemp = new DataTable();
-            // Splits on Environment.NewLine only, so files with bare LF endings end up as one
-            // line.
-            List<string> lines = new List<string>(FileStartText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+            // Splits on CRLF, bare LF or bare CR line endings.
+            List<string> lines = new List<string>(FileStartText.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries));
 
             char[] delimiter = { getCharDelimiter() };
             //this one have an option
