@@ -33,12 +33,13 @@ namespace GeoImageLib.DataSources
         ///<param name="extent">An Extent object that contains the X and Y bounds.</param>
         public Extent(Extent extent)
         {
-            // The copy leaves _initialized false, so the first Include replaces these bounds
-            // instead of growing them.
+            // The copy keeps the source's initialized state, so the first Include grows these
+            // bounds when the source was initialized.
             this.MinX = extent.MinX;
             this.MaxX = extent.MaxX;
             this.MinY = extent.MinY;
             this.MaxY = extent.MaxY;
+            _initialized = extent._initialized;
         }
 
         public Extent(double x, double y) //Use for creation from initial point.
