@@ -35,7 +35,7 @@ namespace GeoImageLib
           pen = new Pen(Color.FromArgb(argb), width);
 
           // The limit applied here is MAX_GDI_OBJECTS; MaxObjects is not consulted.
-          if (_count < MAX_GDI_OBJECTS) {
+          if (_count < MAX_GDI_OBJECTS || PENS.Count == 0) {
             PENS.Add(key, pen);
             _count++;
           }
@@ -65,7 +65,7 @@ namespace GeoImageLib
         if (BRUSHES.TryGetValue(key, out brush) == false) {
           brush = new SolidBrush(Color.FromArgb(argb));
 
-          if (_count < MAX_GDI_OBJECTS) {
+          if (_count < MAX_GDI_OBJECTS || BRUSHES.Count == 0) {
             BRUSHES.Add(key, brush);
             _count++;
           }
