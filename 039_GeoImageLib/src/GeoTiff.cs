@@ -169,8 +169,11 @@ namespace GeoImageLib
 						Extent = transformExtent;
 						Bitmap = transformImage;
 					}
-					requestedUtmNs = foundUtmNs;
-					requestedUtmZone = foundUtmZone;
+					else
+					{
+						requestedUtmNs = foundUtmNs;
+						requestedUtmZone = foundUtmZone;
+					}
 
 					break;
 
