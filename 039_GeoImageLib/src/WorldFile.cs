@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace GeoImageLib
 {
@@ -29,20 +30,20 @@ namespace GeoImageLib
     public static WorldFile ParseWorldFile(string[] worldFileLines)
     {
       // Needs at least six lines or throws IndexOutOfRangeException; extra lines are ignored.
-      // Values parse with the current culture's number format, so a different decimal separator
-      // throws FormatException or is misread.
+      // Values parse with the invariant culture's number format, so the decimal separator
+      // is a period regardless of the machine's culture.
       var worldFile = new WorldFile();
-      worldFile.XScale = Convert.ToDouble(worldFileLines[0]);
+      worldFile.XScale = Convert.ToDouble(worldFileLines[0], CultureInfo.InvariantCulture);
       // Line 2 is Rotation about the X axis
-      worldFile.YRotation = Convert.ToDouble(worldFileLines[1]);
+      worldFile.YRotation = Convert.ToDouble(worldFileLines[1], CultureInfo.InvariantCulture);
       // Line 3 is Rotation about the Y axis
-      worldFile.XRotation = Convert.ToDouble(worldFileLines[2]);
+      worldFile.XRotation = Convert.ToDouble(worldFileLines[2], CultureInfo.InvariantCulture);
       // Line 4 is Scale factor in the Y axis, typically negative
-      worldFile.YScale = Convert.ToDouble(worldFileLines[3]);
+      worldFile.YScale = Convert.ToDouble(worldFileLines[3], CultureInfo.InvariantCulture);
       // Line 5 is X coordinate of the upper left corner
-      worldFile.XOrigin = Convert.ToDouble(worldFileLines[4]);
+      worldFile.XOrigin = Convert.ToDouble(worldFileLines[4], CultureInfo.InvariantCulture);
       // Line 6 is the Y coordinate of the upper left corner
-      worldFile.YOrigin = Convert.ToDouble(worldFileLines[5]);
+      worldFile.YOrigin = Convert.ToDouble(worldFileLines[5], CultureInfo.InvariantCulture);
 
       return worldFile;
     }
