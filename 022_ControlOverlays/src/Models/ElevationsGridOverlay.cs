@@ -1036,7 +1036,8 @@ namespace ControlOverlays.Models
 
 				// Each row is X, Y, then one column per surface that returned a height, so rows
 				// can have different lengths when surfaces cover different areas.
-				yield return string.Join(delimiter.ToString(), new[] {x, y}.Concat(elevations));
+				yield return string.Join(delimiter.ToString(), new[] {x, y}.Concat(elevations)
+					.Select(v => useCultureInvariantNumbers ? v.ToString(System.Globalization.CultureInfo.InvariantCulture) : v.ToString()));
 			}
 		}
 
