@@ -353,6 +353,10 @@ namespace ControlDepressions
 
             worker.RunWorkerCompleted += (s, args) =>
             {
+                if (_worker != worker)
+                {
+                    return;
+                }
                 _worker = null;
                 // Discards the result when the window has closed, so no overlay is added after the
                 // map has been cleaned up.
@@ -385,6 +389,10 @@ namespace ControlDepressions
             worker.ProgressChanged += (s, args) =>
             {
             };
+            if (_worker != null)
+            {
+                _worker.CancelAsync();
+            }
             _worker = worker;
             worker.RunWorkerAsync();
         }
