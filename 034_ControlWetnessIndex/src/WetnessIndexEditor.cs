@@ -157,6 +157,8 @@ namespace ControlWetnessIndex
 
             // Run when complete
             worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((object sender, RunWorkerCompletedEventArgs e) => {
+                if (_worker != worker)
+                    return;
                 layer.BusyStatus.ShowBusyIndicator = false;
 
                 _worker = null;
@@ -187,6 +189,8 @@ namespace ControlWetnessIndex
 
 
             // Save worker as the instance variable worker
+            if (_worker != null)
+                _worker.CancelAsync();
             _worker = worker;
 
             // Run the background worker
