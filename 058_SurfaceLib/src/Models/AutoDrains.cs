@@ -178,7 +178,7 @@ namespace SurfaceLib.Models
             // starts; after that, cancellation depends on the checks inside.
             return await Task.Run(() =>
              {
-                 Thread.CurrentThread.Name = "watershed search";
+                 if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "watershed search";
                  
                  return CalculateAutoDrains(rasterStoreSource, existingDrains, progressChangedEventHandler, cancellationToken);
 
