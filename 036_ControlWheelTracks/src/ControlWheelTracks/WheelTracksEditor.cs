@@ -93,6 +93,7 @@ namespace ControlWheelTracks
          };
          worker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
          {
+            if (_worker != worker) return;
             // The busy indicator is turned off before the closing check so it never stays on, even
             // when the window has gone away.
             data.BusyStatus.ShowBusyIndicator = false;
