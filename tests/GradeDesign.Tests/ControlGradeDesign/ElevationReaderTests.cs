@@ -152,5 +152,39 @@ namespace GradeDesign.Tests.ControlGradeDesign
             Assert.Equal(new Point(500000, 6000000), reader.XY0);
             Assert.Equal(new[] { 1.5, 2, 3, 4, 5.25, 6 }, values(store));
         }
+
+        [Fact]
+        public void EsriAsciiGridReadsDotDecimalsUnderACommaCulture()
+        {
+            var path = write("d.asc", "ncols 2\nnrows 1\nxllcorner 500000.5\nyllcorner 6000000\ncellsize 2.5\nNODATA_value -9999\n1.5 2.25\n");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var store = new EsriAsciiGridReader().Read(path);
+
+                Assert.Equal(new Rect(500000.5, 6000000, 5, 2.5), store.Envelope);
+                Assert.Equal(new[] { 1.5, 2.25 }, values(store));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void DxfPolyfaceFaceWithAHiddenEdgeIsSampled()
+        {
+            // one flat triangle at 10 m whose second index is negative (hidden edge)
+            var path = write("p.dxf", "0\nSECTION\n2\nENTITIES\n0\nPOLYLINE\n8\n0\n66\n1\n70\n64\n"
+                + "0\nVERTEX\n8\n0\n10\n500000\n20\n6000000\n30\n10\n70\n192\n"
+                + "0\nVERTEX\n8\n0\n10\n500008\n20\n6000000\n30\n10\n70\n192\n"
+                + "0\nVERTEX\n8\n0\n10\n500000\n20\n6000008\n30\n10\n70\n192\n"
+                + "0\nVERTEX\n8\n0\n10\n0\n20\n0\n30\n0\n70\n128\n71\n1\n72\n-2\n73\n3\n"
+                + "0\nSEQEND\n8\n0\n0\nENDSEC\n0\nEOF\n");
+            var grid = new DxfPolyFaceMeshReader().Read(path, KnownCoordinateSystems.Projected.UtmWgs1984.GetProjection("WGS1984UTMZone56S"), 1.0);
+
+            Assert.Contains(grid.Cast<double>(), v => Math.Abs(v - 10) < 1e-6);
+        }
     }
 }
