@@ -318,11 +318,12 @@ namespace ControlGradeDesign
                     var index = projection.GetSelectedProjectionInfo();
                     // The grids are normalized before raster stores are built, so the design and
                     // original stores can be combined cell by cell in the union that follows.
-                    ExportControlFileModel.NormalizeElevationGrids(originalSurface?.GridLayer, designSurface.GridLayer,
-                        differenceSurface?.GridLayer);
+                    var elevGrid = originalSurface?.GridLayer.Clone();
+                    var designGrid = designSurface.GridLayer.Clone();
+                    ExportControlFileModel.NormalizeElevationGrids(elevGrid, designGrid, differenceSurface?.GridLayer.Clone());
 
-                    var designStore = designSurface.GridLayer.ToRasterStore();
-                    var elevStore = originalSurface.GridLayer.ToRasterStore();
+                    var designStore = designGrid.ToRasterStore();
+                    var elevStore = elevGrid.ToRasterStore();
                     // Each cell is the sum of design and original elevation so that both surfaces
                     // shape the simplified mesh. Where only one has data, that value is doubled to
                     // keep the same scale: design 10 with original missing gives 20, the same as
