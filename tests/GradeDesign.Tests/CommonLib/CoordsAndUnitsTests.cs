@@ -45,5 +45,21 @@ namespace GradeDesign.Tests.CommonLib
             Assert.Equal(-(40 + 26 / 60.0 + 46 / 3600.0), (double)UnitConversions.DMS2DD("40 26 46 S"), 9);
             Assert.Equal(-83.375, (double)UnitConversions.DM2DD("8322.5", "W"), 9);
         }
+
+        [Fact]
+        public void ClearingTheFixedZoneReturnsToEachPointsOwnZone()
+        {
+            double expectedNorthing = 0, expectedEasting = 0, northing = 0, easting = 0;
+            string expectedZone = null, zone = null;
+            new CoordsConvert().ILatLon2UTM(-33.8688, 151.2093, ref expectedNorthing, ref expectedEasting, ref expectedZone);
+
+            var convert = new CoordsConvert { UTMZone = 55 };
+            convert.UTMZone = -1;
+            convert.ILatLon2UTM(-33.8688, 151.2093, ref northing, ref easting, ref zone);
+
+            Assert.Equal(expectedZone, zone);
+            Assert.Equal(expectedEasting, easting, 6);
+            Assert.Equal(expectedNorthing, northing, 6);
+        }
     }
 }
