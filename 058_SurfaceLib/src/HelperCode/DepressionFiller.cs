@@ -905,7 +905,7 @@ namespace SurfaceLib.HelperCode
                                 }
                             }
                         }
-                        if (!flatLo)
+                        if (z != nv && !flatLo)
                         {
                             loBitmark[y * columns + x] = true;
                             notflat = true;
