@@ -30,5 +30,25 @@ namespace GradeDesign.Tests.GeoImageLib
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void AWorldFileIsReadWithPeriodDecimalsUnderACommaCulture()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var worldFile = WorldFile.ParseWorldFile(new[] { "0.5", "0", "0", "-0.5", "500000.25", "6000000.75" });
+
+                Assert.Equal(0.5, worldFile.XScale);
+                Assert.Equal(-0.5, worldFile.YScale);
+                Assert.Equal(500000.25, worldFile.XOrigin);
+                Assert.Equal(6000000.75, worldFile.YOrigin);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
     }
 }
