@@ -22,7 +22,7 @@ namespace CommonLib.HelperCode
     }
 
     /// <summary>
-    /// Only Degrees carries the sign.
+    /// The sign goes on the first non-zero part.
     /// </summary>
     public struct DegreesMinutesSeconds
     {
@@ -32,7 +32,7 @@ namespace CommonLib.HelperCode
     }
 
     /// <summary>
-    /// Only Degrees carries the sign; Minutes keep their fraction.
+    /// The sign goes on the first non-zero part; Minutes keep their fraction.
     /// </summary>
     public struct DegreesMinutes
     {
@@ -42,7 +42,7 @@ namespace CommonLib.HelperCode
 
     /// <summary>
     /// Degrees, minutes and seconds packed into one number as DDD.MMSS (Topcon style), e.g.
-    /// 12.3045 is 12° 30′ 45″. Only Degrees carries the sign.
+    /// 12.3045 is 12° 30′ 45″. The sign goes on the first non-zero part.
     /// </summary>
     public struct TopconDegreesMinutesSeconds
     {
@@ -52,8 +52,8 @@ namespace CommonLib.HelperCode
 
         public static explicit operator double(TopconDegreesMinutesSeconds dms)
         {
-            var sign = dms.Degrees < 0 ? -1 : 1;
-            return sign * (Math.Abs(dms.Degrees) + dms.Minutes / 100.0 + dms.Seconds / 10000.0);
+            var sign = dms.Degrees < 0 || (dms.Degrees == 0 && dms.Minutes < 0) ? -1 : 1;
+            return sign * (Math.Abs(dms.Degrees) + Math.Abs(dms.Minutes) / 100.0 + dms.Seconds / 10000.0);
         }
 
         /// <summary>
@@ -69,8 +69,8 @@ namespace CommonLib.HelperCode
             return new TopconDegreesMinutesSeconds
             {
                 Degrees = sign * (int)degrees,
-                Minutes = (int)minutes,
-                Seconds = seconds
+                Minutes = degrees == 0 ? sign * (int)minutes : (int)minutes,
+                Seconds = degrees == 0 && minutes == 0 ? sign * seconds : seconds
             };
         }
     }
