@@ -61,5 +61,17 @@ namespace GradeDesign.Tests.CommonLib
             Assert.Equal(expectedEasting, easting, 6);
             Assert.Equal(expectedNorthing, northing, 6);
         }
+
+        [Fact]
+        public void ColonSeparatedDmsWithNegativeDegreesAddsMinutesAwayFromZero()
+        {
+            Assert.Equal(-40.5, UnitConversions.ColonSeparatedDMS2DD("-40:30:00"), 9);
+        }
+
+        [Fact]
+        public void TopconDmsJustSouthOfTheEquatorKeepsItsSign()
+        {
+            Assert.Equal(-(30 / 60.0 + 45 / 3600.0), UnitConversions.TopconDMS2DD("-0.3045"), 9);
+        }
     }
 }

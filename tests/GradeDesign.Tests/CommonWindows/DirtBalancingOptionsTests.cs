@@ -32,5 +32,15 @@ namespace GradeDesign.Tests.CommonWindows
             Assert.Equal(62.5, options.ExportCubicMeters, 9);
             Assert.Equal(-50, options.ImportExportCubicMetersEffective.Value, 9);
         }
+
+        [Fact]
+        public void CloneKeepsTheDepthOffsetMode()
+        {
+            var options = new DirtBalancingOptions(DirtBalancing.DepthOffset);
+
+            var clone = options.Clone();
+
+            Assert.True(clone.IsDepthOffset);
+        }
     }
 }
