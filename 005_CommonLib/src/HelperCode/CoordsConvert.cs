@@ -466,8 +466,9 @@ namespace CommonLib.HelperCode {
             }
 
             // Truncation toward zero is floor here because 180+dLon is at least 0. Longitude
-            // exactly 180 gives 61, not 60.
+            // exactly 180 is the eastern edge of zone 60.
             int iUTMZone = (int)((180.0 + dLon) / 6.0 + 1.0); // the zone number between 0 and 60.
+            if (iUTMZone > 60) iUTMZone = 60;
 
             // This is the special class for UTM zone 32N that includes western Norway.
             if ((dLat >= 56.0) && (dLat < 64.0)) {
