@@ -1075,7 +1075,7 @@ namespace MapLib
 		{
 			newBBox = Rect.Empty;
 			newGrid = null;
-			if (bBox.Width / grid.GetLength(0) == cellSize && NumberIsAMultipleOfGridCellSize(bBox.X, cellSize) && NumberIsAMultipleOfGridCellSize(bBox.Y, cellSize)) { return false; }
+			if (bBox.Width / grid.GetLength(0) == cellSize && bBox.Height / grid.GetLength(1) == cellSize && NumberIsAMultipleOfGridCellSize(bBox.X, cellSize) && NumberIsAMultipleOfGridCellSize(bBox.Y, cellSize)) { return false; }
 			double xMin = Math.Floor(bBox.X / cellSize) * cellSize;
 			double yMin = Math.Floor(bBox.Y / cellSize) * cellSize;
 			double xMax = Math.Ceiling((bBox.X + bBox.Width) / cellSize) * cellSize;
