@@ -186,5 +186,62 @@ namespace GradeDesign.Tests.ControlGradeDesign
 
             Assert.Contains(grid.Cast<double>(), v => Math.Abs(v - 10) < 1e-6);
         }
+
+        [Fact]
+        public void XyzGridWithATenthSpacingIsRead()
+        {
+            var path = write("t.xyz", "500000.1 6000000.1 1\n500000.2 6000000.1 2\n500000.3 6000000.1 3\n500000.1 6000000.2 4\n500000.2 6000000.2 5\n500000.3 6000000.2 6\n");
+            var reader = new XyzGridReader();
+            var samples = reader.Read(path);
+
+            Assert.Equal(6, samples.Count);
+            Assert.Equal(3, reader.Columns);
+            Assert.Equal(2, reader.Rows);
+        }
+
+        [Fact]
+        public void SurferAsciiGridWithSeveralSpacesBetweenValues()
+        {
+            var path = write("s.grd", "DSAA\n3  2\n0  4\n0  2\n1  6\n1  2  3\n4\t5\t6\n");
+            var reader = new SurferGridReader();
+            var grid = reader.Read(path).GetGrid();
+
+            Assert.Equal(2, reader.Rows);
+            Assert.Equal(3, grid[2, 1]);
+            Assert.Equal(4, grid[0, 0]);
+        }
+
+        [Fact]
+        public void SurferBinaryGridWithUnequalCellsIsResampledToSquareCells()
+        {
+            // 3 x 3 nodes, 2 wide and 2.5 high, the outer cell edges on the 2 m lattice
+            var bytes = new MemoryStream();
+            using (var w = new BinaryWriter(bytes))
+            {
+                w.Write(new[] { (byte)'D', (byte)'S', (byte)'B', (byte)'B' });
+                w.Write((short)3);
+                w.Write((short)3);
+                foreach (var d in new[] { 1, 5, 1.25, 6.25, 1, 9 }) w.Write(d);
+                for (int i = 1; i <= 9; i++) w.Write((float)i);
+            }
+            var path = Path.Combine(_folder, "b.grd");
+            File.WriteAllBytes(path, bytes.ToArray());
+
+            var reader = new SurferGridReader();
+            var store = reader.Read(path);
+
+            Assert.Equal(2, store.CellWidth, 6);
+            Assert.Equal(2, store.CellHeight, 6);
+            Assert.Equal(store.Envelope, reader.Extent);
+        }
+
+        [Fact]
+        public void UkLidarGridWithTwoRowsOnOneLineReadsBoth()
+        {
+            var path = write("u.asc", "ncols 2\nnrows 2\nxllcorner 400000\nyllcorner 300000\ncellsize 2\nNODATA_value -9999\n1 2 3 4\n");
+            var store = new UkLidarGridReader().Read(path);
+
+            Assert.Contains(3.0, values(store));
+        }
     }
 }
