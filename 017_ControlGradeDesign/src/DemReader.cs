@@ -427,7 +427,7 @@ namespace ControlGradeDesign
         public static double ParseDouble(char[] buffer, int start, int end)
         {
             double result;
-            double.TryParse(ParseString(buffer, start, end).Replace("D", "E"), out result);
+            double.TryParse(ParseString(buffer, start, end).Replace("D", "E"), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out result);
             return result;
         }
 
@@ -454,7 +454,7 @@ namespace ControlGradeDesign
             for (int i = 0; i < stringValues.Length; i++)
             {
                 double value;
-                if (double.TryParse(stringValues[i], out value))
+                if (double.TryParse(stringValues[i], System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value))
                 {
                     results[i] = value;
                 }
