@@ -183,6 +183,9 @@ namespace ControlDirectionalSlope
                 {
                     // Runs on the UI thread. The slope calculation is started from here, so it
                     // begins on the UI thread and not on the worker.
+                    // A run superseded by a newer Update leaves the calculation to that run.
+                    if (_worker != worker)
+                        return;
                     _worker = null;
 
                     // Stops if the window closed while the worker was running, or if no active
