@@ -129,8 +129,8 @@ namespace JdAdaptHelpers
                             var Field = loggedData.FieldId == null ? "No Field" : dictNames[loggedData.FieldId.Value];
 
                             //Get start/end times
-                            var startTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualStart)).First().TimeStamp1;
-                            var endTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualEnd)).First().TimeStamp1;
+                            var startTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualStart)).FirstOrDefault()?.TimeStamp1;
+                            var endTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualEnd)).FirstOrDefault()?.TimeStamp1;
                             var startTimeAsString = startTime == null ? "Unknown" : startTime.ToString();
                             var endTimeAsString = endTime == null ? "Unknown" : endTime.ToString();
 
@@ -252,8 +252,8 @@ namespace JdAdaptHelpers
                             var Field = loggedData.FieldId == null ? "No Field" : dictNames[loggedData.FieldId.Value];
 
                             //Get start/end times
-                            var startTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualStart)).First().TimeStamp1;
-                            var endTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualEnd)).First().TimeStamp1;
+                            var startTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualStart)).FirstOrDefault()?.TimeStamp1;
+                            var endTime = loggedData.TimeScopes.Where(t => (t.DateContext == DateContextEnum.ActualEnd)).FirstOrDefault()?.TimeStamp1;
 
                             var opReportingDate = startTime is null ? "Unknown" : startTime.Value.ToString("yyyy-MM-dd");
 
