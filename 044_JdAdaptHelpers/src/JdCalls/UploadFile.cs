@@ -49,8 +49,9 @@ namespace JdAdaptHelpers.JdCalls
 				args.Result = null;
 			};
 			bw.RunWorkerCompleted += (s, args) => {
-				// On error the status stays Uploading. Only success moves it on, to Complete.
+				// On error the status moves to Failed. On success it moves to Complete.
 				if(args.Error != null) {
+					UploadStatus = FileUploadStatus.Failed;
 					completed(args.Error.Message);
 					return;
 				}
