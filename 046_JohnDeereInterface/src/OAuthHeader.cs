@@ -20,8 +20,8 @@ namespace JohnDeereInterface
         protected string version = "1.0";
         protected string timestamp = "";
         /// <summary>
-        /// Remembers the last nonce with the token, secret and timestamp it was issued for, so
-        /// requests within the same second under the same credentials reuse one nonce.
+        /// Remembers the last nonce with the token, secret and timestamp it was issued for; every
+        /// request still gets a fresh nonce.
         /// </summary>
         protected IDictionary<string, string> lastUsedCredentials = new ConcurrentDictionary<string, string>();
         protected Random random = new Random();
@@ -57,7 +57,7 @@ namespace JohnDeereInterface
             // oauth_token.
             if (credentialsAccess?.Token != null) parameters.Add("oauth_token", credentialsAccess.Token);
 
-            // test if old nonce can be used, or create a new onw
+            // create a new nonce for every request and remember it
             try{
                 // On the first call the dictionary is empty and the lookup throws, and before
                 // access credentials are set credentialsAccess is null; both land in the catch and
@@ -65,7 +65,9 @@ namespace JohnDeereInterface
                 if ( lastUsedCredentials["oauth_token"].Equals( credentialsAccess.Token)
                 &&   lastUsedCredentials["oauth_secret"].Equals( credentialsAccess.Secret )
                 &&   lastUsedCredentials["oauth_timestamp"].Equals( newTimestamp ) ){
-                    parameters.Add("oauth_nonce", lastUsedCredentials["oauth_nonce"]);
+                    string freshNonce = GenerateNonce();
+                    parameters.Add("oauth_nonce", freshNonce);
+                    lastUsedCredentials[ "oauth_nonce" ] = freshNonce;
                 }else{
                     throw new System.Exception("new credentials");
                 }
@@ -83,7 +85,7 @@ namespace JohnDeereInterface
             foreach (string parameterPair in urlParts.Count() > 1 ? urlParts[1].Split('&') : new string[] {}) {
                 string[] pair = parameterPair.Split('=');
                 string name = pair[0];
-                string val = pair.Count() > 1 ? pair[1] : "";
+                string val = pair.Count() > 1 ? Uri.UnescapeDataString(pair[1]) : "";
                 parameters[name] = val;
             }
             
@@ -142,8 +144,7 @@ namespace JohnDeereInterface
         }
 
         protected virtual string GenerateTimeStamp() {
-            // Whole seconds since the Unix epoch in UTC, for example "1700000000"; the nonce reuse
-            // above depends on this one-second granularity.
+            // Whole seconds since the Unix epoch in UTC, for example "1700000000".
             return Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds).ToString();
         }
 
