@@ -49,6 +49,7 @@ namespace JohnDeereInterface
             {
                 var values = lines[i].Split(',');
                 if (
+                    values.Length < 3 ||
                     string.IsNullOrEmpty(values[0]) ||
                     string.IsNullOrEmpty(values[1]) ||
                     string.IsNullOrEmpty(values[2])
