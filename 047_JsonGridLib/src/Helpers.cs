@@ -2,6 +2,7 @@ using CommonLib.HelperCode;
 using MapLib;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -23,9 +24,9 @@ namespace JsonGridLib
             var cols = grid.GetLength(0);
             var rows = grid.GetLength(1);
 
-            // The null marker is written through the current culture, and the default NaN gives
+            // The null marker is written with the invariant culture, and the default NaN gives
             // the text "NaN".
-            var storedNullValueString = storedNullValue.ToString();
+            var storedNullValueString = storedNullValue.ToString(CultureInfo.InvariantCulture);
 
             var buffer = new StringBuilder();
 
@@ -45,9 +46,9 @@ namespace JsonGridLib
                         }
                         continue;
                     }
-                    // Without rounding, values keep the full default ToString text, which follows
-                    // the current culture.
-                    sb.Append(precision >= 0 ? Math.Round(grid[c, r], precision, MidpointRounding.AwayFromZero).ToString() : grid[c, r].ToString());
+                    // Without rounding, values keep the full default ToString text, written with
+                    // the invariant culture.
+                    sb.Append(precision >= 0 ? Math.Round(grid[c, r], precision, MidpointRounding.AwayFromZero).ToString(CultureInfo.InvariantCulture) : grid[c, r].ToString(CultureInfo.InvariantCulture));
                     if (c < cols - 1) { sb.Append(columSeparator); }
                 }
                 // Trim removes the separator left after the last column when that column was a
