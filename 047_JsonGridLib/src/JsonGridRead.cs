@@ -62,6 +62,10 @@ public class JsonGridRead
         // Every cell starts as no-data, so cells never assigned below still read as empty.
         var grid = GridHelpers.InitializeGridWithValue(cols, rows, noDataValue);
 
+        // Units apply to both paths, and a missing Units value means no conversion; feet
+        // become meters by 0.3048, so 10 ft is stored as 3.048.
+        var unitsFactor = layerInfo.Units?.ToLowerInvariant() == "ft" || layerInfo.Units?.ToLowerInvariant() == "feet" ? 0.3048 : 1.0;
+
         if (layerInfo.Mask != null)
         {
             // The mask has one character per cell, while Values then holds only the unmasked
@@ -70,10 +74,6 @@ public class JsonGridRead
             {
                 throw new Exception("Could not read file. The mask grid was not sized correctly!");
             }
-
-            // Units are read only on the masked path, and a missing Units value throws here; feet
-            // become meters by 0.3048, so 10 ft is stored as 3.048.
-            var unitsFactor = layerInfo.Units.ToLowerInvariant() == "ft" || layerInfo.Units.ToLowerInvariant() == "feet" ? 0.3048 : 1.0;
 
             var maskIndex = 0;
             var valueIndex = 0;
@@ -119,7 +119,7 @@ public class JsonGridRead
                     }
                     else
                     {
-                        grid[c, r] = layerInfo.Values[valueIndex];
+                        grid[c, r] = unitsFactor * layerInfo.Values[valueIndex];
                     }
                     valueIndex++;
                 }
