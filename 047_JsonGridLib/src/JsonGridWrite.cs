@@ -104,9 +104,9 @@ public class JsonGridWrite
                         var min = index - .5;
                         var max = index + .5;
 
-                        // A key that falls in no color entry gives null here, and the next
-                        // statement then throws.
+                        // A key that falls in no color entry gives null here, and gets no color class.
                         var entry = gridStore.ColorTableList.Where(e => val >= e.Minimum && val <= e.Maximum).FirstOrDefault();
+                        if (entry == null) continue;
 
                         var color = new ColorClass()
                         {
