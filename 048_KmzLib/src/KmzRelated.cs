@@ -63,10 +63,10 @@ namespace KmzLib
         static System.IO.MemoryStream getKmzPNGFromBitmapSource(BitmapSource bitmapSource, System.Windows.Media.Color nullColor, Rect envelope, string utmZone,
          out double north, out double south, out double west, out double east)
         {
-            // The null colour is packed as A,R,G,B and read back as a little-endian Int32, the
+            // The null colour is packed as B,G,R,A and read back as a little-endian Int32, the
             // same way each pixel's bytes are read below, so a pixel equal to the null colour
             // compares equal to this value.
-            double nullValue = Convert.ToDouble(BitConverter.ToInt32(new byte[] {nullColor.A, nullColor.R, nullColor.G, nullColor.B }, 0));
+            double nullValue = Convert.ToDouble(BitConverter.ToInt32(new byte[] {nullColor.B, nullColor.G, nullColor.R, nullColor.A }, 0));
 
             // Assumes square cells: only the width sets the cell size, so an envelope whose aspect
             // differs from the bitmap's will be placed with the wrong height.
