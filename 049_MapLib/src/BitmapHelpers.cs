@@ -561,7 +561,10 @@ namespace MapLib
                 {
                     // This maps columns to 0..254. Column 0 maps to 0 and is therefore
                     // transparent.
-                    values[i, 0] = i*255/width;
+                    for (var j = 0; j < height; j++)
+                    {
+                        values[i, j] = i*255/width;
+                    }
                 }
 
                 var z = 0;
@@ -574,8 +577,8 @@ namespace MapLib
                 {
                     for (var x = 0; x < columnCount; x++)
                     {
-                        // The values are ints, so this branch never runs. Row 0 holds the gradient
-                        // and the other rows stay 0, which draws as transparent.
+                        // The values are ints, so this branch never runs. Every row holds the same
+                        // gradient.
                         if (double.IsNaN(values[x,y]))
                         {
                             colorArray[z++] = 255;
@@ -1620,13 +1623,24 @@ namespace MapLib
 
         public static BitmapSource BitmapToSource(System.Drawing.Bitmap bitmap)
         {
-            // GetHbitmap allocates a GDI handle that nothing here releases.
-            return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                            bitmap.GetHbitmap(),
-                            IntPtr.Zero,
-                            System.Windows.Int32Rect.Empty,
-                            BitmapSizeOptions.FromEmptyOptions());
+            // GetHbitmap allocates a GDI handle, which is released once the source is created.
+            var hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                                hBitmap,
+                                IntPtr.Zero,
+                                System.Windows.Int32Rect.Empty,
+                                BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         #endregion
     }
