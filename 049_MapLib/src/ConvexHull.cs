@@ -36,6 +36,10 @@ namespace MapLib
             Polysort.Quicksort(ps);
             PointInPlane LM = ps[0];
             PointInPlane RM = ps[PC - 1];
+            if (LM.Equals(RM))
+            {
+                return new List<Point> { new Point(LM.x, LM.y) };
+            }
 
             // Both chains start with LM. Points exactly on the LM–RM line (Area2 == 0), including
             // LM and RM themselves, go into neither chain.
