@@ -362,9 +362,9 @@ namespace MapLib
             //if we hit the absolute cut off at 50 iterations, just go with the best guess so far - instead of
             // the last thing we tried - but only if it is NOT our best bet.
             maxedOutIterations = bestSoFar.Iteration >= 50;
-            // On running out of iterations, apply is called again with the best bias so the
-            // caller's surface matches the returned values.
-            if (maxedOutIterations && bestSoFar.iError > targetImportError && bestSoFar.iError != state.iError)
+            // On running out of iterations or stalling, apply is called again with the best bias
+            // so the caller's surface matches the returned values.
+            if ((maxedOutIterations || convergedButNotWellEnough) && bestSoFar.iError != state.iError)
             {
                 apply(state.Bias);
             }
