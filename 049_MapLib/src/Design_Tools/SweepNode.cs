@@ -250,7 +250,7 @@ namespace MapLib.Design_Tools
 
 				if(value == 0)
 				{
-					Location = p0 + new Vector(distance, 0);
+					Location = p0 - new Vector(distance, 0);
 					return;
 				}
 
@@ -351,13 +351,12 @@ namespace MapLib.Design_Tools
 
 		public bool Equals(SweepNode other)
 		{
-			// A null curve on this node matches any curve on the other, so equality is not
-			// symmetric.
+			// A null curve only matches a null curve on the other node.
 			return other != null &&
 				   X == other.X &&
 				   Y == other.Y &&
-					(CurveLeft?.Equals(other.CurveLeft) ?? true) &&
-					(CurveRight?.Equals(other.CurveRight) ?? true) &&
+					EqualityComparer<ISweepCurve>.Default.Equals(CurveLeft, other.CurveLeft) &&
+					EqualityComparer<ISweepCurve>.Default.Equals(CurveRight, other.CurveRight) &&
 				   CurveLink == other.CurveLink;
 		}
 
