@@ -803,8 +803,8 @@ namespace MapLib
 
             var result = list.GetNearestPointAndSegmentOnLine(pointUtm, out indexOfStartOfSegment);
             // The helper returns an index relative to the small list, so the position of the
-            // segment start within Points is added to make it absolute.
-            indexOfStartOfSegment += Points.IndexOf(result.Item2.Item1);
+            // small list's first point within Points is added to make it absolute.
+            indexOfStartOfSegment += nearestIndex > 0 ? nearestIndex - 1 : nearestIndex;
 
             return result;
         }
