@@ -12,7 +12,7 @@ namespace MapLib
     /// Splits a raster's cell values into classes from a list of ascending breaks. With n breaks
     /// there are n + 1 classes, indexed 0..n. Grids are indexed [column, row].
     /// </summary>
-    public class GridClassifier<T> where T : RasterStore, new()
+    public class GridClassifier<T> : INotifyPropertyChanged where T : RasterStore, new()
     {
         private ClassificationMethods _classificationMethod;
         private double _intervalForStdDev = 1;
@@ -178,12 +178,13 @@ namespace MapLib
                 int colCount = ZValueArrayClassified.GetLength(0);
                 int rowCount = ZValueArrayClassified.GetLength(1);
                 double nullValue = OriginalRasterStore.NullValue;
+                double[,] originalGrid = OriginalRasterStore.GetGrid();
 
                 for (int colIdx = 0; colIdx < colCount; colIdx++)
                 {
                     for (int rowIdx = 0; rowIdx < rowCount; rowIdx++)
                     {
-                        if (ZValueArrayClassified[colIdx, rowIdx].CompareTo(nullValue) == 0)
+                        if (isNull(originalGrid[colIdx, rowIdx]))
                         {
                             rasterGridToStore[colIdx, rowIdx] = nullValue;
                         }
