@@ -156,7 +156,7 @@ namespace MapLib
 			{
 				for (int y = 0; y < rowCount; y++)
 				{
-					if (grid[x, y].CompareTo(nullValue) == 0) { continue; }
+					if (grid[x, y].CompareTo(nullValue) == 0 || !zones.Any(zone => grid[x, y] <= zone.Y)) { continue; }
 					else
 					{
 						// Reads the zone index written in the first pass and replaces it with that
@@ -1429,20 +1429,17 @@ namespace MapLib
 
 		public static List<double> GetListOfDistinctGridValuesParallel(double[,] grid)
 		{
-			ConcurrentBag<double> values = new ConcurrentBag<double>();
+			ConcurrentDictionary<double, byte> values = new ConcurrentDictionary<double, byte>();
 			int columnCount = grid.GetLength(0);
 			int rowCount = grid.GetLength(1);
 			Parallel.For(0, columnCount, x =>
 			{
 				for (int y = 0; y < rowCount; y++)
 				{
-					if (!values.Contains(grid[x, y]))
-					{
-						values.Add(grid[x, y]);
-					}
+					values.TryAdd(grid[x, y], 0);
 				}
 			});
-			return values.ToList();
+			return values.Keys.ToList();
 		}
 
 		public static HashSet<double> GetHashSetOfDistinctGridValues(double[,] grid)
