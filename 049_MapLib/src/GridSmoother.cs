@@ -329,13 +329,13 @@ namespace MapLib
 
             for (int i = x - range; i <= x + range; i++)
             {
-                if (i > -1 && i < _gridWidth - range - 1)
+                if (i > -1 && i < _gridWidth)
                 {
                     if (i == x - range || i == x + range)
                     {
                         for (int j = y - range; j <= y + range; j++)
                         {
-                            if (j > -1 && j < _gridHeight - range - 1)
+                            if (j > -1 && j < _gridHeight)
                             {
                                 if (grid[i, j].CompareTo(float.MaxValue) != 0)
                                 {
@@ -383,13 +383,13 @@ namespace MapLib
 
             for (int i = x - range; i <= x + range; i++)
             {
-                if (i > -1 && i < _gridWidth - range - 1)
+                if (i > -1 && i < _gridWidth)
                 {
                     if (i == x - range || i == x + range)
                     {
                         for (int j = y - range; j <= y + range; j++)
                         {
-                            if (j > -1 && j < _gridHeight - range - 1)
+                            if (j > -1 && j < _gridHeight)
                             {
                                 if (grid[i, j].CompareTo(float.MaxValue) != 0)
                                 {
