@@ -414,7 +414,7 @@ namespace MapLib
                 //set the bin value
                 if (currentEntry.Minimum < minValue)
                 {
-                    newbin.BinValueActual = (minValue + currentEntry.Maximum) / 2;
+                    newbin.BinValueActual = (minValue + Math.Min(currentEntry.Maximum, maxValue)) / 2;
                 }
                 else if (currentEntry.Maximum > maxValue)
                 {
@@ -549,7 +549,7 @@ namespace MapLib
 
         /// <summary>
         /// Returns the first class containing val. Otherwise it returns the last class whose
-        /// maximum is at or below val, or 0 when val lies below every class checked so far.
+        /// maximum is at or below val, or 0 when no class has such a maximum.
         /// </summary>
         private static int indexOfColorTableEntry(List<DiscreteColorTableEntry> colorTableList, double val)
         {
@@ -562,11 +562,7 @@ namespace MapLib
                     return runningIndex;
                 }
 
-                if (val < currentEntry.Minimum)
-                {
-                    runningIndexOfClosest = 0;
-                }
-                else if (val >= currentEntry.Maximum)
+                if (val >= currentEntry.Maximum)
                 {
                     runningIndexOfClosest = runningIndex;
                 }
