@@ -126,6 +126,7 @@ namespace MapLib
                 if (setValue(ref _outputRaster, value))
                 {
                     _clumpsOutlineWithCenter = null; //only clear this if our output raster changed or is nulled out.
+                    _serializableOutputRaster = null;
                 }
                 onPropertyChanged(nameof(OutputRaster), nameof(SerializableOutputRaster));
             }
