@@ -46,7 +46,7 @@ namespace MapLib
                         if ((boundary[i] - lastPoint).Length > raster.CellHeight * 4) //there is a border between this point
                         {
                             yield return boundary.Slice(start, i).ToList();
-                            start = i + 1;
+                            start = i;
                         }
                     }
                     //ending point
