@@ -503,9 +503,7 @@ namespace MapLib
                 switch (SimplificationMethod)
                 {
                     case CommonLib.HelperCode.SimplificationMethods.None:
-                        // With no reduction the component table is emptied, so RemakePolygons
-                        // afterwards returns an empty list.
-                        CurrentComponentPolygons = new Hashtable();
+                        // With no reduction the components are left as copied from the originals.
                         break;
                     case CommonLib.HelperCode.SimplificationMethods.Colinear:
                         removeXYColinearPoints();
@@ -528,7 +526,7 @@ namespace MapLib
         {
             List<Polygon> simplifiedPolygons = new List<Polygon>();
             // This relies on each "i_j" inner-ring key sorting after its outer key "i", so each
-            // hole is attached to the most recently added outer polygon.
+            // hole is attached to its own outer polygon, and is left out when that one is.
             SortedList<string, Polygon> sortedPolys = new SortedList<string, Polygon>();
             IDictionaryEnumerator dicEnum = CurrentComponentPolygons.GetEnumerator();
             while (dicEnum.MoveNext())
@@ -539,7 +537,7 @@ namespace MapLib
                 if (sortedPolys.Keys[i].Contains("_")) // it's an inner ring
                 {
                     // Rings with no gross area are left out of the result.
-                    if (sortedPolys[sortedPolys.Keys[i]].GrossArea > 0)
+                    if (sortedPolys[sortedPolys.Keys[i]].GrossArea > 0 && currentComp >= 0)
                     { simplifiedPolygons[currentComp].AddInnerRing(sortedPolys[sortedPolys.Keys[i]]); }
                 }
                 else
@@ -553,6 +551,8 @@ namespace MapLib
                         simplifiedPolygons[simplifiedPolygons.Count - 1].Value = (double)CurrentComponentPolygonValues[sortedPolys.Keys[i]];
                         currentComp = simplifiedPolygons.Count - 1;
                     }
+                    else
+                    { currentComp = -1; }
                 }
             }
             CurrentPolygons = simplifiedPolygons;
