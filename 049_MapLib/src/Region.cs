@@ -215,7 +215,8 @@ namespace MapLib
             {
                 if (_maxCutDepth == value) return;
                 _maxCutDepth = value;
-                onPropertyChanged();
+                _pixelsGreaterThanMaxCutDepth = int.MaxValue;
+                onPropertyChanged(nameof(MaxCutDepth), nameof(PixelsGreaterThanMaxCutDepth));
             }
         }
 
@@ -269,7 +270,7 @@ namespace MapLib
             get
             {
                 // int.MaxValue marks the count as not yet computed; replacing SourceRaster or
-                // OutputRaster resets it to that value.
+                // OutputRaster, or changing MaxCutDepth, resets it to that value.
                 if (_pixelsGreaterThanMaxCutDepth == int.MaxValue)
                     _pixelsGreaterThanMaxCutDepth = countPixelsGreaterThanMaxCutDepth(
                         DifferenceRaster(), MaxCutDepth);
