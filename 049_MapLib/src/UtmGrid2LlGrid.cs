@@ -28,7 +28,7 @@ namespace MapLib
         private List<Point> _xYPointList;
         private List<Point> _llPointList;
         private string _utmZone = String.Empty;
-        private readonly TwoDTree<double> _twoDTree = new TwoDTree<double>();
+        private TwoDTree<double> _twoDTree = new TwoDTree<double>();
         private readonly Hashtable _xY2ZHashtable = new Hashtable();
         public UtmGrid2LlGrid()
         {
@@ -82,6 +82,13 @@ namespace MapLib
             double maxX, double maxY, double cellsize, string utmZone, bool accurate)
         {
             _utmZone = utmZone;
+            _xY2ZHashtable.Clear();
+            XY2LlHashtable.Clear();
+            _twoDTree = new TwoDTree<double>();
+            MinLon = double.PositiveInfinity;
+            MinLat = double.PositiveInfinity;
+            MaxLon = double.NegativeInfinity;
+            MaxLat = double.NegativeInfinity;
             _zPointList = zPointList;
             _xYPointList = xYPointList;
             // ReSharper disable once ForCanBeConvertedToForeach
