@@ -599,7 +599,7 @@ namespace MapLib
 
                if(surroundingClumps.Count == 0)
                {
-                  break;
+                  continue;
                }
 
                double[][] tList = new double[surroundingClumps.Count][];
@@ -677,11 +677,11 @@ namespace MapLib
 
                Hashtable surroundingClumps = getSurroundingClumps(currClumpId);
 
-               // If the smallest candidate has no countable neighbour, the whole pass stops, and
-               // larger candidates are left unmerged.
+               // If a candidate has no countable neighbour, it is skipped and the pass goes on to
+               // the larger candidates.
                if(surroundingClumps.Count == 0)
                {
-                  break;
+                  continue;
                }
 
                double[][] tList = new double[surroundingClumps.Count][];
@@ -837,7 +837,7 @@ namespace MapLib
       /// </summary>
       private void cloneOriginalZones()
       {
-         CurrentClumpMembers = new Dictionary<uint,List<uint>>(OriginalClumpMembers);
+         CurrentClumpMembers = OriginalClumpMembers.ToDictionary(kv => kv.Key, kv => new List<uint>(kv.Value));
          CurrentClumpValues = new Dictionary<uint, double>(OriginalClumpValues);
          CurrentClumpIdArray = new uint[OriginalClumpIdArray.GetLength(0), OriginalClumpIdArray.GetLength(1)];
          Array.Copy(OriginalClumpIdArray, CurrentClumpIdArray, OriginalClumpIdArray.Length);
