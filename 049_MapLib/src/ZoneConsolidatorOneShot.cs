@@ -370,14 +370,14 @@ namespace MapLib
         /// </summary>
         public RasterStoreFast ConsolidateImmediate()
         {
-            // Captured once before the recursive passes so progress is always measured against the
+            // Captured once before the passes so progress is always measured against the
             // starting zone count.
             _originalClumpMembersCount = OriginalClumpMembers.Count;
             return ConsolidateImmediateEx();
         }
 
         /// <summary>
-        /// This method is a recursive method used internally to consolidate the smallest zones until no zones remain which are smaller than the specified cutoff threshold
+        /// This method is used internally to consolidate the smallest zones until no zones remain which are smaller than the specified cutoff threshold
         /// </summary>
         private RasterStoreFast ConsolidateImmediateEx()
         {
@@ -388,7 +388,7 @@ namespace MapLib
                 var keysSortedByCountArray = getSortedArrayOfKeysAndCounts(); //in ascending order
                 uint thisClumpSmallestKey;
 
-                // Rebuilt on every recursive pass because merges change which ids are adjacent to
+                // Rebuilt on every restart because merges change which ids are adjacent to
                 // null groups.
                 var nullClumpGroups = ZoneClump.GetSetOfNullClumpIds(OriginalRasterStoreGrid, OriginalRasterStore.NullValue, OriginalClumpIdArray);
 
@@ -449,13 +449,13 @@ namespace MapLib
                         }
 
                         // A receiver crossing the cutoff changes the ordering, so the sorted array
-                        // is stale; the whole pass restarts from a fresh sort by recursion.
+                        // is stale; the whole pass restarts from a fresh sort.
                         if (receiverCountBeforeMerge <= CutoffAreaPixelCount && receiverCountAfterMerge >= CutoffAreaPixelCount) //it was below the cut off before adding the pixels from the smallest merged zone and is at or above it after the merge occurs 
                         {
                             //need to start the process over, since the order of things may have changed after removing this zone
-                            nullClumpGroups = null;
-                            keysSortedByCountArray = null;
-                            return ConsolidateImmediateEx();
+                            nullClumpGroups = ZoneClump.GetSetOfNullClumpIds(OriginalRasterStoreGrid, OriginalRasterStore.NullValue, OriginalClumpIdArray);
+                            repeat = true;
+                            break;
                         }
                         if (receiverCountAfterMerge < CutoffAreaPixelCount)
                         {
