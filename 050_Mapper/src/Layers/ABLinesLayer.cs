@@ -78,6 +78,8 @@ namespace Mapper.Layers
 
         private void aBLinesLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), this.ViewCoordinatesReal, this.UpHeading);
             updateABLines();
         }
 
@@ -103,9 +105,11 @@ namespace Mapper.Layers
                 if (_viewCoordinatesReal != value)
                 {
                     _viewCoordinatesReal = value;
-                    // The converter is only rebuilt here, from the current ActualWidth,
-                    // ActualHeight and UpHeading, so UpHeading must be set before this property,
-                    // as Update does.
+                    if (_aOICoordinatesReal == Rect.Empty)
+                        _boundaryCoordinatesReal = new List<Point>();
+                    // The converter is built here (and rebuilt on resize and in Update), from the
+                    // current ActualWidth, ActualHeight and UpHeading, so UpHeading must be set
+                    // before this property, as Update does.
                     _coordConverter = new CoordConverter(new Rect(0,0,this.ActualWidth, this.ActualHeight), this.ViewCoordinatesReal, this.UpHeading);
                 }
             }
@@ -192,6 +196,8 @@ namespace Mapper.Layers
         {
             this.UpHeading = upHeading;
             ViewCoordinatesReal = viewCoordinatesReal;
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), this.ViewCoordinatesReal, this.UpHeading);
             updateABLines();
         }
 
@@ -199,6 +205,8 @@ namespace Mapper.Layers
         {
             this.UpHeading = upHeading;
             ViewCoordinatesReal = viewCoordinatesReal;
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, this.ActualWidth, this.ActualHeight), this.ViewCoordinatesReal, this.UpHeading);
             // The ABParameters setter already redraws, so no explicit updateABLines call is needed
             // here.
             ABParameters = aBParameters;
