@@ -45,6 +45,7 @@ namespace Mapper.Layers
 
         private Rect _viewCoordinatesReal = Rect.Empty;
         private CoordConverter _coordConverter;
+        private double _converterUpHeading;
         private List<Point> _boundaryCoordinatesReal = new List<Point>();
 
         public bool PointsAreDraggable { get; set; } = true;
@@ -66,6 +67,10 @@ namespace Mapper.Layers
 
         void layer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+            {
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
+            }
             updatePointsByFullRedraw();
         }
 
@@ -81,9 +86,10 @@ namespace Mapper.Layers
             // runs, since the converter reads it.
             set
             {
-                if (_viewCoordinatesReal != value)
+                if (_viewCoordinatesReal != value || _converterUpHeading != UpHeading)
                 {
                     _viewCoordinatesReal = value;
+                    _converterUpHeading = UpHeading;
                     _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
                 }
             }
@@ -413,7 +419,7 @@ namespace Mapper.Layers
                     case DraggablePointTypes.Custom:
                         // The caller's shape instance is used directly. A WPF element can have
                         // only one parent, so the same shape cannot sit on two canvases. Handlers
-                        // are added again on every rebuild.
+                        // are removed before they are added, so a rebuild does not stack them.
                         var customPointShape = draggablePoint.CustomPointShape;
                         customPointShape.Width = draggablePoint.PixelWidth;
                         customPointShape.Height = draggablePoint.PixelHeight;
@@ -424,6 +430,10 @@ namespace Mapper.Layers
                         if (PointsAreDraggable)
                         {
                             customPointShape.Cursor = draggablePoint.DragCursor;
+                            customPointShape.MouseDown -= dragPoint_MouseDown;
+                            customPointShape.MouseUp -= dragPoint_MouseUp;
+                            customPointShape.MouseMove -= dragPoint_MouseMove;
+                            customPointShape.LostMouseCapture -= dragPoint_LostMouseCapture;
                             customPointShape.MouseDown += dragPoint_MouseDown;
                             customPointShape.MouseUp += dragPoint_MouseUp;
                             customPointShape.MouseMove += dragPoint_MouseMove;
