@@ -33,6 +33,8 @@ namespace Mapper.Layers
 
         private void inspectionAreaLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
             updateInspectionArea();
         }
 
@@ -68,6 +70,8 @@ namespace Mapper.Layers
         {
             UpHeading = upHeading;
             ViewCoordinatesReal = viewCoordinatesReal;
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
             InspectionAreaCoordinatesReal = inspectionAreaCoordinatesReal;
         }
 
@@ -87,10 +91,13 @@ namespace Mapper.Layers
 
             using (var sgc = _geometry.Open())
             {
-                // The figure is closed and not filled, so it is drawn as an outline only.
-                sgc.BeginFigure(inspectionAreaScreen[0], false, true);
-                //connect the rest of the dots
-                sgc.PolyLineTo(inspectionAreaScreen, true, true);
+                if (inspectionAreaScreen.Count > 0)
+                {
+                    // The figure is closed and not filled, so it is drawn as an outline only.
+                    sgc.BeginFigure(inspectionAreaScreen[0], false, true);
+                    //connect the rest of the dots
+                    sgc.PolyLineTo(inspectionAreaScreen, true, true);
+                }
             }
             InvalidateVisual();
         }
