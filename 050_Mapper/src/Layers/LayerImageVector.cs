@@ -104,6 +104,7 @@ namespace Mapper.Layers
             // The tree is rebuilt from scratch: circles are removed from the dictionary, the
             // remaining shapes are re-inserted, and then the new circles are added.
             resetQuadTree();
+            _isDirty = true;
 
             var copyShapes = _dictShapes.Values.OfType<ShapeCircle>().ToList();
             foreach (ShapeCircle circle in copyShapes)
@@ -199,9 +200,8 @@ namespace Mapper.Layers
 
         public void Update(System.Windows.Rect viewCoordinatesReal, double upHeading, System.Windows.Size bitmapSize, bool forceUpdate)
         {
-            // This replaces any pending dirty flag, so passing false clears a redraw that a Set
-            // call requested.
-            _isDirty = forceUpdate;
+            // Passing true forces a redraw. A redraw already requested by a Set call is kept.
+            _isDirty = _isDirty || forceUpdate;
 
             Update(viewCoordinatesReal, upHeading, bitmapSize);
         }
@@ -323,7 +323,11 @@ namespace Mapper.Layers
             int h = _wb.PixelHeight - Math.Abs(yShift);
 
             // dont try to blit a negative size
-            if (w < 0 || h < 0) return;
+            if (w < 0 || h < 0)
+            {
+                updateByCompleteRedraw(viewCoordinatesReal, UpHeading, bitmapSize);
+                return;
+            }
 
 
 
@@ -575,6 +579,9 @@ namespace Mapper.Layers
         {
             UpHeading = upHeading;
 
+            foreach (var cachedPen in _systemDrawingPenCache.Values) cachedPen.Dispose();
+            _systemDrawingPenCache.Clear();
+
             CoordConverter scaleTransformCoordConverter = new HelperCode.CoordConverter(new System.Windows.Rect(0, 0, bitmapSizePixels.Width, bitmapSizePixels.Height), bitmapCoordinatesReal, UpHeading);
             // The GDI+ bitmap shares wb's memory instead of copying it, so drawing on it changes
             // wb directly. wb must hold at least bitmapSizePixels.
@@ -729,7 +736,7 @@ namespace Mapper.Layers
                             }
 
                             // direction indicator
-                            if ((pixelSize.Height > 5) && (shape.GetType() == typeof(ShapeSelectableDirectionalCircle)))
+                            if ((pixelSize.Height > 5) && (shape.GetType() == typeof(ShapeSelectableDirectionalCircle)) && (circle.BoundaryBrush is not null))
                             {
                                 var radius = ps;
                                 // Converts the compass direction (0 = up, clockwise) to a math
@@ -961,11 +968,16 @@ namespace Mapper.Layers
 
         private System.Drawing.Pen getSystemDrawingPen(Color color, float width)
         {
-            // Pen keys join colour and width text. Callers then set DashStyle and EndCap on the
-            // shared cached pen, so those settings carry over to the next user of the same key.
+            // Pen keys join colour and width text. Callers may set DashStyle and EndCap on the
+            // shared cached pen; these are reset to the defaults each time the pen is returned.
             var lookupKey = color.ToString() + "_" + width.ToString();
             if (_systemDrawingPenCache.ContainsKey(lookupKey))
-                return _systemDrawingPenCache[lookupKey];
+            {
+                var cachedPen = _systemDrawingPenCache[lookupKey];
+                cachedPen.DashStyle = System.Drawing.Drawing2D.DashStyle.Solid;
+                cachedPen.EndCap = System.Drawing.Drawing2D.LineCap.Flat;
+                return cachedPen;
+            }
 
             var sysPen = new System.Drawing.Pen(getSystemDrawingSolidBrush(color), width);
             _systemDrawingPenCache.Add(lookupKey, sysPen);
