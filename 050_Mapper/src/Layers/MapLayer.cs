@@ -121,12 +121,15 @@ namespace Mapper.Layers
 
         public Bitmap Image
         {
-            // Always treats ObjectStore as a DrawingLayer and renders it with the last crop
-            // rectangle, heading and pixel size.
+            // A DrawingLayer in ObjectStore is rendered with the last crop rectangle, heading and
+            // pixel size; otherwise the set bitmap is returned.
             get
             {
                 // this is for DrawingLayers
-                var drawingLayer = (DrawingLayer)ObjectStore;
+                if (!(ObjectStore is DrawingLayer drawingLayer))
+                {
+                    return _bmpImage;
+                }
                 _bmpImage = drawingLayer.ReturnBitmap(_croppedCoordsReal, _upHeading, _croppedCoordsPixel.Size);
                 LayerSize = new Size(_bmpImage.Width, _bmpImage.Height);
                 NewImage = true;
@@ -164,10 +167,9 @@ namespace Mapper.Layers
             set
             {
                 WfImageWorldFile = value;
-                _layerCoords.X = WfImageWorldFile.XOrigin;
-                _layerCoords.Y = WfImageWorldFile.YOrigin;
-                _layerCoords.Width = WfImageWorldFile.XScale * LayerSize.Width;
-                _layerCoords.Height = -1 * WfImageWorldFile.YScale * LayerSize.Height;
+                _layerCoords = new Rect(WfImageWorldFile.XOrigin, WfImageWorldFile.YOrigin,
+                    WfImageWorldFile.XScale * LayerSize.Width,
+                    -1 * WfImageWorldFile.YScale * LayerSize.Height);
             }
         }
         public bool IsBackgroundLayer { get; set; }
