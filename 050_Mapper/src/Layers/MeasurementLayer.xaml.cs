@@ -61,6 +61,8 @@ namespace Mapper.Layers
 
         private void measurementLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0,0,ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
             updateMeasurementLocation();
         }
         
@@ -156,13 +158,12 @@ namespace Mapper.Layers
             get => _viewCoordinatesReal;
             set
             {
-                // The converter is built only when the view rect changes, using the size and
+                // The converter is rebuilt on every set once a view rect exists, using the size and
                 // UpHeading at that moment, so UpHeading has to be set before this.
-                if (_viewCoordinatesReal != value)
+                if (_viewCoordinatesReal != value || _coordConverter != null)
                 {
                     _viewCoordinatesReal = value;
-                    // A resize with the same view rect keeps the converter sized from the old
-                    // ActualWidth and ActualHeight.
+                    // The converter uses the current ActualWidth and ActualHeight.
                     _coordConverter = new CoordConverter(new Rect(0,0,ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
                 }
             }
