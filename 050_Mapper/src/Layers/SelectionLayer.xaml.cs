@@ -20,6 +20,7 @@ namespace Mapper.Layers
         private readonly StreamGeometry _geometry = new StreamGeometry();
         private Rect _viewCoordinatesReal = Rect.Empty;
         private CoordConverter _coordConverter;
+        private double _converterHeading;
         private readonly DispatcherTimer _timer;
 
         private List<List<Point>> _selectionCoordinatesReal;
@@ -48,6 +49,11 @@ namespace Mapper.Layers
         
         private void selectionLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (!_viewCoordinatesReal.IsEmpty)
+            {
+                _converterHeading = UpHeading;
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), _viewCoordinatesReal, UpHeading);
+            }
             updateSelectionLocation();
         }
 
@@ -63,9 +69,10 @@ namespace Mapper.Layers
             get => _viewCoordinatesReal;
             set
             {
-                if (_viewCoordinatesReal != value)
+                if (_viewCoordinatesReal != value || _converterHeading != UpHeading)
                 {
                     _viewCoordinatesReal = value;
+                    _converterHeading = UpHeading;
                     _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
                 }
             }
@@ -121,7 +128,11 @@ namespace Mapper.Layers
         private void updateSelectionLocation()
         {
             if (_coordConverter == null || SelectionCoordinatesReal == null)
+            {
+                if (SelectionCoordinatesReal == null)
+                    _geometry.Clear();
                 return;
+            }
 
             // All shapes go into one StreamGeometry, each as its own closed, unfilled figure.
             using (StreamGeometryContext sgc = _geometry.Open())
