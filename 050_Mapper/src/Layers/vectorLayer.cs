@@ -145,6 +145,10 @@ namespace Mapper.Layers
 
         void vectorLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+            {
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
+            }
             updateDrawPathLocation();
         }
         #endregion
@@ -174,6 +178,10 @@ namespace Mapper.Layers
         {
             UpHeading = upHeading;
             ViewCoordinatesReal = viewCoordinatesReal;
+            if (_coordConverter != null)
+            {
+                _coordConverter = new CoordConverter(new Rect(0, 0, ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
+            }
             updateDrawPathLocation();
         }
 
@@ -182,7 +190,8 @@ namespace Mapper.Layers
             PathColor = color;
             UpHeading = upHeading;
             ViewCoordinatesReal = viewCoordinatesReal;
-            DrawPathCoordinatesReal = drawPathCoordinatesReal;
+            _drawPathCoordinatesReal = drawPathCoordinatesReal;
+            updateDrawPathLocation();
         }
         public void Update(Rect viewCoordinatesReal, double upHeading, List<List<Point>> drawPathCoordinatesReal, Color color, double thickness)
         {
@@ -192,7 +201,8 @@ namespace Mapper.Layers
             PathColor = color;
             UpHeading = upHeading;
             ViewCoordinatesReal = viewCoordinatesReal;
-            DrawPathCoordinatesReal = drawPathCoordinatesReal;
+            _drawPathCoordinatesReal = drawPathCoordinatesReal;
+            updateDrawPathLocation();
         }
 
         /// <summary>
