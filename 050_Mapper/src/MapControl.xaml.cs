@@ -3541,7 +3541,7 @@ namespace Mapper
 								location_Pixel = new Point(e.GetPosition(gridView).X, e.GetPosition(gridView).Y),
 								location_Real = currPointD,
 								InspectionType = "InspectBox",
-								Rectangle_Real = new Rect(_inspectBoxPinPoint, new Size(currPointD.X - _inspectBoxPinPoint.X, _inspectBoxPinPoint.Y - currPointD.Y))
+								Rectangle_Real = new Rect(new Point(Math.Min(currPointD.X, _inspectBoxPinPoint.X), Math.Max(currPointD.Y, _inspectBoxPinPoint.Y)), new Size(Math.Abs(currPointD.X - _inspectBoxPinPoint.X), Math.Abs(_inspectBoxPinPoint.Y - currPointD.Y)))
 							};
 
 							if (Keyboard.GetKeyStates(Key.LeftCtrl) == KeyStates.Down ||
