@@ -232,7 +232,12 @@ namespace RasterToVector
 
 			worker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
 			{
-				if (!e.Cancelled)
+				if (e.Error != null)
+				{
+					MessageBox.Show(e.Error.Message, "Classification failed");
+					_busyStatus.ShowBusyIndicator = false;
+				}
+				else if (!e.Cancelled)
 				{
 					// The save dialog runs in the completed handler, which executes on the UI
 					// thread, and only after classification has finished.
@@ -356,6 +361,10 @@ namespace RasterToVector
 				if (args.Cancelled)
 				{
 					Console.WriteLine("cancelled");
+				}
+				else if (args.Error != null)
+				{
+					MessageBox.Show(args.Error.Message, "Export failed");
 				}
 				else if (MessageBox.Show("Would you like to browse the folder where the shapefile was saved?", "Export complete",
 					MessageBoxButton.YesNo) == MessageBoxResult.Yes)
