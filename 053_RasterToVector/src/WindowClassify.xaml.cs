@@ -766,7 +766,7 @@ namespace RasterToVector
 			for (int i = 0; i < array.Count; i++)
 			{
 				pixelsSoFar++;
-				if (pixelsSoFar > index * count)
+				if (i > 0 && pixelsSoFar > index * count)
 				{
 					maxValues.Add(array[i - 1]);
 					index++;
