@@ -264,7 +264,11 @@ namespace ScriptableActions
                 if (!string.IsNullOrEmpty(oldName))
                 {
                     oldName = oldName.ToLowerInvariant();
-                    NAMEDOBJECTS.Remove(oldName);
+                    object current;
+                    if (NAMEDOBJECTS.TryGetValue(oldName, out current) && ReferenceEquals(current, obj))
+                    {
+                        NAMEDOBJECTS.Remove(oldName);
+                    }
                 }
 
                 // Names are stored lower-cased, so lookups must lower-case too.
