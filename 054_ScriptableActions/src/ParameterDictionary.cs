@@ -19,8 +19,7 @@ namespace ScriptableActions
         private static readonly char[] ARRAY_SEPARATOR = { ',' };
         private static readonly char[] DOUBLE_QUOTE = { '"' };
         /// <summary>
-        /// Keys are stored as written, but TryGetString lower-cases the key it looks up, so
-        /// mixed-case names in the script are never found by key.
+        /// Keys are stored as written and are looked up without regard to case.
         /// </summary>
         private readonly Dictionary<string, string> _parameterValues;
 
@@ -288,11 +287,10 @@ namespace ScriptableActions
             }
 
             // Trim removes every leading and trailing brace, including those of nested arrays. The
-            // split on commas is not quote-aware, so a quoted element containing a comma is broken
-            // apart.
+            // split on commas skips commas inside quotes, so a quoted element stays whole.
             strVal = strVal.Trim(ARRAY_BRACKETS);
 
-            string[] result = strVal.Split(ARRAY_SEPARATOR, StringSplitOptions.RemoveEmptyEntries);
+            string[] result = SplitArray(strVal);
             for (int i = 0; i < result.Length; ++i)
             {
                 result[i] = result[i].Trim();
@@ -304,6 +302,32 @@ namespace ScriptableActions
             }
 
             return result;
+        }
+
+        private static string[] SplitArray(string value)
+        {
+            var parts = new List<string>();
+            var sb = new StringBuilder();
+            bool inQuotes = false;
+            foreach (char c in value)
+            {
+                if (c == '"')
+                {
+                    inQuotes = !inQuotes;
+                }
+
+                if (c == ARRAY_SEPARATOR[0] && !inQuotes)
+                {
+                    parts.Add(sb.ToString());
+                    sb.Clear();
+                }
+                else
+                {
+                    sb.Append(c);
+                }
+            }
+            parts.Add(sb.ToString());
+            return parts.Where(p => p.Length > 0).ToArray();
         }
 
         /// <summary>
@@ -409,8 +433,8 @@ namespace ScriptableActions
                     {
                         var stringVal = item.ToString();
 
-                        // Commas are also quoted inside arrays. ParseArray's comma split still
-                        // breaks them, though.
+                        // Commas are also quoted inside arrays, so ParseArray keeps such an item
+                        // whole.
                         if (ContainsChars(stringVal, ' ', '"', ','))    // argument contains space, quote or comma
                         {
                             stringVal = Quote(Encode(stringVal));
@@ -496,7 +520,7 @@ namespace ScriptableActions
 
         public static Dictionary<string, string> ParseParameters(string parameters)
         {
-            var keyValuePairs = new Dictionary<string, string>();
+            var keyValuePairs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (string.IsNullOrEmpty(parameters))
                 return keyValuePairs;
 
