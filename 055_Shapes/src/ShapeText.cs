@@ -101,7 +101,7 @@ namespace Shapes
     {
       get
       {
-        if( _boundingBox == Rect.Empty )
+        if( _boundingBox == Rect.Empty || _boundingBox.Location != Location )
         {
           // A zero-size rectangle at Location; the text's drawn extent is not included.
           _boundingBox = new Rect(Location.X,Location.Y,0,0);
