@@ -390,7 +390,7 @@ namespace Shapes2DHelper
             if (points.Count > 1)
             {
                 //strip off extra point if it is there
-                while (points[0] == points[points.Count - 1])
+                while (points.Count > 1 && points[0] == points[points.Count - 1])
                 {
                     points.RemoveAt(points.Count - 1);
                     endPtRemoved = true;
