@@ -97,7 +97,7 @@ namespace SurfaceLib
       else
       {
         //  In this case, presumably the ExcessLocation is outside the foot print. We need to move in-situ excess to the fillList.
-        excessMoveVol = compactionRatio * totalFillVol - totalFillVol;
+        excessMoveVol = -1 * totalCutVol / compactionRatio - totalFillVol;
       }
 
 
