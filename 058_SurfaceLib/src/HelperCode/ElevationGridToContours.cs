@@ -106,9 +106,8 @@ namespace SurfaceLib.HelperCode
 					for (int j = i + 1; j < partCountMaxIndex; j++)
 					{
 						List<Point> end = partialPolygons[j].Item2;
-						// The pieces are merged without comparing levels, so lines of different
-						// levels that share an end point can join.
-						if (start[0] == end[end.Count-1] || start[start.Count-1] == end[0]) {
+						// Only pieces of the same level are merged where they share an end point.
+						if (partialPolygons[i].Item1 == partialPolygons[j].Item1 && (start[0] == end[end.Count-1] || start[start.Count-1] == end[0])) {
 							if (start[0] == end[end.Count - 1])
 							{
 								start.RemoveAt(0);
