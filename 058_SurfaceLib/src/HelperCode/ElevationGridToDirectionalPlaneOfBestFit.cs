@@ -412,8 +412,12 @@ namespace SurfaceLib.HelperCode
             
             worker.RunWorkerCompleted += (s, args) =>
             {
-                // This throws if DoWork failed, because args.Result cannot be read when args.Error
-                // is set.
+                if (args.Error != null)
+                {
+                    Telemetry.TrackException(args.Error);
+                    if (ProcessingCompletededEvent != null) ProcessingCompletededEvent.Invoke(this);
+                    return;
+                }
                 var result = (Tuple<double[,], Dictionary<double, List<StripSegmentParams>>>)args.Result;
                 DirectionalPlaneOfBestFitGrid = result.Item1;
                 PlaneStripParametersByStrip = result.Item2;
@@ -820,6 +824,12 @@ namespace SurfaceLib.HelperCode
             
             worker.RunWorkerCompleted += (s, args) =>
             {
+                if (args.Error != null)
+                {
+                    Telemetry.TrackException(args.Error);
+                    if (ProcessingCompletededEvent != null) ProcessingCompletededEvent.Invoke(this);
+                    return;
+                }
                 var result = (Tuple<double[,], Dictionary<double, Dictionary<double, List<StripSegmentParams>>>>)args.Result;
                 DirectionalPlaneOfBestFitGrid = result.Item1;
                 PlaneStripParametersByStripAndSegment = result.Item2;
