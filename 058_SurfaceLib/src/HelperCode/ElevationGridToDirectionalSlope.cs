@@ -113,7 +113,7 @@ namespace SurfaceLib.HelperCode
             {
                 // Runs in the context that started the worker; the result grid is only assigned
                 // here, so it stays null until the run completes.
-                this.DirectionalSlopeGrid = (double[,])args.Result;
+                this.DirectionalSlopeGrid = args.Error == null ? (double[,])args.Result : null;
                 Progress = 100;
                 if (ProcessingCompletededEvent != null)
                 {
