@@ -223,8 +223,8 @@ namespace SurfaceLib.HelperCode
                     }
                 }
             }
-            // Rotating by 90 minus the direction aligns the chosen direction with X. The same
-            // angle rotates the outlines back below.
+            // Rows grow downward here, so rotating by 90 minus the direction aligns the chosen
+            // direction with X. The opposite angle rotates the outlines back below.
             var listOfRotatedGridPoints = GeoCalcs.RotatePointsAroundPoint(listOfGridPoints, new Point(0, 0), 90 - direction);
 
             if (!listOfRotatedGridPoints.Any())
@@ -359,7 +359,7 @@ namespace SurfaceLib.HelperCode
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    var boundaryRotatedBackToGridOrientation = GeoCalcs.RotatePointsAroundPoint(sp.Boundary.Select(p => new Point(p.X + minX, p.Y + minY)).ToList(), new Point(0, 0), 90 - direction);
+                    var boundaryRotatedBackToGridOrientation = GeoCalcs.RotatePointsAroundPoint(sp.Boundary.Select(p => new Point(p.X + minX, p.Y + minY)).ToList(), new Point(0, 0), -1 * (90 - direction));
                     sp.Boundary = new List<Point>(5);
                     foreach (var p in boundaryRotatedBackToGridOrientation)
                     {
