@@ -17,8 +17,10 @@ namespace SurfaceLib.HelperCode
         {
             double dZdX = z3 - z5 + 2 * (z2 - z6) + z1 - z7;
             double dZdY = z7 - z5 + 2 * (z8 - z4) + z1 - z3;
-            // When dZdX is zero the result is NaN, because both the division and the sign term
-            // divide by zero.
+            // When dZdX is zero both the division and the sign term would divide by zero,
+            // so the aspect is taken from the sign of dZdY instead.
+            if (dZdX == 0 && dZdY != 0)
+                return dZdY > 0 ? 180 : 0;
             return 180 - Math.Atan(dZdY/dZdX) * _radToDeg + 90 * (dZdX / Math.Abs(dZdX));
         }
     }
