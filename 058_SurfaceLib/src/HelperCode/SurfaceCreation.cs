@@ -45,7 +45,7 @@ namespace SurfaceLib.HelperCode
 
         public RasterStoreFast CreateSurface(PointsStore pointsStore, CancellationToken cancellationToken = default)
             {
-            return CreateSurfaces(pointsStore.MultiPointsStore(), cancellationToken).FirstOrDefault();
+            return CreateSurfaces(pointsStore.MultiPointsStore(), cancellationToken)?.FirstOrDefault();
             }
         /// <summary>
         /// Create surfaces
@@ -75,10 +75,14 @@ namespace SurfaceLib.HelperCode
                 double maxY = Math.Ceiling((pointsStore.YStats.Maximum + this.ExtrapolationDistance) / cellSize) * cellSize;
                 bitMask = new KeyValuePair<Rect, BitArray>(new Rect(new Point(minX, minY), new Size(maxX - minX,  maxY - minY)), bitMask.Value);
                 }
-            // A mask from an earlier call stays in place when this call has none.
+            // The mask from this call replaces any earlier one, including when this call has none.
             if(bitMask.Value != null)
                 {
                 this._bitMask = bitMask.Value;
+                }
+            else
+                {
+                this._bitMask = null;
                 }
 
             var surfaceArrays = new List<RasterStoreFast>();
