@@ -206,7 +206,7 @@ namespace SurfaceLib.HelperCode
                 boundary[0].Y != boundary[boundary.Count - 1].Y)
                 boundary.Add(boundary[0]);
 
-            Dictionary<double, List<double>> xIntercepts = new Dictionary<double, List<double>>();
+            Dictionary<int, List<double>> xIntercepts = new Dictionary<int, List<double>>();
             for (int i = 0; i < boundary.Count - 1; i++)
             {
                 // Horizontal edges are skipped; they never cross a row-centre line.
@@ -221,6 +221,7 @@ namespace SurfaceLib.HelperCode
                     // First row centre at or below the top of the edge. Example: envelope Y 0,
                     // pixel 10, top 23 gives 25.
                     double first = envelope.Y + Math.Floor((top - envelope.Y) / pixelSize) * pixelSize + pixelSize / 2.0;
+                    int firstRow = Convert.ToInt32(Math.Floor((top - envelope.Y) / pixelSize));
                     int number = Convert.ToInt32((envelope.Y + Math.Ceiling((bottom - envelope.Y) / pixelSize) * pixelSize - pixelSize / 2.0 - first) / pixelSize);
 
                     for (int j = 0; j <= number; j++)
@@ -230,11 +231,11 @@ namespace SurfaceLib.HelperCode
                         // once, keeping crossing counts even.
                         if (yVal > top && yVal <= bottom)
                         {
-                            // Row centres are used as exact double keys; the lookup below
-                            // recomputes them from the top edge and only matches when both sums
-                            // give identical values.
-                            if (!xIntercepts.ContainsKey(yVal)) xIntercepts.Add(yVal, new List<double> { });
-                            xIntercepts[yVal].Add(getMidPointOfIntersectedColumn(topPoint, bottomPoint, yVal, envelope, pixelSize));
+                            // Rows are keyed by their whole index counted up from the envelope's
+                            // lower edge; the lookup below uses the same index.
+                            int rowKey = firstRow + j;
+                            if (!xIntercepts.ContainsKey(rowKey)) xIntercepts.Add(rowKey, new List<double> { });
+                            xIntercepts[rowKey].Add(getMidPointOfIntersectedColumn(topPoint, bottomPoint, yVal, envelope, pixelSize));
                         }
                     }
                 }
@@ -243,10 +244,10 @@ namespace SurfaceLib.HelperCode
             for (int y = 0; y < rows; y++)
             {
                 // Row 0 is the top of the envelope, so Y falls as the row index rises.
-                double yVal = envelope.Y + (envelope.Height) - y * pixelSize - pixelSize / 2.0;
-                if (xIntercepts.ContainsKey(yVal))
+                int rowKey = rows - 1 - y;
+                if (xIntercepts.ContainsKey(rowKey))
                 {
-                    List<double> intersectedColumns = xIntercepts[yVal];
+                    List<double> intersectedColumns = xIntercepts[rowKey];
                     intersectedColumns.Sort();
                     // An odd crossing count means the row cannot be split into inside spans.
                     if (intersectedColumns.Count % 2 != 0) throw new Exception("Something is wrong with this set of x intercepts!");
