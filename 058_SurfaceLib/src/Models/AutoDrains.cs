@@ -552,11 +552,12 @@ namespace SurfaceLib.Models
             // Clumps are grouped by the edge cell their path ends at. Each group then becomes one
             // drain system with a single outlet.
             var linesShedbyPoint = paths
+                .Where(kvp => kvp.Value != null)
                 .Select(kvp => kvp.Value.LastOrDefault())
                 .Distinct()
                 .ToList()
                 .Select(p =>
-                    clumps.Where(c => paths[c.Line.FirstOrDefault()].LastOrDefault() == p).ToList()
+                    clumps.Where(c => paths[c.Line.FirstOrDefault()]?.LastOrDefault() == p).ToList()
                 )
                 .ToList();
             ConcurrentBag<AutoDrainTree.Node> separateRoots = new ConcurrentBag<AutoDrainTree.Node>();
