@@ -95,7 +95,7 @@ namespace TrimbleDotGpsLib
                 bench_lat = (Int32)Math.Round(actualMasterBench.Y * 3600000.0, 0, MidpointRounding.AwayFromZero),
                 bench_long = (Int32)Math.Round(actualMasterBench.X * 3600000.0, 0, MidpointRounding.AwayFromZero),
                 bench_alt = (Int32)Math.Round(actualMasterBench.Z * 100.0, 0, MidpointRounding.AwayFromZero),
-                north = (UInt32)Math.Round((rowDirectionDegrees % 360) * 10000000.0, 0, MidpointRounding.AwayFromZero),
+                north = (UInt32)Math.Round((((rowDirectionDegrees % 360) + 360) % 360) * 10000000.0, 0, MidpointRounding.AwayFromZero),
                 BenchAltMeters = actualMasterBench.Z
             };
 
@@ -107,11 +107,11 @@ namespace TrimbleDotGpsLib
             //Set benchmarks
 
             string utmZoneNs = UtmZone + UtmNs;
-            // Benchmarks are positioned relative to the caller's master bench, not the adjusted
-            // one from the grid tuple.
+            // Benchmarks are positioned relative to the adjusted master bench from the grid
+            // tuple.
             if (benchmarks != null && benchmarks.Count > 0)
             {
-                List<Bench> benches = benchmarks.Select(xyz => new Bench(xyz, MasterBenchLocationLL, rowDirectionDegrees, utmZoneNs)).ToList();
+                List<Bench> benches = benchmarks.Select(xyz => new Bench(xyz, actualMasterBench, rowDirectionDegrees, utmZoneNs)).ToList();
                 tStorage.setBenchmarks(benches);
             }
 
@@ -120,7 +120,7 @@ namespace TrimbleDotGpsLib
                 getSectionsFromSectionLines(
                     (from s in (SectionLines ?? new List<List<Point>>())
                      select (from p in s select latlon(p, utmZoneNs)).ToList()).ToList(),
-                    MasterBenchLocationLL));
+                    actualMasterBench));
 
             
 
