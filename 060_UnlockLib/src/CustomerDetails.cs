@@ -77,7 +77,12 @@ namespace UnlockLib
 
     public string ToCsvString()
     {
-      return '"' + Name + '"' + ',' + '"' + Address1 + '"' + ',' + '"' + Address2 + '"' + ',' + '"' + City + '"' + ',' + '"' + State + '"' + ',' + '"' + Zip + '"' + ',' + '"' + Phone + '"' + ',' + '"' + Email + '"' + ',' + '"' + Notes + '"';
+      return '"' + CsvEscape(Name) + '"' + ',' + '"' + CsvEscape(Address1) + '"' + ',' + '"' + CsvEscape(Address2) + '"' + ',' + '"' + CsvEscape(City) + '"' + ',' + '"' + CsvEscape(State) + '"' + ',' + '"' + CsvEscape(Zip) + '"' + ',' + '"' + CsvEscape(Phone) + '"' + ',' + '"' + CsvEscape(Email) + '"' + ',' + '"' + CsvEscape(Notes) + '"';
+    }
+
+    private static string CsvEscape(string value)
+    {
+      return (value ?? string.Empty).Replace("\"", "\"\"");
     }
 
     public static CustomerDetails FromArray(string[] array)
