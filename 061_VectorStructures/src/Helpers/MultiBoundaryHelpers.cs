@@ -444,10 +444,9 @@ namespace VectorStructures.Helpers
         /// <returns></returns>
         public static MultiBoundary PruneMultiBoundary(MultiBoundary multiBoundary, int minNodes)
         {
-            // The pruned result keeps only the name and the regions; UtmZone, UtmNs and Tag are
-            // not carried over. BoundaryName is read before the null check, so a null
-            // multiboundary throws here.
-            MultiBoundary result = new MultiBoundary() { BoundaryName = multiBoundary.BoundaryName, Boundaries = new List<SingleBoundary>() };
+            // The pruned result and its regions keep their name, UtmZone, UtmNs and Tag.
+            // BoundaryName is read before the null check, so a null multiboundary throws here.
+            MultiBoundary result = new MultiBoundary() { BoundaryName = multiBoundary.BoundaryName, UtmZone = multiBoundary.UtmZone, UtmNs = multiBoundary.UtmNs, Tag = multiBoundary.Tag, Boundaries = new List<SingleBoundary>() };
             if (multiBoundary != null && multiBoundary.Boundaries != null)
             {
                 foreach (SingleBoundary sepBound in multiBoundary.Boundaries)
@@ -459,7 +458,10 @@ namespace VectorStructures.Helpers
                         {
                             BoundaryName = sepBound.BoundaryName,
                             Boundary = sepBound.Boundary,
-                            InnerRings = new List<List<Point>>()
+                            InnerRings = new List<List<Point>>(),
+                            UtmZone = sepBound.UtmZone,
+                            UtmNs = sepBound.UtmNs,
+                            Tag = sepBound.Tag
                         };
                         //The inner rings are optional.
                         if (sepBound.InnerRings != null && sepBound.InnerRings.Count > 0)
@@ -930,7 +932,7 @@ namespace VectorStructures.Helpers
                     List<List<List<Point>>> nestedBoundariesLists = new List<List<List<Point>>>();
                     
                     //the indexer var also needs to be an AG list because we remove items from that list as we iterate!!
-                    List<List<Point>> unIndexedBoundaries = boundariesList.OrderByDescending(b => PolygonMath.PolygonArea(b)).ToList();
+                    List<List<Point>> unIndexedBoundaries = newBoundariesList.OrderByDescending(b => PolygonMath.PolygonArea(b)).ToList();
                     
                     //Removal of these inside the boundary just needs me to save the count as a separate variable.
                     int unIndexedBoundariesCount = unIndexedBoundaries.Count;
