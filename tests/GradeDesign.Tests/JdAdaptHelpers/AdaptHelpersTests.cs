@@ -41,11 +41,11 @@ namespace GradeDesign.Tests.JdAdaptHelpers
             File.Copy(typeof(JsonPlugin).Assembly.Location, Path.Combine(adapt, "AdaptJsonPlugin.dll"), true);
         }
 
-        private string writeCard()
+        private string writeCard(string card = CARD)
         {
             var jdData = Path.Combine(_folder, "card") + "\\JD-Data";
             Directory.CreateDirectory(jdData);
-            File.WriteAllText(Path.Combine(jdData, "card.adapt.json"), CARD);
+            File.WriteAllText(Path.Combine(jdData, "card.adapt.json"), card);
             return jdData;
         }
 
@@ -77,6 +77,17 @@ namespace GradeDesign.Tests.JdAdaptHelpers
             var expected = global::CommonLib.HelperCode.CoordsConvert.ConvertLlToUtm(new System.Windows.Point(151.9, -27.5), 55);
             Assert.Equal(expected.X, store.Points.First().X, 3);
             Assert.Equal(expected.Y, store.Points.First().Y, 3);
+        }
+
+        [Fact]
+        public void OperationWithoutAnEndTimeIsListedWithAZeroSpan()
+        {
+            installPlugin();
+            writeCard(CARD.Replace(@", {""DateContext"": ""ActualEnd"", ""TimeStamp1"": ""2021-03-04T10:00:00""}", ""));
+
+            var (name, _) = Assert.Single(AdaptHelpers.GetOperationData(_folder, null));
+
+            Assert.Equal("2021-03-04_Smith_Home_Paddock 1_Unknown (0hr)", name);
         }
 
         [Fact]
