@@ -270,8 +270,7 @@ namespace ControlRegionBlending
                 if ((boundary[i] - prev).Length > raster.CellHeight * 4)
                 {
                     yield return boundary.Slice(currentChunk, i).ToList();
-                    // The point at i is skipped as the start of the next run.
-                    currentChunk = i + 1;
+                    currentChunk = i;
                 }
             }
             if (currentChunk != boundary.Count)
