@@ -573,6 +573,7 @@ namespace MapLib
          {
             uint largestClumpId;
 
+            restart:
             uint[][] clumpIds = new uint[CurrentClumpMembers.Count][];
             int idCount = 0;
             foreach(KeyValuePair<uint, List<uint>> tList in CurrentClumpMembers)
@@ -631,10 +632,10 @@ namespace MapLib
                CurrentClumpValues.Remove(currClumpId);
                CurrentClumpMembers.Remove(currClumpId);
 
-               //If we have crossed the boundary, make a recursive call
+               //If we have crossed the boundary, start the pass again from a fresh sort
                if(a1 <= CutoffAreaPixelCount && a2 >= CutoffAreaPixelCount)
                {
-                  return ConsolidateImmediate();
+                  goto restart;
                }
             }
          }
@@ -653,6 +654,7 @@ namespace MapLib
          {
             uint largestClumpId;
 
+            restart:
             uint[][] clumpIds = new uint[CurrentClumpMembers.Count][];
             int idCount = 0;
             foreach(KeyValuePair<uint, List<uint>> tList in CurrentClumpMembers)
@@ -715,11 +717,10 @@ namespace MapLib
                CurrentClumpValues.Remove(currClumpId);
                CurrentClumpMembers.Remove(currClumpId);
 
-               //If we have crossed the boundary, make a recursive call
+               //If we have crossed the boundary, start the pass again from a fresh sort
                if(a1 <= CutoffAreaPixelCount && a2 >= CutoffAreaPixelCount)
                {
-                  Consolidate();
-                  return;
+                  goto restart;
                }
             }
          }
