@@ -15,7 +15,7 @@ namespace Shapes
 	{
 		/// <summary>
 		/// Left empty so the first read of BoundingBox computes it; after that the stored value is
-		/// returned.
+		/// returned until Center changes.
 		/// </summary>
 		Rect _boundingBox = Rect.Empty;
 
@@ -99,6 +99,7 @@ namespace Shapes
         {
           X = (Double)value.X;
           Y = (Double)value.Y;
+          _boundingBox = Rect.Empty;
         }
       }
     }
