@@ -56,6 +56,7 @@ namespace Shapes
                 if (Center != value) {
                     X = value.X;
                     Y = value.Y;
+                    _boundingBox = Rect.Empty;
                 }
             }
         }
@@ -67,8 +68,8 @@ namespace Shapes
         public SolidColorBrush FillBrush {  get; set; }
         public override Rect BoundingBox {
             get {
-                // Built once on first read; covers only the arc itself, not the center or
-                // BoundaryWidth.
+                // Built on first read and after Center changes; covers only the arc itself, not
+                // the center or BoundaryWidth.
                 if (_boundingBox == Rect.Empty) {
                     // Angles are degrees measured from the +Y axis toward +X: 0° maps to (X, Y+R),
                     // 90° to (X+R, Y).
