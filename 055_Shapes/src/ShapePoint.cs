@@ -8,7 +8,7 @@ namespace Shapes
 
         /// <summary>
         /// Starts as Empty and is built on first read from X, Y and Size as they are at that
-        /// moment.
+        /// moment; a change of Center empties it again.
         /// </summary>
         private Rect _boundingBox = Rect.Empty;
         private Color _fillColor;
@@ -54,6 +54,7 @@ namespace Shapes
                 if (Center != value) {
                     X = value.X;
                     Y = value.Y;
+                    _boundingBox = Rect.Empty;
                 }
             }
         }
