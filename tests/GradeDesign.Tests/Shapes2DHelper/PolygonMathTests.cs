@@ -33,5 +33,13 @@ namespace GradeDesign.Tests.Shapes2DHelper
 
             Assert.Equal(new[] { new Point(0, 0), new Point(2, 0), new Point(3, 5), new Point(4, 0) }, reduced);
         }
+
+        [Fact]
+        public void ColinearRemovalKeepsARingOfTwoEqualPoints()
+        {
+            var ring = new List<Point> { new Point(3, 4), new Point(3, 4) };
+
+            Assert.Equal(new[] { new Point(3, 4), new Point(3, 4) }, LineSimplifier.RemoveColinearPointsFromRing(ring));
+        }
     }
 }
