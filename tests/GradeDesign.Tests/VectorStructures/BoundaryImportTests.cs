@@ -56,5 +56,20 @@ namespace GradeDesign.Tests.VectorStructures
             Assert.Equal(56, result.UtmZone);
             Assert.Equal(56, result.Boundaries[0].UtmZone);
         }
+
+        [Fact]
+        public void RingsAreGroupedWithoutTheEmptyOnesAndWithoutChangingTheCallersRings()
+        {
+            // Counter-clockwise, so grouping turns the outline round to clockwise.
+            var outline = new List<Point> { new Point(0, 0), new Point(10, 0), new Point(10, 10), new Point(0, 10) };
+            var hole = new List<Point> { new Point(2, 2), new Point(2, 4), new Point(4, 4), new Point(4, 2) };
+
+            var boundaries = MultiBoundaryHelpers.CreateBoundariesFromRings(new List<List<Point>> { outline, hole, new List<Point>() }).Item2;
+
+            var region = Assert.Single(Assert.Single(boundaries).Boundaries);
+            Assert.Single(region.InnerRings);
+            Assert.NotSame(outline, region.Boundary);
+            Assert.Equal(new Point(10, 0), outline[1]);
+        }
     }
 }
