@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using MapLib;
+using SurfaceLib;
 using SurfaceLib.HelperCode;
 using TwoDTree.Double;
 using Xunit;
@@ -133,6 +134,27 @@ namespace GradeDesign.Tests.SurfaceLib
                 var sectors = ring.Select(p => (int)Math.Floor((Math.Atan2(p.Y - 10.5, p.X - 10.5) + Math.PI) / (Math.PI / 4)) % 8).Distinct();
                 Assert.Equal(8, sectors.Count());
             }
+        }
+
+        [Fact]
+        public void ContoursOfDifferentLevelsMeetingAtAPointStaySeparate()
+        {
+            // West half at 0, north-east quarter at 5, south-east quarter at 10.
+            var g = grid(6, 6, (x, y) => x < 3 ? 0 : y < 3 ? 5 : 10);
+
+            var contours = ElevationGridToContours.CreateVectorContours(g, NULL, new List<double> { 2.5, 7.5 });
+
+            var lines = contours.OrderBy(c => c.Item1).Select(c => (c.Item1, c.Item2.First(), c.Item2.Last()));
+            Assert.Equal(new[] { (2.5, new Point(3, 0), new Point(3, 3)), (5.0, new Point(3, 3), new Point(3, 6)), (7.5, new Point(6, 3), new Point(3, 3)) }, lines);
+        }
+
+        [Fact]
+        public void SurplusCutIsAllHauledWhenAnExcessLocationIsGiven()
+        {
+            // 2 m3 of cut, 1 m3 of fill at a ratio of 1: the extra 1 m3 goes to the excess cell.
+            var trips = Haul.EstimateSPHauls(raster(new double[,] { { -2 }, { 0 }, { 1 } }), new Point(1.5, 0.5), 1);
+
+            Assert.Equal(2, trips.Sum(t => t.Volume), 9);
         }
     }
 }
