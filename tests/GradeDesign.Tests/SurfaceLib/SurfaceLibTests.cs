@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using CommonLib.HelperCode;
 using MapLib;
 using SurfaceLib;
 using SurfaceLib.HelperCode;
+using SurfaceLib.Models;
 using TwoDTree.Double;
 using Xunit;
 
@@ -112,6 +114,21 @@ namespace GradeDesign.Tests.SurfaceLib
             for (int x = 0; x < 10; x++)
                 for (int y = 0; y < 10; y++)
                     Assert.Equal(plane(11 + 2 * x, 29 - 2 * y), surface[x, y], 9);
+        }
+
+        [Fact]
+        public void AClumpWhoseWalkLoopsIsSkippedAndTheOthersStillDrain()
+        {
+            // A plane falling east with a pit at (2, 2): the walk from the pit comes back to it.
+            var g = grid(7, 5, (x, y) => 20 - 0.1 * x - 0.01 * y);
+            g[2, 2] -= 1;
+            var surface = new SerializableGridLayer { Grid = g, PixelSize = 1, Origin = new Point(0, 0) }.ToRasterStore().ToFastRaster();
+            AutoDrains.Breach<int> clump(int x, int y) => new AutoDrains.Breach<int> { Line = new List<Point<int>> { new Point<int>(x, y) }, ClumpPixels = 10, ClumpVolume = 10 };
+            var autoDrains = new AutoDrains(1) { MinDrainDistance = 0.1, MinDrainArea = 0.1, MinDrainVolumeM3 = 0 };
+
+            var tree = autoDrains.GetDrainPaths(surface, new[] { clump(2, 2), clump(4, 2) });
+
+            Assert.Equal(new Point<int>(4, 2), Assert.Single(tree.Traverse()).GridPoints.First());
         }
 
         [Fact]
