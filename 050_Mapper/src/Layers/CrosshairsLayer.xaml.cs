@@ -38,6 +38,8 @@ namespace Mapper.Layers
 
         private void crosshairsLayer_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0,0,ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
             updateCrosshairLocation();
         }
         
@@ -61,8 +63,7 @@ namespace Mapper.Layers
             get => _crosshairCoordinatesReal;
             set
             {
-                // The update is skipped when the point is unchanged. A new view rect alone does
-                // not move the lines until the layer is resized or the point changes.
+                // The update is skipped when the point is unchanged; Update redraws for a new view.
                 if (_crosshairCoordinatesReal != value)
                 {
                     _crosshairCoordinatesReal = value;
@@ -75,7 +76,10 @@ namespace Mapper.Layers
         {
             UpHeading = upHeading;
             ViewCoordinatesReal = viewCoordinatesReal;
-            CrosshairCoordinatesReal = crosshairCoordinatesReal;
+            if (_coordConverter != null)
+                _coordConverter = new CoordConverter(new Rect(0,0,ActualWidth, ActualHeight), ViewCoordinatesReal, UpHeading);
+            _crosshairCoordinatesReal = crosshairCoordinatesReal;
+            updateCrosshairLocation();
         }
 
         private void updateCrosshairLocation()
