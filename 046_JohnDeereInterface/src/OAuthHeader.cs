@@ -19,11 +19,6 @@ namespace JohnDeereInterface
         protected string signatureMethod = "HMAC-SHA1";
         protected string version = "1.0";
         protected string timestamp = "";
-        /// <summary>
-        /// Remembers the last nonce with the token, secret and timestamp it was issued for; every
-        /// request still gets a fresh nonce.
-        /// </summary>
-        protected IDictionary<string, string> lastUsedCredentials = new ConcurrentDictionary<string, string>();
         protected Random random = new Random();
 
         public OAuthHeader(string appToken, string appSecret) {
@@ -57,29 +52,8 @@ namespace JohnDeereInterface
             // oauth_token.
             if (credentialsAccess?.Token != null) parameters.Add("oauth_token", credentialsAccess.Token);
 
-            // create a new nonce for every request and remember it
-            try{
-                // On the first call the dictionary is empty and the lookup throws, and before
-                // access credentials are set credentialsAccess is null; both land in the catch and
-                // get a fresh nonce.
-                if ( lastUsedCredentials["oauth_token"].Equals( credentialsAccess.Token)
-                &&   lastUsedCredentials["oauth_secret"].Equals( credentialsAccess.Secret )
-                &&   lastUsedCredentials["oauth_timestamp"].Equals( newTimestamp ) ){
-                    string freshNonce = GenerateNonce();
-                    parameters.Add("oauth_nonce", freshNonce);
-                    lastUsedCredentials[ "oauth_nonce" ] = freshNonce;
-                }else{
-                    throw new System.Exception("new credentials");
-                }
-            }catch (Exception){
-                string newNonce = GenerateNonce();
-                parameters.Add("oauth_nonce", newNonce);
-                // store parameters
-                lastUsedCredentials[ "oauth_nonce" ] = newNonce;
-                lastUsedCredentials[ "oauth_token" ] = credentialsAccess?.Token;
-                lastUsedCredentials[ "oauth_secret" ] = credentialsAccess?.Secret;
-                lastUsedCredentials[ "oauth_timestamp" ] = newTimestamp;
-            }
+            // create a new nonce for every request
+            parameters.Add("oauth_nonce", GenerateNonce());
 
             // Add the params from the URL if any
             foreach (string parameterPair in urlParts.Count() > 1 ? urlParts[1].Split('&') : new string[] {}) {
