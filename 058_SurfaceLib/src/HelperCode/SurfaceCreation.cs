@@ -76,14 +76,7 @@ namespace SurfaceLib.HelperCode
                 bitMask = new KeyValuePair<Rect, BitArray>(new Rect(new Point(minX, minY), new Size(maxX - minX,  maxY - minY)), bitMask.Value);
                 }
             // The mask from this call replaces any earlier one, including when this call has none.
-            if(bitMask.Value != null)
-                {
-                this._bitMask = bitMask.Value;
-                }
-            else
-                {
-                this._bitMask = null;
-                }
+            this._bitMask = bitMask.Value;
 
             var surfaceArrays = new List<RasterStoreFast>();
             {
