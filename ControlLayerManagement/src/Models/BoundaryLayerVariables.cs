@@ -751,8 +751,7 @@ namespace ControlLayerManagement.Models
 
 
             }
-            var bvv = new BoundaryLayerVariables(true, 100, boundaries);
-            return bvv;
+            return new BoundaryLayerVariables(true, 100, boundaries);
 
         }
 
@@ -776,8 +775,7 @@ namespace ControlLayerManagement.Models
             };
             boundaries.Boundaries.Add(boundary);
 
-            var bvv = new BoundaryLayerVariables(true, 100, boundaries);
-            return bvv;
+            return new BoundaryLayerVariables(true, 100, boundaries);
         }
 
         #region overrides

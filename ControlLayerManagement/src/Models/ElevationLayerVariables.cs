@@ -579,8 +579,7 @@ namespace ControlLayerManagement.Models
       // A copy is returned so that a later change to Selection does not alter the saved state.
       if (selection is not BitArray stateSave || stateSave == null)
         return null;
-      var ret = new BitArray(stateSave);
-      return ret;
+      return new BitArray(stateSave);
     }
 
     public bool Merge(ElevationLayerVariables sourceLayer)
