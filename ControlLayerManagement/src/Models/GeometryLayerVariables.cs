@@ -106,12 +106,12 @@ namespace ControlLayerManagement.Models
         public virtual bool DeleteEdge(int vertex1, int vertex2, out RegionPolygon polygon1)
         {
             RegionPolygon polygon2;
-            bool b = GetPolygonsSharingEdge(vertex1, vertex2, out polygon1, out polygon2);
+            bool sharedByTwoPolygons = GetPolygonsSharingEdge(vertex1, vertex2, out polygon1, out polygon2);
             if (polygon1 == null)
                 // fails if neither polygon contains this edge
                 return false;
 
-            if (!b)
+            if (!sharedByTwoPolygons)
             {
                 // only one polygon contains the edge
                 if (polygon1.Count <= 3)
