@@ -2276,8 +2276,8 @@ namespace ControlLayerManagement.Models
       var sinR = d * Math.Sin(r);
       var dist = Math.Sqrt((dx * dx + dy * dy)) / d;
       double countD = Math.Floor(dist);
-      var start1 = false;
-      var end1 = false;
+      var startMoved = false;
+      var endMoved = false;
       if (v1 == null)
       {
         for (var i = 1; i <= countD; i++)
@@ -2287,7 +2287,7 @@ namespace ControlLayerManagement.Models
           v1 = GetElevation(newStart);
           if (v1 != null)
           {
-            start1 = true;
+            startMoved = true;
             break;
           }
         }
@@ -2301,14 +2301,14 @@ namespace ControlLayerManagement.Models
           v2 = GetElevation(newEnd);
           if (v2 != null)
           {
-            end1 = true;
+            endMoved = true;
             break;
           }
         }
       }
       if (v1 == null || v2 == null)
         return -1;  // no visible line was found
-      return (start1 ? 1 : 0) | (end1 ? 2 : 0);
+      return (startMoved ? 1 : 0) | (endMoved ? 2 : 0);
     }
 
     public static string FormatGridString(SerializableGridLayer gridLayer)
