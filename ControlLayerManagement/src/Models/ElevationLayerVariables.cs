@@ -1529,13 +1529,13 @@ namespace ControlLayerManagement.Models
       DataStatistics stats2 = new DataStatistics(grid2, nullValue);
 
       var chosenAreaUnitAbbr = showUnits ? " " + Units.CurrentLengthUnitAbbreviation() : string.Empty;
-      var avg = Math.Round(Units.Meters2ChosenLengthUnits(stats1.Mean), 2);
-      var avg1 = Math.Round(Units.Meters2ChosenLengthUnits(stats2.Mean), 2);
+      var originalMean = Math.Round(Units.Meters2ChosenLengthUnits(stats1.Mean), 2);
+      var newMean = Math.Round(Units.Meters2ChosenLengthUnits(stats2.Mean), 2);
       var percArea = Math.Round(100.0 * grid2.ProportionOfGridGreaterThanByArea(grid1, nullValue), 2);
       strBuilder.AppendLine(Translation._("Surface compare"));
       strBuilder.AppendLine("===============");
-      strBuilder.AppendLine($"{Translation._("Elevation surface mean = ")}{delimiter}{avg}{chosenAreaUnitAbbr}");
-      strBuilder.AppendLine($"{Translation._("New surface mean = ")}{delimiter}{avg1}{chosenAreaUnitAbbr}");
+      strBuilder.AppendLine($"{Translation._("Elevation surface mean = ")}{delimiter}{originalMean}{chosenAreaUnitAbbr}");
+      strBuilder.AppendLine($"{Translation._("New surface mean = ")}{delimiter}{newMean}{chosenAreaUnitAbbr}");
       strBuilder.AppendLine($"{Translation._("New surface % area higher than original = ")}{delimiter}{percArea}");
 
       double unitVolumeGreaterThan = grid2.UnitVolumeOfGridGreaterThan(grid1, nullValue);
