@@ -2136,22 +2136,22 @@ namespace ControlLayerManagement.Models
       var pixelData = new byte[stride * image.PixelHeight];
       image.CopyPixels(Int32Rect.Empty, pixelData, stride, 0);
 
-      double latLeft1 = 0.0, latLeft = 0.0, latRight = 0.0, latBottom = 0.0, latTop = 0.0;
-      double lonLeft1 = 0.0, lonLeft = 0.0, lonRight = 0.0, lonBottom = 0.0, lonTop = 0.0;
-      double latBottomLeft = 0.0;
-      double lonBottomLeft = 0.0;
+      double latCenter = 0.0, latLeft = 0.0, latRight = 0.0, latBottom = 0.0, latTop = 0.0;
+      double lonCenter = 0.0, lonLeft = 0.0, lonRight = 0.0, lonBottom = 0.0, lonTop = 0.0;
+      double latNextCell = 0.0;
+      double lonNextCell = 0.0;
       double testLeft = extent.X, testBottom = extent.Y + extent.Height;
       double testCenterX = extent.X + extent.Width / 2.0, testCenterY = extent.Y + extent.Height / 2.0;
       double testCenterX1 = testCenterX + cellSize.Width, testCenterY1 = testCenterY + cellSize.Height;
       double testRight = extent.X + extent.Width, testTop = extent.Y;
-      CoordsConvert.IUTM2LatLon(testCenterY, testCenterX, utmZoneNS, ref latLeft1, ref lonLeft1);
-      CoordsConvert.IUTM2LatLon(testCenterY1, testCenterX1, utmZoneNS, ref latBottomLeft, ref lonBottomLeft);
+      CoordsConvert.IUTM2LatLon(testCenterY, testCenterX, utmZoneNS, ref latCenter, ref lonCenter);
+      CoordsConvert.IUTM2LatLon(testCenterY1, testCenterX1, utmZoneNS, ref latNextCell, ref lonNextCell);
       CoordsConvert.IUTM2LatLon(testBottom, testLeft, utmZoneNS, ref latLeft, ref lonLeft);
       CoordsConvert.IUTM2LatLon(testBottom, testRight, utmZoneNS, ref latRight, ref lonRight);
       CoordsConvert.IUTM2LatLon(testTop, testRight, utmZoneNS, ref latTop, ref lonTop);
       CoordsConvert.IUTM2LatLon(testTop, testLeft, utmZoneNS, ref latBottom, ref lonBottom);
-      double cellWidthLat = Math.Abs(latBottomLeft - latLeft1);
-      double cellHeightLon = Math.Abs(lonBottomLeft - lonLeft1);
+      double cellWidthLat = Math.Abs(latNextCell - latCenter);
+      double cellHeightLon = Math.Abs(lonNextCell - lonCenter);
 
       minLat = Math.Min(latTop, latBottom);
       maxLat = Math.Max(latLeft, latRight);
