@@ -70,11 +70,11 @@ namespace Shapes
 				{
 					double x1 = StartPoint.X < EndPoint.X ? StartPoint.X : EndPoint.X;
 					double y1 = StartPoint.Y < EndPoint.Y ? StartPoint.Y : EndPoint.Y;
-					double x2 = Math.Abs(EndPoint.X - StartPoint.X);
-					double y2 = Math.Abs(EndPoint.Y - StartPoint.Y);
+					double spanX = Math.Abs(EndPoint.X - StartPoint.X);
+					double spanY = Math.Abs(EndPoint.Y - StartPoint.Y);
 					// Half the line width pads each side. Example: (10,20) to (4,30) with width 2
 					// gives Rect(3,19,8,12).
-					_boundingBox = new Rect(x1 - LineWidth / 2, y1 - LineWidth / 2, x2 + LineWidth, y2 + LineWidth);
+					_boundingBox = new Rect(x1 - LineWidth / 2, y1 - LineWidth / 2, spanX + LineWidth, spanY + LineWidth);
 					RaiseBoundsChanged();
 				}
 				return _boundingBox;
