@@ -14,7 +14,7 @@ namespace Mapper.HelperCode
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool booThere = false;
+            bool isVisible = false;
 
             // Any non-null value must be a Visibility or the cast throws.
             if (value != null)
@@ -23,7 +23,7 @@ namespace Mapper.HelperCode
                 switch (myVisibility)
                 {
                     case Visibility.Visible:
-                        booThere = true;
+                        isVisible = true;
                         break;
                     case Visibility.Hidden:
                         break;
@@ -33,7 +33,7 @@ namespace Mapper.HelperCode
                         break;
                 }
             }
-            return booThere;
+            return isVisible;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
