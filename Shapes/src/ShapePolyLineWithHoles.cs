@@ -36,7 +36,7 @@ namespace Shapes
 		/// The default fill has alpha 0, so the shape is fully transparent unless a fill is passed
 		/// in.
 		/// </summary>
-		public Brush Fill = new SolidColorBrush((Color)Color.FromArgb(0, 0, 0, 0));
+		public Brush Fill = new SolidColorBrush(Color.FromArgb(0, 0, 0, 0));
 		public double LineWidth = 1.0;
 		public DashStyle Dash = DashStyles.Solid;
 		public float Tension;
