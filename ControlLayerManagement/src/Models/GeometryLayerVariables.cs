@@ -1267,7 +1267,7 @@ namespace ControlLayerManagement.Models
 
             int v0 = -1;
             int v1 = -1;
-            int vneg1;
+            int vNext;
             int duplIndex;
             do
             {
@@ -1276,10 +1276,10 @@ namespace ControlLayerManagement.Models
                 {
                     v0 = (i == 0) ? polygon[polygon.Count - 1] : polygon[i - 1];
                     v1 = polygon[i];
-                    vneg1 = (i == polygon.Count - 1) ? polygon[0] : polygon[i + 1];
+                    vNext = (i == polygon.Count - 1) ? polygon[0] : polygon[i + 1];
                     // A vertex whose neighbours are the same vertex is the tip of a spike going
                     // out and back, so the tip and the following vertex are removed together.
-                    if (v0 == vneg1)
+                    if (v0 == vNext)
                     {
                         duplIndex = i;
                         break;
