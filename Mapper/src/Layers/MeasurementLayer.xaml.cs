@@ -35,10 +35,10 @@ namespace Mapper.Layers
             // the dashes appear to march along the line.
             _timer = new DispatcherTimer {Interval = TimeSpan.FromMilliseconds(500)};
             _timer.Tick += (s, e) => _path.StrokeDashOffset = _path.StrokeDashOffset == 4 ? 0 : 4;
-            var my_doublecollection = new DoubleCollection {4, 4};
+            var dashArray = new DoubleCollection {4, 4};
             _path.Stroke = Brushes.Blue;
             _path.StrokeThickness = 1;
-            _path.StrokeDashArray = my_doublecollection;
+            _path.StrokeDashArray = dashArray;
             _path.StrokeDashOffset = 4;
             // Both paths share one geometry, so a single rebuild redraws the dashed line and its
             // solid backing together.

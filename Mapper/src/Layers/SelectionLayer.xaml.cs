@@ -30,12 +30,12 @@ namespace Mapper.Layers
             Name = name;
             _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
             _timer.Tick += (s, e) => _path.StrokeDashOffset = _path.StrokeDashOffset == 4 ? 0 : 4;
-            DoubleCollection my_doublecollection = new DoubleCollection();
-            my_doublecollection.Add(4);
-            my_doublecollection.Add(4);
+            DoubleCollection dashArray = new DoubleCollection();
+            dashArray.Add(4);
+            dashArray.Add(4);
             _path.Stroke = Brushes.Black;
             _path.StrokeThickness = 1;
-            _path.StrokeDashArray = my_doublecollection;
+            _path.StrokeDashArray = dashArray;
             _path.StrokeDashOffset = 4;
             _path.Data = _geometry;
             _pathBack.Stroke = Brushes.White;
