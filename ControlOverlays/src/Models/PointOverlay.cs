@@ -654,7 +654,7 @@ namespace ControlOverlays.Models {
       if (style != null) {
         if (style.Label != null) {
           if (style.Label.Scale.HasValue) {
-            pointLabel.TextSize = (double)style.Label.Scale.Value * 12;
+            pointLabel.TextSize = style.Label.Scale.Value * 12;
             if (pointLabel.TextSize < 0) {
               pointLabel.TextSize = 0;
             } else if (pointLabel.TextSize > OverlayEditor.MaxTextSize) {
@@ -668,7 +668,7 @@ namespace ControlOverlays.Models {
             // divisor below undoes its export factor. For example, 0.75 gives 6, and as a circle 6
             // / 0.6 = 10. The maximum clamp is applied before that division, so the result can go
             // over it.
-            pointLabel.SymbolSize = (double)style.Icon.Scale.Value * 8;
+            pointLabel.SymbolSize = style.Icon.Scale.Value * 8;
             if (pointLabel.SymbolSize < 0) {
               pointLabel.SymbolSize = 0;
             } else if (pointLabel.SymbolSize > OverlayEditor.MaxSymbolSize) {
@@ -934,8 +934,8 @@ namespace ControlOverlays.Models {
 
     public static Geometry CreateSymbolTriangleGeometry(Point center, double size, double pixelSize = 1.0) {
       size *= pixelSize;
-      var cX = (double)center.X;
-      var cY = (double)center.Y;
+      var cX = center.X;
+      var cY = center.Y;
       // The triangle is equilateral; its height is size times the square root of 3 over 2, about
       // 0.866 of the side, centred on the point.
       double height = size * 1.7320508075688772 / 2.0;
@@ -953,8 +953,8 @@ namespace ControlOverlays.Models {
 
     public static Geometry CreateSymbolCrossGeometry(Point center, double size, double pixelSize = 1.0) {
       size *= pixelSize;
-      var cX = (double)center.X;
-      var cY = (double)center.Y;
+      var cX = center.X;
+      var cY = center.Y;
       Point p1 = new Point(cX - size / 2.0, cY - size / 2.0);
       Point p2 = new Point(cX + size / 2.0, cY + size / 2.0);
       Point p3 = new Point(cX - size / 2.0, cY + size / 2.0);
@@ -971,8 +971,8 @@ namespace ControlOverlays.Models {
 
     public static Geometry CreateSymbolPlusGeometry(Point center, double size, double pixelSize = 1.0) {
       size *= pixelSize;
-      var cX = (double)center.X;
-      var cY = (double)center.Y;
+      var cX = center.X;
+      var cY = center.Y;
       Point p1 = new Point(cX, cY - size / 2.0);
       Point p2 = new Point(cX, cY + size / 2.0);
       Point p3 = new Point(cX - size / 2.0, cY);
@@ -1001,9 +1001,9 @@ namespace ControlOverlays.Models {
       IEnumerable<netDxf.Entities.Point> pts = elements.OfType<netDxf.Entities.Point>();
       foreach (var pt in pts) {
         PointLabel label = new PointLabel() {
-          Location = new System.Windows.Point((double)pt.Position.X, (double)pt.Position.Y),
+          Location = new System.Windows.Point(pt.Position.X, pt.Position.Y),
           ValueIsLocked = true,
-          Value = (double)pt.Position.Z,
+          Value = pt.Position.Z,
           Symbol = PointTypes.Plus,
           SymbolColor = Colors.Black,
           SymbolSize = 4
@@ -1016,9 +1016,9 @@ namespace ControlOverlays.Models {
       foreach (var txt in texts) {
         PointLabel label = new PointLabel() {
           Label = txt.Value ?? txt.Handle ?? txt.Layer.Handle,
-          Location = new System.Windows.Point((double)txt.Position.X, (double)txt.Position.Y),
+          Location = new System.Windows.Point(txt.Position.X, txt.Position.Y),
           ValueIsLocked = true,
-          Value = (double)txt.Position.Z,
+          Value = txt.Position.Z,
           Symbol = PointTypes.Plus,
           SymbolColor = Colors.Black,
           SymbolSize = 4,
