@@ -1171,10 +1171,10 @@ namespace ControlOverlays
 
             foreach (var arc in arcs)
             {
-                var startAngle = (double) arc.StartAngle;
+                var startAngle = arc.StartAngle;
                 // The sweep is start minus end after normalising both to 0-360. Only its magnitude
                 // is used below.
-                startAngle = startAngle.NormalizeAngle0To360() - ((double) arc.EndAngle).NormalizeAngle0To360();
+                startAngle = startAngle.NormalizeAngle0To360() - arc.EndAngle.NormalizeAngle0To360();
                 // About one segment per 5 degrees, never fewer than 3. Example: a 90-degree sweep
                 // gives 18 segments.
                 var arcSegments = Math.Max(3, (int) (Math.Abs(startAngle) / 5d));

@@ -594,7 +594,7 @@ namespace ControlOverlays.Models
                                     for (int i = 0; i < points.Count; i++)
                                     {
                                         var pt2d = points[i].ToPoint();
-                                        var optionalZ = raster?.GetElevation((Point)pt2d);
+                                        var optionalZ = raster?.GetElevation(pt2d);
                                         // A point that falls off the raster gets its height from
                                         // the nearest edge node instead. If there is no raster at
                                         // all, the height becomes 0.

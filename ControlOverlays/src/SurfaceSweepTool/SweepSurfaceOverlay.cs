@@ -423,7 +423,7 @@ namespace ControlOverlays.SurfaceSweepTool
 							else if (elevation != SelectedSurfaceRaster.NullValue)
 							{
 								//Keep the point's offset from the terrain
-								double offset = (double)elevation - originalPoint.Z;
+								double offset = elevation - originalPoint.Z;
 								destElevation -= offset;
 							}
 						}
