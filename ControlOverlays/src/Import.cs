@@ -156,8 +156,8 @@ namespace ControlOverlays
                 {
                     if (str.StartsWith("#"))
                         str = str.TrimStart('#');
-                    if (str.Length == 6 && int.TryParse(str.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var result1) && (int.TryParse(str.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var result2) && int.TryParse(str.Substring(4, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var result3)))
-                        return Color.FromRgb((byte)result1, (byte)result2, (byte)result3);
+                    if (str.Length == 6 && int.TryParse(str.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var red) && (int.TryParse(str.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var green) && int.TryParse(str.Substring(4, 2), NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var blue)))
+                        return Color.FromRgb((byte)red, (byte)green, (byte)blue);
                 }
             }
 
@@ -176,11 +176,11 @@ namespace ControlOverlays
                 return false;
             switch (obj)
             {
-                case bool flag:
-                    return flag;
-                case int num when num != 0:
+                case bool boolValue:
+                    return boolValue;
+                case int intValue when intValue != 0:
                     return true;
-                case long num when num != 0L:
+                case long longValue when longValue != 0L:
                     return true;
                 default:
                     return false;
@@ -217,14 +217,14 @@ namespace ControlOverlays
                 return symbolSize;
             switch (obj)
             {
-                case double num1:
-                    symbolSize = num1;
+                case double doubleValue:
+                    symbolSize = doubleValue;
                     break;
-                case int num2:
-                    symbolSize = num2;
+                case int intValue:
+                    symbolSize = intValue;
                     break;
-                case long num3:
-                    symbolSize = num3;
+                case long longValue:
+                    symbolSize = longValue;
                     break;
             }
 
