@@ -341,27 +341,27 @@ namespace ControlOverlays
             var point2 = Utility.RotatePointDeg(pointABCenter, Layer.AreaLengthB, cardinalAngle);
             // A negative offset along cardinalAngle + 90 lies on the right of the line, so the
             // right width is negated here and in the right-swath loop.
-            Utility.OffsetLine(point1, point2, -Layer.AreaWidthRight, cardinalAngle + 90, out Point temp1, out Point temp2);
-            Utility.OffsetLine(point1, point2, Layer.AreaWidthLeft, cardinalAngle + 90, out Point temp3, out Point temp4);
+            Utility.OffsetLine(point1, point2, -Layer.AreaWidthRight, cardinalAngle + 90, out Point rightStart, out Point rightEnd);
+            Utility.OffsetLine(point1, point2, Layer.AreaWidthLeft, cardinalAngle + 90, out Point leftStart, out Point leftEnd);
             
             // Five points close the rectangle. The last point repeats the first so the polyline
             // ends where it began.
-            _extentPolyline.Points[0] = temp1;
-            _extentPolyline.Points[1] = temp3;
-            _extentPolyline.Points[2] = temp4;
-            _extentPolyline.Points[3] = temp2;
-            _extentPolyline.Points[4] = temp1;
+            _extentPolyline.Points[0] = rightStart;
+            _extentPolyline.Points[1] = leftStart;
+            _extentPolyline.Points[2] = leftEnd;
+            _extentPolyline.Points[3] = rightEnd;
+            _extentPolyline.Points[4] = rightStart;
 
             cancel.ThrowIfCancellationRequested();
 
-            Utility.OffsetLine(point1, point2, -Layer.SwathWidth / 2, cardinalAngle + 90, out Point temp5, out Point temp6);
-            Utility.OffsetLine(point1, point2, Layer.SwathWidth / 2, cardinalAngle + 90, out Point temp7, out Point temp8);
-            _halfSwathLine1.StartPoint = temp5;
-            _halfSwathLine1.EndPoint = temp6;
+            Utility.OffsetLine(point1, point2, -Layer.SwathWidth / 2, cardinalAngle + 90, out Point rightHalfSwathStart, out Point rightHalfSwathEnd);
+            Utility.OffsetLine(point1, point2, Layer.SwathWidth / 2, cardinalAngle + 90, out Point leftHalfSwathStart, out Point leftHalfSwathEnd);
+            _halfSwathLine1.StartPoint = rightHalfSwathStart;
+            _halfSwathLine1.EndPoint = rightHalfSwathEnd;
             _halfSwathLine1.LineColor = Layer.LineColor;
             _halfSwathLine1.LineWidth = Layer.LineThickness;
-            _halfSwathLine2.StartPoint = temp7;
-            _halfSwathLine2.EndPoint = temp8;
+            _halfSwathLine2.StartPoint = leftHalfSwathStart;
+            _halfSwathLine2.EndPoint = leftHalfSwathEnd;
             _halfSwathLine2.LineColor = Layer.LineColor;
             _halfSwathLine2.LineWidth = Layer.LineThickness;
 
