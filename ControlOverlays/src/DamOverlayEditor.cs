@@ -737,13 +737,13 @@ namespace ControlOverlays
                         shape.OffsetAngle = AngleCalcs.GetVectorDirectionsInDegree(shape.StartPoint, shape.EndPoint) + 90;
                         shape.Offset = offset * thumbviewScaleFactor;
 
-                        ShapeText text2 = _measurementTexts[v];
-                        text2.Location = Utility.GetCenter(vertex, nextVertex);
-                        text2.TextAngle = angle;
-                        text2.Offset = textOffset * thumbviewScaleFactor;
-                        text2.OffsetAngle = text2.TextAngle + 90;
+                        ShapeText distanceText = _measurementTexts[v];
+                        distanceText.Location = Utility.GetCenter(vertex, nextVertex);
+                        distanceText.TextAngle = angle;
+                        distanceText.Offset = textOffset * thumbviewScaleFactor;
+                        distanceText.OffsetAngle = distanceText.TextAngle + 90;
                         shape.LineWidth = MeasurementThickness;
-                        text2.Text = Utility.FormatDistance(distance);
+                        distanceText.Text = Utility.FormatDistance(distance);
                     }
 
                     if (data.Vertices.Count > 2 && data.ShowAngles)
@@ -759,8 +759,8 @@ namespace ControlOverlays
                         arcShape.StartAngle = start_ang;
                         arcShape.StopAngle = stop_ang;
 
-                        ShapeText text2 = _angleTexts[v];
-                        text2.Location = vertex;
+                        ShapeText angleText = _angleTexts[v];
+                        angleText.Location = vertex;
 
                         double the_angle = Math.Abs(start_ang - stop_ang);
                         // For a reflex arc, the interior angle is reported and the label is moved
@@ -771,12 +771,12 @@ namespace ControlOverlays
                             heading += 180;
                         }
                         // move it out a bit
-                        text2.Offset = 15 * thumbviewScaleFactor;
-                        text2.OffsetAngle = heading;
-                        text2.TextAngle = 0;
+                        angleText.Offset = 15 * thumbviewScaleFactor;
+                        angleText.OffsetAngle = heading;
+                        angleText.TextAngle = 0;
 
                         arcShape.BoundaryWidth = MeasurementThickness;
-                        text2.Text = Utility.FormatAngleDeg(the_angle);
+                        angleText.Text = Utility.FormatAngleDeg(the_angle);
                     }
                 }
                 // place rotation Nodes
