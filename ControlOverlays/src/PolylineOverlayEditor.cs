@@ -349,7 +349,7 @@ namespace ControlOverlays
                     if (node < lastNode)
                     {
                         Point end = layer.GetVertex(node + 1);
-                        double? splope = layer.ShowSlopes ? layer.GetSegmentSlope(node, node+1) : null;
+                        double? slope = layer.ShowSlopes ? layer.GetSegmentSlope(node, node+1) : null;
                         double angle, measurement = Utility.GetDistanceAngle(start, end, out angle);
 
                         if (layer.ShowDistances)
@@ -386,11 +386,11 @@ namespace ControlOverlays
                             txt.OffsetAngle = txt.TextAngle + 90;
 
                             arrowShape.LineWidth = MeasurementThickness;
-                            if (splope != null)
+                            if (slope != null)
                             {
                                 txt.Text = string.Format("{0} ({1})",
                                 Utility.FormatDistance(measurement),
-                                    Utility.FormatPercentage((double)splope, 3));
+                                    Utility.FormatPercentage((double)slope, 3));
                             }
                             else
                             {
@@ -414,7 +414,7 @@ namespace ControlOverlays
                             txt.TextAngle = textAngle;
                             txt.Offset = textOffset * scale;
                             txt.OffsetAngle = txt.TextAngle + 90;
-                            txt.Text = splope == null ? "" : Utility.FormatPercentage((double)splope, 3);
+                            txt.Text = slope == null ? "" : Utility.FormatPercentage((double)slope, 3);
                         }
                         // This counter advances per segment even when neither distances nor slopes
                         // are shown, so its position always matches the segment.
