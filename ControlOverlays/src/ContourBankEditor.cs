@@ -1529,9 +1529,7 @@ namespace ControlOverlays
 
             var pointList = createPointsUsingBresenhamLines(paths, raster);
 
-            var rasterStore = createRasterStoreUsingBresenhamLines(pointList, raster);
-
-            return rasterStore;
+            return createRasterStoreUsingBresenhamLines(pointList, raster);
         }
 
         /// <summary>
@@ -1569,8 +1567,7 @@ namespace ControlOverlays
                 }
             }
 
-            var pointList = allPoints.ToList();
-            return pointList;
+            return allPoints.ToList();
         }
 
         private RasterStore createRasterStoreUsingBresenhamLines(List<Point<int>> points, RasterStore raster)
