@@ -151,9 +151,7 @@ namespace ControlOverlays
 			};
 
 
-			var bitmap = Utility.RenderToBitmap(canvas, new System.Windows.Size(16, 16));
-
-			return bitmap;
+			return Utility.RenderToBitmap(canvas, new System.Windows.Size(16, 16));
 		}
 
 		/// <summary>
@@ -354,9 +352,7 @@ namespace ControlOverlays
 			}
 
 			var brush = new SolidColorBrush(color);
-			var path = CreatePath(brush, brush, thickness, dashStyle, geometry);
-
-			return path;
+			return CreatePath(brush, brush, thickness, dashStyle, geometry);
 
 		}
 
@@ -409,9 +405,7 @@ namespace ControlOverlays
 										  offset, offsetAngle);
 
 			var brush = new SolidColorBrush(color);
-			var path = CreatePath(brush, brush, thickness, dashStyle, shape);
-
-			return path;
+			return CreatePath(brush, brush, thickness, dashStyle, shape);
 		}
 
         /// <summary>

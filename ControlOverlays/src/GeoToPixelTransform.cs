@@ -39,9 +39,7 @@ namespace ControlOverlays
             // Measured down from the top edge of the extent because pixel Y grows downward while
             // geographic Y grows upward.
             double calcY = ((GeoOrigin.Y + geoHeight) - geoPoint.Y) * scale;
-            var lblPoint = new System.Windows.Point(calcX, calcY);
-
-            return lblPoint;
+            return new System.Windows.Point(calcX, calcY);
         }
 
         public double GetPixelLength(double geoLength)
