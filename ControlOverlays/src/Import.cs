@@ -123,8 +123,7 @@ namespace ControlOverlays
         {
             if (column == null)
                 return null;
-            var item = dataRow[column];
-            return item as string;
+            return dataRow[column] as string;
         }
 
         /// <summary>

@@ -578,8 +578,7 @@ namespace ControlOverlays.Models
       feature.DataRow[5] = ArrowAtEnd;
       feature.DataRow.EndEdit();
 
-      List<IFeature> retval = new List<IFeature> { feature };
-      return retval;
+      return new List<IFeature> { feature };
     }
 
 
