@@ -477,13 +477,12 @@ namespace ControlOverlays.Models
             var bmp = new RenderTargetBitmap((int)size.Width, (int)size.Height, 96,
                 96, PixelFormats.Default);
             bmp.Render(gridControl);
-            var result = bmp;
 
-            if (result != null)
+            if (bmp != null)
             {
-                SetCacheThumbview(result);
+                SetCacheThumbview(bmp);
             }
-            return result;
+            return bmp;
         }
 
         #endregion
