@@ -434,7 +434,7 @@ namespace ControlOverlays
 
             MapControl.UpdateDraggablePointsLayer(MapperLayerNameNodes, new List<DraggablePoint>(_nodes.GetList()), true, true, 1);
 
-            var list1 = new List<IShape>
+            var shapes = new List<IShape>
             {
                 _pointACircle,
                 _pointBCircle,
@@ -443,12 +443,12 @@ namespace ControlOverlays
             };
             if (EditMode == OverlayEditMode.Edit)
             {
-                list1.Add(_extentPolyline);
+                shapes.Add(_extentPolyline);
             }
-            list1.Add(_halfSwathLine1);
-            list1.Add(_halfSwathLine2);
+            shapes.Add(_halfSwathLine1);
+            shapes.Add(_halfSwathLine2);
             cancel.ThrowIfCancellationRequested();
-            MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, list1);
+            MapControl.UpdateInteractiveShapes(MapperLayerNameShapes, shapes);
 
             cancel.ThrowIfCancellationRequested();
 
