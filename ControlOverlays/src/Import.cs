@@ -200,9 +200,9 @@ namespace ControlOverlays
             var obj = dataRow[column];
             if (obj == null)
                 return pointTypes;
-            var int32 = Convert.ToInt32(obj);
-            if (Enum.IsDefined(typeof(PointTypes), int32))
-                return (PointTypes)int32;
+            var symbolNumber = Convert.ToInt32(obj);
+            if (Enum.IsDefined(typeof(PointTypes), symbolNumber))
+                return (PointTypes)symbolNumber;
             return pointTypes;
         }
 
