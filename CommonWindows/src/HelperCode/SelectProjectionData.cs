@@ -466,8 +466,8 @@ namespace CommonWindows.HelperCode
             {
                 if (!string.IsNullOrWhiteSpace(SelectedProj4))
                 {
-                    var foo = DotSpatial.Projections.ProjectionInfo.FromProj4String(SelectedProj4);
-                    SelectedProjection = GetProjectionInfoHolder(foo);
+                    var projectionInfo = DotSpatial.Projections.ProjectionInfo.FromProj4String(SelectedProj4);
+                    SelectedProjection = GetProjectionInfoHolder(projectionInfo);
                 }
             }
         }
