@@ -65,20 +65,20 @@ namespace CommonLib.HelperCode
             {
                 // NumberStyles.Any also accepts currency symbols, thousands separators and
                 // exponents.
-                if (double.TryParse(obj.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var temp))
+                if (double.TryParse(obj.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed))
                 {
-                    result = temp;
+                    result = parsed;
                     // Parsed extremes are rejected, but result still holds the parsed value even
                     // when false is returned.
-                    return (!double.IsInfinity(temp) && !double.IsNaN(temp) && temp != double.MaxValue && temp != double.MinValue);
+                    return (!double.IsInfinity(parsed) && !double.IsNaN(parsed) && parsed != double.MaxValue && parsed != double.MinValue);
                 }
             }
             else
             {
-                if (double.TryParse(obj.ToString(), out var temp))
+                if (double.TryParse(obj.ToString(), out var parsed))
                 {
-                    result = temp;
-                    return (!double.IsInfinity(temp) && !double.IsNaN(temp) && temp != double.MaxValue && temp != double.MinValue);
+                    result = parsed;
+                    return (!double.IsInfinity(parsed) && !double.IsNaN(parsed) && parsed != double.MaxValue && parsed != double.MinValue);
                 }
             }
             return false;
