@@ -764,9 +764,9 @@ namespace CommonLib.HelperCode.IO
                 using (var bstream = new BufferedStream(prgstream, length > 4096 ? 4096 : length))
                 {
                     var serializer = new XmlSerializer(typeof(T));
-                    var result1 = (T)serializer.Deserialize(bstream);
+                    var result = (T)serializer.Deserialize(bstream);
                     processOnDeserialize();
-                    return result1;
+                    return result;
                 }
             }
         }
