@@ -150,21 +150,21 @@ public class StripsAndSegments : INotifyPropertyChanged
     public List<List<Point>> SliceLines()
     {
         var points = new List<List<Point>>();
-        var index1 = StripCount - 1;
-        var index2 = SegmentCount - 1;
+        var stripDividerCount = StripCount - 1;
+        var segmentDividerCount = SegmentCount - 1;
         var width = StripCount * StripWidth;
         var length = SegmentCount * SegmentLength;
-        // First interior divider. With StripCount 4 and StripWidth 10, index1 is 3 and xStart is
+        // First interior divider. With StripCount 4 and StripWidth 10, stripDividerCount is 3 and xStart is
         // -10. The lines fall at -10, 0 and 10, inside the outer edges at -20 and 20.
-        var xStart = -0.5 * StripWidth * (index1 - 1);
+        var xStart = -0.5 * StripWidth * (stripDividerCount - 1);
         // Same rule across the length. With SegmentCount 3 and SegmentLength 5, yStart is -2.5, so
         // the lines sit at -2.5 and 2.5 inside edges at -7.5 and 7.5.
-        var yStart = -0.5 * SegmentLength * (index2 - 1);
+        var yStart = -0.5 * SegmentLength * (segmentDividerCount - 1);
         double x, y;
         Point pUtm, p3, p4;
 
         // Parallel lines from top to bottom (first index)
-        for (var i = 0; i < index1; i++)
+        for (var i = 0; i < stripDividerCount; i++)
         {
             x = xStart + i * StripWidth;
             // Each strip divider spans the full length, from edge to edge.
@@ -184,7 +184,7 @@ public class StripsAndSegments : INotifyPropertyChanged
             points[points.Count - 1].Add(new Point(pUtm.X + p4.X, pUtm.Y + p4.Y));
         }
         // Parallel lines from left to right
-        for (var i = 0; i < index2; i++)
+        for (var i = 0; i < segmentDividerCount; i++)
         {
             // Each segment divider spans the full width of all strips.
             x = -0.5 * width;
