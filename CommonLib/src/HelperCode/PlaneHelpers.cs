@@ -44,26 +44,26 @@ namespace CommonLib.HelperCode
 		/// </summary>
 		public static double? ValueOnQuadByBilinearInterpolation(double xDistProportion, double yDistProportion, double? z1, double? z2, double? z3, double? z4)
 		{
-			double unvisualValue1() => (1 - xDistProportion) * (1 - yDistProportion);
-			double unvisualValue2() => xDistProportion * (1 - yDistProportion);
-			double unvisualValue3() => (1 - xDistProportion) * yDistProportion;
-			double unvisualValue4() => xDistProportion * yDistProportion;
+			double cornerWeight1() => (1 - xDistProportion) * (1 - yDistProportion);
+			double cornerWeight2() => xDistProportion * (1 - yDistProportion);
+			double cornerWeight3() => (1 - xDistProportion) * yDistProportion;
+			double cornerWeight4() => xDistProportion * yDistProportion;
 
-			var unvisual1 = z1 != null ? unvisualValue1() : 0;
-			var unvisual2 = z2 != null ? unvisualValue2() : 0;
-			var unvisual3 = z3 != null ? unvisualValue3() : 0;
-			var unvisual4 = z4 != null ? unvisualValue4() : 0;
+			var weight1 = z1 != null ? cornerWeight1() : 0;
+			var weight2 = z2 != null ? cornerWeight2() : 0;
+			var weight3 = z3 != null ? cornerWeight3() : 0;
+			var weight4 = z4 != null ? cornerWeight4() : 0;
 
-			var unvisual = unvisual1 + unvisual2 + unvisual3 + unvisual4;
+			var totalWeight = weight1 + weight2 + weight3 + weight4;
 
 			// This returns null when every contributing corner has zero weight or every corner is
 			// null.
-			if (unvisual <= 0) return (double?)null;
+			if (totalWeight <= 0) return (double?)null;
 
-			var retvl = ((z1 != null ? unvisual1 * z1.Value : 0)
-					  + (z2 != null ? unvisual2 * z2.Value : 0)
-					  + (z3 != null ? unvisual3 * z3.Value : 0)
-					  + (z4 != null ? unvisual4 * z4.Value : 0)) / unvisual;
+			var retvl = ((z1 != null ? weight1 * z1.Value : 0)
+					  + (z2 != null ? weight2 * z2.Value : 0)
+					  + (z3 != null ? weight3 * z3.Value : 0)
+					  + (z4 != null ? weight4 * z4.Value : 0)) / totalWeight;
 			return retvl;
 		}
 
@@ -74,19 +74,19 @@ namespace CommonLib.HelperCode
 			// the middle of the cell can have all weights at zero and return null.
 			double rWeight(double x, double y) => Math.Max(0, 1 - Math.Sqrt(x * x + y * y));
 
-			var unvisual1 = z1 != null ? rWeight(xDistProportion, yDistProportion) : 0;
-			var unvisual2 = z2 != null ? rWeight(1 - xDistProportion, yDistProportion) : 0;
-			var unvisual3 = z3 != null ? rWeight(xDistProportion, 1 - yDistProportion) : 0;
-			var unvisual4 = z4 != null ? rWeight(1 - xDistProportion, 1 - yDistProportion) : 0;
+			var weight1 = z1 != null ? rWeight(xDistProportion, yDistProportion) : 0;
+			var weight2 = z2 != null ? rWeight(1 - xDistProportion, yDistProportion) : 0;
+			var weight3 = z3 != null ? rWeight(xDistProportion, 1 - yDistProportion) : 0;
+			var weight4 = z4 != null ? rWeight(1 - xDistProportion, 1 - yDistProportion) : 0;
 
-			var unvisual = unvisual1 + unvisual2 + unvisual3 + unvisual4;
+			var totalWeight = weight1 + weight2 + weight3 + weight4;
 
-			if (unvisual <= 0) return (double?)null;
+			if (totalWeight <= 0) return (double?)null;
 
-			var retvl = ((z1 != null ? unvisual1 * z1.Value : 0)
-					  + (z2 != null ? unvisual2 * z2.Value : 0)
-					  + (z3 != null ? unvisual3 * z3.Value : 0)
-					  + (z4 != null ? unvisual4 * z4.Value : 0)) / unvisual;
+			var retvl = ((z1 != null ? weight1 * z1.Value : 0)
+					  + (z2 != null ? weight2 * z2.Value : 0)
+					  + (z3 != null ? weight3 * z3.Value : 0)
+					  + (z4 != null ? weight4 * z4.Value : 0)) / totalWeight;
 			return retvl;
 		}
 	}
