@@ -60,11 +60,10 @@ namespace CommonLib.HelperCode
 			// null.
 			if (totalWeight <= 0) return (double?)null;
 
-			var retvl = ((z1 != null ? weight1 * z1.Value : 0)
+			return ((z1 != null ? weight1 * z1.Value : 0)
 					  + (z2 != null ? weight2 * z2.Value : 0)
 					  + (z3 != null ? weight3 * z3.Value : 0)
 					  + (z4 != null ? weight4 * z4.Value : 0)) / totalWeight;
-			return retvl;
 		}
 
 		[Obsolete]
@@ -83,11 +82,10 @@ namespace CommonLib.HelperCode
 
 			if (totalWeight <= 0) return (double?)null;
 
-			var retvl = ((z1 != null ? weight1 * z1.Value : 0)
+			return ((z1 != null ? weight1 * z1.Value : 0)
 					  + (z2 != null ? weight2 * z2.Value : 0)
 					  + (z3 != null ? weight3 * z3.Value : 0)
 					  + (z4 != null ? weight4 * z4.Value : 0)) / totalWeight;
-			return retvl;
 		}
 	}
 }
