@@ -422,7 +422,7 @@ namespace CommonLib.HelperCode
 
             DegreesMinutes result = new DegreesMinutes
             {
-                Degrees = (sign * (int)degrees),
+                Degrees = (sign * degrees),
                 Minutes = degrees == 0 ? sign * minutes : minutes
             };
 
