@@ -106,7 +106,7 @@ namespace ScriptableActions
 
         public bool IdExists()
         {
-            return OBJECTS.ContainsKey((int)Id);
+            return OBJECTS.ContainsKey(Id);
         }
 
         private static bool idExists(int id)
