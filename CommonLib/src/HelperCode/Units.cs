@@ -591,11 +591,11 @@ namespace CommonLib.HelperCode
 				case VelocityUnitTypes.FeetPerSecond:
 					// Example: 1 m/s → 3.2808 ft/s, 60 m/min, 3,600 m/hr, 3.6 km/hr, or about
 					// 2.237 mph.
-					return value / 0.3048;
+					return value / FEET_TO_METERS_MULTIPLIER;
 				case VelocityUnitTypes.MetersPerMinute:
 					return value * 60;
 				case VelocityUnitTypes.FeetPerMinute:
-					return (value * 60) / 0.3048;
+					return (value * 60) / FEET_TO_METERS_MULTIPLIER;
 				case VelocityUnitTypes.MetersPerHour:
 					return value * 60 * 60;
 				case VelocityUnitTypes.KilometersPerHour:
@@ -620,13 +620,13 @@ namespace CommonLib.HelperCode
 				case VelocityUnitTypes.MetersPerSecond:
 					return value;
 				case VelocityUnitTypes.FeetPerSecond:
-					return value * 0.3048;
+					return value * FEET_TO_METERS_MULTIPLIER;
 				case VelocityUnitTypes.MetersPerMinute:
 					return value / 60;
 				case VelocityUnitTypes.FeetPerMinute:
 					// Operations run left to right: (value / 60) × 0.3048, so 60 ft/min → 0.3048
 					// m/s.
-					return value / 60 * 0.3048;
+					return value / 60 * FEET_TO_METERS_MULTIPLIER;
 				case VelocityUnitTypes.MetersPerHour:
 					return value / 60 / 60;
 				case VelocityUnitTypes.KilometersPerHour:
