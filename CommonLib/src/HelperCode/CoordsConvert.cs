@@ -580,8 +580,7 @@ namespace CommonLib.HelperCode {
         /// <returns>the UTM zone number or zero if it fails</returns>
         public static int GetUtmZone(Point llPoint) {
             // Point holds longitude in X and latitude in Y, so the arguments are swapped here.
-            int utmZone = IGetUtmZone(llPoint.Y, llPoint.X);
-            return utmZone;
+            return IGetUtmZone(llPoint.Y, llPoint.X);
         }
 
         /// <summary>
@@ -637,8 +636,7 @@ namespace CommonLib.HelperCode {
         /// <param name="longitude">longitude is ignored</param>
         /// <returns>the UTM N/S designator</returns>
         public static string GetUtmNS(double latitude, double longitude = 0) {
-            string utmNS = (latitude >= 0) ? "N" : "S";
-            return utmNS;
+            return (latitude >= 0) ? "N" : "S";
         }
 
         /// <summary>
