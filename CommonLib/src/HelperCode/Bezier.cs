@@ -72,8 +72,7 @@ namespace CommonLib.HelperCode
 			Point cd = PolyLineUtils.Interpolate(c, d, t);
 			Point abbc = PolyLineUtils.Interpolate(ab, bc, t);
 			Point bccd = PolyLineUtils.Interpolate(bc, cd, t);
-			Point result = PolyLineUtils.Interpolate(abbc, bccd, t);
-			return result;
+			return PolyLineUtils.Interpolate(abbc, bccd, t);
 		}
 
 		/// <summary>
