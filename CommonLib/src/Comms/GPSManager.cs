@@ -33,13 +33,13 @@ namespace CommonLib.Comms
         {
             var message = "$JD,ELEV";
             // The order of this array sets the order of the elevation fields in the command.
-            foreach (var ig in new [] { Implement1, Implement2, Implement3 })
+            foreach (var implement in new [] { Implement1, Implement2, Implement3 })
             {
-                if (ig.HasData)
+                if (implement.HasData)
                 {
                     // Invariant culture keeps the decimal point a '.', whatever the machine's
                     // locale.
-                    message += "," + ig.UtmPositionRaw.Z.ToString(CultureInfo.InvariantCulture);
+                    message += "," + implement.UtmPositionRaw.Z.ToString(CultureInfo.InvariantCulture);
                 }
             }
             Port.Write(message + "\r\n" + message + "\r\n" +
