@@ -434,14 +434,14 @@ namespace CommonLib.HelperCode.IO
             using (var fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 filedata = new byte[fs.Length];
-                int fb;
+                int bytesRead;
                 // The cast limits this to files under 2 GB; a bigger file overflows the cast.
                 int len = (int)fs.Length;
                 int index = 0;
-                while (len > 0 && (fb = fs.Read(filedata, index, len)) > 0)
+                while (len > 0 && (bytesRead = fs.Read(filedata, index, len)) > 0)
                 {
-                    index += fb;
-                    len -= fb;
+                    index += bytesRead;
+                    len -= bytesRead;
                 }
             }
             return filedata;
