@@ -73,7 +73,7 @@ namespace SurfaceLib.HelperCode
                 // Any units other than "FEET" are taken as metres, so the multiplier stays 1.
                 if(elevationUnits.ToUpperInvariant() == "FEET")
                 {
-                    elevationMultiplier = 0.3048;
+                    elevationMultiplier = Units.FEET_TO_METERS_MULTIPLIER;
                 }
                 double[,] directionalSlopeGrid = new double[columnCount, rowCount];
                 int currentProgress = 0;

@@ -1333,7 +1333,7 @@ namespace SurfaceLib.HelperCode
             // case-insensitively.
             if (elevationUnits.ToUpperInvariant() == "FEET")
             {
-                adjuster = 0.3048;
+                adjuster = Units.FEET_TO_METERS_MULTIPLIER;
             }
             double slope = 0;
 
