@@ -395,7 +395,7 @@ namespace SurfaceLib.HelperCode
             if (proportionAlongSegment > 1.0)
                 return nodes[1].Value;
 
-            var result = new List<double>((int)layerCount);
+            var result = new List<double>(layerCount);
             for (int l = 0; l < layerCount; l++)
                 {
                 // Linear blend along the segment. At proportion 0.25, with values 10 and 20, this
