@@ -264,8 +264,7 @@ namespace MapLib
             if (lossOfEarthData || noEarthToMove || Nirvana) return double.NaN;
             if (cutVolume != 0 && cutFillEqual) return double.PositiveInfinity;
 
-            double cutFillCompString = ((cutVolume) / (fillVolume - importUnitPixelVolume));
-            return cutFillCompString;
+            return cutVolume / (fillVolume - importUnitPixelVolume);
         }
 
         /// <summary>

@@ -240,8 +240,7 @@ namespace MapLib
 
         private double distanceSquared(Point point1, Point point2)
         {
-            double result = (point2.X - point1.X) * (point2.X - point1.X) + (point2.Y - point1.Y) * (point2.Y - point1.Y);
-            return result;
+            return (point2.X - point1.X) * (point2.X - point1.X) + (point2.Y - point1.Y) * (point2.Y - point1.Y);
         }
     }
 }

@@ -70,8 +70,7 @@ namespace MapLib
             gk(s, w, ref ce);
             
 
-            Tuple<Point, Point> result = Tuple.Create(new Point(ce.minLon, ce.minLat), new Point(ce.maxLon, ce.maxLat));
-            return result;
+            return Tuple.Create(new Point(ce.minLon, ce.minLat), new Point(ce.maxLon, ce.maxLat));
         }
 
         private struct ConvertExtents
