@@ -523,8 +523,7 @@ namespace SurfaceLib.HelperCode
                 intercept = meanY - meanX * slope;
             }
             
-            var retVal = new LinearBestFitParams(slope, intercept, double.NaN);
-            return retVal;
+            return new LinearBestFitParams(slope, intercept, double.NaN);
         }
 
         public static LinearBestFitParams GetLineOfBestFit(List<Point3D> points, Func<Point3D, double> getX)
@@ -573,8 +572,7 @@ namespace SurfaceLib.HelperCode
             }
             // MeanX here is the midpoint of the observed range, not the arithmetic mean.
             // FittedElevation measures the cross offset from this point.
-            var retVal = new LinearBestFitParams(slope, intercept, 0.5 * (minXObs + maxXObs));
-            return retVal;
+            return new LinearBestFitParams(slope, intercept, 0.5 * (minXObs + maxXObs));
         }
 
         private static LinearBestFitParams getLineOfBestFitWhenSlopeConstant(List<Point> points, double percentSlope)
