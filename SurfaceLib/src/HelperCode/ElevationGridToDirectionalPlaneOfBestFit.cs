@@ -535,13 +535,13 @@ namespace SurfaceLib.HelperCode
                     var distanceToFirstMin = Math.Floor((listOfRotatedGridPoints[i].X - minX) / stripSegmentLength) * stripSegmentLength;
                     if (!pointsByDistanceFromMinimums.ContainsKey(distanceToOrigin))
                     {
-                        var temp = new Dictionary<double, List<Tuple<uint, double>>>
+                        var stripSegments = new Dictionary<double, List<Tuple<uint, double>>>
                         {
                             {
                                 distanceToFirstMin, new List<Tuple<uint, double>>()
                             }
                         };
-                        pointsByDistanceFromMinimums.Add(distanceToOrigin, temp);
+                        pointsByDistanceFromMinimums.Add(distanceToOrigin, stripSegments);
                         numberOfKeys++;
                     }
                     else if (!pointsByDistanceFromMinimums[distanceToOrigin].ContainsKey(distanceToFirstMin))
@@ -622,13 +622,13 @@ namespace SurfaceLib.HelperCode
                         }
                         else
                         {
-                            var temp = new Dictionary<double, Tuple<PlaneParameters, double, double>>
+                            var segmentPlanes = new Dictionary<double, Tuple<PlaneParameters, double, double>>
                             {
                                 {
                                     distanceAlongStrip, ps
                                 }
                             };
-                            planeParamsByStripAndSegment.Add(stripY, temp);
+                            planeParamsByStripAndSegment.Add(stripY, segmentPlanes);
                         }
 
                         stripCount++;
@@ -650,28 +650,28 @@ namespace SurfaceLib.HelperCode
                     var distanceToOrigin = Math.Floor((listOfRotatedGridPoints[i].Y - minY) / stripWidth) * stripWidth;
                     var distanceToFirstMin = Math.Floor((listOfRotatedGridPoints[i].X - minX) / stripSegmentLength) * stripSegmentLength;
 
-                    var temp = Tuple.Create(
+                    var pointAndValue = Tuple.Create(
                         new System.Windows.Point(listOfRotatedGridPoints[i].X - minX, maxY - listOfRotatedGridPoints[i].Y),
                         grid[(int)Math.Round(listOfGridPoints[i].X / pixelSize, 0, MidpointRounding.AwayFromZero),
                             (int)Math.Round(-1 * listOfGridPoints[i].Y / pixelSize, 0, MidpointRounding.AwayFromZero)]); // Note that listOfGridPoints is by definition in cartesian coordinates, and row numbers are indexed from top to bottom, so need to change sign of Y
 
                     if (!listOfRotatedGridPointAndPixelValuesByOriginalY.ContainsKey(distanceToOrigin))
                     {
-                        var tempS1 = new Dictionary<double, List<Tuple<System.Windows.Point, double>>>
+                        var stripSegments = new Dictionary<double, List<Tuple<System.Windows.Point, double>>>
                         {
                             {
-                                distanceToFirstMin, new List<Tuple<System.Windows.Point, double>> {temp}
+                                distanceToFirstMin, new List<Tuple<System.Windows.Point, double>> {pointAndValue}
                             }
                         };
-                        listOfRotatedGridPointAndPixelValuesByOriginalY.Add(distanceToOrigin, tempS1);
+                        listOfRotatedGridPointAndPixelValuesByOriginalY.Add(distanceToOrigin, stripSegments);
                     }
                     else if (!listOfRotatedGridPointAndPixelValuesByOriginalY[distanceToOrigin].ContainsKey(distanceToFirstMin))
                     {
-                        listOfRotatedGridPointAndPixelValuesByOriginalY[distanceToOrigin].Add(distanceToFirstMin, new List<Tuple<System.Windows.Point, double>> { temp });
+                        listOfRotatedGridPointAndPixelValuesByOriginalY[distanceToOrigin].Add(distanceToFirstMin, new List<Tuple<System.Windows.Point, double>> { pointAndValue });
                     }
                     else
                     {
-                        listOfRotatedGridPointAndPixelValuesByOriginalY[distanceToOrigin][distanceToFirstMin].Add(temp);
+                        listOfRotatedGridPointAndPixelValuesByOriginalY[distanceToOrigin][distanceToFirstMin].Add(pointAndValue);
                     }
                 }
 
