@@ -81,7 +81,7 @@ namespace MapLib
             List<double> uniqueValues = new List<double>();
             if (binCountCanVary)
             {
-                var numberOfUniqueValues = new HashSet<double>();
+                var distinctValues = new HashSet<double>();
                 for (int j = 0; j < nrows; j++)
                 {
                     for (int k = 0; k < ncolumns; k++)
@@ -89,9 +89,9 @@ namespace MapLib
                         var num = grid[j, k].CompareTo(nullVal);
                         if (num != 0)
                         {
-                            if (!numberOfUniqueValues.Contains(grid[j, k]))
+                            if (!distinctValues.Contains(grid[j, k]))
                             {
-                                numberOfUniqueValues.Add(grid[j, k]);
+                                distinctValues.Add(grid[j, k]);
                             }
                         }
                     }
@@ -99,11 +99,11 @@ namespace MapLib
 
                 // Bins become the unique values only when there are no more of them than the bins
                 // requested. Otherwise equal intervals are used and numBins stays as passed in.
-                if (numberOfUniqueValues.Count <= numBins)
+                if (distinctValues.Count <= numBins)
                 {
-                    numBins = numberOfUniqueValues.Count;
+                    numBins = distinctValues.Count;
                     binsAreValues = true;
-                    uniqueValues = new List<double>(numberOfUniqueValues);
+                    uniqueValues = new List<double>(distinctValues);
                     // The unique values are sorted so that bins run in ascending value order and
                     // IndexOf returns the bin matching that order.
                     uniqueValues.Sort();
