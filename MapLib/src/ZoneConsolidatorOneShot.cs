@@ -214,7 +214,7 @@ namespace MapLib
                     if (_minimumArea < 0) _minimumArea = 0;
                     // The result is discarded; reading CutoffAreaPixelCount here only evaluates
                     // the cutoff (and, for the percent method, caches TotalArea).
-                    var temp = CutoffAreaPixelCount;
+                    _ = CutoffAreaPixelCount;
                 }
             }
         }
@@ -231,7 +231,7 @@ namespace MapLib
                 {
                     _minimumPercent = value;
                     if (_minimumPercent < 0) _minimumPercent = 0;
-                    var temp = CutoffAreaPixelCount;
+                    _ = CutoffAreaPixelCount;
                 }
             }
         }
