@@ -42,12 +42,10 @@ namespace MapLib
                 {
                     Points = copyFrom.Points.Select(p =>
                     {
-                        var c = new XYZPoint(p.ToPoint3D())
+                        return new XYZPoint(p.ToPoint3D())
                         {
                             Tag = p.Tag,
                         };
-
-                        return c;
                     }).ToObservable();
                 }
             }
