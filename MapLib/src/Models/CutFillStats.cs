@@ -114,7 +114,7 @@ namespace MapLib.Models
 
             // Without a tolerance band the Fudged fields equal the plain totals, so callers can
             // read them either way.
-            var result = new CutFillStats
+            return new CutFillStats
             {
                 Area = totalArea,
                 AreaOfCut = totalAreaOfCut,
@@ -128,7 +128,6 @@ namespace MapLib.Models
                 VolumeOfCutFudged = rangeZeroCut.HasValue ? totalVolumeOfCutFudged : totalVolumeOfCut,
                 VolumeOfFillFudged = rangeZeroCut.HasValue ? totalVolumeOfFillFudged : totalVolumeOfFill
             };
-            return result;
         }
 
         /// <summary>
