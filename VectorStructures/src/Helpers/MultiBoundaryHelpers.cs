@@ -890,12 +890,11 @@ namespace VectorStructures.Helpers
         /// <returns></returns>
         public static MultiBoundary RingListToMultiBoundary(List<List<Point>> ringList, string boundaryName = "Un-named boundary")
         {
-            MultiBoundary result = new MultiBoundary()
+            return new MultiBoundary()
             {
                 BoundaryName = boundaryName,
                 Boundaries = new List<SingleBoundary>() { SingleBoundaryHelpers.RingListToSingleBoundary(ringList, "Un-named region") }
             };
-            return result;
         }
 
         /// <summary>
