@@ -684,7 +684,7 @@ namespace SurfaceLib.HelperCode
                 Parallel.ForEach(listOfRotatedGridPointAndPixelValuesByOriginalY, kvpStrip =>
                 {
                     var distanceToOrigin = kvpStrip.Key;
-                    var tempConcurrentDic = new ConcurrentDictionary<double, StripSegmentParams>();
+                    var segmentFits = new ConcurrentDictionary<double, StripSegmentParams>();
                     foreach (var kvpStripSegment in kvpStrip.Value)
                     {
                         var distanceToFirstMin = kvpStripSegment.Key;
@@ -751,12 +751,12 @@ namespace SurfaceLib.HelperCode
                                 paramsB = new LinearBestFitParams(0, kvpStripSegment.Value[0].Item2, double.NaN);
                             // The segment spans from its key to its largest local X, which keeps
                             // gaps where cells are missing.
-                            tempConcurrentDic.TryAdd(distanceToFirstMin, new StripSegmentParams(distanceToFirstMin, kvpStripSegment.Value.Max(p => p.Item1.X), distanceToOrigin, stripWidth, paramsA, paramsB));
+                            segmentFits.TryAdd(distanceToFirstMin, new StripSegmentParams(distanceToFirstMin, kvpStripSegment.Value.Max(p => p.Item1.X), distanceToOrigin, stripWidth, paramsA, paramsB));
                         }
                         else
-                            tempConcurrentDic.TryAdd(distanceToFirstMin, new StripSegmentParams(distanceToFirstMin, kvpStripSegment.Value.Max(p => p.Item1.X), distanceToOrigin, stripWidth, new LinearBestFitParams(0, kvpStripSegment.Value[0].Item2, double.NaN), new LinearBestFitParams(0, kvpStripSegment.Value[0].Item2, double.NaN)));
+                            segmentFits.TryAdd(distanceToFirstMin, new StripSegmentParams(distanceToFirstMin, kvpStripSegment.Value.Max(p => p.Item1.X), distanceToOrigin, stripWidth, new LinearBestFitParams(0, kvpStripSegment.Value[0].Item2, double.NaN), new LinearBestFitParams(0, kvpStripSegment.Value[0].Item2, double.NaN)));
                     }
-                    bestFitParametersByStripAndSegment.TryAdd(distanceToOrigin, tempConcurrentDic);
+                    bestFitParametersByStripAndSegment.TryAdd(distanceToOrigin, segmentFits);
                 });
                 // Needs all segments fitted, because the final plane uses the segment's own points
                 // and slopes.
@@ -774,12 +774,12 @@ namespace SurfaceLib.HelperCode
                 foreach (var key in orderedStripKeys)
                 {
                     var keys = bestFitParametersByStripAndSegment[key].Keys.OrderBy(k => k).ToList();
-                    var tempDic = new Dictionary<double, List<StripSegmentParams>>(orderedStripKeys.Count);
+                    var segmentParamLists = new Dictionary<double, List<StripSegmentParams>>(orderedStripKeys.Count);
                     foreach (var kvp in keys)
                     {
-                        tempDic.Add(kvp, new List<StripSegmentParams>{bestFitParametersByStripAndSegment[key][kvp]});
+                        segmentParamLists.Add(kvp, new List<StripSegmentParams>{bestFitParametersByStripAndSegment[key][kvp]});
                     }
-                    planeStripParametersByStripAndSegment.Add(key, tempDic);
+                    planeStripParametersByStripAndSegment.Add(key, segmentParamLists);
                 }
                 worker.ReportProgress(90);
                 #endregion
