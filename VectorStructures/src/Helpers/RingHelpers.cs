@@ -125,11 +125,11 @@ namespace VectorStructures.Helpers
             }
 
             //sort
-            var test1 = boundary1.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
-            var test2 = boundary2.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
+            var sortedBoundary1 = boundary1.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
+            var sortedBoundary2 = boundary2.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
 
             //return ture if they are identical in all ways
-            return RingsArePointForPointIdentical(test1, test2);
+            return RingsArePointForPointIdentical(sortedBoundary1, sortedBoundary2);
         }
 
         /// <summary>
