@@ -99,15 +99,15 @@ namespace MapLib
         {
             var prev = start;
             var next = start.Prev;
-            bool skippa = false;
+            bool reachedLastNode = false;
 
-            // skippa is set once the walk reaches the node that was last in the ring. The loop
+            // reachedLastNode is set once the walk reaches the node that was last in the ring. The loop
             // ends when the walk wraps back to start after that.
-            while (!((prev.Next.Equals(start)) && skippa))
+            while (!((prev.Next.Equals(start)) && reachedLastNode))
             {
                 if (prev.Next == next)
                 {
-                    skippa = true;
+                    reachedLastNode = true;
                 }
 
                 if (PointInPlane.Area2(prev.val, prev.Next.val, prev.Next.Next.val) < 0)
