@@ -1718,18 +1718,18 @@ namespace MapLib
 		{
 			int xLen = grid.GetLength(0);
 			int yLen = grid.GetLength(1);
-			int selectedCountTemp = 0;
+			int cellsInRange = 0;
 			for (int y = 0; y < yLen; y++)
 			{
 				for (int x = 0; x < xLen; x++)
 				{
 					if (grid[x, y] != nullValue && grid[x, y] >= zoneMin && grid[x, y] < zoneMax)
 					{
-						selectedCountTemp++;
+						cellsInRange++;
 					}
 				}
 			}
-			return selectedCountTemp;
+			return cellsInRange;
 		}
 
 		/// <summary>
