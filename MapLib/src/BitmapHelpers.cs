@@ -640,8 +640,8 @@ namespace MapLib
                         gridLinesSpacing *= scale;
                         if (gridLinesSpacing <= 0.0)
                         {
-                            const string whatever = "Unable to draw raster due to unexpected condition";
-                            throw new InvalidOperationException(whatever);
+                            const string message = "Unable to draw raster due to unexpected condition";
+                            throw new InvalidOperationException(message);
                         }
                     }
 
