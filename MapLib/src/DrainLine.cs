@@ -778,8 +778,7 @@ namespace MapLib
 
         public (Point pointOnLine, (XYZPoint, XYZPoint) lineSegment) GetNearestPointAndSegmentOnLine(Point pointUtm)
         {
-            int dummy;
-            return GetNearestPointAndSegmentOnLine(pointUtm, out dummy);
+            return GetNearestPointAndSegmentOnLine(pointUtm, out _);
         }
         public (Point pointOnLine, (XYZPoint, XYZPoint) lineSegment) GetNearestPointAndSegmentOnLine(Point pointUtm, out int indexOfStartOfSegment)
         {
