@@ -58,16 +58,16 @@ namespace MapLib
             ce.maxLat = double.NegativeInfinity;
             ce.lat = 0;
             ce.lon = 0;
-            double n = envelope.X;
-            double w = envelope.X + envelope.Width;
-            double e = envelope.Y + envelope.Height;
-            double s = envelope.Y;
+            double west = envelope.X;
+            double east = envelope.X + envelope.Width;
+            double north = envelope.Y + envelope.Height;
+            double south = envelope.Y;
             // Only the four envelope corners are converted. Northing goes in the first argument
             // and easting in the second.
-            gk(e, n, ref ce);
-            gk(e, w, ref ce);
-            gk(s, n, ref ce);
-            gk(s, w, ref ce);
+            includeCorner(north, west, ref ce);
+            includeCorner(north, east, ref ce);
+            includeCorner(south, west, ref ce);
+            includeCorner(south, east, ref ce);
             
 
             return Tuple.Create(new Point(ce.minLon, ce.minLat), new Point(ce.maxLon, ce.maxLat));
@@ -81,9 +81,9 @@ namespace MapLib
         }
 
 
-        private static void gk(double latitude, double longitude, ref ConvertExtents ce)
+        private static void includeCorner(double northing, double easting, ref ConvertExtents ce)
         {
-            CoordsConvert.IUTM2LatLon(latitude, longitude, ce.zone, ref ce.lat, ref ce.lon);
+            CoordsConvert.IUTM2LatLon(northing, easting, ce.zone, ref ce.lat, ref ce.lon);
             if (ce.lat < ce.minLat) ce.minLat = ce.lat;
             if (ce.lat > ce.maxLat) ce.maxLat = ce.lat;
             if (ce.lon < ce.minLon) ce.minLon = ce.lon;
