@@ -138,10 +138,10 @@ namespace MapLib
                 oldValue = value;
                 if (_boundaries != null)
                 {
-                    _boundaries.CollectionChanged -= gb;
+                    _boundaries.CollectionChanged -= boundaries_CollectionChanged;
                 }
                 // The CollectionChanged handler is added only when the value really changed and is
-                // not null. The lambda is never removed by the -= gb above, so a collection set
+                // not null. The lambda is never removed by the -= boundaries_CollectionChanged above, so a collection set
                 // here more than once keeps extra handlers.
                 if (setValue(ref _boundaries, value) && oldValue != null)
                 {
@@ -153,7 +153,7 @@ namespace MapLib
             }
         }
 
-        private void gb(object sender, NotifyCollectionChangedEventArgs e2)
+        private void boundaries_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e2)
         {
             onPropertyChanged(nameof(Boundaries));
         }
@@ -208,7 +208,7 @@ namespace MapLib
                 oldValue = value;
                 if (_drains != null)
                 {
-                    _drains.CollectionChanged -= gc;
+                    _drains.CollectionChanged -= drains_CollectionChanged;
                 }
                 if (setValue(ref _drains, value) && oldValue != null)
                 {
@@ -221,7 +221,7 @@ namespace MapLib
             }
         }
 
-        private void gc(object sender, NotifyCollectionChangedEventArgs e2)
+        private void drains_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e2)
         {
             onPropertyChanged(nameof(Drains));
             onPropertyChanged(nameof(AnyDrainBattersLocked));
