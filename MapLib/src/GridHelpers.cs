@@ -27,19 +27,19 @@ namespace MapLib
 		public static Point<int> GetRowMajorOrderPoint(this int numColumns, int numRows, uint pointIndex)
 		{
 			if (pointIndex >= numColumns * numRows) { throw new Exception("GetRowMajorOrderPoint Error: Your point index is out of bounds." + Environment.NewLine + Environment.NewLine + "numColumns: " + numColumns.ToString() + Environment.NewLine + "numRows: " + numRows.ToString() + Environment.NewLine + "pointIndex: " + pointIndex.ToString()); }
-			int y = (int)Math.Floor((double)(pointIndex / (double)numColumns));
+			int y = (int)Math.Floor(pointIndex / (double)numColumns);
 			return new Point<int>((int)(pointIndex - y * numColumns), y);
 		}
 
 		public static Point<int> GetRowMajorOrderPointWithoutBoundsChecks(int numColumns, int numRows, uint pointIndex)
 		{
-			int y = (int)Math.Floor((double)(pointIndex / (double)numColumns));
+			int y = (int)Math.Floor(pointIndex / (double)numColumns);
 			return new Point<int>((int)(pointIndex - y * numColumns), y);
 		}
 		public static Point<int> GetRowMajorOrderPointWithoutBoundsChecks(int numColumns, int numRows, int pointIndex)
 		{
-			int y = (int)Math.Floor((double)(pointIndex / (double)numColumns));
-			return new Point<int>((int)(pointIndex - y * numColumns), y);
+			int y = (int)Math.Floor(pointIndex / (double)numColumns);
+			return new Point<int>(pointIndex - y * numColumns, y);
 		}
 		[Obsolete("Moved to BitArray2D.GetRowMajorOrderIndex to encourage it's use")]
 		public static uint GetRowMajorOrderIndex(int numColumns, int numRows, int columnIndex, int rowIndex)
