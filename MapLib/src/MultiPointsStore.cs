@@ -303,16 +303,16 @@ namespace MapLib
             {
                 // Throws on an empty store. Returns true as soon as any point differs in X or Y
                 // from the point before it.
-                double fistLat = Points[0].X;
-                double firstLon = Points[0].Y;
+                double previousX = Points[0].X;
+                double previousY = Points[0].Y;
                 foreach(var pt in Points)
                 {
-                    if(!(pt.X == fistLat && pt.Y == firstLon))
+                    if(!(pt.X == previousX && pt.Y == previousY))
                     {
                         return true;
                     }
-                    fistLat = pt.X;
-                    firstLon = pt.Y;
+                    previousX = pt.X;
+                    previousY = pt.Y;
                 }
                 return false;
             }
