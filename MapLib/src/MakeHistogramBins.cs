@@ -86,8 +86,8 @@ namespace MapLib
                 {
                     for (int k = 0; k < ncolumns; k++)
                     {
-                        var num = grid[j, k].CompareTo(nullVal);
-                        if (num != 0)
+                        var comparisonWithNull = grid[j, k].CompareTo(nullVal);
+                        if (comparisonWithNull != 0)
                         {
                             if (!distinctValues.Contains(grid[j, k]))
                             {
