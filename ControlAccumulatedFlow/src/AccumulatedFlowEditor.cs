@@ -328,7 +328,7 @@ namespace ControlAccumulatedFlow
 								scratchPath.Add((uint)nextPointIndex);
 								// Clearing the bit and removing the entry below stop a cell from
 								// being claimed by two paths.
-								bitArray[(int)nextPointIndex] = false;
+								bitArray[nextPointIndex] = false;
 								KeyValuePair<uint, double> elem = sortedLocations.Where(kvp => (int)kvp.Key == nextPointIndex).FirstOrDefault();
 								sortedLocations.Remove(elem);
 								index = (uint)nextPointIndex;
