@@ -293,7 +293,7 @@ namespace ControlPointsSelection
                 }
                 else
                 {
-                    ((ctrlPointsSelectButtons)dobj).SelectionStats = ((HashSet<CommonLib.HelperCode.XYZPoint>)e.NewValue).Count == 0 ? null : new DataStatistics(((HashSet<CommonLib.HelperCode.XYZPoint>)e.NewValue).Select(p => (double)p.Z));
+                    ((ctrlPointsSelectButtons)dobj).SelectionStats = ((HashSet<CommonLib.HelperCode.XYZPoint>)e.NewValue).Count == 0 ? null : new DataStatistics(((HashSet<CommonLib.HelperCode.XYZPoint>)e.NewValue).Select(p => p.Z));
                     ((ctrlPointsSelectButtons)dobj).SelectedPointsExist = ((HashSet<CommonLib.HelperCode.XYZPoint>)e.NewValue).Count > 0;
                 }
             }
@@ -840,7 +840,7 @@ namespace ControlPointsSelection
         {
             if (Points != null && Points.NumberOfPoints > 0)
             {
-                DataStatistics pointsStats = new DataStatistics(Points.Points.Select(p => (double)p.Z));
+                DataStatistics pointsStats = new DataStatistics(Points.Points.Select(p => p.Z));
                 ValuesRangeMin = pointsStats.Minimum;
                 ValuesRangeMax = pointsStats.Maximum;
             }
