@@ -287,7 +287,7 @@ namespace ControlPolylineToMarkers
                         var elevationAtPoint = layer.GetElevation(location);
                         if (elevationAtPoint.HasValue && elevationAtPoint != layer.GridLayer.NullValue)
                         {
-                            outList.Add(new XYZPoint(location.X, location.Y, (double)elevationAtPoint.Value));
+                            outList.Add(new XYZPoint(location.X, location.Y, elevationAtPoint.Value));
                             added = true;
                             break;
                         }
