@@ -73,7 +73,7 @@ namespace ControlMassFlow
         /// <summary>
         /// Default depth is 0.01, so Start works without the user entering a depth first.
         /// </summary>
-        public static readonly DependencyProperty InitialDepthToApplyProperty = DependencyProperty.Register("InitialDepthToApply", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata((double)0.01));
+        public static readonly DependencyProperty InitialDepthToApplyProperty = DependencyProperty.Register("InitialDepthToApply", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata(0.01));
         public double InitialDepthToApply
         {
             set { SetValue(InitialDepthToApplyProperty, value); }
@@ -82,7 +82,7 @@ namespace ControlMassFlow
         #endregion
 
         #region InitialDepthVolumeToApply
-        public static readonly DependencyProperty InitialVolumeToApplyProperty = DependencyProperty.Register("InitialVolumeToApply", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata((double)0.0));
+        public static readonly DependencyProperty InitialVolumeToApplyProperty = DependencyProperty.Register("InitialVolumeToApply", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata(0.0));
         public double InitialVolumeToApply
         {
             set { SetValue(InitialVolumeToApplyProperty, value); }
@@ -91,7 +91,7 @@ namespace ControlMassFlow
         #endregion
 
         #region WaterOnFieldProperty
-        public static readonly DependencyProperty WaterOnFieldProperty = DependencyProperty.Register("WaterOnField", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata((double)0.0));
+        public static readonly DependencyProperty WaterOnFieldProperty = DependencyProperty.Register("WaterOnField", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata(0.0));
         public double WaterOnField
         {
             set { SetValue(WaterOnFieldProperty, value); }
@@ -100,7 +100,7 @@ namespace ControlMassFlow
         #endregion
 
         #region WaterDrainedProperty
-        public static readonly DependencyProperty WaterDrainedProperty = DependencyProperty.Register("WaterDrained", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata((double)0.0));
+        public static readonly DependencyProperty WaterDrainedProperty = DependencyProperty.Register("WaterDrained", typeof(double), typeof(WindowMassFlowControls), new UIPropertyMetadata(0.0));
         public double WaterDrained
         {
             set { SetValue(WaterDrainedProperty, value); }
@@ -109,7 +109,7 @@ namespace ControlMassFlow
         #endregion
 
         #region Step Count
-        public static readonly DependencyProperty StepCountProperty = DependencyProperty.Register("StepCount", typeof(int), typeof(WindowMassFlowControls), new UIPropertyMetadata((int)0));
+        public static readonly DependencyProperty StepCountProperty = DependencyProperty.Register("StepCount", typeof(int), typeof(WindowMassFlowControls), new UIPropertyMetadata(0));
         public int StepCount
         {
             set { SetValue(StepCountProperty, value); }
