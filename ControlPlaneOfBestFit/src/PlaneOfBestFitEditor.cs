@@ -1509,7 +1509,7 @@ namespace ControlPlaneOfBestFit
                         // A progress value of 9999 carries only a task description, not a
                         // percentage.
                         if (progress != 9999)
-                            progressChanged?.Invoke(null, new ProgressChangedEventArgs(progress, (string)null));
+                            progressChanged?.Invoke(null, new ProgressChangedEventArgs(progress, null));
                         // Returning true tells the optimiser to stop because cancellation was
                         // requested.
                         return cancellationToken.IsCancellationRequested;
