@@ -120,8 +120,7 @@ namespace ControlAccumulatedFlow
 
 		public override Window CreateControlWindow()
 		{
-			WindowAccumulatedFlow view = new WindowAccumulatedFlow { DataContext = Layer, Owner = ParentWindow };
-			return view;
+			return new WindowAccumulatedFlow { DataContext = Layer, Owner = ParentWindow };
 		}
 
         private void createAccumulatedFlow(RasterStoreFast rasterStoreSurface)

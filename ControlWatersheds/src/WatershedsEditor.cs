@@ -287,8 +287,7 @@ namespace ControlWatersheds
         /// <returns></returns>
         public override Window CreateControlWindow()
         {
-            WindowWatersheds win = new WindowWatersheds() { DataContext = Layer, Owner = ParentWindow };
-            return win;
+            return new WindowWatersheds() { DataContext = Layer, Owner = ParentWindow };
         }
 
         public void OnClosing()
