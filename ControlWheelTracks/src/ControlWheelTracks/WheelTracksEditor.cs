@@ -479,8 +479,7 @@ namespace ControlWheelTracks
                }
             }
          });
-         var list = new List<Point<int>>(allGridPixels.Keys);
-         return list;
+         return new List<Point<int>>(allGridPixels.Keys);
       }
 
       /// <summary>
