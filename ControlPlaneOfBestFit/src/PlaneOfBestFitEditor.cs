@@ -1115,8 +1115,7 @@ namespace ControlPlaneOfBestFit
                 .Where(l => l.IsActiveOriginalSurface).ToList();
             // The editor's own design outputs are excluded so that later fits read only the
             // original terrain.
-            var answer = activeElevationLayers.Where(x => !_createdDesignSurfaces.Contains(x)).ToList();
-            return answer;
+            return activeElevationLayers.Where(x => !_createdDesignSurfaces.Contains(x)).ToList();
         }
 
         private bool isWithin(Point point, List<Point> boundary)
