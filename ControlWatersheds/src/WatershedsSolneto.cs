@@ -210,8 +210,8 @@ namespace ControlWatersheds
             int col;
             int row;
 
-            int numCols = grid.GetLength(1);
-            int numRows = grid.GetLength(0);
+            int numRows = grid.GetLength(1);
+            int numCols = grid.GetLength(0);
 
             // Starting at 0 means that when no neighbour is lower, the set holds the neighbours of
             // equal height, or is empty if all are higher.
@@ -228,14 +228,14 @@ namespace ControlWatersheds
                     col = center.X + nx;
                     row = center.Y + ny;
 
-                    if (col >= 0 && col < numRows && row >= 0 && row < numCols)
+                    if (col >= 0 && col < numCols && row >= 0 && row < numRows)
                     {
                         double neighbour = grid[col, row];
 
                         if (neighbour != nullValue)
                         {
-                            double temp = elevCenter - neighbour;
-                            if (temp > maxSlope) { maxSlope = temp; }
+                            double drop = elevCenter - neighbour;
+                            if (drop > maxSlope) { maxSlope = drop; }
                         }
                     }
                 }
@@ -252,7 +252,7 @@ namespace ControlWatersheds
                     col = center.X + nx;
                     row = center.Y + ny;
 
-                    if (col >= 0 && col < numRows && row >= 0 && row < numCols)
+                    if (col >= 0 && col < numCols && row >= 0 && row < numRows)
                     {
                         double neighbour = grid[col, row];
 
