@@ -490,7 +490,7 @@ namespace ControlWheelTracks
       {
          var result = new List<Point<int>>();
          double dist;
-         var radius2 = radius * radius;
+         var radiusSquared = radius * radius;
          var left = (centerPoint.X - radius);
          var top = (centerPoint.Y - radius);
          var right = centerPoint.X + radius;
@@ -523,7 +523,7 @@ namespace ControlWheelTracks
                var y = ymin + row * pixelWidth;
                var point = new Point(x, y);
                dist = GeoCalcs.DistanceSquared(centerPoint, point);
-               if (dist <= radius2)
+               if (dist <= radiusSquared)
                {
                   result.Add(GridHelpers.GetGridLocation(envelope, pixelWidth, point));
                }
@@ -596,8 +596,8 @@ namespace ControlWheelTracks
                for (int col = 0; col < numX + 1; col++)
                {
 
-                  var xxx = xmin + col * pixelWidth;
-                  var point = new Point(xxx, y);
+                  var cellX = xmin + col * pixelWidth;
+                  var point = new Point(cellX, y);
                   result.Add(GridHelpers.GetGridLocation(envelope, pixelWidth, point));
                }
             }
@@ -629,8 +629,8 @@ namespace ControlWheelTracks
                // loop on cells in this column of pixels
                for (int row = 0; row < numY + 1; row++)
                {
-                  var yyy = yymin + row * pixelWidth;
-                  var point = new Point(x, yyy);
+                  var cellY = yymin + row * pixelWidth;
+                  var point = new Point(x, cellY);
                   result.Add(GridHelpers.GetGridLocation(envelope, pixelWidth, point));
                }
             }
@@ -649,8 +649,8 @@ namespace ControlWheelTracks
          var gridLayer = elevations.GridLayer;
          var pixelWidth = gridLayer.PixelSize;
          var grid = gridLayer.Grid;
-         var numRows = gridLayer.Grid.GetUpperBound(0) + 1;
-         var numCols = gridLayer.Grid.GetUpperBound(1) + 1;
+         var numCols = gridLayer.Grid.GetUpperBound(0) + 1;
+         var numRows = gridLayer.Grid.GetUpperBound(1) + 1;
          var nullValue = gridLayer.NullValue;
          var envelope = gridLayer.Envelope;
          // make a copy of the surface that we can edit
@@ -662,7 +662,7 @@ namespace ControlWheelTracks
          // loop on all affected points, and change grade if it is not null
          foreach (var gridPoint in gridPoints)
          {
-            if (gridPoint.X > -1 && gridPoint.X < numRows && gridPoint.Y > -1 && gridPoint.Y < numCols)
+            if (gridPoint.X > -1 && gridPoint.X < numCols && gridPoint.Y > -1 && gridPoint.Y < numRows)
             {
                // The original grid is tested, so cells holding no data stay null instead of being
                // shifted away from nullValue.
