@@ -1481,14 +1481,14 @@ namespace ControlPlaneOfBestFit
                     source.NullValue = nullValue;
                     var baseGridStore = GilgaiBustingHelpers.GetBreachedRasterStore(source, progressChanged);
                     var baseGridGrid = baseGridStore.GetGrid();
-                    var h = baseOptimizeGrid.GetLength(0);
-                    var w = baseOptimizeGrid.GetLength(1);
-                    modelGrid = new double[h, w];
-                    for (int x = 0; x < h; x++)
+                    var columnCount = baseOptimizeGrid.GetLength(0);
+                    var rowCount = baseOptimizeGrid.GetLength(1);
+                    modelGrid = new double[columnCount, rowCount];
+                    for (int x = 0; x < columnCount; x++)
                     {
-                        for (int y = 0; y < w; y++)
+                        for (int y = 0; y < rowCount; y++)
                         {
-                            modelGrid[x, y] = SurfaceLib.HelperCode.AccumulatedFlow.GetLowestNeighborAngle(x, y, baseGridGrid, nullValue, h, w)
+                            modelGrid[x, y] = SurfaceLib.HelperCode.AccumulatedFlow.GetLowestNeighborAngle(x, y, baseGridGrid, nullValue, columnCount, rowCount)
                                 ?? nullValue;
                         }
                     }
@@ -1743,8 +1743,8 @@ namespace ControlPlaneOfBestFit
                                 }
                                 if (excavationHeight == nullValue)
                                     excavationHeight = 0;
-                                double tmp = smallPlaneSmooth(xr, yr) - baseGrid1[xr, yr];
-                                scaledCutFill[xr, yr] += excavationHeight * (tmp - scaledCutFill[xr, yr]);
+                                double smoothedCutFill = smallPlaneSmooth(xr, yr) - baseGrid1[xr, yr];
+                                scaledCutFill[xr, yr] += excavationHeight * (smoothedCutFill - scaledCutFill[xr, yr]);
                             }
                         }
                     }
@@ -2568,13 +2568,13 @@ namespace ControlPlaneOfBestFit
                 TextWrapping = TextWrapping.Wrap,
                 Text = text
             };
-            var item1 = new TabItem
+            var tabItem = new TabItem
             {
                 Header = tabHeader,
                 Content = textBox,
                 Tag = tag
             };
-            _controlWindow.tabcontrolFitInfo.Items.Add(item1);
+            _controlWindow.tabcontrolFitInfo.Items.Add(tabItem);
         }
 
         private string calculatePlaneFitInfo(PlaneFitPartInfo fitLayerInfo)
