@@ -41,9 +41,9 @@ namespace ControlWatersheds
         {
             // Throws if the queue is empty. Removing index 0 moves every remaining entry, so each
             // removal costs time in proportion to the queue length.
-            WatershedPixel temp = queue[0];
+            WatershedPixel front = queue[0];
             queue.RemoveAt(0);
-            return temp;
+            return front;
         }
 
         /// <summary>

@@ -95,8 +95,8 @@ namespace ControlWatersheds
         {
             // Equality uses position only, so two pixels at the same cell are equal whatever their
             // height or label. Passing a non-WatershedPixel throws on the cast.
-            WatershedPixel temp = (WatershedPixel)obj;
-            return X == temp.X && Y == temp.Y;
+            WatershedPixel other = (WatershedPixel)obj;
+            return X == other.X && Y == other.Y;
         }
 
         public override int GetHashCode()
@@ -111,10 +111,10 @@ namespace ControlWatersheds
             {
                 throw new ArgumentException("Object is not a WatershedPixel", "obj");
             }
-            WatershedPixel temp = (WatershedPixel)obj;
+            WatershedPixel other = (WatershedPixel)obj;
             // Orders pixels by height only, which is what Array.Sort uses to build the immersion
             // levels.
-            return Height.CompareTo(temp.Height);
+            return Height.CompareTo(other.Height);
         }
         #endregion
     }
