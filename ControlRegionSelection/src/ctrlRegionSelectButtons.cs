@@ -1036,11 +1036,11 @@ namespace ControlRegionSelection
 
             // Snapping targets the first active layer, even if it is temporary. No active layer
             // leaves the previous snap target in place.
-            var w = ElevationLayers.Where(l => l.IsActive).FirstOrDefault();
+            var activeLayer = ElevationLayers.Where(l => l.IsActive).FirstOrDefault();
 
-            if (w != null)
+            if (activeLayer != null)
             {
-                MapControl.RasterToSnapTo = w.MapperId;
+                MapControl.RasterToSnapTo = activeLayer.MapperId;
             }
         }
 
