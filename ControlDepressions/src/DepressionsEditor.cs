@@ -87,7 +87,7 @@ namespace ControlDepressions
             {
                 // Depth is stored as a positive number and cells that are not ponded become null,
                 // not zero.
-                createDepressions2(_sourceRasterStore, false, false, data.FilterDepressions, data.MinDepressionsDepth);
+                createDepressions(_sourceRasterStore, false, false, data.FilterDepressions, data.MinDepressionsDepth);
 
             }
         }
@@ -151,7 +151,7 @@ namespace ControlDepressions
         /// spreads from the lowest open elevation inward, so each interior cell ends up at the
         /// lowest spill height it can drain over. Depth is that spill height minus the ground.
         /// </summary>
-        private void createDepressions2(RasterStore rasterStoreSurface, bool calculateDepressionsAsNegative, bool calculateNonDepressionsAsZero, bool limitDepressions, double minimumDepressionDepth)
+        private void createDepressions(RasterStore rasterStoreSurface, bool calculateDepressionsAsNegative, bool calculateNonDepressionsAsZero, bool limitDepressions, double minimumDepressionDepth)
         {
             var data = Layer as DepressionsData;
 
