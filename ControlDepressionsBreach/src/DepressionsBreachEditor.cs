@@ -334,22 +334,22 @@ namespace ControlDepressionsBreach
                                         // interpolate the breach path so that its values go
                                         // between the starting value (highest first point) 
                                         // and the end value (lowest last point).
-                                        var start2 = grid[breachPath[0].X, breachPath[0].Y];
-                                        var end2 = grid[breachPath[breachPath.Count - 1].X, breachPath[breachPath.Count - 1].Y];
+                                        var startValue = grid[breachPath[0].X, breachPath[0].Y];
+                                        var endValue = grid[breachPath[breachPath.Count - 1].X, breachPath[breachPath.Count - 1].Y];
                                         // This guarantees a strictly falling profile. If the exit
                                         // is not lower, it is set 0.01 below the start.
-                                        if (end2 >= start2)
+                                        if (endValue >= startValue)
                                         {
-                                            end2 = start2 - 0.01;
+                                            endValue = startValue - 0.01;
                                         }
 
                                         // Spreads the drop evenly along the path. For example,
-                                        // with start2=10, end2=7 and 4 points, the increment is 1
+                                        // with startValue=10, endValue=7 and 4 points, the increment is 1
                                         // and the cells become 9, 8 and 7. A single-point path
                                         // divides by zero, giving infinity, but the loop body then
                                         // never runs.
-                                        var increment = (start2 - end2) / (breachPath.Count - 1);
-                                        var prevValue = start2;
+                                        var increment = (startValue - endValue) / (breachPath.Count - 1);
+                                        var prevValue = startValue;
                                         foreach (var point in breachPath.Skip(1))
                                         {
                                             prevValue -= increment;
