@@ -1201,8 +1201,8 @@ namespace ControlWarpSurface
             _partSurfaceDiffLayer.SurfaceType = SurfaceType.DifferenceSurface;
             _partSurfaceDiffLayer.DisplayName = "Cut/Fill Surface";
 
-            var layerPart2 = Tuple.Create(_partSurfaceDiffLayer, (ElevationLayerVariables)null, 0, false, (SerializableGridLayer)null);
-            LayerAddDesignElevation.Execute(layerPart2, MapControl);	
+            var layerPart = Tuple.Create(_partSurfaceDiffLayer, (ElevationLayerVariables)null, 0, false, (SerializableGridLayer)null);
+            LayerAddDesignElevation.Execute(layerPart, MapControl);	
         }
 
         public void DeleteCutFillSurface()
