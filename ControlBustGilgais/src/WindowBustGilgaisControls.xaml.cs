@@ -143,14 +143,14 @@ namespace ControlBustGilgais
                         DataContext = _data
                     };
 
-            var d = _data!.SlopeRateUpperDistanceMeters;
-            var a = _data!.SlopeRateUpperDeflection;
+            var savedDistance = _data!.SlopeRateUpperDistanceMeters;
+            var savedDeflection = _data!.SlopeRateUpperDeflection;
 
             // Bumping and restoring the distance raises two change notifications, so anything
             // bound to it recomputes before the dialog opens even though the value ends where it
             // began.
             _data.SlopeRateUpperDistanceMeters += 1; // trigger
-            _data.SlopeRateUpperDistanceMeters = d;
+            _data.SlopeRateUpperDistanceMeters = savedDistance;
 
             // ReSharper disable once AssignNullToNotNullAttribute
             var r = w.ShowDialog();
@@ -158,8 +158,8 @@ namespace ControlBustGilgais
             // deflection captured before it opened.
             if (r != true)
             {
-                _data.SlopeRateUpperDistanceMeters = d;
-                _data.SlopeRateUpperDeflection = a;
+                _data.SlopeRateUpperDistanceMeters = savedDistance;
+                _data.SlopeRateUpperDeflection = savedDeflection;
             }
         }
     }
