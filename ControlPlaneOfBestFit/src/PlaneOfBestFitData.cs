@@ -303,10 +303,8 @@ namespace ControlPlaneOfBestFit
                 var directionDegree = SlopeIndicatorMode == SlopeIndicatorMode.Manual
                     ? 90.0 - _manualSlopeAngle : 90.0 - _fitPlaneSlopeAngle;
 
-                var retVal = Utility.RotatePointDeg(_basePointUtm, _referenceLineLength,
+                return Utility.RotatePointDeg(_basePointUtm, _referenceLineLength,
                     directionDegree);
-
-                return retVal;
             }
         }
 
