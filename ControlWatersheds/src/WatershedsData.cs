@@ -205,10 +205,8 @@ namespace ControlWatersheds
         /// </summary>
         public List<ElevationLayerVariables> GetActiveRealSurfaces()
         {
-            var rs = ProjVars.ElevationLayers.Cast<ElevationLayerVariables>()
+            return ProjVars.ElevationLayers.Cast<ElevationLayerVariables>()
                 .Where(l => l.IsActiveRealSurface).ToList();
-
-            return rs;
         }
 
 

@@ -170,11 +170,9 @@ namespace ControlWettingFront
         public List<ElevationLayerVariables> GetActiveRealSurfaces()
         {
             // Throws if ProjVars has not been assigned.
-            List<ElevationLayerVariables> surfaces = ProjVars.ElevationLayers
+            return ProjVars.ElevationLayers
                 .Cast<ElevationLayerVariables>()
                 .Where(l => l.IsActiveRealSurface).ToList();
-
-            return surfaces;
         }
 
         #endregion
