@@ -210,9 +210,8 @@ namespace ControlRegionBlending
                 
             var buffer = new SmoothingKernel(raster.CellWidth, 0, kernelSizeInMeters, kernelSizeInMeters);
 
-            var result = PlanarSmoothing.KillSlopes(raster.Grid, raster.NullValue, raster.CellWidth, buffer,
+            return PlanarSmoothing.KillSlopes(raster.Grid, raster.NullValue, raster.CellWidth, buffer,
                 maxSlopePerCent, 1000, dist, progressUpdater, token);
-            return result;
         }
 
         public bool HasChanges
