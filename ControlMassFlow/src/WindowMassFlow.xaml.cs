@@ -566,11 +566,11 @@ namespace ControlMassFlow
 				// hold water also receive the extra applied depth, so flat or sloping ground
 				// starts dry.
 				WaterGrid = GridHelpers.SubtractGrids(rasterStoreWithDepressions.GetGrid(), ElevationGrid, rasterStoreNullValue);
-				int rows = WaterGrid.GetLength(0);
-				int cols = WaterGrid.GetLength(1);
-				Parallel.For(0, rows, x =>
+				int cols = WaterGrid.GetLength(0);
+				int rows = WaterGrid.GetLength(1);
+				Parallel.For(0, cols, x =>
 				{
-					for (int y = 0; y < cols; y++)
+					for (int y = 0; y < rows; y++)
 					{
 						if ((WaterGrid[x, y] != rasterStoreNullValue) && (WaterGrid[x, y] != 0.0d))
 							WaterGrid[x, y] += initialDepthToApply;
@@ -608,8 +608,8 @@ namespace ControlMassFlow
 
 		private List<Point<int>> getListOfNonNullPixels()
 		{
-			int rows = ElevationGrid.GetLength(0);
-			int cols = ElevationGrid.GetLength(1);
+			int cols = ElevationGrid.GetLength(0);
+			int rows = ElevationGrid.GetLength(1);
 
 			List<Point<int>> listOfPixels = new List<Point<int>>();
 
@@ -618,9 +618,9 @@ namespace ControlMassFlow
 
 			// Only interior cells are listed, one cell in from each side, because every listed
 			// cell is read together with all 8 of its neighbours.
-			for (int x = 1; x < rows - 1; x++)
+			for (int x = 1; x < cols - 1; x++)
 			{
-				for (int y = 1; y < cols - 1; y++)
+				for (int y = 1; y < rows - 1; y++)
 				{
 					if (WaterGrid[x, y] != rasterStoreNullValue)
 						listOfPixels.Add(new Point<int>(x, y));
@@ -700,8 +700,8 @@ namespace ControlMassFlow
 		/// </summary>
 		private double[,] advanceOneStep(double[,] waterGrid, double[,] elevationGrid, double nullValue)
 		{
-			int rows = elevationGrid.GetLength(0);
-			int cols = elevationGrid.GetLength(1);
+			int cols = elevationGrid.GetLength(0);
+			int rows = elevationGrid.GetLength(1);
 
 			int processorCount = Environment.ProcessorCount;
 
@@ -711,15 +711,15 @@ namespace ControlMassFlow
 			var rangePartitioner = Partitioner.Create(0, _listOfPixels.Count, (_listOfPixels.Count / processorCount));
 
 			// First set the sides of the water grid to 0.0
-			for (int x = 0; x < rows; x++)
+			for (int x = 0; x < cols; x++)
 			{
 				waterGrid[x, 0] = 0.0d;
-				waterGrid[x, cols - 1] = 0.0d;
+				waterGrid[x, rows - 1] = 0.0d;
 			}
-			for (int y = 0; y < cols; y++)
+			for (int y = 0; y < rows; y++)
 			{
 				waterGrid[0, y] = 0.0d;
-				waterGrid[rows-1, y] = 0.0d;
+				waterGrid[cols-1, y] = 0.0d;
 			}
 
 			Parallel.ForEach(rangePartitioner, (chunkRange, loopState) =>
@@ -977,11 +977,11 @@ namespace ControlMassFlow
 			bw.DoWork += (sender, doWorkArgs) =>
 			{
 				// First decrement all the water variables by a little to account for evaporation
-				int rows = waterGrid.GetLength(0);
-				int cols = waterGrid.GetLength(1);
-				Parallel.For(0, rows, x =>
+				int cols = waterGrid.GetLength(0);
+				int rows = waterGrid.GetLength(1);
+				Parallel.For(0, cols, x =>
 				{
-					for (int y = 0; y < cols; y++)
+					for (int y = 0; y < rows; y++)
 					{
 						var waterDepth = waterGrid[x, y];
 						if (waterDepth != rasterStoreNullValue)
