@@ -234,7 +234,7 @@ namespace ControlMassFlow
 			}
 		}
 		public static readonly DependencyProperty ShowCoordsAsUtmProperty =
-			DependencyProperty.Register("ShowCoordsAsUtm", typeof(bool), typeof(WindowMassFlow), new UIPropertyMetadata((bool)(false)));
+			DependencyProperty.Register("ShowCoordsAsUtm", typeof(bool), typeof(WindowMassFlow), new UIPropertyMetadata(false));
 
 		public bool DepressionsOnly
 		{
@@ -245,7 +245,7 @@ namespace ControlMassFlow
 			}
 		}
 		public static readonly DependencyProperty DepressionsOnlyProperty =
-			DependencyProperty.Register("DepressionsOnly", typeof(bool), typeof(WindowMassFlow), new FrameworkPropertyMetadata((bool)(false), OnDepressionsOnlyPropertyChanged));
+			DependencyProperty.Register("DepressionsOnly", typeof(bool), typeof(WindowMassFlow), new FrameworkPropertyMetadata(false, OnDepressionsOnlyPropertyChanged));
 		/// <summary>
 		/// Switching between depressions-only and uniform depth rebuilds the starting water right
 		/// away.
@@ -458,7 +458,7 @@ namespace ControlMassFlow
 			set { SetValue(Show3dMapProperty, value); }
 		}
 		public static readonly DependencyProperty Show3dMapProperty =
-			DependencyProperty.Register("Show3dMap", typeof(bool), typeof(WindowMassFlow), new FrameworkPropertyMetadata((bool)(true), Show3dMapChanged));
+			DependencyProperty.Register("Show3dMap", typeof(bool), typeof(WindowMassFlow), new FrameworkPropertyMetadata(true, Show3dMapChanged));
 		public static void Show3dMapChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			(((WindowMassFlow)d)).show3dMapChanged();
