@@ -34,13 +34,13 @@ namespace CommonLib.Comms.GPSModels {
 		/// </summary>
 		private double _positionCacheDistance = .1; //meters
 		private Point3D _positionAnchor = new Point3D(0, 0, 0);
-		private List<Point3D> _positionCache2 = new List<Point3D>();
+		private List<Point3D> _positionCache = new List<Point3D>();
 		/// <summary>
-		/// Running sums of the cached X and Y values, kept in step with _positionCache2 so the
+		/// Running sums of the cached X and Y values, kept in step with _positionCache so the
 		/// average needs no loop over the list.
 		/// </summary>
-		private double _positionCache2XSum = 0;
-		private double _positionCache2YSum = 0;
+		private double _positionCacheXSum = 0;
+		private double _positionCacheYSum = 0;
 		private List<Vector3D> _positionDeltas = new List<Vector3D>();
 		private TravelDirections _travelDirection = TravelDirections.Forward;
 		#endregion
@@ -97,9 +97,9 @@ namespace CommonLib.Comms.GPSModels {
 		/// </summary>
 		public void ClearPositionCaches() {
 			_positionDeltas.Clear();
-			_positionCache2.Clear();
-			_positionCache2XSum = 0;
-			_positionCache2YSum = 0;
+			_positionCache.Clear();
+			_positionCacheXSum = 0;
+			_positionCacheYSum = 0;
 			_positionAnchored = false;
 		}
 
@@ -129,16 +129,16 @@ namespace CommonLib.Comms.GPSModels {
 				_positionAnchored = true;
 			}
 
-			_positionCache2XSum += newRawPosition.X;
-			_positionCache2YSum += newRawPosition.Y;
-			_positionCache2.Add(newRawPosition);
+			_positionCacheXSum += newRawPosition.X;
+			_positionCacheYSum += newRawPosition.Y;
+			_positionCache.Add(newRawPosition);
 			// Until the cache is full no heading is produced; with a size of 8 the eighth position
 			// is the first one tested.
-			if (_positionCache2.Count >= _positionCacheSize) {
+			if (_positionCache.Count >= _positionCacheSize) {
 				// Dividing by the fixed size is valid only because the sums cover exactly
 				// _positionCacheSize entries at this point.
-				double AvgX = _positionCache2XSum / (double)_positionCacheSize;
-				double AvgY = _positionCache2YSum / (double)_positionCacheSize;
+				double AvgX = _positionCacheXSum / (double)_positionCacheSize;
+				double AvgY = _positionCacheYSum / (double)_positionCacheSize;
 
 				double dx = AvgX - _positionAnchor.X;
 				double dy = AvgY - _positionAnchor.Y;
@@ -156,12 +156,12 @@ namespace CommonLib.Comms.GPSModels {
 				}
 
 				// Remove the oldest value from the cache
-				Point3D removedValue = _positionCache2[0];
+				Point3D removedValue = _positionCache[0];
 				// Subtracting the oldest entry keeps the sums matched to the list, so the next
 				// call again averages the latest _positionCacheSize points.
-				_positionCache2XSum -= removedValue.X;
-				_positionCache2YSum -= removedValue.Y;
-				_positionCache2.RemoveAt(0);
+				_positionCacheXSum -= removedValue.X;
+				_positionCacheYSum -= removedValue.Y;
+				_positionCache.RemoveAt(0);
 			}
 
 			return gotNewHeading;
