@@ -149,8 +149,8 @@ namespace ControlGradeDesign
             int columns = (int) (Extent.Width / cellWidth) + 1;
             int rows = (int) (Extent.Height / cellHeight) + 1;
 
-            double minX1 = (double) XY0.X - cellWidth / 2;
-            double minY1 = (double) XY0.Y - cellHeight / 2;
+            double minX1 = XY0.X - cellWidth / 2;
+            double minY1 = XY0.Y - cellHeight / 2;
 
             var rasterStore = new RasterStoreFast();
             rasterStore.Envelope = new Rect(minX1, minY1, cellWidth * columns, cellHeight * rows);

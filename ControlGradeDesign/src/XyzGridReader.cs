@@ -131,8 +131,8 @@ namespace ControlGradeDesign
             // Read's even-spacing check is what makes the indices fit.
             double[,] grid = GridHelpers.InitializeGridWithValue(Columns, Rows, rasterStore.NullValue);
 
-            double minX1 = (double) XY0.X - CellWidth / 2;
-            double minY1 = (double) XY0.Y - CellHeight / 2;
+            double minX1 = XY0.X - CellWidth / 2;
+            double minY1 = XY0.Y - CellHeight / 2;
 
             double x, y, z;
             int col, row;
