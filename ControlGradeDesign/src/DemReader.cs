@@ -382,8 +382,7 @@ namespace ControlGradeDesign
         }
         public static string ParseString(char[] buffer, int start, int end)
         {
-            string test = (new string(buffer, start, end - start + 1)).Trim();
-            return test;
+            return (new string(buffer, start, end - start + 1)).Trim();
         }
 
         public static int ParseInt(char[] buffer, int start, int end)
