@@ -571,8 +571,7 @@ namespace ControlGradeDesign {
 				// as height, as the size calculation in LoadLayers does. Returns null when no
 				// bitmap overlay covers the grid, and callers then fall back to the elevation
 				// bitmap.
-				var resultingBitmap = OverlayBitmaps(gridRows, gridCols, gridExtent, coveringBitmaps);
-				return resultingBitmap;
+				return OverlayBitmaps(gridRows, gridCols, gridExtent, coveringBitmaps);
 			}
 
 			return null;
