@@ -87,7 +87,7 @@ namespace ControlGradeDesign {
 				}
 			}
 
-			var d = new List<Grid3dMulti>();
+			var grids = new List<Grid3dMulti>();
 			// The smallest suggested Z scale among the grids is used, so the surface with the
 			// greatest relief fixes the exaggeration for the whole scene.
 			this._zScale = double.MaxValue;
@@ -129,7 +129,7 @@ namespace ControlGradeDesign {
 					if (zScale < this._zScale) {
 						this._zScale = zScale;
 					}
-					d.Add(g3d);
+					grids.Add(g3d);
 					this._sceneElevationLayers.Add(elevationLayer);
 					// Remove then assign, so a reloaded layer maps to its newest grid.
 					// _sceneElevationLayers is appended without a check, so calling this again
@@ -140,7 +140,7 @@ namespace ControlGradeDesign {
 			}
 
 			this.ctrl3d.SceneOrigin = this._gridsOrigin;
-			this.ctrl3d.AddGrids(d);
+			this.ctrl3d.AddGrids(grids);
 			// Only a first load sets the camera Z scale and records it for Reset View. With
 			// initialize false, the user's current scale is kept.
 			if (initialize) {
@@ -286,14 +286,14 @@ namespace ControlGradeDesign {
 			if (sourceLayer is ElevationLayerVariables layerEv) {
 				// include elevation bitmaps as overlays
 				var extent = layerEv.GridLayer.Envelope.ToExtent3d();
-				var b = layerEv.ElevationBitmap;
+				var elevationBitmap = layerEv.ElevationBitmap;
 				TextureInfo textureInfo = null;
 				// Dropping the same layer again refreshes its existing entry instead of adding
 				// another, and subscribes only once. An overlay that covers no surface is removed
 				// again. Its PropertyChanged subscription stays in place.
 				foreach (TextureInfo tInfo in this._overlays) {
 					if (tInfo.Source == layerEv) {
-						tInfo.Bitmap = b;
+						tInfo.Bitmap = elevationBitmap;
 						tInfo.Extent = extent;
                         tInfo.Opacity = layerEv.Opacity / 100;
                         textureInfo = tInfo;
@@ -302,7 +302,7 @@ namespace ControlGradeDesign {
 				}
 				if (textureInfo == null) {
 					textureInfo = new TextureInfo {
-						Bitmap = b,
+						Bitmap = elevationBitmap,
 						Extent = extent,
 						Source = layerEv,
                         Opacity = layerEv.Opacity / 100
