@@ -952,9 +952,9 @@ namespace ControlGradeDesign
             var fwCount = 1;
             var section_lines = new List<field_levelSurveySection_line>();
             var designs = new List<field_levelAutoslope_design>();
-            foreach (var linework3 in linework)
+            foreach (var layer in linework)
             {
-                foreach (var path in linework3.ExportAsLinework())
+                foreach (var path in layer.ExportAsLinework())
                 {
                     var section_line_name = path.Label;
                     var section = new field_levelSurveySection_line() {name = section_line_name};
