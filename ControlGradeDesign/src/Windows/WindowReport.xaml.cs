@@ -157,11 +157,11 @@ namespace ControlGradeDesign.Windows
                         }
 
                         // MEMO : AggregateExceptionに含まれる最初のExceptionを利用します。StackTraceは詳細な情報が表示できないので、トレースしません。
-                        var exception1 = exception as AggregateException;
+                        var aggregateException = exception as AggregateException;
 
-                        if (exception1?.InnerException != null)
+                        if (aggregateException?.InnerException != null)
                         {
-                            exception = exception1.InnerException;
+                            exception = aggregateException.InnerException;
                         }
 
                         var retryCount = 0;
