@@ -65,13 +65,13 @@ namespace ControlGradeDesign
         public override List<LayerVariables> GetElevations(string path, ProjectionInfo projection, int targetUtmZone = -1, string targetUtmNs = null, ProgressChangedEventHandler progressCallback = null,
             double pixelSize = 2.0)
         {
-            var a = Read(path, projection, pixelSize);
+            var grid = Read(path, projection, pixelSize);
 
             CellWidth = pixelSize;
             CellHeight = pixelSize;
 
             RasterStore rasterStore = new RasterStore() { Envelope = Extent };
-            rasterStore.SetGrid(a);
+            rasterStore.SetGrid(grid);
             rasterStore.UTMZone = _utmZone;
             rasterStore.UTMNS = _utmZoneNs;
             var resamplStore = rasterStore;
