@@ -714,9 +714,9 @@ namespace ControlGradeDesign.Windows
             List<SerializableGridLayer> originals = ExportLayers.Select((lv) => (lv as ElevationLayerVariables)?.GridLayer).ToList();
             ProgressChangedEventHandler updater = BusyStatus.ProgressChangedEventHandler;
 
-            (var temp, double errorDirtPerArea) = await Task.Run(() => SimplifyTheMeshes(_completeMeshes, originals, quality, _meshOffset, true, updater, canceller));
+            (var simplifiedMeshes, double errorDirtPerArea) = await Task.Run(() => SimplifyTheMeshes(_completeMeshes, originals, quality, _meshOffset, true, updater, canceller));
 
-            SimplifiedMeshes = temp;
+            SimplifiedMeshes = simplifiedMeshes;
             ErrorDirtPerAreaChosenUnits = errorDirtPerArea;
         }
 
