@@ -885,12 +885,12 @@ namespace ControlGradeDesign
             }
             else
             {
-                var g = _potentialNodeInfo.Layer;
+                var layer = _potentialNodeInfo.Layer;
                 // The layer opacity is stored as a percentage, for example 80 becomes 0.8. With no
                 // layer resolved yet the node stays invisible.
-                var o = g != null ? g.Opacity / 100 : 0;
+                var opacity = layer != null ? layer.Opacity / 100 : 0;
 
-                MapControl.SetLayerOpacity(MapperLayerPotentialNode, o);
+                MapControl.SetLayerOpacity(MapperLayerPotentialNode, opacity);
             }
         }
 
