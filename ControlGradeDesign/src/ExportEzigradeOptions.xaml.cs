@@ -94,9 +94,9 @@ namespace ControlGradeDesign
 
         void populateMeshFrom(RasterStoreFast toExport)
         {
-            var temp = MeshHelpers.ToMesh(toExport);
-            _completeMesh = temp.Item1;
-            MeshOffset = temp.Item2;
+            var meshAndOffset = MeshHelpers.ToMesh(toExport);
+            _completeMesh = meshAndOffset.Item1;
+            MeshOffset = meshAndOffset.Item2;
         }
 
         /// <summary>
