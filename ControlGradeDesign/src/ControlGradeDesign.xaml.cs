@@ -1286,14 +1286,14 @@ namespace ControlGradeDesign
                 // in the VLR list. If the order is reversed, the doubles are dropped.
                 if (record_id == 34736 && lasGeoKeys != null)
                 {
-                    var temp = vlr.data;
+                    var payload = vlr.data;
                     // The payload is packed 8-byte doubles. Integer division drops any trailing
                     // partial value, so a 20-byte payload yields 2 doubles.
-                    var theArray = new double[temp.Length / 8];
+                    var theArray = new double[payload.Length / 8];
 
                     for (var i = 0; i < theArray.Length; i++)
                     {
-                        theArray[i] = BitConverter.ToDouble(temp, i * 8);
+                        theArray[i] = BitConverter.ToDouble(payload, i * 8);
                     }
 
                     lasGeoKeys.GeoDoubleParamsTag = theArray;
