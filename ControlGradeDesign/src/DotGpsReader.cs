@@ -174,7 +174,7 @@ namespace ControlGradeDesign
 
             // Scale from file units to metres: 0.3048 for feet, 0.25 when metric. For example, x =
             // 40 imperial gives a 12.192 m offset.
-            var conversion = gpsFile.Field.IsMetric ? 0.25 : 0.3048;
+            var conversion = gpsFile.Field.IsMetric ? 0.25 : Units.FEET_TO_METERS_MULTIPLIER;
             var rotationDegrees = gpsFile.Field.NorthDegrees;
             // Each point is offset from the master bench by scaled x and y, rotated by the field
             // north angle, then projected into the design grid zone.

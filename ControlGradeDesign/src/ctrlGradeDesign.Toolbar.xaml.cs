@@ -95,7 +95,7 @@ namespace ControlGradeDesign
 				{
 					// Scales elevations from feet to metres at 0.3048 m per foot, so a 100 ft
 					// surface becomes 30.48 m.
-					elevationLayer.ScaleElevations(0.3048);
+					elevationLayer.ScaleElevations(Units.FEET_TO_METERS_MULTIPLIER);
 					// The units are relabelled after scaling, so any later pass over this layer
 					// sees METERS and does not scale it a second time.
 					elevationLayer.DataUnits = "METERS";
