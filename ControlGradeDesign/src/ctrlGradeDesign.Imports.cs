@@ -609,7 +609,7 @@ namespace ControlGradeDesign
 
             if (File.Exists(filenames[0]))
             {
-                var zzz = new List<Tuple<string, PointsStore, RasterStore>>();
+                var pointSets = new List<Tuple<string, PointsStore, RasterStore>>();
 
                 foreach (var filename in filenames)
                 {
@@ -630,7 +630,7 @@ namespace ControlGradeDesign
                                 // named as filename, "_" and the surface tag.
                                 foreach (var points in surface)
                                 {
-                                    zzz.Add(Tuple.Create(filename + "_" + points.Tag, points, (RasterStore)null));
+                                    pointSets.Add(Tuple.Create(filename + "_" + points.Tag, points, (RasterStore)null));
                                 }
                             }
                             else
@@ -647,9 +647,9 @@ namespace ControlGradeDesign
                     }
                 }
                 // The picker opens only if at least one file produced points.
-                if (zzz.Count > 0)
+                if (pointSets.Count > 0)
                 {
-                    var frmSurf = new WindowSurfaceElevationPoints(zzz, IsInPreviewMode);
+                    var frmSurf = new WindowSurfaceElevationPoints(pointSets, IsInPreviewMode);
                     frmSurf.ImportSurfaceEvent += windowSurfaceFromPoints_ImportSurfaceEvent;
                     frmSurf.Owner = Window.GetWindow(this);
                     // The picker is given a UTM zone only when the project already has one (zone >
@@ -678,7 +678,7 @@ namespace ControlGradeDesign
 
             if (File.Exists(filenames[0]))
             {
-                var zzz = new List<Tuple<string, PointsStore, RasterStore>>();
+                var pointSets = new List<Tuple<string, PointsStore, RasterStore>>();
 
                 foreach (var filename in filenames)
                 {
@@ -695,7 +695,7 @@ namespace ControlGradeDesign
                                     continue;
                                 }
 
-                                zzz.Add(Tuple.Create(filename, TrimbleMultiplaneHelpers.GetPointStoreFromMultiplanePoints(points), (RasterStore)null));
+                                pointSets.Add(Tuple.Create(filename, TrimbleMultiplaneHelpers.GetPointStoreFromMultiplanePoints(points), (RasterStore)null));
                             }
                             else
                             {
@@ -710,9 +710,9 @@ namespace ControlGradeDesign
                         }
                     }
                 }
-                if (zzz.Count > 0)
+                if (pointSets.Count > 0)
                 {
-                    var frmSurf = new WindowSurfaceElevationPoints(zzz, IsInPreviewMode);
+                    var frmSurf = new WindowSurfaceElevationPoints(pointSets, IsInPreviewMode);
                     frmSurf.ImportSurfaceEvent += windowSurfaceFromPoints_ImportSurfaceEvent;
                     frmSurf.Owner = Window.GetWindow(this);
                     // The shift-lines section is hidden for Multiplane imports only.
@@ -741,7 +741,7 @@ namespace ControlGradeDesign
 
             if (File.Exists(filenames[0]))
             {
-                var zzz = new List<Tuple<string, PointsStore, RasterStore>>();
+                var pointSets = new List<Tuple<string, PointsStore, RasterStore>>();
 
                 foreach (var filename in filenames)
                 {
@@ -760,7 +760,7 @@ namespace ControlGradeDesign
                                 if (minePoints.Count > 0)
                                 {
                                     hasMinePoints = true;
-                                    zzz.Add(Tuple.Create(filename, TrimbleFieldLevelXmlHelpers.GetPointStoreFromFieldLevelXmlPoints(minePoints), (RasterStore)null));
+                                    pointSets.Add(Tuple.Create(filename, TrimbleFieldLevelXmlHelpers.GetPointStoreFromFieldLevelXmlPoints(minePoints), (RasterStore)null));
                                 }
                             }
                             else
@@ -781,7 +781,7 @@ namespace ControlGradeDesign
                                     }
 
                                     hasMinePoints = true;
-                                    zzz.Add(Tuple.Create($"{filename} (Line: {line.Name})", TrimbleFieldLevelXmlHelpers.GetPointStoreFromFieldLevelXmlPoints(line.Line), (RasterStore)null));
+                                    pointSets.Add(Tuple.Create($"{filename} (Line: {line.Name})", TrimbleFieldLevelXmlHelpers.GetPointStoreFromFieldLevelXmlPoints(line.Line), (RasterStore)null));
                                 }
                             }
                             else
@@ -804,9 +804,9 @@ namespace ControlGradeDesign
                     }
                 }
 
-                if (zzz.Count > 0)
+                if (pointSets.Count > 0)
                 {
-                    var frmSurf = new WindowSurfaceElevationPoints(zzz, IsInPreviewMode);
+                    var frmSurf = new WindowSurfaceElevationPoints(pointSets, IsInPreviewMode);
                     frmSurf.ImportSurfaceEvent += windowSurfaceFromPoints_ImportSurfaceEvent;
                     frmSurf.Owner = Window.GetWindow(this);
                     if (ProjVars.UtmZone > 0)
@@ -833,7 +833,7 @@ namespace ControlGradeDesign
 
             if (File.Exists(filenames[0]))
             {
-                var zzz = new List<Tuple<string, PointsStore, RasterStore>>();
+                var pointSets = new List<Tuple<string, PointsStore, RasterStore>>();
 
                 foreach (var filename in filenames)
                 {
@@ -852,7 +852,7 @@ namespace ControlGradeDesign
                                     continue;
                                 }
 
-                                zzz.Add(Tuple.Create(filename, points, (RasterStore)null));
+                                pointSets.Add(Tuple.Create(filename, points, (RasterStore)null));
                             }
                             else
                             {
@@ -867,9 +867,9 @@ namespace ControlGradeDesign
                         }
                     }
                 }
-                if (zzz.Count > 0)
+                if (pointSets.Count > 0)
                 {
-                    var frmSurf = new WindowSurfaceElevationPoints(zzz, IsInPreviewMode);
+                    var frmSurf = new WindowSurfaceElevationPoints(pointSets, IsInPreviewMode);
                     frmSurf.ImportSurfaceEvent += windowSurfaceFromPoints_ImportSurfaceEvent;
                     frmSurf.Owner = Window.GetWindow(this);
                     if (ProjVars.UtmZone > 0)
