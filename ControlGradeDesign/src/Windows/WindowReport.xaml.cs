@@ -378,23 +378,23 @@ namespace ControlGradeDesign.Windows
                 {
                     // MEMO : 最新のファイルだけを送進出来るようにします。
                     FileInfo file;
-                    FileInfo file1;
+                    FileInfo autosaveFile;
                     file = string.IsNullOrEmpty(ProjectVar.Filename) ? null : new FileInfo(ProjectVar.Filename);
-                    file1 = string.IsNullOrEmpty(ProjectVar.AutosaveFilename) ? null : new FileInfo(ProjectVar.AutosaveFilename);
+                    autosaveFile = string.IsNullOrEmpty(ProjectVar.AutosaveFilename) ? null : new FileInfo(ProjectVar.AutosaveFilename);
 
-                    if (file != null && file1 != null)
+                    if (file != null && autosaveFile != null)
                     {
                         // When both exist, only the one written last is sent; on equal times the
                         // main project file wins.
-                        addFileInList(file.LastWriteTime >= file1.LastWriteTime ? file : file1);
+                        addFileInList(file.LastWriteTime >= autosaveFile.LastWriteTime ? file : autosaveFile);
                     }
                     else if (file != null)
                     {
                         addFileInList(file);
                     }
-                    else if (file1 != null)
+                    else if (autosaveFile != null)
                     {
-                        addFileInList(file1);
+                        addFileInList(autosaveFile);
                     }
                 }
                 else
