@@ -124,11 +124,11 @@ namespace ControlGradeDesign
                     }
                 }
             }
-            else if (layer is IExportAsLinework variables2)
+            else if (layer is IExportAsLinework lineworkLayer)
             {
                 foreach (var item in List)
                 {
-                    if (item.Item is IExportAsLinework vv2 && vv2 == variables2)
+                    if (item.Item is IExportAsLinework listedLinework && listedLinework == lineworkLayer)
                     {
                         found = true;
                     }
@@ -148,11 +148,11 @@ namespace ControlGradeDesign
                     List.Add(new Wrapper(layer) { IsDrain = isDrain });
                 }
             }
-            else if (layer is IExportAsMarkers variables3)
+            else if (layer is IExportAsMarkers markersLayer)
             {
                 foreach (var item in List)
                 {
-                    if (item.Item is IExportAsMarkers vv3 && vv3 == variables3)
+                    if (item.Item is IExportAsMarkers listedMarkers && listedMarkers == markersLayer)
                     {
                         found = true;
                     }
