@@ -516,7 +516,7 @@ namespace ControlGradeDesign.HelperCode
 
                 if (useMultiBoundaries != null && useMultiBoundaries.Value == true)
                 {
-                    var tmpCt = 1;
+                    var boundaryNumber = 1;
                     foreach (var shape in shapes)
                     {
                         var multiBoundary = new MultiBoundary
@@ -527,11 +527,11 @@ namespace ControlGradeDesign.HelperCode
                         };
                         var newBoundaryLayer = new BoundaryLayerVariables(true, 100, multiBoundary)
                         {
-                            Name = baseName + tmpCt,
-                            DisplayName = baseName + tmpCt
+                            Name = baseName + boundaryNumber,
+                            DisplayName = baseName + boundaryNumber
                         };
                         retList.Add(newBoundaryLayer);
-                        tmpCt++;
+                        boundaryNumber++;
                     }
                 }
                 else
