@@ -77,10 +77,10 @@ namespace ControlGradeDesign {
          // skipped.
          if (layers != null && layers.Count > 0) {
             foreach (var layer in layers) {
-               var l = LoadLayerFromRasterStore(layer);
-               l.SourceFile = filename;
+               var elevationLayer = LoadLayerFromRasterStore(layer);
+               elevationLayer.SourceFile = filename;
 
-               res.Add(l);
+               res.Add(elevationLayer);
             }
          }
 
