@@ -13,9 +13,9 @@ namespace ControlGradeDesign.Actions.Layers
         {
             // An empty collection returns false before any state is captured, leaving Undo a
             // no-op.
-            if (hv.Count == 0) { return false; }
-            _state = Utility.GetSelectionStates(hv);
-            return hv.SelectAll();
+            if (_layers.Count == 0) { return false; }
+            _state = Utility.GetSelectionStates(_layers);
+            return _layers.SelectAll();
         }
     }
 }

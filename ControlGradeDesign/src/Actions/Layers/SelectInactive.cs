@@ -16,15 +16,15 @@ namespace ControlGradeDesign.Actions.Layers
 
         public override bool Execute()
         {
-            if (hv.Count == 0)
+            if (_layers.Count == 0)
             {
                 return false;
             }
 
-            _state = Utility.GetSelectionStates(hv);
+            _state = Utility.GetSelectionStates(_layers);
 
             bool hasChanged = false;
-            foreach (LayerVariables layer in hv)
+            foreach (LayerVariables layer in _layers)
             {
                 // Equal states mean the selection is wrong for this layer. For example, active and
                 // selected becomes deselected.

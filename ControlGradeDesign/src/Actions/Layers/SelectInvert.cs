@@ -12,9 +12,9 @@ namespace ControlGradeDesign.Actions.Layers
         public override bool Execute()
         {
             // State is captured before inverting, so Undo restores the exact prior selection.
-            if (hv.Count == 0) { return false; }
-            _state = Utility.GetSelectionStates(hv);
-            return hv.InvertSelection();
+            if (_layers.Count == 0) { return false; }
+            _state = Utility.GetSelectionStates(_layers);
+            return _layers.InvertSelection();
         }
     }
 }

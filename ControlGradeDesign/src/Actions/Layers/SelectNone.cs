@@ -13,9 +13,9 @@ namespace ControlGradeDesign.Actions.Layers
         {
             // Prior flags are saved first, so Undo can reselect exactly the layers that were
             // selected.
-            if (hv.Count == 0) { return false; }
-            _state = Utility.GetSelectionStates(hv);
-            return hv.ClearSelection();
+            if (_layers.Count == 0) { return false; }
+            _state = Utility.GetSelectionStates(_layers);
+            return _layers.ClearSelection();
         }
     }
 }
