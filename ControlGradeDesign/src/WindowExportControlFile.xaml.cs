@@ -693,16 +693,16 @@ namespace ControlGradeDesign
             var thlf = sizeMeters / 2.0;
             var yo = 0.5774 * sizeMeters;
 
-            var geometrySquare = new List<Point>(4)
+            var geometryTriangle = new List<Point>(4)
             {
                 new Point(center.X, center.Y + yo),
                 new Point(center.X + thlf, center.Y - yo / 2.0),
                 new Point(center.X - thlf, center.Y - yo / 2.0)
             };
 
-            geometrySquare.Add(geometrySquare[0]); // closed polygon
+            geometryTriangle.Add(geometryTriangle[0]); // closed polygon
 
-            return geometrySquare;
+            return geometryTriangle;
         }
 
         static List<Point> makeSquare(Point center, double sizeMeters)
