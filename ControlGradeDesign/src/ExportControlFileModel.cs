@@ -409,13 +409,13 @@ namespace ControlGradeDesign
             return new DotGps().SaveDotGpsFile(filename, designGrid, cutFillGrid, masterBenchLocation, canExceedMaximumStorageSize, sectionLines, benchmarks, rowDirectionDegrees, versionText);
         }
 
-        public static (SerializableGridLayer gg, SerializableGridLayer depth) GetTrimbleElevationGrids(ElevationLayerVariables elevationSurface, ElevationLayerVariables designSurface, ElevationLayerVariables cutFillSurface)
+        public static (SerializableGridLayer design, SerializableGridLayer depth) GetTrimbleElevationGrids(ElevationLayerVariables elevationSurface, ElevationLayerVariables designSurface, ElevationLayerVariables cutFillSurface)
         {
-            var gg = elevationSurface == null ? null : SerializableGridLayerHelpers.Clone(elevationSurface.GridLayer);
+            var elevation = elevationSurface == null ? null : SerializableGridLayerHelpers.Clone(elevationSurface.GridLayer);
             var layer = designSurface == null ? null : SerializableGridLayerHelpers.Clone(designSurface.GridLayer);
             var depth = cutFillSurface == null ? null : SerializableGridLayerHelpers.Clone(cutFillSurface.GridLayer);
 
-            (var _, var _layer, var _depth) = NormalizeElevationGrids(gg, layer, depth);
+            (var _, var _layer, var _depth) = NormalizeElevationGrids(elevation, layer, depth);
             layer = _layer;
             depth = _depth;
             // The cut/fill sign is flipped for the Trimble grid, and cells holding NullValue are
