@@ -374,10 +374,10 @@ namespace ControlGradeDesign {
             for (int i = 0; i < layer.Vertices.Count; i++) {
                 var point = layer.Vertices[i];
                 id = ++_shapeId;
-                var nn = "Node" + id.ToString();
+                var nodeName = "Node" + id.ToString();
                 var node = new Mapper.HelperCode.DraggablePoint() {
                     CenterUtm = point,
-                    PointName = nn,
+                    PointName = nodeName,
                     DisplayName = false,
                     PointToolTip = "Click and drag to move vertex",
                     DraggablePointType = DraggablePointTypes.Circle,
@@ -385,8 +385,8 @@ namespace ControlGradeDesign {
                     PixelWidth = NodeSize,
                     PixelHeight = NodeSize
                 };
-                var info = new ShapeInfo(layer, null, i) { DraggablePoint = node, Name = nn };
-                _nodeInfos.Add(nn, info);
+                var info = new ShapeInfo(layer, null, i) { DraggablePoint = node, Name = nodeName };
+                _nodeInfos.Add(nodeName, info);
                 nodeList.Add(node);
             }
 
