@@ -445,7 +445,7 @@ namespace ControlGradeDesign
                 var wrt = _parent.ProjVars.ElevationLayers.GetActive().First() as ElevationLayerVariables;
                 if(wrt != null) 
                 {
-                    RasterStore wrtRasterStore = (RasterStore) wrt.GridLayer.ToRasterStore("Serialized Grid");
+                    RasterStore wrtRasterStore = wrt.GridLayer.ToRasterStore("Serialized Grid");
                     wrtRasterStore.SetContinuousColorTable(ColorSchemeSettings.Instance.CutFillColorScheme, ColorSchemeSettings.Instance.ZeroCutFillRange);
 
                     return wrtRasterStore.ContinuousColorTable;
