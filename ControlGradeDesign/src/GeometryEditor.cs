@@ -347,8 +347,8 @@ namespace ControlGradeDesign {
                     var line = new Shapes.ShapeLine(p1, p2, LineColor, LineThickness, System.Windows.Media.DashStyles.Solid, System.Windows.Media.PenLineCap.Flat, label, id);
                     // The edge midpoint is stored as the place where a new vertex would be
                     // inserted, e.g. (0,0) and (10,4) give (5,2).
-                    var pp1 = new System.Windows.Point((p1.X + p2.X) / 2, (p1.Y + p2.Y) / 2);
-                    polyInfo = new ShapeInfo(layer, polygon, a, b, pp1) { Edge = line, Id = id };
+                    var midpoint = new System.Windows.Point((p1.X + p2.X) / 2, (p1.Y + p2.Y) / 2);
+                    polyInfo = new ShapeInfo(layer, polygon, a, b, midpoint) { Edge = line, Id = id };
                     _edgeInfos.Add(id, polyInfo);
                     edges.Add(line);
                 }
