@@ -693,7 +693,7 @@ namespace TrimbleDotGpsLib.HelperCode
             Point benchmark = field.MasterBench;
             // Grid coordinates are raw units. Metric files divide them by 4, and others multiply
             // by 0.3048 (feet to metres).
-            double labelUnitConversion = isMetric ? (1.0 / 4.0) : 0.3048;
+            double labelUnitConversion = isMetric ? (1.0 / 4.0) : Units.FEET_TO_METERS_MULTIPLIER;
             double fieldWidth = (grid.size.x - grid.origin.x) * labelUnitConversion;
             double fieldHeight = (grid.size.y - grid.origin.y) * labelUnitConversion;
             // Node spacing divides by count minus one because the extent runs node to node. For
@@ -730,7 +730,7 @@ namespace TrimbleDotGpsLib.HelperCode
             double heightOffset = isCutFillLayer ? 0.0 : altCorrection;
             // Heights use a separate conversion from coordinates. Metric heights are used as is,
             // and others are taken as feet.
-            double unitConversion = isMetric ? 1.0 : 0.3048;
+            double unitConversion = isMetric ? 1.0 : Units.FEET_TO_METERS_MULTIPLIER;
             double[,] convDoubleGrid = gridHelper.DoubleGrid(heightOffset, unitConversion, ras.NullValue);
 
             PointsStore points = new PointsStore();

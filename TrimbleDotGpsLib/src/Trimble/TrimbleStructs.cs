@@ -378,7 +378,7 @@ namespace TrimbleDotGpsLib.Trimble
         /// </summary>
         public double AltitudeDeltaMeters(bool isMetric)
         {
-            return isMetric ? z * 0.0025 : z * 0.01 * 0.3048;
+            return isMetric ? z * 0.0025 : z * 0.01 * Units.FEET_TO_METERS_MULTIPLIER;
         }
 
         public override String ToString()
