@@ -43,7 +43,7 @@ namespace JohnDeereInterface
                 yield break;
             }
             // Elevations in feet are converted to metres; any other unit is taken as metres.
-            double mult = unit == "ft" ? 0.3048 : 1;
+            double mult = unit == "ft" ? Units.FEET_TO_METERS_MULTIPLIER : 1;
 
             for (var i = 1; i < lines.Length; i++)
             {

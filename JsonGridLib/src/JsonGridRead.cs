@@ -64,7 +64,7 @@ public class JsonGridRead
 
         // Units apply to both paths, and a missing Units value means no conversion; feet
         // become meters by 0.3048, so 10 ft is stored as 3.048.
-        var unitsFactor = layerInfo.Units?.ToLowerInvariant() == "ft" || layerInfo.Units?.ToLowerInvariant() == "feet" ? 0.3048 : 1.0;
+        var unitsFactor = layerInfo.Units?.ToLowerInvariant() == "ft" || layerInfo.Units?.ToLowerInvariant() == "feet" ? Units.FEET_TO_METERS_MULTIPLIER : 1.0;
 
         if (layerInfo.Mask != null)
         {
