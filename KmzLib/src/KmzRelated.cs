@@ -72,21 +72,20 @@ namespace KmzLib
             // differs from the bitmap's will be placed with the wrong height.
             double cellSize = envelope.Width / bitmapSource.PixelWidth;
 
-            // Despite the name this is bytes per pixel; stride2 is the row stride, which assumes
-            // rows carry no padding.
-            var stride = bitmapSource.Format.BitsPerPixel / 8;
-            var stride2 = bitmapSource.PixelWidth * stride;
-            var data = new byte[stride2 * bitmapSource.PixelHeight];
-            bitmapSource.CopyPixels(data, stride2, 0);
+            // The row stride assumes rows carry no padding.
+            var bytesPerPixel = bitmapSource.Format.BitsPerPixel / 8;
+            var stride = bitmapSource.PixelWidth * bytesPerPixel;
+            var data = new byte[stride * bitmapSource.PixelHeight];
+            bitmapSource.CopyPixels(data, stride, 0);
             double[,] gridValues = new double[bitmapSource.PixelWidth, bitmapSource.PixelHeight];
             for (int y = 0; y < bitmapSource.PixelHeight; y++)
             {
-                var offset = y * stride2;
+                var offset = y * stride;
                 for (int x = 0; x < bitmapSource.PixelWidth; x++)
                 {
                     // Reads four bytes per pixel, so the format must be at least 32 bits per
                     // pixel; fewer would overrun the buffer on the last pixel of the last row.
-                    gridValues[x, y] = BitConverter.ToInt32(data, offset + (x * stride));
+                    gridValues[x, y] = BitConverter.ToInt32(data, offset + (x * bytesPerPixel));
                 }
             }
 
