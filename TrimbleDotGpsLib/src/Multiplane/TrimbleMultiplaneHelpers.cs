@@ -226,7 +226,7 @@ namespace TrimbleDotGpsLib.Multiplane
                         continue; // Its position is already at zero.
                     }
                     double newEasting = p.XOffset;
-                    double newSouthing = p.YOffset;
+                    double newNorthing = p.YOffset;
                     // Heights are made relative to the MB offset, unless the user said that offset
                     // is the benchmark's absolute height, in which case mbOffsetZ was zeroed.
                     double newHeight = p.ZOffset - mbOffsetZ;
@@ -235,20 +235,20 @@ namespace TrimbleDotGpsLib.Multiplane
                     if (rotation != 0)
                     {
                         // Assume that the rows are rotated relative to the sheets.  So, first rotate back to grid coordinates, then calculate the destination based off of the new MB.
-                        newBearing = UnitConversions.Rad2Deg(Math.Atan2(newEasting, newSouthing)) + rotation;
+                        newBearing = UnitConversions.Rad2Deg(Math.Atan2(newEasting, newNorthing)) + rotation;
                     }
                     else
                     {
                         // Adjust data point northings and eastings by subtracting master benchmarks offset - New Easting represents offset from MB in East direction
                         newEasting -= mbOffsetX;
                         // New Northing represents offset from MB in North direction
-                        newSouthing -= mbOffsetY;
+                        newNorthing -= mbOffsetY;
                         // Calutate bearing in degrees of new offset from new (0,0) Master Benchmark
-                        newBearing = UnitConversions.Rad2Deg(Math.Atan2(newEasting, newSouthing));
+                        newBearing = UnitConversions.Rad2Deg(Math.Atan2(newEasting, newNorthing));
                     }
 
                     // Calculate cartesian distance of the point from the new Master Benchmark
-                    double newDistance = Math.Sqrt(newEasting * newEasting + newSouthing * newSouthing);
+                    double newDistance = Math.Sqrt(newEasting * newEasting + newNorthing * newNorthing);
 
                     // Recalculate the latitude and longitude of the new offset point from the Master Benchmark location
                     Point p1 = SphericalCoordCalcs.VincentyDestination(mbLocationTranslated, newBearing, newDistance / conversionFactor);
