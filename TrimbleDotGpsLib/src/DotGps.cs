@@ -308,7 +308,7 @@ namespace TrimbleDotGpsLib
             pll = SphericalCoordCalcs.VincentyOffsetPoint(MasterBench, rotPointDotGps.X, rotPointDotGps.Y, 0);
             double surfaceMasterAltitude = isCutFillGrid ? 0 : specs.masterBenchLocation.Z;
             dotgpsDataArray = new Int16[columns * rows];
-            int a = 0;
+            int cellIndex = 0;
             // Cells are stored row by row from the origin corner, columns fastest, matching
             // num_points = columns × rows.
             for (int r = 0; r < rows; r++)
@@ -324,7 +324,7 @@ namespace TrimbleDotGpsLib
                         || gridLocation.Y < 0 || gridLocation.Y >= gridData.GetLength(1))
                     {
                         //Out of bounds, set to null
-                        dotgpsDataArray[a++] = Int16.MinValue;
+                        dotgpsDataArray[cellIndex++] = Int16.MinValue;
                         continue;
                     }
 
@@ -333,11 +333,11 @@ namespace TrimbleDotGpsLib
                     {
                         // Elevation is stored in 1/400 m: 1.234 m above the bench becomes 494.
                         // Differences beyond about ±81.9 m do not fit the 16-bit value.
-                        dotgpsDataArray[a++] = (Int16)Math.Round((readGrid - surfaceMasterAltitude) * 100 * 4, 0, MidpointRounding.AwayFromZero);
+                        dotgpsDataArray[cellIndex++] = (Int16)Math.Round((readGrid - surfaceMasterAltitude) * 100 * 4, 0, MidpointRounding.AwayFromZero);
                     }
                     else
                     {
-                        dotgpsDataArray[a++] = Int16.MinValue;
+                        dotgpsDataArray[cellIndex++] = Int16.MinValue;
                     }
                 }
             }
