@@ -265,8 +265,7 @@ namespace TrimbleDotGpsLib
             rows = (int)Math.Ceiling(envelopeHeightMeters / cellSizeInMeters);
 
             // survey configuration to file
-            DotGpsGridSpecs FcEnvelope = new DotGpsGridSpecs(cellSizeInMeters, rowDirectionDegrees, masterBenchLocationLL, columns, rows, minX, maxX, minY, maxY);
-            return FcEnvelope;
+            return new DotGpsGridSpecs(cellSizeInMeters, rowDirectionDegrees, masterBenchLocationLL, columns, rows, minX, maxX, minY, maxY);
             
         }
 

@@ -671,8 +671,7 @@ namespace TrimbleDotGpsLib.HelperCode
         /// </summary>
         public static RasterStore CreateRasterStore(GridHelper gridHelper, string name, bool isCutFillLayer = false)
         {
-            Rect rect = Rect.Empty;
-            return CreateRasterStore(gridHelper, name, rect, isCutFillLayer);
+            return CreateRasterStore(gridHelper, name, Rect.Empty, isCutFillLayer);
         }
 
         /// <summary>
