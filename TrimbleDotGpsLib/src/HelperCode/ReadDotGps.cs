@@ -788,13 +788,13 @@ namespace TrimbleDotGpsLib.HelperCode
 
             // The envelope is an exact multiple of unitWidth when derived above, but a
             // caller-supplied rect is rounded to the nearest count.
-            int height1 = Convert.ToInt32(ras.Envelope.Height / unitWidth);
-            int width2 = Convert.ToInt32(ras.Envelope.Width / unitWidth);
-            double[,] grid1 = GridHelpers.InitializeGridWithValue(width2, height1, ras.NullValue);
+            int rowCount = Convert.ToInt32(ras.Envelope.Height / unitWidth);
+            int columnCount = Convert.ToInt32(ras.Envelope.Width / unitWidth);
+            double[,] resampledGrid = GridHelpers.InitializeGridWithValue(columnCount, rowCount, ras.NullValue);
 
-            for (int y = 0; y < height1; y++)
+            for (int y = 0; y < rowCount; y++)
             {
-                for (int x = 0; x < width2; x++)
+                for (int x = 0; x < columnCount; x++)
                 {
                     // Need to get the corresponding x,y decimal value on the original grid.
                     double pointOnRasterGridX = (ras.Envelope.X + (x + 0.5) * unitWidth);
@@ -828,7 +828,7 @@ namespace TrimbleDotGpsLib.HelperCode
                         new Point(distanceOnX, distanceOnY));
                     
                     // Then refine the extrapolation values once we have that corrections in our grid.
-                    grid1[x, y] = RasterMorphs.GetRasterValueClosestQuad(
+                    resampledGrid[x, y] = RasterMorphs.GetRasterValueClosestQuad(
                             convDoubleGrid,
                             fieldGridRect, ras.NullValue, 
                             pointsOnOriginalGridCorrectedForTrueNorth.X,
@@ -838,7 +838,7 @@ namespace TrimbleDotGpsLib.HelperCode
             }
 
             // Cells that match no grid quad keep ras.NullValue from the initialization.
-            ras.SetGrid(grid1);
+            ras.SetGrid(resampledGrid);
 
             return ras;
         }
