@@ -76,10 +76,10 @@ namespace JohnDeereInterface
         
         public static bool IsNumeric(string s)
         {
-            bool flag = double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var result);
-            if (!flag)
+            bool parsed = double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var result);
+            if (!parsed)
             {
-                return flag;
+                return parsed;
             }
             // Rejects values that parse but would poison later arithmetic, including the ±MaxValue
             // sentinels.
