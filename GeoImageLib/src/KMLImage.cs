@@ -262,8 +262,8 @@ namespace GeoImageLib
             Pen? lineStyleColor = null;
             int lineThickness = 0;
             Rect extent = new Rect();
-            var a1 = new List<Point>();
-            var a2 = new List<Point>();
+            var pointsLatLon = new List<Point>();
+            var pointsUtm = new List<Point>();
             foreach (var placemark in placemarks)
             {
                 var geometry = placemark.Geometry;
@@ -326,8 +326,8 @@ namespace GeoImageLib
                 source.AddFeature(DataSourceHelpers.PointListToSerialArray(points), shapeType);
                 if (IsUnitTesting)
                 {
-                    a1.AddRange(vectorArray.Select(s => new Point(s.Latitude, s.Longitude)));
-                    a2.AddRange(points);
+                    pointsLatLon.AddRange(vectorArray.Select(s => new Point(s.Latitude, s.Longitude)));
+                    pointsUtm.AddRange(points);
                 }
             }
 
@@ -361,8 +361,8 @@ namespace GeoImageLib
                     UtmNS = requestedUtmNS,
                     UtmZone = requestedUtmZone,
                     Name = name,
-                    TestingPointsLatLon = IsUnitTesting ? a1 : null,
-                    TestingPointsUTM = IsUnitTesting ? a2 : null,
+                    TestingPointsLatLon = IsUnitTesting ? pointsLatLon : null,
+                    TestingPointsUTM = IsUnitTesting ? pointsUtm : null,
                 };
             }
         }
