@@ -469,12 +469,12 @@ namespace ElevationCsvLib
                         // twice gives "Depth" then "Depth1".
                         if (newHeaderList.Contains(newColumnName, StringComparer.InvariantCultureIgnoreCase))
                         {
-                            int i2 = 0;
-                            string tempString = newColumnName;
+                            int suffix = 0;
+                            string baseColumnName = newColumnName;
                             while (newHeaderList.Contains(newColumnName, StringComparer.InvariantCultureIgnoreCase))
                             {   //Append an integer onto the column header until it works.
-                                i2++;
-                                newColumnName = tempString + i2.ToString();
+                                suffix++;
+                                newColumnName = baseColumnName + suffix.ToString();
                             }
                         }
                         newHeaderList[i] = newColumnName;
