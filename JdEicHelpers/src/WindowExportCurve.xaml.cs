@@ -646,7 +646,7 @@ namespace JdEicHelpers
                             layer.NewShape().NewPart().NewPoint().SetXY(flag.Item2.X, flag.Item2.Y);
 
                             //update spatial item value shape layer
-                            flagSessionLayer.ShapeLayer = (ISpatialShapeLayer)layer;
+                            flagSessionLayer.ShapeLayer = layer;
 
                             //add flag session layer to field flag stream
                             fieldFlagStream.FlagSessionLayers.Add(flagSessionLayer);
@@ -936,7 +936,7 @@ namespace JdEicHelpers
             }
 
             // Assign shape layer to A Curve
-            curvedTrackLine.ShapeLayer = (ISpatialShapeLayer)layer;
+            curvedTrackLine.ShapeLayer = layer;
         }
 
         /// <summary>
@@ -993,7 +993,7 @@ namespace JdEicHelpers
             }
 
             // Assign shape layer to A Curve
-            curvedTrackLine.ShapeLayer = (ISpatialShapeLayer)layer;
+            curvedTrackLine.ShapeLayer = layer;
         }
 
         private static IFieldABCurveStream createAbCurves(RcdModelFactory factory, IField field, List<ABCurveSet> curveSet)
@@ -1052,7 +1052,7 @@ namespace JdEicHelpers
             createPointsForAbCurve(abCurve, layer, aPoint, curveSet.CenterCurve);
 
             // Assign shape layer to A Curve
-            abCurve.ShapeLayer = (ISpatialShapeLayer)layer;
+            abCurve.ShapeLayer = layer;
 
             if (curveSet.TramLineAttribute != null)
                 abCurve.TramLineAttribute = factory.CreateTramLineAttribute(curveSet.TramLineAttribute.TramOffset, curveSet.TramLineAttribute.TramSpacing);
