@@ -384,7 +384,7 @@ namespace ElevationCsvLib
 
             string firstLine = lines[0];
             int maxNumCols = firstLine.Split(delimiter, splitOption).Length;
-            bool dataRowsHaveNotBeenConsistent = true;//Just so we only show this message once.
+            bool dataRowsAreConsistent = true;//Just so we only show this message once.
             //Modify the number of columns to accomadate all the rows.
             foreach (string row in lines)
             {
@@ -394,10 +394,10 @@ namespace ElevationCsvLib
                 if (maxNumCols != row.Split(delimiter, splitOption).Length)
                 {
                     maxNumCols = Math.Max(maxNumCols, row.Split(delimiter, splitOption).Length);
-                    if (dataRowsHaveNotBeenConsistent)
+                    if (dataRowsAreConsistent)
                     {
                         MessageBoxHelper.Show("This data set does not contain an equal number of fields in each line.", "Caution");
-                        dataRowsHaveNotBeenConsistent = false;
+                        dataRowsAreConsistent = false;
                         break;
                     }
                 }
@@ -407,7 +407,7 @@ namespace ElevationCsvLib
             int firstDataLine = 0;// The first line of the data set that we will actually use for data.
             // Headers are guessed only when the field counts were consistent and the user has not
             // ticked the headers box.
-            if (!ImportSettings.HasHeaders && dataRowsHaveNotBeenConsistent)
+            if (!ImportSettings.HasHeaders && dataRowsAreConsistent)
             {
                 //Do a test, if more than half of the variables can be converted to a float or double, assume we dont have headers
                 string[] splits = firstLine.Split(delimiter, splitOption);
