@@ -181,8 +181,7 @@ namespace SharpKmlHelpers
         {
             // styleUrl must be the bare style id, because '#' is prefixed to make it a reference
             // within the same document.
-            var p = new Placemark() { Name = name, StyleUrl = new Uri("#" + styleUrl, UriKind.Relative) };
-            Placemark placemark = p;
+            Placemark placemark = new Placemark() { Name = name, StyleUrl = new Uri("#" + styleUrl, UriKind.Relative) };
             Geometry geometry = new SharpKml.Dom.Point()
             { Coordinate = new Vector(location.Y, location.X) };
             placemark.Geometry = geometry;
@@ -205,8 +204,7 @@ namespace SharpKmlHelpers
 
         public static Placemark CreatePolylinePlacemark(IEnumerable<Point> polyline, string name, string styleUrl)
         {
-            var p = new Placemark() { Name = name, StyleUrl = new Uri("#" + styleUrl, UriKind.Relative) };
-            Placemark placemark = p;
+            Placemark placemark = new Placemark() { Name = name, StyleUrl = new Uri("#" + styleUrl, UriKind.Relative) };
             // Clamping to the ground with tessellation lets the line follow the terrain rather
             // than cut straight between vertices.
             LineString lineString = new LineString()
