@@ -283,8 +283,7 @@ namespace ElevationCsvLib
                 var maxCount = separatorCount.Max(SepCnt => SepCnt.Count);
                 var first = separatorCount.First(SepCnt => SepCnt.Count == maxCount);
 
-                var winnerTuple = first;
-                char candidate = winnerTuple.Item1;
+                char candidate = first.Item1;
                 if (separatorCount.All(SepCnt => SepCnt.separator == candidate || SepCnt.Count < maxCount))
                 {
                     //The candidate only qualifies if no other option occurs as many times.
