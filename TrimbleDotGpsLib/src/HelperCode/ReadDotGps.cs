@@ -748,14 +748,14 @@ namespace TrimbleDotGpsLib.HelperCode
                         continue;
                     }
 
-                    double lat = origin_x + (x * colSpacing);
+                    double offsetX = origin_x + (x * colSpacing);
                     // Rows are flipped, so y = 0 lands at the top edge.
-                    double lon = origin_y + fieldHeight - (y * rowSpacing);
+                    double offsetY = origin_y + fieldHeight - (y * rowSpacing);
 
                     noCoordsWithElevation = false;
 
                     Point latlon = SphericalCoordCalcs.VincentyOffsetPoint(
-                        benchmark, lat, lon, northDegrees);
+                        benchmark, offsetX, offsetY, northDegrees);
                     latlon = CoordsConvert.ConvertLlToUtm(latlon, utmZone, "");
                     points.AddPoint(new XYZPoint(latlon.X, latlon.Y, convDoubleGrid[x, y]));
                 }
