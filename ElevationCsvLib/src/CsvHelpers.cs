@@ -433,7 +433,7 @@ namespace ElevationCsvLib
                     double gridResolution = double.MaxValue;
                     // The grid covers the kept points' bounding box. The resolution passed here is
                     // double.MaxValue.
-                    var q = GridHelpers.InitializeGridBasedOnBoundary(new List<System.Windows.Point>()
+                    var grid = GridHelpers.InitializeGridBasedOnBoundary(new List<System.Windows.Point>()
                     {
                         new System.Windows.Point(minX, minY),
                         new System.Windows.Point(minX, maxY),
@@ -441,25 +441,25 @@ namespace ElevationCsvLib
                         new System.Windows.Point(maxX, minY)
                     }, out r, gridResolution, 0.5);
 
-                    var length0 = q.GetLength(0);
-                    uint[,] counts = new uint[length0, q.GetLength(1)];
+                    var length0 = grid.GetLength(0);
+                    uint[,] counts = new uint[length0, grid.GetLength(1)];
 
                     int count = 0;
                     foreach (XYZPoint point in allPoints)
                     {
                         try
                         {
-                            var ndx = GridHelpers.GetGridLocation(r, q, new System.Windows.Point(point.X, point.Y));
+                            var ndx = GridHelpers.GetGridLocation(r, grid, new System.Windows.Point(point.X, point.Y));
                             var count0 = counts[ndx.X, ndx.Y];
                             if (count0 == 0)
                             {
                                 // Each cell stores a running mean of Z. For example, the values 10
                                 // then 20 give 10, then (10*1+20)/2 = 15.
-                                q[ndx.X, ndx.Y] = point.Z;
+                                grid[ndx.X, ndx.Y] = point.Z;
                             }
                             else
                             {
-                                q[ndx.X, ndx.Y] = (q[ndx.X, ndx.Y] * count0 + point.Z) / (count0 + 1);
+                                grid[ndx.X, ndx.Y] = (grid[ndx.X, ndx.Y] * count0 + point.Z) / (count0 + 1);
                             }
 
                             counts[ndx.X, ndx.Y] = count0 + 1;
@@ -478,14 +478,14 @@ namespace ElevationCsvLib
 
                     for (int x = 0; x < length0; x++)
                     {
-                        for (int y = 0; y < q.GetLength(1); y++)
+                        for (int y = 0; y < grid.GetLength(1); y++)
                         {
                             // Only cells that received at least one point are emitted, at the
                             // cell's UTM position.
                             if (counts[x, y] != 0)
                             {
-                                var utmPoint = RasterMorphs.GridPoint2UTM(q, r, x, y);
-                                points.AddPoint(new XYZPoint(utmPoint.X, utmPoint.Y, q[x, y]));
+                                var utmPoint = RasterMorphs.GridPoint2UTM(grid, r, x, y);
+                                points.AddPoint(new XYZPoint(utmPoint.X, utmPoint.Y, grid[x, y]));
                             }
                         }
 
