@@ -254,13 +254,13 @@ namespace GeoImageLib
 
 			// Bitmap y grows downward, so the bottom-left pixel (0, imageHeight) maps back to the
 			// geographic minimum corner and (imageWidth, 0) to the maximum corner.
-			Point nw = new Point(0, this._imageHeight);
+			Point southWest = new Point(0, this._imageHeight);
 			double minX, minY, maxX, maxY;
-			transformFromBitmapSpace(nw, dataSource.Extent, out minX, out minY);
+			transformFromBitmapSpace(southWest, dataSource.Extent, out minX, out minY);
 
-			Point se = new Point(this._imageWidth, 0);
+			Point northEast = new Point(this._imageWidth, 0);
 			double maxX2, maxY2;
-			transformFromBitmapSpace(se, dataSource.Extent, out maxX2, out maxY2);
+			transformFromBitmapSpace(northEast, dataSource.Extent, out maxX2, out maxY2);
 
 			this._lastExtent.MinX = minX;
 			this._lastExtent.MaxX = maxX2;
