@@ -255,17 +255,17 @@ namespace GeoImageLib
 			// Bitmap y grows downward, so the bottom-left pixel (0, imageHeight) maps back to the
 			// geographic minimum corner and (imageWidth, 0) to the maximum corner.
 			Point southWest = new Point(0, this._imageHeight);
-			double minX, minY, maxX, maxY;
+			double minX, minY;
 			transformFromBitmapSpace(southWest, dataSource.Extent, out minX, out minY);
 
 			Point northEast = new Point(this._imageWidth, 0);
-			double maxX2, maxY2;
-			transformFromBitmapSpace(northEast, dataSource.Extent, out maxX2, out maxY2);
+			double maxX, maxY;
+			transformFromBitmapSpace(northEast, dataSource.Extent, out maxX, out maxY);
 
 			this._lastExtent.MinX = minX;
-			this._lastExtent.MaxX = maxX2;
+			this._lastExtent.MaxX = maxX;
 			this._lastExtent.MinY = minY;
-			this._lastExtent.MaxY = maxY2;
+			this._lastExtent.MaxY = maxY;
 
 			// The one-argument overload passes _lastExtent itself by ref; copying it onto itself
 			// is skipped.
