@@ -224,19 +224,19 @@ namespace ClpHub
                         }
                         if (lims.HeightLowerP)
                         {
-                            var temp = lims.HeightLowerM - w.Value;
-                            if (temp > lowerBound)
+                            var bound = lims.HeightLowerM - w.Value;
+                            if (bound > lowerBound)
                             {
-                                lowerBound = temp;
+                                lowerBound = bound;
                                 consLower = ConstraintType.HeightLower;
                             }
                         }
                         if (lims.HeightUpperP)
                         {
-                            var temp = lims.HeightUpperM - w.Value;
-                            if (temp < upperBound)
+                            var bound = lims.HeightUpperM - w.Value;
+                            if (bound < upperBound)
                             {
-                                upperBound = temp;
+                                upperBound = bound;
                                 consUpper = ConstraintType.HeightUpper;
                             }
                         }
@@ -244,10 +244,10 @@ namespace ClpHub
                         var fieldVal = lims.HeightLowerField?[i, j];
                         if (lims.HeightLowerDesignP && fieldVal != null)
                         {
-                            var temp = fieldVal.Value + lims.HeightLowerDesignOffsetM - w.Value;
-                            if (temp > lowerBound)
+                            var bound = fieldVal.Value + lims.HeightLowerDesignOffsetM - w.Value;
+                            if (bound > lowerBound)
                             {
-                                lowerBound = temp;
+                                lowerBound = bound;
                                 consLower = ConstraintType.HeightLowerField;
                             }
                         }
@@ -255,10 +255,10 @@ namespace ClpHub
                         fieldVal = lims.HeightUpperField?[i, j];
                         if (lims.HeightUpperDesignP && fieldVal != null)
                         {
-                            var temp = fieldVal.Value + lims.HeightUpperDesignOffsetM - w.Value;
-                            if (temp < upperBound)
+                            var bound = fieldVal.Value + lims.HeightUpperDesignOffsetM - w.Value;
+                            if (bound < upperBound)
                             {
-                                upperBound = temp;
+                                upperBound = bound;
                                 consUpper = ConstraintType.HeightUpperField;
                             }
                         }
