@@ -227,23 +227,23 @@ namespace TrimbleDotGpsLib
 
                         // Rotating by the negative row direction puts the offset in grid axes, so
                         // the min/max box is aligned with the rows.
-                        Point temp = UnitConversions.RotatePointAroundOrigin(-rowDirectionDegrees, new Point(xm, ym));
+                        Point rotatedOffset = UnitConversions.RotatePointAroundOrigin(-rowDirectionDegrees, new Point(xm, ym));
 
-                        if (temp.X < minX)
+                        if (rotatedOffset.X < minX)
                         {
-                            minX = temp.X;
+                            minX = rotatedOffset.X;
                         }
-                        if (temp.X > maxX)
+                        if (rotatedOffset.X > maxX)
                         {
-                            maxX = temp.X;
+                            maxX = rotatedOffset.X;
                         }
-                        if (temp.Y < minY)
+                        if (rotatedOffset.Y < minY)
                         {
-                            minY = temp.Y;
+                            minY = rotatedOffset.Y;
                         }
-                        if (temp.Y > maxY)
+                        if (rotatedOffset.Y > maxY)
                         {
-                            maxY = temp.Y;
+                            maxY = rotatedOffset.Y;
                         }
                     }
                 }

@@ -39,13 +39,13 @@ namespace TrimbleDotGpsLib.Trimble
             {
                 yDistance = -yDistance;
             }
-            Point temp = UnitConversions.RotatePointAroundOrigin(rowDirectionDegrees * -1, new Point(xDistance, yDistance));
+            Point rotatedOffset = UnitConversions.RotatePointAroundOrigin(rowDirectionDegrees * -1, new Point(xDistance, yDistance));
 
             benchmark = new Real_3D_Point();
             // Casts truncate toward zero and wrap beyond Int16 range: about ±8191 m across or
             // ±81.9 m in height.
-            benchmark.x = (Int16)(temp.X * 4);
-            benchmark.y = (Int16)(temp.Y * 4);
+            benchmark.x = (Int16)(rotatedOffset.X * 4);
+            benchmark.y = (Int16)(rotatedOffset.Y * 4);
             benchmark.z = (Int16)(100 * 4 * (details.Z - masterBenchLL.Z));
             string s = details.Tag as string;
             // Only a non-blank string tag sets the name; otherwise it stays null.
