@@ -402,7 +402,7 @@ namespace TrimbleDotGpsLib
             Point mBench = new Point(masterBench.X, masterBench.Y);
             for (int i = 0; i < sectionLine.Count; i++)
             {
-                Real_3D_Point temp = new Real_3D_Point();
+                Real_3D_Point sectionPoint = new Real_3D_Point();
                 // Points are taken as lat/long, and their offsets from the bench are not rotated,
                 // unlike benchmarks and grids.
                 short signX = (short)Math.Sign(sectionLine[i].X - masterBench.X);
@@ -412,11 +412,11 @@ namespace TrimbleDotGpsLib
                 var xDistance = SphericalCoordCalcs.VincentyDistance(mBench, pllx1);
                 var yDistance = SphericalCoordCalcs.VincentyDistance(pllx1, pll);
                 // Offsets are stored in quarter metres with z left at zero.
-                temp.x = (Int16)(Math.Round(4 * signX * (xDistance)));
-                temp.y = (Int16)(Math.Round(4 * signY * (yDistance)));
-                temp.z = 0;
+                sectionPoint.x = (Int16)(Math.Round(4 * signX * (xDistance)));
+                sectionPoint.y = (Int16)(Math.Round(4 * signY * (yDistance)));
+                sectionPoint.z = 0;
 
-                dg.points.Add(temp);
+                dg.points.Add(sectionPoint);
             }
 
             return dg;
