@@ -136,7 +136,7 @@ namespace JdEicHelpers
         static List<IDitchTrackData> createDitchTrackData(RcdModelFactory factory, SwmCurveSet curveSet)
         {
             var data = new List<IDitchTrackData>(curveSet.Tracks.Count);
-            UnitOfMeasure rad = UnitSystemManager.Instance.UnitOfMeasures["arcdeg"];
+            UnitOfMeasure arcDeg = UnitSystemManager.Instance.UnitOfMeasures["arcdeg"];
             foreach (Track track in curveSet.Tracks)
             {
                 var aPoint = factory.CreateSpatialPoint(track.APoint.X, track.APoint.Y);
@@ -161,8 +161,8 @@ namespace JdEicHelpers
         /// </summary>
         static ISpatialShapeLayer createTrackPath(SwmCurveSet curveSet, out ISpatialValueByteArray slopeByteArray)
         {
-            UnitOfMeasure rad = UnitSystemManager.Instance.UnitOfMeasures["arcdeg"];
-            DefLineShapeLayer lineLayer = new DefLineShapeLayer(rad, rad)
+            UnitOfMeasure arcDeg = UnitSystemManager.Instance.UnitOfMeasures["arcdeg"];
+            DefLineShapeLayer lineLayer = new DefLineShapeLayer(arcDeg, arcDeg)
             {
                 SourceProjection = new JohnDeere.EIC.SpatialTools.GeographicProjection()
             };
