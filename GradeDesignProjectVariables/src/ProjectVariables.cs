@@ -614,8 +614,8 @@ namespace GradeDesignProjectVariables {
 		                    // Everything before offset 32768 is treated as header, and the last 32
 		                    // bytes as the checksum that Save appends after the zip data; only the
 		                    // bytes in between are handed to the decompressor.
-		                    var projectVariablesLength = pvBytes.Length - 32768 - 32;//version portion(s) 32768 bytes, signature 32 bytes
-		                    using (var decompressedMs = new MemoryStream(pvBytes, 32768, projectVariablesLength))
+		                    var projectVariablesLength = pvBytes.Length - ProjectFileHeader.HEADER_LENGTH - ProjectFileHeader.HASH_LENGTH;//version portion(s) 32768 bytes, signature 32 bytes
+		                    using (var decompressedMs = new MemoryStream(pvBytes, ProjectFileHeader.HEADER_LENGTH, projectVariablesLength))
 		                    {
 		                        holder = decompressDeserialize(decompressedMs, progressChanged);
 		                    }
