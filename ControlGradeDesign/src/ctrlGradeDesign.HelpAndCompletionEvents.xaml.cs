@@ -273,7 +273,7 @@ namespace ControlGradeDesign
             }
           }
           // ParseUtmZoneNs also sets utmNs, overwriting the project hemisphere read at the start.
-          UtmZone = (int)CommonLib.HelperCode.CoordsConvert.ParseUtmZoneNs(selectedUtmZone, out utmNs);
+          UtmZone = CommonLib.HelperCode.CoordsConvert.ParseUtmZoneNs(selectedUtmZone, out utmNs);
         }
       }
 

@@ -587,7 +587,7 @@ namespace ControlGradeDesign
 
             if (pointOverlay != null)
             {
-                ((ControlOverlays.OverlayEditor)((layerVars.Editor as ControlOverlays.PointOverlayEditor))).Clear();
+                (layerVars.Editor as ControlOverlays.PointOverlayEditor).Clear();
                 var action = new Actions.Overlays.AddPoint(ProjVars.OverlayLayers,
                                                            pointOverlay,
                                                            layerVars.SelectedItem.Location.X, layerVars.SelectedItem.Location.Y,
@@ -682,7 +682,7 @@ namespace ControlGradeDesign
 
             if (lineOverlay != null)
             {
-                ((ControlOverlays.OverlayEditor)((layerVars.Editor as ControlOverlays.LineOverlayEditor))).Clear();
+                (layerVars.Editor as ControlOverlays.LineOverlayEditor).Clear();
                 var action = new Actions.Overlays.AddLine(ProjVars.OverlayLayers, lineOverlay,
                                                            start.X, start.Y, end.X, end.Y, label, arrowAtStart, arrowAtEnd);
                 result = ActionManager.Execute(action);

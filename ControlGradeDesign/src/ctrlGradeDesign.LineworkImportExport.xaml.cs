@@ -94,7 +94,7 @@ namespace ControlGradeDesign
                                     }
                                     else
                                     {
-                                        name = FileIoHelpers.RestrictNameLengthAndAlwaysAddSuffix((polys as LayerVariables).DisplayName, i + 1, 20);
+                                        name = FileIoHelpers.RestrictNameLengthAndAlwaysAddSuffix(polys.DisplayName, i + 1, 20);
                                     }
                                     allPolylinesAndContoursToExport.Add(Tuple.Create(name, polys.LineColor, points));
                                 }

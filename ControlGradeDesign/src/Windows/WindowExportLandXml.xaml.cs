@@ -181,7 +181,7 @@ namespace ControlGradeDesign.Windows
                 if (firstElevationLayer != null)
                 {
                     window.ProjVarUtmZone = firstElevationLayer.GridLayer.UtmZone.ToString() + firstElevationLayer.GridLayer.UtmNS;
-                    ((CoordinateParams)window.CoordinateParameters).SetProjectionToUtm(firstElevationLayer.GridLayer.UtmZone, firstElevationLayer.GridLayer.UtmNS);
+                    window.CoordinateParameters.SetProjectionToUtm(firstElevationLayer.GridLayer.UtmZone, firstElevationLayer.GridLayer.UtmNS);
                 }
                 else
                 {
