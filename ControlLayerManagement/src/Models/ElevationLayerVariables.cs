@@ -385,7 +385,7 @@ namespace ControlLayerManagement.Models
 
     public static WriteableBitmap CreateContinuousColorBitmap(ElevationLayerVariables layer)
     {
-      RasterStore rs = (RasterStore)layer.GridLayer.ToRasterStore("Serialized Grid");
+      RasterStore rs = layer.GridLayer.ToRasterStore("Serialized Grid");
       rs.ContinuousColorTable = ColorTablesLib.SelectedContinuousColorTable();
       WriteableBitmap ret = BitmapHelpers.CreateBitmapUsingContinuousColors(rs);
 
@@ -394,7 +394,7 @@ namespace ControlLayerManagement.Models
 
     public static WriteableBitmap CreateGrayscaleBitmap(ElevationLayerVariables layer)
     {
-      RasterStore rs = (RasterStore)layer.GridLayer.ToRasterStore("Serialized Grid");
+      RasterStore rs = layer.GridLayer.ToRasterStore("Serialized Grid");
       rs.ColorTableList = null;
       rs.ContinuousColorTable = ColorTablesLib.DefaultGreyScaleContinuousColorTable();
       WriteableBitmap ret = BitmapHelpers.CreateBitmapUsingContinuousColors(rs);
@@ -404,7 +404,7 @@ namespace ControlLayerManagement.Models
 
     public static WriteableBitmap CreateAspectBitmap(ElevationLayerVariables layer)
     {
-      RasterStore rs = (RasterStore)layer.GridLayer.ToRasterStore("Serialized Grid");
+      RasterStore rs = layer.GridLayer.ToRasterStore("Serialized Grid");
       rs.ColorTableList = null;
       rs.ContinuousColorTable = rs.UTMNS == "N" ? ColorTablesLib.GreyScaleAspectContinuousColorTableNorthernHemisphere() : ColorTablesLib.GreyScaleAspectContinuousColorTableSouthernHemisphere();
       WriteableBitmap ret = BitmapHelpers.CreateBitmapUsingContinuousColors(rs);
@@ -2901,7 +2901,7 @@ namespace ControlLayerManagement.Models
 
     public static RasterStore CreateErrorFromPlaneMap(RasterStore rasterStore1, RasterStore rasterStore2, bool calculateAbovePlaneAsPositive, string rasterName)
     {
-      var ret = rasterStore1.Clone<RasterStore>() as RasterStore;
+      var ret = rasterStore1.Clone<RasterStore>();
       ret.RasterName = rasterName;
       var subGrid1 = rasterStore1.GetGrid();
       var subGrid2 = rasterStore2.GetGridSubset(rasterStore1.Envelope);
