@@ -101,8 +101,8 @@ namespace ControlOverlays.AutodrainsTool
                 return;
             }
 
-            unsubscribeToSurfaceChanges(e.OldItems as IList);
-            subscribeToSurfaceChanges(e.NewItems as IList);
+            unsubscribeToSurfaceChanges(e.OldItems);
+            subscribeToSurfaceChanges(e.NewItems);
         }
 
         /// <summary>

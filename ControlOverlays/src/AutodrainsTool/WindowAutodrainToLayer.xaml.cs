@@ -36,7 +36,7 @@ namespace ControlOverlays.AutodrainsTool
             // Drains are surfaces swept along the paths over the currently visible elevations, not
             // the smoothed raster.
             var polyOverlay = new PolylineOverlay(_data.Paths) { DisplayName = "Autodrains" };
-            _data.ResultLayer = new SweepSurfaceOverlay(_data.BusyStatus, (IExportAsLinework)polyOverlay, false) { DisplayName = "Autodrains", ShowAngles = false, ShowDistances = false, ShowSlopes = false, SelectedSurfaceRaster = _data.ElevationLayers.GetVisibleElevations(false) };
+            _data.ResultLayer = new SweepSurfaceOverlay(_data.BusyStatus, polyOverlay, false) { DisplayName = "Autodrains", ShowAngles = false, ShowDistances = false, ShowSlopes = false, SelectedSurfaceRaster = _data.ElevationLayers.GetVisibleElevations(false) };
             _editor.CacheProperties();
             Close();
         }

@@ -308,7 +308,7 @@ namespace ControlOverlays.SurfaceSweepTool
                 // into the derived type so SelectedSweepProfile can cast it.
                 var profile = Profiles.ToList()[i];
                 if (profile is not SweepProfileWithDrainByNumbers)
-                    Profiles[i] = (SweepProfileWithDrainByNumbers)profile.Clone<SweepProfileWithDrainByNumbers>();
+                    Profiles[i] = profile.Clone<SweepProfileWithDrainByNumbers>();
             }
 
             if (!Profiles.Any())
