@@ -244,7 +244,7 @@ namespace ControlRegionBlending
             // Previous previews were deleted above, so only the new one is tracked for Apply or
             // discard.
             _createdDesignSurfaces.Clear();
-            _activeDesignSurface = sourceLayer.Clone() as ElevationLayerVariables;
+            _activeDesignSurface = sourceLayer.Clone();
             _activeDesignSurface!.SurfaceType = SurfaceType.DesignSurface;
             _activeDesignSurface.IsTemporaryLayer = true;
             _activeDesignSurface.DisplayName = "Smoothed Region Surface";

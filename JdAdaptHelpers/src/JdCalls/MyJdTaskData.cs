@@ -73,7 +73,7 @@ namespace JdAdaptHelpers.JdCalls
 				setValue(ref _user, value);
 				// Picks the organization whose Id equals the user's OrgId. If there is no user, no
 				// organization list or no match, the selection becomes null.
-				SelectedOrganization = _user?.JDData?.Organizations?.Organizations?.Where(v => (v as JdItemWithId).Id == _user?.OrgId)?.FirstOrDefault();
+				SelectedOrganization = _user?.JDData?.Organizations?.Organizations?.Where(v => v.Id == _user?.OrgId)?.FirstOrDefault();
 				// Metric and Filtered are only copied when they are present, so a user without
 				// them keeps the current settings.
 				if(_user?.Metric != null) {

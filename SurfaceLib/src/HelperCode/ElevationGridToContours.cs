@@ -20,7 +20,7 @@ namespace SurfaceLib.HelperCode
 			List<double> contourValues, 
 			CancellationToken cancellationToken = default(CancellationToken))
 		{
-			return CreateVectorContours(raster.Grid, ((RasterStore)raster).NullValue, contourValues, cancellationToken);
+			return CreateVectorContours(raster.Grid, raster.NullValue, contourValues, cancellationToken);
 		}
 
 		public static List<System.Tuple<double, List<Point>>> CreateVectorContours(
