@@ -288,10 +288,10 @@ namespace ControlGradeDesign
                 {
                     if (originalProjection == null)
                     {
-                        // On the first point minX through maxY are still at their
-                        // MaxValue/MinValue starting values, so this zone lookup runs on that
-                        // unfilled rectangle, not on the data.
-                        _utmZonesSpan = ImportUtility.GetLonLatUtmZone(new Rect(minX, minY, maxX - minX, maxY - minY), out var utmZone, out var utmZoneNs);
+                        // The zone lookup runs on the first point as read: a point outside
+                        // longitude -180 to 180 gives zone 0, so the data is not taken as
+                        // latitude/longitude.
+                        _utmZonesSpan = ImportUtility.GetLonLatUtmZone(new Rect(point.Position.X, point.Position.Y, 0, 0), out var utmZone, out var utmZoneNs);
                         if (utmZone != 0)
                         {
                             // An existing valid zone is kept rather than replaced by the detected

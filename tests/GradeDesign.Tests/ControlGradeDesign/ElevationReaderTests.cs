@@ -236,6 +236,21 @@ namespace GradeDesign.Tests.ControlGradeDesign
         }
 
         [Fact]
+        public void DxfGriddedPointsWithoutAProjectionAreTakenAsLonLat()
+        {
+            var path = write("l.dxf", "0\nSECTION\n2\nENTITIES\n0\nPOINT\n8\n0\n10\n150\n20\n-30\n30\n1\n"
+                + "0\nPOINT\n8\n0\n10\n150.0001\n20\n-30\n30\n2\n0\nENDSEC\n0\nEOF\n");
+            var reader = new DxfGriddedPointsReader();
+            var samples = reader.Read(path);
+            reader.GetUtmZone(path, out int zone, out string ns);
+
+            Assert.Equal(2, samples.Count);
+            Assert.Equal(56, zone);
+            Assert.Equal("S", ns);
+            Assert.InRange(samples[0].X, 200000, 220000);
+        }
+
+        [Fact]
         public void UkLidarGridWithTwoRowsOnOneLineReadsBoth()
         {
             var path = write("u.asc", "ncols 2\nnrows 2\nxllcorner 400000\nyllcorner 300000\ncellsize 2\nNODATA_value -9999\n1 2 3 4\n");
