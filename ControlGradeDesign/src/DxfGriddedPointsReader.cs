@@ -110,14 +110,6 @@ namespace ControlGradeDesign
                                                          , ProgressChangedEventHandler progressCallback = null
                                                          , double pixelSize = 2.0)
         {
-            // Latitude/longitude data is rejected only when no source projection is given, because
-            // with a projection Read reprojects it to UTM.
-            if (projection == null && IsLonLat)
-            {
-                throw new Exception(
-                    "It seems this data is in Lat/Lon? It must be in UTM. Tell your dealer you need it to be in LL and we will fix...");
-            }
-
             // A valid target zone is the zone to read into, so samples that GetUtmZone read in the
             // file's own zone are read again in the target zone.
             if (CoordsConvert.IsUtmZone(targetUtmZone) && (targetUtmZone != _utmZone || targetUtmNs != _utmZoneNs))
@@ -138,6 +130,14 @@ namespace ControlGradeDesign
             if (_samples == null || _samples.CountIsLesserThan(2))
             {
                 return null;
+            }
+
+            // This check tests the extent of the data that has been read. Read reprojects to UTM
+            // both with a source projection and when it takes the points as latitude/longitude.
+            if (projection == null && IsLonLat)
+            {
+                throw new Exception(
+                    "It seems this data is in Lat/Lon? It must be in UTM. Tell your dealer you need it to be in LL and we will fix...");
             }
 
             // The requested pixel size acts as a lower bound, so output cells are never finer than
