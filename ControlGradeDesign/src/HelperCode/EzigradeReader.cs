@@ -52,11 +52,14 @@ namespace ControlGradeDesign.HelperCode
 
             /// <summary>
             /// A NaN pixel size means no rasters are wanted; 2 is used so an envelope can still be
-            /// produced. If encompass was never called, the min/max sentinels stay at
-            /// MaxValue/MinValue and the result is meaningless.
+            /// produced. If encompass was never called, the result is Rect.Empty.
             /// </summary>
             public Rect ToEnvelope(double pixelSize)
             {
+                if (_minX > _maxX)
+                {
+                    return Rect.Empty;
+                }
                 if (double.IsNaN(pixelSize))
                 {
                     pixelSize = 2;
@@ -423,10 +426,11 @@ namespace ControlGradeDesign.HelperCode
                             {
                                 layers.Add(elevationLayer);
                             }
-                            else if (!double.IsNaN(pixelSize))
+                            else if (!double.IsNaN(pixelSize) && designLayer == null)
                             {
-                                // When rasters are wanted, each surface section must yield both an
-                                // elevation and a design layer.
+                                // When rasters are wanted, each surface section must yield a
+                                // design layer; the elevation layer is left out of exports made
+                                // from a design surface alone, whose existing heights are null.
                                 throw new Exception("Problem reading Ezigrade file: No elevation surface");
                             }
                             if (designLayer != null)
@@ -590,8 +594,8 @@ namespace ControlGradeDesign.HelperCode
                 Rect elevationEnvelope = elevReach.ToEnvelope(pixelSize);
                 // Grids must exist and be filled with the null value before the second pass writes
                 // cell heights.
-                double[,] elevGrid = InitializeGridBasedonEnvelope(elevationEnvelope, nullValue, pixelSize);
-                double[,] designGrid = InitializeGridBasedonEnvelope(designEnvelope, nullValue, pixelSize);
+                double[,] elevGrid = elevationEnvelope.IsEmpty ? null : InitializeGridBasedonEnvelope(elevationEnvelope, nullValue, pixelSize);
+                double[,] designGrid = designEnvelope.IsEmpty ? null : InitializeGridBasedonEnvelope(designEnvelope, nullValue, pixelSize);
                 foreach ((int pt0, int pt1, int pt2) in triangles)
                 {
                     if (designPts.TryGetValue(pt0, out surfaceInfo da)
@@ -648,8 +652,10 @@ namespace ControlGradeDesign.HelperCode
                     UTMZone = _utmZone,
                     UTMNS = _utmZoneNs,
                 };
-                elevation = new ElevationLayerVariables(elevRaster){DisplayName = "Elevations " + info, SurfaceType = SurfaceType.OriginalSurface};
-                design = new ElevationLayerVariables(designRaster){DisplayName = "Design " + info, SurfaceType = SurfaceType.DesignSurface};
+                // A surface with no complete triangle, such as one whose heights are all null,
+                // gives no layer.
+                elevation = elevationEnvelope.IsEmpty ? null : new ElevationLayerVariables(elevRaster){DisplayName = "Elevations " + info, SurfaceType = SurfaceType.OriginalSurface};
+                design = designEnvelope.IsEmpty ? null : new ElevationLayerVariables(designRaster){DisplayName = "Design " + info, SurfaceType = SurfaceType.DesignSurface};
             }
             summariseAnomalies(firstLine, anomalies, anomalyCount, anomalyLines, anomalyReasons, badLines);
         }

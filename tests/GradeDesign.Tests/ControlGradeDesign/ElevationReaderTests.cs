@@ -250,6 +250,17 @@ namespace GradeDesign.Tests.ControlGradeDesign
             Assert.InRange(samples[0].X, 200000, 220000);
         }
 
+        // A surface whose heights are all null (as exported without an existing surface) has no
+        // complete triangle, so its envelope takes no point.
+        [Fact]
+        public void EzigradeSurfaceWithNoCompleteTriangleHasAnEmptyEnvelope()
+        {
+            var reach = typeof(EzigradeReader).GetNestedType("reach", BindingFlags.NonPublic);
+            var envelope = reach.GetMethod("ToEnvelope").Invoke(Activator.CreateInstance(reach, true), new object[] { 2.0 });
+
+            Assert.Equal(Rect.Empty, envelope);
+        }
+
         [Fact]
         public void UkLidarGridWithTwoRowsOnOneLineReadsBoth()
         {
