@@ -1092,17 +1092,6 @@ namespace ControlGradeDesign
                                 {
                                     laszip.read_point();
 
-                                    short xcoord = (short)((laszip.point.X - minX) / xdif * 99);
-                                    short ycoord = (short)((laszip.point.Y - minY) / ydif * 99);
-
-                                    var yx = ycoord * 10 + xcoord;
-
-                                    //for now, taking first point only
-                                    if (finalpointstore.dict.ContainsKey((byte)yx))
-                                    {
-                                        continue;
-                                    }
-
                                     // Rounding is applied to the scaled value before the offset is
                                     // added. X and Y keep 0.1 unit and Z keeps 0.01 unit. For
                                     // example, scale 0.001 and raw Z 12345 give 12.35 (before the
@@ -1110,6 +1099,19 @@ namespace ControlGradeDesign
                                     double x = laszip.header.x_offset + Math.Round(laszip.header.x_scale_factor * laszip.point.X, 1);
 
                                     double y = laszip.header.y_offset + Math.Round(laszip.header.y_scale_factor * laszip.point.Y, 1);
+
+                                    // The file extent is in scaled units, so the 100 x 100 cell key
+                                    // is taken from the scaled x and y.
+                                    short xcoord = (short)((x - minX) / xdif * 99);
+                                    short ycoord = (short)((y - minY) / ydif * 99);
+
+                                    var yx = ycoord * 100 + xcoord;
+
+                                    //for now, taking first point only
+                                    if (finalpointstore.dict.ContainsKey(yx))
+                                    {
+                                        continue;
+                                    }
 
                                     double z = laszip.header.z_offset + Math.Round(laszip.header.z_scale_factor * laszip.point.Z, 2);
 
@@ -1121,7 +1123,7 @@ namespace ControlGradeDesign
                                         pointClassification = 2;
                                     }
 
-                                    finalpointstore.AddPoint(new[] { x, y, z, pointClassification }, (byte)yx, true);
+                                    finalpointstore.AddPoint(new[] { x, y, z, pointClassification }, yx, true);
 
                                     // Progress is reported once per tenth of the file, which keeps
                                     // cross-thread UI updates down to about 10 per file.
