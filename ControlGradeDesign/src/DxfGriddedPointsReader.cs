@@ -166,8 +166,8 @@ namespace ControlGradeDesign
                 y = _samples[n].Y;
                 z = _samples[n].Z;
 
-                // Columns and rows are clamped only at the top end. Indices below zero are not
-                // clamped.
+                // Columns and rows are clamped only at the far (east and north) end, where points
+                // can fall past the grid. Indices are not clamped at the other end.
                 col = (int) Math.Floor((x - minX1) / cellWidth);
                 if (col >= columns && columns > 0)
                 {
@@ -176,9 +176,9 @@ namespace ControlGradeDesign
 
                 // Row 0 is the northern row, so the row index is flipped against Y.
                 row = rows - 1 - (int) Math.Floor((y - minY1) / cellHeight);
-                if (row >= rows && rows > 0)
+                if (row < 0 && rows > 0)
                 {
-                    row = rows - 1;
+                    row = 0;
                 }
 
                 if (z < NULL_VALUE)
