@@ -30,12 +30,13 @@ namespace ControlGradeDesign.UserControls
         }
 
         /// <summary>
-        /// The timer fires once: it rebuilds and then disables itself.
+        /// The timer fires once: it disables itself and then rebuilds, so it cannot tick again
+        /// while the rebuild's message box is open.
         /// </summary>
         private void verticalAccuracyUpdateTimer_Tick(object sender, EventArgs e)
         {
-            convertSelectedRcdDataToPointStore();
             _verticalAccuracyUpdateTimer.IsEnabled = false;
+            convertSelectedRcdDataToPointStore();
         }
 
         /// <summary>
