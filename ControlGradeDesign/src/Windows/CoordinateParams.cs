@@ -153,7 +153,9 @@ namespace ControlGradeDesign.Windows
 			CoordinateSystemCategories = categories;
 			// Setting the first category fires its change callback, which rebuilds Projections and
 			// selects their first entry. So one change of type cascades down to a selected
-			// projection. Indexing [0] throws if the library returns no category names.
+			// projection. Indexing [0] throws if the library returns no category names. The null
+			// first makes the callback fire even when both types share the first category name.
+			SelectedCoordinateSystemCategory = null;
 			SelectedCoordinateSystemCategory = CoordinateSystemCategories[0];
 		}
 

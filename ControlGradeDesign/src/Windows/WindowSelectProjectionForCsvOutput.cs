@@ -226,7 +226,9 @@ namespace ControlGradeDesign.Windows
             }
             CoordinateSystemCategories = categories;
             // Setting the category triggers onSelectedCoordinateSystemCategoryChanged, so
-            // Projections and SelectedProjection are refreshed before this method returns.
+            // Projections and SelectedProjection are refreshed before this method returns. The null
+            // first makes it fire even when both types share the first category name.
+            SelectedCoordinateSystemCategory = null;
             SelectedCoordinateSystemCategory = CoordinateSystemCategories[0];
         }
 
