@@ -154,11 +154,6 @@ namespace ControlGradeDesign
             }
             else if (_activeOverlayEditor != null)
             {
-                if (_activeOverlayEditor.EditMode == OverlayEditMode.Edit)
-                {
-                    _activeOverlayEditor.Clear();
-                }
-
                 // Contour bank, sweep surface and dam editors are driven by the side bar, so
                 // unchecking another button must not deactivate them while their own tool button
                 // is still checked.
@@ -175,6 +170,11 @@ namespace ControlGradeDesign
                     {
                         return;
                     }
+                }
+
+                if (_activeOverlayEditor.EditMode == OverlayEditMode.Edit)
+                {
+                    _activeOverlayEditor.Clear();
                 }
 
                 if (_activeOverlayEditor is DamOverlayEditor dam)
