@@ -436,17 +436,17 @@ namespace ControlGradeDesign
                     case LineString lineString:
                         coordinates = lineString.Coordinates;
                         // writeM and writeZ are still false while the first feature is handled,
-                        // because the header step sets them. From the second feature on, each
-                        // vertex is given the M and Z of the line's first coordinate, and this
-                        // writes into the shapefile's own coordinates.
+                        // because the header step sets them. From the second feature on, only a
+                        // vertex without its own M or Z is given the line's first coordinate's,
+                        // so each vertex keeps its own values.
                         foreach (var z in coordinates)
                         {
-                            if (writeM)
+                            if (writeM && double.IsNaN(z.M))
                             {
                                 z.M = lineString.Coordinate.M;
                             }
 
-                            if (writeZ)
+                            if (writeZ && double.IsNaN(z.Z))
                             {
                                 z.Z = lineString.Coordinate.Z;
                             }
