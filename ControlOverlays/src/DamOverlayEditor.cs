@@ -87,12 +87,12 @@ namespace ControlOverlays
                     case "SweepLine":
                         if (oldSweepVal != null)
                         {
-                            // The call with true makes a new listener on the current sweep line.
-                            // The call with false then removes the handler on line 173.
-                            setSweepLinePropertyChange(true);
+                            // Detaches the handler from the previous sweep line's listener.
+                            setSweepLinePropertyChange(false);
                         }
                         oldSweepVal = _data.SweepLine;
-                        setSweepLinePropertyChange(false);
+                        // Makes a new listener on the current sweep line.
+                        setSweepLinePropertyChange(true);
                         break;
 
                     case "AutoUpdateChanges":
@@ -175,6 +175,10 @@ namespace ControlOverlays
 
             if (connect)
             {
+                if (_recursiveListener != null)
+                {
+                    _recursiveListener.PropertyChangedRecursive -= updated;
+                }
                 _recursiveListener = new NotifyPropertyChangedRecursive<SweepLine>(this._data.SweepLine);
                 _recursiveListener.PropertyChangedRecursive += updated;
                 return;
