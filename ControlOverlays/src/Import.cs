@@ -198,7 +198,7 @@ namespace ControlOverlays
             if (column == null)
                 return pointTypes;
             var obj = dataRow[column];
-            if (obj == null)
+            if (obj == null || obj is DBNull)
                 return pointTypes;
             var symbolNumber = Convert.ToInt32(obj);
             if (Enum.IsDefined(typeof(PointTypes), symbolNumber))
