@@ -220,8 +220,7 @@ namespace ControlOverlays.Models
         }
 
         /// <summary>
-        /// areaWidth is applied unevenly: all of it to the left and half of it to the right.
-        /// areaLength is split evenly between the A and B ends.
+        /// areaWidth and areaLength are each split evenly: left and right, and the A and B ends.
         /// </summary>
         public ABLinesOverlay(Point pointAUtm, Point pointBUtm, double swathWidth, double areaLength, double areaWidth, int utmZone, string utmNs) : this()
         {
@@ -232,7 +231,7 @@ namespace ControlOverlays.Models
             AreaWidthRight = areaWidth / 2.0;
             // AreaWidthRight is assigned before AreaWidthLeft, but SwathWidth is set first, so
             // both widths are clamped against the new swath.
-            AreaWidthLeft = areaWidth;
+            AreaWidthLeft = areaWidth / 2.0;
 
             AreaLengthA = areaLength / 2.0;
             // _areaLengthA is read back after clamping, so B gets the clamped value and not the
