@@ -604,7 +604,7 @@ namespace ControlOverlays.Models
 			var sourceMode = ElevationsSourceMode;
 
 			if (elevations == null || elevations.Count == 0)
-				return null;
+				return new List<double>();
 
 			var list = new List<double>();
 
