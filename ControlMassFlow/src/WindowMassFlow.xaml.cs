@@ -59,6 +59,7 @@ namespace ControlMassFlow
 		DateTime _lastAppliedWaterTextureTime = DateTime.Today.AddDays(-1);
 		readonly List<TextureInfo> _overlays = new List<TextureInfo>();
 		Timer _timerWaitBeforeNextIteration = null;
+		bool _iterationPending = false; // A step's worker or wait timer has not yet reached completeIteration.
 		const double WATER_TEXTURE_UPDATE_PERIOD = 500; // Update every 1/2 second (500 milliseconds). Extra calls will not perform an add raster operation.
 		DateTime _lastIterationDisplay = DateTime.Now;
 
@@ -967,6 +968,7 @@ namespace ControlMassFlow
 			var waterGrid = WaterGrid;
 			var elevationGrid = ElevationGrid;
 			var rasterStoreNullValue = rasterStore.NullValue;
+			_iterationPending = true;
 
 			if (_tempGrid == null)
 				_tempGrid = GridHelpers.MultiplyGridByValue(elevationGrid, rasterStoreNullValue, 0);
@@ -1003,6 +1005,16 @@ namespace ControlMassFlow
 			};
 			bw.RunWorkerCompleted += (sender, args) =>
 			{
+				// The water was reset (Stop, new depth or surface) while this step ran, so its result
+				// is stale: drop it, and start over on the new water if the flow was started again.
+				if (waterGrid != WaterGrid)
+				{
+					_iterationPending = false;
+					if (SurfaceFlowPlayState == PlayStates.Start)
+						surfaceFlowPlayStateChanged();
+					return;
+				}
+
 				var theTimeDifference = DateTime.Now.Subtract(_lastIterationDisplay);
 
 				WaterGrid = (double[,])args.Result;
@@ -1043,6 +1055,7 @@ namespace ControlMassFlow
 
 		private void completeIteration(RasterStore rasterStore)
 		{
+			_iterationPending = false;
 			// The plot is redrawn only when the view count is a multiple of 5. The view count goes
 			// up in waterRasterStoreChanged, so which steps get a redraw depends on that counter,
 			// not on the step number.
@@ -1094,6 +1107,10 @@ namespace ControlMassFlow
 					reset3dOverlay();
 					break;
 				case PlayStates.Start:
+					// A step still pending from before a Pause or Stop carries the flow on when it
+					// ends; starting another here would run a second worker on the same water.
+					if (_iterationPending)
+						break;
 					if (WaterGrid == null)
 						initializeWaterGrid();
 
