@@ -136,8 +136,8 @@ namespace ControlRegionBlending
                         touchDistance, _data.BusyStatus.ProgressChangedEventHandler, cancelToken);
             }).ContinueWith((task) =>
             {
-                // These defaults stay in place when the task was cancelled, so the MoreToGo branch
-                // reports the stop with NaN as the achieved slope.
+                // These defaults stay in place when the task was cancelled before a grid was made;
+                // that run then shows nothing and leaves Apply as it was.
                 BlendResult outcome = BlendResult.MoreToGo;
                 double biggestSlope = double.NaN;
                 double[,]? updatedGrid = null;
@@ -154,6 +154,10 @@ namespace ControlRegionBlending
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     _data.BusyStatus.FinishAndResetCancelled();
+                    if (updatedGrid == null)
+                    {
+                        return;
+                    }
                     bool shouldShowPreview = true;
                     switch (outcome)
                     {
@@ -181,8 +185,6 @@ namespace ControlRegionBlending
                     if (shouldShowPreview)
                     {
                         var surface = inputSurface;
-                        // updatedGrid is null after a cancel, so the preview then receives no
-                        // grid.
                         showPreviewLayer(_data.ProjVars!.ElevationLayers!, surface, updatedGrid!);
                     }
                 });
