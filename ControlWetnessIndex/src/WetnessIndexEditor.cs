@@ -20,7 +20,6 @@ namespace ControlWetnessIndex
         private RasterStore _sourceRasterStore;
         private double[,] _sourceGrid;
 
-        private double[,] _filteredSourceGrid;
         private double[,] _smoothedSourceGrid;
         private volatile bool _isClosing;
         private BackgroundWorker _worker = null;
@@ -71,6 +70,11 @@ namespace ControlWetnessIndex
 
             // Wetness grid that will be made
             double[,] wetness = null;
+            // The worker reads and fills its own copies of the cached grids; only the completion of
+            // the latest run stores them back, on this thread, so a newer run never shares them.
+            var sourceRasterStore = _sourceRasterStore;
+            var sourceGrid = _sourceGrid;
+            var smoothedSourceGrid = _smoothedSourceGrid;
 
             // Worker for running the script in the background
             BackgroundWorker worker = new BackgroundWorker {
@@ -86,69 +90,69 @@ namespace ControlWetnessIndex
 
 
                 // Get real surfaces selected for overlay
-                if (_sourceRasterStore == null) {
+                if (sourceRasterStore == null) {
                     layer.BusyStatus.BusyIndicatorText = "Preprocessing elevations...";
 
                     var activeRealSurfaces = layer.GetActiveRealSurfaces();
                     if (activeRealSurfaces.Count > 1) {
                         var source = ElevationLayerVariables.CombineSurfaces(activeRealSurfaces);
-                        _sourceRasterStore = source.GridLayer.ToRasterStore("Serialized Grid");
+                        sourceRasterStore = source.GridLayer.ToRasterStore("Serialized Grid");
                     }
                     else if (activeRealSurfaces.Count == 1) {
-                        _sourceRasterStore = activeRealSurfaces[0].GridLayer.ToRasterStore("Serialized Grid");
+                        sourceRasterStore = activeRealSurfaces[0].GridLayer.ToRasterStore("Serialized Grid");
                     }
-                    _sourceGrid = _sourceRasterStore?.GetGrid();
+                    sourceGrid = sourceRasterStore?.GetGrid();
                     // A new source makes any cached smoothing invalid.
-                    _smoothedSourceGrid = null;
+                    smoothedSourceGrid = null;
                 }
-                if (_sourceRasterStore == null) {
+                if (sourceRasterStore == null) {
                     return;
                 }
 
-                if (_smoothedSourceGrid == null) {
+                if (smoothedSourceGrid == null) {
 
                     // Smoothing steps to reduce edge effects
-                    var tempGrid = _sourceGrid;
+                    var tempGrid = sourceGrid;
                     if (layer.PreprocessingSmoothingSteps > 0) {
                         layer.BusyStatus.BusyIndicatorText = "Smoothing elevations...";
                         for (var j = 0; j < layer.PreprocessingSmoothingSteps; j++) {
                             // Each pass feeds its result into the next; with 0 steps the
                             // unsmoothed source is used directly.
-                            tempGrid = ElevationLayerVariables.Smooth(tempGrid, _sourceRasterStore.NullValue, new System.Threading.CancellationToken());
+                            tempGrid = ElevationLayerVariables.Smooth(tempGrid, sourceRasterStore.NullValue, new System.Threading.CancellationToken());
                         }
                     }
-                    _smoothedSourceGrid = tempGrid;
+                    smoothedSourceGrid = tempGrid;
 
                 }
 
                 // The depression filter is not applied here, so the smoothed grid goes straight to
                 // the calculation.
-                _filteredSourceGrid = _smoothedSourceGrid;
+                var filteredSourceGrid = smoothedSourceGrid;
 
                 layer.BusyStatus.BusyIndicatorText = "Creating hillslope wetness index...";
 
                 // Set the wetness grid to be shown based on the selected output
                 switch (layer.WetnessOutput) {
                 case WetnessOutputs.WetnessIndex:
-                    wetness = WetnessIndex.GetWetnessIndex(_filteredSourceGrid, _sourceRasterStore.NullValue, false);
+                    wetness = WetnessIndex.GetWetnessIndex(filteredSourceGrid, sourceRasterStore.NullValue, false);
                     break;
                 case WetnessOutputs.Slope:
                     wetness = ElevationLayerVariables.GetSlopeGrid(
-                                        _filteredSourceGrid,
-                                        _sourceRasterStore.NullValue,
+                                        filteredSourceGrid,
+                                        sourceRasterStore.NullValue,
                                         null,
-                                        _sourceRasterStore.CellWidth,
+                                        sourceRasterStore.CellWidth,
                                         double.MinValue,
                                         double.MaxValue,
                                         RangeClipMode.ClipExternal);
                     break;
                 case WetnessOutputs.MaxSlopeDirection:
                     wetness = ElevationLayerVariables.GetMaxSlopeDirectionsGrid(
-                                        _filteredSourceGrid, 
-                                        _sourceRasterStore.NullValue);
+                                        filteredSourceGrid, 
+                                        sourceRasterStore.NullValue);
                     break;
                 case WetnessOutputs.CatchmentArea:
-                    wetness = WetnessIndex.GetWetnessIndex(_filteredSourceGrid, _sourceRasterStore.NullValue, true);
+                    wetness = WetnessIndex.GetWetnessIndex(filteredSourceGrid, sourceRasterStore.NullValue, true);
                     break;
                 }
 
@@ -162,6 +166,9 @@ namespace ControlWetnessIndex
                 layer.BusyStatus.ShowBusyIndicator = false;
 
                 _worker = null;
+                _sourceRasterStore = sourceRasterStore;
+                _sourceGrid = sourceGrid;
+                _smoothedSourceGrid = smoothedSourceGrid;
                 // A result that arrives after the window has begun closing is thrown away rather
                 // than drawn onto the map.
                 if (_isClosing)
@@ -214,8 +221,8 @@ namespace ControlWetnessIndex
                 _sourceGrid = null;
                 _smoothedSourceGrid = null;
             }
-            // Starts a new worker without stopping the current one; both write to the shared
-            // caches.
+            // The current worker is only asked to cancel and runs on, but on its own copies of
+            // the caches.
             Update();
         }
 
