@@ -156,8 +156,8 @@ namespace JdEicHelpers
         }
 
         /// <summary>
-        /// Builds a polyline layer with one part per track, plus a parallel float vector carrying
-        /// one value per point.
+        /// Builds a polyline layer with one single-part shape per track, plus a float vector per
+        /// shape carrying one value per point.
         /// </summary>
         static ISpatialShapeLayer createTrackPath(SwmCurveSet curveSet, out ISpatialValueByteArray slopeByteArray)
         {
@@ -167,11 +167,10 @@ namespace JdEicHelpers
                 SourceProjection = new JohnDeere.EIC.SpatialTools.GeographicProjection()
             };
 
-            var shape = lineLayer.NewShape();
-            List<float> vector = new List<float>();
+            slopeByteArray = lineLayer.AddSpatialvalueByteArray();
             foreach (Track track in curveSet.Tracks)
             {
-                var part = shape.NewPart();
+                var part = lineLayer.NewShape().NewPart();
                 // Points are stored relative to the track's first path point, so that point itself
                 // is written as (0, 0).
                 XYZPoint offset = track.Path[0];
@@ -181,17 +180,15 @@ namespace JdEicHelpers
                 // Marks the helper entry at the start of each track. Each remaining point gets
                 // 1.0, so a 4-point track adds [999.9, 1, 1, 1].
                 fillBytes[0] = 999.9f; // special value
-                vector.AddRange(fillBytes);
                 foreach (var xyPoint in track.Path)
                 {
                     var point = part.NewPoint() as DefPointStandAlone;
                     point.SetXY(xyPoint.X - offset.X, xyPoint.Y - offset.Y);
                 }
+                // The float vector becomes this shape's byte blob of 4 bytes per value, in point
+                // order.
+                slopeByteArray.Value = FloatArrayToByteArray(fillBytes.ToArray());
             }
-            slopeByteArray = lineLayer.AddSpatialvalueByteArray();
-            // The float vector becomes a byte blob of 4 bytes per value, laid out in the order the
-            // tracks and points were added.
-            slopeByteArray.Value = FloatArrayToByteArray(vector.ToArray());
             // Rewinds the cursor so a later reader starts at the first shape.
             lineLayer.ResetShapeCursor();
 

@@ -33,5 +33,29 @@ namespace GradeDesign.Tests.JdEicHelpers
                 Directory.Delete(card, true);
             }
         }
+
+        [Fact]
+        public void TwoDitchTracksWrittenToCardReadBackAsTwoTracks()
+        {
+            var card = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(card);
+            try
+            {
+                var first = new List<XYZPoint> { new XYZPoint(151.9, -27.5), new XYZPoint(151.9005, -27.5004) };
+                var second = new List<XYZPoint> { new XYZPoint(151.91, -27.51), new XYZPoint(151.9105, -27.5104), new XYZPoint(151.911, -27.5108) };
+                var paths = RcdHelpers.GetGuidancePaths("Client", "Farm", "Field 1",
+                    new[] { System.Tuple.Create("Drain 1", first), System.Tuple.Create("Drain 2", second) }, new List<string> { RcdHelpers.CURVE_DITCHTRACKS });
+
+                RcdHelpers.ExportCurves(card, SwmTracks._hostID, SystemType.GS2_2600, "Client", "Farm", "Field 1", "", paths, null, RcdHelpers.CURVE_DITCHTRACKS);
+                var tracks = ((SwmCurveSet)SwmTracks.LoadDitchTracks(card).Single()).Tracks.Cast<Track>().ToList();
+
+                Assert.Equal(new[] { "Drain 1", "Drain 2" }, tracks.Select(t => t.Name));
+                Assert.Equal(new[] { second[0] }.Concat(second).Select(p => (p.X, p.Y)), tracks[1].Path.Select(p => (System.Math.Round(p.X, 7), System.Math.Round(p.Y, 7))));
+            }
+            finally
+            {
+                Directory.Delete(card, true);
+            }
+        }
     }
 }
