@@ -118,16 +118,16 @@ namespace JdEicHelpers
             //ensure paths and points are valid
             if ((paths != null && paths.Any()) || (pointLabels != null && pointLabels.Any()))
             {
-                // A null path list is passed to foreach here and throws NullReferenceException, so
-                // label-only exports must still pass a list, even an empty one.
-                foreach (List<XYZPoint> path in paths != null ? paths.Select(p => p.Item2).ToList() : null)
+                // A null path list is taken as an empty one, so label-only exports may pass null.
+                paths ??= new List<Tuple<string, List<XYZPoint>>>();
+                foreach (List<XYZPoint> path in paths.Select(p => p.Item2).ToList())
                 {
                     if (path == null || path.Count < 2)
                         throw new ArgumentOutOfRangeException("The guidance line path must contain at least 2 valid and distinct waypoints");
                 }
 
                 PointLabels = pointLabels;
-                IEnumerable<IGuidancePath> guidancePaths = getGuidancePaths(client, farm, field, paths, allowableCurveTypes);
+                IEnumerable<IGuidancePath> guidancePaths = paths.Any() ? getGuidancePaths(client, farm, field, paths, allowableCurveTypes) : new List<IGuidancePath>();
                 WindowExportCurveEx(guidancePaths.ToList(), hostId, allowableCurveTypes);
             }
             else
