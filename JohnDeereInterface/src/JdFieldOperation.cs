@@ -71,11 +71,7 @@ namespace JohnDeereInterface
         public class Rate : JdDataType
         {
             public string name { get; set; }
-            /// <summary>
-            /// The rate value is a whole number here, so a fractional rate in the JSON does not
-            /// bind.
-            /// </summary>
-            public long value { get; set; }
+            public double value { get; set; }
             public string unitId { get; set; }
         }
 

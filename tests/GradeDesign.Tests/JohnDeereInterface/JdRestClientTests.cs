@@ -101,6 +101,19 @@ namespace GradeDesign.Tests.JohnDeereInterface
         }
 
         [Fact]
+        public void FieldOperationWithFractionalRatesReadsBack()
+        {
+            var org = postOrganization("Spray org");
+            _client.PostJSON(_client.GetLinks(org)["fieldOperations"],
+                "{\"fieldOperationType\": \"application\", \"product\": {\"name\": \"Mix\", \"rate\": {\"value\": 12.5, \"unitId\": \"l1ha-1\"}, \"components\": [{\"name\": \"Water\", \"rate\": {\"value\": 0.75, \"unitId\": \"l1ha-1\"}}]}}");
+
+            var operation = _client.GetWholeListNoPaging<JdFieldOperation>(_client.GetLinks(org)["fieldOperations"]).Single();
+
+            Assert.Equal(12.5, operation.product.rate.value);
+            Assert.Equal(0.75, operation.product.components.Single().rate.value);
+        }
+
+        [Fact]
         public void TokensWithoutStoragePathStayInMemory()
         {
             var resources = new Resources(_client);
