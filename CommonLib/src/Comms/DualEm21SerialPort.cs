@@ -100,14 +100,8 @@ namespace CommonLib.Comms {
             else
                 IncomingData += readExisting;
 
-            string[] nmeaStrings = readExisting.Split(
-                "\r\n".ToCharArray(),
-                StringSplitOptions.RemoveEmptyEntries);
-            // The whole chunk is passed to DualEm21 once per line it contains, so a chunk with two
-            // lines is buffered twice.
-            foreach (var nmeaString in nmeaStrings) {
-                _dualEm21.AddData(readExisting);
-            }
+            // DualEm21 keeps its own buffer and splits the lines, so it receives only the new chunk.
+            _dualEm21.AddData(readExisting);
         }
 
         private void parseDualEmPdlmString(DualEmString dualEmString)
