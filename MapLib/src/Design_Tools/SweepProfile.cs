@@ -358,7 +358,7 @@ namespace MapLib.Design_Tools
             }
 
             var newNodes = new List<SweepNode>();
-            bool isHorizontal = (direction == Direction.North || direction == Direction.South);
+            bool isHorizontal = (direction == Direction.East || direction == Direction.West);
 
             // the idea here is to space nodes away from each other first, so we don't "overwrite" nodes as they move.
             bool needReverse = distance > 0 && isHorizontal;
