@@ -22,6 +22,10 @@ namespace ScriptableActions
         private readonly Stack<IAction> _redoStack = new Stack<IAction>();
         private readonly List<string> _actionsLog = new List<string>();
         /// <summary>
+        /// Guards the two stacks and the log, which the UI thread and the model thread both change.
+        /// </summary>
+        private readonly object _historyLock = new object();
+        /// <summary>
         /// When false, nothing is written to the actions log, but notifications and events are
         /// still raised.
         /// </summary>
@@ -44,9 +48,12 @@ namespace ScriptableActions
         /// </summary>
         public void Reset()
         {
-            _undoStack.Clear();
-            _redoStack.Clear();
-            _actionsLog.Clear();
+            lock (_historyLock)
+            {
+                _undoStack.Clear();
+                _redoStack.Clear();
+                _actionsLog.Clear();
+            }
         }
 
         /// <summary>
@@ -108,12 +115,12 @@ namespace ScriptableActions
                 // undone.
                 if (undoableAction != null && undoableAction.UndoEnabled)
                 {
-                    _undoStack.Push(undoableAction);
+                    lock (_historyLock) _undoStack.Push(undoableAction);
                 }
 
                 if (_log && action.ScriptLogEnabled)
                 {
-                    _actionsLog.Add(action.Script);
+                    lock (_historyLock) _actionsLog.Add(action.Script);
                 }
 
                 OnActionExecuted(action);
@@ -123,9 +130,9 @@ namespace ScriptableActions
                 if (_log)
                 {
                     if (exception1 != null)
-                      _actionsLog.Add(string.Format("FAILED {0} [{1}]", action.Script, exception1.Message));
+                      lock (_historyLock) _actionsLog.Add(string.Format("FAILED {0} [{1}]", action.Script, exception1.Message));
                     else
-                      _actionsLog.Add(string.Format("SKIPPED {0}", action.Script));
+                      lock (_historyLock) _actionsLog.Add(string.Format("SKIPPED {0}", action.Script));
               }
 
                 OnActionFailed(action, exception1);
@@ -133,7 +140,7 @@ namespace ScriptableActions
 
             // Any execute attempt, including a failed or skipped one, clears redo history, because
             // redoing over changed state is not valid.
-            _redoStack.Clear();
+            lock (_historyLock) _redoStack.Clear();
             // "throw exception1" resets the original stack trace. Telemetry has already captured
             // the exception above.
             if(exception1 != null) throw exception1;
@@ -160,14 +167,18 @@ namespace ScriptableActions
         /// <returns></returns>
         public bool Undo(bool lockState)
         {
-            if (_undoStack.Count == 0)
+            IAction action;
+            lock (_historyLock)
             {
-                return false;
-            }
+                if (_undoStack.Count == 0)
+                {
+                    return false;
+                }
 
-            // The action is popped before Undo runs, so a failed or throwing undo drops it from
-            // both stacks and it cannot be retried.
-            IAction action = _undoStack.Pop();
+                // The action is popped before Undo runs, so a failed or throwing undo drops it from
+                // both stacks and it cannot be retried.
+                action = _undoStack.Pop();
+            }
 
             Action<Exception> notifyUndoFailed = delegate (Exception exception)
             {
@@ -179,7 +190,7 @@ namespace ScriptableActions
 
                 if (_log)
                 {
-                    _actionsLog.Add(failedMessage);
+                    lock (_historyLock) _actionsLog.Add(failedMessage);
                 }
 
                 if (exception != null)               
@@ -228,11 +239,11 @@ namespace ScriptableActions
 
                 if (_log)
                 {
-                    _actionsLog.Add(message);
+                    lock (_historyLock) _actionsLog.Add(message);
                 }
                 Messaging.Notifier.System(Messaging.MessageSubtype.UndoExecuted, action);
 
-                _redoStack.Push(action);
+                lock (_historyLock) _redoStack.Push(action);
             }
             else
             {
@@ -263,13 +274,17 @@ namespace ScriptableActions
         /// <returns></returns>
         public bool Redo(bool lockState)
         {
-            if (_redoStack.Count == 0)
+            IAction action;
+            lock (_historyLock)
             {
-                return false;
-            }
+                if (_redoStack.Count == 0)
+                {
+                    return false;
+                }
 
-            // As with Undo, a failed redo leaves the action on neither stack.
-            IAction action = _redoStack.Pop();
+                // As with Undo, a failed redo leaves the action on neither stack.
+                action = _redoStack.Pop();
+            }
             bool result = false;
                 
             System.Exception ex = null;
@@ -299,10 +314,10 @@ namespace ScriptableActions
 
                 if (_log)
                 {
-                    _actionsLog.Add(message);
+                    lock (_historyLock) _actionsLog.Add(message);
                 }
                 Messaging.Notifier.System(Messaging.MessageSubtype.RedoExecuted, action);
-                _undoStack.Push(action);
+                lock (_historyLock) _undoStack.Push(action);
 
             }
             else
@@ -319,7 +334,7 @@ namespace ScriptableActions
 
                 if (_log)
                 {
-                    _actionsLog.Add(message);
+                    lock (_historyLock) _actionsLog.Add(message);
                 }
 
                 if (ex != null)
@@ -454,7 +469,7 @@ namespace ScriptableActions
 
         /// <summary>
         /// Runs on the BackgroundWorker completion context, normally the thread that called
-        /// ExecuteAsync if it had a synchronization context. The stacks are not locked here.
+        /// ExecuteAsync if it had a synchronization context.
         /// </summary>
         private void executeAsyncCompleted(object sender, RunWorkerCompletedEventArgs args)
         {
@@ -480,12 +495,12 @@ namespace ScriptableActions
                 {
                     // Unlike the synchronous path, UndoEnabled and ScriptLogEnabled are not
                     // checked here.
-                    _undoStack.Push(undoableAction);
+                    lock (_historyLock) _undoStack.Push(undoableAction);
                 }
 
                 if (_log)
                 {
-                     _actionsLog.Add(action.Script);
+                     lock (_historyLock) _actionsLog.Add(action.Script);
                 }
 
                 OnActionExecuted(action);
@@ -497,13 +512,13 @@ namespace ScriptableActions
                     if (ex != null)
                     {
                         string msg = string.Format("FAILED {0} [{1}]", action.Script, ex.Message);
-                        _actionsLog.Add(msg);
+                        lock (_historyLock) _actionsLog.Add(msg);
                         CommonLib.Telemetry.Error(msg);
                     }
                     else
                     {
                         string msg = string.Format("CANCELED (or skipped) {0}", action.Script);
-                        _actionsLog.Add(msg);
+                        lock (_historyLock) _actionsLog.Add(msg);
                         CommonLib.Telemetry.Error(msg);
                     }
                 }
@@ -511,7 +526,7 @@ namespace ScriptableActions
                 OnActionFailed(action, ex);
             }
 
-            _redoStack.Clear();
+            lock (_historyLock) _redoStack.Clear();
 
             if (executioner.OnCompletedForClient != null)
             {

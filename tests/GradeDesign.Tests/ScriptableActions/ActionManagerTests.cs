@@ -66,6 +66,28 @@ namespace GradeDesign.Tests.ScriptableActions
         }
 
         [Fact]
+        public void ActionsExecutedFromTwoThreadsAreAllRecorded()
+        {
+            var manager = new ActionManager();
+            const int perThread = 20000;
+            void run()
+            {
+                for (int i = 0; i < perThread; i++)
+                    manager.Execute(new AddToCounter(0));
+            }
+
+            var model = new System.Threading.Thread(run);
+            model.Start();
+            run();
+            model.Join();
+
+            Assert.Equal(2 * perThread, manager.ActionsLog.Count);
+            int undone = 0;
+            while (manager.Undo()) undone++;
+            Assert.Equal(2 * perThread, undone);
+        }
+
+        [Fact]
         public void ActionIsCreatedFromItsScriptInAnotherLoadedAssembly()
         {
             var action = Action.CreateAction("AddToCounter amount=7", null, typeof(AddToCounter).Namespace);
