@@ -68,6 +68,9 @@ namespace GradeDesignProjectVariables {
 				// waits on it before disposing the timer.
 				_backgroundSaverMutex.WaitOne();
 				mutexHeld = true;
+				// Autosave may have been turned off, and its timer disposed, while this waited.
+				if (AutoSavePeriod <= 0)
+					return;
 				// The timer is stopped while the save runs so that ticks do not pile up behind a
 				// slow save. The finally block re-arms it with the full period.
 				_backgroundSaver.Change(-1, AutoSavePeriod * 1000);
@@ -303,7 +306,7 @@ namespace GradeDesignProjectVariables {
 					_backgroundSaver.Change(TimeSpan.FromSeconds(_autoSavePeriod), TimeSpan.FromSeconds(_autoSavePeriod));
 				} else {
 					// Turning autosave off stops the timer and then waits for any in-flight save
-					// to finish before disposing the timer.
+					// to finish before disposing the timer, then releases the mutex for later saves.
 					_backgroundSaver.Change(-1, -1);
 					try {
 						_backgroundSaverMutex.WaitOne();
@@ -313,6 +316,7 @@ namespace GradeDesignProjectVariables {
 
                     _backgroundSaver?.Dispose();
 					_backgroundSaver = null;
+					_backgroundSaverMutex.ReleaseMutex();
 				}
 			}
 		}
