@@ -71,18 +71,18 @@ namespace ControlOverlays
     public static BitmapSource Shift(
       ShiftLayerData data, Dictionary<ElevationLayerVariables, RasterStoreFast> rasterStores, MapControl mapControl = null)
     {
-      // get the store from the dictionary or from the layer
-      if (rasterStores == null || !rasterStores.TryGetValue(data.SurfaceLayer, out var store))
-      {
-        // create in-memory raster store
-        store = SerializableGridLayerHelpers.ToRasterStore(data.SurfaceLayer.GridLayer, "Serialized Grid");
-        rasterStores?.Add(data.SurfaceLayer, store);
-      }
-
       BitmapSource shifted = null;
 
       try
       {
+        // get the store from the dictionary or from the layer
+        if (rasterStores == null || !rasterStores.TryGetValue(data.SurfaceLayer, out var store))
+        {
+          // create in-memory raster store
+          store = SerializableGridLayerHelpers.ToRasterStore(data.SurfaceLayer.GridLayer, "Serialized Grid");
+          rasterStores?.Add(data.SurfaceLayer, store);
+        }
+
         // Shifts snap to the nearest whole cell: 25 with a cell width of 10 rounds to 2 cells, a
         // move of 20.
         int shiftByColumns = (int)Math.Round(data.ShiftByX / store.CellWidth);
