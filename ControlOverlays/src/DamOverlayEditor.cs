@@ -114,9 +114,14 @@ namespace ControlOverlays
 
                     case "CompactionRatio":
                         // A non-volumetric balance only changes the reported figures, so the
-                        // stored inputs are reused.
+                        // stored inputs are reused. Before any design has been applied there are
+                        // no stored inputs, so there is nothing to refresh.
                         if (!_data.Balance.IsVolumetric)
                         {
+                            if (_cutsAndFills.volcapi == null)
+                            {
+                                break;
+                            }
                             _data.EarthWorks = _dirtStatsInputs.ProduceDirtStats(_data.Balance.CompactionRatio);
                             _data.AnalysisInfo = $"{_data.EarthWorks}\n\n{_data.CenterlineStats}\n\n{calculateWaterDepthStats(null, null)}";
                         }
