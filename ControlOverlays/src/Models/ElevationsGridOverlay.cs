@@ -634,11 +634,11 @@ namespace ControlOverlays.Models
 				if (elev != null)
 				{
 					// Difference surfaces already hold a height change, so in mean-offset mode
-					// they are not shifted by the mean. Once set, offsetFrom stays zero for every
-					// later layer in this loop as well.
+					// they are not shifted by the mean; later layers still are.
+					var layerOffset = offsetFrom;
 					if (elevation.SurfaceType == SurfaceType.DifferenceSurface && ElevationsValueMode == ElevationsGridValueMode.OffsetFromMeanElevation)
-						offsetFrom = 0;
-					list.Add((double) elev - offsetFrom);
+						layerOffset = 0;
+					list.Add((double) elev - layerOffset);
 					// In TopLayer mode only the first active surface that returns a height
 					// is used, so the list holds at most one value.
 					if (sourceMode == ElevationsGridSourceMode.TopLayer)
