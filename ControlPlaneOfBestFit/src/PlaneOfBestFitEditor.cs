@@ -955,9 +955,11 @@ namespace ControlPlaneOfBestFit
             });
             if (potentialDonors.Count == 0)
                 return null;
+            // Donors are put back into layer order, so precedence where surfaces overlap does not
+            // depend on parallel ordering.
+            potentialDonors.Sort((a, b) => activeElevationLayers.IndexOf(a).CompareTo(activeElevationLayers.IndexOf(b)));
 
-            // The first donor found depends on parallel ordering, and its name becomes the output
-            // name.
+            // The first donor in layer order supplies the output name.
             _currentFirstDonor = potentialDonors[0];//used to Rename the new Design Surface
 
             List<Point> currentRegionPart = null;
