@@ -2215,14 +2215,17 @@ namespace ControlPlaneOfBestFit
                     {
                         SelectionBitArray = null,
                         SlopeDirection = DesignParameters.SlopeDirection,
-                        StripWidth = DesignParameters.PlaneStripWidth,
+                        StripWidth = DesignParameters.SegmentWidth,
                         DirectionalBestFitMethod = DirectionalBestFitMethods.ManualSlopeRange,
                         SlopeMinimum = DesignParameters.SlopeRangeMinimum,
                         SlopeMaximum = DesignParameters.SlopeRangeMaximum,
-                        SectionLength = DesignParameters.PlaneStripLength,
+                        SectionLength = DesignParameters.SegmentLength,
                         CalculateOnlyCutsForMinMaxSlope = DesignParameters.CalculateOnlyCutsForMinMaxSlope,
+                        CalculateStripCrossSlopeFits = DesignParameters.CalculateStripCrossSlopeFits,
                         CutFillRatio = DesignParameters.CutFillRatio,
-						TargetCutFillRatio = DesignParameters.CutFillRatio
+						TargetCutFillRatio = DesignParameters.CutFillRatio,
+                        StartElevationConstraint = DesignParameters.MultiFitStartLock,
+                        EndElevationConstraint = DesignParameters.MultiFitEndLock
 					};
                     LastSeenStripParameters = stripParameters;
                     await createStripsOfConstrainedSlope(DesignQueue, stripParameters, DesignParameters.PerformPreliminarySideslopeAdjustment);
