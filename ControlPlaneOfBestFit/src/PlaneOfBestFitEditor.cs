@@ -2148,7 +2148,7 @@ namespace ControlPlaneOfBestFit
             else
             {
                 // Sequential adjustment reruns the main pass on its own output until the count
-                // reaches SequentialAdjustmentCount - 1.
+                // reaches SequentialAdjustmentCount - 1, then starts the count again for the next run.
                 if (DesignParameters.SequentialAdjustment != null && DesignParameters.SequentialAdjustment.PerformSequentialAdjustment)
                 {
                     slopeDirection = AngleCalcs.AngleAdd(DesignParameters.SequentialAdjustment.SequentialAdjustmentStartDirection,
@@ -2164,6 +2164,7 @@ namespace ControlPlaneOfBestFit
                     }
                     else
                     {
+                        DesignParameters.SequentialAdjustment.SequentialAdjustmentCountCurrent = 0;
                         await createStripsOfConstrainedSlope_Completed(results);
                     }
                 }
