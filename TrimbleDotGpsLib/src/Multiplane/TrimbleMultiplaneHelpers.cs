@@ -388,7 +388,7 @@ namespace TrimbleDotGpsLib.Multiplane
                 utmZone = utmZones.Item1;
             }
 
-            var o = new CoordsConvert();
+            var o = new CoordsConvert { UTMZone = utmZone };
             double easting = double.MinValue, northing = double.MinValue;
             var utmLetter = string.Empty;
             rval = new PointsStore();
@@ -403,8 +403,8 @@ namespace TrimbleDotGpsLib.Multiplane
             foreach (var p in multiplanePoints)
             {
                 if (p.PointType == MultiplanePointType.MasterBenchmark) continue;
-                // The letter and zone filled in by this conversion are ignored, and utmZone from
-                // above is not passed to it.
+                // Every point is projected in utmZone from above; the letter filled in by this
+                // conversion is ignored.
                 o.ILatLon2UTM(p.Latitude, p.Longitude, ref northing, ref easting, ref utmLetter);
                 points.Add(new XYZPoint(easting, northing, p.Altitude));
             }
