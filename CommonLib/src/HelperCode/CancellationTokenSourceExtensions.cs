@@ -7,12 +7,15 @@ namespace CommonLib.HelperCode
 	{
 		/// <summary>
 		/// Returns a cancellation token which is linked to the backgroundworker.
-		/// Invokes CancelAsync when the worker is cancelled
+		/// The token is cancelled once the worker is cancelled (CancelAsync)
 		/// </summary>
 		public static CancellationToken GetCancellationToken(this System.ComponentModel.BackgroundWorker worker)
 		{
 			CancellationTokenSource cts = new CancellationTokenSource();
 			var token = cts.Token;
+			// CancelAsync raises no event, so the worker is polled until it completes.
+			var poll = new Timer(_ => { if (worker.CancellationPending) cts.TryCancel(); }, null, 0, 50);
+			worker.RunWorkerCompleted += (s, e) => poll.Dispose();
 			// Cancelling the token calls CancelAsync on the worker. The source is disposed
 			// together with the worker.
 			token.Register(worker.CancelAsync);
