@@ -197,7 +197,7 @@ namespace TrimbleDotGpsLib.FieldLevelXml
             }
 
 
-            var csc = new CoordsConvert();
+            var csc = new CoordsConvert { UTMZone = zone };
             double utmeasting = Double.MinValue;
             double utmnorthing = Double.MinValue;
             string error = string.Empty;
@@ -208,8 +208,8 @@ namespace TrimbleDotGpsLib.FieldLevelXml
             var utmPoints = new List<XYZPoint>(fieldLevelPoints.Count);
             foreach (var point in fieldLevelPoints)
             {
-                // The same zone and hemisphere fields are reused for every point, and the returned
-                // error text is not checked.
+                // Every point is projected in the chosen zone, and the returned error text is not
+                // checked.
                 csc.ILatLon2UTM(point.Y, point.X, ref utmnorthing, ref utmeasting, ref error);
                 utmPoints.Add(new XYZPoint(utmeasting, utmnorthing, point.Z));
             }
