@@ -372,9 +372,9 @@ namespace ControlGradeDesign
                     }
                 }
 
-                // The cell size is the smallest Chebyshev step between points in file order.
-                // Example: points at (0,0), (2,0) and (2,2) give steps of 2 and 2, so the cell
-                // size is 2.
+                // The cell size is the smallest non-zero Chebyshev step between points in file
+                // order; a repeated point gives no step. Example: points at (0,0), (2,0) and
+                // (2,2) give steps of 2 and 2, so the cell size is 2.
                 isFirstLine = true;
                 for (int n = 0; n < samples.Count; n++)
                 {
@@ -386,7 +386,7 @@ namespace ControlGradeDesign
                     {
                         double delta = Math.Max(Math.Abs(samples[n].X - x0), Math.Abs(samples[n].Y - y0));
 
-                        if (delta < cellSize)
+                        if (delta > 0 && delta < cellSize)
                         {
                             cellSize = delta;
                         }

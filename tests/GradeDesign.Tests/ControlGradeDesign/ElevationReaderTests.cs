@@ -250,6 +250,19 @@ namespace GradeDesign.Tests.ControlGradeDesign
             Assert.InRange(samples[0].X, 200000, 220000);
         }
 
+        [Fact]
+        public void DxfGriddedPointsWithARepeatedPointKeepTheirSpacing()
+        {
+            var path = write("r.dxf", "0\nSECTION\n2\nENTITIES\n0\nPOINT\n8\n0\n10\n500000\n20\n6000000\n30\n1\n"
+                + "0\nPOINT\n8\n0\n10\n500000\n20\n6000000\n30\n1\n"
+                + "0\nPOINT\n8\n0\n10\n500002\n20\n6000000\n30\n2\n0\nENDSEC\n0\nEOF\n");
+            var reader = new DxfGriddedPointsReader();
+            reader.Read(path, KnownCoordinateSystems.Projected.UtmWgs1984.GetProjection("WGS1984UTMZone56S"));
+
+            Assert.Equal(2, reader.CellWidth, 3);
+            Assert.Equal(2, reader.Columns);
+        }
+
         // A surface whose heights are all null (as exported without an existing surface) has no
         // complete triangle, so its envelope takes no point.
         [Fact]
