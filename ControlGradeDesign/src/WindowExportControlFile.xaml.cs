@@ -257,16 +257,27 @@ namespace ControlGradeDesign
                 // Building the XML can show a master bench prompt, and it runs inside Task.Run.
                 // The file is written only when content was produced. A null result covers a
                 // missing UTM zone, a declined prompt or no usable origin, and in those cases the
-                // window stays open.
-                await Task.Run(() =>
+                // window stays open, as it does when building the XML throws.
+                try
                 {
-                    contents =
-                            produceFieldLevelXml(lineworkLayers, exportedPoints, interpolateMeters);
-                    if (!string.IsNullOrEmpty(contents))
+                    await Task.Run(() =>
                     {
-                        FileIoHelpers.SaveFile(filename, contents);
-                    }
-                });
+                        contents =
+                                produceFieldLevelXml(lineworkLayers, exportedPoints, interpolateMeters);
+                        if (!string.IsNullOrEmpty(contents))
+                        {
+                            FileIoHelpers.SaveFile(filename, contents);
+                        }
+                    });
+                }
+                catch (Exception exception)
+                {
+                    TrackException(exception);
+                    MessageBox.Show(@"Export to Field Level XML has failed: " + exception.Message, @"Field Level XML Export",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+
                 if (!string.IsNullOrEmpty(contents))
                 {
                     SaveCachableValues(_data);
