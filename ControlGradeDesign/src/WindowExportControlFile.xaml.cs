@@ -909,14 +909,14 @@ namespace ControlGradeDesign
 
             if (noValue && linework.Any())
             {
-                minUTM = getMidRangeFrom(linework);
+                minUTM = getMidRangeFrom(linework) ?? minUTM;
             }
 
             // The marker fallback is used only when linework gave nothing; getMidRangeFrom returns
-            // null on empty input, so minUTM may also be null here.
+            // null on empty input, and minUTM then stays at 0,0,0.
             if (noValue && minUTM.X == 0 && minUTM.Y == 0 && minUTM.Z == 0 && exportedPoints.Any())
             {
-                minUTM = getMidRangeFrom(exportedPoints);
+                minUTM = getMidRangeFrom(exportedPoints) ?? minUTM;
             }
 
             if (minUTM.X == 0 && minUTM.Y == 0 && minUTM.Z == 0)
