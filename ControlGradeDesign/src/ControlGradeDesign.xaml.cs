@@ -657,6 +657,16 @@ namespace ControlGradeDesign
             //BackgroundWorker worker, displaying progress, handling errors
             worker.RunWorkerCompleted += (sender, args) =>
             {
+                // Reading Result after a worker error would throw it again, so the error is shown
+                // here instead.
+                if (args.Error != null)
+                {
+                    BusyIndicationStatus.Stop();
+                    Telemetry.TrackException(args.Error, false);
+                    System.Windows.MessageBox.Show(_parentWindow, args.Error.Message, "Problem with " + string.Join(", ", filenames));
+                    return;
+                }
+
                 // A null result becomes an empty dictionary, and then nothing more happens.
                 var fileExtents = args.Result as Dictionary<string, LasDetails> ?? new Dictionary<string, LasDetails>();
 
