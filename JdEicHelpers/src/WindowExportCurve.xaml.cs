@@ -752,12 +752,12 @@ namespace JdEicHelpers
 
                 paths = guidancePaths;
             }
-            else if (oldCurveType == CURVE_ADAPTIVECURVE || oldCurveType == CURVE_ABCURVE)
+            else if (oldCurveType == CURVE_ADAPTIVECURVE || oldCurveType == CURVE_ADAPTIVECURVE_ALL || oldCurveType == CURVE_ABCURVE)
             {
                 var convertedPath = new List<Tuple<string, List<XYZPoint>>>();
                 foreach (var path in paths)
                 {
-                    if (oldCurveType == CURVE_ADAPTIVECURVE)
+                    if (oldCurveType == CURVE_ADAPTIVECURVE || oldCurveType == CURVE_ADAPTIVECURVE_ALL)
                     {
                         var p = path as AdaptiveCurveSet;
                         convertedPath.Add(Tuple.Create(p.Name, p.Curve));
