@@ -716,8 +716,9 @@ namespace JdEicHelpers
         /// <summary>
         /// Converts paths to the chosen line type and returns the new list, or the input list when
         /// no conversion applies. Ditch/levee swaps rename the first track in place. SWM to curve
-        /// flattens every track. Adaptive or AB curve converts through their centre curves. Other
-        /// combinations log telemetry, show a message and export the original type unchanged.
+        /// flattens every track. Adaptive or AB curve converts through their centre curves. Keeping
+        /// any other type returns the input list. Other combinations log telemetry, show a message
+        /// and export the original type unchanged.
         /// </summary>
         private static List<IGuidancePath> changeCurveType(List<IGuidancePath> paths, string newCurveType, IEnumerable<string> validCurveTypes)
         {
@@ -776,7 +777,7 @@ namespace JdEicHelpers
                 else if (newCurveType == CURVE_ABCURVE)
                     paths = CreatePathFromPoints.CreateABCurveSet(paths[0].Client, paths[0].Farm, paths[0].Field, convertedPath).ToList();
             }
-            else // if we cannot get there, throw warning to user, do not export
+            else if (oldCurveType != newCurveType) // if we cannot get there, throw warning to user
             {
                 // Telemetry
                 Telemetry.TrackEvent("Unable to change line type.", new string[]
