@@ -51,6 +51,8 @@ namespace GradeDesign.Tests.JdEicHelpers
 
                 Assert.Equal(new[] { "Drain 1", "Drain 2" }, tracks.Select(t => t.Name));
                 Assert.Equal(new[] { second[0] }.Concat(second).Select(p => (p.X, p.Y)), tracks[1].Path.Select(p => (System.Math.Round(p.X, 7), System.Math.Round(p.Y, 7))));
+                // Each track reads its own slope values, from the helper point's 999.9 on.
+                Assert.Equal(new[] { 999.9f, 1, 1, 1 }.Select(z => (double)z), tracks[1].Path.Select(p => p.Z));
             }
             finally
             {
