@@ -178,9 +178,9 @@ namespace MapLib.Design_Tools
         /// <param name="nodeIndex"></param>
         public void RemoveNode(int nodeIndex)
         {
-            // The profile never drops below two nodes. Index 0 is not guarded, and after removal
-            // the neighbours on either side are rejoined by a new straight curve.
-            if (Nodes.Count > 2 && Nodes.Count > nodeIndex)
+            // The profile never drops below two nodes and keeps its end nodes. After removal the
+            // neighbours on either side are rejoined by a new straight curve.
+            if (Nodes.Count > 2 && nodeIndex > 0 && nodeIndex < Nodes.Count - 1)
             {
                 Nodes.Remove(Nodes[nodeIndex]);
                 var lastNode = Nodes[nodeIndex - 1];

@@ -25,5 +25,19 @@ namespace GradeDesign.Tests.MapLib
 
             Assert.Equal(new[] { new Point(1, 0.5), new Point(5, 1.5) }, profile.Nodes.Select(n => n.Location));
         }
+
+        [Fact]
+        public void RemovingAnEndNodeLeavesTheProfileWhole()
+        {
+            var nodes = new[] { 0, 1, 2 }.Select(x => new SweepNode { IsPropertyChangesSuppressed = true, Location = new Point(x, 0) }).ToArray();
+            for (int i = 1; i < 3; i++)
+                nodes[i - 1].CurveRight = nodes[i].CurveLeft = new StraightCurve { IsPropertyChangesSuppressed = true, ParentLeft = nodes[i - 1], ParentRight = nodes[i] };
+            var profile = new SweepProfile { IsPropertyChangesSuppressed = true, Nodes = nodes.ToObservable() };
+
+            profile.RemoveNode(2);
+
+            Assert.Equal(3, profile.Nodes.Count);
+            Assert.True(profile.Validate(true));
+        }
     }
 }
