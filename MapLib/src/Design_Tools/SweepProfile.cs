@@ -674,7 +674,8 @@ namespace MapLib.Design_Tools
                 // JSON restores the node list, but each curve's parent links must be rebuilt.
                 // Adjacent nodes are made to share the left node's right curve, and a missing
                 // curve is patched with a straight one.
-                node.CurveRight.ParentLeft = node;
+                if (node.CurveRight != null)
+                    node.CurveRight.ParentLeft = node;
                 foreach (var skipped in Nodes.Skip(1))
                 {
                     if (node.CurveRight == null)
