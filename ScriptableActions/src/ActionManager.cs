@@ -491,10 +491,9 @@ namespace ScriptableActions
             if (result)
             {
                 IUndoableAction undoableAction = action as IUndoableAction;
-                if (undoableAction != null)
+                if (undoableAction != null && undoableAction.UndoEnabled)
                 {
-                    // Unlike the synchronous path, UndoEnabled and ScriptLogEnabled are not
-                    // checked here.
+                    // Unlike the synchronous path, ScriptLogEnabled is not checked here.
                     lock (_historyLock) _undoStack.Push(undoableAction);
                 }
 

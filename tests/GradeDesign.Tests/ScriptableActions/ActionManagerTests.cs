@@ -66,6 +66,18 @@ namespace GradeDesign.Tests.ScriptableActions
         }
 
         [Fact]
+        public void ABackgroundActionWithUndoDisabledIsNotUndoable()
+        {
+            var manager = new ActionManager();
+            var done = new System.Threading.ManualResetEventSlim();
+
+            manager.ExecuteAsync(new AddToCounter(0) { UndoEnabled = false }, (s, e) => done.Set(), null);
+
+            Assert.True(done.Wait(10000));
+            Assert.False(manager.CanUndo);
+        }
+
+        [Fact]
         public void ActionsExecutedFromTwoThreadsAreAllRecorded()
         {
             var manager = new ActionManager();
