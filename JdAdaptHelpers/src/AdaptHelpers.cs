@@ -116,6 +116,7 @@ namespace JdAdaptHelpers
                         int recCount = 0;
                         DateTime? previousStart = null;
                         DateTime? previousEnd = null;
+                        OperationTypeEnum? previousType = null;
 
                         //Identify Ops
                         foreach (var op in loggedData.OperationData)
@@ -146,9 +147,9 @@ namespace JdAdaptHelpers
                             // the console and still advance l_OpId.
                             Console.WriteLine(opString);
 
-                            if (recCount == 1) { previousStart = startTime; previousEnd = endTime; }
-                            //For dups - skip - if start time and end time are same as previous ignore the record (fix for sample card that has multiple identical ops)
-                            if (recCount > 1 && startTime == previousStart && endTime == previousEnd) { continue; }
+                            if (recCount == 1) { previousStart = startTime; previousEnd = endTime; previousType = op.OperationType; }
+                            //For dups - skip - if start time, end time and operation type are same as previous ignore the record (fix for sample card that has multiple identical ops)
+                            if (recCount > 1 && startTime == previousStart && endTime == previousEnd && op.OperationType == previousType) { continue; }
                             opString += " (" + Math.Round(diff.TotalHours, 2).ToString() + "hr)";
 
                             //Add to dictionary
@@ -236,6 +237,7 @@ namespace JdAdaptHelpers
                     int recCount = 0;
                     DateTime? previousStart = null;
                     DateTime? previousEnd = null;
+                    OperationTypeEnum? previousType = null;
                     var opStrings = new List<(string, OperationData)>();
 
                     try
@@ -263,12 +265,12 @@ namespace JdAdaptHelpers
                             //Get some attributes
                             var opString = $"{opReportingDate}_{Grower}_{Farm}_{Field}_{op.OperationType.ToString()}";
 
-                            // Only the first op of each logged data sets the previous times, so
-                            // every later op is compared with that first one. Two null starts and
-                            // two null ends also compare equal, so such repeats are skipped.
-                            if (recCount == 1) { previousStart = startTime; previousEnd = endTime; }
-                            //For dups - skip - if start time and end time are same as previous ignore the record (fix for sample card that has multiple identical ops)
-                            if (recCount > 1 && startTime == previousStart && endTime == previousEnd) { continue; }
+                            // Only the first op of each logged data sets the previous times and
+                            // type, so every later op is compared with that first one. Two null
+                            // starts and two null ends also compare equal, so such repeats are skipped.
+                            if (recCount == 1) { previousStart = startTime; previousEnd = endTime; previousType = op.OperationType; }
+                            //For dups - skip - if start time, end time and operation type are same as previous ignore the record (fix for sample card that has multiple identical ops)
+                            if (recCount > 1 && startTime == previousStart && endTime == previousEnd && op.OperationType == previousType) { continue; }
                             // Math.Round(26.0511, 2) gives 26.05; a missing start or end gives a
                             // zero span and "(0hr)".
                             opString += " (" + Math.Round(diff.TotalHours, 2).ToString() + "hr)";

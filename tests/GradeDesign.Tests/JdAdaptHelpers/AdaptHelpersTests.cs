@@ -90,6 +90,18 @@ namespace GradeDesign.Tests.JdAdaptHelpers
             Assert.Equal("2021-03-04_Smith_Home_Paddock 1_Unknown (0hr)", name);
         }
 
+        // The stand-in model names one operation type; the second operation's type is given by its number.
+        [Fact]
+        public void OperationsOfDifferentTypesInOneLoggedDataAreAllListed()
+        {
+            installPlugin();
+            writeCard(CARD.Replace(@"}]}]}]}}", @"}]}, {""OperationType"": 1, ""SpatialRecords"": []}]}]}}"));
+
+            var names = AdaptHelpers.GetOperationData(_folder, null).Select(o => o.Item1);
+
+            Assert.Equal(new[] { "2021-03-04_Smith_Home_Paddock 1_Unknown (2hr)", "2021-03-04_Smith_Home_Paddock 1_1 (2hr)" }, names);
+        }
+
         [Fact]
         public void ImportedCardExportsToACardThatReadsTheSame()
         {
