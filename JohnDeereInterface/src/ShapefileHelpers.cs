@@ -244,7 +244,7 @@ namespace JohnDeereInterface
                 int numOfRecordsInPartialAverage = 0;
                 // Counts per column how many values have gone into the running mean, so each new
                 // value gets the right weight.
-                int[] recordRepeatList = new int[records[0].Split(',').Length];
+                int[] recordRepeatList = Enumerable.Repeat(1, records[0].Split(',').Length).ToArray();
                 string tmpRow = "";
                 for (int i = 1; i < records.Count; i++)
                 {
@@ -281,7 +281,7 @@ namespace JohnDeereInterface
                                 sb.Append(string.Join(SEPARATOR.ToString(), splittedRecordsA));
                                 sb.Append("\n");
 
-                                recordRepeatList = new int[splittedRecordsA.Length];
+                                recordRepeatList = Enumerable.Repeat(1, splittedRecordsA.Length).ToArray();
 
                                 if( j == splittedRecordsA.Length - 1 )
                                 {
