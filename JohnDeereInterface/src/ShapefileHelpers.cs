@@ -297,9 +297,11 @@ namespace JohnDeereInterface
                         }
                     }
 
-                    if ( !string.IsNullOrEmpty( tmpRow ) && i == records.Count - 1)
+                    if ( i == records.Count - 1)
                     {
-                        sb.Append(tmpRow);
+                        // tmpRow is empty when the last record began a new group at a differing text
+                        // column; that record is then written as it is.
+                        sb.Append(string.IsNullOrEmpty( tmpRow ) ? records[i] : tmpRow);
                         sb.Append("\n");
                     }
                 }

@@ -58,5 +58,13 @@ namespace GradeDesign.Tests.JohnDeereInterface
 
             Assert.Equal("Longitude,Latitude,Elevation,time\n151.625,-27.375,15,08:00", csv);
         }
+
+        [Fact]
+        public void SameTimePointsWithDifferentTextAreAllWritten()
+        {
+            var csv = loadPoints(new AttributesTable { { "Name", "A" }, { "time", "08:00" } }, new AttributesTable { { "Name", "B" }, { "time", "08:00" } });
+
+            Assert.Equal("Longitude,Latitude,Name,time\n151.5,-27.25,A,08:00\n151.75,-27.5,B,08:00", csv);
+        }
     }
 }
