@@ -2147,8 +2147,9 @@ namespace ControlPlaneOfBestFit
             }
             else
             {
-                // Sequential adjustment reruns the main pass on its own output until the count
-                // reaches SequentialAdjustmentCount - 1, then starts the count again for the next run.
+                // Sequential adjustment reruns the main pass on its own output, each time at the
+                // next direction of the sweep, until the count reaches SequentialAdjustmentCount - 1,
+                // then starts the count again for the next run.
                 if (DesignParameters.SequentialAdjustment != null && DesignParameters.SequentialAdjustment.PerformSequentialAdjustment)
                 {
                     slopeDirection = AngleCalcs.AngleAdd(DesignParameters.SequentialAdjustment.SequentialAdjustmentStartDirection,
@@ -2159,6 +2160,7 @@ namespace ControlPlaneOfBestFit
                         {
                             source.GridLayer.Grid = results.DirectionalStripsOfBestFitGrid;
                             DesignParameters.SequentialAdjustment.SequentialAdjustmentCountCurrent++;
+                            LastSeenStripParameters.SlopeDirection = slopeDirection;
                             await createStripsOfConstrainedSlope(designQueue, LastSeenStripParameters, false);
                         }
                     }
