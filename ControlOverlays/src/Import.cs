@@ -1463,8 +1463,9 @@ namespace ControlOverlays
                 return layers;
             }
 
-            // In separate mode, the first invalid shape stops the current loop and keeps the
-            // layers added so far. The out parameter reports the error.
+            // In separate mode, the first invalid shape stops the import and keeps the layers
+            // added so far: after an invalid lw polyline, the polylines loop stops at its first
+            // shape without checking it. The out parameter reports that first error.
             if (separateLayers)
             {
                 int index = 1;
@@ -1508,7 +1509,7 @@ namespace ControlOverlays
                     {
                         if (loader.ImportShapes(new List<Polyline> { polygon }) > 0)
                         {
-                            if (!ignoreGeometryValidity)
+                            if (!ignoreGeometryValidity && geometryValidityErrors == GeometryValidityErrors.None)
                             {
                                 geometryValidityErrors = boundary.IsGeometryValid();
                             }
@@ -1724,7 +1725,7 @@ namespace ControlOverlays
                     {
                         if (loader.ImportShapes(new List<Polyline> { polygon }) > 0)
                         {
-                            if (!ignoreGeometryValidity)
+                            if (!ignoreGeometryValidity && geometryValidityErrors == GeometryValidityErrors.None)
                             {
                                 geometryValidityErrors = region.IsGeometryValid();
                             }
