@@ -157,7 +157,7 @@ namespace JohnDeereInterface
             };
 
             Token response = JsonConvert.DeserializeObject<Token>(await (await client.SendAsync(request))
-                .Content.ReadAsStringAsync());
+                .EnsureSuccessStatusCode().Content.ReadAsStringAsync());
 
             if (response != null)
             {
@@ -204,7 +204,7 @@ namespace JohnDeereInterface
             };
 
             var resp = JsonConvert.DeserializeObject<Token>(await (await client.SendAsync(request))
-                .Content.ReadAsStringAsync());
+                .EnsureSuccessStatusCode().Content.ReadAsStringAsync());
 
             var result = new Dictionary<string, string>
             {

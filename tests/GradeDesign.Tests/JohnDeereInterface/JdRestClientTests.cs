@@ -122,5 +122,18 @@ namespace GradeDesign.Tests.JohnDeereInterface
 
             Assert.Equal("new token", resources.GetAccessToken2());
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task RefusedCodeKeepsTheStoredTokens()
+        {
+            typeof(Resources).GetField("WellKnown").SetValue(null, _server.WellKnownUrl);
+            var resources = new Resources(_client);
+            typeof(Resources).GetField("API_URL").SetValue(resources, _server.ApiUrl);
+
+            // The stand-in answers 400 {"error": "invalid_grant"} for a code it did not give out.
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => resources.callback("unknown code"));
+
+            Assert.Equal("token", resources.GetAccessToken2());
+        }
     }
 }
