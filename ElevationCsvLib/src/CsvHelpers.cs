@@ -288,9 +288,12 @@ namespace ElevationCsvLib
                                                         else
                                                         {
                                                             // Only the first row's zone column is read. All
-                                                            // later rows reuse that zone.
+                                                            // later rows reuse that zone and its hemisphere,
+                                                            // taken from the latitude hemisphere column when
+                                                            // one is set, else the manual hemisphere.
                                                             utmZone = Convert.ToInt32(values[fileOpenDefinitions.UtmZoneIndex]);
-                                                            MessageBox.Show("Remind Dana to look at zone hemisphere's here...");
+                                                            utmHemisphere = fileOpenDefinitions.HemisphereIndicator == ImportHemisphereIndicator.FromColumn ?
+                                                                xHemisphere : fileOpenDefinitions.ManualUtmHemisphere;
                                                         }
                                                     }
 
