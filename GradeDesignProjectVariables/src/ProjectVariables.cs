@@ -958,7 +958,7 @@ namespace GradeDesignProjectVariables {
 			if (BoundaryLayers != null) {
 				foreach (var layer in BoundaryLayers) {
 					var lyr = (BoundaryLayerVariables)layer;
-				    if (isUtmZoneStillNotSet)
+				    if (isUtmZoneStillNotSet && lyr.MultiBoundary != null)
 				    {
 				        UtmZone = lyr.MultiBoundary.UtmZone;
 				        UtmNs = lyr.MultiBoundary.UtmNs;
