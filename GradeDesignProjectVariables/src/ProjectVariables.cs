@@ -710,7 +710,7 @@ namespace GradeDesignProjectVariables {
             });
 
 			double lastPixelSize = -1;
-			int count = 1;
+			int count = 0;
 			bool areAllSame = true;
 
 			foreach (ElevationLayerVariables elevationLayer in elevationLayers) {
