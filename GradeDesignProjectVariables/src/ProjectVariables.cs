@@ -1060,7 +1060,7 @@ namespace GradeDesignProjectVariables {
 				   Filename == other.Filename &&
 				   IsReadOnly == other.IsReadOnly &&
 				   _backupFilename == other._backupFilename &&
-				   EqualityComparer<List<LayerVariables>>.Default.Equals(AllLayers, other.AllLayers);
+				   AllLayers.SequenceEqual(other.AllLayers);
 		}
 
 		/// <summary>
